@@ -1,0 +1,255 @@
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Controls.Notifications;
+using Avalonia.Controls.Primitives;
+using Avalonia.Controls.Templates;
+using Avalonia.Data;
+using Avalonia.Interactivity;
+using Avalonia.Layout;
+using Avalonia.Markup.Xaml;
+using Avalonia.Media;
+using Avalonia.Media.Immutable;
+using Avalonia.Platform.Storage;
+using ObtaRen.Core.Services;
+using ObtaRen.Desktop.Controls;
+using ObtaRen.Desktop.Localization;
+using ObtaRen.Desktop.Services;
+using ObtaRen.Desktop.ViewModels;
+using Dortetro.Output.Core;
+using System;
+using System.Threading.Tasks;
+
+namespace ObtaRen.Desktop.Views;
+
+public partial class MainWindow : Window
+{
+    /// <summary>
+    /// Register Avalonia (Desktop) as a host for the in-app browser. On platforms where
+    /// this host's remote-URL navigation doesn't open an external window (Linux) it falls
+    /// back to the system browser — same end result as before, just decided by the host.
+    /// </summary>
+    public MainWindow()
+    {
+        InitializeComponent();
+
+        ObtaRen.Desktop.Services.PathEnvironment.Configure();
+
+        new ObtaRen.Desktop.Services.AvaloniaBrowserHost().Register();
+
+        Opened += (_, _) =>
+        {
+            if (Content is Control root) DevSectionPanels.Attach(root);
+        };
+    }
+
+    private static void SetTranslatedText(TextBlock target, string key)
+    {
+        // TrExtension is asked for its value outside XAML, with no service provider, so it may
+        // return a live binding or a plain string; both cases have to be handled.
+        var value = new TrExtension(key).ProvideValue(null!);
+        if (value is IBinding binding)
+            target.Bind(TextBlock.TextProperty, binding);
+        else
+            target.Text = value as string;
+    }
+
+    private Control BuildFactorRoleRow()
+    {
+        // The fixed widths of 220 and 150 keep the name and role columns lined up from row to row,
+        // and the last column takes the remaining width.
+        var row = new Grid
+        {
+            ColumnDefinitions = new ColumnDefinitions("220,150,*"),
+            ColumnSpacing = 10,
+            Height = 30
+        };
+
+        var name = new TextBlock
+        {
+            VerticalAlignment = VerticalAlignment.Center,
+            FontSize = 12,
+            TextTrimming = TextTrimming.CharacterEllipsis
+        };
+        Grid.SetColumn(name, 0);
+        name.Bind(TextBlock.TextProperty, new Binding("Name"));
+        row.Children.Add(name);
+
+        var role = new ComboBox { HorizontalAlignment = HorizontalAlignment.Stretch };
+        Grid.SetColumn(role, 1);
+        role.Bind(ItemsControl.ItemsSourceProperty, new Binding("Roles"));
+        role.Bind(SelectingItemsControl.SelectedItemProperty, new Binding("Role"));
+        if (this.TryFindResource("EnumItem", out var template) && template is IDataTemplate itemTemplate)
+            role.ItemTemplate = itemTemplate;
+        // Items display through the window's "EnumItem" data template when that resource is found;
+        // otherwise the ComboBox falls back to its default item display.
+        row.Children.Add(role);
+
+        var look = new TextBlock
+        {
+            VerticalAlignment = VerticalAlignment.Center,
+            FontSize = 11,
+            Opacity = 0.75,
+            TextTrimming = TextTrimming.CharacterEllipsis
+        };
+        Grid.SetColumn(look, 2);
+        look.Bind(TextBlock.TextProperty, new Binding("Look"));
+        row.Children.Add(look);
+
+        return row;
+    }
+
+    private Control BuildMixtureTracePanel()
+    {
+        var panel = new StackPanel
+        {
+            Spacing = 6,
+            Margin = new Thickness(4, 0, 4, 18)
+        };
+
+        var name = new TextBlock
+        {
+            FontWeight = FontWeight.SemiBold,
+            FontSize = 12,
+            Opacity = 0.85
+        };
+        name.Bind(TextBlock.TextProperty, new Binding("Name"));
+        panel.Children.Add(name);
+
+        var noMixture = new TextBlock { TextWrapping = TextWrapping.Wrap };
+        SetTranslatedText(noMixture, "Trace.NoMixture");
+        noMixture.Classes.Add("hint");
+        // The hint and the plot frame bind to opposite values of HasMixtureTrace, so exactly one
+        // of them shows at a time.
+        noMixture.Bind(Visual.IsVisibleProperty, new Binding("!HasMixtureTrace"));
+        panel.Children.Add(noMixture);
+
+        var plotFrame = new Border
+        {
+            BorderBrush = new ImmutableSolidColorBrush(0x22000000),
+            BorderThickness = new Thickness(1)
+        };
+        plotFrame.Classes.Add("gfx");
+        plotFrame.Bind(Visual.IsVisibleProperty, new Binding("HasMixtureTrace"));
+        var plot = new PlotlySpecView();
+        plot.Bind(PlotlySpecView.SpecJsonProperty, new Binding("MixtureTraceSpecJson"));
+        plotFrame.Child = plot;
+        panel.Children.Add(plotFrame);
+
+        var ranking = new StackPanel { Spacing = 2 };
+        // The ranking is hidden along with the plot, so no span list appears when there is no
+        // trace to go with it.
+        ranking.Bind(Visual.IsVisibleProperty, new Binding("HasMixtureTrace"));
+
+        var rankingTitle = new TextBlock
+        {
+            FontSize = 12,
+            Opacity = 0.75
+        };
+        SetTranslatedText(rankingTitle, "Trace.Ranking");
+        ranking.Children.Add(rankingTitle);
+
+        var rankingList = new ItemsControl
+        {
+            ItemTemplate = new FuncDataTemplate<object>((_, _) => BuildTraceRankingRow())
+        };
+        rankingList.Bind(ItemsControl.ItemsSourceProperty, new Binding("TraceRanking"));
+        ranking.Children.Add(rankingList);
+
+        panel.Children.Add(ranking);
+
+        return panel;
+    }
+
+    private static Control BuildTraceRankingRow()
+    {
+        var row = new Grid
+        {
+            ColumnDefinitions = new ColumnDefinitions("*,90")
+        };
+
+        var component = new TextBlock { FontSize = 12 };
+        Grid.SetColumn(component, 0);
+        component.Bind(TextBlock.TextProperty, new Binding("Component"));
+        row.Children.Add(component);
+
+        var span = new TextBlock
+        {
+            FontSize = 12,
+            HorizontalAlignment = HorizontalAlignment.Right
+        };
+        Grid.SetColumn(span, 1);
+        span.Bind(TextBlock.TextProperty, new Binding("Span"));
+        row.Children.Add(span);
+
+        return row;
+    }
+
+    private sealed class HelpOutputHost : IHelpOutputHost
+    {
+        private readonly Func<HelpOutputView?> _getView;
+        private readonly Func<TopLevel?> _topLevel;
+
+        public HelpOutputHost(Func<HelpOutputView?> getView, Func<TopLevel?> topLevel)
+        {
+            _getView = getView;
+            _topLevel = topLevel;
+        }
+
+        /// <summary>
+        /// This returns null when there is no path, no PNG could be produced, or the read fails, so
+        /// callers never see an exception from loading the image.
+        /// </summary>
+        private async Task<byte[]?> ToPngAsync(string? scalableImagePath)
+        {
+            if (string.IsNullOrEmpty(scalableImagePath)) return null;
+            var pngPath = PlotHelper.EnsurePngForScalable(scalableImagePath);
+            if (pngPath == null) return null;
+            try { return await System.IO.File.ReadAllBytesAsync(pngPath); }
+            catch { return null; }
+        }
+
+        public Task ShowAnalysisAsync(OutputRendering output, string? title,
+                                       string? presetProfile, string? scalableImagePath)
+        {
+            // The text is formatted now, on the calling thread, before the image work starts, so
+            // the continuation only has to pass along values it already holds.
+            var body = OutputFormatter.ToText(output);
+            // The result of the PNG task is never read; the continuation only waits for the
+            // conversion to finish before the view is updated.
+            ToPngAsync(scalableImagePath).ContinueWith(_ =>
+            {
+                // Posting at Background priority lets pending layout and input run before the
+                // output view is filled.
+                Avalonia.Threading.Dispatcher.UIThread.Post(() =>
+                {
+                    var view = _getView();
+                    // The view may not exist yet or may have gone away by the time the
+                    // continuation runs; in that case the output is dropped.
+                    if (view == null) return;
+                    view.ShowOutput(body, title, presetProfile, scalableImagePath,
+                        rawOutput: output.AllOutput, langKey: output.Result == null ? null : "TraceLang");
+                }, Avalonia.Threading.DispatcherPriority.Background);
+            }, TaskScheduler.FromCurrentSynchronizationContext());
+            // This returns at once, so callers do not wait for the image or for the view to
+            // update.
+            return Task.CompletedTask;
+        }
+
+        public Task ShowOptimizeAsync(string text, string? title,
+                                       string? scalableImagePath, bool completed)
+        {
+            // The same order as in ShowAnalysisAsync applies here: the PNG conversion finishes
+            // first, then the view update is posted to the UI thread.
+            ToPngAsync(scalableImagePath).ContinueWith(_ =>
+            {
+                Avalonia.Threading.Dispatcher.UIThread.Post(() =>
+                {
+                    var view = _getView();
+                    if (view == null) return;
+                    view.ShowMlrMinuteAsync(text, title, scalableImagePath, completed);
+                }, Avalonia.Threading.DispatcherPriority.Background);
+            }, TaskScheduler.FromCurrentSynchronizationContext());
+            return Task.CompletedTask;
+        }
+    }
+}

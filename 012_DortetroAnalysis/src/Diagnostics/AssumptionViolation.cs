@@ -1,0 +1,6 @@
+namespace Dortetro.Analysis.Diagnostics;
+
+/// <summary>
+/// Single violation found while testing a statistical model’s assumptions.
+/// </summary>
+public sealed record AssumptionViolation(string Test, double PValue, double Threshold, string Reason);

@@ -1,0 +1,5 @@
+namespace Dortetro.Analysis.Formulas;
+
+public class FormulaParseException : Exception {
+  public FormulaParseException(string message) : base(message) { }
+}
