@@ -110,7 +110,8 @@ public partial class App : Application
                         mainWindow,
                         Localization.Loc.T("License.Warn.Title"),
                         licenseNotice,
-                        okLabel: Localization.Loc.T("Dialog.Ok"));
+                        null,
+                        Localization.Loc.T("Dialog.Ok"));
             }
 
             // The primary instance receives file paths from later launches over the single-instance pipe

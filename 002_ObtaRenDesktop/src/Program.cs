@@ -69,14 +69,15 @@ internal static class Program
     }
 
     /// <summary>The first command-line argument that looks like a project file — a double-clicked
-    /// `.doejson`: the primary instance opens it on launch. Anything starting with `-`
+    /// `.doeprj` or `.doejson`: the primary instance opens it on launch. Anything starting with `-`
     /// (Avalonia flags) or a nonexistent path is not a project file.</summary>
     internal static string? FindProjectFileArg(string[]? args)
         => args?.FirstOrDefault(a => !a.StartsWith('-')
-            && string.Equals(Path.GetExtension(a), ".doejson", StringComparison.OrdinalIgnoreCase)
+            && (string.Equals(Path.GetExtension(a), ".doeprj", StringComparison.OrdinalIgnoreCase)
+                || string.Equals(Path.GetExtension(a), ".doejson", StringComparison.OrdinalIgnoreCase))
             && File.Exists(a));
 
-    /// <summary>Registers the `.doejson` association (Windows, per-user). Runs in Velopack's hooks.</summary>
+    /// <summary>Registers the `.doeprj`/`.doejson` association (Windows, per-user). Runs in Velopack's hooks.</summary>
     private static void RegisterFileAssociations()
     {
         // This check keeps the registry call Windows-only at its own call site, not just where the

@@ -38,7 +38,7 @@ public static class DoeHelp
         if (!string.Equals(localized, key, StringComparison.Ordinal)) return localized;
 
         // The registry is keyed by language code.
-        var lang = Loc.Instance.Language == AppLanguage.German ? "de" : "en";
+        var lang = Loc.Instance.Language == AppLanguage.Tr ? "de" : "en";
         var entry = HelpRegistry.TryGet(helpId, lang);
         // WhenToUse is preferred over Label, and a blank result gives null.
         var descriptive = entry?.WhenToUse ?? entry?.Label;

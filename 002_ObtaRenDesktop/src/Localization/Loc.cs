@@ -20,6 +20,27 @@ public sealed partial class Loc : ObservableObject
 
     private static readonly Dictionary<string, (string En, string Tr)> Map;
 
+    /// <summary>The one shared instance every binding and <see cref="T"/> read through.</summary>
+    public static Loc Instance { get; }
+
+    static Loc()
+    {
+        // The table is filled before the instance exists, so the first lookup already finds it.
+        Map = BuildMap();
+        Instance = new Loc();
+    }
+
+    /// <summary>
+    /// First launch = OS language: German UI cultures start in Tr, all others in En. The core
+    /// messages follow the same choice.
+    /// </summary>
+    private Loc()
+    {
+        _language = Settings.UserSettings.DefaultForCulture(System.Globalization.CultureInfo.CurrentUICulture);
+        ObtaRenCore.CoreMessages.Language =
+            _language == AppLanguage.En ? ObtaRenCore.CoreLanguage.En : ObtaRenCore.CoreLanguage.De;
+    }
+
     [ObservableProperty]
     private AppLanguage _language = AppLanguage.En;
 
@@ -88,7 +109,7 @@ public sealed partial class Loc : ObservableObject
         // Sync the shared core translator so CoreMessages renders in the
         // same language as the UI.
         ObtaRenCore.CoreMessages.Language =
-            value == AppLanguage.En ? ObtaRenCore.CoreLanguage.En : ObtaRenCore.CoreLanguage.Tr;
+            value == AppLanguage.En ? ObtaRenCore.CoreLanguage.En : ObtaRenCore.CoreLanguage.De;
 
         // Bindings on the indexer path `[Key]` are only refreshed when
         // PropertyChanged is raised for all properties or for the

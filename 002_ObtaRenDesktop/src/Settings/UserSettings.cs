@@ -30,7 +30,7 @@ public sealed class UserSettings
 
     public static AppLanguage DefaultForCulture(CultureInfo culture) =>
         string.Equals(culture.TwoLetterISOLanguageName, "de", StringComparison.OrdinalIgnoreCase)
-            ? AppLanguage.De
+            ? AppLanguage.Tr
             : AppLanguage.En;
 
     public string? ReportPaperSize { get; set; }
@@ -66,8 +66,7 @@ public sealed class UserSettings
         _ => ReportPaperSizes.FromCulture(CultureInfo.CurrentCulture),
     };
 
-    private static string FilePath =>
-        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "ObtaRen", "settings.json");
+    private static string FilePath => SettingsFile.DefaultPath;
 
     public static UserSettings Load()
     {
@@ -92,8 +91,8 @@ public sealed class UserSettings
     {
         try
         {
-            System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(FilePath)!);
-            File.WriteAllText(FilePath, JsonSerializer.Serialize(this, WriteOptions));
+            // Only this class's fields are replaced; the other settings in the file stay.
+            SettingsFile.Merge(FilePath, this, WriteOptions);
         }
         catch (Exception)
         {

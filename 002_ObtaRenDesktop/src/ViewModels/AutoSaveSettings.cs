@@ -9,10 +9,7 @@ namespace ObtaRen.Desktop.ViewModels;
 /// </summary>
 internal static class AutoSaveSettings
 {
-    private static string SettingsPath => Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
-        "ObtaRen",
-        "settings.json");
+    private static string SettingsPath => Settings.SettingsFile.DefaultPath;
     /// <summary>
     /// When set, both Load and Save use this path instead of the per-user settings file.
     /// </summary>
@@ -60,11 +57,10 @@ internal static class AutoSaveSettings
         try
         {
             var path = PathOverride ?? SettingsPath;
-            Directory.CreateDirectory(Path.GetDirectoryName(path)!);
             // The interval is written as given, without clamping; Load applies the 1..120 range
-            // when it reads the value back. The file is written from the two auto-save fields
-            // alone, without reading the existing content first.
-            File.WriteAllText(path, JsonSerializer.Serialize(new Model(enabled, intervalMinutes), WriteOptions));
+            // when it reads the value back. Only the two auto-save fields are replaced; the other
+            // settings in the file stay.
+            Settings.SettingsFile.Merge(path, new Model(enabled, intervalMinutes), WriteOptions);
         }
         catch (Exception)
         {

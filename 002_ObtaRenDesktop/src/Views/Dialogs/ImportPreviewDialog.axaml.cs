@@ -9,7 +9,7 @@ using Avalonia.Media;
 
 namespace ObtaRen.Desktop.Views.Dialogs;
 
-public class ImportPreviewDialog : Window
+public partial class ImportPreviewDialog : Window
 {
     /// <summary>
     /// Stays false unless Accept is clicked, so Cancel or closing the window reports a declined

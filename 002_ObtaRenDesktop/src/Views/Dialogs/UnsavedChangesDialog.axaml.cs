@@ -5,7 +5,7 @@ using ObtaRen.Desktop.Services;
 
 namespace ObtaRen.Desktop.Views.Dialogs;
 
-public class UnsavedChangesDialog : Window
+public partial class UnsavedChangesDialog : Window
 {
     /// <summary>
     /// Cancel is the starting value, so closing the window without pressing any button still
