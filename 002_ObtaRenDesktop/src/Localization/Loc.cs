@@ -36,7 +36,9 @@ public sealed partial class Loc : ObservableObject
     /// </summary>
     private Loc()
     {
-        _language = Settings.UserSettings.DefaultForCulture(System.Globalization.CultureInfo.CurrentUICulture);
+        // Same rule as UserSettings.DefaultForCulture: a German UI culture starts in German.
+        _language = string.Equals(System.Globalization.CultureInfo.CurrentUICulture.TwoLetterISOLanguageName, "de",
+            StringComparison.OrdinalIgnoreCase) ? AppLanguage.Tr : AppLanguage.En;
         ObtaRenCore.CoreMessages.Language =
             _language == AppLanguage.En ? ObtaRenCore.CoreLanguage.En : ObtaRenCore.CoreLanguage.De;
     }
