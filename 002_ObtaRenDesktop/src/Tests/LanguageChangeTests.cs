@@ -3,6 +3,9 @@ using Xunit;
 
 namespace ObtaRen.Desktop.Tests;
 
+// Loc.Instance is one shared object: every test that sets its language runs in this collection,
+// never in parallel with another.
+[Collection("Loc")]
 public class LanguageChangeTests
 {
     [Fact]
