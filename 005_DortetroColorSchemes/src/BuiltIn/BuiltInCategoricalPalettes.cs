@@ -26,7 +26,7 @@ namespace Dortetro.ColorSchemes.BuiltIn
                     Id: "tableau-10",
                     Name: "Tableau 10",
                     Origin: ColorSchemeOrigin.BuiltIn,
-                    Colors: new[]
+                    ColorsHex: new[]
                     {
                         "#4C78A8", "#F58518", "#E45756", "#72B7B2", "#54A24B",
                         "#EECA3B", "#B279A2", "#FF9DA6", "#9D755D", "#BAB0AC"
@@ -37,7 +37,7 @@ namespace Dortetro.ColorSchemes.BuiltIn
                     Id: "tableau-20",
                     Name: "Tableau 20",
                     Origin: ColorSchemeOrigin.BuiltIn,
-                    Colors: new[]
+                    ColorsHex: new[]
                     {
                         "#4E79A7", "#A0CBE8", "#F28E2B", "#FFBE7D", "#59A14F",
                         "#8CD17D", "#B6992D", "#F1CE63", "#499894", "#86BCB6",
@@ -50,7 +50,7 @@ namespace Dortetro.ColorSchemes.BuiltIn
                     Id: "set1",
                     Name: "ColorBrewer Set1",
                     Origin: ColorSchemeOrigin.BuiltIn,
-                    Colors: new[]
+                    ColorsHex: new[]
                     {
                         "#E41A1C", "#377EB8", "#4DAF4A", "#984EA3", "#FF7F00",
                         "#FFFF33", "#A65628", "#F781BF", "#999999"
@@ -61,7 +61,7 @@ namespace Dortetro.ColorSchemes.BuiltIn
                     Id: "set2",
                     Name: "ColorBrewer Set2",
                     Origin: ColorSchemeOrigin.BuiltIn,
-                    Colors: new[]
+                    ColorsHex: new[]
                     {
                         "#66C2A5", "#FC8D62", "#8DA0CB", "#E78AC3", "#A6D854",
                         "#FFD92F", "#E5C494", "#B3B3B3"
@@ -72,7 +72,7 @@ namespace Dortetro.ColorSchemes.BuiltIn
                     Id: "set3",
                     Name: "ColorBrewer Set3",
                     Origin: ColorSchemeOrigin.BuiltIn,
-                    Colors: new[]
+                    ColorsHex: new[]
                     {
                         "#8DD3C7", "#FFFFB3", "#BEBADA", "#FB8072", "#80B1D3",
                         "#FDB462", "#B3DE69", "#FCCDE5", "#D9D9D9", "#BC80BD",
@@ -84,7 +84,7 @@ namespace Dortetro.ColorSchemes.BuiltIn
                     Id: "paired",
                     Name: "ColorBrewer Paired",
                     Origin: ColorSchemeOrigin.BuiltIn,
-                    Colors: new[]
+                    ColorsHex: new[]
                     {
                         "#A6CEE3", "#1F78B4", "#B2DF8A", "#33A02C", "#FB9A99",
                         "#E31A1C", "#FDBF6F", "#FF7F00", "#CAB2D6", "#6A3D9A",
@@ -96,7 +96,7 @@ namespace Dortetro.ColorSchemes.BuiltIn
                     Id: "dark2",
                     Name: "ColorBrewer Dark2",
                     Origin: ColorSchemeOrigin.BuiltIn,
-                    Colors: new[]
+                    ColorsHex: new[]
                     {
                         "#1B9E77", "#D95F02", "#7570B3", "#E7298A", "#66A61E",
                         "#E6AB02", "#A6761D", "#666666"
@@ -107,7 +107,7 @@ namespace Dortetro.ColorSchemes.BuiltIn
                     Id: "ggplot2-default",
                     Name: "ggplot2 Default",
                     Origin: ColorSchemeOrigin.BuiltIn,
-                    Colors: new[]
+                    ColorsHex: new[]
                     {
                         "#F8766D", "#00BA38", "#619CFF"
                     }),
@@ -117,7 +117,7 @@ namespace Dortetro.ColorSchemes.BuiltIn
                     Id: "seaborn-deep",
                     Name: "Seaborn Deep",
                     Origin: ColorSchemeOrigin.BuiltIn,
-                    Colors: new[]
+                    ColorsHex: new[]
                     {
                         "#4C72B0", "#DD8452", "#55A868", "#C44E52", "#8172B3",
                         "#937860", "#DA8BC3", "#8C8C8C", "#CCB974", "#64B5CD"
@@ -128,7 +128,7 @@ namespace Dortetro.ColorSchemes.BuiltIn
                     Id: "plotly-default",
                     Name: "Plotly Default",
                     Origin: ColorSchemeOrigin.BuiltIn,
-                    Colors: new[]
+                    ColorsHex: new[]
                     {
                         "#636EFA", "#EF553B", "#00CC96", "#AB63FA", "#FFA15A",
                         "#19D3F3", "#FF6692", "#B6E880", "#FF97FF", "#FECB52"
@@ -139,7 +139,7 @@ namespace Dortetro.ColorSchemes.BuiltIn
                     Id: "solarized",
                     Name: "Solarized",
                     Origin: ColorSchemeOrigin.BuiltIn,
-                    Colors: new[]
+                    ColorsHex: new[]
                     {
                         "#268BD2", "#2AA198", "#859900", "#B58900", "#CB4B16",
                         "#DC322F", "#D33682", "#6C71C4"
@@ -150,7 +150,7 @@ namespace Dortetro.ColorSchemes.BuiltIn
                     Id: "nordic",
                     Name: "Nordic Blue",
                     Origin: ColorSchemeOrigin.BuiltIn,
-                    Colors: new[]
+                    ColorsHex: new[]
                     {
                         "#5E81AC", "#81A1C1", "#88C0D0", "#8FBCBB", "#A3BE8C",
                         "#B48EAD", "#D08770", "#EBCB8B"

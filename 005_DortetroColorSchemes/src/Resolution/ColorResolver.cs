@@ -85,8 +85,8 @@ public sealed class ColorResolver : IColorResolver, IDisposable
             assignment,
             numericValues,
             categoricalValues,
-            Inherited: EmptyMap,
-            LastManualOverrides: EmptyMap);
+            ExistingManualColors: EmptyMap,
+            ExistingSpecViolationColors: EmptyMap);
         var result = ColumnAssignmentApplier.Compute(inputs, _service);
         // An empty result map is reported as null.
         return result.Count == 0 ? null : result;

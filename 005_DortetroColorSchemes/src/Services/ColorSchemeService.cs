@@ -71,7 +71,7 @@ public sealed class ColorSchemeService : IColorSchemeService
         if (string.IsNullOrEmpty(palette.Id)) return Result<CategoricalColorPalette>.Failure("Id fehlt.");
         // Rejects any palette flagged BuiltIn, even under a new id, so callers cannot add a
         // palette that claims built-in origin.
-        if (palette.Origin == PaletteOrigin.BuiltIn)
+        if (palette.Origin == ColorSchemeOrigin.BuiltIn)
             return Result<CategoricalColorPalette>.Failure("BuiltIn-Palette kann nicht bearbeitet werden.");
         // An empty palette is refused because series colors are picked from this list by index.
         if (palette.ColorsHex is null || palette.ColorsHex.Count == 0)
@@ -90,7 +90,7 @@ public sealed class ColorSchemeService : IColorSchemeService
     {
         if (scale is null) return Result<ContinuousColorScale>.Failure("Skala ist null.");
         if (string.IsNullOrEmpty(scale.Id)) return Result<ContinuousColorScale>.Failure("Id fehlt.");
-        if (scale.Origin == PaletteOrigin.BuiltIn)
+        if (scale.Origin == ColorSchemeOrigin.BuiltIn)
             return Result<ContinuousColorScale>.Failure("BuiltIn-Skala kann nicht bearbeitet werden.");
         // Interpolation needs at least two stops to give a range; one stop could only yield a flat
         // color.
@@ -108,7 +108,7 @@ public sealed class ColorSchemeService : IColorSchemeService
     {
         if (theme is null) return Result<PlotTheme>.Failure("Theme ist null.");
         if (string.IsNullOrEmpty(theme.Id)) return Result<PlotTheme>.Failure("Id fehlt.");
-        if (theme.Origin == PaletteOrigin.BuiltIn)
+        if (theme.Origin == ColorSchemeOrigin.BuiltIn)
             return Result<PlotTheme>.Failure("BuiltIn-Theme kann nicht bearbeitet werden.");
         // Themes get no content checks beyond id and origin, unlike palettes and scales.
         if (BuiltInPlotThemes.All.Any(t => t.Id == theme.Id))
