@@ -57,11 +57,11 @@ public sealed record LicenseStatus
     public bool PendingModeChoice { get; init; }
 
     /// <summary>
-    /// Convenience: True when Mode is ViewerIndefinite, ViewerBlocked or Blocked.
+    /// Convenience: True when Mode is Viewer, TrialExpired or Blocked.
     /// </summary>
     public bool IsViewer => Mode is
-        LicenseMode.ViewerIndefinite
-        or LicenseMode.ViewerBlocked
+        LicenseMode.Viewer
+        or LicenseMode.TrialExpired
         or LicenseMode.Blocked;
 
     /// <summary>

@@ -60,7 +60,7 @@ public sealed class LicenseSpringProvider : ILicenseProvider
         return license is not null && local.Notice == LicenseNotice.None
             ? local with
             {
-                Notice = license.IsExpired ? LicenseNotice.Expired : LicenseNotice.LicenseFault
+                Notice = license.IsExpired ? LicenseNotice.StoredLicenseExpired : LicenseNotice.StoredLicenseInvalid
             }
             : local;
     }
@@ -266,7 +266,7 @@ public sealed class LicenseSpringProvider : ILicenseProvider
 
     private static LicenseStatus Describe(LicenseSpringLicense license) => new()
     {
-        Mode = license.IsTrial ? LicenseMode.Trial : LicenseMode.Licensed,
+        Mode = license.IsTrial ? LicenseMode.Trial : LicenseMode.NamedUser,
         CanCreateDesigns = true,
         DaysRemaining = license.DaysRemaining,
         ExpiresUtc = license.ExpiresUtc,
@@ -277,12 +277,12 @@ public sealed class LicenseSpringProvider : ILicenseProvider
 
     /// <summary>
     /// Matching ignores case and surrounding spaces, e.g. " PRO " maps to Pro; null, empty or
-    /// unknown names fall back to Core.
+    /// unknown names fall back to Basic.
     /// </summary>
     internal static LicenseEdition MapEdition(string? edition) => edition?.Trim().ToLowerInvariant() switch
     {
         "pro" => LicenseEdition.Pro,
         "enterprise" => LicenseEdition.Enterprise,
-        _ => LicenseEdition.Core
+        _ => LicenseEdition.Basic
     };
 }
