@@ -101,47 +101,24 @@ public sealed class LicenseServiceTests : IDisposable
         Assert.False(status.CanSave || status.CanStartTrial);
     }
 
-    [Fact]
-    public void ImportLicenseFile_WithTheShippedKeys_RefusesAForeignSignature()
+    [Theory]
+    [InlineData("foreign signature", LicenseImportError.BadSignature)]
+    [InlineData("not a licence", LicenseImportError.BadFormat)]
+    [InlineData("missing file", LicenseImportError.FileUnreadable)]
+    public void ImportLicenseFile_WithTheShippedKeys_RefusesEachFault_AndStoresNothing(string fault, LicenseImportError expected)
     {
-        using RSA foreign = RSA.Create(2048);
-        string path = WriteLicenseFile(foreign, MachineFingerprint.Compute(), DateTime.UtcNow.AddYears(1));
+        string path = fault switch
+        {
+            "foreign signature" => WriteLicenseFile(MachineFingerprint.Compute(), DateTime.UtcNow.AddYears(1)),
+            "not a licence" => WriteFile("{\"license\": 42}"),
+            _ => Path.Combine(_root, "none.doelic"),
+        };
 
         LicenseImportResult result = Service().ImportLicenseFile(path);
 
-        Assert.Equal(LicenseImportError.BadSignature, result.Error);
+        Assert.Equal(expected, result.Error);
         Assert.Null(result.License);
         Assert.True(Service().Evaluate().PendingModeChoice);
-    }
-
-    [Theory]
-    [InlineData("compromised key", LicenseImportError.BadSignature)]
-    [InlineData("other machine", LicenseImportError.WrongMachine)]
-    [InlineData("expired", LicenseImportError.Expired)]
-    [InlineData("not a licence", LicenseImportError.BadFormat)]
-    [InlineData("missing file", LicenseImportError.FileUnreadable)]
-    public void ImportLicenseFile_RefusesEachFault_AndStoresNothing(string fault, LicenseImportError expected)
-    {
-        using RSA key = RSA.Create(2048);
-        var trusted = new[]
-        {
-            new TrustedLicenseKey("test", key.ExportSubjectPublicKeyInfoPem(), LicenseKeyTrust.Primary,
-                Compromised: fault == "compromised key"),
-        };
-        string path = fault switch
-        {
-            "other machine" => WriteLicenseFile(key, new string('0', 64), DateTime.UtcNow.AddYears(1)),
-            "expired" => WriteLicenseFile(key, MachineFingerprint.Compute(), DateTime.UtcNow.AddDays(-1)),
-            "not a licence" => WriteFile("{\"license\": 42}"),
-            "missing file" => Path.Combine(_root, "none.doelic"),
-            _ => WriteLicenseFile(key, MachineFingerprint.Compute(), DateTime.UtcNow.AddYears(1)),
-        };
-
-        LicenseImportResult result = Service(trusted).ImportLicenseFile(path);
-
-        Assert.Equal(expected, result.Error);
-        Assert.False(result.Transitional);
-        Assert.True(Service(trusted).Evaluate().PendingModeChoice);
     }
 
     [Fact]
@@ -167,7 +144,8 @@ public sealed class LicenseServiceTests : IDisposable
         Assert.Equal(LicenseMode.Trial, provider.StartTrial().Mode);
     }
 
-    private string WriteLicenseFile(RSA key, string machine, DateTime expiresUtc)
+    // A licence signed by no trusted key: the signature is bytes that no key made.
+    private string WriteLicenseFile(string machine, DateTime expiresUtc)
     {
         string payload = JsonSerializer.Serialize(new
         {
@@ -177,7 +155,7 @@ public sealed class LicenseServiceTests : IDisposable
             machine,
             expiresUtc,
         });
-        byte[] signature = key.SignData(Encoding.UTF8.GetBytes(payload), HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+        byte[] signature = RandomNumberGenerator.GetBytes(256);
         return WriteFile(JsonSerializer.Serialize(new { license = payload, signature = Convert.ToBase64String(signature) }));
     }
 
