@@ -70,13 +70,13 @@ public sealed class ModelMatrixEncoder
             }
 
             var continuous = term.Powers
-                .Where(p => !categorical.ContainsKey(p.factor))
-                .Select(p => (p.factor, p.power))
+                .Where(p => !categorical.ContainsKey(p.Index))
+                .Select(p => (factor: p.Index, power: p.Power))
                 .ToArray();
 
             var cat = term.Powers
-                .Where(p => categorical.ContainsKey(p.factor))
-                .Select(p => (p.factor, c: categorical[p.factor]))
+                .Where(p => categorical.ContainsKey(p.Index))
+                .Select(p => (factor: p.Index, c: categorical[p.Index]))
                 .ToArray();
 
             // A simple monomial with no categorical factor keeps one column, the same as in the
@@ -227,7 +227,7 @@ public sealed class ModelMatrixEncoder
         if (Model.HasIntercept)
         {
             into[0] = new ColumnDescriptor("Intercept", IsIntercept: true,
-                Montage: [], Contrasts: []);
+                Monomials: [], Contrasts: []);
             col = 1;
         }
 
@@ -266,7 +266,7 @@ public sealed class ModelMatrixEncoder
     // simple monomial.
     private static int[] FactorsOf(ModelTerm term)
         => term.IsSimpleMonomial
-            ? term.Powers.Select(p => p.factor).Distinct().OrderBy(f => f).ToArray()
+            ? term.Powers.Select(p => p.Index).Distinct().OrderBy(f => f).ToArray()
             : [];
 
     // ── blocks ──────────────────────────────────────────────────────────
@@ -313,7 +313,7 @@ public sealed class ModelMatrixEncoder
         public override void Describe(IReadOnlyList<string> names,
             ColumnDescriptor[] into, int offset)
             => into[offset] = new ColumnDescriptor(_term.Label(names), IsIntercept: false,
-                Montage: _term.Monomials, Contrasts: []);
+                Monomials: _term.Monomials, Contrasts: []);
     }
 
     /// <summary>
@@ -510,7 +510,7 @@ public sealed class ModelMatrixEncoder
                     picks[q] = new ContrastPick(factor, idx[q], c.Levels.Count, c.Coding);
                 }
                 into[offset + j] = new ColumnDescriptor(scratch[offset + j],
-                    IsIntercept: false, Montage: [montage], Contrasts: picks);
+                    IsIntercept: false, Monomials: [montage], Contrasts: picks);
                 Advance(idx);
             }
         }

@@ -132,7 +132,7 @@ public static class AxialAugmenter
         // the result.
         var combined = AugmentationAssembler.Stack(design, rows, kinds, now);
         return new AxialAugmentationResult(
-            new AugmentationResult(AugmentationKind.Axial, combined, design.RunCount, rows.Count, warnings, aliasStructure: null),
+            new AugmentationResult(AugmentationKind.Axial, combined, design.RunCount, rows.Count, warnings, Aliases: null),
             alpha,
             nF,
             leavesCube);

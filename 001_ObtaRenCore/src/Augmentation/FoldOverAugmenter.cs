@@ -39,14 +39,14 @@ public static class FoldOverAugmenter
 
         // Factors must be numeric but need not be two-level here; the sign flip below works on
         // coded values whatever their levels.
-        AugmentationAssembler.RequireNumericFactors(design.Factors, requireTwoLevel: false);
+        AugmentationAssembler.RequireNumericFactors(design.Factors, continuousOnly: false);
         (List<int> corners, List<int> centers) = AugmentationAssembler.SplitTwoLevel(design);
 
         // One flag per factor marks which columns change sign; every other column is copied
         // unchanged.
         int k = design.FactorCount;
         bool[] folded = new bool[k];
-        if (options.Mode == FoldMode.AllFactors)
+        if (options.Mode == FoldOverMode.AllFactors)
         {
             for (int i = 0; i < k; i++)
             {

@@ -184,7 +184,7 @@ public static class DesignEvaluator
     {
         // Continuous factors are sampled uniformly on the coded range [-1, 1).
         if (factor.Type == FactorType.Continuous) return -1 + 2 * rng.NextDouble();
-        var levels = factor.CandidateCodedLevels();
+        var levels = factor.CandidateCodedLevels(0);
         return levels[rng.Next(levels.Count)];
     }
 

@@ -94,7 +94,7 @@ public sealed class CategoricalFactor : Factor
     public override IReadOnlyList<double> PlotSweep(int continuousPoints) => CandidateCodedLevels(continuousPoints);
 
     /// <summary>One tick per level, labelled with its natural (label) value.</summary>
-    public override IReadOnlyList<(double Coded, string Label)> AxisTicks(int continuousTicks)
+    public override IReadOnlyList<(double CodedValue, string Label)> AxisTicks(int continuousTicks)
     {
         var ticks = new (double, string)[_levels.Length];
         for (int i = 0; i < _levels.Length; i++) ticks[i] = (i, _levels[i]);

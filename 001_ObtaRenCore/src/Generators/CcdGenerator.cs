@@ -3,7 +3,6 @@ namespace ObtaRen.Core.Generators;
 using ObtaRen.Core.Constraints;
 using ObtaRen.Core.Design;
 using ObtaRen.Core.Factors;
-using ObtaRen.Core.Numerics;
 
 /// <summary>
 /// Generates a central composite design (CCD): a factorial core (full 2^k, or the

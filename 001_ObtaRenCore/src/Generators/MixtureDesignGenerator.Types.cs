@@ -1,4 +1,3 @@
-using ObtaRen.Core.Designs;
 
 namespace ObtaRen.Core.Generators;
 

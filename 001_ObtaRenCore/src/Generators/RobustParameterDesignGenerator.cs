@@ -106,7 +106,7 @@ public sealed class RobustParameterDesignGenerator : IDesignGenerator
 
         // A named array other than "Full" cannot be honoured for a single noise factor, so the
         // request fails instead of being silently replaced.
-        if (options.OuterArrayName != null && !explicitFull)
+        if (!string.IsNullOrEmpty(options.OuterArrayName) && !explicitFull)
             throw new ArgumentException(
                 $"Outer array '{options.OuterArrayName}' needs at least two noise factors; a single noise factor always uses its full level set.");
 

@@ -4,16 +4,6 @@ using ObtaRen.Core.Factors;
 
 namespace ObtaRen.Core.Generators;
 
-/// <summary>Options for simplex-lattice design generation.</summary>
-public sealed record SimplexLatticeOptions
-{
-    /// <summary>Lattice degree m (the design has C(m+q−1, m) points). Defaults to 2 (Scheffé canonical).</summary>
-    public int Degree { get; init; } = 2;
-
-    /// <summary>Augmentation points added to the lattice.</summary>
-    public MixtureAugmentation Augmentation { get; init; } = MixtureAugmentation.Auto;
-}
-
 /// <summary>
 /// Scheffé simplex-lattice mixture designs. Design points have component proportions taking
 /// the values 0, 1/m, …, 1 and are converted back to real component units.

@@ -67,7 +67,7 @@ public sealed class TaguchiGenerator : IDesignGenerator
 
         // A forced name that is not in the catalog throws from Get, and a forced array that is too
         // small throws from Assign; neither case falls back to another array.
-        var assignment = options.ArrayName is { } forced
+        var assignment = options.ArrayName is { Length: > 0 } forced
             ? Assign(TaguchiArrayCatalog.Get(forced), factors, options.ContinuousLevels)
             : AssignSmallest(factors, options.ContinuousLevels);
         var array = assignment.Array;

@@ -77,12 +77,12 @@ public sealed class ModelSpec
 
         // Interactions are added in (i, j) order with i < j, giving n(n-1)/2 columns; three
         // factors add AB, AC, BC after the main effects.
-        if (kind is RsmModelKind.LinearInteraction or RsmModelKind.FullQuadratic)
+        if (kind is RsmModelKind.TwoFactorInteraction or RsmModelKind.Quadratic)
             for (int i = 0; i < factorCount; i++)
                 for (int j = i + 1; j < factorCount; j++)
                     terms.Add(new ModelTerm((i, 1), (j, 1)));
 
-        if (kind is RsmModelKind.Quadratic or RsmModelKind.FullQuadratic)
+        if (kind is RsmModelKind.Quadratic or RsmModelKind.MainEffectsPlusQuadratic)
             for (int i = 0; i < factorCount; i++)
             {
                 // A missing or short quadratic list keeps the square, so only an explicit false

@@ -17,7 +17,7 @@ public sealed class ModelTerm
     /// A simple monomial term with coefficient 1 — the classical case
     /// (e.g. main effect, interaction, quadratic, special-cubic blend).
     /// </summary>
-    public ModelTerm(IEnumerable<(int Index, int Power)> powers)
+    public ModelTerm(params IEnumerable<(int Index, int Power)> powers)
     {
         ArgumentNullException.ThrowIfNull(powers);
         // Zero powers are dropped and the list is ordered by index, so terms that differ only in

@@ -7,40 +7,6 @@ using MathNet.Numerics.LinearAlgebra;
 namespace ObtaRen.Core.Optimal;
 
 /// <summary>
-/// Knobs for a split-plot / split-split-plot optimal design.
-/// </summary>
-/// <param name="WholePlots">Whole plots (at least 2 are used). In a two-stratum design it is used only when <see cref="WholePlotSizes"/> is empty.</param>
-/// <param name="SubplotsPerWholePlot">Subplots per whole plot (at least 2 are used) — three-stratum design only.</param>
-/// <param name="RunsPerSubplot">Runs per subplot (at least 1 is used) — three-stratum design only.</param>
-/// <param name="RunsPerWholePlot">Runs in each whole plot (at least 1 is used) — two-stratum design without explicit sizes only.</param>
-/// <param name="WholePlotSizes">Explicit whole-plot sizes, one entry per whole plot. When non-empty it overrides
-/// <see cref="WholePlots"/> × <see cref="RunsPerWholePlot"/>; values lower than 1 are clamped to 1. Two-stratum designs only.</param>
-/// <param name="RandomStarts">Number of random restarts of the coordinate exchange.</param>
-/// <param name="MaxPasses">Maximum coordinate-exchange passes per restart.</param>
-/// <param name="Criterion">Requested optimality criterion; anything but I is built as D.</param>
-/// <param name="VarianceRatio">Whole-plot variance ratio σ²_wp / σ²_error (negative values are treated as 0).</param>
-/// <param name="VarianceRatioSubplot">Subplot variance ratio σ²_sub / σ²_error (three-stratum only; negative values are treated as 0).</param>
-/// <param name="GridLevels">Candidate levels per factor, passed to <see cref="Factors.Factor.CandidateCodedLevels(int)"/>.</param>
-/// <param name="Seed">Seed of the random source.</param>
-/// <param name="StartProgress">Invoked with (restart index about to run, total restarts).</param>
-/// <param name="CancellationToken">Checked before each restart and each coordinate-exchange pass.</param>
-public readonly record struct SplitPlotOptions(
-    int WholePlots,
-    int SubplotsPerWholePlot,
-    int RunsPerSubplot,
-    int RunsPerWholePlot,
-    IReadOnlyList<int> WholePlotSizes,
-    int RandomStarts,
-    int MaxPasses,
-    OptimalityCriterion Criterion,
-    double VarianceRatio,
-    double VarianceRatioSubplot,
-    int GridLevels,
-    int Seed,
-    Action<int, int>? StartProgress,
-    CancellationToken CancellationToken);
-
-/// <summary>
 /// Outcome of <see cref="SplitPlotDesignBuilder.Build"/>.
 /// </summary>
 /// <param name="Design">All runs, coded, in whole-plot-major order; every run is <see cref="Design.RunKind.Interior"/>.</param>

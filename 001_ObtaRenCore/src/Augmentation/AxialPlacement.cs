@@ -1,0 +1,17 @@
+namespace ObtaRen.Core.Augmentation;
+
+/// <summary>Where the axial (star) points go. Face and Standard are the desktop's names.</summary>
+public enum AxialPlacement
+{
+    /// <summary>α = nF^¼, the rotatable distance.</summary>
+    Rotatable,
+
+    /// <summary>α = 1, on the cube faces.</summary>
+    FaceCentered,
+
+    /// <summary>α given in the options.</summary>
+    Custom,
+
+    Face = FaceCentered,
+    Standard = Rotatable,
+}
