@@ -14,5 +14,5 @@ public sealed record NumericFormatDescriptor(
     NumericFormat Format,
     NumericFormatGroup Group,
     string LocKey,
-    string NetFormat,
-    string PlotlyTickFormat);
+    string? NetFormat,
+    string? PlotlyTickFormat);

@@ -10,7 +10,7 @@ namespace Dortetro.DataTable;
 ///
 /// Each descriptor carries a .NET format string (for
 /// <c>DateTimeOffset.ToString(format, …)</c>-style rendering) and a
-/// strftime-style <see cref="NumericFormatDescriptor.TickFormat"/>.
+/// strftime-style <see cref="NumericFormatDescriptor.PlotlyTickFormat"/>.
 /// </summary>
 public static class NumericFormatInfo
 {
@@ -46,9 +46,9 @@ public static class NumericFormatInfo
         [NumericFormat.None] = new(
             NumericFormat.None,
             NumericFormatGroup.Plain,
-            ResourceKey:   "ColumnInfo.FormatNumber",
-            DotNetFormat:  null,
-            TickFormat:    null),
+            LocKey:        "ColumnInfo.FormatNumber",
+            NetFormat:     null,
+            PlotlyTickFormat: null),
 
         // ── Date ───────────────────────────────────────────────────────
         [NumericFormat.Date]        = new(NumericFormat.Date,        NumericFormatGroup.Date,     "ColumnInfo.FormatDate",        "yyyy-MM-dd",   "%Y-%m-%d"),
