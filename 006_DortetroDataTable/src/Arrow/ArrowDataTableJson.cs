@@ -582,7 +582,7 @@ public static class ArrowDataTableJson
         Hidden = c.Hidden ?? false,
         PlausibilityMin = c.PlausibilityMin,
         PlausibilityMax = c.PlausibilityMax,
-        DataType = c.Type == "Categorical" ? ColumnDataTypes.Categorical : ColumnDataTypes.Numeric,
+        DataType = c.Type == "Categorical" ? ColumnDataTypes.Categorical : ColumnDataTypes.Numerical,
         DetectionMin = c.DetectionMin,
         DetectionMax = c.DetectionMax,
         SpecMin = c.SpecMin,

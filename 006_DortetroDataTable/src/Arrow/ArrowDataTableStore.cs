@@ -1,7 +1,5 @@
 using Dortetro.Analysis.Formulas;
-using Dortetro.ColorSchemes.Core;
 using Dortetro.DataTable.Enums;
-using Dortetro.DataTable.Indexing;
 using Dortetro.DataTable.Preprocessing;
 using Dortetro.DataTable.Recoding;
 using System;

@@ -90,7 +90,7 @@ public sealed class BaselineOperation : ITableOperation
                     name,
                     typeof(double),
                     new ColumnMetadata { DataType = ColumnDataTypes.Numerical },
-                    visible: true);
+                    true);
             }
             else
             {
@@ -99,7 +99,7 @@ public sealed class BaselineOperation : ITableOperation
                     name,
                     clr,
                     new ColumnMetadata { DataType = metadata?.DataType ?? ColumnDataTypes.Categorical },
-                    visible: true);
+                    true);
             }
         }
 

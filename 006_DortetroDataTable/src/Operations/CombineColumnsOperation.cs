@@ -90,14 +90,14 @@ public sealed class CombineColumnsOperation : ITableOperation
         var output = new ArrowDataTableStore();
         // Output column order is label, data, optional RowIndex, then carried columns.
         output.AddColumn(p.LabelColumnName, typeof(string),
-            new ColumnMetadata { DataType = ColumnDataTypes.Categorical }, visible: true);
+            new ColumnMetadata { DataType = ColumnDataTypes.Categorical }, true);
         output.AddColumn(p.DataColumnName, numerical ? typeof(double) : typeof(string),
             new ColumnMetadata { DataType = numerical ? ColumnDataTypes.Numerical : ColumnDataTypes.Categorical },
-            visible: true);
+            true);
         if (p.IncludeRowIndex)
         {
             output.AddColumn("RowIndex", typeof(double),
-                new ColumnMetadata { DataType = ColumnDataTypes.Numerical }, visible: true);
+                new ColumnMetadata { DataType = ColumnDataTypes.Numerical }, true);
         }
 
         foreach (var name in carried)
@@ -108,7 +108,7 @@ public sealed class CombineColumnsOperation : ITableOperation
                 name,
                 input.GetColumnClrType(sourceIndex),
                 new ColumnMetadata { DataType = metadata?.DataType ?? ColumnDataTypes.Categorical },
-                visible: true);
+                true);
         }
 
         var rowCount = input.RowCount;

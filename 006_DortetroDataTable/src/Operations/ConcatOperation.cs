@@ -146,7 +146,7 @@ public sealed class ConcatOperation : ITableOperation
         // A column with no metadata is treated as categorical and stored as strings.
         var dt = meta?.DataType ?? ColumnDataTypes.Categorical;
         var clrT = dt == ColumnDataTypes.Numerical ? typeof(double) : typeof(string);
-        output.AddColumn(outName, clrT, new ColumnMetadata { DataType = dt }, isDisplayed: true);
+        output.AddColumn(outName, clrT, new ColumnMetadata { DataType = dt }, true);
         specs.Add(new ColumnSpec
         {
             SourceStore = src,

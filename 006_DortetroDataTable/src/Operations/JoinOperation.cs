@@ -90,7 +90,7 @@ public sealed class JoinOperation : ITableOperation
             var clrT = MapClr(meta);
             output.AddColumn(leftOutputName[lc], clrT,
                 new ColumnMetadata { DataType = meta?.DataType ?? ColumnDataTypes.Categorical },
-                isDisplayed: true);
+                true);
             emitSpecs.Add(new ColumnSpec
             {
                 SourceSide = "L",
@@ -108,7 +108,7 @@ public sealed class JoinOperation : ITableOperation
             var clrT = MapClr(meta);
             output.AddColumn(rightOutputName[rc], clrT,
                 new ColumnMetadata { DataType = meta?.DataType ?? ColumnDataTypes.Categorical },
-                isDisplayed: true);
+                true);
             emitSpecs.Add(new ColumnSpec
             {
                 SourceSide = "R",

@@ -116,7 +116,7 @@ public sealed class MultiSeriesStackOperation : ITableOperation
             var clrType = inputType == ColumnDataTypes.Numerical ? typeof(double) : typeof(string);
             // Columns are added in carry, index, series order; the row loop writes by position, so
             // outputColumns must keep this same order.
-            result.AddColumn(name, clrType, new ColumnMetadata { DataType = inputType }, isHidden: true);
+            result.AddColumn(name, clrType, new ColumnMetadata { DataType = inputType }, true);
             outputColumns.Add(new OutputColumnSpec
             {
                 Kind = OutputColumnKind.Carry,
@@ -131,7 +131,7 @@ public sealed class MultiSeriesStackOperation : ITableOperation
             // Position indexes are numeric; source-name indexes are categorical strings.
             var indexClrType = p.IndexMode == StackIndexMode.Position ? typeof(double) : typeof(string);
             var indexType = p.IndexMode == StackIndexMode.Position ? ColumnDataTypes.Numerical : ColumnDataTypes.Categorical;
-            result.AddColumn(p.IndexColumnName, indexClrType, new ColumnMetadata { DataType = indexType }, isHidden: true);
+            result.AddColumn(p.IndexColumnName, indexClrType, new ColumnMetadata { DataType = indexType }, true);
             outputColumns.Add(new OutputColumnSpec
             {
                 Kind = OutputColumnKind.Index,
@@ -157,7 +157,7 @@ public sealed class MultiSeriesStackOperation : ITableOperation
             }
             var outType = allNumeric ? ColumnDataTypes.Numerical : ColumnDataTypes.Categorical;
             var clrType = allNumeric ? typeof(double) : typeof(string);
-            result.AddColumn(ss.OutputColumnName, clrType, new ColumnMetadata { DataType = outType }, isHidden: true);
+            result.AddColumn(ss.OutputColumnName, clrType, new ColumnMetadata { DataType = outType }, true);
             outputColumns.Add(new OutputColumnSpec { Kind = OutputColumnKind.Series, IsNumerical = allNumeric });
             seriesResolved.Add(new SeriesRuntimeSpec { ResolvedSourceColumns = resolvedCols, IsNumerical = allNumeric });
         }

@@ -111,12 +111,12 @@ public sealed class NormalizeOperation : ITableOperation
             var meta = input.GetColumnMetadata(i);
             if (targetSet.Contains(name))
                 result.AddColumn(name, typeof(double),
-                    new ColumnMetadata { DataType = ColumnDataTypes.Numerical }, isHidden: true);
+                    new ColumnMetadata { DataType = ColumnDataTypes.Numerical }, true);
             else
             {
                 var clrType = input.GetColumnClrType(i);
                 result.AddColumn(name, clrType,
-                    new ColumnMetadata { DataType = meta?.DataType ?? ColumnDataTypes.Categorical }, isHidden: true);
+                    new ColumnMetadata { DataType = meta?.DataType ?? ColumnDataTypes.Categorical }, true);
             }
         }
 

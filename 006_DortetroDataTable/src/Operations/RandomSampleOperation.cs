@@ -59,7 +59,7 @@ public sealed class RandomSampleOperation : ITableOperation
             outputColumnNames.Add(name);
             var meta = input.GetColumnMetadata(i);
             result.AddColumn(name, input.GetColumnClrType(i),
-                new ColumnMetadata { DataType = meta?.DataType ?? ColumnDataTypes.Categorical }, isHidden: true);
+                new ColumnMetadata { DataType = meta?.DataType ?? ColumnDataTypes.Categorical }, true);
         }
 
         // Returns an empty table with the full schema when nothing is sampled; with replacement

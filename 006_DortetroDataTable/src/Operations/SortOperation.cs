@@ -78,7 +78,7 @@ public sealed class SortOperation : ITableOperation
             outputColumnNames.Add(name);
             outputColumnIsNumeric.Add(isNumeric);
             result.AddColumn(name, input.GetColumnClrType(i),
-                new ColumnMetadata { DataType = meta?.DataType ?? ColumnDataTypes.Categorical }, isHidden: true);
+                new ColumnMetadata { DataType = meta?.DataType ?? ColumnDataTypes.Categorical }, true);
         }
 
         // Maps names to positions in the output row arrays; a sort key on a hidden column is not

@@ -188,7 +188,7 @@ namespace Dortetro.DataTable.Operations
                     carryNames[i],
                     carryType == ColumnDataTypes.Numerical ? typeof(double) : typeof(string),
                     new ColumnMetadata { DataType = carryType },
-                    reuseArrowColumn: true);
+                    true);
             }
 
             // Pre-render all output column names so the GROUP loop can fill the grid.
@@ -248,7 +248,7 @@ namespace Dortetro.DataTable.Operations
                                 ? ColumnDataTypes.Numerical
                                 : ColumnDataTypes.Categorical,
                         },
-                        reuseArrowColumn: true);
+                        true);
 
                     // Entry i here is written to output column carryNames.Count + i.
                     orderedColumns.Add((splitKeyStrings[i] + p.KeySeparator + value, outputName, numeric));

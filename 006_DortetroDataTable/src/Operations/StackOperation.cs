@@ -97,7 +97,7 @@ namespace Dortetro.DataTable.Operations
                 p.LabelColumnName,
                 typeof(string),
                 new ColumnMetadata { DataType = ColumnDataTypes.Categorical },
-                reuseArrowColumn: true);
+                true);
 
             if (allNumeric)
             {
@@ -105,7 +105,7 @@ namespace Dortetro.DataTable.Operations
                     p.ValueColumnName,
                     typeof(double),
                     new ColumnMetadata { DataType = ColumnDataTypes.Numerical },
-                    reuseArrowColumn: true);
+                    true);
             }
             else
             {
@@ -113,7 +113,7 @@ namespace Dortetro.DataTable.Operations
                     p.ValueColumnName,
                     typeof(string),
                     new ColumnMetadata { DataType = ColumnDataTypes.Categorical },
-                    reuseArrowColumn: true);
+                    true);
             }
 
             // Emit one output row per (sourceColumn, sourceRow) pair.

@@ -154,7 +154,7 @@ public sealed class UnstackOperation : ITableOperation
                 output.AddColumn(name,
                     valueIsNumeric[v] ? typeof(double) : typeof(string),
                     new ColumnMetadata { DataType = valueIsNumeric[v]
-                        ? ColumnDataTypes.Numerical : ColumnDataTypes.Textual }, hidden: true);
+                        ? ColumnDataTypes.Numerical : ColumnDataTypes.Text }, true);
                 outCols.Add((kt, v, valueIsNumeric[v]));
             }
 
@@ -207,7 +207,7 @@ public sealed class UnstackOperation : ITableOperation
         var meta = input.GetColumnMetadata(col);
         var name = Unique(col, used);
         // Cloned columns without metadata are typed Categorical.
-        output.AddColumn(name, type, new ColumnMetadata { DataType = meta?.DataType ?? ColumnDataTypes.Categorical }, hidden: true);
+        output.AddColumn(name, type, new ColumnMetadata { DataType = meta?.DataType ?? ColumnDataTypes.Categorical }, true);
     }
 
     private static string Unique(string baseName, HashSet<string> used)

@@ -10,7 +10,7 @@ namespace Dortetro.DataTable.Preprocessing;
 /// <param name="Anchor">Which anchor to use as the baseline. Default: <see cref="BaselineAnchor.First"/>.</param>
 /// <param name="N">
 /// Number of rows to average when <paramref name="Anchor"/> is
-/// <see cref="BaselineAnchor.FirstN"/>. Default: 1.
+/// <see cref="BaselineAnchor.MeanOfFirstN"/>. Default: 1.
 /// </param>
 /// <param name="CustomValue">
 /// User-defined baseline value used when <paramref name="Anchor"/> is

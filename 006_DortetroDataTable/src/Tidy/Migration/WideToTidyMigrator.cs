@@ -74,10 +74,9 @@ public static class WideToTidyMigrator
                 // The factor dictionary is copied because every response of this row would
                 // otherwise share one instance.
                 target.AddObservation(
-                    response: r.EffectiveName,
+                    responseName: r.EffectiveName,
                     factors: factorValues.Count > 0 ? new Dictionary<string, string?>(factorValues, StringComparer.Ordinal) : null,
-                    value: value.Value,
-                    timepoint: null,
+                    numericValue: value.Value,
                     subject: subjectValue,
                     replicate: replicateForThisRow <= 1 && !replicateValue.HasValue ? (int?)null : replicateForThisRow);
             }

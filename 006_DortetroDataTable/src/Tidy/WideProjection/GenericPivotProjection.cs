@@ -167,7 +167,7 @@ public sealed class GenericPivotProjection : IWideProjection
             && int.TryParse(targetCol.Header.AsSpan(targetResponse.Length + 1), NumberStyles.Integer, CultureInfo.InvariantCulture, out int parsedRep))
             newRepeat = parsedRep;
 
-        data.AddObservation(targetResponse, newFactors, value: parsed, subject: newSubject, replicate: newRepeat);
+        data.AddObservation(targetResponse, newFactors, numericValue: parsed, subject: newSubject, replicate: newRepeat);
         return true;
     }
 

@@ -3,6 +3,17 @@ namespace Dortetro.DataTable.Tidy.WideProjection;
 using Dortetro.DataTable.Enums;
 
 /// <summary>
+/// Lays out a <see cref="TidyDataStore"/> as a wide grid of one shape, and writes grid edits back.
+/// </summary>
+public interface IWideProjection
+{
+    string DisplayName { get; }
+    bool CanProject(TidyDataStore data);
+    WideView Build(TidyDataStore data);
+    bool ApplyCellEdit(TidyDataStore data, int row, int col, object? newValue);
+}
+
+/// <summary>
 /// Lazy 2D view onto a <see cref="TidyDataStore"/>. One projection knows how
 /// to lay out one layout; the grid viewmodel picks the right one from the dataset shape.
 /// </summary>

@@ -150,7 +150,7 @@ public sealed class TreatmentMultiResponseIndependentProjection : IWideProjectio
         if (parsed is null) return true;
 
         // The new observation gets an explicit replicate number, even for replicate 1.
-        data.AddObservation(response, factors, value: parsed, subject: null, replicate: repeat);
+        data.AddObservation(response, factors, numericValue: parsed, subject: null, replicate: repeat);
         return true;
     }
 

@@ -159,7 +159,7 @@ public sealed class TreatmentMultiResponsePairedProjection : IWideProjection
         }
 
         if (parsed is null) return true;
-        data.AddObservation(response, factors, value: parsed, subject: subject, replicate: repeat);
+        data.AddObservation(response, factors, numericValue: parsed, subject: subject, replicate: repeat);
         return true;
     }
 }
