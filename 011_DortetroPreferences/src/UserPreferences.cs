@@ -130,9 +130,9 @@ public sealed class UserPreferences
         = new(StringComparer.Ordinal);
 
     /// <summary>Global presentation depth for document-output blocks (Level 1) — default
-    /// <see cref="OutputDepth.SummaryAndGraphs"/>. Consumed by <c>DocumentPresentationDefaults</c>
+    /// <see cref="OutputDepth.Medium"/>. Consumed by <c>DocumentPresentationDefaults</c>
     /// as the Level L3→L1 precedence tiebreaker; the per-output-kind field remains authoritative.</summary>
-    public OutputDepth DefaultOutputDepth { get; set; } = OutputDepth.SummaryAndGraphs;
+    public OutputDepth DefaultOutputDepth { get; set; } = OutputDepth.Medium;
 
     /// <summary>Per <see cref="Dortetro.Output.OutputKinds"/>-constant section presentation
     /// defaults (collapsed + hidden flags). When a section has an entry, the Document View applies it

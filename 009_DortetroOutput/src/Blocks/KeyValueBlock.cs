@@ -20,7 +20,7 @@ public sealed class KeyValuePairEntry
 {
     public string Key { get; set; } = string.Empty;
 
-    public OutputValue? Value { get; set; }
+    public OutputValue Value { get; set; }
 
     public KeyValueEmphasis Emphasis { get; set; }
 

@@ -746,7 +746,7 @@ public sealed class OutputDocumentBuilder {
             // block that has its own outline title gets a standalone header placed just before it.
             if (string.IsNullOrEmpty(block.OutlineTitle)) {
                 block.OutlineTitle = _pendingChromeTitle;
-                if (block.OutlineIconKind == OutlineIconKind.None) {
+                if (block.OutlineIconKind == OutlineIconKind.Auto) {
                     block.OutlineIconKind = OutlineIconKind.Section;
                 }
             } else {

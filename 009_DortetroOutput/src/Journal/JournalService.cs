@@ -1,4 +1,5 @@
 using System.Text.Json;
+using Dortetro.Output.Options;
 
 namespace Dortetro.Output.Journal;
 

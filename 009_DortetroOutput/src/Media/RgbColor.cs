@@ -29,7 +29,7 @@ public readonly record struct RgbColor(byte R, byte G, byte B, byte A)
 
     /// <summary>Parse <c>#RRGGBB</c> / <c>#RGB</c> / <c>RRGGBB</c> / <c>RGB</c> /
     /// <c>#AARRGGBB</c> / <c>AARRGGBB</c> hex strings — leading <c>#</c> optional.</summary>
-    public static unsafe RgbColor FromHex(string hex)
+    public static RgbColor FromHex(string hex)
     {
         // Null throws ArgumentNullException rather than FormatException.
         ArgumentNullException.ThrowIfNull(hex);

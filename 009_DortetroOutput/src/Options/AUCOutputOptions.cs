@@ -15,13 +15,13 @@ public sealed class AUCOutputOptions : BasePresentationOptions
     /// resource entry.
     /// </summary>
     [Category("OutOpts.Cat.Hauptauswertung"), Display(Name = "OutOpts.AUC.PerGroup")]
-    public BlockVisibility PerGroup { get; set; } = BlockVisibility.Shown;
+    public BlockVisibility PerGroup { get; set; } = BlockVisibility.Visible;
 
     [Category("OutOpts.Cat.Hauptauswertung"), Display(Name = "OutOpts.AUC.AUCValues")]
-    public BlockVisibility AUCValues { get; set; } = BlockVisibility.Shown;
+    public BlockVisibility AUCValues { get; set; } = BlockVisibility.Visible;
 
     [Category("OutOpts.Cat.Inferenz"), Display(Name = "OutOpts.AUC.GroupComparisons")]
-    public BlockVisibility GroupComparisons { get; set; } = BlockVisibility.Shown;
+    public BlockVisibility GroupComparisons { get; set; } = BlockVisibility.Visible;
 
     [Category("OutOpts.Cat.Hauptauswertung"), Display(Name = "OutOpts.AUC.ComputePartialAUC")]
     public bool ComputePartialAUC { get; set; } = false;

@@ -13,16 +13,16 @@ public sealed class BlandAltmanOutputOptions : BasePresentationOptions
     /// open; all later sections start collapsed.
     /// </summary>
     [Category("OutOpts.Cat.Hauptauswertung"), Display(Name = "OutOpts.BlandAltman.BiasLoA")]
-    public BlockVisibility BiasLoA { get; set; } = BlockVisibility.Shown;
+    public BlockVisibility BiasLoA { get; set; } = BlockVisibility.Visible;
 
     [Category("OutOpts.Cat.Inferenz"), Display(Name = "OutOpts.BlandAltman.CIForBias")]
-    public BlockVisibility CIForBias { get; set; } = BlockVisibility.Shown;
+    public BlockVisibility CIForBias { get; set; } = BlockVisibility.Visible;
 
     [Category("OutOpts.Cat.Inferenz"), Display(Name = "OutOpts.BlandAltman.ProportionalBias")]
-    public BlockVisibility ProportionalBias { get; set; } = BlockVisibility.Shown;
+    public BlockVisibility ProportionalBias { get; set; } = BlockVisibility.Visible;
 
     [Category("OutOpts.Cat.Hauptauswertung"), Display(Name = "OutOpts.BlandAltman.Concordance")]
-    public BlockVisibility Concordance { get; set; } = BlockVisibility.Shown;
+    public BlockVisibility Concordance { get; set; } = BlockVisibility.Visible;
 
     /// <summary>
     /// UseRatio and UsePercentage both default to false, so differences are taken on the raw scale;

@@ -13,7 +13,7 @@ public static class BlockVisibilityExtensions
     /// </summary>
     public static bool Collapsed(this BlockVisibility v) => v switch
     {
-        BlockVisibility.Shown => false,
+        BlockVisibility.Visible => false,
         BlockVisibility.CollapsedByDefault => true,
         _ => throw new System.InvalidOperationException("Hidden blocks must not be emitted.")
     };

@@ -14,7 +14,7 @@ public sealed class LinearMixedModelOutputOptions : BasePresentationOptions {
         // ========= Hauptauswertung =========
         [Category("OutOpts.Cat.Hauptauswertung")]
         [Display(Name = "OutOpts.LinearMixedModel.FixedEffects")]
-        public BlockVisibility FixedEffects { get; set; } = BlockVisibility.Expanded;
+        public BlockVisibility FixedEffects { get; set; } = BlockVisibility.Visible;
 
         /// <summary>
         /// Every section in the main evaluation category starts expanded. The Inferenz, Diagnostik,
@@ -22,23 +22,23 @@ public sealed class LinearMixedModelOutputOptions : BasePresentationOptions {
         /// </summary>
         [Category("OutOpts.Cat.Hauptauswertung")]
         [Display(Name = "OutOpts.LinearMixedModel.RandomEffects")]
-        public BlockVisibility RandomEffects { get; set; } = BlockVisibility.Expanded;
+        public BlockVisibility RandomEffects { get; set; } = BlockVisibility.Visible;
 
         [Category("OutOpts.Cat.Hauptauswertung")]
         [Display(Name = "OutOpts.LinearMixedModel.Icc")]
-        public BlockVisibility Icc { get; set; } = BlockVisibility.Expanded;
+        public BlockVisibility Icc { get; set; } = BlockVisibility.Visible;
 
         [Category("OutOpts.Cat.Hauptauswertung")]
         [Display(Name = "OutOpts.LinearMixedModel.ModelFit")]
-        public BlockVisibility ModelFit { get; set; } = BlockVisibility.Expanded;
+        public BlockVisibility ModelFit { get; set; } = BlockVisibility.Visible;
 
         [Category("OutOpts.Cat.Hauptauswertung")]
         [Display(Name = "OutOpts.LinearMixedModel.ResidualCovariance")]
-        public BlockVisibility ResidualCovariance { get; set; } = BlockVisibility.Expanded;
+        public BlockVisibility ResidualCovariance { get; set; } = BlockVisibility.Visible;
 
         [Category("OutOpts.Cat.Hauptauswertung")]
         [Display(Name = "OutOpts.LinearMixedModel.LeastSquaresMeans")]
-        public BlockVisibility LeastSquaresMeans { get; set; } = BlockVisibility.Expanded;
+        public BlockVisibility LeastSquaresMeans { get; set; } = BlockVisibility.Visible;
 
         // ========= Inferenz =========
         [Category("OutOpts.Cat.Inferenz")]
@@ -51,7 +51,7 @@ public sealed class LinearMixedModelOutputOptions : BasePresentationOptions {
         /// </summary>
         [Category("OutOpts.Cat.Inferenz")]
         [Display(Name = "OutOpts.LinearMixedModel.LikelihoodRatioTests")]
-        public BlockVisibility LikelihoodRatioTests { get; set; } = BlockVisibility.Expanded;
+        public BlockVisibility LikelihoodRatioTests { get; set; } = BlockVisibility.Visible;
 
         [Category("OutOpts.Cat.Inferenz")]
         [Display(Name = "OutOpts.LinearMixedModel.BootstrapVarianceCI")]

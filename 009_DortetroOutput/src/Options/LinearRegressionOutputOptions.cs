@@ -14,7 +14,7 @@ public sealed class LinearRegressionOutputOptions : BasePresentationOptions {
     // ========= Modell =========
     [Category("OutOpts.Cat.Modell")]
     [Display(Name = "OutOpts.LinearRegression.CoefficientsTable")]
-    public BlockVisibility CoefficientsTable { get; set; } = BlockVisibility.Expanded;
+    public BlockVisibility CoefficientsTable { get; set; } = BlockVisibility.Visible;
 
     /// <summary>
     /// Only the coefficients, model fit and group coefficients sections start expanded. Every other
@@ -22,7 +22,7 @@ public sealed class LinearRegressionOutputOptions : BasePresentationOptions {
     /// </summary>
     [Category("OutOpts.Cat.Modell")]
     [Display(Name = "OutOpts.LinearRegression.ModelFit")]
-    public BlockVisibility ModelFit { get; set; } = BlockVisibility.Expanded;
+    public BlockVisibility ModelFit { get; set; } = BlockVisibility.Visible;
 
     [Category("OutOpts.Cat.Modell")]
     [Display(Name = "OutOpts.LinearRegression.StandardisedBetas")]
@@ -72,7 +72,7 @@ public sealed class LinearRegressionOutputOptions : BasePresentationOptions {
     // ========= Gruppenvergleich =========
     [Category("OutOpts.Cat.GruppenVergleich")]
     [Display(Name = "OutOpts.LinearRegression.GroupCoefficients")]
-    public BlockVisibility GroupCoefficients { get; set; } = BlockVisibility.Expanded;
+    public BlockVisibility GroupCoefficients { get; set; } = BlockVisibility.Visible;
 
     /// <summary>
     /// The key GruppenVergleich is case-sensitive and has to match the resource file exactly as

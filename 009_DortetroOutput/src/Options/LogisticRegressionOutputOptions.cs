@@ -13,7 +13,7 @@ public sealed class LogisticRegressionOutputOptions : BasePresentationOptions {
         // ========= Hauptauswertung =========
         [Category("OutOpts.Cat.Hauptauswertung")]
         [Display(Name = "OutOpts.LogisticRegression.Coefficients")]
-        public BlockVisibility Coefficients { get; set; } = BlockVisibility.Expanded;
+        public BlockVisibility Coefficients { get; set; } = BlockVisibility.Visible;
 
         /// <summary>
         /// Coefficients, model fit, classification and the separation warning start expanded. All
@@ -21,11 +21,11 @@ public sealed class LogisticRegressionOutputOptions : BasePresentationOptions {
         /// </summary>
         [Category("OutOpts.Cat.Hauptauswertung")]
         [Display(Name = "OutOpts.LogisticRegression.ModelFit")]
-        public BlockVisibility ModelFit { get; set; } = BlockVisibility.Expanded;
+        public BlockVisibility ModelFit { get; set; } = BlockVisibility.Visible;
 
         [Category("OutOpts.Cat.Hauptauswertung")]
         [Display(Name = "OutOpts.LogisticRegression.Classification")]
-        public BlockVisibility Classification { get; set; } = BlockVisibility.Expanded;
+        public BlockVisibility Classification { get; set; } = BlockVisibility.Visible;
 
         // ========= Inferenz =========
         [Category("OutOpts.Cat.Inferenz")]
@@ -97,7 +97,7 @@ public sealed class LogisticRegressionOutputOptions : BasePresentationOptions {
         // ========= Datenqualität =========
         [Category("OutOpts.Cat.Datenqualitt")]
         [Display(Name = "OutOpts.LogisticRegression.SeparationWarning")]
-        public BlockVisibility SeparationWarning { get; set; } = BlockVisibility.Expanded;
+        public BlockVisibility SeparationWarning { get; set; } = BlockVisibility.Visible;
 
         /// <summary>
         /// The separation warning section starts expanded, while the general warnings section under

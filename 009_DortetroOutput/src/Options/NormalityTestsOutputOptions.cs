@@ -1,5 +1,4 @@
 using System.ComponentModel.DataAnnotations;
-using Dortetro.Output.OptionPresets;
 
 namespace Dortetro.Output.Options;
 

@@ -1,6 +1,5 @@
 using System.ComponentModel;
 using System.ComponentModel.DataAnnotations;
-using Dortetro.Output.OptionPresets;
 
 namespace Dortetro.Output.Options;
 

@@ -1,4 +1,3 @@
-using Dortetro.Output.OptionPresets;
 
 namespace Dortetro.Output.Options;
 

@@ -1,5 +1,3 @@
-using Dortetro.Presentation;
-using Dortetro.Results;
 using System.ComponentModel;
 using System.ComponentModel.DataAnnotations;
 

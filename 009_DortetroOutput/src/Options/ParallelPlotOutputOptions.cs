@@ -1,4 +1,3 @@
-using Dortetro.Presentation;
 using System.ComponentModel;
 using System.ComponentModel.DataAnnotations;
 

@@ -35,5 +35,5 @@ public sealed class PieChartOutputOptions : BasePresentationOptions
 
     [Category("OutOpts.Cat.Legende")]
     [DisplayAttribute(Name = "OutOpts.PieChart.LegendLocation")]
-    public LegendPosition LegendLocation { get; set; } = LegendPosition.Below;
+    public LegendPosition LegendLocation { get; set; } = LegendPosition.Bottom;
 }

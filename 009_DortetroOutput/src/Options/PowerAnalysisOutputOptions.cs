@@ -1,6 +1,5 @@
 using System.ComponentModel;
 using System.ComponentModel.DataAnnotations;
-using Dortetro.Core.Settings;
 
 namespace Dortetro.Output.Options;
 
@@ -17,7 +16,7 @@ public sealed class PowerAnalysisOutputOptions : BasePresentationOptions
 
     [Category("OutOpts.Cat.Hauptauswertung")]
     [Display(Name = "OutOpts.PowerAnalysis.InputParameters")]
-    public BlockVisibility InputParameters { get; set; } = BlockVisibility.ExpandedByDefault;
+    public BlockVisibility InputParameters { get; set; } = BlockVisibility.Visible;
 
     /// <summary>
     /// Results shares the Hauptauswertung category with InputParameters and, like it, starts
@@ -25,7 +24,7 @@ public sealed class PowerAnalysisOutputOptions : BasePresentationOptions
     /// </summary>
     [Category("OutOpts.Cat.Hauptauswertung")]
     [Display(Name = "OutOpts.PowerAnalysis.Results")]
-    public BlockVisibility Results { get; set; } = BlockVisibility.ExpandedByDefault;
+    public BlockVisibility Results { get; set; } = BlockVisibility.Visible;
 
     /// <summary>
     /// A bool that is placed in Inferenz, unlike the other Compute flags, which sit in

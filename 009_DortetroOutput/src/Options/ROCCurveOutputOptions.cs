@@ -1,6 +1,5 @@
 using System.ComponentModel;
 using System.ComponentModel.DataAnnotations;
-using Dortetro.Core.Settings;
 
 namespace Dortetro.Output.Options;
 
@@ -17,29 +16,29 @@ public sealed class ROCCurveOutputOptions : BasePresentationOptions
 
     [Category("OutOpts.Cat.Hauptauswertung")]
     [Display(Name = "OutOpts.ROCCurve.GroupWrapper")]
-    public BlockVisibility GroupWrapper { get; set; } = BlockVisibility.ExpandedByDefault;
+    public BlockVisibility GroupWrapper { get; set; } = BlockVisibility.Visible;
 
     /// <summary>
     /// The Hauptauswertung blocks start expanded.
     /// </summary>
     [Category("OutOpts.Cat.Hauptauswertung")]
     [Display(Name = "OutOpts.ROCCurve.Auc")]
-    public BlockVisibility Auc { get; set; } = BlockVisibility.ExpandedByDefault;
+    public BlockVisibility Auc { get; set; } = BlockVisibility.Visible;
 
     [Category("OutOpts.Cat.Hauptauswertung")]
     [Display(Name = "OutOpts.ROCCurve.OptimalCutoff")]
-    public BlockVisibility OptimalCutoff { get; set; } = BlockVisibility.ExpandedByDefault;
+    public BlockVisibility OptimalCutoff { get; set; } = BlockVisibility.Visible;
 
     /// <summary>
     /// DeLongComparison is the only Inferenz block in this class that starts expanded.
     /// </summary>
     [Category("OutOpts.Cat.Inferenz")]
     [Display(Name = "OutOpts.ROCCurve.DeLongComparison")]
-    public BlockVisibility DeLongComparison { get; set; } = BlockVisibility.ExpandedByDefault;
+    public BlockVisibility DeLongComparison { get; set; } = BlockVisibility.Visible;
 
     [Category("OutOpts.Cat.Hauptauswertung")]
     [Display(Name = "OutOpts.ROCCurve.Interpretation")]
-    public BlockVisibility Interpretation { get; set; } = BlockVisibility.ExpandedByDefault;
+    public BlockVisibility Interpretation { get; set; } = BlockVisibility.Visible;
 
     /// <summary>
     /// This bool defaults to false.

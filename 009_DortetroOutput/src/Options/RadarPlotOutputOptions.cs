@@ -1,6 +1,5 @@
 using System.ComponentModel;
 using System.ComponentModel.DataAnnotations;
-using Dortetro.Core.Settings;
 
 namespace Dortetro.Output.Options;
 

@@ -1,6 +1,5 @@
 using System.ComponentModel;
 using System.ComponentModel.DataAnnotations;
-using Dortetro.Core.Settings;
 
 namespace Dortetro.Output.Options;
 
@@ -17,7 +16,7 @@ public sealed class RepeatedMeasuresAnovaOutputOptions : BasePresentationOptions
 
     [Category("OutOpts.Cat.Hauptauswertung")]
     [Display(Name = "OutOpts.RepeatedMeasuresAnova.WithinSubjectsEffects")]
-    public BlockVisibility WithinSubjectsEffects { get; set; } = BlockVisibility.ExpandedByDefault;
+    public BlockVisibility WithinSubjectsEffects { get; set; } = BlockVisibility.Visible;
 
     /// <summary>
     /// The five Hauptauswertung blocks start expanded. Every block in the other categories of this
@@ -25,19 +24,19 @@ public sealed class RepeatedMeasuresAnovaOutputOptions : BasePresentationOptions
     /// </summary>
     [Category("OutOpts.Cat.Hauptauswertung")]
     [Display(Name = "OutOpts.RepeatedMeasuresAnova.BetweenSubjectsEffects")]
-    public BlockVisibility BetweenSubjectsEffects { get; set; } = BlockVisibility.ExpandedByDefault;
+    public BlockVisibility BetweenSubjectsEffects { get; set; } = BlockVisibility.Visible;
 
     [Category("OutOpts.Cat.Hauptauswertung")]
     [Display(Name = "OutOpts.RepeatedMeasuresAnova.SphericityCorrections")]
-    public BlockVisibility SphericityCorrections { get; set; } = BlockVisibility.ExpandedByDefault;
+    public BlockVisibility SphericityCorrections { get; set; } = BlockVisibility.Visible;
 
     [Category("OutOpts.Cat.Hauptauswertung")]
     [Display(Name = "OutOpts.RepeatedMeasuresAnova.EffectSizes")]
-    public BlockVisibility EffectSizes { get; set; } = BlockVisibility.ExpandedByDefault;
+    public BlockVisibility EffectSizes { get; set; } = BlockVisibility.Visible;
 
     [Category("OutOpts.Cat.Hauptauswertung")]
     [Display(Name = "OutOpts.RepeatedMeasuresAnova.PostHocComparisons")]
-    public BlockVisibility PostHocComparisons { get; set; } = BlockVisibility.ExpandedByDefault;
+    public BlockVisibility PostHocComparisons { get; set; } = BlockVisibility.Visible;
 
     /// <summary>
     /// This bool sits in Hauptauswertung and defaults to false.

@@ -1,6 +1,5 @@
 using System.ComponentModel;
 using System.ComponentModel.DataAnnotations;
-using Dortetro.Core.Enums;
 
 namespace Dortetro.Output.Options;
 
