@@ -652,7 +652,8 @@ public sealed class OutputDocumentBuilder {
         string? helpText = null,
         string? interpretationText = null,
         OutputDepth? minDepth = null,
-        bool isVisible = true) {
+        bool isVisible = true,
+        bool useCard = true) {
         FlushPending();
         var group = new GroupBlock {
             BlockId = blockId ?? NextId("group"),
@@ -668,6 +669,7 @@ public sealed class OutputDocumentBuilder {
             MinimumDepth = minDepth,
             ShowHelp = !string.IsNullOrWhiteSpace(helpText),
             ShowInterpretation = !string.IsNullOrWhiteSpace(interpretationText),
+            ShowChrome = useCard,
         };
         // The group is appended before configure runs, so a held-back header title goes to the
         // group rather than to its first child.

@@ -9,4 +9,4 @@ public sealed record InterpretationRule(
     string HelpId,
     string Field,
     IReadOnlyList<InterpretationRange> Ranges,
-    int Version);
+    int Version = 1);
