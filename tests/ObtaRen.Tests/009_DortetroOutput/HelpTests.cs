@@ -1,0 +1,49 @@
+using Dortetro.Output.Help;
+using Xunit;
+
+namespace ObtaRen.Tests.Output;
+
+public class HelpTests
+{
+    [Fact]
+    public void Help_lookup_finds_a_known_id_and_falls_back_to_German()
+    {
+        HelpEntry? en = HelpRegistry.TryGet("doe.lackoffit", "en");
+        HelpEntry? fr = HelpRegistry.TryGet("doe.lackoffit", "fr");
+
+        Assert.NotNull(en);
+        Assert.Equal("Lack of fit", en!.Label);
+        Assert.Equal("Fehlende Anpassung", fr?.Label);
+        Assert.Null(HelpRegistry.TryGet("doe.nosuchid", "en"));
+    }
+
+    [Theory]
+    [InlineData(0.01, InterpretationSeverity.Warning)]
+    [InlineData(0.4, InterpretationSeverity.Ok)]
+    public void Interpretation_of_lack_of_fit_takes_the_first_matching_range(double p, InterpretationSeverity expected)
+    {
+        Interpretation? result = InterpretationEvaluator.Evaluate("doe.lackoffit", "value", new InterpretationContext(p), "en");
+
+        Assert.Equal(expected, result?.Severity);
+    }
+
+    [Fact]
+    public void Condition_parser_combines_and_or_and_ranges()
+    {
+        var ctx = new InterpretationContext(0.3, NRows: 10);
+
+        Assert.True(InterpretationConditionParser.TryParse("value < 0.5 && nRows >= 10")!.Evaluate(ctx));
+        Assert.False(InterpretationConditionParser.TryParse("value in [0.4, 1] || nRows > 10")!.Evaluate(ctx));
+        Assert.Null(InterpretationConditionParser.TryParse("value <"));
+    }
+
+    [Fact]
+    public void Validator_rejects_an_entry_without_id_or_label()
+    {
+        var ok = new HelpEntry("x", "c", "Label", null!, "", [], 1);
+
+        Assert.True(HelpEntryValidator.Validate(ok).IsValid);
+        Assert.False(HelpEntryValidator.Validate(ok with { Id = " " }).IsValid);
+        Assert.False(HelpEntryValidator.Validate(ok with { Label = "" }).IsValid);
+    }
+}
