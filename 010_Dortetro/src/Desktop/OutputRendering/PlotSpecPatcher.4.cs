@@ -909,17 +909,17 @@ public sealed partial class PlotSpecPatcher
             // Each side of the axis (the 0 and 1 arguments) gets one marker at the start of the
             // cut and one at the end, so four shapes are appended per call. Repeated calls keep
             // appending and never replace earlier shapes.
-            DrawAxisBreakMarker(shapes!, markerStyle, isHorizontal: true, 0, center - dashLength / 2, dashSpacing, 0.008, "#888", 1);
-            DrawAxisBreakMarker(shapes!, markerStyle, isHorizontal: true, 0, center + dashLength / 2, dashSpacing, 0.008, "#888", 1);
-            DrawAxisBreakMarker(shapes!, markerStyle, isHorizontal: true, 1, center - dashLength / 2, dashSpacing, 0.008, "#888", 1);
-            DrawAxisBreakMarker(shapes!, markerStyle, isHorizontal: true, 1, center + dashLength / 2, dashSpacing, 0.008, "#888", 1);
+            DrawAxisBreakMarker(shapes!, markerStyle, isYAxis: true, 0, center - dashLength / 2, dashSpacing, 0.008, "#888", 1);
+            DrawAxisBreakMarker(shapes!, markerStyle, isYAxis: true, 0, center + dashLength / 2, dashSpacing, 0.008, "#888", 1);
+            DrawAxisBreakMarker(shapes!, markerStyle, isYAxis: true, 1, center - dashLength / 2, dashSpacing, 0.008, "#888", 1);
+            DrawAxisBreakMarker(shapes!, markerStyle, isYAxis: true, 1, center + dashLength / 2, dashSpacing, 0.008, "#888", 1);
         }
         else
         {
-            DrawAxisBreakMarker(shapes!, markerStyle, isHorizontal: false, 0, center - dashLength / 2, dashSpacing, 0.008, "#888", 1);
-            DrawAxisBreakMarker(shapes!, markerStyle, isHorizontal: false, 0, center + dashLength / 2, dashSpacing, 0.008, "#888", 1);
-            DrawAxisBreakMarker(shapes!, markerStyle, isHorizontal: false, 1, center - dashLength / 2, dashSpacing, 0.008, "#888", 1);
-            DrawAxisBreakMarker(shapes!, markerStyle, isHorizontal: false, 1, center + dashLength / 2, dashSpacing, 0.008, "#888", 1);
+            DrawAxisBreakMarker(shapes!, markerStyle, isYAxis: false, 0, center - dashLength / 2, dashSpacing, 0.008, "#888", 1);
+            DrawAxisBreakMarker(shapes!, markerStyle, isYAxis: false, 0, center + dashLength / 2, dashSpacing, 0.008, "#888", 1);
+            DrawAxisBreakMarker(shapes!, markerStyle, isYAxis: false, 1, center - dashLength / 2, dashSpacing, 0.008, "#888", 1);
+            DrawAxisBreakMarker(shapes!, markerStyle, isYAxis: false, 1, center + dashLength / 2, dashSpacing, 0.008, "#888", 1);
         }
     }
 }

@@ -1,4 +1,5 @@
 using Dortetro.DataTable.Enums;
+using Dortetro.GraphicPlots.Enums;
 
 namespace Dortetro.GraphicPlots.Plotting
 {

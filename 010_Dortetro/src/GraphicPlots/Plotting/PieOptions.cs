@@ -1,9 +1,5 @@
 using System.Text.Json;
-using Dortetro.ColorSchemes.Core;
-using Dortetro.DataTableJson.Core;
 using Dortetro.GraphicPlots.Enums;
-using Dortetro.Output.Core;
-using Dortetro.PlotSettings.Core;
 
 namespace Dortetro.GraphicPlots.Plotting;
 

@@ -1,10 +1,6 @@
 using System.Collections.Generic;
 using System.Text.Json;
-using Dortetro.ColorSchemes.Core;
-using Dortetro.DataTableJson.Core;
 using Dortetro.GraphicPlots.Enums;
-using Dortetro.Output.Core;
-using Dortetro.PlotSettings.Core;
 
 namespace Dortetro.GraphicPlots.Plotting;
 

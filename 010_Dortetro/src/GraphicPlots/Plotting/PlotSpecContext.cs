@@ -1,6 +1,3 @@
-using Dortetro.ColorSchemes.Core.Colors;
-using Dortetro.DataTable.Core.DataTable;
-using Dortetro.DataTable.Core.Numeric;
 using Dortetro.DataTable.Enums;
 using Dortetro.GraphicPlots.Plotting.Regression;
 

@@ -50,10 +50,10 @@ namespace Dortetro.GraphicPlots.Plotly.Models
             // marker so the GPU boundary stays efficient.
             if (pointCount > VeryDenseThreshold)
                 return new MarkerSizes(
-                    normal: 1,
-                    selected: 2,
-                    unselectedOpacity: 0,
-                    isDensityReduced: true);
+                    Base: 1,
+                    Selected: 2,
+                    LineWidth: 0,
+                    IsDensityReduced: true);
 
             // The very-dense cutoff above applies before this, so a kind-specific threshold only
             // matters between 101 and 1000 points.
@@ -71,20 +71,20 @@ namespace Dortetro.GraphicPlots.Plotly.Models
                 var dense = kind == PointPlotKind.Splom ? 1.5 : 2;
                 // Selected is one unit over the dense size: 2.5 for SPLOM and 3 for scatter.
                 return new MarkerSizes(
-                    normal: dense,
-                    selected: dense + 1,
-                    unselectedOpacity: 0,
-                    isDensityReduced: true);
+                    Base: dense,
+                    Selected: dense + 1,
+                    LineWidth: 0,
+                    IsDensityReduced: true);
             }
 
             // With the default base 6, selected is max(10, 10) = 10. With base 8, selected is 12.
             return new MarkerSizes(
-                normal: defaultBase,
+                Base: defaultBase,
                 // Selected: bump above the floor; never below it.
-                selected: Math.Max(defaultBase + 4, 10),
-                // Unselected: subtle fade so a rubber-band shows the hit count.
-                unselectedOpacity: 0.5,
-                isDensityReduced: false);
+                Selected: Math.Max(defaultBase + 4, 10),
+                // UnSelected: subtle fade so a rubber-band shows the hit count.
+                LineWidth: 0.5,
+                IsDensityReduced: false);
         }
 
         /// <summary>

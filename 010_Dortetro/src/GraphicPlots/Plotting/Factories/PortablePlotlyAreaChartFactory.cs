@@ -1,7 +1,6 @@
 using System.Globalization;
 using Dortetro.GraphicPlots.Enums;
 using Dortetro.GraphicPlots.Plotting;
-using Dortetro.GraphicPlots.Plotting.Series;
 using Dortetro.GraphicPlots.Plotly;
 using Dortetro.GraphicPlots.Plotly.Models;
 using Dortetro.Output.Media;
@@ -48,8 +47,8 @@ public sealed class PortablePlotlyAreaChartFactory : IPlotSpecFactory
         assembled.Spec.InjectFromRowMapping(mapping);
 
         var axes = new PlotSpecAxes(
-            XTitle: assembled.XTitle,
-            YTitle: assembled.YTitle,
+            XAxisTitle: assembled.XTitle,
+            YAxisTitle: assembled.YTitle,
             PlotTitle: assembled.PlotTitle,
             XMin: assembled.Range.XMin,
             XMax: assembled.Range.XMax,
@@ -128,7 +127,7 @@ public sealed class PortablePlotlyAreaChartFactory : IPlotSpecFactory
         }
 
         // This runs after all traces are added, so it sees the finished data list.
-        spec.ApplyIfNeeded(context.XAxisFormat);
+        DateAxisHelper.ApplyIfNeeded(spec, context.XAxisFormat);
 
         return new AssembledSpec(
             Spec: spec,

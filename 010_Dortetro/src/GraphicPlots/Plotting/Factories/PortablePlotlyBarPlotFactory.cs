@@ -2,10 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
-using Dortetro.ColorSchemes.Core;
 using Dortetro.GraphicPlots.Enums;
 using Dortetro.GraphicPlots.Plotly.Models;
-using Dortetro.GraphicPlots.Plotting.ColorScheme;
 using Dortetro.Output.Media;
 
 namespace Dortetro.GraphicPlots.Plotting.Factories;
@@ -28,19 +26,19 @@ public sealed class PortablePlotlyBarPlotFactory : IPlotSpecFactory
         assembled.Spec.InjectFromRowMapping(rowMapping);
 
         return new PlotSpec(
-            plotType: PlotTypes.PlotlyBarPlot,
-            plotlySpecJson: assembled.Spec.ToJson(),
-            axes: new PlotSpecAxes(
-                XTitle: assembled.XTitle,
-                YTitle: assembled.YTitle,
+            PlotType: PlotTypes.PlotlyBarPlot,
+            PlotlyJson: assembled.Spec.ToJson(),
+            Axes: new PlotSpecAxes(
+                XAxisTitle: assembled.XTitle,
+                YAxisTitle: assembled.YTitle,
                 PlotTitle: assembled.PlotTitle,
                 XMin: assembled.Range.XMin,
                 XMax: assembled.Range.XMax,
                 YMin: assembled.Range.YMin,
                 YMax: assembled.Range.YMax),
-            series: BuildSeriesMetadata(assembled.DataSeries, assembled.ResolvedColors),
-            rows: rowMapping,
-            customColorScheme: context.ColorScheme);
+            Series: BuildSeriesMetadata(assembled.DataSeries, assembled.ResolvedColors),
+            RowMapping: rowMapping,
+            ColorScheme: context.ColorScheme);
     }
 
     public PlotlySpec BuildPlotlySpec(PlotSpecContext context)

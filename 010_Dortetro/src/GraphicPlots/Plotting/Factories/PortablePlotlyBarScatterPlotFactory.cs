@@ -24,17 +24,17 @@ public sealed class PortablePlotlyBarScatterPlotFactory : IPlotSpecFactory
         BrushSelectionHelper.EnableBrushSelection(assembled.Spec);
 
         return new PlotSpec(
-            plotType: PlotTypes.BarScatter,
-            plotlyJson: assembled.Spec.ToJson(),
-            axes: new PlotSpecAxes(
+            PlotType: PlotTypes.BarScatter,
+            PlotlyJson: assembled.Spec.ToJson(),
+            Axes: new PlotSpecAxes(
                 assembled.XTitle,
                 assembled.YTitle,
                 assembled.PlotTitle,
                 assembled.Range.XMin, assembled.Range.XMax,
                 assembled.Range.YMin, assembled.Range.YMax),
-            series: BuildSeriesMetadata(assembled.BarSeries, assembled.ResolvedColors),
-            rowMapping: rowMapping,
-            colorScheme: context.ColorScheme);
+            Series: BuildSeriesMetadata(assembled.BarSeries, assembled.ResolvedColors),
+            RowMapping: rowMapping,
+            ColorScheme: context.ColorScheme);
     }
 
     /// <summary>
@@ -361,7 +361,7 @@ public sealed class PortablePlotlyBarScatterPlotFactory : IPlotSpecFactory
         var sizing = PointSizing.Resolve(
             pointCount: ptsX.Count,
             kind: PointPlotKind.BarScatterOverlay,
-            requestedPointSize: opts.ScatterMarkerSize);
+            defaultBase: opts.ScatterMarkerSize);
 
         var trace = new PlotlyTrace
         {

@@ -44,7 +44,7 @@ public sealed class PortablePlotlyBeeswarmPlotFactory : IPlotSpecFactory
 
         return new PlotSpec(
             PlotType: PlotTypes.Beeswarm,
-            EngineSpecJson: specJson,
+            PlotlyJson: specJson,
             Axes: axes,
             Series: seriesMetadata,
             RowMapping: rowMapping,

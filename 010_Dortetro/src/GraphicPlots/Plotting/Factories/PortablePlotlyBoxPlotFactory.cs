@@ -4,7 +4,6 @@ using System.Text;
 using Dortetro.GraphicPlots.Enums;
 using Dortetro.GraphicPlots.Plotly.Models;
 using Dortetro.Output.Media;
-using Dortetro.PlotSettings;
 
 
 namespace Dortetro.GraphicPlots.Plotting.Factories;
@@ -35,17 +34,17 @@ public sealed class PortablePlotlyBoxPlotFactory : IPlotSpecFactory
 		assembled.Spec.InjectFromRowMapping(rowMapping);
 
 		return new PlotSpec(
-			Kind: PlotTypes.Box,
-			PlotlySpecJson: assembled.Spec.ToJson(),
+			PlotType: PlotTypes.Box,
+			PlotlyJson: assembled.Spec.ToJson(),
 			Axes: new PlotSpecAxes(
-				XTitle: assembled.XTitle,
-				YTitle: assembled.YTitle,
+				XAxisTitle: assembled.XTitle,
+				YAxisTitle: assembled.YTitle,
 				PlotTitle: assembled.PlotTitle,
 				XMin: assembled.Range.XMin,
 				XMax: assembled.Range.XMax,
 				YMin: assembled.Range.YMin,
 				YMax: assembled.Range.YMax),
-			SeriesMetadata: BuildSeriesMetadata(assembled.DataSeries, assembled.ResolvedColors),
+			Series: BuildSeriesMetadata(assembled.DataSeries, assembled.ResolvedColors),
 			RowMapping: rowMapping,
 			ColorScheme: context.ColorScheme);
 	}

@@ -1,5 +1,6 @@
 using Dortetro.GraphicPlots.Enums;
 using Dortetro.GraphicPlots.Plotly.Models;
+using Dortetro.GraphicPlots.Plotly;
 using Dortetro.Output.Media;
 
 namespace Dortetro.GraphicPlots.Plotting.Factories;
@@ -34,20 +35,20 @@ public sealed class PortablePlotlyBubblePlotFactory : IPlotSpecFactory
         BrushSelectionHelper.EnableBrushSelection(assembled.Spec);
 
         return new PlotSpec(
-            plotType: PlotTypes.BubblePlot,
-            plotlySpecJson: assembled.Spec.ToJson(),
-            axes: new PlotSpecAxes(
-                xTitle: assembled.XTitle,
-                yTitle: assembled.YTitle,
-                title: assembled.PlotTitle,
-                xMin: assembled.Range.XMin,
-                xMax: assembled.Range.XMax,
-                yMin: assembled.Range.YMin,
-                yMax: assembled.Range.YMax),
-            series: BuildSeriesMetadata(assembled.DataSeries, assembled.ResolvedColors),
-            rowMapping: mapping,
-            colorScheme: context.ColorScheme,
-            windowItemJson: null);
+            PlotType: PlotTypes.BubblePlot,
+            PlotlyJson: assembled.Spec.ToJson(),
+            Axes: new PlotSpecAxes(
+                XAxisTitle: assembled.XTitle,
+                YAxisTitle: assembled.YTitle,
+                PlotTitle: assembled.PlotTitle,
+                XMin: assembled.Range.XMin,
+                XMax: assembled.Range.XMax,
+                YMin: assembled.Range.YMin,
+                YMax: assembled.Range.YMax),
+            Series: BuildSeriesMetadata(assembled.DataSeries, assembled.ResolvedColors),
+            RowMapping: mapping,
+            ColorScheme: context.ColorScheme,
+            Metadata: null);
     }
 
     /// <inheritdoc />

@@ -28,8 +28,8 @@ public sealed class PortablePlotlyCircularBarPlotFactory : IPlotSpecFactory
             Enums.PlotTypes.CircularBar,
             assembled.Spec.ToJson(),
             new PlotSpecAxes(
-                XTitle: assembled.XTitle,
-                YTitle: assembled.YTitle,
+                XAxisTitle: assembled.XTitle,
+                YAxisTitle: assembled.YTitle,
                 PlotTitle: assembled.PlotTitle,
                 XMin: 0.0,
                 XMax: 1.0,

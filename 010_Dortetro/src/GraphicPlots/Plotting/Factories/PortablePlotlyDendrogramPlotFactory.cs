@@ -24,8 +24,8 @@ public sealed class PortablePlotlyDendrogramPlotFactory : IPlotSpecFactory
             Enums.PlotTypes.Dendrogram,
             assembled.Spec?.ToJson() ?? "",
             new PlotSpecAxes(
-                XTitle: "",
-                YTitle: "",
+                XAxisTitle: "",
+                YAxisTitle: "",
                 PlotTitle: assembled.PlotTitle,
                 XMin: 0,
                 XMax: 0,

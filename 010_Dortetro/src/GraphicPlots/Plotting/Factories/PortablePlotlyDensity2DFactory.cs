@@ -21,13 +21,13 @@ public sealed class PortablePlotlyDensity2DFactory : IPlotSpecFactory
         var assembled = Assemble(context);
         return new PlotSpec(
             PlotType: PlotTypes.Density2D,
-            TracesJson: assembled.Spec?.ToJson() ?? "",
+            PlotlyJson: assembled.Spec?.ToJson() ?? "",
             Axes: new PlotSpecAxes(assembled.XTitle, assembled.YTitle, assembled.PlotTitle,
                 assembled.XMin, assembled.XMax, assembled.YMin, assembled.YMax),
             Series: Array.Empty<PlotSpecSeries>(),
             RowMapping: PlotSpecRowMapping.Empty,
-            ColorSchemeSpec: context.ColorScheme,
-            ExtendData: null);
+            ColorScheme: context.ColorScheme,
+            Metadata: null);
     }
 
     /// <summary>Exposes the underlying Plotly spec so host-specific renderers can re-encode it.</summary>

@@ -30,17 +30,17 @@ public sealed class PortablePlotlyDensityPlotFactory : IPlotSpecFactory
 
         return new PlotSpec(
             PlotType: PlotTypes.DensityPlot,
-            SpecJson: assembled.Spec.ToJson(),
+            PlotlyJson: assembled.Spec.ToJson(),
             Axes: new PlotSpecAxes(
-                XTitle: assembled.XTitle,
-                YTitle: assembled.YTitle,
+                XAxisTitle: assembled.XTitle,
+                YAxisTitle: assembled.YTitle,
                 PlotTitle: assembled.PlotTitle,
                 XMin: assembled.Range.XMin,
                 XMax: assembled.Range.XMax,
                 YMin: assembled.Range.YMin,
                 YMax: assembled.Range.YMax),
             Series: BuildSeriesMetadata(assembled.DataSeries, assembled.ResolvedColors),
-            Rows: PlotSpecRowMapping.Empty,
+            RowMapping: PlotSpecRowMapping.Empty,
             ColorScheme: context.ColorScheme);
     }
 
@@ -90,7 +90,7 @@ public sealed class PortablePlotlyDensityPlotFactory : IPlotSpecFactory
                 kdes.Add([]);
                 continue;
             }
-            kdes.Add(PortableGaussianKde.Estimate(samples, subdivisions: resolution));
+            kdes.Add(PortableGaussianKde.Estimate(samples, nPoints: resolution));
         }
 
         // The range is computed over all series before any trace is built so that every curve

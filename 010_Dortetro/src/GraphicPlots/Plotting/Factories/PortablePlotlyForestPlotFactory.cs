@@ -2,9 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
-using Dortetro.DataTable.Models;
 using Dortetro.GraphicPlots.Enums;
-using Dortetro.GraphicPlots.Models;
 using Dortetro.GraphicPlots.Plotly.Models;
 using Dortetro.GraphicPlots.Plotting;
 using Dortetro.Output.Media;
@@ -36,10 +34,10 @@ public sealed class PortablePlotlyForestPlotFactory : IPlotSpecFactory
 
         return new PlotSpec(
             PlotType: PlotType,
-            SpecJson: assembled.Spec.ToJson(),
+            PlotlyJson: assembled.Spec.ToJson(),
             Axes: new PlotSpecAxes(
-                XTitle: assembled.XTitle,
-                YTitle: assembled.YTitle,
+                XAxisTitle: assembled.XTitle,
+                YAxisTitle: assembled.YTitle,
                 PlotTitle: assembled.PlotTitle,
                 XMin: assembled.Range.XMin,
                 XMax: assembled.Range.XMax,
@@ -250,8 +248,8 @@ public sealed class PortablePlotlyForestPlotFactory : IPlotSpecFactory
         Type = "scatter",
         Mode = "lines",
         Name = "Reference",
-        X = [0.0, 0.0],
-        Y = [range.YMin, range.YMax],
+        X = new[] { 0.0, 0.0 },
+        Y = new[] { range.YMin, range.YMax },
         Line = new PlotlyLine { Color = "#888888", Width = 1, Dash = "dash" },
         HoverInfo = "skip",
         ShowLegend = false,

@@ -45,7 +45,7 @@ public sealed class PortablePlotlyHeatmapFactory : IPlotSpecFactory
         // titles are left blank because heatmap labels live in the trace.
         return new PlotSpec(PlotTypes.Heatmap,
                             assembled.Spec?.ToJson() ?? "",
-                            new(XTitle: "", YTitle: "", Title: assembled.PlotTitle),
+                            new(XAxisTitle: "", YAxisTitle: "", PlotTitle: assembled.PlotTitle, XMin: 0, XMax: 1, YMin: 0, YMax: 1),
                             Array.Empty<PlotSpecSeries>(),
                             PlotSpecRowMapping.Empty,
                             context.ColorScheme);
@@ -69,7 +69,7 @@ public sealed class PortablePlotlyHeatmapFactory : IPlotSpecFactory
         HeatmapMatrix matrix = context.DataSource.GetHeatmapMatrix();
         // Missing heatmap options fall back to a default HeatmapOptions instance.
         HeatmapOptions opts = context.Heatmap ?? new HeatmapOptions();
-        string plotTitle = context.DataSource.GetAxisTitles().PlotTitle ?? "";
+        string plotTitle = context.DataSource.GetAxisTitles().Item3 ?? "";
 
         // A missing or empty Z, or missing axis labels, produce no spec at all, only the title.
         // Build then emits an empty TraceJson and callers of BuildPlotlySpec get null.

@@ -69,13 +69,13 @@ public sealed class PortablePlotlyHistogramFactory : IPlotSpecFactory
             BuildSeriesMetadata(assembled.DataSeries, assembled.ResolvedColors);
 
         return new PlotSpec(
-            plotType: PlotTypes.Histogram,
-            specJson: assembled.Spec.ToJson(),
-            axes: axes,
-            seriesMetadata: seriesMetadata,
-            rowMapping: rowMapping,
-            colorScheme: context.ColorScheme,
-            extras: null);
+            PlotType: PlotTypes.Histogram,
+            PlotlyJson: assembled.Spec.ToJson(),
+            Axes: axes,
+            Series: seriesMetadata,
+            RowMapping: rowMapping,
+            ColorScheme: context.ColorScheme,
+            Metadata: null);
     }
 
     public PlotlySpec BuildPlotlySpec(PlotSpecContext context)

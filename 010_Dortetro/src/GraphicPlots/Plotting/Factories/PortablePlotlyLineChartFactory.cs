@@ -51,7 +51,7 @@ public sealed class PortablePlotlyLineChartFactory : IPlotSpecFactory
     {
         // Series order here fixes the order of colours, traces, series metadata and row-mapping
         // entries. All four are indexed by the same s.
-        var dataSeries = context.DataSource.GetScatterNumericalSeries();
+        var dataSeries = context.DataSource.GetScatterNumericalSeries(-1);
         var pal = context.ColorScheme.SeriesColors;
         var resolvedColors = new Dortetro.Output.Media.RgbColor[dataSeries.Count];
         for (int s = 0; s < dataSeries.Count; s++)

@@ -42,7 +42,7 @@ public sealed class PortablePlotlyParallelPlotFactory : IPlotSpecFactory
         // Parcoords draws its own axis per dimension, so the shared axis box carries only the
         // title and zero ranges.
         var axes = new PlotSpecAxes(
-            XLabel: "", YLabel: "", Title: assembled.PlotTitle,
+            XAxisTitle: "", YAxisTitle: "", PlotTitle: assembled.PlotTitle,
             XMin: 0, XMax: 0, YMin: 0, YMax: 0);
 
         // One series entry per dimension, all in the same colour; it describes axes, not category
@@ -50,8 +50,8 @@ public sealed class PortablePlotlyParallelPlotFactory : IPlotSpecFactory
         var series = BuildSeriesMetadata(assembled.Data, context.ColorScheme);
 
         return new PlotSpec(
-            Type: PlotTypes.ParallelPlot,
-            SpecJson: specJson,
+            PlotType: PlotTypes.ParallelPlot,
+            PlotlyJson: specJson,
             Axes: axes,
             Series: series,
             RowMapping: rowMapping,
@@ -118,7 +118,7 @@ public sealed class PortablePlotlyParallelPlotFactory : IPlotSpecFactory
         // Defaults used when the context has no parallel options: no normalisation, opacity 0.3,
         // line width 1.0, Viridis scale.
         var opts = context.Parallel ?? new ParallelOptions(false, 0.3, 1.0, "Viridis");
-        string plotTitle = context.DataSource.GetAxisTitles().Title ?? "";
+        string plotTitle = context.DataSource.GetAxisTitles().Item3 ?? "";
 
         // With no dimensions no layout is built, and Build and BuildPlotlySpec see a null Spec.
         if (data.Dimensions == null || data.Dimensions.Count == 0)
@@ -281,7 +281,7 @@ public sealed class PortablePlotlyParallelPlotFactory : IPlotSpecFactory
 
         var result = new List<PlotSpecSeries>(data.Dimensions.Count);
         foreach (var dim in data.Dimensions)
-            result.Add(new PlotSpecSeries(Label: dim.Label ?? "", Color: color));
+            result.Add(new PlotSpecSeries(Name: dim.Label ?? "", Color: color));
         return result;
     }
 

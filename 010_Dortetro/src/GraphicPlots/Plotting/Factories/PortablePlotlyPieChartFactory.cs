@@ -26,8 +26,8 @@ public sealed class PortablePlotlyPieChartFactory : IPlotSpecFactory
         string specJson = assembled.Spec?.ToJson() ?? "";
 
         return new PlotSpec(
-            Type:        context.Doughnut is not null ? PlotTypes.DoughnutChart : PlotTypes.PieChart,
-            SpecJson:    specJson,
+            PlotType:        context.Doughnut is not null ? PlotTypes.DoughnutChart : PlotTypes.PieChart,
+            PlotlyJson:    specJson,
             Axes:        new PlotSpecAxes("", "", assembled.PlotTitle, 0, 1, 0, 1),
             Series:      BuildSeriesMetadata(assembled.Slices, assembled.ResolvedColors),
             RowMapping:  PlotSpecRowMapping.Empty,
@@ -151,7 +151,7 @@ public sealed class PortablePlotlyPieChartFactory : IPlotSpecFactory
     private static AssembledSpec Assemble(PlotSpecContext context)
     {
         IReadOnlyList<PieSlice> slices = context.DataSource.GetPieSlices();
-        string plotTitle = context.DataSource.GetAxisTitles().Title ?? "";
+        string plotTitle = context.DataSource.GetAxisTitles().Item3 ?? "";
 
         // Colours are resolved before the empty check so Build's series metadata and the assembled
         // spec share one array.
@@ -237,7 +237,7 @@ public sealed class PortablePlotlyPieChartFactory : IPlotSpecFactory
         // called with slices.Count.
         var result = new List<PlotSpecSeries>(slices.Count);
         for (int i = 0; i < slices.Count; i++)
-            result.Add(new PlotSpecSeries(Label: slices[i].Label ?? "", Color: colors[i]));
+            result.Add(new PlotSpecSeries(Name: slices[i].Label ?? "", Color: colors[i]));
         return result;
     }
 

@@ -1,9 +1,6 @@
 using System.Text.Json;
-using Dortetro.DataTable.Abstractions;
-using Dortetro.DataTable.Metadata;
 using Dortetro.GraphicPlots.Enums;
 using Dortetro.GraphicPlots.Plotly.Models;
-using Dortetro.GraphicPlots.Plotly.Serialization;
 using Dortetro.Output.Media;
 
 namespace Dortetro.GraphicPlots.Plotting.Factories;
@@ -21,11 +18,11 @@ public sealed class PortablePlotlyRadarPlotFactory : IPlotSpecFactory
         // at 0..1; only the plot title is carried.
         return new PlotSpec(
             PlotType: PlotTypes.Radar,
-            Spec: a.Spec?.ToJson() ?? "",
+            PlotlyJson: a.Spec?.ToJson() ?? "",
             Axes: new PlotSpecAxes("", "", a.PlotTitle, 0, 1, 0, 1),
             Series: BuildSeriesMetadata(a.Series, a.ResolvedColors),
-            Rows: PlotSpecRowMapping.Empty,
-            Colors: context.ColorScheme);
+            RowMapping: PlotSpecRowMapping.Empty,
+            ColorScheme: context.ColorScheme);
     }
 
     public PlotlySpec? BuildPlotlySpec(PlotSpecContext context)
@@ -49,7 +46,7 @@ public sealed class PortablePlotlyRadarPlotFactory : IPlotSpecFactory
         // Default options when none are given: no scaling, 0.3 fill opacity, line width 2, markers
         // shown at size 8.
         var opts = context.Radar ?? new RadarOptions(false, 0.3, 2.0, true, 8.0);
-        var plotTitle = context.DataSource.GetAxisTitles().title ?? "";
+        var plotTitle = context.DataSource.GetAxisTitles().Item3 ?? "";
         var colors = ResolveColors(series, context.ColorScheme);
 
         // With no series, Spec is null and Build emits an empty JSON string, but title and colours

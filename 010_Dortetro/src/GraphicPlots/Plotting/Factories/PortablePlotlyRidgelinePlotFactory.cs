@@ -18,20 +18,20 @@ public sealed class PortablePlotlyRidgelinePlotFactory : IPlotSpecFactory
         var assembled = Assemble(context);
 
         return new PlotSpec(
-            plotType: PlotTypes.RidgelinePlot,
-            plotlySpecJson: assembled.Spec.ToJson(),
-            axes: new PlotSpecAxes(
-                xTitle: assembled.XTitle,
-                yTitle: assembled.YTitle,
-                title: assembled.PlotTitle,
-                xMin: assembled.Range.XMin,
-                xMax: assembled.Range.XMax,
-                yMin: assembled.Range.YMin,
-                yMax: assembled.Range.YMax),
-            series: BuildSeriesMetadata(assembled.DataSeries, assembled.ResolvedColors),
-            rows: PlotSpecRowMapping.Empty,
-            colorScheme: context.ColorScheme,
-            metadata: null);
+            PlotType: PlotTypes.RidgelinePlot,
+            PlotlyJson: assembled.Spec.ToJson(),
+            Axes: new PlotSpecAxes(
+                XAxisTitle: assembled.XTitle,
+                YAxisTitle: assembled.YTitle,
+                PlotTitle: assembled.PlotTitle,
+                XMin: assembled.Range.XMin,
+                XMax: assembled.Range.XMax,
+                YMin: assembled.Range.YMin,
+                YMax: assembled.Range.YMax),
+            Series: BuildSeriesMetadata(assembled.DataSeries, assembled.ResolvedColors),
+            RowMapping: PlotSpecRowMapping.Empty,
+            ColorScheme: context.ColorScheme,
+            Metadata: null);
     }
 
     public PlotlySpec BuildPlotlySpec(PlotSpecContext context)
@@ -221,7 +221,7 @@ public sealed class PortablePlotlyRidgelinePlotFactory : IPlotSpecFactory
 
         // The extra baseline points before and after the KDE curve close the polygon at y =
         // seriesIndex, so "toself" fills only the ridge and not down to zero.
-        xs.Add(Math.Round(kde[0].X, 6)); ys.Add(seriesIndex);
+        xs.Add(Math.Round(kde[0].Value, 6)); ys.Add(seriesIndex);
 
         foreach (var (x, d) in kde)
         {
@@ -232,7 +232,7 @@ public sealed class PortablePlotlyRidgelinePlotFactory : IPlotSpecFactory
             ys.Add(Math.Round(d * ridgeScale + seriesIndex, 6));
         }
 
-        xs.Add(Math.Round(kde[^1].X, 6)); ys.Add(seriesIndex);
+        xs.Add(Math.Round(kde[^1].Value, 6)); ys.Add(seriesIndex);
 
         var cssColor = PlotlyColorFormatter.ToCss(color);
         // The fill color appends a two-digit hex alpha to the CSS color, so FillOpacity 0.6

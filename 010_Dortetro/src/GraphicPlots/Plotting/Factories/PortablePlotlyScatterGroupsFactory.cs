@@ -58,7 +58,7 @@ namespace Dortetro.GraphicPlots.Plotting.Factories
 
         private static AssembledSpec Assemble(PlotSpecContext context)
         {
-            IReadOnlyList<ScatterPointSeries> dataSeries = context.DataSource.GetScatterNumericalSeries();
+            IReadOnlyList<ScatterPointSeries> dataSeries = context.DataSource.GetScatterNumericalSeries(-1);
             IReadOnlyList<RgbColor> schemeColors = context.ColorScheme.SeriesColors;
 
             var resolvedColors = new RgbColor[dataSeries.Count];

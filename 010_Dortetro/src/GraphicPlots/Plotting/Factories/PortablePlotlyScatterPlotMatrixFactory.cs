@@ -33,7 +33,7 @@ public sealed class PortablePlotlyScatterPlotMatrixFactory : IPlotSpecFactory
         return new PlotSpec(
             PlotTypes.ScatterPlotMatrix,
             assembled.Spec.ToJson(),
-            new PlotSpecAxes(assembled.XTitle, assembled.YTitle, assembled.PlotTitle),
+            new PlotSpecAxes(assembled.XTitle, assembled.YTitle, assembled.PlotTitle, 0, 1, 0, 1),
             BuildSeriesMetadata(assembled.Data),
             mapping,
             context.ColorScheme);

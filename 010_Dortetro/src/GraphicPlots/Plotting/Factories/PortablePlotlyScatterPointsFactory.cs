@@ -35,19 +35,19 @@ public sealed class PortablePlotlyScatterPointsFactory : IPlotSpecFactory
         BrushSelectionHelper.EnableBrushSelection(assembled.Spec);
 
         return new PlotSpec(
-            plotType: PlotTypes.ScatterPoints,
-            plotData: assembled.Spec.ToJson(),
-            axes: new PlotSpecAxes(
-                XTitle: assembled.XTitle,
-                YTitle: assembled.YTitle,
+            PlotType: PlotTypes.ScatterPoints,
+            PlotlyJson: assembled.Spec.ToJson(),
+            Axes: new PlotSpecAxes(
+                XAxisTitle: assembled.XTitle,
+                YAxisTitle: assembled.YTitle,
                 PlotTitle: assembled.PlotTitle,
-                MinX: assembled.Range.XMin,
-                MaxX: assembled.Range.XMax,
-                MinY: assembled.Range.YMin,
-                MaxY: assembled.Range.YMax),
-            series: BuildSeriesMetadata(assembled.DataSeries, assembled.ResolvedColors),
-            rowMapping: rowMapping,
-            colorScheme: context.ColorScheme);
+                XMin: assembled.Range.XMin,
+                XMax: assembled.Range.XMax,
+                YMin: assembled.Range.YMin,
+                YMax: assembled.Range.YMax),
+            Series: BuildSeriesMetadata(assembled.DataSeries, assembled.ResolvedColors),
+            RowMapping: rowMapping,
+            ColorScheme: context.ColorScheme);
     }
 
     /// <summary>
@@ -159,7 +159,7 @@ public sealed class PortablePlotlyScatterPointsFactory : IPlotSpecFactory
 
     private static (string XTitle, string YTitle, string PlotTitle) ResolveTitles(PlotSpecContext context)
     {
-        var userTitles = context.DataSource.GetAxisTitles();
+        (string XTitle, string YTitle, string PlotTitle) userTitles = context.DataSource.GetAxisTitles();
         IReadOnlyList<string> colNames = context.DataSource.GetNamesFromNumericColumns();
         // Titles set by the user take precedence. Otherwise the first numeric column names Y and
         // the second names X, and the plot title reads "Y vs X" only when at least two such
@@ -541,7 +541,7 @@ public sealed class PortablePlotlyScatterPointsFactory : IPlotSpecFactory
     {
         var result = new List<PlotSpecSeries>(dataSeries.Count);
         for (int i = 0; i < dataSeries.Count; i++)
-            result.Add(new PlotSpecSeries(name: dataSeries[i].Name, color: colors[i]));
+            result.Add(new PlotSpecSeries(Name: dataSeries[i].Name, Color: colors[i]));
         return result;
     }
 

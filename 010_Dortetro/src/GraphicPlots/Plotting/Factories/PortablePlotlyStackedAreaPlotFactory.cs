@@ -30,19 +30,19 @@ public sealed class PortablePlotlyStackedAreaPlotFactory : IPlotSpecFactory
         assembled.Spec.InjectFromRowMapping(rowMapping);
 
         return new PlotSpec(
-            plotType: PlotType,
-            portableSpecJson: assembled.Spec.ToJson(),
-            axes: new PlotSpecAxes(
-                xTitle: assembled.XTitle,
-                yTitle: assembled.YTitle,
-                plotTitle: assembled.PlotTitle,
-                xMin: assembled.Range.XMin,
-                xMax: assembled.Range.XMax,
-                yMin: assembled.Range.YMin,
-                yMax: assembled.Range.YMax),
-            seriesMetadata: BuildSeriesMetadata(assembled.DataSeries, assembled.ResolvedColors),
-            rowMapping: rowMapping,
-            colorScheme: context.ColorScheme);
+            PlotType: PlotType,
+            PlotlyJson: assembled.Spec.ToJson(),
+            Axes: new PlotSpecAxes(
+                XAxisTitle: assembled.XTitle,
+                YAxisTitle: assembled.YTitle,
+                PlotTitle: assembled.PlotTitle,
+                XMin: assembled.Range.XMin,
+                XMax: assembled.Range.XMax,
+                YMin: assembled.Range.YMin,
+                YMax: assembled.Range.YMax),
+            Series: BuildSeriesMetadata(assembled.DataSeries, assembled.ResolvedColors),
+            RowMapping: rowMapping,
+            ColorScheme: context.ColorScheme);
     }
 
     /// <inheritdoc />
@@ -67,7 +67,7 @@ public sealed class PortablePlotlyStackedAreaPlotFactory : IPlotSpecFactory
 
     private static AssembledSpec Assemble(PlotSpecContext context)
     {
-        var namedPoints = context.DataSource.GetScatterNumericalSeries();
+        var namedPoints = context.DataSource.GetScatterNumericalSeries(-1);
         var seriesColors = context.ColorScheme.SeriesColors;
 
         var resolvedColors = new RgbColor[namedPoints.Count];

@@ -1,9 +1,6 @@
-using Dortetro.DataSources.Models.Series;
 using Dortetro.GraphicPlots.Enums;
-using Dortetro.GraphicPlots.Plotting.Rendering.TextFormatting;
 using Dortetro.GraphicPlots.Plotly.Models;
 using Dortetro.Output.Media;
-using Dortetro.PlotSettings.Models;
 using System.Globalization;
 using System.Linq;
 
@@ -26,19 +23,19 @@ public sealed class PortablePlotlyStackedBarPlotFactory : IPlotSpecFactory
         assembly.Spec.InjectFromRowMapping(rowMapping);
 
         return new PlotSpec(
-            plotType: PlotTypes.StackedBars,
-            json: assembly.Spec.ToJson(),
-            axes: new PlotSpecAxes(
-                xTitle: assembly.XTitle,
-                yTitle: assembly.YTitle,
-                plotTitle: assembly.PlotTitle,
-                xMin: assembly.Range.XMin,
-                xMax: assembly.Range.XMax,
-                yMin: assembly.Range.YMin,
-                yMax: assembly.Range.YMax),
-            series: BuildSeriesMetadata(assembly.DataSeries, assembly.ResolvedColors),
-            rowMapping: rowMapping,
-            colorScheme: context.ColorScheme);
+            PlotType: PlotTypes.StackedBars,
+            PlotlyJson: assembly.Spec.ToJson(),
+            Axes: new PlotSpecAxes(
+                XAxisTitle: assembly.XTitle,
+                YAxisTitle: assembly.YTitle,
+                PlotTitle: assembly.PlotTitle,
+                XMin: assembly.Range.XMin,
+                XMax: assembly.Range.XMax,
+                YMin: assembly.Range.YMin,
+                YMax: assembly.Range.YMax),
+            Series: BuildSeriesMetadata(assembly.DataSeries, assembly.ResolvedColors),
+            RowMapping: rowMapping,
+            ColorScheme: context.ColorScheme);
     }
 
     public PlotlySpec BuildPlotlySpec(PlotSpecContext context)

@@ -26,13 +26,13 @@ namespace Dortetro.GraphicPlots.Plotting.Factories
             a.Spec.InjectFromRowMapping(rowMapping);
 
             return new PlotSpec(
-                type: PlotTypes.PlotlyStreamPlot,
-                plotlySpec: a.Spec.ToJson(),
-                axes: new PlotSpecAxes(a.XTitle, a.YTitle, a.PlotTitle, a.Range.XMin, a.Range.XMax, a.Range.YMin, a.Range.YMax),
-                series: BuildSeriesMetadata(a.DataSeries, a.ResolvedColors),
-                rowMapping: rowMapping,
-                colorScheme: context.ColorScheme,
-                additionalInfo: null);
+                PlotType: PlotTypes.PlotlyStreamPlot,
+                PlotlyJson: a.Spec.ToJson(),
+                Axes: new PlotSpecAxes(a.XTitle, a.YTitle, a.PlotTitle, a.Range.XMin, a.Range.XMax, a.Range.YMin, a.Range.YMax),
+                Series: BuildSeriesMetadata(a.DataSeries, a.ResolvedColors),
+                RowMapping: rowMapping,
+                ColorScheme: context.ColorScheme,
+                Metadata: null);
         }
 
         /// <summary>

@@ -25,11 +25,12 @@ public sealed class PortablePlotlyTreemapPlotFactory : IPlotSpecFactory
 
         return new PlotSpec(
             PlotType: PlotType,
-            JsonSpec: jsonOrEmpty,
+            PlotlyJson: jsonOrEmpty,
             Axes: new PlotSpecAxes(
-                XTitle: string.Empty,
-                YTitle: string.Empty,
-                PlotTitle: assembled.PlotTitle),
+                XAxisTitle: string.Empty,
+                YAxisTitle: string.Empty,
+                PlotTitle: assembled.PlotTitle,
+                XMin: 0, XMax: 1, YMin: 0, YMax: 1),
             Series: BuildSeriesMetadata(assembled.Nodes, assembled.ResolvedColors),
             RowMapping: PlotSpecRowMapping.Empty,
             ColorScheme: context.ColorScheme);

@@ -40,13 +40,13 @@ public sealed class PortablePlotlyViolinPlotFactory : IPlotSpecFactory
                 XAxisTitle: assembled.XTitle,
                 YAxisTitle: assembled.YTitle,
                 PlotTitle: assembled.PlotTitle,
-                RangeXMin: assembled.Range.XMin,
-                RangeXMax: assembled.Range.XMax,
-                RangeYMin: assembled.Range.YMin,
-                RangeYMax: assembled.Range.YMax),
+                XMin: assembled.Range.XMin,
+                XMax: assembled.Range.XMax,
+                YMin: assembled.Range.YMin,
+                YMax: assembled.Range.YMax),
             BuildSeriesMetadata(assembled.DataSeries, assembled.ResolvedColors),
             rowMapping,
-            colorScheme: context.ColorScheme);
+            ColorScheme: context.ColorScheme);
     }
 
     /// <summary>
@@ -93,7 +93,6 @@ public sealed class PortablePlotlyViolinPlotFactory : IPlotSpecFactory
             ShowMeanMarker: false,
             ShowScatterPoints: true,
             ShowInnerBox: false,
-            BoxWidthFraction: 0.3,
             JitterAmount: 0.0,
             ViolinOpacity: 0.8,
             ViolinWidth: 4,

@@ -44,17 +44,17 @@ public sealed class PortablePlotlyWaffleChartFactory : IPlotSpecFactory
         // Without slice data there is no Plotly spec; the serialized spec is then empty.
         return new PlotSpec(
             PlotType: PlotTypes.WaffleChart,
-            PlotSpec: effectiveSpec?.ToJson() ?? string.Empty,
+            PlotlyJson: effectiveSpec?.ToJson() ?? string.Empty,
             Axes: new PlotSpecAxes(
-                XTitle: string.Empty,
-                YTitle: string.Empty,
+                XAxisTitle: string.Empty,
+                YAxisTitle: string.Empty,
                 PlotTitle: assembled.PlotTitle,
                 XMin: 0,
                 XMax: GridSize,
                 YMin: 0,
                 YMax: GridSize),
             Series: BuildSeriesMetadata(assembled.Slices, assembled.ResolvedColors),
-            Rows: PlotSpecRowMapping.Empty,
+            RowMapping: PlotSpecRowMapping.Empty,
             ColorScheme: context.ColorScheme);
     }
 
@@ -77,9 +77,8 @@ public sealed class PortablePlotlyWaffleChartFactory : IPlotSpecFactory
             ? allSlices
             : allSlices.Where(s => s.Value > 0).ToList();
 
-        // Without explicit options the corner radius is 2.0 and the other options keep their
-        // record defaults.
-        WaffleOptions opts = context.Waffle ?? new WaffleOptions(CornerRadius: 2.0);
+        // Without explicit options the record defaults apply.
+        WaffleOptions opts = context.Waffle ?? new WaffleOptions();
 
         string plotTitle = context.DataSource.GetAxisTitles().Item3 ?? string.Empty;
 
@@ -126,8 +125,8 @@ public sealed class PortablePlotlyWaffleChartFactory : IPlotSpecFactory
         {
             Type = "heatmap",
             Z = zMatrix,
-            X = [0, 1, 2, 3, 4, 5, 6, 7, 8, 9],
-            Y = [0, 1, 2, 3, 4, 5, 6, 7, 8, 9],
+            X = new[] { 0, 1, 2, 3, 4, 5, 6, 7, 8, 9 },
+            Y = new[] { 0, 1, 2, 3, 4, 5, 6, 7, 8, 9 },
             Text = textMatrix,
             HoverInfo = "text",
             ColorScale = colorscale,

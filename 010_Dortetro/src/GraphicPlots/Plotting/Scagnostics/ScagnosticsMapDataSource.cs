@@ -1,13 +1,7 @@
 using System;
 using System.Collections.Generic;
 using Dortetro.DataTable.Enums;
-using Dortetro.DataTable.Structure;
-using Dortetro.GraphicPlots.Plotting.Core._DataTypeEnums;
-using Dortetro.GraphicPlots.Plotting.Core._DataTypeEnums.Utilities;
-using Dortetro.GraphicPlots.Plotting.Core.ColumnFeatures;
-using Dortetro.GraphicPlots.Plotting.Core.PlotData;
-using Dortetro.GraphicPlots.Plotting.Core.Plots.Labelling;
-using Dortetro.GraphicPlots.Plotting.Interfaces;
+using Dortetro.GraphicPlots.Enums;
 
 namespace Dortetro.GraphicPlots.Plotting.Scagnostics;
 
@@ -56,7 +50,7 @@ public sealed class ScagnosticsMapDataSource : IPlotDataSource
     /// The matrix panels label their own dimensions, so only the chart title is set and both axis
     /// titles stay empty.
     /// </summary>
-    public (string X, string Y, string T) GetAxisTitles() => (string.Empty, string.Empty, _plotTitle);
+    public (string, string, string) GetAxisTitles() => (string.Empty, string.Empty, _plotTitle);
     public string GetLegendTitle(IReadOnlyList<string> colorColumnRefs) => _legendTitle;
     public MultiCategoriesAxisAssignments MultiCategoriesAxisAssignment => MultiCategoriesAxisAssignments.MixDefault;
 
