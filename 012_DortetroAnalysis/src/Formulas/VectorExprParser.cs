@@ -74,17 +74,17 @@ public class VectorExprParser {
       VectorExpr right = n.Right.Accept(this);
       string op = n.Op switch {
         BinaryOperator.Add => "+",
-        BinaryOperator.Sub => "-",
-        BinaryOperator.Mul => "*",
-        BinaryOperator.Div => "/",
-        BinaryOperator.Mod => "%",
-        BinaryOperator.Pow => "^",
-        BinaryOperator.Gt => ">",
-        BinaryOperator.Lt => "<",
-        BinaryOperator.Ge => ">=",
-        BinaryOperator.Le => "<=",
-        BinaryOperator.Eq => "==",
-        BinaryOperator.Ne => "!=",
+        BinaryOperator.Subtract => "-",
+        BinaryOperator.Multiply => "*",
+        BinaryOperator.Divide => "/",
+        BinaryOperator.Modulo => "%",
+        BinaryOperator.Power => "^",
+        BinaryOperator.Greater => ">",
+        BinaryOperator.Less => "<",
+        BinaryOperator.GreaterOrEqual => ">=",
+        BinaryOperator.LessOrEqual => "<=",
+        BinaryOperator.Equal => "==",
+        BinaryOperator.NotEqual => "!=",
         _ => throw new FormulaParseException($"Unsupported operator {n.Op}")
       };
       return new BinaryOp(left, op, right);

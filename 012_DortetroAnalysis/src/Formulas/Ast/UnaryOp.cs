@@ -1,0 +1,4 @@
+namespace Dortetro.Analysis.Formulas;
+
+/// <summary>Op Operand (only "-").</summary>
+public sealed record UnaryOp(string Op, VectorExpr Operand) : VectorExpr;

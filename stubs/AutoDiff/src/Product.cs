@@ -1,0 +1,20 @@
+namespace AutoDiff;
+
+/// <summary>left * right.</summary>
+internal sealed class Product : Term
+{
+    private readonly Term _left, _right;
+
+    public Product(Term left, Term right) { _left = left; _right = right; }
+
+    internal override double Eval(IReadOnlyDictionary<Variable, int> index, double[] point)
+        => _left.Eval(index, point) * _right.Eval(index, point);
+
+    internal override void Backprop(IReadOnlyDictionary<Variable, int> index, double[] point, double adjoint, double[] grad)
+    {
+        double l = _left.Eval(index, point);
+        double r = _right.Eval(index, point);
+        _left.Backprop(index, point, adjoint * r, grad);
+        _right.Backprop(index, point, adjoint * l, grad);
+    }
+}
