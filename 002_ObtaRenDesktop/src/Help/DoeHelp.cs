@@ -77,7 +77,7 @@ public static class DoeInterpretations
     public static InterpretationRule PValueRule() => new(
         "doe.pvalue", "value",
         [
-            new InterpretationRange("value < 0.05", InterpretationSeverity.Good,
+            new InterpretationRange("value < 0.05", InterpretationSeverity.Ok,
                 Loc.T("Interp.PValue.Sig")),
             new InterpretationRange("", InterpretationSeverity.Warning,
                 Loc.T("Interp.PValue.NotSig")),
@@ -89,7 +89,7 @@ public static class DoeInterpretations
         [
             new InterpretationRange("value < 0.05", InterpretationSeverity.Warning,
                 Loc.T("Interp.Lof.Inadequate")),
-            new InterpretationRange("", InterpretationSeverity.Good,
+            new InterpretationRange("", InterpretationSeverity.Ok,
                 Loc.T("Interp.Lof.Ok")),
         ]);
 
@@ -99,7 +99,7 @@ public static class DoeInterpretations
         [
             new InterpretationRange("value < 0.5", InterpretationSeverity.Warning,
                 Loc.T("Interp.RPred.Low")),
-            new InterpretationRange("", InterpretationSeverity.Good,
+            new InterpretationRange("", InterpretationSeverity.Ok,
                 Loc.T("Interp.RPred.Ok")),
         ]);
 
@@ -131,7 +131,7 @@ public static class DoeInterpretations
 
     /// <summary>The most severe item's severity across the given interpretations (Good when empty).</summary>
     public static InterpretationSeverity Strongest(IEnumerable<Interpretation> items)
-        => items.Select(i => i.Severity).DefaultIfEmpty(InterpretationSeverity.Good).Max();
+        => items.Select(i => i.Severity).DefaultIfEmpty(InterpretationSeverity.Ok).Max();
 
     private static void Add(List<Interpretation> list, InterpretationRule rule, double value)
     {
