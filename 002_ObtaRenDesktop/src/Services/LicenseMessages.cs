@@ -13,10 +13,10 @@ internal static class LicenseMessages
     {
         LicenseMode.Trial => Format("License.Status.Trial", status.DaysRemaining ?? 0),
         LicenseMode.Viewer => Loc.T("License.Status.Viewer"),
-        LicenseMode.Expired => Loc.T("License.Status.TrialExpired"),
-        LicenseMode.Grace => Format("License.Status.Grace", status.DaysRemaining ?? 0),
+        LicenseMode.TrialExpired => Loc.T("License.Status.TrialExpired"),
+        LicenseMode.GracePeriod => Format("License.Status.Grace", status.DaysRemaining ?? 0),
         LicenseMode.Blocked => Loc.T("License.Status.Blocked"),
-        LicenseMode.Licensed => Format("License.Status.NamedUser", status.LicensedTo ?? string.Empty),
+        LicenseMode.NamedUser => Format("License.Status.NamedUser", status.LicensedTo ?? string.Empty),
         _ => string.Empty,
     };
 
@@ -27,7 +27,7 @@ internal static class LicenseMessages
     public static string Details(LicenseStatus status)
     {
         var lines = new List<string>();
-        if (status.Mode == LicenseMode.Licensed)
+        if (status.Mode == LicenseMode.NamedUser)
         {
             lines.Add(Format("License.Status.Edition", status.Edition));
             // Expiry is formatted in invariant yyyy-MM-dd so it reads the same in every locale; no
@@ -54,8 +54,8 @@ internal static class LicenseMessages
         string? bodyText = status.Mode switch
         {
             LicenseMode.Viewer => status.CanStartTrial ? null : Loc.T("License.Warn.Viewer"),
-            LicenseMode.Expired or LicenseMode.Blocked => Loc.T("License.Warn.Expired"),
-            LicenseMode.Grace => StatusLine(status) + "\n\n" + Loc.T("License.Warn.Grace"),
+            LicenseMode.TrialExpired or LicenseMode.Blocked => Loc.T("License.Warn.Expired"),
+            LicenseMode.GracePeriod => StatusLine(status) + "\n\n" + Loc.T("License.Warn.Grace"),
             // A trial about to lapse warrants an advance notice; an active or mid-countdown
             // Trial does not warrant an alert.
             LicenseMode.Trial when status.DaysRemaining is { } days and <= 7
@@ -69,9 +69,9 @@ internal static class LicenseMessages
     public static string ImportResult(LicenseImportResult result) => result.Error switch
     {
         LicenseImportError.None => Loc.T("License.Import.Success"),
-        LicenseImportError.Unreadable => Loc.T("License.Import.Unreadable"),
-        LicenseImportError.MalformedFormat => Loc.T("License.Import.BadFormat"),
-        LicenseImportError.InvalidSignature => Loc.T("License.Import.BadSignature"),
+        LicenseImportError.FileUnreadable => Loc.T("License.Import.Unreadable"),
+        LicenseImportError.BadFormat => Loc.T("License.Import.BadFormat"),
+        LicenseImportError.BadSignature => Loc.T("License.Import.BadSignature"),
         LicenseImportError.WrongMachine => Loc.T("License.Import.WrongMachine"),
         LicenseImportError.Expired => Loc.T("License.Import.Expired"),
         _ => string.Empty,
@@ -90,11 +90,11 @@ internal static class LicenseMessages
         LicenseSpringError.InvalidKey => Loc.T("License.Activation.Error.InvalidKey"),
         LicenseSpringError.NoNetwork => Loc.T("License.Activation.Error.NoNetwork"),
         LicenseSpringError.DeviceNotLicensed => Loc.T("License.Activation.Error.DeviceNotLicensed"),
-        LicenseSpringError.LimitReached => Loc.T("License.Activation.Error.LimitReached"),
+        LicenseSpringError.ActivationLimitReached => Loc.T("License.Activation.Error.LimitReached"),
         LicenseSpringError.Expired => Loc.T("License.Activation.Error.Expired"),
         LicenseSpringError.FileUnreadable => Loc.T("License.Activation.Error.FileUnreadable"),
-        LicenseSpringError.ResultMismatch => Loc.T("License.Activation.Error.SignatureMismatch"),
-        LicenseSpringError.ClockSuspect => Loc.T("License.Activation.Error.ClockTampered"),
+        LicenseSpringError.SignatureMismatch => Loc.T("License.Activation.Error.SignatureMismatch"),
+        LicenseSpringError.ClockTampered => Loc.T("License.Activation.Error.ClockTampered"),
         _ => Loc.T("License.Activation.Error.Unknown"),
     };
 
@@ -104,8 +104,8 @@ internal static class LicenseMessages
         LicenseNotice.StoredLicenseInvalid => Loc.T("License.Notice.StoredInvalid"),
         LicenseNotice.StoredLicenseExpired => Loc.T("License.Notice.StoredExpired"),
         LicenseNotice.StoredLicenseWrongMachine => Loc.T("License.Notice.StoredWrongMachine"),
-        LicenseNotice.ClockTampered => Loc.T("License.Notice.Tampered"),
-        LicenseNotice.KeyTransitional => Loc.T("License.Notice.KeyTransitional"),
+        LicenseNotice.TrialDataTampered => Loc.T("License.Notice.Tampered"),
+        LicenseNotice.LicenseKeyTransitional => Loc.T("License.Notice.KeyTransitional"),
         _ => null,
     };
 

@@ -33,7 +33,7 @@ public partial class MainWindow : Window
     {
         InitializeComponent();
 
-        if (FindControl<Button>("ExportButton") is { } export)
+        if (this.FindControl<Button>("ExportButton") is { } export)
             export.Click += OnExportClick;
         Wire("SimulateToTableButton", OnSimulateToTableClick);
         Wire("GridToTableButton", OnGridToTableClick);
@@ -142,9 +142,9 @@ public partial class MainWindow : Window
     /// </summary>
     private void WireReportMenu()
     {
-        var exportItem = FindControl<MenuItem>("ReportExportItem");
-        var a4Item = FindControl<MenuItem>("ReportPaperA4Item");
-        var letterItem = FindControl<MenuItem>("ReportPaperLetterItem");
+        var exportItem = this.FindControl<MenuItem>("ReportExportItem");
+        var a4Item = this.FindControl<MenuItem>("ReportPaperA4Item");
+        var letterItem = this.FindControl<MenuItem>("ReportPaperLetterItem");
 
         // If any of the three menu items is missing, none are wired, so export and paper selection
         // stay consistent.
@@ -179,12 +179,12 @@ public partial class MainWindow : Window
 
     private void Wire(string name, EventHandler<RoutedEventArgs> handler)
     {
-        if (FindControl<Button>(name) is { } btn) btn.Click += handler;
+        if (this.FindControl<Button>(name) is { } btn) btn.Click += handler;
     }
 
     private void WireMenuItem(string name, EventHandler<RoutedEventArgs> handler)
     {
-        if (FindControl<MenuItem>(name) is { } item) item.Click += handler;
+        if (this.FindControl<MenuItem>(name) is { } item) item.Click += handler;
     }
 
     private void InitializeComponent() => AvaloniaXamlLoader.Load(this);
@@ -268,7 +268,7 @@ public partial class MainWindow : Window
 
     private void RebuildColumns()
     {
-        if (FindControl<DataGrid>("DesignGrid") is not { } grid || _vm is null) return;
+        if (this.FindControl<DataGrid>("DesignGrid") is not { } grid || _vm is null) return;
 
         // Columns are rebuilt from scratch because the number and order of headers can change;
         // each column binds by index, so header i shows Cells[i], e.g. the third header binds to

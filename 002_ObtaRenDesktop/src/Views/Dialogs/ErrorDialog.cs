@@ -157,7 +157,7 @@ public partial class ErrorDialog : global::Avalonia.Controls.Window
 
     private void ShowSupportFeedback(string message)
     {
-        var fb = FindControl<TextBlock>("SupportFeedback");
+        var fb = this.FindControl<TextBlock>("SupportFeedback");
         if (fb is not null)
         {
             fb.Text = message;
@@ -167,7 +167,7 @@ public partial class ErrorDialog : global::Avalonia.Controls.Window
 
     private void Feedback(string message)
     {
-        var feedback = FindControl<TextBlock>("CopyFeedback");
+        var feedback = this.FindControl<TextBlock>("CopyFeedback");
         if (feedback is not null)
         {
             feedback.Text = message;
@@ -180,5 +180,5 @@ public partial class ErrorDialog : global::Avalonia.Controls.Window
     /// skip a missing control instead.
     /// </summary>
     private void Text(string name, string value) =>
-        FindControl<TextBlock>(name)!.Text = value;
+        this.FindControl<TextBlock>(name)!.Text = value;
 }

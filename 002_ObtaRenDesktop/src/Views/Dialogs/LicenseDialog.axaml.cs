@@ -37,8 +37,8 @@ public partial class LicenseDialog : Window
     // available, and links it back so the status refreshes after a change.
     internal void ConfigureActivation(ILicenseActivation activation)
     {
-        var activateButton = FindControl<Button>("ActivateButton")!;
-        var hintText = FindControl<TextBlock>("ActivationHintText")!;
+        var activateButton = this.FindControl<Button>("ActivateButton")!;
+        var hintText = this.FindControl<TextBlock>("ActivationHintText")!;
 
         activateButton.Content = Loc.T("License.Activation.Open");
         hintText.Text = Loc.T("License.Activation.Unavailable");
@@ -66,17 +66,17 @@ public partial class LicenseDialog : Window
     {
         var status = LicenseManager.Status;
 
-        var statusText = FindControl<TextBlock>("StatusText")!;
+        var statusText = this.FindControl<TextBlock>("StatusText")!;
         statusText.Text = LicenseMessages.StatusLine(status);
 
-        var detailsText = FindControl<TextBlock>("DetailsText")!;
+        var detailsText = this.FindControl<TextBlock>("DetailsText")!;
         var details = LicenseMessages.Details(status);
         detailsText.Text = details;
         // Empty details hide the block instead of leaving a blank gap.
         detailsText.IsVisible = details.Length > 0;
 
         // Without a service instance, the fingerprint is computed directly so it is always shown.
-        FindControl<TextBlock>("FingerprintText")!.Text = string.Format(
+        this.FindControl<TextBlock>("FingerprintText")!.Text = string.Format(
             System.Globalization.CultureInfo.CurrentCulture,
             Loc.T("License.Fingerprint"),
             LicenseManager.Service?.Fingerprint ?? ObtaRen.Licensing.MachineFingerprint.Compute());
@@ -103,7 +103,7 @@ public partial class LicenseDialog : Window
         }
 
         var result = LicenseManager.ImportLicenseFile(path);
-        var resultText = FindControl<TextBlock>("ResultText")!;
+        var resultText = this.FindControl<TextBlock>("ResultText")!;
         // A null result means the file could not be read, which gets its own message.
         resultText.Text = result is null
             ? Loc.T("License.Import.Unreadable")

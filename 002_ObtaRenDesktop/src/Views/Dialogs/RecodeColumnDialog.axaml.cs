@@ -23,9 +23,9 @@ public partial class RecodeColumnDialog : Window
     public RecodeColumnDialog()
     {
         InitializeComponent();
-        FindControl<TextBlock>("HintText")!.Text = Loc.T("Recode.Hint");
-        var ok = FindControl<Button>("OkButton")!;
-        var cancel = FindControl<Button>("CancelButton")!;
+        this.FindControl<TextBlock>("HintText")!.Text = Loc.T("Recode.Hint");
+        var ok = this.FindControl<Button>("OkButton")!;
+        var cancel = this.FindControl<Button>("CancelButton")!;
         ok.Content = Loc.T("Dialog.Ok");
         cancel.Content = Loc.T("Dialog.Cancel");
         ok.Click += OnOk;
@@ -38,7 +38,7 @@ public partial class RecodeColumnDialog : Window
     {
         _store = store;
         _col = col;
-        FindControl<TextBlock>("HeaderText")!.Text = store.GetColumnName(col);
+        this.FindControl<TextBlock>("HeaderText")!.Text = store.GetColumnName(col);
     }
 
     /// <summary>Parses "from=to" lines into a dictionary (ignores others).</summary>
@@ -103,7 +103,7 @@ public partial class RecodeColumnDialog : Window
             Close(false);
             return;
         }
-        var map = ParseMap(FindControl<TextBox>("MapBox")!.Text ?? "");
+        var map = ParseMap(this.FindControl<TextBox>("MapBox")!.Text ?? "");
         Apply(_store, _col, map);
         Close(true);
     }
