@@ -94,16 +94,16 @@ public static class ConfirmationAnalyzer
             }
 
             results.Add(new ConfirmationRunResult(
-                Source: run,
-                PredictedY: pred.Fit,
+                Run: run,
+                Predicted: pred.Fit,
                 PiLower: pred.PiLower,
                 PiUpper: pred.PiUpper,
                 Residual: residual,
-                SePrediction: pred.SePrediction,
-                T: t,
-                TPValue: tP,
+                StandardError: pred.SePrediction,
+                TStatistic: t,
+                PValue: tP,
                 WithinInterval: within,
-                TSupplied: tSupplied));
+                IncludedInJointTest: tSupplied));
         }
 
         double meanSquaredT = double.NaN;
@@ -123,11 +123,11 @@ public static class ConfirmationAnalyzer
         }
 
         return new ConfirmationResult(
-            PerRun: results,
-            MeanSquaredT: meanSquaredT,
-            NRuns: nT,
-            DfResidual: df,
-            OverallPValue: overallP,
-            GoodFit: good);
+            Runs: results,
+            FStatistic: meanSquaredT,
+            DfNumerator: nT,
+            DfDenominator: df,
+            PValue: overallP,
+            ModelConfirmed: good);
     }
 }

@@ -75,7 +75,7 @@ public static class GlmAnalyzer
         IReadOnlyList<double>? trials = null,
         double alpha = 0.05)
     {
-        return Fit(codedRows, response, new ModelMatrixEncoder(model), factorNames, distribution, trials, alpha);
+        return Fit(codedRows, response, new ModelMatrixEncoder(model, null), factorNames, distribution, trials, alpha);
     }
 
     /// <summary>Fits the count or binomial response over coded data using an exact coefficient layout.</summary>

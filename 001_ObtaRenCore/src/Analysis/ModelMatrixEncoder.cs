@@ -28,7 +28,7 @@ public sealed class ModelMatrixEncoder
     private readonly Block[] _blocks;
     private readonly int[] _columnBlock;
 
-    public ModelMatrixEncoder(ModelSpec model, IReadOnlyList<Factor> factors)
+    public ModelMatrixEncoder(ModelSpec model, IReadOnlyList<Factor>? factors)
     {
         ArgumentNullException.ThrowIfNull(model);
         Model = model;

@@ -1,6 +1,5 @@
 using MathNet.Numerics.LinearAlgebra;
 using MathNet.Numerics.LinearAlgebra.Double;
-using ObtaRen.Core.DOE;
 
 namespace ObtaRen.Core.Analysis;
 

@@ -1,6 +1,5 @@
 using System.Diagnostics.CodeAnalysis;
 using MathNet.Numerics.Statistics;
-using Dortetro.Statistics;
 
 namespace ObtaRen.Core.Analysis;
 

@@ -91,7 +91,7 @@ public static class RobustParameterAnalyzer
                     NaturalLevel: inner.Factors[f].ToNatural(kv.Key),
                     MeanSn: kv.Value.Average(r => summaries[r].SnRatio),
                     MeanResponse: kv.Value.Average(r => summaries[r].Mean),
-                    InnerRowCount: kv.Value.Count))
+                    RowCount: kv.Value.Count))
                 .ToList();
 
             // A factor with one distinct level has spans of 0, so it can never lead the ranking
@@ -278,7 +278,7 @@ public static class RobustParameterAnalyzer
                     t.Factor.ToNatural(coded),
                     meanSn,
                     required,
-                    InnerRowCount: 0);
+                    RowCount: 0);
             }
         }
 

@@ -96,7 +96,7 @@ public static class RsmAnalyzer
     /// <inheritdoc cref="Fit(DesignMatrix, IReadOnlyList{double}, ModelSpec, double, RidgeMode, double?)" />
     public static RsmModelFit Fit(IReadOnlyList<double[]> codedRows, IReadOnlyList<double> response, ModelSpec model,
         IReadOnlyList<string> factorNames, double alpha = 0.05, RidgeMode ridge = RidgeMode.Auto, double? ridgeLambda = null)
-        => Fit(codedRows, response, new ModelMatrixEncoder(model), factorNames, alpha, ridge, ridgeLambda);
+        => Fit(codedRows, response, new ModelMatrixEncoder(model, null), factorNames, alpha, ridge, ridgeLambda);
 
     /// <summary>Core fitting routine shared by all public overloads. Builds the model matrix, solves for coefficients, then computes inference statistics.</summary>
     /// <param name="codedRows">Factor settings in coded units (e.g. [-1, +1]), one inner array per design row.</param>

@@ -54,7 +54,7 @@ public static class AuditVerifier
         {
             issues.Add(new AuditIssue(
                 AuditIssueKind.MalformedLines,
-                EntryIndex: 0,
+                Index: 0,
                 malformedLines + " audit line(s) are damaged or unreadable"));
         }
 
@@ -68,11 +68,11 @@ public static class AuditVerifier
                 // and this is its first entry; a later entry never has one.
                 && entry.BeforeHash != "-")
             {
-                // EntryIndex is one-based: the break between zero-based entries i-1 and i is
+                // Index is one-based: the break between zero-based entries i-1 and i is
                 // reported against entry i+1, matching the message text.
                 issues.Add(new AuditIssue(
                     AuditIssueKind.BrokenChain,
-                    EntryIndex: i + 1,
+                    Index: i + 1,
                     "chain broken between entry " + i + " and " + (i + 1)));
             }
 
@@ -88,7 +88,7 @@ public static class AuditVerifier
                 // flagged for lacking a prior state to compare.
                 issues.Add(new AuditIssue(
                     AuditIssueKind.ExternalModification,
-                    EntryIndex: i + 1,
+                    Index: i + 1,
                     "entry " + (i + 1) + " (" + entry.Action
                     + "): state changed outside the application"));
             }
@@ -106,7 +106,7 @@ public static class AuditVerifier
             {
                 issues.Add(new AuditIssue(
                     AuditIssueKind.CurrentStateMismatch,
-                    EntryIndex: entries.Count,
+                    Index: entries.Count,
                     "current project state does not match the last audit entry"));
             }
         }

@@ -101,7 +101,7 @@ public static class XlsxTableReader
             rows.Add(padded);
         }
 
-        return new TabularTable(columns, rows, headerDecision, warnings, SheetName: selected.Name?.Value);
+        return new TabularTable(columns, rows, headerDecision, warnings, sheetName: selected.Name?.Value);
     }
 
     private static SpreadsheetDocument OpenWorkbook(string path)

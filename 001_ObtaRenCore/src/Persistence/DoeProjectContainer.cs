@@ -88,12 +88,12 @@ public static class DoeProjectContainer
         byte[] trail = Utf8.GetBytes(JoinTrail(auditLines));
 
         var manifest = new ContainerManifest(
-            formatVersion: FormatVersion,
-            application: ApplicationName,
-            appVersion: appVersion,
-            author: author,
-            created: created.ToString("o", CultureInfo.InvariantCulture),
-            entries: new[] { Describe(ProjectEntry, project), Describe(AuditEntry, trail) });
+            FormatVersion: FormatVersion,
+            Application: ApplicationName,
+            AppVersion: appVersion,
+            Author: author,
+            CreatedUtc: created.ToString("o", CultureInfo.InvariantCulture),
+            Entries: new[] { Describe(ProjectEntry, project), Describe(AuditEntry, trail) });
 
         // ZIP timestamps cannot go below 1980, so earlier creation times are clamped to the DOS
         // epoch; the manifest still records the unclamped time.
@@ -245,7 +245,7 @@ public static class DoeProjectContainer
         => new ContainerEntryHash(name, HashOf(content), content.Length);
 
     private static ContainerSignatureBlock EmptySignatures()
-        => new ContainerSignatureBlock(signatureFormat: 1, signatures: Array.Empty<ContainerSignature>());
+        => new ContainerSignatureBlock(FormatVersion: 1, Signatures: Array.Empty<ContainerSignature>());
 
     private static byte[] Serialize<T>(T value) => Utf8.GetBytes(JsonSerializer.Serialize(value, MetaOptions));
 

@@ -1,5 +1,4 @@
 using ObtaRen.Core.Analysis;
-using ObtaRen.Core.DataTables;
 
 namespace ObtaRen.Core.Persistence;
 

@@ -14,11 +14,6 @@ public sealed record ContainerManifest(
     string CreatedUtc,
     IReadOnlyList<ContainerEntryHash> Entries);
 
-/// <summary>Single manifest hash row: entry path + lowercase hex SHA-256.</summary>
-/// <param name="Name">Stable archive entry name.</param>
-/// <param name="Sha256">Lowercase hex.</param>
-public sealed record ContainerEntryHash(string Name, string Sha256);
-
 /// <summary>
 /// Container bytes together with the audit entry recorded for the save.
 /// </summary>

@@ -1,6 +1,5 @@
 namespace ObtaRen.Core.Plots;
 
-using global::Dortetro.Statistics.Modeling;
 using MathNet.Numerics.Distributions;
 using ObtaRen.Core.Analysis;
 using System.Collections.Generic;

@@ -1,5 +1,4 @@
 using ObtaRen.Core.Analysis;
-using ObtaRen.Core.Doe;
 using ObtaRen.Core.Responses;
 
 namespace ObtaRen.Core.Simulation;

@@ -237,7 +237,7 @@ internal static class OqChecksDataIo
                     {
                         new FactorSpec("Temp", "Continuous", 20.0, 80.0), new FactorSpec("Cat", "Categorical", 0.0, 1.0, LevelsText: "A, B, C"),
                     },
-                    new[] { new ResponseSpec("Yield", "Maximize", LowerBound: 40.0, UpperBound: 90.0) },
+                    new[] { new ResponseSpec("Yield", "Maximize", Lower: 40.0, Upper: 90.0) },
                     new DesignConfig("CentralComposite", "Rsm", "Quadratic", "", "Quadratic", 2, "Rotatable", 5, 2, "", 12, 0, 12, "D", 2.0),
                     new[] { new double[] { -1, 1 }, new double[] { 0, 0 } });
                 var path = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName() + ".doejson");
@@ -256,7 +256,7 @@ internal static class OqChecksDataIo
                     // commas.
                     OqAssert.Equal(back.Factors[1].LevelsText, "A, B, C", "kategoriale Level");
                     OqAssert.Equal(back.Responses[0].Goal, "Maximize", "Response-Ziel");
-                    OqAssert.Close(back.Responses[0].LowerBound ?? double.NaN, 40, 0, "Response-Untergrenze");
+                    OqAssert.Close(back.Responses[0].Lower ?? double.NaN, 40, 0, "Response-Untergrenze");
                     OqAssert.Equal(back.Config.DesignKind, "CentralComposite", "Design-Art");
                     // The 5 that follows "Rotatable" in the DesignConfig call is expected back as
                     // CenterPoints.

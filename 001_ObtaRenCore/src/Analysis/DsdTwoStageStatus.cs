@@ -1,0 +1,9 @@
+namespace ObtaRen.Core.Analysis;
+
+/// <summary>The outcome of a DSD two-stage analysis.</summary>
+public enum DsdTwoStageStatus
+{
+    Ok,
+    NotAFoldOverDesign,
+    TooFewPairs,
+}

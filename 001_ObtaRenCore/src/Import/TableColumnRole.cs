@@ -1,0 +1,10 @@
+namespace ObtaRen.Core.Import;
+
+/// <summary>The role of a table column when a design is built from a table.</summary>
+public enum TableColumnRole
+{
+    Ignore,
+    Factor,
+    Response,
+    Empty,
+}
