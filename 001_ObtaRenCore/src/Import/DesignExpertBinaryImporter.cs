@@ -167,7 +167,7 @@ public static class DesignExpertBinaryImporter
                     // The total must be positive and finite before bounds are divided by it.
                     if (!double.IsFinite(total) || total <= 0 || high <= low)
                     {
-                        throw DesignExpertImportException.FromKey("Import.FactorInvalidRange", name, factorName);
+                        throw DesignExpertImportException.FromKey("Import.FactorInvalidRange", factorName, low, high);
                     }
 
                     // Both bounds are clamped to [0, 1] as fractions of the total, keeping upper
@@ -185,7 +185,7 @@ public static class DesignExpertBinaryImporter
                     // An effect-coded factor needs at least two levels.
                     if (levels.Length < 2)
                     {
-                        throw DesignExpertImportException.FromKey("Import.FactorTooFewLevels", name, factorName);
+                        throw DesignExpertImportException.FromKey("Import.FactorTooFewLevels", factorName);
                     }
 
                     coreFactor = new CategoricalFactor(factorName, levels, CategoricalCoding.Effect);
@@ -195,7 +195,7 @@ public static class DesignExpertBinaryImporter
                 default:
                     if (high <= low)
                     {
-                        throw DesignExpertImportException.FromKey("Import.FactorInvalidRange", name, factorName);
+                        throw DesignExpertImportException.FromKey("Import.FactorInvalidRange", factorName, low, high);
                     }
 
                     coreFactor = new ContinuousFactor(factorName, low, high);

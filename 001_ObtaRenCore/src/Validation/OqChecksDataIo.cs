@@ -120,7 +120,7 @@ internal static class OqChecksDataIo
                     // order.
                     var run4 = design.Runs[3];
                     OqAssert.Equal(run4.StdOrder, 4, "StdOrder Lauf 4");
-                    OqAssert.Close(run4.FactorValues![0]!.Value, 300, 0, "Lauf 4: A natürlich");
+                    OqAssert.Close((double)run4.FactorValues![0]!, 300, 0, "Lauf 4: A natürlich");
                     // A missing response value becomes NaN, so it reaches the comparison as a
                     // number instead of a null.
                     OqAssert.Close(run4.ResponseValues![0] ?? double.NaN, 73.1, 0, "Lauf 4: Responsewert");
