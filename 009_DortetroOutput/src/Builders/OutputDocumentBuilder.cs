@@ -652,7 +652,8 @@ public sealed class OutputDocumentBuilder {
         string? helpText = null,
         string? interpretationText = null,
         OutputDepth? minDepth = null,
-        bool isVisible = true) {
+        bool isVisible = true,
+        bool useCard = true) {
         FlushPending();
         var group = new GroupBlock {
             BlockId = blockId ?? NextId("group"),
@@ -668,6 +669,7 @@ public sealed class OutputDocumentBuilder {
             MinimumDepth = minDepth,
             ShowHelp = !string.IsNullOrWhiteSpace(helpText),
             ShowInterpretation = !string.IsNullOrWhiteSpace(interpretationText),
+            ShowChrome = useCard,
         };
         // The group is appended before configure runs, so a held-back header title goes to the
         // group rather than to its first child.
@@ -746,7 +748,7 @@ public sealed class OutputDocumentBuilder {
             // block that has its own outline title gets a standalone header placed just before it.
             if (string.IsNullOrEmpty(block.OutlineTitle)) {
                 block.OutlineTitle = _pendingChromeTitle;
-                if (block.OutlineIconKind == OutlineIconKind.None) {
+                if (block.OutlineIconKind == OutlineIconKind.Auto) {
                     block.OutlineIconKind = OutlineIconKind.Section;
                 }
             } else {
