@@ -27,6 +27,10 @@ namespace Dortetro.DataTable.Operations
                 SortOperation.RegisterDefault();
                 UnstackOperation.RegisterDefault();
                 NormalizeOperation.RegisterDefault();
+                JoinOperation.RegisterDefault();
+                ConcatOperation.RegisterDefault();
+                SplitOperation.RegisterDefault();
+                MultiSeriesStackOperation.RegisterDefault();
                 _registered = true;
             }
         }
