@@ -1,10 +1,11 @@
 using System;
 using System.Collections.Generic;
+using Dortetro.ColorSchemes.Resolution;
 using Dortetro.Output.Options;
 
 namespace Dortetro.Preferences;
 
-public sealed class UserPreferences
+public sealed class UserPreferences : IActiveColorDefaults
 {
     /// <summary>
     /// Every property has a default, so JSON that lacks a key keeps that default on load.
