@@ -1,5 +1,6 @@
 using System.Globalization;
 using System.Text;
+using System.Text.RegularExpressions;
 using Dortetro.Output.Blocks;
 using Dortetro.Output.Builders;
 using Dortetro.Output.Documents;
@@ -52,6 +53,21 @@ public class DocumentExportTests
         Assert.Matches(@"/Type\s*/Page\b", text);
         Assert.Contains("/FontFile2", text);
         Assert.Contains("Liberation#20Sans", text);
+    }
+
+    [Fact]
+    public void Pdf_export_embeds_a_rendered_plot_and_falls_back_to_a_caption()
+    {
+        var builder = new OutputDocumentBuilder("Plots");
+        builder.MiniPlot(MiniPlotKind.Histogram, MiniPlotData.Empty, caption: "drawn");
+        builder.MiniPlot(MiniPlotKind.Histogram, MiniPlotData.Empty, caption: "undecodable");
+        OutputDocument doc = builder.Build();
+        byte[] png = Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAAAIAAAACCAIAAAD91JpzAAAAEElEQVR4nGP4z8AARAwQCgAf7gP9i18U1AAAAABJRU5ErkJggg==");
+        var images = new Dictionary<OutputBlock, byte[]> { [doc.Blocks[0]] = png, [doc.Blocks[1]] = [1, 2, 3] };
+
+        string text = Encoding.Latin1.GetString(DocumentPdfExporter.ToBytes(doc, plotImages: images));
+
+        Assert.Single(Regex.Matches(text, @"/Subtype\s*/Image"));
     }
 
     [Fact]
