@@ -19,8 +19,8 @@ public class DocumentExportTests
         {
             g.Param("Runs", 12);
             g.TableHeader("Term", "Estimate", "p");
-            g.TableRow("A", 1.25, Dortetro.Output.Values.OutputValue.FromPValue(0.0004));
-            g.TableRow("B", -0.5, Dortetro.Output.Values.OutputValue.FromPValue(0.2));
+            g.TableRow(null, "A", 1.25, Dortetro.Output.Values.OutputValue.FromPValue(0.0004));
+            g.TableRow(null, "B", -0.5, Dortetro.Output.Values.OutputValue.FromPValue(0.2));
             g.Annotation("checked by hand");
         });
         return builder.Build();
@@ -78,8 +78,7 @@ public class DocumentExportTests
         string html = OutputBlockHtmlRenderer.Render(group, options: new ExportOptions(CultureInfo.GetCultureInfo("de-DE")));
 
         Assert.Contains("<table", html);
-        Assert.Contains("<td>1,25</td>", html);
-        Assert.Contains("<td>0,0004</td>", html);
+        Assert.Contains("<td>A</td><td>1,25</td><td>0,0004</td>", html);
         Assert.Contains("checked by hand", html);
     }
 

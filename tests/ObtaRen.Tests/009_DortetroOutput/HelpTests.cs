@@ -1,3 +1,5 @@
+using Dortetro.Output.Blocks;
+using Dortetro.Output.Builders;
 using Dortetro.Output.Help;
 using Xunit;
 
@@ -25,6 +27,25 @@ public class HelpTests
         Interpretation? result = InterpretationEvaluator.Evaluate("doe.lackoffit", "value", new InterpretationContext(p), "en");
 
         Assert.Equal(expected, result?.Severity);
+    }
+
+    [Fact]
+    public void Stamper_labels_the_numeric_cells_of_a_help_tagged_column()
+    {
+        var builder = new OutputDocumentBuilder("d");
+        builder.TableHeader(["Test", "p"], TableRole.Generic, ["test", "value"]);
+        builder.TableColumnHelpId(1, "doe.lackoffit");
+        builder.TableRow(null, "lack of fit", 0.01);
+        builder.TableRow(null, "repeat", 0.6);
+        builder.TableRow(null, "untested", "n/a");
+        var doc = builder.Build();
+
+        InterpretationStamper.StampDocument(doc, "en");
+
+        var table = (TableBlock)doc.Blocks[0];
+        Assert.Equal(2, table.CellInterpretations.Count);
+        Assert.Equal(InterpretationSeverity.Warning, table.CellInterpretations[TableBlock.CellKey(0, 1)].Severity);
+        Assert.Equal(InterpretationSeverity.Ok, table.CellInterpretations[TableBlock.CellKey(1, 1)].Severity);
     }
 
     [Fact]
