@@ -7,8 +7,11 @@ namespace ObtaRen.Tests.Preferences;
 
 /// <summary>
 /// The services find their folders through APPDATA / LOCALAPPDATA, so each test points those at a
-/// temp folder and restores them afterwards.
+/// temp folder and restores them afterwards; the collection runs alone, as the variables are
+/// process-wide.
 /// </summary>
+[CollectionDefinition(nameof(PreferencesTests), DisableParallelization = true)]
+[Collection(nameof(PreferencesTests))]
 public class PreferencesTests
 {
     private static void WithAppData(Action<string> body)
