@@ -1,5 +1,6 @@
 using System.Globalization;
 using System.Text;
+using System.Text.RegularExpressions;
 using Dortetro.Output.Blocks;
 using Dortetro.Output.Builders;
 using Dortetro.Output.Documents;
@@ -18,8 +19,8 @@ public class DocumentExportTests
         {
             g.Param("Runs", 12);
             g.TableHeader("Term", "Estimate", "p");
-            g.TableRow("A", 1.25, Dortetro.Output.Values.OutputValue.FromPValue(0.0004));
-            g.TableRow("B", -0.5, Dortetro.Output.Values.OutputValue.FromPValue(0.2));
+            g.TableRow(null, "A", 1.25, Dortetro.Output.Values.OutputValue.FromPValue(0.0004));
+            g.TableRow(null, "B", -0.5, Dortetro.Output.Values.OutputValue.FromPValue(0.2));
             g.Annotation("checked by hand");
         });
         return builder.Build();
@@ -55,6 +56,21 @@ public class DocumentExportTests
     }
 
     [Fact]
+    public void Pdf_export_embeds_a_rendered_plot_and_falls_back_to_a_caption()
+    {
+        var builder = new OutputDocumentBuilder("Plots");
+        builder.MiniPlot(MiniPlotKind.Histogram, MiniPlotData.Empty, caption: "drawn");
+        builder.MiniPlot(MiniPlotKind.Histogram, MiniPlotData.Empty, caption: "undecodable");
+        OutputDocument doc = builder.Build();
+        byte[] png = Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAAAIAAAACCAIAAAD91JpzAAAAEElEQVR4nGP4z8AARAwQCgAf7gP9i18U1AAAAABJRU5ErkJggg==");
+        var images = new Dictionary<OutputBlock, byte[]> { [doc.Blocks[0]] = png, [doc.Blocks[1]] = [1, 2, 3] };
+
+        string text = Encoding.Latin1.GetString(DocumentPdfExporter.ToBytes(doc, plotImages: images));
+
+        Assert.Single(Regex.Matches(text, @"/Subtype\s*/Image"));
+    }
+
+    [Fact]
     public void Html_export_renders_the_table_in_the_export_culture()
     {
         var group = (GroupBlock)BuildDocument().Blocks[0];
@@ -62,8 +78,7 @@ public class DocumentExportTests
         string html = OutputBlockHtmlRenderer.Render(group, options: new ExportOptions(CultureInfo.GetCultureInfo("de-DE")));
 
         Assert.Contains("<table", html);
-        Assert.Contains("<td>1,25</td>", html);
-        Assert.Contains("<td>0,0004</td>", html);
+        Assert.Contains("<td>A</td><td>1,25</td><td>0,0004</td>", html);
         Assert.Contains("checked by hand", html);
     }
 
