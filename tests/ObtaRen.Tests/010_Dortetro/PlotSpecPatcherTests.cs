@@ -1,0 +1,38 @@
+using System.Text.Json.Nodes;
+using Dortetro.Desktop.OutputRendering;
+using Xunit;
+
+namespace ObtaRen.Tests.GraphicPlots;
+
+public class PlotSpecPatcherTests
+{
+    [Fact]
+    public void Patcher_edits_title_range_lines_and_trace_type()
+    {
+        var patcher = new PlotSpecPatcher("""{"data":[{"type":"box","y":[1,2,3],"boxmean":true}],"layout":{}}""");
+
+        patcher.SetTitle("Ausbeute");
+        patcher.SetAxisRange("yaxis", 0, 10);
+        patcher.AddHorizontalLine(5, label: "Grenze");
+        patcher.ConvertBoxToViolin(includeBoxInside: true, showMeanLine: false);
+
+        var root = JsonNode.Parse(patcher.ToJson())!;
+        var layout = root["layout"]!;
+        Assert.Equal("Ausbeute", (string?)layout["title"]!["text"]);
+        Assert.Equal(0, (double)layout["yaxis"]!["range"]![0]!);
+        Assert.Equal(10, (double)layout["yaxis"]!["range"]![1]!);
+        Assert.False((bool)layout["yaxis"]!["autorange"]!);
+
+        var line = layout["shapes"]![0]!;
+        Assert.Equal(5, (double)line["y0"]!);
+        Assert.Equal(5, (double)line["y1"]!);
+        Assert.Equal("paper", (string?)line["xref"]);
+        Assert.Equal("Grenze", (string?)layout["annotations"]![0]!["text"]);
+
+        var trace = root["data"]![0]!;
+        Assert.Equal("violin", (string?)trace["type"]);
+        Assert.True((bool)trace["box"]!["visible"]!);
+        Assert.Null(trace["boxmean"]);
+    }
+
+}
