@@ -34,5 +34,4 @@ public class PlotSpecPatcherTests
         Assert.True((bool)trace["box"]!["visible"]!);
         Assert.Null(trace["boxmean"]);
     }
-
 }
