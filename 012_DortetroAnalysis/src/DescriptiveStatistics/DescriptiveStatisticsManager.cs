@@ -155,8 +155,8 @@ public class DescriptiveStatisticsManager
 
                         var m1 = d1.Average();
                         var m2 = d2.Average();
-                        var sd1 = Statistics.StandardDeviation(d1);
-                        var sd2 = Statistics.StandardDeviation(d2);
+                        var sd1 = MathNet.Numerics.Statistics.Statistics.StandardDeviation(d1);
+                        var sd2 = MathNet.Numerics.Statistics.Statistics.StandardDeviation(d2);
                         var n1 = d1.Count;
                         var n2 = d2.Count;
 
@@ -885,7 +885,7 @@ public class DescriptiveStatisticsManager
 
         // ── Central tendency ──────────────────────────────────────────
         entry.Mean = meanShift + shift;
-        entry.Median = Statistics.Median(data);
+        entry.Median = MathNet.Numerics.Statistics.Statistics.Median(data);
         entry.Sum = sumShift + (shift * n);
         // Logarithms need strictly positive values. A single zero or negative value leaves the
         // geometric and harmonic means unset.

@@ -3,4 +3,4 @@ namespace Dortetro.Analysis.Diagnostics;
 /// <summary>
 /// Single violation found while testing a statistical model’s assumptions.
 /// </summary>
-public sealed record AssumptionViolation(string Test, double PValue, double Threshold, string Reason);
+public sealed record AssumptionViolation(string AssumptionType, double PValue, double Threshold, string Message);

@@ -4,9 +4,9 @@ using Dortetro.Analysis.Enums;
 namespace Dortetro.Analysis.Diagnostics;
 
 /// <summary>
-/// MutateParameter may be passed null, so the action must handle it.
+/// ApplyAction may be passed null, so the action must handle it.
 /// </summary>
 public sealed record NonParametricAlternative(
     AllAnalysisTypes AlternativeAnalysisType,
     string UserVisibleName,
-    Action<IAnalysisParameter?> MutateParameter);
+    Action<IAnalysisParameter?> ApplyAction);

@@ -309,7 +309,7 @@ public partial class HierarchicalClusteringParameter
     /// same index.
     /// </summary>
     [Browsable(false)]
-    [WizardSlot(WizardSlot.Y, parameterIndex: 0)]
+    [WizardSlot(WizardSlot.Y, order: 0)]
     public List<string> ColumnNames { get; set; } = new();
     /// <summary>
     /// Null when no ground-truth column is chosen. When set, it should hold one label per row of

@@ -12,7 +12,7 @@ namespace Dortetro.Analysis.KMeansClustering
     /// wizard and scripts. Output sections are picked here, and ImportOptions copies part of them
     /// back from the output options.
     /// </summary>
-    public class KMeansClusteringParameter : ObservableObject, Dortetro.Main.Interfaces.IAnalysisParameter, Dortetro.Output.Options.IPresentationOptionsSource
+    public partial class KMeansClusteringParameter : ObservableObject, Dortetro.Main.Interfaces.IAnalysisParameter, Dortetro.Output.Options.IPresentationOptionsSource
     {
         [ReadOnly(true)]
         public string TableName { get; set; } = default!;

@@ -1,7 +1,6 @@
 using MathNet.Numerics.Distributions;
 using MathNet.Numerics.LinearAlgebra;
 using Dortetro.Analysis.Regression;
-using Dortetro.Analysis.MultipleLinearRegression;
 using Microsoft.Extensions.Logging;
 using Dortetro.Analysis.Logging;
 using System.Linq;

@@ -69,7 +69,7 @@ namespace Dortetro.Analysis.LogisticRegression
         public string FirstXName { get; set; }
 
         public double[] VIF { get; set; }
-        public List<(string Name, double Slope, double SE)> BoxTidwellResults { get; set; }
+        public List<(string PredictorName, double TStatistic, double PValue)> BoxTidwellResults { get; set; }
         
         public List<(string Contrast, double ChiSq, int Df, double P)> LRTests { get; set; }
         public int WaldDf { get; set; }

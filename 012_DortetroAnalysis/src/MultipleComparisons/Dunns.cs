@@ -215,7 +215,7 @@ namespace Dortetro.Analysis.MultipleComparisons
         private static List<double> CalculateRanks(List<double> data, ref double correctionFactor)
         {
             // Sort data and store original indices
-            List<aa<double, int>> sortedData = data.Select((value, index) => new aa<double, int>(value, index))
+            List<(double value, int index)> sortedData = data.Select((value, index) => (value, index))
                                             .OrderBy(x => x.value)
                                             .ToList();
 

@@ -60,7 +60,7 @@ namespace Dortetro.Analysis.MultipleComparisons
                     {
                         // The range distribution uses all k groups even for a single pair, which
                         // holds the familywise error across k means.
-                        pValue = q == 0 ? 1.0 : 1 - Tukey.PtUkey(q, 1, k, df);
+                        pValue = q == 0 ? 1.0 : 1 - Tukey.PtUkey(q, 1, k, df, true, false);
                         // Clamped to [0, 1] so numerical error in PtUkey cannot produce a p
                         // outside that range.
                         pValue = Math.Min(1.0, Math.Max(0.0, pValue));
@@ -78,7 +78,7 @@ namespace Dortetro.Analysis.MultipleComparisons
 
                     try
                     {
-                        double crit = Tukey.QTukey(1 - alpha, 1, k, df);
+                        double crit = Tukey.QTukey(1 - alpha, 1, k, df, true, false);
                         halfCi = crit * se;
                         cvUpper = meanDiff + halfCi;
                     }

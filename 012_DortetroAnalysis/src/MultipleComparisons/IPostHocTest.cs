@@ -22,21 +22,6 @@ namespace Dortetro.Analysis.MultipleComparisons
         public string ControlLabel { get; init; }
     }
 
-    /// <summary>
-    /// A pairwise post-hoc follow-up test.
-    /// </summary>
-    public interface IPostHocTest
-    {
-        /// <summary>Stable identifier used for lookup.</summary>
-        string TestId { get; }
-
-        /// <summary>Whether this test applies to the design/effect combination.</summary>
-        bool SupportsEffect(int numberOfFactors, EffectId effect);
-
-        /// <summary>Compute the comparison table from the design-derived inputs.</summary>
-        PostHocTable Compute(PostHocInput input);
-    }
-
     /// <summary>Result of post-hoc test; table empty if not applicable.</summary>
     public sealed class PostHocTable
     {

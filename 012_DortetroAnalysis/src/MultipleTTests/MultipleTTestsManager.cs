@@ -1,7 +1,6 @@
 using System.Collections.Concurrent;
 using Microsoft.Extensions.Logging;
 using Dortetro.Analysis.Logging;
-using Dortetro.Analysis.Shared;
 using MathNet.Numerics.Distributions;
 
 namespace Dortetro.Analysis.MultipleTTests;

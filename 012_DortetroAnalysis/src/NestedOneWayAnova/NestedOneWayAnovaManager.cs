@@ -1,13 +1,6 @@
 using MathNet.Numerics.Distributions;
 using Microsoft.VisualBasic;
-using Dortetro.Core.Analysis;
-using Dortetro.Core.Data.Numbers;
-using Dortetro.Core.DataManager.OutputData;
-using Dortetro.Core.Localizations;
-using Dortetro.Extensions;
-using Dortetro.MathKernel;
 using static System.Double;
-using Cell = Dortetro.Core.DataManager.OutputData.Cell;
 
 namespace Dortetro.Analysis.NestedOneWayAnova;
 

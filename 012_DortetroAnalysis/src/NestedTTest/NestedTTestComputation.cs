@@ -17,10 +17,10 @@ public static class NestedTTestComputation
             return PValueHelpers.TwoSidedStudentT(tStat, df);
 
         double cdf = MathNet.Numerics.Distributions.StudentT.CDF(0, 1, df, tStat);
-        // One-sided: TwoGreater uses the upper tail, any other direction the lower tail.
-        return direction == AlternativeDirection.TwoGreater
+        // One-sided: Group1Greater uses the upper tail, any other direction the lower tail.
+        return direction == AlternativeDirection.Group1Greater
             ? 1.0 - cdf
-            : cdf; // TwoLess
+            : cdf; // Group1Less
     }
 
     /// <summary>Computes Mann-Whitney U statistic and p-value using normal approximation.</summary>
@@ -199,7 +199,7 @@ public static class NestedTTestComputation
     }
 
     /// <summary>Bootstrap CI for the mean difference (percentile or BCa).</summary>
-    public static (double Lower, double Upper, double BcaLower, double BcaUpper) ComputeBootstrapCI(
+    public static (double Lower, double Upper, double BCaLower, double BCaUpper) ComputeBootstrapCI(
         List<double> clusterMeans1, List<double> clusterMeans2, double observedDiff,
         int nBoot, double confidenceLevel, bool useBCa, int seed = 42)
     {
@@ -557,7 +557,7 @@ public static class NestedTTestComputation
     }
 
     /// <summary>Computes Variance Partition Coefficients (VPC).</summary>
-    public static (double VPC_Group, double VPC_Cluster, double VPC_Residual)
+    public static (double VpcFixed, double VpcCluster, double VpcResidual)
         ComputeVPC(double glsMean1, double glsMean2, int totalN1, int totalN2,
         int N, double sigmaB2, double sigmaE2)
     {
@@ -760,7 +760,7 @@ public static class NestedTTestComputation
     }
 
     /// <summary>Computes REML model comparison (LR test + information criteria).</summary>
-    public static (double FullLoglik, double FullAic, double FullBic, double NullLoglik, double NullAic, double NullBic, double LrtStat, double LrtP)
+    public static (double FullREML, double FullAIC, double FullBIC, double NullREML, double NullAIC, double NullBIC, double LRT_Chi2, double LRT_P)
         ComputeModelComparison(
         Dictionary<string, List<ClusterStats>> statsByGroup, List<string> groupNames,
         List<ClusterStats> allStats, double ssW, int N, int G)

@@ -2,7 +2,6 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using Dortetro.Analysis.Enums;
 using Dortetro.Analysis.Wizard;
 using Dortetro.Main.Interfaces;
-using Dortetro.Output.Methods;
 using Dortetro.Output.Options;
 using System.ComponentModel;
 using System.ComponentModel.DataAnnotations;

@@ -115,7 +115,7 @@ public class OneWayAnovaManager
         // WelchAnova -> Welch's F-test.
         // KruskalWallisTest -> Kruskal-Wallis H-test.        
 
-        if ((parameter.AnovaType == OneWayAnovaTypes.OneWayAnova))
+        if ((parameter.AnovaType == OneWayAnovaTypes.Anova))
         {
             // Standard One-way ANOVA - F-test (assumes x_1j ~ N(mu_1, sigma_1) and x_2j ~ N(mu_2, sigma_2) and sigma_1 = sigma_2).
             int amountOfGroups = groupArrays.Length;
@@ -629,7 +629,7 @@ public class OneWayAnovaManager
             if ((parameter.PreferredPostHoc == PreferredPostHocTest.Sidak ||
                  parameter.PreferredPostHoc == PreferredPostHocTest.HolmSidak ||
                  parameter.PreferredPostHoc == PreferredPostHocTest.Bonferroni ||
-                  parameter.FDRCorrection != FDRCorrectionChoice.None) && groupArrays.Length >= 2)
+                  parameter.FDRCorrection != FDRCorrectionType.None) && groupArrays.Length >= 2)
             {
                 var orderedNames = labelCategoryDictionary.OrderBy(kv => kv.Value).Select(kv => kv.Key).ToArray();
                 oneWayAnovaResult.SidakResults = Dortetro.Analysis.MultipleComparisons.PValueAdjustment.ComputePairwiseAdjusted(
@@ -637,10 +637,10 @@ public class OneWayAnovaManager
                     orderedNames,
                     oneWayAnovaResult.WithinMeanSquares,
                     oneWayAnovaResult.WithinDF,
-                    computeSidak: parameter.PreferredPostHoc == PreferredPostHocTest.Sidak || parameter.PreferredPostHoc == PreferredPostHocTest.None,
-                    computeHolmSidak: parameter.PreferredPostHoc == PreferredPostHocTest.HolmSidak || parameter.PreferredPostHoc == PreferredPostHocTest.None,
-                    computeBonferroni: parameter.PreferredPostHoc == PreferredPostHocTest.Bonferroni || parameter.PreferredPostHoc == PreferredPostHocTest.None,
-                    computeFDR: parameter.FDRCorrection);
+                    applySidak: parameter.PreferredPostHoc == PreferredPostHocTest.Sidak || parameter.PreferredPostHoc == PreferredPostHocTest.None,
+                    applyHolmSidak: parameter.PreferredPostHoc == PreferredPostHocTest.HolmSidak || parameter.PreferredPostHoc == PreferredPostHocTest.None,
+                    applyBonferroni: parameter.PreferredPostHoc == PreferredPostHocTest.Bonferroni || parameter.PreferredPostHoc == PreferredPostHocTest.None,
+                    fdrCorrection: parameter.FDRCorrection);
             }
         }
         catch (Exception ex)
@@ -728,7 +728,7 @@ public class OneWayAnovaManager
         }
 
         // ─── Effect Size Confidence Intervals (η², ω², Cohen's f) ───────────
-        if (parameter.ComputeEffectSizeCI && (parameter.AnovaType == OneWayAnovaTypes.OneWayAnova))
+        if (parameter.ComputeEffectSizeCI && (parameter.AnovaType == OneWayAnovaTypes.Anova))
         {
             try
             {
@@ -771,21 +771,21 @@ public class OneWayAnovaManager
 
 
 
-        if (parameter.PerformPowerAnalysis && (parameter.AnovaType == OneWayAnovaTypes.OneWayAnova))
+        if (parameter.PerformPowerAnalysis && (parameter.AnovaType == OneWayAnovaTypes.Anova))
         {
             try { ComputeAnovaPower(parameter, oneWayAnovaResult, groupArrays); }
             catch (Exception ex) { _logger.LogDebug(ex, "Failed to compute ANOVA power analysis"); }
         }
 
         // ─── Bayesian One-Way ANOVA (JZS t-test → BF10) ──────────────────────
-        if (parameter.PerformBayesian && (parameter.AnovaType == OneWayAnovaTypes.OneWayAnova))
+        if (parameter.PerformBayesian && (parameter.AnovaType == OneWayAnovaTypes.Anova))
         {
             try { ComputeBayesFactor(oneWayAnovaResult, groupArrays); }
             catch (Exception ex) { _logger.LogDebug(ex, "Failed to compute Bayes factor"); }
         }
 
         // ─── Permutation F-test ─────────────────────────────────────────────
-        if (parameter.PerformPermutationF && (parameter.AnovaType == OneWayAnovaTypes.OneWayAnova))
+        if (parameter.PerformPermutationF && (parameter.AnovaType == OneWayAnovaTypes.Anova))
         {
             try { ComputePermutationF(parameter, oneWayAnovaResult, groupArrays); }
             catch (Exception ex) { _logger.LogDebug(ex, "Failed to compute permutation F-test"); }
@@ -1279,7 +1279,7 @@ public class OneWayAnovaManager
         var rSb = new System.Text.StringBuilder();
         var pySb = new System.Text.StringBuilder();
 
-        if (param.AnovaType == OneWayAnovaTypes.OneWayAnova)
+        if (param.AnovaType == OneWayAnovaTypes.Anova)
         {
             rSb.AppendLine(System.Globalization.CultureInfo.InvariantCulture, $"# One-Way ANOVA");
             rSb.AppendLine(System.Globalization.CultureInfo.InvariantCulture, $"model <- aov({yName} ~ {factorName}, data = df)");

@@ -1,5 +1,4 @@
 using System.ComponentModel.DataAnnotations;
-using Dortetro.Preferences.Core.Views;
 
 namespace Dortetro.Analysis.PCA;
 

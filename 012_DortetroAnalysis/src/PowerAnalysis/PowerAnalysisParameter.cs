@@ -30,7 +30,7 @@ namespace Dortetro.Analysis.PowerAnalysis
         // ── Test type selector ─────────────────────────────────────────────────
 
         [Display(Name = "Test Type")]
-        public PowerTestType TestType { get; set; } = PowerTestType.ztest;
+        public PowerTestType TestType { get; set; } = PowerTestType.TwoSampleT;
 
         // ── Input parameters ───────────────────────────────────────────────────
 

@@ -84,7 +84,7 @@ public static class CoefficientInferenceHelper
     /// <summary>
     /// (1 − α) confidence intervals β ± t_crit · SE.
     /// </summary>
-    public static (double, double)[] ComputeConfidenceIntervals(double[] coefficients, double[] standardErrors, double alpha, int dfe)
+    public static (double Lower, double Upper)[] ComputeConfidenceIntervals(double[] coefficients, double[] standardErrors, double alpha, int dfe)
     {
         var tDist = new StudentT(0, 1, System.Math.Max(dfe, 1));
         // For α = 0.05 this is the 0.975 quantile, about 2.228 at df 10. Intervals with SE 0
@@ -190,5 +190,5 @@ public class CoefficientInferenceResult
 
     public double[] PValues { get; set; }
 
-    public (double, double)[] ConfidenceIntervals { get; set; }
+    public (double Lower, double Upper)[] ConfidenceIntervals { get; set; }
 }

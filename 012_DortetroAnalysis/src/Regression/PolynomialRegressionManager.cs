@@ -4,7 +4,6 @@ using System.Linq;
 using System.Threading;
 using MathNet.Numerics.LinearAlgebra;
 using MathNet.Numerics.Distributions;
-using Dortetro.Output.Abstraction;
 using Microsoft.Extensions.Logging;
 using Dortetro.Analysis.Logging;
 
@@ -495,8 +494,8 @@ public class PolynomialRegressionManager
         double[] upperCIs = new double[k_params];
         for (int k = 0; k < k_params; k++)
         {
-            lowerCIs[k] = coeffInference.ConfidenceIntervals[k].LowerCI;
-            upperCIs[k] = coeffInference.ConfidenceIntervals[k].UpperCI;
+            lowerCIs[k] = coeffInference.ConfidenceIntervals[k].Lower;
+            upperCIs[k] = coeffInference.ConfidenceIntervals[k].Upper;
         }
 
         // ---- Standardized Coefficients ----

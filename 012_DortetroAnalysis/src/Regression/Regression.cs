@@ -1,7 +1,6 @@
 using System.ComponentModel.DataAnnotations;
 using System.Text.Json.Serialization;
 using System.Text.Json;
-using Dortetro.Preferences.Core.Views;
 
 namespace Dortetro.Analysis.Regression;
 

@@ -143,7 +143,7 @@ public static class StepwiseModelSelector
         int q = pred + 1;                               // + Intercept
         // RSS is clamped to 1e-12 so that a perfect fit does not produce ln(0) = −∞.
         var nLogRss = n * Math.Log(Math.Max(rss, 1e-12) / n);
-        if (criterion == SelectionCriterion.AIC)
+        if (criterion == SelectionCriterion.Aic)
             return nLogRss + 2 * q;
         else
             return nLogRss + q * Math.Log(n);

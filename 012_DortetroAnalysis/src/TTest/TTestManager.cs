@@ -388,8 +388,8 @@ public class TTestManager
         // F-Test for equality of variances
         if (parameter.PerformFTest)
         {
-            var variance1 = Statistics.Variance(parameter.Data1);
-            var variance2 = Statistics.Variance(parameter.Data2);
+            var variance1 = MathNet.Numerics.Statistics.Statistics.Variance(parameter.Data1);
+            var variance2 = MathNet.Numerics.Statistics.Statistics.Variance(parameter.Data2);
             var df1 = parameter.Data1.Length - 1;
             var df2 = parameter.Data2.Length - 1;
             double fStat;

@@ -3,7 +3,6 @@ using System.ComponentModel.DataAnnotations;
 using CommunityToolkit.Mvvm.ComponentModel;
 using Dortetro.Analysis.Enums;
 using Dortetro.Analysis.Wizard;
-using Dortetro.Analysis.TTest.Options;
 using Dortetro.Main.Interfaces;
 using Dortetro.Main.Services;
 using Dortetro.Output.Options;
@@ -50,7 +49,7 @@ public partial class TTestParameter : ObservableObject, IAnalysisParameter, IPre
     {
         if (OneSample)
         {
-            TestType = AssumeNormalDistribution ?  TTestTypes.TTestOneSample : TTestTypes.WilcoxonSR;
+            TestType = AssumeNormalDistribution ?  TTestTypes.OneSampleT : TTestTypes.WilcoxonSR;
             // Writes the backing field directly, which bypasses the Paired guard in the
             // PerformFTest setter. The unpaired branches leave the field alone, so an F-test
             // cleared here stays off after switching back to independent groups until it is set
@@ -613,14 +612,14 @@ public partial class TTestParameter : ObservableObject, IAnalysisParameter, IPre
     public TTestOutputOptions ToOutputOptions()
     {
         // Values are read through the Paired-aware getters. An unpaired parameter therefore
-        // exports Never for both paired plots and false for PerformFTest, whatever is stored.
+        // exports Hidden for both paired plots and false for PerformFTest, whatever is stored.
         // NormalityTests is always a fresh default, and only this subset of flags is carried; plot
         // flags such as ShowBarChart and ShowRaincloudPlot are not part of the contract.
         // ShowEstimationPlot falls back to true when OutputOptions is null.
         return new TTestOutputOptions
         {
-            BeforeAfterPlot = ShowBeforeAfterPlot ? BlockVisibility.Always : BlockVisibility.Never,
-            DifferencePlot  = ShowDifferencePlot  ? BlockVisibility.Always : BlockVisibility.Never,
+            BeforeAfterPlot = ShowBeforeAfterPlot ? BlockVisibility.Visible : BlockVisibility.Hidden,
+            DifferencePlot  = ShowDifferencePlot  ? BlockVisibility.Visible : BlockVisibility.Hidden,
             NormalityTests  = new NormalityTestsOutputOptions(),
             ShowEstimationPlot = OutputOptions?.ShowEstimationPlot ?? true,
             ShowQQPlot = ShowQQPlot,
@@ -653,12 +652,12 @@ public partial class TTestParameter : ObservableObject, IAnalysisParameter, IPre
             return;
         }
 
-        // Any visibility other than Never turns the plot on. These two setters and PerformFTest
+        // Any visibility other than Hidden turns the plot on. These two setters and PerformFTest
         // depend on the current Paired value, and pairing itself is not carried by the options.
         // Apply them after Paired is set, or while unpaired the plot choices are dropped and an
         // F-test import of true is lost when paired.
-        ShowBeforeAfterPlot = options.BeforeAfterPlot != BlockVisibility.Never;
-        ShowDifferencePlot = options.DifferencePlot != BlockVisibility.Never;
+        ShowBeforeAfterPlot = options.BeforeAfterPlot != BlockVisibility.Hidden;
+        ShowDifferencePlot = options.DifferencePlot != BlockVisibility.Hidden;
 
         // Creates OutputOptions when it is null so the estimation-plot and Q-Q settings have
         // somewhere to go.

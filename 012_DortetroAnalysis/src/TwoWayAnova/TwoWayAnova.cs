@@ -1,17 +1,10 @@
-using Dortetro.Analysis.CommonCore;
 using Dortetro.Analysis.Enums;
-using Dortetro.Analysis.Interfaces;
 using Dortetro.Analysis.MultipleComparisons;
 using Dortetro.Analysis.NormalDistributionTests;
 using Dortetro.Analysis.OneWayAnova;
 using Dortetro.Analysis.VarianceTests;
-using Dortetro.Main.Computations;
-using Dortetro.Main.ErrorHandling;
 using Dortetro.Main.Interfaces;
-using Dortetro.Output.Core;
-using Dortetro.Preferences.Core;
 using System.Collections.Concurrent;
-using static Dortetro.Analysis.CorrelationAnalysis.CorrelationAnalysis;
 
 namespace Dortetro.Analysis.TwoWayAnova;
 

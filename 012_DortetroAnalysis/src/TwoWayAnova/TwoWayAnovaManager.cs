@@ -885,7 +885,7 @@ namespace Dortetro.Analysis.TwoWayAnova
 
             // This legacy single-factor follow-up covers factor 0 only. The combination of test
             // type and the normality flag selects Tukey, Dunnett or Dunn.
-            if (parameter.PerformFollowUpTest != FollowUpTestTypes.Off && K >= 1)
+            if (parameter.PerformFollowUpTest != FollowUpTestTypes.None && K >= 1)
             {
                 int nLevels0 = allLevels[0].Count;
                 double[][] gArrays = new double[nLevels0][];

@@ -8,7 +8,6 @@ using System.Resources;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Dortetro.Analysis.Enums;
-using Dortetro.Localization.Core;
 using Dortetro.Analysis.Recoding;
 using CategoryRecoding = Dortetro.Analysis.Recoding.CategoryRecoding;
 using Dortetro.Analysis.Wizard;

@@ -25,7 +25,7 @@ public sealed class OneSampleAnalysisAssumptionDetector : IAssumptionViolationDe
                 "Shapiro-Wilk",
                 r.ShapiroP,
                 0.05,
-                string.Format(CultureInfo.CurrentCulture, L.S("Emitter.Assumption.OneSample.ShapiroWilk"), r.ShapiroP, 0.05)));
+                string.Format(CultureInfo.CurrentCulture, LocalizationAccessor.Localize("Emitter.Assumption.OneSample.ShapiroWilk"), r.ShapiroP, 0.05)));
         return new AssumptionViolationReport(violations);
     }
 }

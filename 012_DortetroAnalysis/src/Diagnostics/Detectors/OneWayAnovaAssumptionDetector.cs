@@ -56,7 +56,7 @@ public sealed class OneWayAnovaAssumptionDetector : IAssumptionViolationDetector
                 Threshold: alpha,
                 Message: string.Format(
                     CultureInfo.CurrentCulture,
-                    L.S("Emitter.Assumption.OneWayAnova.ShapiroWilk"),
+                    LocalizationAccessor.Localize("Emitter.Assumption.OneWayAnova.ShapiroWilk"),
                     normality.ShapiroWilksPValue,
                     alpha)));
         }
@@ -73,7 +73,7 @@ public sealed class OneWayAnovaAssumptionDetector : IAssumptionViolationDetector
                 Threshold: alpha,
                 Message: string.Format(
                     CultureInfo.CurrentCulture,
-                    L.S("Emitter.Assumption.OneWayAnova.Levene"),
+                    LocalizationAccessor.Localize("Emitter.Assumption.OneWayAnova.Levene"),
                     variance.LevenePValue,
                     alpha)));
         }
@@ -89,7 +89,7 @@ public sealed class OneWayAnovaAssumptionDetector : IAssumptionViolationDetector
                 Threshold: alpha,
                 Message: string.Format(
                     CultureInfo.CurrentCulture,
-                    L.S("Emitter.Assumption.OneWayAnova.Bartlett"),
+                    LocalizationAccessor.Localize("Emitter.Assumption.OneWayAnova.Bartlett"),
                     variance.BartlettPValue,
                     alpha)));
         }

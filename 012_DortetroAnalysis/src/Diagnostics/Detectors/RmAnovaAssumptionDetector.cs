@@ -62,7 +62,7 @@ public sealed class RmAnovaAssumptionDetector : IAssumptionViolationDetector
                 Threshold: alpha,
                 Message: string.Format(
                     CultureInfo.CurrentCulture,
-                    L.S("Emitter.Assumption.RmAnova.ShapiroWilk"),
+                    LocalizationAccessor.Localize("Emitter.Assumption.RmAnova.ShapiroWilk"),
                     normality.ShapiroWilksPValue,
                     alpha)));
         }
@@ -80,7 +80,7 @@ public sealed class RmAnovaAssumptionDetector : IAssumptionViolationDetector
                 Threshold: alpha,
                 Message: string.Format(
                     CultureInfo.CurrentCulture,
-                    L.S("Emitter.Assumption.RmAnova.Mauchly"),
+                    LocalizationAccessor.Localize("Emitter.Assumption.RmAnova.Mauchly"),
                     rmAnova.MauchlyPValue,
                     alpha)));
         }

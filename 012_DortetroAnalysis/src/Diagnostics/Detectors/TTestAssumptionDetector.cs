@@ -57,7 +57,7 @@ public sealed class TTestAssumptionDetector : IAssumptionViolationDetector
                 Threshold: alpha,
                 Message: string.Format(
                     CultureInfo.CurrentCulture,
-                    L.S("Emitter.Assumption.TTest.ShapiroWilk"),
+                    LocalizationAccessor.Localize("Emitter.Assumption.TTest.ShapiroWilk"),
                     normality.ShapiroWilksPValue,
                     alpha)));
         }
@@ -74,7 +74,7 @@ public sealed class TTestAssumptionDetector : IAssumptionViolationDetector
                 Threshold: alpha,
                 Message: string.Format(
                     CultureInfo.CurrentCulture,
-                    L.S("Emitter.Assumption.TTest.Levene"),
+                    LocalizationAccessor.Localize("Emitter.Assumption.TTest.Levene"),
                     variance.LevenePValue,
                     alpha)));
         }
@@ -90,7 +90,7 @@ public sealed class TTestAssumptionDetector : IAssumptionViolationDetector
                 Threshold: alpha,
                 Message: string.Format(
                     CultureInfo.CurrentCulture,
-                    L.S("Emitter.Assumption.TTest.Bartlett"),
+                    LocalizationAccessor.Localize("Emitter.Assumption.TTest.Bartlett"),
                     variance.BartlettPValue,
                     alpha)));
         }

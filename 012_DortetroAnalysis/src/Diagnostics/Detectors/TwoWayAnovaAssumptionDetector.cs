@@ -52,7 +52,7 @@ public sealed class TwoWayAnovaAssumptionDetector : IAssumptionViolationDetector
                 Threshold: alpha,
                 Message: string.Format(
                     CultureInfo.CurrentCulture,
-                    L.S("Emitter.Assumption.TwoWayAnova.ShapiroWilk"),
+                    LocalizationAccessor.Localize("Emitter.Assumption.TwoWayAnova.ShapiroWilk"),
                     normality.ShapiroWilksPValue,
                     alpha)));
         }
@@ -71,7 +71,7 @@ public sealed class TwoWayAnovaAssumptionDetector : IAssumptionViolationDetector
                 Threshold: alpha,
                 Message: string.Format(
                     CultureInfo.CurrentCulture,
-                    L.S("Emitter.Assumption.TwoWayAnova.Levene"),
+                    LocalizationAccessor.Localize("Emitter.Assumption.TwoWayAnova.Levene"),
                     variance.LevenePValue,
                     alpha)));
         }

@@ -1,4 +1,4 @@
-using Dortetro.Analysis.Scagnostics.Engine.MinimumSpanningTree;
+using static Dortetro.Analysis.Scagnostics.Engine.MinimumSpanningTree;
 
 namespace Dortetro.Analysis.Scagnostics.Geometry;
 
@@ -50,7 +50,7 @@ public static class AlphaShape
         else
         {
             double[] lengths = DelaunayTriangulation.ExtractEdges(allTri)
-                .Select(e => points[e.U].DistanceTo(points[e.V]))
+                .Select(e => points[e.u].DistanceTo(points[e.v]))
                 .OrderBy(l => l)
                 .ToArray();
             // With the default threshold, roughly the longest tenth of Delaunay edges exceeds the

@@ -1,4 +1,4 @@
-using Dortetro.Analysis.Scagnostics.Engine.MinimumSpanningTree;
+using static Dortetro.Analysis.Scagnostics.Engine.MinimumSpanningTree;
 using Dortetro.Analysis.Scagnostics.Geometry;
 
 namespace Dortetro.Analysis.Scagnostics.Measures;
