@@ -11,21 +11,21 @@ namespace Dortetro.Analysis.NestedOneWayAnova;
 /// </summary>
 public partial class NestedOneWayAnovaManager
 {
-    private sealed partial class qp
+    /// <summary>
+    /// Bootstraps the difference of group means for one pair, resampling the per-unit means of
+    /// each group with replacement, and fills the percentile interval and, when enabled, the
+    /// BCa interval.
+    /// </summary>
+    private static void BootstrapPairCI(PairwiseResult pw, Dictionary<string, List<ClusterStats>> statsByGroup,
+        NestedOneWayAnovaParameter parameter, int nBoot, double alphaB, CancellationToken cancellationToken)
     {
-        /// <summary>
-        /// Bootstraps the difference of group means for one pair, resampling the per-unit means of
-        /// each group with replacement, and fills the percentile interval and, when enabled, the
-        /// BCa interval.
-        /// </summary>
-        internal void czr(PairwiseResult pw)
-        {
+            var norm2 = new Normal(0, 1);
 #pragma warning disable CA5394
             // Seeded from the pair's group hash codes, so each pair draws its own stream.
             var rng = new Random(42 + pw.Group1.GetHashCode() + pw.Group2.GetHashCode());
 #pragma warning restore CA5394
-            var means1 = czq.statsByGroup[pw.Group1].Select(c => c.Mean).ToArray();
-            var means2 = czq.statsByGroup[pw.Group2].Select(c => c.Mean).ToArray();
+            var means1 = statsByGroup[pw.Group1].Select(c => c.Mean).ToArray();
+            var means2 = statsByGroup[pw.Group2].Select(c => c.Mean).ToArray();
             int n1 = means1.Length;
             int n2 = means2.Length;
 
@@ -36,7 +36,7 @@ public partial class NestedOneWayAnovaManager
                 // Cancellation is checked once every 1024 iterations (b = 0, 1024, 2048, ...) to
                 // keep the check off the hot path.
                 if ((b & 1023) == 0)
-                    czq.cancellationToken.ThrowIfCancellationRequested();
+                    cancellationToken.ThrowIfCancellationRequested();
 
                 double bm1 = 0, bm2 = 0;
                 for (int i = 0; i < n1; i++)
@@ -58,7 +58,7 @@ public partial class NestedOneWayAnovaManager
             pw.BootstrapCIUpper = bootDiffs[iUpper];
 
             // BCa bias correction and acceleration
-            if (czq.parameter.UseBCaBootstrap)
+            if (parameter.UseBCaBootstrap)
             {
                 // Any failure here leaves the BCa bounds unset and only logs; the percentile
                 // bounds above are already assigned.
@@ -147,5 +147,5 @@ public partial class NestedOneWayAnovaManager
                 }
             }
         }
-    }
+    
 }

@@ -166,8 +166,8 @@ public static class BayesianRobustLinearRegression
             int? chainSeed = baseSeed.HasValue ? baseSeed.Value + c * 1000 + 1 : null;
 
             chainResults[c] = MetropolisHastings.Run(
-                init: initTheta,
-                logDensity: theta =>
+                initialTheta: initTheta,
+                logPosterior: theta =>
                 {
                     double logSigma = theta[idxLogSigma];
                     double logNu    = theta[idxLogNu];
