@@ -224,7 +224,7 @@ public static class RsmAnalyzer
         var terms = new List<RsmCoefficient>(p);
         for (int j = 0; j < p; j++)
             terms.Add(new RsmCoefficient(labels[j], beta[j], ci.StandardErrors[j], ci.TStatistics[j], ci.PValues[j],
-                ci.ConfidenceIntervals[j].Lower, ci.ConfidenceIntervals[j].Upper));
+                ci.ConfidenceIntervals[j].Item1, ci.ConfidenceIntervals[j].Item2));
 
         // Delegate to Dortetro for diagnostics (leverage, standardized residuals, Cook's D, DFFITS)
         var leverage = Dortetro.Analysis.Regression.RegressionDiagnosticsHelper.ComputeLeverage(x, xtxInv, n);

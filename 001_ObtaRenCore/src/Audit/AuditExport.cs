@@ -2,6 +2,7 @@ using System.Text;
 using ObtaRen.Core.Report;
 using Dortetro.Output;
 using Dortetro.Output.Builders;
+using Dortetro.Output.Documents;
 using Dortetro.Output.Options;
 
 namespace ObtaRen.Core.Audit;
@@ -25,7 +26,7 @@ public static class AuditExport
     public static byte[] ToPdf(IReadOnlyList<AuditEntry> entries, AuditExportLabels labels, string footerText)
     {
         OutputDocumentBuilder builder = new(labels.Title);
-        builder.Group(labels.Title, depth: 1, includeInTableOfContents: false, configure: group =>
+        builder.Group(labels.Title, level: 1, configure: group =>
         {
             // The printed table has no version column, unlike the CSV.
             group.TableHeader(new[] { labels.ColTime, labels.ColUser, labels.ColAction, labels.ColDetail, labels.ColBefore, labels.ColAfter });
@@ -40,7 +41,7 @@ public static class AuditExport
                 });
         });
         OutputDocument document = builder.Build();
-        return new PdfReportExporter().Export(document, pageSetup: null, branding: null, footerText: footerText);
+        return new PdfReportExporter().Export(document, footerText: footerText);
     }
 
     /// <summary>

@@ -1,5 +1,3 @@
-using ObtaRen.Core.Factors;
-
 namespace ObtaRen.Core.Persistence
 {
     /// <summary>A factor as saved in the project file.</summary>
@@ -8,12 +6,12 @@ namespace ObtaRen.Core.Persistence
     /// <param name="Min">The low end in natural units (a mixture component's lower share).</param>
     /// <param name="Max">The high end in natural units (a mixture component's upper share).</param>
     /// <param name="LevelsText">The comma-separated levels of a categorical or discrete factor.</param>
-    /// <param name="Changeability">How hard the factor is to change between runs.</param>
+    /// <param name="Changeability">The name of the factor's Changeability (Easy, HardToChange, VeryHardToChange), or null for easy.</param>
     public sealed record FactorSpec(
         string Name,
         string Type,
         double Min,
         double Max,
         string LevelsText = "",
-        Changeability Changeability = Changeability.Easy);
+        string? Changeability = null);
 }

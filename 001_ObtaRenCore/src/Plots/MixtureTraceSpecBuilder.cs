@@ -139,7 +139,7 @@ public static class MixtureTraceSpecBuilder
         // Rows come out in the order EffectSpans returns them; the text keeps up to four decimals
         // in invariant culture, so 0.12345 shows as "0.1235" whatever the locale.
         return MixtureTraceBuilder.EffectSpans(plot)
-            .Select(s => (s.Component, s.Range, s.Range.ToString("0.####", CultureInfo.InvariantCulture)))
+            .Select(s => (s.Component, s.Span, s.Span.ToString("0.####", CultureInfo.InvariantCulture)))
             .ToList();
     }
 }

@@ -106,7 +106,7 @@ public static class DocumentDocxExporter
         // The block is skipped when every run is empty, and also when Content has no runs at all.
         if (block.Content.All(r => string.IsNullOrEmpty(r.Text))) return;
         Wp.ParagraphProperties pPr = new();
-        if (block.Style == TextBlockStyle.Interpretation)
+        if (block.Style == TextBlockStyle.Italic)
         {
             pPr.AppendChild(new Wp.ParagraphBorders(new Wp.LeftBorder { Val = Wp.BorderValues.Single, Size = 18, Color = "E6C558", Space = 4 }));
             pPr.AppendChild(new Wp.Shading { Val = Wp.ShadingPatternValues.Clear, Color = "auto", Fill = "FFF7E0" });
@@ -124,11 +124,11 @@ public static class DocumentDocxExporter
     private static Wp.RunProperties? BuildRunProperties(TextBlockStyle style, InlineRunKind kind)
     {
         Wp.RunProperties rPr = new();
-        // Interpretation text is always bold. Subtle and limitation styles, as well as emphasis
-        // and code runs, are italic. The result is never null, and can be an empty property set.
-        if (style == TextBlockStyle.Interpretation || kind == InlineRunKind.Strong)
+        // Interpretation text (the Italic style) is always bold. Note and warning styles, as well
+        // as italic runs, are italic. The result is never null, and can be an empty property set.
+        if (style == TextBlockStyle.Italic || kind == InlineRunKind.Bold)
             rPr.Append(new Wp.Bold());
-        if (style == TextBlockStyle.Subtle || style == TextBlockStyle.Limitation || kind == InlineRunKind.Emphasis || kind == InlineRunKind.Code)
+        if (style == TextBlockStyle.Note || style == TextBlockStyle.Warning || kind == InlineRunKind.Italic)
             rPr.Append(new Wp.Italic());
         return rPr;
     }

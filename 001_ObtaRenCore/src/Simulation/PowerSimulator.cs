@@ -139,7 +139,7 @@ public static class PowerSimulator
             power.Add(new TermPower(labels[i], detected[termOffset + i] / (double)replications));
         }
 
-        return new PowerResult(replications, alpha, power, Reason: null);
+        return new PowerResult(replications, alpha, power, FailureReason: null);
     }
 
     /// <summary>Human-readable fitted-term labels, aligned with <see cref="ModelSpec.ToEngineTermStrings"/>.</summary>

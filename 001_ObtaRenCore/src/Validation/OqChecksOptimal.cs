@@ -425,7 +425,7 @@ internal static class OqChecksOptimal
                 // truncates at 0 and the comparison would not hold.
                 OqAssert.True(varBatchRef > 0 && varSiteRef > 0, "EMS-Schätzer im Inneren (Vorbedingung)");
 
-                NestedAnovaFit fit = NestedAnovaAnalyzer.Fit(design, y, hasInteraction: false);
+                NestedAnovaFit fit = NestedAnovaAnalyzer.Fit(design, y, topLevelFixed: false);
                 OqAssert.True(fit.Converged && fit.Balanced, "REML konvergiert, balanciert");
                 OqAssert.Equal(fit.Components.Count, 3, "Varianzkomponenten");
                 OqAssert.Equal(fit.Components[0].Name, "Site", "Komponente 0");
