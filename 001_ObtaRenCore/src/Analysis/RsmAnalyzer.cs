@@ -96,7 +96,7 @@ public static class RsmAnalyzer
     /// <inheritdoc cref="Fit(DesignMatrix, IReadOnlyList{double}, ModelSpec, double, RidgeMode, double?)" />
     public static RsmModelFit Fit(IReadOnlyList<double[]> codedRows, IReadOnlyList<double> response, ModelSpec model,
         IReadOnlyList<string> factorNames, double alpha = 0.05, RidgeMode ridge = RidgeMode.Auto, double? ridgeLambda = null)
-        => Fit(codedRows, response, new ModelMatrixEncoder(model), factorNames, alpha, ridge, ridgeLambda);
+        => Fit(codedRows, response, new ModelMatrixEncoder(model, null), factorNames, alpha, ridge, ridgeLambda);
 
     /// <summary>Core fitting routine shared by all public overloads. Builds the model matrix, solves for coefficients, then computes inference statistics.</summary>
     /// <param name="codedRows">Factor settings in coded units (e.g. [-1, +1]), one inner array per design row.</param>
@@ -224,7 +224,7 @@ public static class RsmAnalyzer
         var terms = new List<RsmCoefficient>(p);
         for (int j = 0; j < p; j++)
             terms.Add(new RsmCoefficient(labels[j], beta[j], ci.StandardErrors[j], ci.TStatistics[j], ci.PValues[j],
-                ci.ConfidenceIntervals[j].Lower, ci.ConfidenceIntervals[j].Upper));
+                ci.ConfidenceIntervals[j].Item1, ci.ConfidenceIntervals[j].Item2));
 
         // Delegate to Dortetro for diagnostics (leverage, standardized residuals, Cook's D, DFFITS)
         var leverage = Dortetro.Analysis.Regression.RegressionDiagnosticsHelper.ComputeLeverage(x, xtxInv, n);
