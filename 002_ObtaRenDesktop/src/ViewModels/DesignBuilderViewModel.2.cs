@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using CommunityToolkit.Mvvm.ComponentModel;
 using ObtaRen.Core.Models;
-using ObtaRen.Core.Services;
 using Dortetro.Output.Documents;
 
 namespace ObtaRen.Desktop.ViewModels;

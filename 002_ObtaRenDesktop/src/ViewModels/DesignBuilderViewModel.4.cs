@@ -5,17 +5,12 @@ using Avalonia.Media;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using ObtaRen.Core.Augmentation;
-using ObtaRen.Core.Contrast.Cli;
 using ObtaRen.Core.Design;
-using ObtaRen.Core.Designs;
 using ObtaRen.Core.Models;
 using ObtaRen.Core.Optimal;
-using ObtaRen.Core.Reports;
 using ObtaRen.Desktop.Controls;
 using Dortetro.DataTable;
-using Dortetro.DataTable.Spss;
 using Dortetro.Output.Documents;
-using Dortetro.Output.Svg;
 
 namespace ObtaRen.Desktop.ViewModels;
 

@@ -9,6 +9,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using ObtaRen.Core.Design;
 using ObtaRen.Core.Factors;
 using ObtaRen.Core.Generators;
 

@@ -6,10 +6,7 @@ using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Platform.Storage;
-using ObtaRen.Desktop.Resources;
 using ObtaRen.Desktop.ViewModels;
-using ObtaRen.Licensing.Models;
-using ObtaRen.Licensing.Services;
 
 namespace ObtaRen.Desktop.Views;
 

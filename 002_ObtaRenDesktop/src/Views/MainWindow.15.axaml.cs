@@ -6,7 +6,6 @@ using Avalonia.Data;
 using Avalonia.Input;
 using Avalonia.Layout;
 using Avalonia.Media;
-using ObtaRen.Core.Strategy;
 using ObtaRen.Desktop.ViewModels;
 using ObtaRen.Licensing;
 

@@ -10,12 +10,10 @@ using Avalonia.Markup.Xaml;
 using Avalonia.Media;
 using Avalonia.Media.Immutable;
 using Avalonia.Platform.Storage;
-using ObtaRen.Core.Services;
 using ObtaRen.Desktop.Controls;
 using ObtaRen.Desktop.Localization;
 using ObtaRen.Desktop.Services;
 using ObtaRen.Desktop.ViewModels;
-using Dortetro.Output.Core;
 using System;
 using System.Threading.Tasks;
 

@@ -6,7 +6,6 @@ using Avalonia.Data;
 using Avalonia.Interactivity;
 using Avalonia.Media;
 using Avalonia.Threading;
-using ObtaRen.Core.Design.Builder.Semantics;
 using ObtaRen.Core.Persistence;
 using ObtaRen.Desktop.Controls;
 using ObtaRen.Desktop.Localization;
@@ -15,25 +14,15 @@ using ObtaRen.Desktop.Settings;
 using ObtaRen.Desktop.ViewModels;
 using ObtaRen.Desktop.Views.Dialogs;
 using System.IO;
-using ObtaRen.Core.DoE;
-using ObtaRen.Desktop.A11y;
-using ObtaRen.Desktop.Design;
 using ObtaRen.Desktop.Errors;
 using Avalonia.Input;
 using ObtaRen.Core.Import;
-using ObtaRen.Core.Compare;
-using ObtaRen.Core.Predict;
-using ObtaRen.Core.Calibration;
-using ObtaRen.Core.Reference;
 using ObtaRen.Core.Report;
 using Dortetro.Output.Export;
 using Avalonia.Controls.Documents;
 using Avalonia.Layout;
 using Avalonia.Platform.Storage;
 
-// DataTableBlock, Element &c. meinen in dieser Datei das Tabellen-Datenmodell.
-using DataTableBlock = Dortetro.DataTable.Core.Model.DataTableBlock;
-using Element = Dortetro.DataTable.Core.Model.Element;
 
 namespace ObtaRen.Desktop.Views;
 

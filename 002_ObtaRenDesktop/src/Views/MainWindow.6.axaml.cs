@@ -9,7 +9,7 @@ using ObtaRen.Desktop.Localization;
 
 namespace ObtaRen.Desktop.Views;
 
-public class MainWindow : Window
+public partial class MainWindow : Window
 {
   /// <summary>
   /// Builds the editable row for one factor: name, type, changeability,

@@ -10,16 +10,9 @@ using Avalonia.Media;
 using Avalonia.Platform.Storage;
 using Avalonia.Input;
 using Avalonia.Threading;
-using ObtaRen.Core.Model;
-using ObtaRen.Core.Scripting;
-using ObtaRen.Desktop.Analysis;
-using ObtaRen.Desktop.Editors;
 using ObtaRen.Desktop.Localization;
 using Avalonia.Markup.Xaml;
 using Dortetro.DataTable.Core;
-using Dortetro.DataTable.Avalonia.ViewModels;
-using Dortetro.Output.Core;
-using Dortetro.Output.Avalonia.Controls;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 

@@ -11,7 +11,6 @@ using Avalonia.Markup.Xaml;
 using Avalonia.Media;
 using Avalonia.Threading;
 using CommunityToolkit.Mvvm.Messaging;
-using ObtaRen.Desktop.Licensing;
 using ObtaRen.Desktop.Localization;
 using ObtaRen.Desktop.ViewModels;
 

@@ -19,7 +19,6 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using ObtaRen.Desktop.Controls;
 using ObtaRen.Desktop.Localization;
 using ObtaRen.Desktop.ViewModels;
-using ObtaRen.Desktop.Visualization;
 
 namespace ObtaRen.Desktop.Views
 {

@@ -75,10 +75,10 @@ public sealed class InterpretationCard : Border
     /// </summary>
     public static (Color Accent, string Glyph) StyleFor(InterpretationSeverity severity) => severity switch
     {
-        InterpretationSeverity.Healthy  => (Color.FromRgb(0x2E, 0x7D, 0x32), "✓"),
-        InterpretationSeverity.Note     => (Color.FromRgb(0x15, 0x65, 0xC0), "ℹ"),
-        InterpretationSeverity.Caution  => (Color.FromRgb(0xB8, 0x86, 0x00), "⚠"),
-        InterpretationSeverity.Concern  => (Color.FromRgb(0xC0, 0x39, 0x2B), "✕"),
+        InterpretationSeverity.Ok       => (Color.FromRgb(0x2E, 0x7D, 0x32), "✓"),
+        InterpretationSeverity.Info     => (Color.FromRgb(0x15, 0x65, 0xC0), "ℹ"),
+        InterpretationSeverity.Warning  => (Color.FromRgb(0xB8, 0x86, 0x00), "⚠"),
+        InterpretationSeverity.Error    => (Color.FromRgb(0xC0, 0x39, 0x2B), "✕"),
         _                               => (Color.FromRgb(0x88, 0x88, 0x88), "•"),
     };
 }
