@@ -582,6 +582,15 @@ public sealed partial class Loc
         ["Help.doe.effects"] = ("Effects: how much each term changes the response.", "Effekte: wie stark jeder Term die Zielgröße verändert."),
         ["Help.doe.residuals"] = ("Residuals: observed minus predicted; they should scatter randomly.", "Residuen: beobachtet minus vorhergesagt; sie sollten zufällig streuen."),
         ["Help.doe.desirability"] = ("Desirability: combines several response goals into one score between 0 and 1.", "Wünschbarkeit: fasst mehrere Ziele der Zielgrößen zu einem Wert zwischen 0 und 1 zusammen."),
+        ["Enum.FactorType.Mixture"] = ("Mixture component", "Mischungskomponente"),
+        ["Enum.FactorType.TwoLevelDiscrete"] = ("Two-level discrete", "Zweistufig diskret"),
+        ["Enum.FactorType.Ordinal"] = ("Ordinal", "Ordinal"),
+        ["Enum.FactorType.Cardinal"] = ("Cardinal", "Kardinal"),
+        ["Enum.FactorType.Nominal"] = ("Categorical", "Kategorial"),
+        ["Enum.FactorType.EnvironmentalVariable"] = ("Environmental (noise) variable", "Umgebungs-(Stör-)größe"),
+        ["Enum.FactorType.RandomFactor"] = ("Random factor", "Zufallsfaktor"),
+        ["Enum.Changeability.HardToChange"] = ("Hard to change", "Schwer veränderbar"),
+        ["Enum.Changeability.VeryHardToChange"] = ("Very hard to change", "Sehr schwer veränderbar"),
         ["Menu.File"] = ("File", "Datei"),
         ["Menu.New"] = ("New project", "Neues Projekt"),
         ["Menu.Open"] = ("Open…", "Öffnen…"),
@@ -628,5 +637,6 @@ public sealed partial class Loc
         ["Table.ImportConfirmation"] = ("Import confirmation runs", "Bestätigungsversuche importieren"),
         ["Table.Import"] = ("Import table", "Tabelle importieren"),
         ["Table.Export"] = ("Export table", "Tabelle exportieren"),
+        ["Factor.LevelsHint"] = ("Levels, separated by commas", "Stufen, durch Kommas getrennt"),
     };
 }
