@@ -1,0 +1,74 @@
+using Dortetro.Analysis.KMeansClustering;
+using Dortetro.Analysis.PCA;
+using Dortetro.Analysis.PowerAnalysis;
+using Xunit;
+
+namespace ObtaRen.Tests.Analysis;
+
+public class MultivariateAndPowerTests
+{
+    [Fact]
+    public void PCA_EigenvaluesLoadingsKmoAndBartlett()
+    {
+        // x = 1,2,3,4 and y = 2,1,4,3 correlate r = 0.6: eigenvalues 1.6 and 0.4, PC1 loadings √0.8;
+        // KMO for two variables = r²/(r² + partial²) = 0.5; Bartlett −(n−1−(2p+5)/6)·ln(1−r²) = 1.5·−ln 0.64.
+        var p = new PCAParameter(TestPreferences.Service)
+        {
+            Data = new[] { new double[] { 1, 2 }, new double[] { 2, 1 }, new double[] { 3, 4 }, new double[] { 4, 3 } },
+            VariableNames = new() { "x", "y" },
+        };
+
+        var r = new PCAManager().PerformPCA(p);
+
+        Assert.Equal(1, r.NComponents);
+        Assert.Equal(1.6, r.Eigenvalues[0], 10);
+        Assert.Equal(0.8, r.ProportionExplained[0], 10);
+        Assert.Equal(Math.Sqrt(0.8), r.Loadings[0, 0], 10);
+        Assert.Equal(0.5, r.KMO, 10);
+        Assert.Equal(-1.5 * Math.Log(0.64), r.BartlettChi2, 10);
+    }
+
+    [Fact]
+    public void PCA_RejectsFewerObservationsThanVariables()
+    {
+        var p = new PCAParameter(TestPreferences.Service) { Data = new[] { new double[] { 1, 2, 3 }, new double[] { 2, 1, 0 } } };
+        Assert.Throws<Dortetro.Analysis.AnalysisValidationException>(() => new PCAManager().PerformPCA(p));
+    }
+
+    [Fact]
+    public void KMeans_TwoSeparatedClusters()
+    {
+        // Clusters {(0,0),(0,1),(1,0)} and {(10,10),(10,11),(11,10)}: centroid offsets give
+        // within-SS 2/9 + 5/9 + 5/9 = 4/3 per cluster, 8/3 in total.
+        var p = new KMeansClusteringParameter
+        {
+            K = 2,
+            Standardize = false,
+            FeatureColumns = new() { new() { 0, 0, 1, 10, 10, 11 }, new() { 0, 1, 0, 10, 11, 10 } },
+        };
+
+        var r = new KMeansClusteringManager().PerformKMeansClustering(p);
+
+        Assert.Equal(8.0 / 3, r.TotalWithinSS, 8);
+        Assert.Equal(r.Assignments![0], r.Assignments[2]);
+        Assert.NotEqual(r.Assignments[0], r.Assignments[3]);
+    }
+
+    [Fact]
+    public void Power_TwoSampleT()
+    {
+        // G*Power: d = 0.5, α = .05 two-sided, 64 per group → power 0.8015.
+        var p = new PowerAnalysisParameter
+        {
+            TestType = PowerTestType.TwoSampleT,
+            SolveFor = PowerSolveFor.Power,
+            EffectSize = 0.5,
+            SampleSize = 64,
+            Alpha = 0.05,
+        };
+
+        var r = new PowerAnalysisManager(TestPreferences.Service).PerformPowerAnalysis(p);
+
+        Assert.Equal(0.8015, r.ResultPower, 3);
+    }
+}
