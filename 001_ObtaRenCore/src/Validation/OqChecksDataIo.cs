@@ -120,7 +120,7 @@ internal static class OqChecksDataIo
                     // order.
                     var run4 = design.Runs[3];
                     OqAssert.Equal(run4.StdOrder, 4, "StdOrder Lauf 4");
-                    OqAssert.Close(run4.FactorValues![0]!.Value, 300, 0, "Lauf 4: A natürlich");
+                    OqAssert.Close((double)run4.FactorValues![0]!, 300, 0, "Lauf 4: A natürlich");
                     // A missing response value becomes NaN, so it reaches the comparison as a
                     // number instead of a null.
                     OqAssert.Close(run4.ResponseValues![0] ?? double.NaN, 73.1, 0, "Lauf 4: Responsewert");
@@ -237,7 +237,7 @@ internal static class OqChecksDataIo
                     {
                         new FactorSpec("Temp", "Continuous", 20.0, 80.0), new FactorSpec("Cat", "Categorical", 0.0, 1.0, LevelsText: "A, B, C"),
                     },
-                    new[] { new ResponseSpec("Yield", "Maximize", LowerBound: 40.0, UpperBound: 90.0) },
+                    new[] { new ResponseSpec("Yield", "Maximize", Lower: 40.0, Upper: 90.0) },
                     new DesignConfig("CentralComposite", "Rsm", "Quadratic", "", "Quadratic", 2, "Rotatable", 5, 2, "", 12, 0, 12, "D", 2.0),
                     new[] { new double[] { -1, 1 }, new double[] { 0, 0 } });
                 var path = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName() + ".doejson");
@@ -256,7 +256,7 @@ internal static class OqChecksDataIo
                     // commas.
                     OqAssert.Equal(back.Factors[1].LevelsText, "A, B, C", "kategoriale Level");
                     OqAssert.Equal(back.Responses[0].Goal, "Maximize", "Response-Ziel");
-                    OqAssert.Close(back.Responses[0].LowerBound ?? double.NaN, 40, 0, "Response-Untergrenze");
+                    OqAssert.Close(back.Responses[0].Lower ?? double.NaN, 40, 0, "Response-Untergrenze");
                     OqAssert.Equal(back.Config.DesignKind, "CentralComposite", "Design-Art");
                     // The 5 that follows "Rotatable" in the DesignConfig call is expected back as
                     // CenterPoints.
