@@ -1,0 +1,87 @@
+using Dortetro.Analysis.MonteCarlo;
+using Dortetro.Analysis.MultipleTTests;
+using Dortetro.Analysis.NestedTTest;
+using Dortetro.Analysis.ROUTOutlier;
+using Xunit;
+
+namespace ObtaRen.Tests.Analysis;
+
+public class ClusteredAndSimulationTests
+{
+    [Fact]
+    public void NestedTTest_BalancedClustersEqualTheClusterMeansTTest()
+    {
+        // Cluster means A: 2, 4 and B: 7, 9; each group's variance of means is 2 →
+        // SE = √(2/2 + 2/2) = √2, |t| = 5/√2 on 2 df.
+        var p = new NestedTTestParameter
+        {
+            DataColumns = new() { new() { 1, 3, 3, 5, 6, 8, 8, 10 } },
+            GroupColumn = new() { "A", "A", "A", "A", "B", "B", "B", "B" },
+            ClusterColumn = new() { "a1", "a1", "a2", "a2", "b1", "b1", "b2", "b2" },
+        };
+
+        var r = new NestedTTestManager().Perform(p);
+
+        Assert.Equal(5.0, Math.Abs(r.MeanDiff), 8);
+        Assert.Equal(5 / Math.Sqrt(2), Math.Abs(r.T), 6);
+    }
+
+    [Fact]
+    public void MultipleTTests_OneTestPerColumn()
+    {
+        // Column 1: (1,2,3) vs (3,4,5) → t = −2/√(2/3); column 2: (5,6,7) vs (5,6,7) → t = 0.
+        var p = new MultipleTTestsParameter
+        {
+            GroupColumn = new() { "g1", "g1", "g1", "g2", "g2", "g2" },
+            DataColumns = new() { new() { 1, 2, 3, 3, 4, 5 }, new() { 5, 6, 7, 5, 6, 7 } },
+            DataColumnNames = new(new[] { "c1", "c2" }),
+        };
+
+        var rows = new MultipleTTestsManager().Perform(p).RowResults;
+
+        Assert.Equal(-2 / Math.Sqrt(2.0 / 3), rows.Single(r => r.RowLabel == "c1").T, 8);
+        Assert.Equal(0.0, rows.Single(r => r.RowLabel == "c2").T, 8);
+    }
+
+    [Fact]
+    public void MultipleTTests_RejectsMoreThanTwoGroups()
+    {
+        var p = new MultipleTTestsParameter
+        {
+            GroupColumn = new() { "a", "b", "c", "a", "b", "c" },
+            DataColumns = new() { new() { 1, 2, 3, 4, 5, 6 }, new() { 1, 2, 3, 4, 5, 6 } },
+        };
+        Assert.Throws<Dortetro.Analysis.AnalysisValidationException>(() => new MultipleTTestsManager().Perform(p));
+    }
+
+    [Fact]
+    public void ROUT_FlagsOnlyTheGrossOutlier()
+    {
+        var p = new ROUTParameter { DataColumns = new() { new() { 10, 11, 9, 10.5, 9.5, 10.2, 9.8, 60 } } };
+
+        var r = new ROUTOutlierManager().PerformROUT(p).Columns[0];
+
+        Assert.Equal(1, r.NOutliers);
+        Assert.True(r.IsOutlier[7]);
+    }
+
+    [Fact]
+    public void MonteCarlo_NoEffectRejectsAtAlpha()
+    {
+        // With d = 0 the simulated rejection rate of a two-sample t test estimates α = .05
+        // (Monte Carlo SE √(.05·.95/4000) ≈ .0034).
+        var p = new MonteCarloParameter
+        {
+            Mode = MonteCarloMode.PowerSimulation,
+            TestType = SimTestType.TwoSampleT,
+            EffectSize = 0,
+            NPerGroup = 20,
+            NSimulations = 4000,
+            SimAlpha = 0.05,
+        };
+
+        var r = new MonteCarloManager().Perform(p);
+
+        Assert.InRange(r.SimulatedPower, 0.035, 0.065);
+    }
+}
