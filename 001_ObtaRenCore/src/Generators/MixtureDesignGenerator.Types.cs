@@ -32,8 +32,8 @@ public sealed record SimplexLatticeOptions
     /// m = K is the centroid-only design.</summary>
     public int Degree { get; init; } = 2;
 
-    /// <summary>Augmentation options (overall centroid, axial check-blends, replicates).</summary>
-    public MixtureAugmentationOptions Augmentation { get; init; } = new();
+    /// <summary>Augmentation options (overall centroid, axial check-blends, replicates); null adds none.</summary>
+    public MixtureAugmentationOptions? Augmentation { get; init; }
 }
 /// <summary>Configuration for the simplex-centroid design.</summary>
 public sealed record SimplexCentroidOptions

@@ -119,7 +119,7 @@ public static class MixtureModelSpec
             }
         }
 
-        return new ModelSpec(q, terms);
+        return new ModelSpec(q, terms, hasIntercept: false);
     }
 
     private static string[] DefaultNames(int q)
