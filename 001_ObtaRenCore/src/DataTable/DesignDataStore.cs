@@ -63,7 +63,7 @@ public static class DesignDataStore
             var meta = new ColumnMetadata
             {
                 DataType = categorical[c] ? ColumnDataTypes.Text
-                    : ColumnDataTypes.Numeric,
+                    : ColumnDataTypes.Numerical,
             };
             store.AddColumn(factor.Name,
                 categorical[c] ? typeof(string) : typeof(double), meta,
@@ -113,7 +113,7 @@ public static class DesignDataStore
             store.AddColumn(names[r], typeof(double),
                 new ColumnMetadata
                 {
-                    DataType = ColumnDataTypes.Numeric,
+                    DataType = ColumnDataTypes.Numerical,
                 }, true);
         }
 
