@@ -4,7 +4,7 @@ namespace Dortetro.Output.Help;
 
 /// <summary>
 /// Checks a help entry read from JSON before it enters the corpus. An entry without an id or a
-/// label can't be looked up or shown, so it is an error; missing optional text is a warning.
+/// label can't be looked up or shown, so it is an error.
 /// </summary>
 public static class HelpEntryValidator
 {
@@ -18,14 +18,6 @@ public static class HelpEntryValidator
         if (string.IsNullOrWhiteSpace(entry.Label))
         {
             issues.Add(new ValidationIssue(nameof(HelpEntry.Label), "Label is required.", ValidationSeverity.Error));
-        }
-        if (string.IsNullOrWhiteSpace(entry.Category))
-        {
-            issues.Add(new ValidationIssue(nameof(HelpEntry.Category), "Category is empty.", ValidationSeverity.Warning));
-        }
-        if (string.IsNullOrWhiteSpace(entry.WhenToUse))
-        {
-            issues.Add(new ValidationIssue(nameof(HelpEntry.WhenToUse), "WhenToUse is empty.", ValidationSeverity.Warning));
         }
         return new HelpEntryValidationResult(issues);
     }

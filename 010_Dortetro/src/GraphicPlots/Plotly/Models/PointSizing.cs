@@ -82,7 +82,7 @@ namespace Dortetro.GraphicPlots.Plotly.Models
                 Base: defaultBase,
                 // Selected: bump above the floor; never below it.
                 Selected: Math.Max(defaultBase + 4, 10),
-                // UnSelected: subtle fade so a rubber-band shows the hit count.
+                // Unselected: subtle fade so a rubber-band shows the hit count.
                 LineWidth: 0.5,
                 IsDensityReduced: false);
         }
