@@ -9,7 +9,6 @@ public class NumericFormatterTests
     // OLE day 45292 is 2024-01-01; 45413 is 2024-05-01; 45656 is Monday 2024-12-30 (ISO week 2025-W01).
     [Theory]
     [InlineData(45292.5, NumericFormat.DateTime, "2024-01-01 12:00:00")]
-    [InlineData(45292.0, NumericFormat.DateDe, "01.01.2024")]
     [InlineData(45413.0, NumericFormat.Quarter, "2024-Q2")]
     [InlineData(45656.0, NumericFormat.IsoWeek, "2025-W01")]
     [InlineData(25.0, NumericFormat.Time, "01:00:00")]

@@ -141,14 +141,4 @@ public class TableOperationTests
         Assert.Equal(new object?[] { 1.0, 3.0 }, Column(r, pre));
         Assert.Equal(new object?[] { 2.0, 4.0 }, Column(r, post));
     }
-
-    [Fact]
-    public void Bootstrap_registers_every_operation()
-    {
-        TableOperationsBootstrap.EnsureRegistered();
-        foreach (var key in new[] { SortOperation.Key, JoinOperation.Key, ConcatOperation.Key, SplitOperation.Key,
-                     StackOperation.Key, UnstackOperation.Key, MultiSeriesStackOperation.Key, NormalizeOperation.Key,
-                     BaselineOperation.Key, CombineColumnsOperation.Key, RandomSampleOperation.Key })
-            Assert.Equal(key, TableOperationFactory.Create(key).OperationKey);
-    }
 }

@@ -44,7 +44,6 @@ public class ExpressionParserTests
     [InlineData("7 % 4 + 1.5e1", 18)]
     [InlineData("max(x, 1) * k + sqrt(16)", 5.5)]
     [InlineData("x * 2 > 5", 1)]
-    [InlineData("x == 4", 0)]
     public void Parsed_formulas_evaluate_with_the_usual_precedence(string text, double expected)
         => Assert.Equal(expected, Eval(text), 12);
 

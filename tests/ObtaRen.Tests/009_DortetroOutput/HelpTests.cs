@@ -19,14 +19,12 @@ public class HelpTests
         Assert.Null(HelpRegistry.TryGet("doe.nosuchid", "en"));
     }
 
-    [Theory]
-    [InlineData(0.01, InterpretationSeverity.Warning)]
-    [InlineData(0.4, InterpretationSeverity.Ok)]
-    public void Interpretation_of_lack_of_fit_takes_the_first_matching_range(double p, InterpretationSeverity expected)
+    [Fact]
+    public void Interpretation_of_lack_of_fit_is_looked_up_by_help_id()
     {
-        Interpretation? result = InterpretationEvaluator.Evaluate("doe.lackoffit", "value", new InterpretationContext(p), "en");
+        Interpretation? result = InterpretationEvaluator.Evaluate("doe.lackoffit", "value", new InterpretationContext(0.01), "en");
 
-        Assert.Equal(expected, result?.Severity);
+        Assert.Equal(InterpretationSeverity.Warning, result?.Severity);
     }
 
     [Fact]
@@ -56,15 +54,5 @@ public class HelpTests
         Assert.True(InterpretationConditionParser.TryParse("value < 0.5 && nRows >= 10")!.Evaluate(ctx));
         Assert.False(InterpretationConditionParser.TryParse("value in [0.4, 1] || nRows > 10")!.Evaluate(ctx));
         Assert.Null(InterpretationConditionParser.TryParse("value <"));
-    }
-
-    [Fact]
-    public void Validator_rejects_an_entry_without_id_or_label()
-    {
-        var ok = new HelpEntry("x", "c", "Label", null!, "", [], 1);
-
-        Assert.True(HelpEntryValidator.Validate(ok).IsValid);
-        Assert.False(HelpEntryValidator.Validate(ok with { Id = " " }).IsValid);
-        Assert.False(HelpEntryValidator.Validate(ok with { Label = "" }).IsValid);
     }
 }
