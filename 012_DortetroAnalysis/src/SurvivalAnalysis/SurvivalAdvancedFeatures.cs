@@ -128,6 +128,33 @@ internal static class SurvivalAdvancedFeatures
         return list;
     }
 
+    /// <summary>
+    /// Kaplan–Meier step function of <paramref name="data"/> (time, counts-as-event):
+    /// S(t) when <c>before</c> is false, S(t−) when it is true.
+    /// </summary>
+    private static Func<double, bool, double> KmStep(IEnumerable<(double Time, bool IsEvent)> data)
+    {
+        var d = data.OrderBy(v => v.Time).ToList();
+        var times = new List<double>();
+        var surv = new List<double>();
+        double s = 1;
+        int atRisk = d.Count;
+        for (int i = 0; i < d.Count;)
+        {
+            double t = d[i].Time;
+            int events = 0, all = 0;
+            while (i < d.Count && d[i].Time == t) { if (d[i].IsEvent) events++; all++; i++; }
+            if (events > 0 && atRisk > 0) { s *= 1 - (double)events / atRisk; times.Add(t); surv.Add(s); }
+            atRisk -= all;
+        }
+        return (t, before) =>
+        {
+            int idx = times.BinarySearch(t);
+            int last = idx >= 0 ? (before ? idx - 1 : idx) : ~idx - 1;
+            return last >= 0 ? surv[last] : 1.0;
+        };
+    }
+
     // ── Landmark, AFT ──────────────────────────────────────────────────────
 
     /// <summary>Kaplan–Meier per group among those still at risk at the landmark, on time since the landmark.</summary>
@@ -275,17 +302,8 @@ internal static class SurvivalAdvancedFeatures
     private static double UnoC(double[] times, bool[] events, double[] lp, int[] idx)
     {
         // G(t−): Kaplan–Meier of the censoring times.
-        double CensorSurvivalBefore(double t)
-        {
-            double g = 1;
-            foreach (double c in idx.Where(i => !events[i] && times[i] < t).Select(i => times[i]).Distinct().OrderBy(v => v))
-            {
-                int nRisk = idx.Count(i => times[i] >= c);
-                int d = idx.Count(i => !events[i] && times[i] == c);
-                if (nRisk > 0) g *= 1 - (double)d / nRisk;
-            }
-            return g;
-        }
+        var censor = KmStep(idx.Select(i => (times[i], !events[i])));
+        double CensorSurvivalBefore(double t) => censor(t, true);
         double num = 0, den = 0;
         foreach (int i in idx.Where(i => events[i]))
         {
@@ -383,11 +401,9 @@ internal static class SurvivalAdvancedFeatures
         }
         // Risk by t*: 1 − S0(t*)^exp(lp); the two models are compared on their own baselines.
         double tStar = times.OrderBy(t => t).ElementAt(times.Length / 2);
-        double Risk(double[] lp, int i)
-        {
-            var h = BreslowBaseline(times, events, lp).LastOrDefault(b => b.Time <= tStar).H0;
-            return 1 - Math.Exp(-h * Math.Exp(lp[i]));
-        }
+        double h0New = BreslowBaseline(times, events, lpNew).LastOrDefault(b => b.Time <= tStar).H0;
+        double h0Old = BreslowBaseline(times, events, lpOld).LastOrDefault(b => b.Time <= tStar).H0;
+        double Risk(double[] lp, int i) => 1 - Math.Exp(-(lp == lpNew ? h0New : h0Old) * Math.Exp(lp[i]));
         int nE = 0, nNe = 0, upE = 0, downE = 0, upNe = 0, downNe = 0;
         for (int i = 0; i < times.Length; i++)
         {
@@ -487,17 +503,8 @@ internal static class SurvivalAdvancedFeatures
     {
         int k = groups.Count;
         // Censoring survival per group, for the weights of subjects who failed from another cause.
-        double CensorSurv(string g, double t)
-        {
-            double gS = 1;
-            var gd = data.Where(d => d.grp == g).ToList();
-            foreach (double c in gd.Where(d => d.type == 0 && d.time <= t).Select(d => d.time).Distinct().OrderBy(v => v))
-            {
-                int nRisk = gd.Count(d => d.time >= c);
-                gS *= 1 - (double)gd.Count(d => d.time == c && d.type == 0) / nRisk;
-            }
-            return gS;
-        }
+        var censorKm = groups.ToDictionary(g => g, g => KmStep(data.Where(d => d.grp == g).Select(d => (d.time, d.type == 0))));
+        double CensorSurv(string g, double t) => censorKm[g](t, false);
         var u = new double[k];
         var v = Matrix<double>.Build.Dense(k, k);
         foreach (double t in data.Where(d => d.type == type).Select(d => d.time).Distinct().OrderBy(t => t))

@@ -42,6 +42,29 @@ public class SurvivalTests
         Assert.Contains("x", names);
     }
 
+    [Fact]
+    public void UnoC_AndCompetingRiskIncidence()
+    {
+        // A dies at 1, 3, 5 and B at 2, 4, 6 (no censoring), so Cox gives B the lower risk score.
+        // Without censoring Uno's C is Harrell's: of the 15 ordered pairs, 6 A-before-B pairs are
+        // concordant, 3 B-before-A pairs discordant and 6 same-group pairs tie (½) → 9/15 = 0.6.
+        // Causes in A: 1, 2, 1 → Aalen–Johansen CIF of cause 1 at t = 5 is 1/3 + (1/3)·1 = 2/3.
+        var p = new SurvivalAnalysisParameter(TestPreferences.Service)
+        {
+            TimeValues = new() { 1, 2, 3, 4, 5, 6 },
+            EventValues = new() { 1, 1, 1, 1, 1, 1 },
+            GroupLabels = new() { "A", "B", "A", "B", "A", "B" },
+            ComputeUnoCStatistic = true,
+            CompetingRiskColumn = "cause",
+            CompetingRiskEventTypes = new[] { 1, 2, 2, 1, 1, 1 },
+        };
+
+        var r = new SurvivalAnalysisManager().PerformSurvivalAnalysis(p);
+
+        Assert.Equal(0.6, r.UnoCStatistic, 10);
+        Assert.Equal(2.0 / 3, r.CIFData["A | 1"].Last().CIF, 10);
+    }
+
     private static (double[][], string[]) RunStepwise(double[] times, bool[] events, double[][] matrix)
     {
         // The stepwise selector is reached through the manager, as the program calls it.
