@@ -555,8 +555,8 @@ internal static class NonlinearRegressionDiagnostics
         {
             double lo = result.LowerCIs != null && k < result.LowerCIs.Count ? result.LowerCIs[k] : double.NaN;
             double hi = result.UpperCIs != null && k < result.UpperCIs.Count ? result.UpperCIs[k] : double.NaN;
-            sb.Append(string.Format(ci, " {0} = {1:F3} (SE = {2:F3}, {3:P0} CI [{4:F3}, {5:F3}]).",
-                names[k], result.Regression.Coefficients[k], result.StandardErrors?[k] ?? double.NaN, 1 - parameter.Alpha, lo, hi));
+            sb.Append(string.Format(ci, " {0} = {1:F3} (SE = {2:F3}, {3:F0}% CI [{4:F3}, {5:F3}]).",
+                names[k], result.Regression.Coefficients[k], result.StandardErrors?[k] ?? double.NaN, 100 * (1 - parameter.Alpha), lo, hi));
         }
         return sb.ToString();
     }

@@ -195,8 +195,8 @@ internal static class NonlinearRegressionGroupComparator
 
     /// <summary>
     /// Schild regression of log10(dose ratio − 1) on log10 antagonist concentration; the group names
-    /// are the antagonist concentrations and the first group (zero) is the control. pA2 is the
-    /// x-intercept; the antagonism counts as competitive when the slope's 95% CI holds 1.
+    /// are the antagonist concentrations and the first group (zero) is the control. pA2 is minus the
+    /// x-intercept (−log[B] at a dose ratio of 2); the antagonism counts as competitive when the slope's 95% CI holds 1.
     /// </summary>
     public static void ComputeSchildAnalysis(NonlinearRegressionResult result, NonlinearRegressionParameter parameter)
     {
@@ -219,7 +219,7 @@ internal static class NonlinearRegressionGroupComparator
         double slope = sxy / sxx, intercept = my - slope * mx;
         result.SchildSlope = slope;
         result.SchildIntercept = intercept;
-        result.SchildPA2 = -intercept / slope;
+        result.SchildPA2 = intercept / slope;
         if (points.Count > 2)
         {
             double s2 = points.Sum(t => Math.Pow(t.Y - intercept - slope * t.X, 2)) / (points.Count - 2);

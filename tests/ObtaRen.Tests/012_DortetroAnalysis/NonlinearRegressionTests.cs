@@ -49,6 +49,44 @@ public class NonlinearRegressionTests
     }
 
     [Fact]
+    public void DoseResponse_OptionalDiagnosticsAndPotency()
+    {
+        // Two 4-parameter log-logistic curves (Bot 0, Top 100, Hill slope 1), lEC50 = −6 for A and
+        // −5 for B, with small noise: ED50 ≈ lEC50, the profile and bootstrap intervals hold the
+        // estimate, and A is 10 times as potent as B (RP of B against A = 10^(−6 − (−5)) = 0.1).
+        double[] noise = { 0.8, -0.5, 0.3, -0.9, 0.6, -0.2, 0.4, -0.7, 0.5 };
+        var tuples = new List<XYTuple>();
+        foreach (var (g, lec50) in new[] { ("A", -6.0), ("B", -5.0) })
+            for (int i = 0; i < 9; i++)
+            {
+                double x = -8 + 0.5 * i + (g == "B" ? 1 : 0);
+                tuples.Add(new XYTuple(x, 100 / (1 + Math.Pow(10, lec50 - x)) + noise[i], g));
+            }
+        var p = new NonlinearRegressionParameter(TestPreferences.Service)
+        {
+            XYTuples = tuples,
+            Groups = new() { "A", "B" },
+            FunctionFamily = FunctionFamilyLoader.GetByName("Sigmoidal 4P — Variable Slope (log)"),
+            ComputeED50 = true,
+            ComputeProfileCI = true,
+            ComputeBootstrapCI = true,
+            BootstrapSamples = 200,
+            ComputeRelativePotency = true,
+            ComputeInfluenceDiagnostics = true,
+            ComputePredictionBands = true,
+        };
+
+        var r = new NonlinearRegressionManager().PerformNonlinearRegression(p);
+
+        var a = r.GroupResults.Single(g => g.GroupName == "A");
+        Assert.Equal(-6.0, a.ED50, 1);
+        Assert.InRange(a.Regression.Coefficients[2], a.ProfileCILower[2], a.ProfileCIUpper[2]);
+        Assert.InRange(a.Regression.Coefficients[2], a.BootstrapCILower[2], a.BootstrapCIUpper[2]);
+        Assert.Equal(0.1, r.RelativePotencyResults.Single().RP, 1);
+        Assert.Equal(9, a.DFFITS.Length);
+    }
+
+    [Fact]
     public void FunctionFamiliesJson_ShipsTheBuiltInFamilies()
     {
         var path = Path.Combine(AppContext.BaseDirectory, "Analysis", "Regression", "FunctionFamilies", "FunctionFamilies.json");
