@@ -121,6 +121,67 @@ public partial class NestedOneWayAnovaManager
         result.ClusterSizeMin = info.Count > 0 ? info.Min(c => c.N) : 0;
         result.ClusterSizeMax = info.Count > 0 ? info.Max(c => c.N) : 0;
 
+        // Shares of variance: fixed part from the group means, cluster and residual components.
+        double sigmaF2 = result.SSGroups / totalN;
+        double totalVar = sigmaF2 + sigmaB2 + sigmaE2;
+        if (parameter.ShowR2 && totalVar > 0)
+        {
+            result.MarginalR2 = sigmaF2 / totalVar;
+            result.ConditionalR2 = (sigmaF2 + sigmaB2) / totalVar;
+        }
+        if (parameter.ShowVPC && totalVar > 0)
+        {
+            result.VPC_Fixed = sigmaF2 / totalVar;
+            result.VPC_Cluster = sigmaB2 / totalVar;
+            result.VPC_Residual = sigmaE2 / totalVar;
+        }
+        if (parameter.ShowPower && result.MSClusters > 0)
+        {
+            // Observed (post-hoc) power of the group F test with λ = SSGroups / MSClusters.
+            double fCrit = FisherSnedecor.InvCDF(result.DfGroups, result.DfClusters, 1 - parameter.Alpha);
+            result.PostHocPowerOmnibus = 1 - StatisticalUtils.NonCentralFCdf(fCrit, result.DfGroups, result.DfClusters, result.SSGroups / result.MSClusters);
+        }
+        if (parameter.ShowClusterImbalance && info.Count > 1)
+        {
+            static double Cv(IEnumerable<int> sizes)
+            {
+                var v = sizes.Select(x => (double)x).ToArray();
+                if (v.Length < 2) return 0;
+                double m = v.Average();
+                return m > 0 ? Math.Sqrt(v.Sum(x => (x - m) * (x - m)) / (v.Length - 1)) / m : double.NaN;
+            }
+            result.ClusterSizeCV = Cv(info.Select(c => c.N));
+            foreach (var name in groupNames)
+            {
+                var sizes = statsByGroup[name].Select(c => c.N).ToList();
+                double cv = Cv(sizes);
+                result.ClusterImbalancePerGroup.Add((name, cv > 0.5 ? 2 : cv > 0.25 ? 1 : 0, sizes.Count, sizes.Sum(), cv));
+            }
+            if (result.ClusterSizeCV > 0.5)
+                result.ClusterImbalanceWarning = $"Cluster sizes are strongly unbalanced (CV = {result.ClusterSizeCV:F2}).";
+        }
+        // BLUPs of the cluster effects: shrunken deviation of each cluster mean from its group mean.
+        var blup = new Dictionary<(string, string), double>();
+        foreach (var name in groupNames)
+            foreach (var c in statsByGroup[name])
+            {
+                double shrink = sigmaB2 > 0 ? sigmaB2 / (sigmaB2 + sigmaE2 / c.N) : 0;
+                blup[(name, c.ClusterId)] = shrink * (c.Mean - groupMean[name]);
+            }
+        if (parameter.ShowClusterBLUPs)
+            foreach (var kv in blup)
+                result.ClusterBLUPs.Add((kv.Key.Item2, kv.Key.Item1, kv.Value, grandMean));
+        if (parameter.ShowResidualPlotData)
+        {
+            for (int i = 0; i < n; i++)
+            {
+                if (double.IsNaN(y[i]) || string.IsNullOrEmpty(groups[i]) || string.IsNullOrEmpty(clusters[i])) continue;
+                if (!groupMean.TryGetValue(groups[i], out double gm)) continue;
+                double fitted = gm + (blup.TryGetValue((groups[i], clusters[i]), out double b) ? b : 0);
+                result.ResidualVsFitted.Add((fitted, y[i] - fitted));
+            }
+        }
+
         if (parameter.PerformLeveneTest)
             (result.LeveneF, result.LeveneP) = NestedAnalysisUtils.LeveneTestOnClusterMeans(statsByGroup, groupNames);
         if (parameter.PerformBrownForsytheTest)

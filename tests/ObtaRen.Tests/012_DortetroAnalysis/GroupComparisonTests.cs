@@ -101,6 +101,10 @@ public class GroupComparisonTests
         Assert.Equal(8.0, r.SSWithin, 10);
         Assert.Equal(12.5, r.FGroups, 10);
         Assert.Equal(1 - FisherSnedecor.CDF(1, 2, 12.5), r.PValueGroups, 10);
+        // ANOVA estimators: σe² = MSWithin = 2, σb² = (MSClusters − MSWithin)/n0 = (4 − 2)/2 = 1 →
+        // ICC 1/3; with the fixed share SSGroups/N = 6.25 the cluster VPC is 1/9.25.
+        Assert.Equal(1.0 / 3, r.ICC, 10);
+        Assert.Equal(1 / 9.25, r.VPC_Cluster, 10);
         // Pair A-B: diff -5, SE = √(MSClusters·(1/4 + 1/4)) = √2
         var pw = Assert.Single(r.Pairwise);
         Assert.Equal(-5.0, pw.MeanDiff, 10);
