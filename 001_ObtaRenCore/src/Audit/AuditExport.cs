@@ -31,8 +31,9 @@ public static class AuditExport
             // The printed table has no version column, unlike the CSV.
             group.TableHeader(new[] { labels.ColTime, labels.ColUser, labels.ColAction, labels.ColDetail, labels.ColBefore, labels.ColAfter });
             foreach (AuditEntry entry in entries)
-                group.TableRow(entry.TimestampUtc, new object[]
+                group.TableRow(rowTag: null, new object[]
                 {
+                    entry.TimestampUtc,
                     entry.User,
                     entry.Action,
                     entry.Detail,

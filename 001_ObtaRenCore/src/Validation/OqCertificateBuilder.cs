@@ -57,7 +57,7 @@ public static class OqCertificateBuilder
             foreach (var r in group)
             {
                 // Duration is rounded to one decimal for display, e.g. 12.345 ms shows as 12.3.
-                builder.TableRow(r.Name, r.Id, r.Reference, r.Tolerance,
+                builder.TableRow(rowTag: null, r.Name, r.Id, r.Reference, r.Tolerance,
                     r.Passed ? "BESTANDEN" : "ABWEICHUNG", Math.Round(r.DurationMs, 1));
             }
         }

@@ -125,6 +125,11 @@ public class AnalysisJobTests
         var report = OqRunner.Run(checks, "1.0");
         Assert.True(report.Results.Single().Passed);
         Assert.Equal("%PDF", System.Text.Encoding.ASCII.GetString(OqCertificateBuilder.ToPdf(report), 0, 4));
+        // The check's name stands in the first column, its id in the second.
+        var table = OqCertificateBuilder.BuildDocument(report).Blocks.OfType<Dortetro.Output.Blocks.TableBlock>()
+            .First(t => t.Headers.Contains("ID"));
+        Assert.Equal("ok", table.Columns[0].Values[0].ToString());
+        Assert.Equal("OQ-X-01", table.Columns[1].Values[0].ToString());
         string matrix = TraceabilityMatrixGenerator.Generate("# References\n", checks, []);
         Assert.Contains("OQ-X-01", matrix);
     }
