@@ -256,7 +256,7 @@ public static class SplitPlotAnalyzer
         return new SplitPlotFit(fit, sigma2G, sigma2E, lmm.Converged, g, dfWp, dfSp, isWpCol);
     }
 
-    private static (double f, double p) WaldF(Vector<double> beta, Matrix<double> cov, int offset, int q, int dfDen)
+    internal static (double f, double p) WaldF(Vector<double> beta, Matrix<double> cov, int offset, int q, int dfDen)
     {
         if (q < 1 || dfDen < 1)
             return (double.NaN, double.NaN);

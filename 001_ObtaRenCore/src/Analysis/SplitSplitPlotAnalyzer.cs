@@ -279,7 +279,7 @@ public static class SplitSplitPlotAnalyzer
 
         // Overall Wald F over the non-intercept coefficients, tested on the sub-sub-plot df.
         int waldDf = model.HasIntercept ? p - 1 : p;
-        var (waldF, waldProb) = WaldF(beta, betaCov, model.HasIntercept ? 1 : 0, waldDf, dfSsp);
+        var (waldF, waldProb) = SplitPlotAnalyzer.WaldF(beta, betaCov, model.HasIntercept ? 1 : 0, waldDf, dfSsp);
         var anova = new RsmAnova(sst - sse, waldDf, sse, dfSsp, sst, n - 1, waldF, waldProb);
 
         var scaledCov = betaCov.Divide(pooledVar);
@@ -290,24 +290,6 @@ public static class SplitSplitPlotAnalyzer
 
         return new SplitSplitPlotFit(fit, sigma2Wp, sigma2Sp, sigma2E, lmm.Converged, gWp, gSp,
             dfWp, dfSp, dfSsp, strata);
-    }
-
-    private static (double f, double p) WaldF(Vector<double> beta, Matrix<double> cov, int offset, int q, int dfDen)
-    {
-        if (q < 1 || dfDen < 1)
-            return (double.NaN, double.NaN);
-        try
-        {
-            var b = beta.SubVector(offset, q);
-            var v = cov.SubMatrix(offset, q, offset, q);
-            var num = b.ToRowMatrix().Multiply(v.Inverse()).Multiply(b.ToColumnMatrix())[0, 0] / q;
-            var prob = 1.0 - new FisherSnedecor(q, dfDen).CumulativeDistribution(num);
-            return (num, prob);
-        }
-        catch (Exception)
-        {
-            return (double.NaN, double.NaN);
-        }
     }
 }
 

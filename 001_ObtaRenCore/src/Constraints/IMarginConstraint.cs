@@ -5,14 +5,6 @@ namespace ObtaRen.Core.Constraints;
 /// <summary>A constraint that also tells how far inside its boundary a point lies.</summary>
 public interface IMarginConstraint : IConstraint
 {
-    ComparisonOperator Operator { get; }
-
-    double Bound { get; }
-
-    string Display { get; }
-
-    UnitSpace Space { get; }
-
     /// <summary>Positive inside the region, zero on the boundary, negative outside.</summary>
     double Margin(IReadOnlyList<double> point, IReadOnlyList<Factor> factors);
 }
