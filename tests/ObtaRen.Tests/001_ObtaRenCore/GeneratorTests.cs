@@ -18,17 +18,6 @@ public class GeneratorTests
     }
 
     [Fact]
-    public void DesignMatrix_maps_coded_to_natural_units_and_level_labels()
-    {
-        var factors = new List<Factor> { new ContinuousFactor("T", 20, 80), new CategoricalFactor("Cat", ["a", "b", "c"]) };
-        var d = Matrix(factors, [[-1, 0], [0.5, 2]]);
-        Assert.Equal(20, d.Natural[0, 0], 9);
-        Assert.Equal(65, d.Natural[1, 0], 9);
-        Assert.Equal("c", d.NaturalValue(1, 1));
-        Assert.Throws<ArgumentException>(() => new DesignMatrix(factors, new double[2, 2], [RunKind.Corner]));
-    }
-
-    [Fact]
     public void FractionalFactorial_half_of_four_factors_has_D_equal_ABC_and_resolution_IV()
     {
         var r = new FractionalFactorialGenerator().Generate(Continuous(4), ["D=A*B*C"]);

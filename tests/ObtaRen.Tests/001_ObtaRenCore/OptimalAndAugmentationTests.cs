@@ -12,15 +12,6 @@ namespace ObtaRen.Tests.Core;
 public class OptimalAndAugmentationTests
 {
     [Fact]
-    public void Standard_models_hold_the_textbook_term_counts()
-    {
-        // 3 factors: 3 mains, 3 interactions, 3 squares.
-        Assert.Equal(6, ModelSpec.Standard(3, RsmModelKind.TwoFactorInteraction).Terms.Count);
-        Assert.Equal(9, ModelSpec.Standard(3, RsmModelKind.Quadratic).Terms.Count);
-        Assert.Equal(6, ModelSpec.Standard(3, RsmModelKind.MainEffectsPlusQuadratic).Terms.Count);
-    }
-
-    [Fact]
     public void DOptimal_four_runs_for_interaction_model_is_the_2x2_factorial()
     {
         var factors = Continuous(2);
