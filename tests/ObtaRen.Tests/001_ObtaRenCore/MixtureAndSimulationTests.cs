@@ -61,4 +61,21 @@ public class MixtureAndSimulationTests
         for (int r = 0; r < d.RunCount; r++)
             Assert.Equal(5 + 2 * d.Coded[r, 0] - d.Coded[r, 1], data.Values[r, 0], 9);
     }
+
+    [Fact]
+    public void Mixture_trace_of_a_linear_blend_spans_the_component_effects()
+    {
+        var components = Components(3);
+        var none = new SimplexLatticeOptions { Augmentation = null };
+        var rows = Rows(new SimplexLatticeGenerator().Generate(components, none).Design).ToList();
+        double[] y = [.. rows.Select(x => 10 * x[0] + 6 * x[1] + 2 * x[2])];
+        var fit = RsmAnalyzer.Fit(rows, y, MixtureModelSpec.Build(3, MixtureModel.Linear), ["X1", "X2", "X3"]);
+        var plot = MixtureTraceBuilder.Build(fit, components, MixtureTraceBuilder.Centroid(components));
+        // Piepel direction from the centroid: moving X1 to t leaves (1 − t)/2 to X2 and X3, so
+        // y = 10t + 4(1 − t) spans 6 over t in [0, 1]; X3 likewise (8 − 6t); X2 gives 6 throughout.
+        var spans = MixtureTraceBuilder.EffectSpans(plot).ToDictionary(s => s.Component, s => s.Span);
+        Assert.Equal(6, spans["X1"], 6);
+        Assert.Equal(6, spans["X3"], 6);
+        Assert.Equal(0, spans["X2"], 6);
+    }
 }

@@ -77,4 +77,40 @@ public class MoreAnalysisTests
         var analysis = RobustParameterAnalyzer.Analyze(inner, responses, new RobustParameterAnalysisOptions { Objective = SnrObjective.LargerIsBetter });
         Assert.Equal("A", analysis.ResponseTables.Single(t => t.SnRank == 1).Factor.Name);
     }
+
+    private sealed class Line : IResponsePredictor
+    {
+        public double PredictNatural(IReadOnlyList<double> x) => 5 + 2 * x[0];
+    }
+
+    [Fact]
+    public void Ramps_show_the_setting_and_its_desirability()
+    {
+        var response = new Response("Y", Goal.Maximize) { LowerBound = 3, UpperBound = 7 };
+        var profiler = new DesirabilityProfiler([new DesirabilityResponse(new Line(), response)], [new ContinuousFactor("T", 20, 80)]);
+        profiler.SetFactor(0, 0.5);
+        var ramps = profiler.Ramps();
+        // Coded 0.5 is 50 + 0.5·30 = 65; y = 5 + 2·0.5 = 6, d = (6 − 3) / (7 − 3) = 0.75.
+        Assert.Equal(65, ramps.Rows[0].Value, 9);
+        Assert.Equal(6, ramps.Rows[1].Value, 9);
+        Assert.Equal(0.75, ramps.Rows[1].Desirability, 9);
+        Assert.Equal(0.75, ramps.OverallDesirability, 9);
+    }
+
+    [Fact]
+    public void Optimum_confidence_brackets_the_glm_prediction()
+    {
+        var d = new FullFactorialGenerator().Generate(Continuous(2)).Design;
+        var fit = GlmAnalyzer.Fit(d, [.. Rows(d).Select(x => x[0] < 0 ? 2.0 : 8.0)], ModelSpec.Standard(2, RsmModelKind.MainEffects), ResponseDistribution.Poisson);
+        var response = new Response("Count", Goal.Maximize) { LowerBound = 0, UpperBound = 10 };
+        var rows = OptimumConfidence.AtPoint(
+            [new DesirabilityResponse(new GlmResponsePredictor(fit), response), new DesirabilityResponse(new Line(), response)], [0.0, 0.0]);
+        // log μ = ln 4 + ln 2·A: μ(0) = 4, the geometric mean of 2 and 8.
+        Assert.Equal(4, rows[0].Fit, 6);
+        Assert.InRange(4, rows[0].CiLower, rows[0].CiUpper);
+        Assert.True(rows[0].CiLower < rows[0].CiUpper);
+        // A predictor without intervals gives the fit alone.
+        Assert.Equal(5, rows[1].Fit, 9);
+        Assert.True(double.IsNaN(rows[1].CiLower));
+    }
 }
