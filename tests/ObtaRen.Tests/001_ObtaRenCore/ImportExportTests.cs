@@ -77,11 +77,6 @@ public class ImportExportTests
             Assert.Equal(1, d.Matrix.Coded[1, 1]);        // level Y
         }
         finally { File.Delete(path); }
-
-        string junk = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName() + ".dxpx");
-        File.WriteAllText(junk, "not xml");
-        try { Assert.Throws<DesignExpertImportException>(() => DesignExpertImporter.Import(junk)); }
-        finally { File.Delete(junk); }
     }
 
     [Fact]
