@@ -118,7 +118,130 @@ public class PCAManager
         if (k >= 2)
             result.ScorePlotData = Enumerable.Range(0, n)
                 .Select(i => (result.Scores[i, 0], result.Scores[i, 1], result.GroupLabels?[i] ?? "")).ToList();
+
+        // Residual correlations off the diagonal; "large" means |residual| > 0.05.
+        result.ResidualCorrelation = (r - reproduced).ToArray();
+        result.ProportionLargeResiduals = cnt > 0 ? (double)CountLarge(r - reproduced) / cnt : double.NaN;
+        result.InitialCommunalities = Enumerable.Repeat(1.0, p).ToArray();
+        // Contribution of each variable to each retained component, in percent of its eigenvalue.
+        result.ContributionData = Enumerable.Range(0, k)
+            .SelectMany(c => Enumerable.Range(0, p).Select(i => (VarName(result, i), 100 * vectors[i, c] * vectors[i, c], c + 1))).ToList();
+        (result.MAPValues, result.MAPOptimalK) = VelicerMap(r, vectors, eigen);
+
+        if (parameter.DetectOutliers)
+        {
+            // Squared Mahalanobis distance in the space of the retained components, against χ²(k, .975).
+            result.MahalanobisDistances = Enumerable.Range(0, n)
+                .Select(i => Enumerable.Range(0, k).Sum(c => result.Scores[i, c] * result.Scores[i, c] / eigen[c])).ToArray();
+            result.OutlierThreshold = ChiSquared.InvCDF(k, 0.975);
+            result.OutlierFlags = result.MahalanobisDistances.Select(d => d > result.OutlierThreshold).ToArray();
+        }
+
+        result.OmnibusSummary = new List<(string Criterion, int K)>
+        {
+            ("Kaiser", result.KaiserComponents),
+            ("Broken stick", result.BrokenStickComponents),
+            ("Velicer MAP", result.MAPOptimalK),
+        };
+        if (result.ParallelAnalysisValues != null)
+            result.OmnibusSummary.Add(("Parallel analysis", result.ParallelAnalysisComponents));
+        result.ConsensusK = result.OmnibusSummary.GroupBy(c => c.K).OrderByDescending(g => g.Count()).ThenBy(g => g.Key).First().Key;
+
+        var ci = System.Globalization.CultureInfo.InvariantCulture;
+        result.AssumptionSummary = new List<(string Check, string Value, string Status)>
+        {
+            ("Observations per variable", ((double)n / p).ToString("F1", ci), n >= 5 * p ? "OK" : "Low"),
+        };
+        if (parameter.ComputeKMO && !double.IsNaN(result.BartlettChi2))
+        {
+            result.AssumptionSummary.Add(("KMO", result.KMO.ToString("F3", ci), result.KMO >= 0.6 ? "OK" : "Poor"));
+            result.AssumptionSummary.Add(("Bartlett's test", $"χ²({result.BartlettDF}) = {result.BartlettChi2.ToString("F2", ci)}, p = {result.BartlettP.ToString("F3", ci)}",
+                result.BartlettP < 0.05 ? "OK" : "Variables may be uncorrelated"));
+        }
+        result.APAText = string.Format(ci,
+            "A principal component analysis of {0} variables ({1}) on {2} observations retained {3} component{4}, explaining {5:F1}% of the total variance.",
+            p, parameter.Standardize ? "correlation matrix" : "covariance matrix", n, k, k == 1 ? "" : "s", 100 * result.CumulativeExplained[k - 1])
+            + (parameter.ComputeKMO && !double.IsNaN(result.BartlettChi2)
+                ? string.Format(ci, " KMO = {0:F2}; Bartlett's test χ²({1}) = {2:F2}, p {3}.", result.KMO, result.BartlettDF, result.BartlettChi2,
+                    result.BartlettP < 0.001 ? "< .001" : "= " + result.BartlettP.ToString("F3", ci).TrimStart('0'))
+                : "");
+        if (parameter.ShowReproductionCode)
+        {
+            result.RCode = $"pca <- prcomp(df, center = TRUE, scale. = {(parameter.Standardize ? "TRUE" : "FALSE")})\nsummary(pca)";
+            result.PythonCode = "from sklearn.decomposition import PCA\nfrom sklearn.preprocessing import StandardScaler\n"
+                + $"X = {(parameter.Standardize ? "StandardScaler().fit_transform(df)" : "df - df.mean()")}\npca = PCA(n_components={k}).fit(X)";
+        }
+        if (parameter.ComputeBootstrapCIs)
+            BootstrapLoadings(result, z, k, parameter.BootstrapCount, loadings, parameter.Standardize ? Enumerable.Repeat(1.0, p).ToArray() : sds, cancellationToken);
         return result;
+    }
+
+    private static string VarName(PCAResult result, int i) => i < result.VariableNames.Count ? result.VariableNames[i] : $"V{i + 1}";
+
+    private static int CountLarge(Matrix<double> residual)
+    {
+        int count = 0;
+        for (int i = 0; i < residual.RowCount; i++)
+            for (int j = i + 1; j < residual.ColumnCount; j++)
+                if (Math.Abs(residual[i, j]) > 0.05) count++;
+        return count;
+    }
+
+    /// <summary>
+    /// Velicer's minimum average partial test: the mean squared partial correlation after removing
+    /// the first m components (m = 0 is the raw correlations); the minimum gives the number to keep.
+    /// </summary>
+    private static (double[] Values, int OptimalK) VelicerMap(Matrix<double> r, Matrix<double> vectors, double[] eigen)
+    {
+        int p = r.RowCount;
+        var values = new double[p - 1];
+        for (int m = 0; m < p - 1; m++)
+        {
+            var a = Matrix<double>.Build.Dense(p, m, (i, c) => vectors[i, c] * Math.Sqrt(eigen[c]));
+            var partial = r - a * a.Transpose();
+            double sum = 0;
+            for (int i = 0; i < p; i++)
+                for (int j = 0; j < p; j++)
+                    if (i != j && partial[i, i] > 0 && partial[j, j] > 0)
+                        sum += partial[i, j] * partial[i, j] / (partial[i, i] * partial[j, j]);
+            values[m] = sum / (p * (p - 1));
+        }
+        int best = 0;
+        for (int m = 1; m < values.Length; m++) if (values[m] < values[best]) best = m;
+        return (values, best);
+    }
+
+    /// <summary>Percentile bootstrap intervals of the loadings, each resample's components sign-aligned to the original.</summary>
+    private static void BootstrapLoadings(PCAResult result, Matrix<double> z, int k, int reps, Matrix<double> loadings, double[] scale, CancellationToken ct)
+    {
+        int n = z.RowCount, p = z.ColumnCount;
+        var rng = new Random(12345);
+        var draws = new List<double>[p, k];
+        for (int i = 0; i < p; i++) for (int c = 0; c < k; c++) draws[i, c] = new List<double>();
+        for (int b = 0; b < Math.Max(50, reps); b++)
+        {
+            ct.ThrowIfCancellationRequested();
+            var rows = Enumerable.Range(0, n).Select(_ => rng.Next(n)).ToArray();
+            var zb = Matrix<double>.Build.Dense(n, p, (i, j) => z[rows[i], j]);
+            for (int j = 0; j < p; j++) zb.SetColumn(j, zb.Column(j).Subtract(zb.Column(j).Average()));
+            var evd = (zb.TransposeThisAndMultiply(zb) / (n - 1)).Evd(Symmetricity.Symmetric);
+            var order = Enumerable.Range(0, p).OrderByDescending(i => evd.EigenValues[i].Real).ToArray();
+            for (int c = 0; c < k; c++)
+            {
+                var v = evd.EigenVectors.Column(order[c]) * Math.Sqrt(Math.Max(evd.EigenValues[order[c]].Real, 0));
+                if (v.DotProduct(loadings.Column(c)) < 0) v = -v;
+                for (int i = 0; i < p; i++) draws[i, c].Add(v[i] / scale[i]);
+            }
+        }
+        result.LoadingsCILower = new double[p, k];
+        result.LoadingsCIUpper = new double[p, k];
+        for (int i = 0; i < p; i++)
+            for (int c = 0; c < k; c++)
+            {
+                var d = draws[i, c].OrderBy(v => v).ToArray();
+                result.LoadingsCILower[i, c] = d[(int)Math.Floor(0.025 * (d.Length - 1))];
+                result.LoadingsCIUpper[i, c] = d[(int)Math.Ceiling(0.975 * (d.Length - 1))];
+            }
     }
 
     /// <summary>Kaiser-Meyer-Olkin adequacy (from the partial correlations) and Bartlett's sphericity test.</summary>

@@ -26,6 +26,8 @@ public class MultivariateAndPowerTests
         Assert.Equal(Math.Sqrt(0.8), r.Loadings[0, 0], 10);
         Assert.Equal(0.5, r.KMO, 10);
         Assert.Equal(-1.5 * Math.Log(0.64), r.BartlettChi2, 10);
+        // One component reproduces r as √0.8·√0.8 = 0.8, so the residual correlation is 0.6 − 0.8.
+        Assert.Equal(-0.2, r.ResidualCorrelation[0, 1], 10);
     }
 
     [Fact]
