@@ -126,7 +126,7 @@ public class PCAManager
         // Contribution of each variable to each retained component, in percent of its eigenvalue.
         result.ContributionData = Enumerable.Range(0, k)
             .SelectMany(c => Enumerable.Range(0, p).Select(i => (VarName(result, i), 100 * vectors[i, c] * vectors[i, c], c + 1))).ToList();
-        (result.MAPValues, result.MAPOptimalK) = VelicerMap(r, vectors, eigen);
+        (result.MAPValues, result.MAPOptimalK) = VelicerMap(r);
 
         if (parameter.DetectOutliers)
         {
@@ -191,9 +191,13 @@ public class PCAManager
     /// Velicer's minimum average partial test: the mean squared partial correlation after removing
     /// the first m components (m = 0 is the raw correlations); the minimum gives the number to keep.
     /// </summary>
-    private static (double[] Values, int OptimalK) VelicerMap(Matrix<double> r, Matrix<double> vectors, double[] eigen)
+    private static (double[] Values, int OptimalK) VelicerMap(Matrix<double> r)
     {
         int p = r.RowCount;
+        var evd = r.Evd(Symmetricity.Symmetric);
+        var order = Enumerable.Range(0, p).OrderByDescending(i => evd.EigenValues[i].Real).ToArray();
+        var eigen = order.Select(i => Math.Max(0, evd.EigenValues[i].Real)).ToArray();
+        var vectors = Matrix<double>.Build.Dense(p, p, (i, c) => evd.EigenVectors[i, order[c]]);
         var values = new double[p - 1];
         for (int m = 0; m < p - 1; m++)
         {
@@ -226,10 +230,15 @@ public class PCAManager
             for (int j = 0; j < p; j++) zb.SetColumn(j, zb.Column(j).Subtract(zb.Column(j).Average()));
             var evd = (zb.TransposeThisAndMultiply(zb) / (n - 1)).Evd(Symmetricity.Symmetric);
             var order = Enumerable.Range(0, p).OrderByDescending(i => evd.EigenValues[i].Real).ToArray();
+            var candidates = Enumerable.Range(0, k)
+                .Select(c => evd.EigenVectors.Column(order[c]) * Math.Sqrt(Math.Max(evd.EigenValues[order[c]].Real, 0))).ToList();
             for (int c = 0; c < k; c++)
             {
-                var v = evd.EigenVectors.Column(order[c]) * Math.Sqrt(Math.Max(evd.EigenValues[order[c]].Real, 0));
-                if (v.DotProduct(loadings.Column(c)) < 0) v = -v;
+                // Components can swap places between resamples: take the one closest to the original.
+                var target = Vector<double>.Build.Dense(p, i => loadings[i, c] * scale[i]);
+                var v = candidates.OrderByDescending(u => Math.Abs(u.DotProduct(target))).First();
+                candidates.Remove(v);
+                if (v.DotProduct(target) < 0) v = -v;
                 for (int i = 0; i < p; i++) draws[i, c].Add(v[i] / scale[i]);
             }
         }
