@@ -11,4 +11,10 @@ public interface IProfilerSource
 
     /// <summary>The trace along one factor with the others held at their current settings.</summary>
     ProfilerTrace Trace(int factor, int points = 41);
+
+    /// <summary>The current factor settings in coded units, one entry per factor.</summary>
+    IReadOnlyList<double> Current { get; }
+
+    /// <summary>Moves one factor to a coded value; the source may snap or clamp it.</summary>
+    void SetFactor(int factor, double codedValue);
 }

@@ -41,8 +41,8 @@ namespace ObtaRen.Desktop.Controls
         public static readonly StyledProperty<double> ColorMaxProperty =
             AvaloniaProperty.Register<ContourControl, double>(nameof(ColorMax), defaultValue: double.NaN);
 
-        public static readonly StyledProperty<IReadOnlyList<ObservedPoint>?> ObservedPointsProperty =
-            AvaloniaProperty.Register<ContourControl, IReadOnlyList<ObservedPoint>?>(nameof(ObservedPoints));
+        public static readonly StyledProperty<IReadOnlyList<SurfaceRunPoint>?> ObservedPointsProperty =
+            AvaloniaProperty.Register<ContourControl, IReadOnlyList<SurfaceRunPoint>?>(nameof(ObservedPoints));
 
         static ContourControl()
         {
@@ -73,7 +73,7 @@ namespace ObtaRen.Desktop.Controls
             }
         }
 
-        public IReadOnlyList<ObservedPoint>? ObservedPoints
+        public IReadOnlyList<SurfaceRunPoint>? ObservedPoints
         {
             get => GetValue(ObservedPointsProperty);
             set => SetValue(ObservedPointsProperty, value);
@@ -315,7 +315,7 @@ namespace ObtaRen.Desktop.Controls
             SurfaceExtent span = Span;
 
             // 3.5) x ticks across the plot width using nice values over the slice's span
-            IReadOnlyList<double> xTicks = AxisTicks.Nice(span.XMin, span.XMax, maxTicks: 5);
+            IReadOnlyList<double> xTicks = AxisTicks.Nice(span.XMin, span.XMax, target: 5);
 
             foreach (double t in xTicks)
             {
@@ -327,7 +327,7 @@ namespace ObtaRen.Desktop.Controls
             }
 
             // 3.6) y ticks down the plot height using nice values over the slice's span
-            IReadOnlyList<double> yTicks = AxisTicks.Nice(span.YMin, span.YMax, maxTicks: 5);
+            IReadOnlyList<double> yTicks = AxisTicks.Nice(span.YMin, span.YMax, target: 5);
 
             foreach (double t in yTicks)
             {
@@ -439,7 +439,7 @@ namespace ObtaRen.Desktop.Controls
         // the observed points at their positions within the slice's span
         private void DrawObservedPoints(DrawingContext context, Rect plot, double cmin, double crange)
         {
-            IReadOnlyList<ObservedPoint>? points = ObservedPoints;
+            IReadOnlyList<SurfaceRunPoint>? points = ObservedPoints;
             // A non-positive colour range would make the normalized fill undefined, so points are
             // skipped in that case.
             if (points == null || points.Count == 0 || crange <= 0.0)
@@ -451,7 +451,7 @@ namespace ObtaRen.Desktop.Controls
             IPen ring = new Pen(new SolidColorBrush(Color.FromRgb(0x20, 0x20, 0x20)), 1.1);
             IPen off = new Pen(new SolidColorBrush(Color.FromRgb(0xC6, 0x28, 0x28)), 2.2);
 
-            foreach (ObservedPoint point in points)
+            foreach (SurfaceRunPoint point in points)
             {
                 // Points missing any coordinate or the observed value cannot be placed or coloured
                 // and are skipped.

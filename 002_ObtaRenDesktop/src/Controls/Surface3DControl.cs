@@ -35,8 +35,8 @@ public sealed class Surface3DControl : Control
     public static readonly StyledProperty<double> ColorMaxProperty =
         AvaloniaProperty.Register<Surface3DControl, double>(nameof(ColorMax), double.NaN);
 
-    public static readonly StyledProperty<IReadOnlyList<ObservedPoint>?> ObservedPointsProperty =
-        AvaloniaProperty.Register<Surface3DControl, IReadOnlyList<ObservedPoint>?>(nameof(ObservedPoints));
+    public static readonly StyledProperty<IReadOnlyList<SurfaceRunPoint>?> ObservedPointsProperty =
+        AvaloniaProperty.Register<Surface3DControl, IReadOnlyList<SurfaceRunPoint>?>(nameof(ObservedPoints));
 
     // Extent of the coded grid px 0‥1 maps over — [-1, 1] both ways when unset.
     public static readonly StyledProperty<SurfaceExtent?> ExtentProperty =
@@ -54,7 +54,7 @@ public sealed class Surface3DControl : Control
     /// </summary>
     private SurfaceExtent Span => Extent is { IsValid: true } extent ? extent : SurfaceExtent.Coded;
 
-    public IReadOnlyList<ObservedPoint>? ObservedPoints
+    public IReadOnlyList<SurfaceRunPoint>? ObservedPoints
     {
         get => GetValue(ObservedPointsProperty);
         set => SetValue(ObservedPointsProperty, value);

@@ -100,23 +100,17 @@ public static class DesignExpertProjectConverter
             Factors: factorSpecs,
             Responses: responseSpecs,
             Config: config,
-            Coded: coded,
-            ResponseNames: responseNames,
-            ResponseValues: responseValues,
-            Blocks: null,
+            DesignCoded: coded,
+            SimulatedResponseNames: responseNames,
+            SimulatedValues: responseValues,
             RunKinds: runKinds,
-            RunNotes: null,
-            History: null,
-            Confirmations: null,
-            SimulatorFactors: null,
-            SimulatorResponses: null,
-            RunOrder: null,
-            RunOrderIncomplete: null,
-            AugmentSplitComplete: null,
+            UndoHistory: null,
+            ConfirmationRuns: null,
+            SimulatorSettings: null,
+            SimulatorResponseSettings: null,
             Meta: null,
-            PostCalcLines: null,
-            ExcludedRuns: exclusions,
-            ExcludedCells: null);
+            RunExclusions: exclusions,
+            CellExclusions: null);
     }
 
     /// <summary>Highest-order model the imported runs can support (else linear).</summary>

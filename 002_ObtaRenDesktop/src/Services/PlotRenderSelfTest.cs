@@ -90,10 +90,10 @@ public static class PlotRenderSelfTest
         // only one off-screen window exists at a time.
         await RenderAsync(folder, "contour.png",
             ResponseSurfaceSpecBuilder.BuildContourJson(surface, labels, points,
-                lo: 0, hi: 2.2, levels: 14, extent: extent), log);
+                colorMin: 0, colorMax: 2.2, contours: 14, extent: extent), log);
         await RenderAsync(folder, "surface3d.png",
             ResponseSurfaceSpecBuilder.BuildSurface3DJson(surface, labels, points,
-                lo: 0, hi: 2.2, extent: extent), log);
+                colorMin: 0, colorMax: 2.2, extent: extent), log);
 
         if (_sink is not null)
         {

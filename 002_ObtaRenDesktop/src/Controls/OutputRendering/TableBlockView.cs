@@ -10,8 +10,8 @@ using Avalonia.Markup.Xaml.MarkupExtensions;
 using Avalonia.Media;
 using ObtaRen.Desktop.Localization;
 using Dortetro.Output.Blocks;
-using Dortetro.Output.Selection;
 using Dortetro.Output.Values;
+using TextBlock = Avalonia.Controls.TextBlock;
 
 namespace ObtaRen.Desktop.Controls.OutputRendering;
 
@@ -174,7 +174,7 @@ internal static class TableSorting
     /// </summary>
     private static SortKey KeyOf(OutputValue value) => value.Kind switch
     {
-        OutputValueKind.Double or OutputValueKind.Float => double.IsNaN(value.Double) ? new SortKey(CellRank.Blank, 0d, string.Empty) : new SortKey(CellRank.Numeric, value.Double, string.Empty),
+        OutputValueKind.Double or OutputValueKind.PValue => double.IsNaN(value.Double) ? new SortKey(CellRank.Blank, 0d, string.Empty) : new SortKey(CellRank.Numeric, value.Double, string.Empty),
         OutputValueKind.Long => new SortKey(CellRank.Numeric, value.Long, string.Empty),
         OutputValueKind.Bool => new SortKey(CellRank.Numeric, value.Bool ? 1 : 0, string.Empty),
         OutputValueKind.String => FromText(value.String),
