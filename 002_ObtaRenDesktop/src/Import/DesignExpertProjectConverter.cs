@@ -196,7 +196,7 @@ public static class DesignExpertProjectConverter
     /// </summary>
     private static Changeability MapChangeability(string? changes) => changes switch
     {
-        null => Changeability.Easy,
+        _ when string.IsNullOrWhiteSpace(changes) => Changeability.Easy,
         _ when changes.Equals("Easy", StringComparison.OrdinalIgnoreCase) => Changeability.Easy,
         _ when changes.Contains("Very", StringComparison.OrdinalIgnoreCase) => Changeability.VeryHard,
         _ => Changeability.Hard,
