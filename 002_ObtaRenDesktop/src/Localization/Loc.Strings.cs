@@ -638,5 +638,16 @@ public sealed partial class Loc
         ["Table.Import"] = ("Import table", "Tabelle importieren"),
         ["Table.Export"] = ("Export table", "Tabelle exportieren"),
         ["Factor.LevelsHint"] = ("Levels, separated by commas", "Stufen, durch Kommas getrennt"),
+        ["Msg.Ready"] = ("Ready.", "Bereit."),
+        ["Msg.NewProject"] = ("New project started.", "Neues Projekt angelegt."),
+        ["Msg.Loaded"] = ("Project loaded: {0}", "Projekt geladen: {0}"),
+        ["Msg.Exported"] = ("Exported: {0}", "Exportiert: {0}"),
+        ["Msg.NoDesign"] = ("There is no design yet.", "Es gibt noch keinen Versuchsplan."),
+        ["Msg.DesignSummary"] = ("{0}: {1} runs, {2} factors", "{0}: {1} Versuche, {2} Faktoren"),
+        ["Table.Run"] = ("Run", "Versuch"),
+        ["ModelSel.EmptyHint"] = ("Evaluate the responses to see the model selection.", "Werten Sie die Zielgrößen aus, um die Modellauswahl zu sehen."),
+        ["Onboarding.Step1"] = ("Define your factors and responses.", "Legen Sie Faktoren und Zielgrößen fest."),
+        ["Onboarding.Step2"] = ("Generate a design and run the experiments in the table's order.", "Erzeugen Sie einen Versuchsplan und führen Sie die Versuche in der Reihenfolge der Tabelle durch."),
+        ["Onboarding.Step3"] = ("Enter or import the measurements and evaluate them.", "Tragen Sie die Messwerte ein oder importieren Sie sie und werten Sie sie aus."),
     };
 }

@@ -105,11 +105,11 @@ public sealed partial class DesignBuilderViewModel
     }
 
     /// <summary>Report section: the excluded runs with reason and time of exclusion.</summary>
-    private static void WriteExclusionsSection(OutputDocumentBuilder g, IReadOnlyList<RunExclusion> exclusions, DoeReportLabels l, CultureInfo ci)
+    private static void WriteExclusionsSection(OutputDocumentBuilder g, IReadOnlyList<RunExclusionSpec> exclusions, DoeReportLabels l, CultureInfo ci)
     {
         g.Text(Loc.T("Report.ExclusionsNote"));
         g.TableHeader(new[] { l.RunLabel, Loc.T("Report.Col.Reason"), Loc.T("Report.Col.ExcludedAt") });
-        foreach (RunExclusion exclusion in exclusions)
+        foreach (RunExclusionSpec exclusion in exclusions)
         {
             // RunIndex is zero-based and shown one-based. A blank reason prints as a dash, and the
             // time uses the "u" universal sortable pattern.

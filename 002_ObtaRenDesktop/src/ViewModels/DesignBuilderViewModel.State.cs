@@ -1,0 +1,241 @@
+using System.Collections.ObjectModel;
+using System.Globalization;
+using System.Text;
+using CommunityToolkit.Mvvm.ComponentModel;
+using ObtaRen.Core.Persistence;
+using ObtaRen.Core.Report;
+using ObtaRen.Desktop.Errors;
+using ObtaRen.Desktop.Localization;
+using ObtaRen.Desktop.Services;
+
+namespace ObtaRen.Desktop.ViewModels;
+
+/// <summary>
+/// The project the builder holds (its <see cref="DoeProject"/>, path and dirty flag), the start
+/// screen, auto-save, onboarding and the events the window answers.
+/// </summary>
+public sealed partial class DesignBuilderViewModel
+{
+    private DoeProject _project;
+    private readonly HashSet<int> _excludedRuns = new();
+
+    public DesignBuilderViewModel()
+        : this(new AutoSaveService(AutoSaveService.DefaultRoot, LoadAutoSaveOptions()))
+    {
+    }
+
+    internal DesignBuilderViewModel(AutoSaveService autoSave)
+    {
+        AutoSave = autoSave;
+        _project = NewProject();
+        _powerInfo = string.Empty;
+        _designModelHierarchyWarning = string.Empty;
+        _statusMessage = Loc.T("Msg.Ready");
+        _summary = string.Empty;
+        _warningsText = string.Empty;
+        _aliasText = string.Empty;
+        _evalResultsText = string.Empty;
+        _evalRobustnessText = string.Empty;
+        _variantStatus = string.Empty;
+        _cartesianXName = string.Empty;
+        _cartesianYName = string.Empty;
+        _busyMessage = string.Empty;
+        _randomizationStatus = string.Empty;
+        _augmentReport = string.Empty;
+        _confirmationObservedText = string.Empty;
+        _confirmationPredictionText = string.Empty;
+        _confirmationSummaryText = string.Empty;
+        _confirmationTableText = string.Empty;
+        _modelSelEmptyHint = Loc.T("ModelSel.EmptyHint");
+        _simulatorRows = new ObservableCollection<SimulatorFactorRow>();
+        _simulatorResponseRows = new ObservableCollection<SimulatorResponseRow>();
+        _selectedReportPaper = Settings.UserSettings.Load().ResolveReportPaperSize();
+        _powerAlpha = 0.05;
+        _powerTarget = 0.8;
+        _selectionAlpha = 0.1;
+        _effectPowerAlpha = 0.05;
+        Onboarding = new OnboardingViewModel();
+    }
+
+    // ── Shell state ───────────────────────────────────────────────────────────
+    [ObservableProperty] private bool _isStartScreenVisible;
+    [ObservableProperty] private bool _isDirty;
+    [ObservableProperty] private string? _currentProjectPath;
+    [ObservableProperty] private ReportPaperSize _selectedReportPaper;
+
+    public AutoSaveService AutoSave { get; }
+
+    public OnboardingViewModel Onboarding { get; }
+
+    /// <summary>The start screen's recent projects, newest first.</summary>
+    public ObservableCollection<RecentFileItem> RecentFiles { get; } = new();
+
+    /// <summary>The design table's headers; each row's Cells[i] stands under header i.</summary>
+    public IReadOnlyList<string> ColumnHeaders { get; private set; } = [];
+
+    public ObservableCollection<DesignRowViewModel> DesignRows { get; } = new();
+
+    /// <summary>Asks the window for the reason of an exclusion; null means cancelled.</summary>
+    public Func<ExclusionReasonRequest, Task<string?>>? ExclusionReasonPrompt { get; set; }
+
+    public event EventHandler? TableStructureChanged;
+
+    public event EventHandler<DesignIncompatibleEventArgs>? DesignIncompatible;
+
+    public event EventHandler<LargeDesignEventArgs>? LargeDesignConfirmationRequested;
+
+    public event EventHandler<LicenseBlockedEventArgs>? LicenseActionBlocked;
+
+    public bool HasExcludedRuns => _excludedRuns.Count > 0;
+
+    public bool IsRunExcluded(int runIndex) => _excludedRuns.Contains(runIndex);
+
+    partial void OnSelectedReportPaperChanged(ReportPaperSize value)
+    {
+        // The export reads the paper size from the user settings, so the menu choice is stored there.
+        var settings = Settings.UserSettings.Load();
+        settings.ReportPaperSize = value.ToString();
+        settings.Save();
+    }
+
+    // ── Project state ─────────────────────────────────────────────────────────
+    private static DoeProject NewProject() => new(
+        DoeProjectSerializer.CurrentVersion, [], [],
+        new DesignConfig("FullFactorial", "Rsm", "Linear", string.Empty, string.Empty, 2, "Circumscribed", 0, 3,
+            string.Empty, 0, 0, 0, "DOptimal", 0.0),
+        ProjectId: Guid.NewGuid().ToString("N"));
+
+    /// <summary>Starts an untitled, empty project and leaves the start screen.</summary>
+    public void ResetToNewProject()
+    {
+        ApplyProject(NewProject());
+        CurrentProjectPath = null;
+        IsDirty = false;
+        IsStartScreenVisible = false;
+        StatusMessage = Loc.T("Msg.NewProject");
+        StatusIsError = false;
+    }
+
+    public string SaveProjectJson() => DoeProjectSerializer.Save(_project);
+
+    /// <summary>Loads a project read from <paramref name="path"/> (the audit lines come with a container).</summary>
+    public void LoadProjectJson(string json, string? path, IReadOnlyList<string>? auditLines = null)
+    {
+        ApplyProject(DoeProjectSerializer.Load(json));
+        CurrentProjectPath = path;
+        IsDirty = false;
+        IsStartScreenVisible = false;
+        StatusMessage = string.Format(CultureInfo.CurrentCulture, Loc.T("Msg.Loaded"), Path.GetFileName(path ?? string.Empty));
+        StatusIsError = false;
+    }
+
+    /// <summary>Takes over an imported definition as a new, untitled and unsaved project.</summary>
+    public void LoadImportedProjectJson(string json)
+    {
+        ApplyProject(DoeProjectSerializer.Load(json) with { ProjectId = Guid.NewGuid().ToString("N") });
+        CurrentProjectPath = null;
+        IsDirty = true;
+        IsStartScreenVisible = false;
+    }
+
+    public void MarkSaved(string path, string? message = null)
+    {
+        CurrentProjectPath = path;
+        IsDirty = false;
+        if (message is not null)
+        {
+            StatusMessage = message;
+            StatusIsError = false;
+        }
+    }
+
+    public void NotifyDesignExported(string fileName)
+    {
+        StatusMessage = string.Format(CultureInfo.CurrentCulture, Loc.T("Msg.Exported"), fileName);
+        StatusIsError = false;
+    }
+
+    public void SetRecentFiles(IReadOnlyList<string> paths)
+    {
+        RecentFiles.Clear();
+        foreach (var path in paths) RecentFiles.Add(new RecentFileItem(path));
+    }
+
+    public void ReportError(Exception ex, UserErrorContext context)
+    {
+        StatusMessage = UserErrorPresenter.Describe(ex, context);
+        StatusIsError = true;
+    }
+
+    /// <summary>Called by the window's timer: writes a snapshot when the project changed and the interval passed.</summary>
+    public void AutoSaveTick()
+    {
+        if (!IsDirty || !AutoSave.IsDue(DateTime.UtcNow)) return;
+        try { AutoSave.Save(_project.ProjectId, SaveProjectJson(), DateTime.UtcNow); }
+        catch (Exception ex) { ReportError(ex, UserErrorContext.SaveProject); }
+    }
+
+    /// <summary>The design table as CSV (run, factors, responses), or null with a status message when there is none.</summary>
+    public string? BuildCsv()
+    {
+        if (DesignRows.Count == 0)
+        {
+            StatusMessage = Loc.T("Msg.NoDesign");
+            StatusIsError = true;
+            return null;
+        }
+        var ci = CultureInfo.InvariantCulture;
+        var sb = new StringBuilder();
+        sb.AppendLine(string.Join(";", ColumnHeaders.Select(CsvCell)));
+        foreach (var row in DesignRows)
+            sb.AppendLine(string.Join(";", row.Cells.Select(c => CsvCell(Convert.ToString(c, ci) ?? string.Empty))));
+        return sb.ToString();
+    }
+
+    private static string CsvCell(string text)
+        => text.IndexOfAny([';', '"', '\n']) >= 0 ? "\"" + text.Replace("\"", "\"\"") + "\"" : text;
+
+    private void ApplyProject(DoeProject project)
+    {
+        _project = project;
+        _excludedRuns.Clear();
+        foreach (var exclusion in project.RunExclusions ?? []) _excludedRuns.Add(exclusion.RunIndex);
+
+        var headers = new List<string> { Loc.T("Table.Run") };
+        headers.AddRange(project.Factors.Select(f => f.Name));
+        var responseNames = project.SimulatedResponseNames ?? project.Responses.Select(r => r.Name).ToList();
+        headers.AddRange(responseNames);
+        ColumnHeaders = headers;
+
+        DesignRows.Clear();
+        var coded = project.DesignCoded ?? [];
+        for (int i = 0; i < coded.Length; i++)
+        {
+            var cells = new object?[headers.Count];
+            cells[0] = i + 1;
+            for (int j = 0; j < project.Factors.Count && j < coded[i].Length; j++) cells[j + 1] = coded[i][j];
+            var values = project.SimulatedValues is { } sv && i < sv.Length ? sv[i] : null;
+            for (int k = 0; k < responseNames.Count; k++)
+                cells[project.Factors.Count + 1 + k] = values is not null && k < values.Length ? values[k] : null;
+            DesignRows.Add(new DesignRowViewModel(cells));
+        }
+        HasDesign = DesignRows.Count > 0;
+        Summary = HasDesign
+            ? string.Format(CultureInfo.CurrentCulture, Loc.T("Msg.DesignSummary"), project.Config.DesignKind, DesignRows.Count, project.Factors.Count)
+            : string.Empty;
+        TableStructureChanged?.Invoke(this, EventArgs.Empty);
+    }
+
+    private static AutoSaveOptions LoadAutoSaveOptions()
+    {
+        var (enabled, minutes) = AutoSaveSettings.Load();
+        return new AutoSaveOptions { Enabled = enabled, Interval = TimeSpan.FromMinutes(minutes) };
+    }
+
+    public void Dispose()
+    {
+        DetachAnalysisHandlers();
+    }
+
+    partial void DetachAnalysisHandlers();
+}
