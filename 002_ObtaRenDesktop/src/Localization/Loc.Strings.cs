@@ -649,5 +649,12 @@ public sealed partial class Loc
         ["Onboarding.Step1"] = ("Define your factors and responses.", "Legen Sie Faktoren und Zielgrößen fest."),
         ["Onboarding.Step2"] = ("Generate a design and run the experiments in the table's order.", "Erzeugen Sie einen Versuchsplan und führen Sie die Versuche in der Reihenfolge der Tabelle durch."),
         ["Onboarding.Step3"] = ("Enter or import the measurements and evaluate them.", "Tragen Sie die Messwerte ein oder importieren Sie sie und werten Sie sie aus."),
+        ["Plot.WebViewMissing"] = ("This interactive plot needs a web view, which is not available here.", "Dieses interaktive Diagramm braucht eine Web-Ansicht, die hier nicht verfügbar ist."),
+        ["Msg.NoSimulation"] = ("Run a simulation first.", "Führen Sie zuerst eine Simulation aus."),
+        ["Msg.NoModel"] = ("Evaluate a response first: there is no fitted model yet.", "Werten Sie zuerst eine Zielgröße aus: Es gibt noch kein angepasstes Modell."),
+        ["Msg.TableImported"] = ("Table imported: {0} rows, {1} columns. Assign the column roles.", "Tabelle importiert: {0} Zeilen, {1} Spalten. Weisen Sie die Spaltenrollen zu."),
+        ["Audit.View.Title"] = ("Audit trail", "Audit-Trail"),
+        ["Stale.Export.Message"] = ("The project changed after the results were computed, so the report's results are out of date. Export anyway?", "Das Projekt wurde nach der Berechnung der Ergebnisse geändert; die Ergebnisse im Bericht sind veraltet. Trotzdem exportieren?"),
+        ["Report.Title"] = ("Experiment report", "Versuchsbericht"),
     };
 }

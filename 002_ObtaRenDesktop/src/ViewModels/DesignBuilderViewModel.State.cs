@@ -119,14 +119,17 @@ public sealed partial class DesignBuilderViewModel
     public string SaveProjectJson() => DoeProjectSerializer.Save(_project);
 
     /// <summary>Loads a project read from <paramref name="path"/> (the audit lines come with a container).</summary>
-    public void LoadProjectJson(string json, string? path, IReadOnlyList<string>? auditLines = null)
+    public ProjectLoadResult LoadProjectJson(string json, string? path, IReadOnlyList<string>? auditLines = null)
     {
-        ApplyProject(DoeProjectSerializer.Load(json));
+        var result = DoeProjectSerializer.LoadVerified(json);
+        ApplyProject(result.Project);
+        Audit.LoadFromLines(auditLines ?? [], path is not null && DoeProjectContainer.IsContainerPath(path) ? path : null);
         CurrentProjectPath = path;
         IsDirty = false;
         IsStartScreenVisible = false;
         StatusMessage = string.Format(CultureInfo.CurrentCulture, Loc.T("Msg.Loaded"), Path.GetFileName(path ?? string.Empty));
         StatusIsError = false;
+        return result;
     }
 
     /// <summary>Takes over an imported definition as a new, untitled and unsaved project.</summary>

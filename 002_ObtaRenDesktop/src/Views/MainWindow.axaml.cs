@@ -6,12 +6,11 @@ using Avalonia.Markup.Xaml;
 using Avalonia.Platform.Storage;
 using Avalonia.Threading;
 using ObtaRen.Core.Persistence;
+using ObtaRen.Core.Report;
 using ObtaRen.Desktop.Services;
 using ObtaRen.Desktop.Localization;
 using ObtaRen.Desktop.Views.Dialogs;
 using ObtaRen.Desktop.ViewModels;
-using Velopack;
-using Velopack.Sources;
 
 namespace ObtaRen.Desktop.Views;
 
@@ -157,7 +156,7 @@ public partial class MainWindow : Window
             // so the menu never shows a paper size the model does not hold.
             if (_vm is not null)
             {
-                _vm.SelectedReportPaper = ReportPaper.A4;
+                _vm.SelectedReportPaper = ReportPaperSize.A4;
                 // The two items act as a radio pair; exactly one is checked after each click.
                 a4Item.IsChecked = true;
                 letterItem.IsChecked = false;
@@ -167,7 +166,7 @@ public partial class MainWindow : Window
         {
             if (_vm is not null)
             {
-                _vm.SelectedReportPaper = ReportPaper.Letter;
+                _vm.SelectedReportPaper = ReportPaperSize.Letter;
                 letterItem.IsChecked = true;
                 a4Item.IsChecked = false;
             }
@@ -175,6 +174,14 @@ public partial class MainWindow : Window
 
         // Aktuelles Papierformat aus dem ViewModel setzen
         UpdateReportPaperMenuItems();
+    }
+
+    /// <summary>Checks the menu item of the paper size the view model holds.</summary>
+    private void UpdateReportPaperMenuItems()
+    {
+        var paper = _vm?.SelectedReportPaper ?? _settings.ResolveReportPaperSize();
+        if (this.FindControl<MenuItem>("ReportPaperA4Item") is { } a4) a4.IsChecked = paper == ReportPaperSize.A4;
+        if (this.FindControl<MenuItem>("ReportPaperLetterItem") is { } letter) letter.IsChecked = paper == ReportPaperSize.Letter;
     }
 
     private void Wire(string name, EventHandler<RoutedEventArgs> handler)
@@ -213,6 +220,8 @@ public partial class MainWindow : Window
             _vm.LargeDesignConfirmationRequested += OnLargeDesignConfirmation;
             _vm.LicenseActionBlocked += OnLicenseActionBlocked;
             _vm.Onboarding.Completed += OnOnboardingCompleted;
+
+            UpdateReportPaperMenuItems();
 
             // Dateioperationen (Dialoge, zuletzt geöffnete Dateien) über den Dateidienst.
             ConfigureProjectFiles(_vm.ProjectFiles);
