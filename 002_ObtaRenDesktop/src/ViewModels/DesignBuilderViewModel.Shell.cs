@@ -130,16 +130,26 @@ public sealed partial class DesignBuilderViewModel
         return sb.ToString();
     }
 
-    /// <summary>Asked by the "design incompatible" dialog: switch the design to an optimal one and regenerate it.</summary>
+    /// <summary>Asked by the "design incompatible" dialog: switch the design to an optimal one, which is then generated.</summary>
     public void SwitchToOptimalAndGenerate()
     {
+        if (!LicenseAllows(LicenseManager.Status.CanCreateDesigns)) return;
         _project = _project with { Config = _project.Config with { DesignKind = "Optimal" } };
         IsDirty = true;
-        GenerateRequested?.Invoke(this, EventArgs.Empty);
+        StatusMessage = Loc.T("Msg.SwitchedToOptimal");
+        StatusIsError = false;
     }
 
-    /// <summary>Raised when the design is to be generated anew.</summary>
-    public event EventHandler? GenerateRequested;
+    /// <summary>
+    /// The licence gate of the compute and design actions: a refused action raises
+    /// <see cref="LicenseActionBlocked"/>, which the window answers with the licence flow.
+    /// </summary>
+    private bool LicenseAllows(bool allowed)
+    {
+        if (allowed) return true;
+        LicenseActionBlocked?.Invoke(this, new LicenseBlockedEventArgs(Loc.T("License.Viewer.ComputeBlocked")));
+        return false;
+    }
 
     /// <summary>Takes an imported table: its columns wait for the user's roles (factor, response, ignore).</summary>
     public void TakeImportedTable(TabularTable table)

@@ -133,7 +133,7 @@ public partial class MainWindow : Window
     /// </summary>
     private async void OnLicenseActionBlocked(object? sender, LicenseBlockedEventArgs e)
     {
-        await LicenseFlow.ResolveBlockedAsync(this, null);
+        await LicenseFlow.ResolveBlockedAsync(this, e.Message);
     }
 
     /// <summary>

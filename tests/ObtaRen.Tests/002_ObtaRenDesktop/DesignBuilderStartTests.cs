@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using ObtaRen.Core.Persistence;
+using ObtaRen.Desktop.Localization;
 using ObtaRen.Desktop.Services;
 using ObtaRen.Desktop.ViewModels;
 using Xunit;
@@ -8,6 +9,7 @@ using Xunit;
 namespace ObtaRen.Tests.Desktop;
 
 /// <summary>The start jobs the design builder carries: new project, start screen, onboarding and auto-save.</summary>
+[Collection("Loc")]
 public class DesignBuilderStartTests
 {
     private static DesignBuilderViewModel NewVm(out string autoSaveDir, TimeSpan? interval = null)
@@ -34,7 +36,7 @@ public class DesignBuilderStartTests
         vm.TableStructureChanged += (_, _) => structureChanges++;
 
         vm.LoadProjectJson(TwoFactorProject(), "/tmp/p1.doeprj");
-        Assert.Equal(new[] { "Run", "A", "B", "Y" }, vm.ColumnHeaders);
+        Assert.Equal(new[] { Loc.T("Table.Run"), "A", "B", "Y" }, vm.ColumnHeaders);
         Assert.Equal(3, vm.DesignRows.Count);
         Assert.Equal(new object?[] { 2, 1.0, -1.0, null }, vm.DesignRows[1].Cells);
         Assert.False(vm.IsStartScreenVisible);

@@ -31,7 +31,7 @@ public class LanguageSwitchTests
         Assert.Equal("No.Such.Key", Loc.T("No.Such.Key"));
     }
 
-    [Fact]
+    [Avalonia.Headless.XUnit.AvaloniaFact]
     public void TrExtension_BindingFollowsTheLanguage()
     {
         Loc.Instance.Language = AppLanguage.En;
