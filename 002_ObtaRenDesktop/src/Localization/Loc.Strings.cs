@@ -658,5 +658,11 @@ public sealed partial class Loc
         ["Report.Title"] = ("Experiment report", "Versuchsbericht"),
         ["Msg.SwitchedToOptimal"] = ("The design kind is now optimal: generate the design.", "Die Planart ist jetzt optimal: Erzeugen Sie den Versuchsplan."),
         ["License.Viewer.ComputeBlocked"] = ("This needs a licence or an active trial.", "Dafür braucht es eine Lizenz oder eine aktive Testversion."),
+        ["Enum.RandomizeScope.All"] = ("All runs", "Alle Versuche"),
+        ["Enum.RandomizeScope.WithinBlocks"] = ("Within blocks", "Innerhalb der Blöcke"),
+        ["Onboarding.Title"] = ("Getting started", "Erste Schritte"),
+        ["Onboarding.Next"] = ("Next", "Weiter"),
+        ["Onboarding.Skip"] = ("Skip", "Überspringen"),
+        ["Onboarding.DontShowAgain"] = ("Don't show again", "Nicht mehr anzeigen"),
     };
 }

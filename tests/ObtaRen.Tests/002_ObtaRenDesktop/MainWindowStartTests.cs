@@ -76,4 +76,18 @@ public class MainWindowStartTests
         }
         window.Close();
     }
+
+    [AvaloniaFact]
+    public void Onboarding_WaitsForTheStartScreenToClose_ThenShowsItsFirstStep()
+    {
+        var (window, vm) = Open();
+        window.StartOnboardingIfFirstRun();
+        Assert.False(vm.Onboarding.IsActive);
+
+        vm.IsStartScreenVisible = false;
+        Dispatcher.UIThread.RunJobs();
+        Assert.True(vm.Onboarding.IsActive);
+        Assert.Contains(Loc.T("Onboarding.Step1"), VisibleTexts(window));
+        window.Close();
+    }
 }
