@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Threading.Tasks;
 using ObtaRen.Core.Persistence;
 using ObtaRen.Desktop.Localization;
 using ObtaRen.Desktop.Services;
@@ -97,5 +98,24 @@ public class DesignBuilderStartTests
 
         File.WriteAllText(file, "{ broken");
         Assert.Null(vm.AutoSave.TryReadAutoSave(file));
+    }
+
+    [Fact]
+    public async Task SaveAsContainer_ThenOpen_KeepsTheRunsAndAVerifiedAuditTrail()
+    {
+        var vm = NewVm(out _);
+        vm.LoadImportedProjectJson(TwoFactorProject());
+        string path = Path.Combine(Directory.CreateTempSubdirectory().FullName, "trial" + DoeProjectContainer.Extension);
+        vm.ProjectFiles.SaveAsPicker = () => Task.FromResult<string?>(path);
+        Assert.True(await vm.ProjectFiles.SaveAsAsync());
+        Assert.False(vm.IsDirty);
+        Assert.Equal(path, vm.CurrentProjectPath);
+
+        var reopened = NewVm(out _);
+        Assert.True(await reopened.ProjectFiles.OpenPathAsync(path));
+        Assert.Equal(3, reopened.DesignRows.Count);
+        var audit = reopened.VerifyAuditTrail();
+        Assert.True(audit.IsValid, string.Join("; ", audit.Issues));
+        Assert.Equal(1, audit.EntryCount);
     }
 }
