@@ -55,7 +55,10 @@ public class MainWindowStartTests
     public async Task NewProject_FromTheStartScreen_ShowsTheWorkingArea()
     {
         var (window, vm) = Open();
-        Assert.True(await vm.ProjectFiles.NewAsync());
+        var newButton = window.GetVisualDescendants().OfType<Button>()
+            .Single(b => b.IsEffectivelyVisible && Equals(b.Content, Loc.T("Start.New")));
+        newButton.Command!.Execute(newButton.CommandParameter);
+        await Task.Yield();
         Dispatcher.UIThread.RunJobs();
         Assert.False(vm.IsStartScreenVisible);
         Assert.Contains(Loc.T("Main.DesignTable"), VisibleTexts(window));
