@@ -3,6 +3,7 @@ using System.IO;
 using System.Threading.Tasks;
 using ObtaRen.Core.Persistence;
 using ObtaRen.Desktop.Localization;
+using ObtaRen.Licensing;
 using ObtaRen.Desktop.Services;
 using ObtaRen.Desktop.ViewModels;
 using Xunit;
@@ -117,5 +118,32 @@ public class DesignBuilderStartTests
         var audit = reopened.VerifyAuditTrail();
         Assert.True(audit.IsValid, string.Join("; ", audit.Issues));
         Assert.Equal(1, audit.EntryCount);
+    }
+
+    [Fact]
+    public void Viewer_IsRefusedANewOptimalDesign_AndTheWindowIsAskedForTheLicence()
+    {
+        var vm = NewVm(out _);
+        vm.LoadImportedProjectJson(TwoFactorProject());
+        LicenseBlockedEventArgs? blocked = null;
+        vm.LicenseActionBlocked += (_, e) => blocked = e;
+        string Kind() => DoeProjectSerializer.Load(vm.SaveProjectJson()).Config.DesignKind;
+        try
+        {
+            LicenseManager.OverrideForTests(new LicenseStatus { Mode = LicenseMode.Viewer, CanCreateDesigns = false });
+            vm.SwitchToOptimalAndGenerate();
+            Assert.NotNull(blocked);
+            Assert.Equal("FullFactorial", Kind());
+
+            blocked = null;
+            LicenseManager.OverrideForTests(new LicenseStatus { Mode = LicenseMode.Trial, CanCreateDesigns = true, DaysRemaining = 12 });
+            vm.SwitchToOptimalAndGenerate();
+            Assert.Null(blocked);
+            Assert.Equal("Optimal", Kind());
+        }
+        finally
+        {
+            LicenseManager.ResetForTests();
+        }
     }
 }
