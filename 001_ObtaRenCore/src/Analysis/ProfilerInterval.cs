@@ -6,5 +6,4 @@ public enum ProfilerInterval
     None,
     Confidence,
     Prediction,
-    Mean = Confidence,
 }

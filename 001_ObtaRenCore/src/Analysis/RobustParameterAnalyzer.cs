@@ -235,7 +235,7 @@ public static class RobustParameterAnalyzer
         var required = target - baseMean + grandMean;
 
         var levels = t.Levels;
-        if (t.Factor.Type == FactorType.Numerical && levels.Count >= 2)
+        if (t.Factor.Type == FactorType.Continuous && levels.Count >= 2)
         {
             // Sort by mean response and find the segment around `required`; interpolate the
             // coded level (an estimate, to be confirmed by a run).

@@ -16,7 +16,7 @@ public sealed record AxialAugmentationOptions
     /// Face placement with alpha 1.0 puts axial runs on the cube faces, within the coded factor
     /// ranges.
     /// </summary>
-    public AxialPlacement Placement { get; init; } = AxialPlacement.Face;
+    public AxialPlacement Placement { get; init; } = AxialPlacement.FaceCentered;
     public double Alpha { get; init; } = 1.0;
     public int CenterPoints { get; init; } = 2;
 }

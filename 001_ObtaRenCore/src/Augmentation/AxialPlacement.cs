@@ -1,6 +1,6 @@
 namespace ObtaRen.Core.Augmentation;
 
-/// <summary>Where the axial (star) points go. Face and Standard are the desktop's names.</summary>
+/// <summary>Where the axial (star) points go.</summary>
 public enum AxialPlacement
 {
     /// <summary>α = nF^¼, the rotatable distance.</summary>
@@ -11,7 +11,4 @@ public enum AxialPlacement
 
     /// <summary>α given in the options.</summary>
     Custom,
-
-    Face = FaceCentered,
-    Standard = Rotatable,
 }

@@ -8,6 +8,4 @@ public enum FoldOverMode
 
     /// <summary>Reverse the sign of the one factor given by the options' factor index.</summary>
     SingleFactor,
-
-    Full = AllFactors,
 }

@@ -6,7 +6,4 @@ public enum Changeability
     Easy,
     HardToChange,
     VeryHardToChange,
-
-    Hard = HardToChange,
-    VeryHard = VeryHardToChange,
 }

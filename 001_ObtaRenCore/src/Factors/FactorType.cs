@@ -1,8 +1,7 @@
 namespace ObtaRen.Core.Factors;
 
 /// <summary>
-/// The kind of a factor. The desktop's names for some kinds (Numeric, MixtureComponent, Nominal) are
-/// kept as aliases of the core's.
+/// The kind of a factor.
 /// </summary>
 public enum FactorType
 {
@@ -41,9 +40,4 @@ public enum FactorType
 
     /// <summary>A random factor of a nested design.</summary>
     RandomFactor,
-
-    Numeric = Continuous,
-    Numerical = Continuous,
-    MixtureComponent = Mixture,
-    Nominal = Categorical,
 }

@@ -6,5 +6,4 @@ public enum ImportConflictPolicy
     Abort,
     FillEmptyOnly,
     Overwrite,
-    FillEmpty = FillEmptyOnly,
 }

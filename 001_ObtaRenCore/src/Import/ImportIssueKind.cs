@@ -1,6 +1,6 @@
 namespace ObtaRen.Core.Import;
 
-/// <summary>A problem found while importing measurements. UnparsableValue and DuplicateSetting are the desktop's names.</summary>
+/// <summary>A problem found while importing measurements.</summary>
 public enum ImportIssueKind
 {
     NoMatchingRun,
@@ -12,6 +12,4 @@ public enum ImportIssueKind
     DateUnparsable,
     DateParsedWithProbableSwap,
     DateOutsideBatchWindow,
-    UnparsableValue = NotParsable,
-    DuplicateSetting = DuplicateRunId,
 }

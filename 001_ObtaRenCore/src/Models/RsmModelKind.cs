@@ -1,7 +1,7 @@
 namespace ObtaRen.Core.Models;
 
 /// <summary>
-/// The standard polynomial models. The desktop's names Linear and Interaction are kept as aliases.
+/// The standard polynomial models.
 /// </summary>
 public enum RsmModelKind
 {
@@ -16,7 +16,4 @@ public enum RsmModelKind
 
     /// <summary>Main effects and squares, no interactions (the model of a DSD).</summary>
     MainEffectsPlusQuadratic,
-
-    Linear = MainEffects,
-    Interaction = TwoFactorInteraction,
 }

@@ -14,6 +14,4 @@ public enum OptimalityCriterion
 
     /// <summary>Minimise the largest prediction variance over the region.</summary>
     G,
-
-    DOptimal = D,
 }

@@ -29,9 +29,9 @@ public sealed class ProfilerControl : Control {
         AvaloniaProperty.Register<ProfilerControl, System.Windows.Input.ICommand?>(nameof(FactorChangedCommand));
 
     /// <summary>Welches Band die Profiler-Kurve zeichnet (VorhersageIntervalle
-    /// <see cref="ProfilerInterval.Prediction"/>; KonfidenzIntervalle <see cref="ProfilerInterval.Mean"/>).</summary>
+    /// <see cref="ProfilerInterval.Prediction"/>; KonfidenzIntervalle <see cref="ProfilerInterval.Confidence"/>).</summary>
     public static readonly StyledProperty<ProfilerInterval> IntervalProperty =
-        AvaloniaProperty.Register<ProfilerControl, ProfilerInterval>(nameof(Interval), ProfilerInterval.Mean);
+        AvaloniaProperty.Register<ProfilerControl, ProfilerInterval>(nameof(Interval), ProfilerInterval.Confidence);
 
     /// <summary>Inkrementiert der Host bei neu ermitteltem Modell — zeichnet neu.</summary>
     public static readonly StyledProperty<int> RevisionProperty =

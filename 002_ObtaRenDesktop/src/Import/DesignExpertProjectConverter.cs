@@ -124,11 +124,11 @@ public static class DesignExpertProjectConverter
                                  .Select((f, i) => (Factor: f, Levels: i < levelCounts.Count ? levelCounts[i] : int.MaxValue))
                                  .Where(x => x.Factor.Type == FactorType.Continuous)
                                  .All(x => x.Levels >= 3)
-            ? new[] { RsmModelKind.Quadratic, RsmModelKind.Interaction, RsmModelKind.Linear }
-            : new[] { RsmModelKind.Interaction, RsmModelKind.Linear })
+            ? new[] { RsmModelKind.Quadratic, RsmModelKind.TwoFactorInteraction, RsmModelKind.MainEffects }
+            : new[] { RsmModelKind.TwoFactorInteraction, RsmModelKind.MainEffects })
             if (ModelSpec.Standard(factors, kind).ParameterCount <= runCount) return kind;
         // Linear is returned even when it has more parameters than there are runs.
-        return RsmModelKind.Linear;
+        return RsmModelKind.MainEffects;
     }
 
     /// <summary>Distinct coded levels per factor, derived from the imported runs.</summary>
@@ -198,7 +198,7 @@ public static class DesignExpertProjectConverter
     {
         _ when string.IsNullOrWhiteSpace(changes) => Changeability.Easy,
         _ when changes.Equals("Easy", StringComparison.OrdinalIgnoreCase) => Changeability.Easy,
-        _ when changes.Contains("Very", StringComparison.OrdinalIgnoreCase) => Changeability.VeryHard,
-        _ => Changeability.Hard,
+        _ when changes.Contains("Very", StringComparison.OrdinalIgnoreCase) => Changeability.VeryHardToChange,
+        _ => Changeability.HardToChange,
     };
 }

@@ -62,8 +62,8 @@ public static class AuditMessages
             CultureInfo.InvariantCulture, Loc.T("Audit.Issue.BrokenChain"), issue.Index - 1, issue.Index),
         AuditIssueKind.ExternalModification => string.Format(
             CultureInfo.InvariantCulture, Loc.T("Audit.Issue.External"), issue.Index),
-        AuditIssueKind.CurrentHashMismatch => Loc.T("Audit.Issue.CurrentMismatch"),
-        AuditIssueKind.MalformedLine => string.Format(
+        AuditIssueKind.CurrentStateMismatch => Loc.T("Audit.Issue.CurrentMismatch"),
+        AuditIssueKind.MalformedLines => string.Format(
             CultureInfo.InvariantCulture, Loc.T("Audit.Issue.Malformed"), recorder.MalformedLineCount),
         _ => issue.Message,
     };

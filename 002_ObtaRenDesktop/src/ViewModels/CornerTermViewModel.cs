@@ -72,7 +72,7 @@ public sealed partial class CornerTermViewModel : ObservableObject
 
     /// <summary>A factor's selectable levels: its own list for level factors, low/high otherwise.</summary>
     internal static List<string> LevelsOf(FactorRowViewModel row) =>
-        row.Type is FactorType.Nominal or FactorType.Cardinal or FactorType.Ordinal
+        row.Type is FactorType.Categorical or FactorType.Cardinal or FactorType.Ordinal
             ? row.LevelsText.Split(new[] { ',', ';' }, StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).ToList()
             : new List<string> { ConstraintParser.LowKeyword, ConstraintParser.HighKeyword };
 

@@ -72,7 +72,7 @@ public sealed partial class DesignBuilderViewModel : ObservableObject, IRunExclu
     private AugmentationKind _augmentKind = AugmentationKind.None;
 
     /// <summary>Fold-over mode &#8212; full or single-factor.</summary>
-    [ObservableProperty] private FoldOverMode _augmentFoldMode = FoldOverMode.Full;
+    [ObservableProperty] private FoldOverMode _augmentFoldMode = FoldOverMode.AllFactors;
 
     /// <summary>Single-factor fold count, 1..k.</summary>
     [ObservableProperty] private int _augmentFoldFactor = 1;
@@ -81,7 +81,7 @@ public sealed partial class DesignBuilderViewModel : ObservableObject, IRunExclu
     [ObservableProperty] private int _augmentFoldCenterPoints;
 
     /// <summary>Axial placement — standard alpha or face-centered.</summary>
-    [ObservableProperty] private AxialPlacement _augmentAxialPlacement = AxialPlacement.Standard;
+    [ObservableProperty] private AxialPlacement _augmentAxialPlacement = AxialPlacement.Rotatable;
 
     /// <summary>Axial alpha distance (read when placement is Standard).</summary>
     [ObservableProperty] private double _augmentAxialAlpha = 1.414d;
@@ -93,10 +93,10 @@ public sealed partial class DesignBuilderViewModel : ObservableObject, IRunExclu
     [ObservableProperty] private int _augmentOptimalRuns;
 
     /// <summary>Optimal selection criterion.</summary>
-    [ObservableProperty] private OptimalityCriterion _augmentOptimalCriterion = OptimalityCriterion.DOptimal;
+    [ObservableProperty] private OptimalityCriterion _augmentOptimalCriterion = OptimalityCriterion.D;
 
     /// <summary>Optimal model — linear or full quadratic.</summary>
-    [ObservableProperty] private RsmModelKind _augmentOptimalModel = RsmModelKind.Linear;
+    [ObservableProperty] private RsmModelKind _augmentOptimalModel = RsmModelKind.MainEffects;
 
     /// <summary>Last augmentation report, shown in the report area.</summary>
     [ObservableProperty] private string _augmentReport;

@@ -66,7 +66,7 @@ public sealed partial class DesignBuilderViewModel : ObservableObject, IRunExclu
         {
             if (blocks2SplitEq != null && blocks2SplitEq.Length > 0 && blocks2SplitEq.Length == design.RunCount)
             {
-                var sspFit = SplitSplitPlotAnalyzer.FitReml(design, observed, model, blocksSplitEq, blocks2SplitEq, active.Select(c => c == Changeability.VeryHard).ToList(), active.Select(c => c == Changeability.Hard).ToList(), GlmAlpha);
+                var sspFit = SplitSplitPlotAnalyzer.FitReml(design, observed, model, blocksSplitEq, blocks2SplitEq, active.Select(c => c == Changeability.VeryHardToChange).ToList(), active.Select(c => c == Changeability.HardToChange).ToList(), GlmAlpha);
                 fit = sspFit.Fit;
                 denominatorLabels = sspFit.CoefficientStrata.Select(s => s switch
                 {
@@ -100,7 +100,7 @@ public sealed partial class DesignBuilderViewModel : ObservableObject, IRunExclu
         {
             fit = RsmAnalyzer.Fit(design, observed, model, GlmAlpha);
             var hasChange = SelectedDesignKind.Kind == DesignKind.Optimal && active.Count == design.FactorCount && active.Any(c => c != Changeability.Easy);
-            var allNumeric = hasChange && factors.All(f => f.Type is FactorType.Numeric or FactorType.DiscreteNumeric);
+            var allNumeric = hasChange && factors.All(f => f.Type is FactorType.Continuous or FactorType.DiscreteNumeric);
             if (_design.LastWasSplitPlot || allNumeric)
             {
                 var hasValidSplit = blocksSplitEq != null && blocksSplitEq.Length > 0 && blocksSplitEq.Length == design.RunCount;
@@ -156,7 +156,7 @@ public sealed partial class DesignBuilderViewModel : ObservableObject, IRunExclu
             vm.CodedRuns = coded;
             vm.ObservedValues = observedRaw;
             var cartesianNumericIndices = Enumerable.Range(0, factors.Count)
-                .Where(i => factors[i].Type is FactorType.Numeric or FactorType.DiscreteNumeric or FactorType.EnvironmentalVariable)
+                .Where(i => factors[i].Type is FactorType.Continuous or FactorType.DiscreteNumeric or FactorType.EnvironmentalVariable)
                 .Take(2)
                 .ToList();
             if (cartesianNumericIndices.Count == 2)

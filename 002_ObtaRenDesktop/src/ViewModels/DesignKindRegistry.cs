@@ -76,14 +76,14 @@ public static class DesignKindRegistry
         FactorTypes =
         [
             .. DesignCapabilities.LevelSettableTypes,
-            FactorType.MixtureComponent,
+            FactorType.Mixture,
         ],
     };
 
     // A mixture class draws only from mixture-component bounds.
     private static readonly DesignCapabilities MixtureGate = new()
     {
-        FactorTypes = [FactorType.MixtureComponent],
+        FactorTypes = [FactorType.Mixture],
     };
 
     /// <summary>
@@ -93,7 +93,7 @@ public static class DesignKindRegistry
     /// </summary>
     private static readonly DesignCapabilities CombinedMixtureGate = new()
     {
-        FactorTypes = [.. DesignCapabilities.LevelSettableTypes, FactorType.MixtureComponent],
+        FactorTypes = [.. DesignCapabilities.LevelSettableTypes, FactorType.Mixture],
         MinFactors = 3,
     };
 

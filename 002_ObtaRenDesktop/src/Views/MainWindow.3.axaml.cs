@@ -67,13 +67,13 @@ public partial class MainWindow : Window
                 result.SkippedConflicts));
         }
 
-        AddIssueLine(lines, result, ImportIssueKind.UnparsableValue, "DataImport.Report.NotParsable");
+        AddIssueLine(lines, result, ImportIssueKind.NotParsable, "DataImport.Report.NotParsable");
         AddIssueLine(lines, result, ImportIssueKind.DateParsedWithProbableSwap, "DataImport.Report.Dates");
         // Unparsable dates and dates outside the batch window share one message key, so each kind
         // adds its own line with the same wording.
         AddIssueLine(lines, result, ImportIssueKind.DateUnparsable, "DataImport.Report.Unmatched");
         AddIssueLine(lines, result, ImportIssueKind.DateOutsideBatchWindow, "DataImport.Report.Unmatched");
-        AddIssueLine(lines, result, ImportIssueKind.DuplicateSetting, "DataImport.Report.Duplicates");
+        AddIssueLine(lines, result, ImportIssueKind.DuplicateRunId, "DataImport.Report.Duplicates");
 
         return lines;
     }

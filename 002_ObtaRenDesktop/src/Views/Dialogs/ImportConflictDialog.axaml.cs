@@ -37,7 +37,7 @@ public partial class ImportConflictDialog : Window
         cancel.Content = Loc.T("Dialog.Cancel");
 
         overwrite.Click += (_, _) => Choose(ImportConflictPolicy.Overwrite);
-        fillEmpty.Click += (_, _) => Choose(ImportConflictPolicy.FillEmpty);
+        fillEmpty.Click += (_, _) => Choose(ImportConflictPolicy.FillEmptyOnly);
         // The markup makes Cancel both the default and the cancel button, so Enter and Escape also
         // end here with no choice.
         cancel.Click += (_, _) => Close();

@@ -246,7 +246,7 @@ public partial class MeasurementImportDialog : Window
 
     private ImportMatchMode SelectedMatchMode()
     {
-        return Get<RadioButton>("MatchRunIdRadio").IsChecked == true ? ImportMatchMode.ByRunId : ImportMatchMode.ByRowOrder;
+        return Get<RadioButton>("MatchRunIdRadio").IsChecked == true ? ImportMatchMode.RunId : ImportMatchMode.RowOrder;
     }
 
     private void BuildMapping()
@@ -258,7 +258,7 @@ public partial class MeasurementImportDialog : Window
 
         // BuildRunIdBox runs just before this in ApplyTable and sets the match mode, so the run-ID
         // column it picked is left out of automatic mapping.
-        var runIdSource = SelectedMatchMode() == ImportMatchMode.ByRunId ? SelectedRunIdColumn() : NoColumn;
+        var runIdSource = SelectedMatchMode() == ImportMatchMode.RunId ? SelectedRunIdColumn() : NoColumn;
         // ToDictionary throws if AutoMap returns the same target column twice.
         var automatic = MeasurementImporter.AutoMap(_table, _request.Targets, runIdSource)
             .ToDictionary(static m => m.TargetColumn, static m => m.SourceColumn);
@@ -332,7 +332,7 @@ public partial class MeasurementImportDialog : Window
             return;
         }
 
-        if (SelectedMatchMode() == ImportMatchMode.ByRunId)
+        if (SelectedMatchMode() == ImportMatchMode.RunId)
         {
             var runId = SelectedRunIdColumn();
             if (runId < 0)
@@ -373,7 +373,7 @@ public partial class MeasurementImportDialog : Window
         _result = new MeasurementImportChoice(_table, new MeasurementImportPlan
         {
             MatchMode = mode,
-            RunIdSourceColumn = mode == ImportMatchMode.ByRunId ? SelectedRunIdColumn() : NoColumn,
+            RunIdSourceColumn = mode == ImportMatchMode.RunId ? SelectedRunIdColumn() : NoColumn,
             Mappings = CurrentMappings(),
             OnlyMatchingRuns = Get<CheckBox>("OnlyMatchingCheck").IsChecked ?? false,
             Conflict = ImportConflictPolicy.Overwrite
