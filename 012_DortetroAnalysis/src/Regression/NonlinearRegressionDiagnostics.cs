@@ -279,8 +279,8 @@ internal static class NonlinearRegressionDiagnostics
             result.HDILower[j] = v[best];
             result.HDIUpper[j] = v[Math.Min(best + w, v.Length - 1)];
             var perChain = chains.Select(ch => ch.Select(s => s[j]).ToArray()).ToArray();
-            result.MCMC_Rhat[j] = Rhat(perChain);
-            result.MCMC_ESS[j] = perChain.Sum(Ess);
+            result.MCMC_Rhat[j] = ConvergenceDiagnostics.Rhat(perChain).Rhat;
+            result.MCMC_ESS[j] = perChain.Sum(ch => ConvergenceDiagnostics.EffectiveSampleSize(ch).Ess);
         }
         // DIC = D̄ + pD with D = −2 log L; WAIC from the pointwise log-likelihoods of 500 thinned draws.
         var thin = pooled.Where((_, k) => k % Math.Max(1, pooled.Length / 500) == 0).ToArray();
@@ -298,34 +298,6 @@ internal static class NonlinearRegressionDiagnostics
             pWaic += ll.Sum(v => (v - mu) * (v - mu)) / Math.Max(1, ll.Length - 1);
         }
         result.WAIC = -2 * (lppd - pWaic);
-    }
-
-    private static double Rhat(double[][] chains)
-    {
-        int m = chains.Length, len = chains.Min(c => c.Length);
-        if (len < 2) return double.NaN;
-        var means = chains.Select(c => c.Take(len).Average()).ToArray();
-        double grand = means.Average();
-        double b = len * means.Sum(x => (x - grand) * (x - grand)) / (m - 1);
-        double w = chains.Select((c, k) => c.Take(len).Sum(x => (x - means[k]) * (x - means[k])) / (len - 1)).Average();
-        return w > 0 ? Math.Sqrt(((len - 1.0) / len * w + b / len) / w) : double.NaN;
-    }
-
-    private static double Ess(double[] x)
-    {
-        int n = x.Length;
-        double mu = x.Average(), v = x.Sum(a => (a - mu) * (a - mu)) / n;
-        if (v <= 0) return n;
-        double sum = 0;
-        for (int lag = 1; lag < Math.Min(n, 1000); lag++)
-        {
-            double r = 0;
-            for (int i = 0; i + lag < n; i++) r += (x[i] - mu) * (x[i + lag] - mu);
-            r /= n * v;
-            if (r < 0.05) break;
-            sum += r;
-        }
-        return n / (1 + 2 * sum);
     }
 
     // ── Residual tests ─────────────────────────────────────────────────────
@@ -389,26 +361,15 @@ internal static class NonlinearRegressionDiagnostics
     {
         var j = Matrix<double>.Build.DenseOfArray(jacobian);
         var bread = (j.TransposeThisAndMultiply(j)).Inverse();
-        var lev = Leverages(j, bread);
-        var meat = Matrix<double>.Build.Dense(p, p);
-        for (int i = 0; i < n; i++)
-        {
-            double w = residuals[i] * residuals[i] / Math.Pow(Math.Max(1 - lev[i], 1e-12), 2);
-            for (int a = 0; a < p; a++)
-                for (int b = 0; b < p; b++) meat[a, b] += w * jacobian[i, a] * jacobian[i, b];
-        }
-        var cov = bread * meat * bread;
-        result.RobustSE = Enumerable.Range(0, p).Select(k => Math.Sqrt(Math.Max(cov[k, k], 0))).ToArray();
+        var lev = RegressionDiagnosticsHelper.ComputeLeverage(j, bread, n);
+        result.RobustSE = RegressionDiagnosticsHelper.ComputeHC3StandardErrors(j, bread, residuals, lev, n, p);
     }
-
-    private static double[] Leverages(Matrix<double> j, Matrix<double> jtjInv)
-        => Enumerable.Range(0, j.RowCount).Select(i => j.Row(i) * jtjInv * j.Row(i)).ToArray();
 
     /// <summary>Leverage (tangent-plane hat matrix), standardized residuals, Cook's distance and DFFITS.</summary>
     public static void ComputeExtendedInfluence(NonlinearRegressionResultEntry result, double[,] jacobian, double[] residuals, int n, int p, double mse)
     {
         var j = Matrix<double>.Build.DenseOfArray(jacobian);
-        var h = Leverages(j, (j.TransposeThisAndMultiply(j)).Inverse());
+        var h = RegressionDiagnosticsHelper.ComputeLeverage(j, (j.TransposeThisAndMultiply(j)).Inverse(), n);
         result.Leverage = h;
         result.StandardizedResiduals = RegressionDiagnosticsHelper.ComputeStandardizedResiduals(residuals, h, mse, n);
         result.CooksDistance = RegressionDiagnosticsHelper.ComputeCooksDistance(residuals, h, mse, p, n);
