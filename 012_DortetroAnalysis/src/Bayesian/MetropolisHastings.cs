@@ -1,5 +1,6 @@
 using System;
 using System.Threading;
+using MathNet.Numerics.Distributions;
 using MathNet.Numerics.LinearAlgebra;
 
 namespace Dortetro.Analysis.Bayesian;
@@ -56,7 +57,7 @@ public static class MetropolisHastings
         {
             if ((it & 255) == 0) cancellationToken.ThrowIfCancellationRequested();
 
-            for (int i = 0; i < d; i++) z[i] = StandardNormal(rng);
+            for (int i = 0; i < d; i++) z[i] = Normal.Sample(rng, 0, 1);
             double scale = Math.Exp(logScale);
             for (int i = 0; i < d; i++)
             {
@@ -136,12 +137,5 @@ public static class MetropolisHastings
         // A small ridge keeps a parameter that never moved from making the matrix singular.
         for (int i = 0; i < d; i++) cov[i, i] += 1e-10;
         return cov;
-    }
-
-    private static double StandardNormal(Random rng)
-    {
-        double u1 = 1.0 - rng.NextDouble();
-        double u2 = rng.NextDouble();
-        return Math.Sqrt(-2.0 * Math.Log(u1)) * Math.Cos(2.0 * Math.PI * u2);
     }
 }
