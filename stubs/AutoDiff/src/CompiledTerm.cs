@@ -13,8 +13,6 @@ public sealed class CompiledTerm : ICompiledTerm
             _index[variables[i]] = i;
     }
 
-    public int Dimension => _index.Count;
-
     public double Evaluate(params double[] arg)
     {
         CheckLength(arg);
