@@ -268,14 +268,10 @@ public partial class NestedOneWayAnovaManager
             }
             case PValueAdjustment.BenjaminiHochberg:
             {
-                var order = pairs.OrderByDescending(p => p.PValueRaw).ToList();
-                double running = 1;
-                for (int r = 0; r < m; r++)
-                {
-                    int rank = m - r;
-                    running = Math.Min(running, order[r].PValueRaw * m / rank);
-                    order[r].PValueAdj = running;
-                }
+                var order = pairs.OrderBy(p => p.PValueRaw).ToList();
+                var adjusted = MultipleComparisons.PValueAdjustment.AdjustFDRSorted(order.Select(p => p.PValueRaw).ToArray(),
+                    global::Dortetro.Analysis.OneWayAnova.FDRCorrectionType.BenjaminiHochberg, m);
+                for (int r = 0; r < m; r++) order[r].PValueAdj = adjusted[r];
                 break;
             }
             default:
