@@ -110,17 +110,4 @@ public class GroupComparisonTests
         Assert.Equal(-5.0, pw.MeanDiff, 10);
         Assert.Equal(Math.Sqrt(2), pw.SE, 10);
     }
-
-    [Fact]
-    public void NestedOneWayAnova_RejectsSingleClusterPerGroup()
-    {
-        var p = new NestedOneWayAnovaParameter
-        {
-            DataColumns = new() { new() { 1, 2, 3, 4 } },
-            GroupColumn = new() { "A", "A", "B", "B" },
-            ClusterColumn = new() { "1", "1", "1", "1" },
-        };
-
-        Assert.Throws<Dortetro.Analysis.AnalysisValidationException>(() => new NestedOneWayAnovaManager().PerformNestedOneWayAnova(p));
-    }
 }

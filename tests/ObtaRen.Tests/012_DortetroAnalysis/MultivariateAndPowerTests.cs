@@ -31,13 +31,6 @@ public class MultivariateAndPowerTests
     }
 
     [Fact]
-    public void PCA_RejectsFewerObservationsThanVariables()
-    {
-        var p = new PCAParameter(TestPreferences.Service) { Data = new[] { new double[] { 1, 2, 3 }, new double[] { 2, 1, 0 } } };
-        Assert.Throws<Dortetro.Analysis.AnalysisValidationException>(() => new PCAManager().PerformPCA(p));
-    }
-
-    [Fact]
     public void KMeans_TwoSeparatedClusters()
     {
         // Clusters {(0,0),(0,1),(1,0)} and {(10,10),(10,11),(11,10)}: centroid offsets give

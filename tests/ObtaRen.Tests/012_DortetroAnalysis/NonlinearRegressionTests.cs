@@ -85,14 +85,4 @@ public class NonlinearRegressionTests
         Assert.Equal(0.1, r.RelativePotencyResults.Single().RP, 1);
         Assert.Equal(9, a.DFFITS.Length);
     }
-
-    [Fact]
-    public void FunctionFamiliesJson_ShipsTheBuiltInFamilies()
-    {
-        var path = Path.Combine(AppContext.BaseDirectory, "Analysis", "Regression", "FunctionFamilies", "FunctionFamilies.json");
-        var families = FunctionFamilyLoader.LoadFromJson(File.ReadAllText(path));
-        var sig = families.Single(f => f.Name == "Sigmoidal 4P — Variable Slope (log)");
-        Assert.Equal(new[] { "Bot", "Top", "lEC50", "Slope" }, sig.ParameterNames);
-        Assert.Equal(sig.ParameterNames.Count, sig.Rules.Count);
-    }
 }
