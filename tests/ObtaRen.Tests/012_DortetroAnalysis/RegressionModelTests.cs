@@ -86,7 +86,8 @@ public class RegressionModelTests
     [Fact]
     public void LinearMixedModel_RandomInterceptVarianceComponents()
     {
-        // As in the REML solver test: (1,3), (4,6), (8,10) → σu² = 34/3, σe² = 2.
+        // Three subjects (1,3), (4,6), (8,10): MSW = 6/3 = 2, MSB = 2·[(2−16/3)² + (5−16/3)² + (9−16/3)²]/2 = 74/3;
+        // balanced REML equals the ANOVA estimators σe² = MSW = 2, σu² = (MSB − MSW)/2 = 34/3.
         var p = new LmmParameter
         {
             NumericVector = new double[] { 1, 3, 4, 6, 8, 10 },
