@@ -172,7 +172,7 @@ public class PCAManager
                 + $"X = {(parameter.Standardize ? "StandardScaler().fit_transform(df)" : "df - df.mean()")}\npca = PCA(n_components={k}).fit(X)";
         }
         if (parameter.ComputeBootstrapCIs)
-            BootstrapLoadings(result, z, k, parameter.BootstrapCount, loadings, parameter.Standardize ? Enumerable.Repeat(1.0, p).ToArray() : sds, cancellationToken);
+            BootstrapLoadings(result, z, k, parameter.BootstrapCount, loadings, parameter.Standardize, cancellationToken);
         return result;
     }
 
@@ -215,8 +215,11 @@ public class PCAManager
         return (values, best);
     }
 
-    /// <summary>Percentile bootstrap intervals of the loadings, each resample's components sign-aligned to the original.</summary>
-    private static void BootstrapLoadings(PCAResult result, Matrix<double> z, int k, int reps, Matrix<double> loadings, double[] scale, CancellationToken ct)
+    /// <summary>
+    /// Percentile bootstrap intervals of the loadings, each resample's components sign-aligned to the
+    /// original; each resample is centred and, for a correlation PCA, scaled by its own SDs.
+    /// </summary>
+    private static void BootstrapLoadings(PCAResult result, Matrix<double> z, int k, int reps, Matrix<double> loadings, bool standardize, CancellationToken ct)
     {
         int n = z.RowCount, p = z.ColumnCount;
         var rng = new Random(12345);
@@ -228,6 +231,11 @@ public class PCAManager
             var rows = Enumerable.Range(0, n).Select(_ => rng.Next(n)).ToArray();
             var zb = Matrix<double>.Build.Dense(n, p, (i, j) => z[rows[i], j]);
             for (int j = 0; j < p; j++) zb.SetColumn(j, zb.Column(j).Subtract(zb.Column(j).Average()));
+            var sdB = Enumerable.Range(0, p).Select(j => Math.Sqrt(zb.Column(j).DotProduct(zb.Column(j)) / (n - 1))).ToArray();
+            if (sdB.Any(sd => !(sd > 0))) continue;
+            if (standardize)
+                for (int j = 0; j < p; j++) zb.SetColumn(j, zb.Column(j) / sdB[j]);
+            var scale = standardize ? Enumerable.Repeat(1.0, p).ToArray() : sdB;
             var evd = (zb.TransposeThisAndMultiply(zb) / (n - 1)).Evd(Symmetricity.Symmetric);
             var order = Enumerable.Range(0, p).OrderByDescending(i => evd.EigenValues[i].Real).ToArray();
             var candidates = Enumerable.Range(0, k)

@@ -31,6 +31,25 @@ public class MultivariateAndPowerTests
     }
 
     [Fact]
+    public void PCA_BootstrapLoadingsOfPerfectlyCorrelatedVariablesStayAtOne()
+    {
+        // y = 2x: in every resample the two standardized variables coincide, so both correlation
+        // loadings on PC1 are exactly 1 and so are their bootstrap limits.
+        var p = new PCAParameter(TestPreferences.Service)
+        {
+            Data = Enumerable.Range(1, 8).Select(i => new double[] { i, 2 * i }).ToArray(),
+            ComputeKMO = false,
+            ComputeBootstrapCIs = true,
+            BootstrapCount = 200,
+        };
+
+        var r = new PCAManager().PerformPCA(p);
+
+        Assert.Equal(1.0, r.LoadingsCILower[0, 0], 8);
+        Assert.Equal(1.0, r.LoadingsCIUpper[1, 0], 8);
+    }
+
+    [Fact]
     public void KMeans_TwoSeparatedClusters()
     {
         // Clusters {(0,0),(0,1),(1,0)} and {(10,10),(10,11),(11,10)}: centroid offsets give
