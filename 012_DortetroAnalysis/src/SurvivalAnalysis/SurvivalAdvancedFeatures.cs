@@ -1,5 +1,6 @@
 using System.Globalization;
 using System.Text;
+using Dortetro.Analysis.Bayesian;
 using MathNet.Numerics.Distributions;
 using MathNet.Numerics.LinearAlgebra;
 using MathNet.Numerics.Optimization;
@@ -215,11 +216,11 @@ internal static class SurvivalAdvancedFeatures
             start[k + 1] = Math.Log(Math.Max(sd, 1e-3));
             var min = NelderMeadSimplex.Minimum(ObjectiveFunction.Value(NegLogLik), start, 1e-10, 20000);
             var th = min.MinimizingPoint;
-            var cov = NumericHessian(NegLogLik, th).Inverse();
+            var ses = LaplaceApproximation.FromNumericalHessian(th.ToArray(), v => NegLogLik(Vector<double>.Build.DenseOfArray(v)), stepFloor: 1e-4).StandardErrors;
             double nll = NegLogLik(th);
             for (int j = 0; j < k; j++)
             {
-                double b = th[j + 1], se = Math.Sqrt(Math.Max(cov[j + 1, j + 1], 0));
+                double b = th[j + 1], se = ses[j + 1];
                 double z = se > 0 ? b / se : double.NaN;
                 result.AFTResults.Add(new AFTModelEntry
                 {
@@ -236,20 +237,6 @@ internal static class SurvivalAdvancedFeatures
                 });
             }
         }
-    }
-
-    private static Matrix<double> NumericHessian(Func<Vector<double>, double> f, Vector<double> x)
-    {
-        int n = x.Count;
-        var h = Matrix<double>.Build.Dense(n, n);
-        for (int i = 0; i < n; i++)
-            for (int j = i; j < n; j++)
-            {
-                double hi = 1e-4 * Math.Max(1, Math.Abs(x[i])), hj = 1e-4 * Math.Max(1, Math.Abs(x[j]));
-                double F(double di, double dj) { var y = x.Clone(); y[i] += di; y[j] += dj; return f(y); }
-                h[i, j] = h[j, i] = (F(hi, hj) - F(hi, -hj) - F(-hi, hj) + F(-hi, -hj)) / (4 * hi * hj);
-            }
-        return h;
     }
 
     // ── Discrimination ─────────────────────────────────────────────────────
