@@ -585,7 +585,7 @@ internal static class SurvivalAdvancedFeatures
             }
     }
 
-    /// <summary>Scaled Schoenfeld residuals against time and martingale residuals against the first covariate.</summary>
+    /// <summary>Schoenfeld residuals (x minus its risk-set mean) against time and martingale residuals against the first covariate.</summary>
     public static void GenerateDiagnosticPlotData(SurvivalAnalysisResult result)
     {
         var times = result.CoxTimes;
