@@ -464,18 +464,28 @@ internal static class SurvivalAdvancedFeatures
             var gd = data.Where(d => d.grp == g).ToList();
             foreach (int type in eventTypes)
             {
-                double s = 1, cif = 0, var = 0;
+                double s = 1, cif = 0;
                 var curve = new List<(double Time, double CIF)>();
+                var steps = new List<(int N, int D, int Dk, double SPrev, double F)>();
                 foreach (double t in gd.Where(d => d.type > 0).Select(d => d.time).Distinct().OrderBy(t => t))
                 {
                     int nRisk = gd.Count(d => d.time >= t);
                     int dAll = gd.Count(d => d.time == t && d.type > 0);
                     int dType = gd.Count(d => d.time == t && d.type == type);
                     cif += s * dType / nRisk;
-                    // Delta-method (Aalen) variance increment.
-                    var += s * s * dType * (nRisk - dType) / ((double)nRisk * nRisk * nRisk);
+                    steps.Add((nRisk, dAll, dType, s, cif));
                     s *= 1 - (double)dAll / nRisk;
                     curve.Add((t, cif));
+                    // Delta-method variance (Collett): over the steps up to t, the Greenwood part of S,
+                    // the step's own binomial part and twice their covariance.
+                    double var = 0;
+                    foreach (var st in steps)
+                    {
+                        double gap = cif - st.F;
+                        if (st.N > st.D) var += gap * gap * st.D / ((double)st.N * (st.N - st.D));
+                        var += st.SPrev * st.SPrev * st.Dk * (st.N - st.Dk) / ((double)st.N * st.N * st.N)
+                            - 2 * gap * st.SPrev * st.Dk / ((double)st.N * st.N);
+                    }
                     result.CIFTable.Add(new CIFTableEntry { Time = t, EventType = type.ToString(CultureInfo.InvariantCulture), Group = g, CIF = cif, Variance = var });
                 }
                 result.CIFData[g + " | " + type.ToString(CultureInfo.InvariantCulture)] = curve;

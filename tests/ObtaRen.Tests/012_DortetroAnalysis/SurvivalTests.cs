@@ -49,6 +49,8 @@ public class SurvivalTests
         // Without censoring Uno's C is Harrell's: of the 15 ordered pairs, 6 A-before-B pairs are
         // concordant, 3 B-before-A pairs discordant and 6 same-group pairs tie (½) → 9/15 = 0.6.
         // Causes in A: 1, 2, 1 → Aalen–Johansen CIF of cause 1 at t = 5 is 1/3 + (1/3)·1 = 2/3.
+        // Causes in B: 2, 1, 1 → CIF of cause 1 is 0, 1/3, 2/3; its delta-method variance at t = 6
+        // (Collett) is Greenwood part 4/54 + 3/54, binomial part 3/54, minus twice the covariance 3/54 = 2/27.
         var p = new SurvivalAnalysisParameter(TestPreferences.Service)
         {
             TimeValues = new() { 1, 2, 3, 4, 5, 6 },
@@ -63,6 +65,7 @@ public class SurvivalTests
 
         Assert.Equal(0.6, r.UnoCStatistic, 10);
         Assert.Equal(2.0 / 3, r.CIFData["A | 1"].Last().CIF, 10);
+        Assert.Equal(2.0 / 27, r.CIFTable.Single(c => c.Group == "B" && c.EventType == "1" && c.Time == 6).Variance, 10);
     }
 
     private static (double[][], string[]) RunStepwise(double[] times, bool[] events, double[][] matrix)
