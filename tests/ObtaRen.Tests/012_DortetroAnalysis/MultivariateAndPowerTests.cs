@@ -31,10 +31,22 @@ public class MultivariateAndPowerTests
     }
 
     [Fact]
-    public void PCA_RejectsFewerObservationsThanVariables()
+    public void PCA_BootstrapLoadingsOfPerfectlyCorrelatedVariablesStayAtOne()
     {
-        var p = new PCAParameter(TestPreferences.Service) { Data = new[] { new double[] { 1, 2, 3 }, new double[] { 2, 1, 0 } } };
-        Assert.Throws<Dortetro.Analysis.AnalysisValidationException>(() => new PCAManager().PerformPCA(p));
+        // y = 2x: in every resample the two standardized variables coincide, so both correlation
+        // loadings on PC1 are exactly 1 and so are their bootstrap limits.
+        var p = new PCAParameter(TestPreferences.Service)
+        {
+            Data = Enumerable.Range(1, 8).Select(i => new double[] { i, 2 * i }).ToArray(),
+            ComputeKMO = false,
+            ComputeBootstrapCIs = true,
+            BootstrapCount = 200,
+        };
+
+        var r = new PCAManager().PerformPCA(p);
+
+        Assert.Equal(1.0, r.LoadingsCILower[0, 0], 8);
+        Assert.Equal(1.0, r.LoadingsCIUpper[1, 0], 8);
     }
 
     [Fact]
