@@ -63,6 +63,20 @@ public class MixtureAndSimulationTests
     }
 
     [Fact]
+    public void Grid_simulation_of_an_exact_fit_gives_each_corner_its_model_value()
+    {
+        var d = new FullFactorialGenerator().Generate(Continuous(2)).Design;
+        var fit = RsmAnalyzer.Fit(d, [.. Rows(d).Select(x => 5 + 2 * x[0] - 3 * x[1])], ModelSpec.Standard(2, RsmModelKind.MainEffects));
+        var responses = new[] { new FittedResponse(fit, new Response("Y", Goal.Maximize), ResidualSd: 0) };
+        var grid = MonteCarloSimulator.GridSimulate(responses,
+            [new GridFactor("A", [-1, 1], 0, InputDistribution.Normal), new GridFactor("B", [1], 0, InputDistribution.Normal)],
+            drawsPerCell: 50, seed: 3);
+        // No input spread and no residual noise: y = 5 + 2A - 3B, so 0 at A = -1 and 4 at A = +1.
+        Assert.Equal([0.0, 4.0], grid.Cells.OrderBy(c => c.LevelsCoded[0]).Select(c => Math.Round(c.Responses[0].Mean, 9)));
+        Assert.All(grid.Cells, c => Assert.Equal(0, c.Responses[0].Sd, 9));
+    }
+
+    [Fact]
     public void Mixture_trace_of_a_linear_blend_spans_the_component_effects()
     {
         var components = Components(3);
