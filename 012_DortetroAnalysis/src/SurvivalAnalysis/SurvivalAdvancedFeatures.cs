@@ -1,5 +1,6 @@
 using System.Globalization;
 using System.Text;
+using Dortetro.Analysis.Bayesian;
 using MathNet.Numerics.Distributions;
 using MathNet.Numerics.LinearAlgebra;
 using MathNet.Numerics.Optimization;
@@ -215,11 +216,11 @@ internal static class SurvivalAdvancedFeatures
             start[k + 1] = Math.Log(Math.Max(sd, 1e-3));
             var min = NelderMeadSimplex.Minimum(ObjectiveFunction.Value(NegLogLik), start, 1e-10, 20000);
             var th = min.MinimizingPoint;
-            var cov = NumericHessian(NegLogLik, th).Inverse();
+            var ses = LaplaceApproximation.FromNumericalHessian(th.ToArray(), v => NegLogLik(Vector<double>.Build.DenseOfArray(v)), stepFloor: 1e-4).StandardErrors;
             double nll = NegLogLik(th);
             for (int j = 0; j < k; j++)
             {
-                double b = th[j + 1], se = Math.Sqrt(Math.Max(cov[j + 1, j + 1], 0));
+                double b = th[j + 1], se = ses[j + 1];
                 double z = se > 0 ? b / se : double.NaN;
                 result.AFTResults.Add(new AFTModelEntry
                 {
@@ -236,20 +237,6 @@ internal static class SurvivalAdvancedFeatures
                 });
             }
         }
-    }
-
-    private static Matrix<double> NumericHessian(Func<Vector<double>, double> f, Vector<double> x)
-    {
-        int n = x.Count;
-        var h = Matrix<double>.Build.Dense(n, n);
-        for (int i = 0; i < n; i++)
-            for (int j = i; j < n; j++)
-            {
-                double hi = 1e-4 * Math.Max(1, Math.Abs(x[i])), hj = 1e-4 * Math.Max(1, Math.Abs(x[j]));
-                double F(double di, double dj) { var y = x.Clone(); y[i] += di; y[j] += dj; return f(y); }
-                h[i, j] = h[j, i] = (F(hi, hj) - F(hi, -hj) - F(-hi, hj) + F(-hi, -hj)) / (4 * hi * hj);
-            }
-        return h;
     }
 
     // ── Discrimination ─────────────────────────────────────────────────────
@@ -477,18 +464,28 @@ internal static class SurvivalAdvancedFeatures
             var gd = data.Where(d => d.grp == g).ToList();
             foreach (int type in eventTypes)
             {
-                double s = 1, cif = 0, var = 0;
+                double s = 1, cif = 0;
                 var curve = new List<(double Time, double CIF)>();
+                var steps = new List<(int N, int D, int Dk, double SPrev, double F)>();
                 foreach (double t in gd.Where(d => d.type > 0).Select(d => d.time).Distinct().OrderBy(t => t))
                 {
                     int nRisk = gd.Count(d => d.time >= t);
                     int dAll = gd.Count(d => d.time == t && d.type > 0);
                     int dType = gd.Count(d => d.time == t && d.type == type);
                     cif += s * dType / nRisk;
-                    // Delta-method (Aalen) variance increment.
-                    var += s * s * dType * (nRisk - dType) / ((double)nRisk * nRisk * nRisk);
+                    steps.Add((nRisk, dAll, dType, s, cif));
                     s *= 1 - (double)dAll / nRisk;
                     curve.Add((t, cif));
+                    // Delta-method variance (Collett): over the steps up to t, the Greenwood part of S,
+                    // the step's own binomial part and twice their covariance.
+                    double var = 0;
+                    foreach (var st in steps)
+                    {
+                        double gap = cif - st.F;
+                        if (st.N > st.D) var += gap * gap * st.D / ((double)st.N * (st.N - st.D));
+                        var += st.SPrev * st.SPrev * st.Dk * (st.N - st.Dk) / ((double)st.N * st.N * st.N)
+                            - 2 * gap * st.SPrev * st.Dk / ((double)st.N * st.N);
+                    }
                     result.CIFTable.Add(new CIFTableEntry { Time = t, EventType = type.ToString(CultureInfo.InvariantCulture), Group = g, CIF = cif, Variance = var });
                 }
                 result.CIFData[g + " | " + type.ToString(CultureInfo.InvariantCulture)] = curve;
@@ -598,7 +595,7 @@ internal static class SurvivalAdvancedFeatures
             }
     }
 
-    /// <summary>Scaled Schoenfeld residuals against time and martingale residuals against the first covariate.</summary>
+    /// <summary>Schoenfeld residuals (x minus its risk-set mean) against time and martingale residuals against the first covariate.</summary>
     public static void GenerateDiagnosticPlotData(SurvivalAnalysisResult result)
     {
         var times = result.CoxTimes;
