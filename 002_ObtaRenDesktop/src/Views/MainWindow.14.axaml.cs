@@ -15,14 +15,6 @@ namespace ObtaRen.Desktop.Views;
 public partial class MainWindow : Window
 {
     /// <summary>
-    /// Initializes a new instance of the <see cref="MainWindow"/> class.
-    /// </summary>
-    public MainWindow()
-    {
-        InitializeComponent();
-    }
-
-    /// <summary>
     /// Builds the card for one response surface: a caption and a framed panel holding the
     /// native contour, the Plotly contour and the ternary contour. Their visibility bindings
     /// decide which one is shown.
