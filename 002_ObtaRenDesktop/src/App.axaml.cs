@@ -4,6 +4,10 @@ using Avalonia;
 using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Markup.Xaml;
 using Avalonia.Threading;
+using Dortetro.Localization;
+using Microsoft.Extensions.Localization;
+using Microsoft.Extensions.Logging.Abstractions;
+using Microsoft.Extensions.Options;
 using ObtaRen.Core.Generators;
 using ObtaRen.Desktop.Errors;
 using ObtaRen.Desktop.Services;
@@ -35,6 +39,17 @@ public partial class App : Application
             // Loc.Instance.Current* — when Loc first constructs in the picker/main window order, it reads
             // the setting. First launch = OS language (Loc ctor).
             Localization.Loc.Instance.Language = Settings.UserSettings.Load().EffectiveLanguage;
+            // Dortetro's texts (reports, plots, analysis messages) come from its own resources and
+            // follow the program's language.
+            var dortetroTexts = new LocalizationService(
+                new ResourceManagerStringLocalizerFactory(Options.Create(new LocalizationOptions()), NullLoggerFactory.Instance),
+                typeof(LocalizationService).Assembly);
+            void SyncDortetroLanguage() =>
+                dortetroTexts.SetLanguage(Localization.Loc.Instance.Language == Localization.AppLanguage.En ? "en" : "de");
+            SyncDortetroLanguage();
+            Localization.Loc.LanguageChanged += (_, _) => SyncDortetroLanguage();
+            Dortetro.Preferences.Loc.Initialize(dortetroTexts);
+            LocalizationHost.SetService(dortetroTexts);
             // This first pass uses the stored settings. The consent handler below initializes
             // again once the user's answer is saved.
             CrashReporting.Initialize(settings, null);
