@@ -1,3 +1,5 @@
+// Stand-in for the embedded browser that draws Plotly specs: no web-view package is served for
+// Avalonia 11, so Host stays null, the view shows a note and callers use their native plots.
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Layout;
