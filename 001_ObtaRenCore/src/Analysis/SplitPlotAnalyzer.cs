@@ -189,46 +189,9 @@ public static class SplitPlotAnalyzer
         // summary.
         double r2Adj = sst > 0 && n - p > 0 ? 1.0 - (sse / (n - p)) / (sst / (n - 1)) : 0.0;
 
-        // Leverage-based diagnostics use the OLS hat matrix, scaled by the pooled
-        // (whole-plot + residual) variance.
-        var xtXi = OlsDiagnosticsGuard.TryCholeskyInverse(x.TransposeThisAndMultiply(x), p);
         // The floor keeps the later divisions finite when both variance components are zero.
         double pooledVar = Math.Max(sigma2G + sigma2E, 1e-300);
-
-        double[] leverage;
-        double[] standardized;
-        double[] cook;
-        double[] dffits;
-        if (xtXi is not null)
-        {
-            leverage = Dortetro.Analysis.Regression.RegressionDiagnosticsHelper.ComputeLeverage(x, xtXi, n);
-            standardized = Dortetro.Analysis.Regression.RegressionDiagnosticsHelper.ComputeStandardizedResiduals(residArr, leverage, pooledVar, n);
-            cook = Dortetro.Analysis.Regression.RegressionDiagnosticsHelper.ComputeCooksDistance(residArr, leverage, pooledVar, p, n);
-            dffits = Dortetro.Analysis.Regression.RegressionDiagnosticsHelper.ComputeDFFITS(standardized, leverage, n);
-        }
-        else
-        {
-            leverage = OlsDiagnosticsGuard.NaNs(n);
-            standardized = OlsDiagnosticsGuard.NaNs(n);
-            cook = OlsDiagnosticsGuard.NaNs(n);
-            dffits = OlsDiagnosticsGuard.NaNs(n);
-        }
-        var diagnostics = new RsmDiagnostics(fittedArr, residArr, leverage, standardized, cook, dffits);
-
-        // Predicted R² from the PRESS residuals e_i / (1 − h_ii).
-        double press = 0.0;
-        for (int i = 0; i < n; i++)
-        {
-            double pv = 1.0 - leverage[i];
-            if (pv > 1e-12)
-            {
-                double t = residArr[i] / pv;
-                press += t * t;
-            }
-        }
-        // Predicted R² is NaN when the OLS hat matrix cannot be formed, because leverage is all
-        // NaN then.
-        double r2g = xtXi is null ? double.NaN : sst > 0 ? 1.0 - press / sst : 0.0;
+        var (diagnostics, r2g) = HatDiagnostics(x, fittedArr, residArr, pooledVar, sst, p, n);
 
         // Information criteria from the REML log-likelihood.
         int kGls = p + 2; // fixed effects + σ²_G + σ²_E
@@ -274,5 +237,53 @@ public static class SplitPlotAnalyzer
             // Report the test as not computable instead of failing the whole fit.
             return (double.NaN, double.NaN);
         }
+    }
+
+    /// <summary>
+    /// Leverage, standardized residuals, Cook's distance and DFFITS from the OLS hat matrix scaled by
+    /// <paramref name="pooledVar"/>, and predicted R² from the PRESS residuals.
+    /// </summary>
+    internal static (RsmDiagnostics Diagnostics, double R2Pred) HatDiagnostics(
+        Matrix<double> x, double[] fittedArr, double[] residArr, double pooledVar, double sst, int p, int n)
+    {
+        // Leverage-based diagnostics use the OLS hat matrix, scaled by the pooled
+        // (whole-plot + residual) variance.
+        var xtXi = OlsDiagnosticsGuard.TryCholeskyInverse(x.TransposeThisAndMultiply(x), p);
+
+        double[] leverage;
+        double[] standardized;
+        double[] cook;
+        double[] dffits;
+        if (xtXi is not null)
+        {
+            leverage = Dortetro.Analysis.Regression.RegressionDiagnosticsHelper.ComputeLeverage(x, xtXi, n);
+            standardized = Dortetro.Analysis.Regression.RegressionDiagnosticsHelper.ComputeStandardizedResiduals(residArr, leverage, pooledVar, n);
+            cook = Dortetro.Analysis.Regression.RegressionDiagnosticsHelper.ComputeCooksDistance(residArr, leverage, pooledVar, p, n);
+            dffits = Dortetro.Analysis.Regression.RegressionDiagnosticsHelper.ComputeDFFITS(standardized, leverage, n);
+        }
+        else
+        {
+            leverage = OlsDiagnosticsGuard.NaNs(n);
+            standardized = OlsDiagnosticsGuard.NaNs(n);
+            cook = OlsDiagnosticsGuard.NaNs(n);
+            dffits = OlsDiagnosticsGuard.NaNs(n);
+        }
+        var diagnostics = new RsmDiagnostics(fittedArr, residArr, leverage, standardized, cook, dffits);
+
+        // Predicted R² from the PRESS residuals e_i / (1 − h_ii).
+        double press = 0.0;
+        for (int i = 0; i < n; i++)
+        {
+            double pv = 1.0 - leverage[i];
+            if (pv > 1e-12)
+            {
+                double t = residArr[i] / pv;
+                press += t * t;
+            }
+        }
+        // Predicted R² is NaN when the OLS hat matrix cannot be formed, because leverage is all
+        // NaN then.
+        double r2g = xtXi is null ? double.NaN : sst > 0 ? 1.0 - press / sst : 0.0;
+        return (diagnostics, r2g);
     }
 }

@@ -235,39 +235,8 @@ public static class SplitSplitPlotAnalyzer
         double r2Adj = sst > 0 && n - p > 0 ? 1.0 - (sse / (n - p)) / (sst / (n - 1)) : 0.0;
 
         // Leverage-based diagnostics use the OLS hat matrix, scaled by the pooled variance.
-        var xtXi = OlsDiagnosticsGuard.TryCholeskyInverse(x.TransposeThisAndMultiply(x), p);
         double pooledVar = Math.Max(sigma2Wp + sigma2Sp + sigma2E, 1e-300);
-        double[] leverage;
-        double[] standardized;
-        double[] cook;
-        double[] dffits;
-        if (xtXi is not null)
-        {
-            leverage = Dortetro.Analysis.Regression.RegressionDiagnosticsHelper.ComputeLeverage(x, xtXi, n);
-            standardized = Dortetro.Analysis.Regression.RegressionDiagnosticsHelper.ComputeStandardizedResiduals(residArr, leverage, pooledVar, n);
-            cook = Dortetro.Analysis.Regression.RegressionDiagnosticsHelper.ComputeCooksDistance(residArr, leverage, pooledVar, p, n);
-            dffits = Dortetro.Analysis.Regression.RegressionDiagnosticsHelper.ComputeDFFITS(standardized, leverage, n);
-        }
-        else
-        {
-            leverage = OlsDiagnosticsGuard.NaNs(n);
-            standardized = OlsDiagnosticsGuard.NaNs(n);
-            cook = OlsDiagnosticsGuard.NaNs(n);
-            dffits = OlsDiagnosticsGuard.NaNs(n);
-        }
-        var diagnostics = new RsmDiagnostics(fittedArr, residArr, leverage, standardized, cook, dffits);
-
-        double press = 0.0;
-        for (int i = 0; i < n; i++)
-        {
-            double pv = 1.0 - leverage[i];
-            if (pv > 1e-12)
-            {
-                double r = residArr[i] / pv;
-                press += r * r;
-            }
-        }
-        double r2g = xtXi is null ? double.NaN : sst > 0 ? 1.0 - press / sst : 0.0;
+        var (diagnostics, r2g) = SplitPlotAnalyzer.HatDiagnostics(x, fittedArr, residArr, pooledVar, sst, p, n);
 
         // Fixed effects plus the three variances.
         int kGls = p + 3;
