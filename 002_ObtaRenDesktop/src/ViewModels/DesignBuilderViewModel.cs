@@ -330,7 +330,7 @@ public sealed partial class DesignBuilderViewModel : ObservableObject, IRunExclu
             string.Format(inv, T("Eval.Doc.Group"), responseName),
             level: 1,
             useCard: false,
-            build: g =>
+            configure: g =>
             {
                 g.SubSectionHeader(T("Eval.Doc.SetupSection"));
                 g.Param(T("Eval.Doc.Response"), responseName);
@@ -386,8 +386,8 @@ public sealed partial class DesignBuilderViewModel : ObservableObject, IRunExclu
                     ]);
                 }
             },
-            displayId: "eval-fit",
-            infoHelpText: BuildFitHelpText(), helpTopicKey: T("Eval.Glm.Interpretation"));
+            blockId: "eval-fit",
+            helpText: BuildFitHelpText(), interpretationText: T("Eval.Glm.Interpretation"));
         return builder.Build();
     }
 
@@ -398,8 +398,8 @@ public sealed partial class DesignBuilderViewModel : ObservableObject, IRunExclu
             string.Format(CultureInfo.InvariantCulture, T("Eval.Doc.Group"), responseName),
             level: 1,
             useCard: false,
-            build: g => g.Text(message),
-            displayId: "eval-fit");
+            configure: g => g.Text(message),
+            blockId: "eval-fit");
         return builder.Build();
     }
 
