@@ -110,22 +110,8 @@ public static class SplitPlotAnalyzer
             z[i, levelToGroup[wholePlotIds[i]]] = 1.0;
         var zList = new List<MathNet.Numerics.LinearAlgebra.Matrix<double>> { z };
 
-        LmmSolverResult lmm;
-        try
-        {
-            // Up to 100 iterations with tolerance 1e-6; nonconvergence is reported through
-            // Converged rather than thrown.
-            lmm = LmmSolver.FitREML(x, zList, y, 100, 1e-6);
-        }
-        catch (Exception ex) when (ex is NullReferenceException or ArgumentNullException)
-        {
-            throw new InvalidOperationException(
-                "The split-plot model is singular: the fixed-effect matrix X'V⁻¹X cannot be inverted. Remove aliased terms or add runs/whole plots.",
-                ex);
-        }
-        if (lmm.Beta is null || lmm.BetaCov is null || lmm.Beta.Any(v => !double.IsFinite(v)))
-            throw new InvalidOperationException(
-                "The split-plot model is singular: the fixed-effect matrix X'V⁻¹X cannot be inverted. Remove aliased terms or add runs/whole plots.");
+        LmmSolverResult lmm = SolveReml(x, zList, y,
+            "The split-plot model is singular: the fixed-effect matrix X'V⁻¹X cannot be inverted. Remove aliased terms or add runs/whole plots.");
 
         // Estimates are replaced by the stabilised GLS result; only the variance components and
         // the log-likelihood are taken from the raw REML fit.
@@ -285,5 +271,28 @@ public static class SplitPlotAnalyzer
         // NaN then.
         double r2g = xtXi is null ? double.NaN : sst > 0 ? 1.0 - press / sst : 0.0;
         return (diagnostics, r2g);
+    }
+
+    /// <summary>
+    /// REML fit of the mixed model; a fixed-effect matrix that cannot be inverted is reported as
+    /// <paramref name="singularMessage"/>.
+    /// </summary>
+    internal static LmmSolverResult SolveReml(
+        Matrix<double> x, List<Matrix<double>> zList, Vector<double> y, string singularMessage)
+    {
+        LmmSolverResult lmm;
+        try
+        {
+            // Up to 100 iterations with tolerance 1e-6; nonconvergence is reported through
+            // Converged rather than thrown.
+            lmm = LmmSolver.FitREML(x, zList, y, 100, 1e-6);
+        }
+        catch (Exception ex) when (ex is NullReferenceException or ArgumentNullException)
+        {
+            throw new InvalidOperationException(singularMessage, ex);
+        }
+        if (lmm.Beta is null || lmm.BetaCov is null || lmm.Beta.Any(v => !double.IsFinite(v)))
+            throw new InvalidOperationException(singularMessage);
+        return lmm;
     }
 }

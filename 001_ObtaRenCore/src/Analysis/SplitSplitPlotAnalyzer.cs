@@ -148,20 +148,8 @@ public static class SplitSplitPlotAnalyzer
         }
         var zList = new List<Matrix<double>> { zWp, zSp };
 
-        LmmSolverResult lmm;
-        try
-        {
-            lmm = LmmSolver.FitREML(x, zList, y, 100, 1e-6);
-        }
-        catch (Exception ex) when (ex is NullReferenceException or ArgumentNullException)
-        {
-            throw new InvalidOperationException(
-                "The split-split-plot model is singular: the fixed-effect matrix X'V⁻¹X cannot be inverted. Remove aliased terms or add runs, sub-plots or whole plots.",
-                ex);
-        }
-        if (lmm.Beta is null || lmm.BetaCov is null || lmm.Beta.Any(v => !double.IsFinite(v)))
-            throw new InvalidOperationException(
-                "The split-split-plot model is singular: the fixed-effect matrix X'V⁻¹X cannot be inverted. Remove aliased terms or add runs, sub-plots or whole plots.");
+        LmmSolverResult lmm = SplitPlotAnalyzer.SolveReml(x, zList, y,
+            "The split-split-plot model is singular: the fixed-effect matrix X'V⁻¹X cannot be inverted. Remove aliased terms or add runs, sub-plots or whole plots.");
 
         var glsStab = RemlRidgeHelper.Stabilize(x, zList, y, lmm);
         var beta = glsStab.Beta;
