@@ -134,10 +134,8 @@ public sealed partial class DesignBuilderViewModel
     public void SwitchToOptimalAndGenerate()
     {
         if (!LicenseAllows(LicenseManager.Status.CanCreateDesigns)) return;
-        _project = _project with { Config = _project.Config with { DesignKind = "Optimal" } };
-        IsDirty = true;
-        StatusMessage = Loc.T("Msg.SwitchedToOptimal");
-        StatusIsError = false;
+        SelectedDesignKind = DesignKindRegistry.For(Core.Design.DesignKind.Optimal);
+        Generate();
     }
 
     /// <summary>

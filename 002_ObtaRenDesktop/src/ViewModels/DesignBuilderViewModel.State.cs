@@ -203,9 +203,18 @@ public sealed partial class DesignBuilderViewModel
         _project = project;
         _excludedRuns.Clear();
         foreach (var exclusion in project.RunExclusions ?? []) _excludedRuns.Add(exclusion.RunIndex);
+        FillDefinition(project);
+        _design.LastDesign = RestoredDesign(project);
+        RebuildTable();
+    }
 
+    /// <summary>The design table (run, design factors, responses) from the project's runs.</summary>
+    private void RebuildTable()
+    {
+        var project = _project;
+        var factors = DesignFactorSpecs(project).ToList();
         var headers = new List<string> { Loc.T("Table.Run") };
-        headers.AddRange(project.Factors.Select(f => f.Name));
+        headers.AddRange(factors.Select(f => f.Name));
         var responseNames = project.SimulatedResponseNames ?? project.Responses.Select(r => r.Name).ToList();
         headers.AddRange(responseNames);
         ColumnHeaders = headers;
@@ -216,15 +225,15 @@ public sealed partial class DesignBuilderViewModel
         {
             var cells = new object?[headers.Count];
             cells[0] = i + 1;
-            for (int j = 0; j < project.Factors.Count && j < coded[i].Length; j++) cells[j + 1] = coded[i][j];
+            for (int j = 0; j < factors.Count && j < coded[i].Length; j++) cells[j + 1] = coded[i][j];
             var values = project.SimulatedValues is { } sv && i < sv.Length ? sv[i] : null;
             for (int k = 0; k < responseNames.Count; k++)
-                cells[project.Factors.Count + 1 + k] = values is not null && k < values.Length ? values[k] : null;
+                cells[factors.Count + 1 + k] = values is not null && k < values.Length ? values[k] : null;
             DesignRows.Add(new DesignRowViewModel(cells));
         }
         HasDesign = DesignRows.Count > 0;
         Summary = HasDesign
-            ? string.Format(CultureInfo.CurrentCulture, Loc.T("Msg.DesignSummary"), project.Config.DesignKind, DesignRows.Count, project.Factors.Count)
+            ? string.Format(CultureInfo.CurrentCulture, Loc.T("Msg.DesignSummary"), project.Config.DesignKind, DesignRows.Count, factors.Count)
             : string.Empty;
         TableStructureChanged?.Invoke(this, EventArgs.Empty);
     }

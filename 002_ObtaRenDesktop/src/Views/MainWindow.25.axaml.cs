@@ -47,11 +47,11 @@ public partial class MainWindow : Window
         Grid.SetColumn(removeButton, 9);
         removeButton.Classes.Add("rowRemove");
         // The row's DataContext is the run, not the window view model, so the command is looked up
-        // through the element named "Root"; without it the binding finds no command and the button
-        // does nothing.
+        // through the row's window; without it the binding finds no command and the button does
+        // nothing.
         removeButton.Bind(
             Button.CommandProperty,
-            new Binding("DataContext.RemoveConfirmationRunCommand") { ElementName = "Root" });
+            new Binding("DataContext.RemoveConfirmationRunCommand") { RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(Window) } });
         // An empty binding passes the row's own DataContext, so the command receives the run this
         // row shows.
         removeButton.Bind(Button.CommandParameterProperty, new Binding());

@@ -66,9 +66,10 @@ public partial class MainWindow : Window
         remove.Classes.Add("rowRemove");
         Apply(remove, AutomationProperties.NameProperty, new TrExtension("A11y.RemoveRow").ProvideValue(services));
         Apply(remove, ToolTip.TipProperty, new TrExtension("A11y.RemoveRow").ProvideValue(services));
-        // The command lives on the window's data context, reached through the element named
-        // "Root", because this row's own data context is the response item itself.
-        remove.Bind(Button.CommandProperty, new Binding("DataContext.RemoveResponseCommand") { ElementName = "Root" });
+        // The command lives on the window's data context, reached through the row's window (a
+        // binding made in code has no name scope for the element named "Root"), because this
+        // row's own data context is the response item itself.
+        remove.Bind(Button.CommandProperty, new Binding("DataContext.RemoveResponseCommand") { RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(Window) } });
         // An empty binding passes the row's whole data context, so the command knows which
         // response to remove.
         remove.Bind(Button.CommandParameterProperty, new Binding());

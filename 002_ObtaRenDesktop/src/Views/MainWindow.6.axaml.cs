@@ -98,9 +98,10 @@ public partial class MainWindow : Window
     // readers.
     SetOrBind(remove, AutomationProperties.NameProperty, new TrExtension("A11y.RemoveRow").ProvideValue(serviceProvider));
     SetOrBind(remove, ToolTip.TipProperty, new TrExtension("A11y.RemoveRow").ProvideValue(serviceProvider));
-    // Runs against the window's data context, found through the element named "Root", because the
-    // row's own data context is the factor. The command parameter below is that factor itself.
-    remove.Bind(Button.CommandProperty, new Binding("DataContext.RemoveFactorCommand") { ElementName = "Root" });
+    // Runs against the window's data context, found through the row's window (a binding made in
+    // code has no name scope for the element named "Root"), because the row's own data context is
+    // the factor. The command parameter below is that factor itself.
+    remove.Bind(Button.CommandProperty, new Binding("DataContext.RemoveFactorCommand") { RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(Window) } });
     remove.Bind(Button.CommandParameterProperty, new Binding());
 
     return row;

@@ -19,13 +19,6 @@ namespace ObtaRen.Desktop.Views;
 /// <summary>Main application window.</summary>
 public partial class MainWindow : Window
 {
-    public MainWindow()
-    {
-        // Loads the XAML before anything else; the row builders depend on resources from it, such
-        // as the EnumItem template and the element named "Root".
-        AvaloniaXamlLoader.Load(this);
-    }
-
     /// <summary>Factor row: name and a centred noise check box; hidden for excluded factors.</summary>
     private Control BuildFactorRow()
     {
@@ -105,9 +98,9 @@ public partial class MainWindow : Window
         remove.Classes.Add("rowRemove");
         SetTranslated(remove, ToolTip.TipProperty, "Constraints.Remove");
         SetTranslated(remove, AutomationProperties.NameProperty, "Constraints.Remove");
-        // The row's DataContext is the constraint item, so the command is taken from the element
-        // named "Root", whose DataContext carries RemoveConstraintCommand.
-        remove.Bind(Button.CommandProperty, new Binding("DataContext.RemoveConstraintCommand") { ElementName = "Root" });
+        // The row's DataContext is the constraint item, so the command is taken from the row's
+        // window, whose DataContext carries RemoveConstraintCommand.
+        remove.Bind(Button.CommandProperty, new Binding("DataContext.RemoveConstraintCommand") { RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(Window) } });
         // An empty binding passes the row's own item as the parameter, telling the command which
         // constraint to remove.
         remove.Bind(Button.CommandParameterProperty, new Binding());

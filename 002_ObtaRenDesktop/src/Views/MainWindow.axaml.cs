@@ -1,8 +1,11 @@
 using System;
+using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Controls.Templates;
 using Avalonia.Data;
 using Avalonia.Interactivity;
 using Avalonia.Markup.Xaml;
+using Avalonia.Markup.Xaml.XamlIl.Runtime;
 using Avalonia.Platform.Storage;
 using Avalonia.Threading;
 using ObtaRen.Core.Persistence;
@@ -56,6 +59,9 @@ public partial class MainWindow : Window
         });
         Wire("SettingsButton", async (_, _) => await SettingsDialog.ShowAsync(this));
         Wire("OptionsButton", OnOptionsClick);
+        SetRowTemplate("FactorList", BuildFactorRow);
+        SetRowTemplate("ResponseList", BuildResponseRow);
+        SetRowTemplate("ConstraintList", _ => BuildConstraintRow());
 
         DataContextChanged += OnDataContextChanged;
 
@@ -182,6 +188,26 @@ public partial class MainWindow : Window
         var paper = _vm?.SelectedReportPaper ?? _settings.ResolveReportPaperSize();
         if (this.FindControl<MenuItem>("ReportPaperA4Item") is { } a4) a4.IsChecked = paper == ReportPaperSize.A4;
         if (this.FindControl<MenuItem>("ReportPaperLetterItem") is { } letter) letter.IsChecked = paper == ReportPaperSize.Letter;
+    }
+
+    /// <summary>Shows a list's items with one of the row builders.</summary>
+    private void SetRowTemplate(string listName, Func<IServiceProvider, Control> build)
+    {
+        if (this.FindControl<ItemsControl>(listName) is { } list)
+            list.ItemTemplate = new FuncDataTemplate<object>((_, _) => build(RowTemplateServices.Instance));
+    }
+
+    /// <summary>
+    /// What the row builders' markup extensions ask of their service provider: the application,
+    /// whose resources hold the shared templates ({StaticResource EnumItem}).
+    /// </summary>
+    private sealed class RowTemplateServices : IServiceProvider, IAvaloniaXamlIlParentStackProvider
+    {
+        public static readonly RowTemplateServices Instance = new();
+
+        public IEnumerable<object> Parents => Application.Current is { } app ? [app] : [];
+
+        public object? GetService(Type serviceType) => serviceType.IsInstanceOfType(this) ? this : null;
     }
 
     private void Wire(string name, EventHandler<RoutedEventArgs> handler)

@@ -1,0 +1,151 @@
+using System;
+using System.IO;
+using System.Linq;
+using Avalonia.Controls;
+using Avalonia.Headless.XUnit;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
+using ObtaRen.Core.Generators;
+using ObtaRen.Core.Persistence;
+using ObtaRen.Desktop.Localization;
+using ObtaRen.Desktop.Services;
+using ObtaRen.Desktop.ViewModels;
+using ObtaRen.Desktop.Views;
+using ObtaRen.Licensing;
+using Xunit;
+
+namespace ObtaRen.Tests.Desktop;
+
+/// <summary>Defining factors and generating a design: the gates, the guard and the table.</summary>
+[Collection("Loc")]
+public class DesignGenerationTests
+{
+    private static DesignBuilderViewModel TwoFactorVm(string kind = "FullFactorial")
+    {
+        var vm = new DesignBuilderViewModel(new AutoSaveService(Directory.CreateTempSubdirectory().FullName, new AutoSaveOptions()));
+        vm.LoadImportedProjectJson(DoeProjectSerializer.Save(new DoeProject(
+            DoeProjectSerializer.CurrentVersion,
+            [new FactorSpec("Temp", "Continuous", 20, 80), new FactorSpec("Time", "Continuous", 1, 5)],
+            [new ResponseSpec("Yield", "Maximize")],
+            new DesignConfig(kind, "Rsm", "MainEffects", "", "", 2, "Rotatable", 0, 2, "", 0, 0, 0, "D", 0))));
+        return vm;
+    }
+
+    private static void Licensed() => LicenseManager.OverrideForTests(new LicenseStatus { Mode = LicenseMode.Trial, CanCreateDesigns = true, DaysRemaining = 9 });
+
+    [Fact]
+    public void FullFactorial_OfTwoFactors_FillsTheTableWithItsFourCorners_AndTheFactorsAreSaved()
+    {
+        var vm = TwoFactorVm();
+        try
+        {
+            Licensed();
+            vm.GenerateCommand.Execute(null);
+            Assert.Equal(new[] { Loc.T("Table.Run"), "Temp", "Time", "Yield" }, vm.ColumnHeaders);
+            Assert.Equal(4, vm.DesignRows.Count);
+            var corners = vm.DesignRows.Select(r => ((double)r.Cells[1]!, (double)r.Cells[2]!)).OrderBy(c => c).ToArray();
+            Assert.Equal(new[] { (-1.0, -1.0), (-1.0, 1.0), (1.0, -1.0), (1.0, 1.0) }, corners);
+
+            vm.Factors[1].Name = "Pressure";
+            vm.Factors[1].Max = "9";
+            var reopened = TwoFactorVm();
+            reopened.LoadProjectJson(vm.SaveProjectJson(), null);
+            Assert.Equal(new[] { "Temp", "Pressure" }, reopened.Factors.Select(f => f.Name));
+            Assert.Equal("9", reopened.Factors[1].Max);
+            Assert.Equal("Yield", Assert.Single(reopened.Responses).Name);
+            Assert.Equal(4, reopened.DesignRows.Count);
+        }
+        finally
+        {
+            LicenseManager.ResetForTests();
+        }
+    }
+
+    [Fact]
+    public void LargeDesign_WaitsForTheConfirmation_ThenGenerates()
+    {
+        var vm = TwoFactorVm();
+        LargeDesignEventArgs? asked = null;
+        vm.LargeDesignConfirmationRequested += (_, e) => asked = e;
+        try
+        {
+            Licensed();
+            RunCountValidator.ConfirmationThreshold = 3;
+            vm.GenerateCommand.Execute(null);
+            Assert.Equal(4, asked!.EstimatedRuns);
+            Assert.Empty(vm.DesignRows);
+
+            asked.Proceed();
+            Assert.Equal(4, vm.DesignRows.Count);
+        }
+        finally
+        {
+            RunCountValidator.ResetLimits();
+            LicenseManager.ResetForTests();
+        }
+    }
+
+    [Fact]
+    public void BoxBehnken_OfTwoFactors_IsIncompatible_AndTheOfferedOptimalDesignIsGenerated()
+    {
+        var vm = TwoFactorVm("BoxBehnken");
+        DesignIncompatibleEventArgs? incompatible = null;
+        vm.DesignIncompatible += (_, e) => incompatible = e;
+        try
+        {
+            Licensed();
+            vm.GenerateCommand.Execute(null);
+            Assert.True(incompatible!.OfferOptimal);
+            Assert.Empty(vm.DesignRows);
+
+            vm.SwitchToOptimalAndGenerate();
+            Assert.Equal("Optimal", DoeProjectSerializer.Load(vm.SaveProjectJson()).Config.DesignKind);
+            // Intercept and two main effects, plus four runs.
+            Assert.Equal(7, vm.DesignRows.Count);
+            Assert.False(vm.StatusIsError);
+        }
+        finally
+        {
+            LicenseManager.ResetForTests();
+        }
+    }
+
+    [Fact]
+    public void Viewer_CannotGenerateADesign()
+    {
+        var vm = TwoFactorVm();
+        LicenseBlockedEventArgs? blocked = null;
+        vm.LicenseActionBlocked += (_, e) => blocked = e;
+        try
+        {
+            LicenseManager.OverrideForTests(new LicenseStatus { Mode = LicenseMode.Viewer, CanCreateDesigns = false });
+            vm.GenerateCommand.Execute(null);
+            Assert.NotNull(blocked);
+            Assert.Empty(vm.DesignRows);
+        }
+        finally
+        {
+            LicenseManager.ResetForTests();
+        }
+    }
+
+    [AvaloniaFact]
+    public void FactorRow_InTheWindow_ShowsItsTypeInWords_AndItsRemoveButtonRemovesTheFactor()
+    {
+        var vm = TwoFactorVm();
+        var window = new MainWindow { DataContext = vm };
+        window.Show();
+        Dispatcher.UIThread.RunJobs();
+
+        var list = window.FindControl<ItemsControl>("FactorList")!;
+        Assert.Contains(Loc.T("Enum.FactorType.Continuous"), list.GetVisualDescendants().OfType<TextBlock>().Select(t => t.Text));
+        var remove = list.GetVisualDescendants().OfType<Button>().First(b => b.Classes.Contains("rowRemove"));
+        remove.Command!.Execute(remove.CommandParameter);
+
+        Assert.Equal("Time", Assert.Single(vm.Factors).Name);
+        Assert.Equal("Time", Assert.Single(DoeProjectSerializer.Load(vm.SaveProjectJson()).Factors).Name);
+        Assert.True(vm.IsDirty);
+        vm.IsDirty = false; // no unsaved-changes question on closing
+        window.Close();
+    }
+}
