@@ -13,11 +13,6 @@ namespace ObtaRen.Desktop.Views;
 
 public partial class MainWindow : Window
 {
-    public MainWindow()
-    {
-        InitializeComponent();
-    }
-
     /// <summary>
     /// Builds the template for one factor row; every binding path resolves against the row's
     /// DataContext, so the item view model must expose Name, Minimum, Maximum, Value,

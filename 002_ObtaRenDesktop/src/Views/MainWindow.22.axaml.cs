@@ -12,11 +12,6 @@ namespace ObtaRen.Desktop.Views;
 
 public partial class MainWindow : Window
 {
-    public MainWindow()
-    {
-        InitializeComponent();
-    }
-
     /// <summary>
     /// Builds one response's card; bindings without ElementName read the per-response item (Name,
     /// Surface, OptimumPoint), so the card must be realised inside an item template whose

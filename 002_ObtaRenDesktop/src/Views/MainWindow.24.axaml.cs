@@ -10,11 +10,6 @@ namespace ObtaRen.Desktop.Views;
 
 public partial class MainWindow : Window
 {
-    public MainWindow()
-    {
-        InitializeComponent();
-    }
-
     /// <summary>
     /// Builds a row with a 12x12 colour square and its label; the right margin spaces entries apart
     /// when they wrap.
