@@ -3,6 +3,7 @@ using System.Globalization;
 using System.Text;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
+using Dortetro.Output.Blocks;
 using Dortetro.Output.Builders;
 using ObtaRen.Core.Audit;
 using ObtaRen.Core.Import;
@@ -103,18 +104,56 @@ public sealed partial class DesignBuilderViewModel
     public static string BuildReportFooter()
         => string.Format(CultureInfo.InvariantCulture, "ObtaRen {0} · {1:yyyy-MM-dd}", AppVersion, DateTime.Now);
 
-    /// <summary>The report: the design table of the current project.</summary>
+    /// <summary>
+    /// The report: contents, design, run sheet, measured responses, excluded runs, the model of
+    /// each evaluated response with its residual plots, the optimum, confirmation runs and validation.
+    /// </summary>
     public ReportModel BuildFullReport()
     {
-        var builder = new OutputDocumentBuilder(Loc.T("Report.Title"));
-        builder.Group(Loc.T("Main.DesignTable"), level: 1, useCard: false, configure: g =>
+        var ci = CultureInfo.CurrentCulture;
+        var l = DoeReportLabels.Default;
+        var design = _design.LastDesign?.Design;
+        var fitted = AnalysisResponses.Where(r => r.Fit is not null).ToList();
+        var sections = new List<(string Title, Action<OutputDocumentBuilder> Write)>
         {
-            g.Param(Loc.T("Main.DesignKind"), _project.Config.DesignKind);
-            g.TableHeader(ColumnHeaders.ToArray());
-            foreach (var row in DesignRows)
-                g.TableRow(null, row.Cells.Select(c => (object)(Convert.ToString(c, CultureInfo.CurrentCulture) ?? string.Empty)).ToArray());
-        });
-        return new ReportModel(builder.Build(), []);
+            (l.DesignSection, g => WriteDesignSection(g, _project, l, ci)),
+        };
+        if (design is not null)
+            sections.Add((Loc.T("Report.RunSheet"), g => WriteRunSheetSection(g, _analysisData, design, l, ci)));
+        if (design is not null && _analysisData is { } data)
+            sections.Add((l.ResponsesSection, g => WriteResponseDataSection(g, data, design, l, ci)));
+        if (_project.RunExclusions is { Count: > 0 } exclusions)
+            sections.Add((l.ExclusionsSection, g => WriteExclusionsSection(g, exclusions, l, ci)));
+        foreach (var response in fitted)
+            sections.Add((l.EvaluationSection + " — " + response.Name, g => WriteModelFitSection(g, response.Fit!, response.Name, ci)));
+        if (_analysis.LastOptimizationResult is not null || !string.IsNullOrWhiteSpace(OptimizeResultsText))
+            sections.Add((l.OptimizationSection, g => WriteOptimizationSection(g, ci)));
+        if (HasEvalResult)
+            sections.Add((Loc.T("Report.Confirmation"), WriteConfirmationSection));
+        if (HasValidation)
+            sections.Add((Loc.T("Report.Validation"), WriteValidationSection));
+
+        var builder = new OutputDocumentBuilder(Loc.T("Report.Title"));
+        builder.Group(Loc.T("Report.Contents"), level: 1, useCard: false, configure: g => WriteTableOfContents(g, sections.Select(s => s.Title)));
+        foreach (var (title, write) in sections)
+            builder.Group(title, level: 1, useCard: false, configure: write);
+        foreach (var response in fitted)
+            builder.Group(Loc.T("Report.Diagnostics") + " — " + response.Name, level: 1, useCard: false, blockId: "report-diag-" + response.Name);
+        var document = builder.Build();
+
+        // The residual plots are queued for native rendering into their response's diagnostics group.
+        var plots = new List<ReportPlotRequest>();
+        foreach (var response in fitted)
+        {
+            var group = document.Blocks.OfType<GroupBlock>().First(b => b.BlockId == "report-diag-" + response.Name);
+            if (response.ResidVsFitX is { } fit && response.ResidVsFitY is { } resid)
+                AddReportPlot(plots, group, response, Loc.T("Report.Plot.ResidVsFit"), fit, resid, Loc.T("Report.Plot.Fitted"), Loc.T("Report.Plot.Residual"), referenceY: 0);
+            if (response.QQTheoretical is { } theoretical && response.QQSample is { } sample)
+                AddReportPlot(plots, group, response, Loc.T("Report.Plot.Qq"), theoretical, sample, Loc.T("Report.Plot.Theoretical"), Loc.T("Report.Plot.StdResidual"));
+            if (response.ResidOrderX is { } order && response.ResidOrderY is { } residOrder)
+                AddReportPlot(plots, group, response, Loc.T("Report.Plot.ResidVsOrder"), order, residOrder, Loc.T("Table.Run"), Loc.T("Report.Plot.Residual"), connectLine: true, referenceY: 0);
+        }
+        return new ReportModel(document, plots);
     }
 
     public string BuildReportMarkdown()

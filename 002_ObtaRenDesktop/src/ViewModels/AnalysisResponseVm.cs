@@ -1,0 +1,223 @@
+using System.Globalization;
+using CommunityToolkit.Mvvm.ComponentModel;
+using ObtaRen.Core.Analysis;
+using ObtaRen.Core.Factors;
+using ObtaRen.Core.Plots;
+using ObtaRen.Core.Simulation;
+using ObtaRen.Core.Transforms;
+using Dortetro.Output.Documents;
+
+namespace ObtaRen.Desktop.ViewModels;
+
+/// <summary>
+/// The evaluation of one response: its fit (least squares, REML or GLM), the evaluation text and
+/// document, the profiler, the response surface or ternary plot, the residual plots and the
+/// robustness (propagation of error) at the profiler's point. Selecting it shows it in the builder.
+/// </summary>
+public sealed partial class AnalysisResponseVm : ObservableObject
+{
+    /// <summary>Grid steps of the surfaces per axis.</summary>
+    private const int SurfaceResolution = 40;
+
+    public AnalysisResponseVm(string name)
+    {
+        Name = name;
+        ProfilerResponseName = name;
+    }
+
+    public string Name { get; }
+
+    [ObservableProperty] private bool _isSelected;
+
+    public RsmModelFit? Fit { get; set; }
+
+    public GlmFit? Glm { get; set; }
+
+    /// <summary>The transform the fit was made on; predictions are shown back-transformed.</summary>
+    public ResponseTransform Transform { get; set; } = ResponseTransform.None;
+
+    public int FactorCount { get; set; }
+
+    public string FitText { get; set; } = string.Empty;
+
+    public OutputDocument? EvalDocument { get; set; }
+
+    public OutputDocument? ModelSelDocument { get; set; }
+
+    public string ProfilerResponseName { get; set; }
+
+    public string EvalRobustnessText { get; set; } = string.Empty;
+
+    public PredictionProfiler? Profiler { get; set; }
+
+    public IReadOnlyList<string>? ProfilerFactorNames { get; set; }
+
+    public IReadOnlyList<Factor> Factors { get; set; } = [];
+
+    public IReadOnlyList<double[]> CodedRuns { get; set; } = [];
+
+    public double[] ObservedValues { get; set; } = [];
+
+    /// <summary>The per-factor control spreads the robustness propagates.</summary>
+    public IReadOnlyList<FactorVariation> InputVariation { get; set; } = [];
+
+    // ── Ternary (three-component mixture) ────────────────────────────────────
+    public IReadOnlyList<MixtureComponent>? MixtureComponents { get; set; }
+
+    public IReadOnlyList<string>? TernaryComponentNames { get; set; }
+
+    [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(HasTernary))]
+    private TernarySurfaceData? _ternary;
+
+    public bool HasTernary => Ternary is not null;
+
+    // ── Cartesian surface over two numeric factors ───────────────────────────
+    public bool SupportsCartesian { get; set; }
+
+    public int SurfaceXIndex { get; set; }
+
+    public int SurfaceYIndex { get; set; }
+
+    public string CartesianXName { get; set; } = string.Empty;
+
+    public string CartesianYName { get; set; } = string.Empty;
+
+    /// <summary>Back-transformed predictions, [y step, x step], over the two surface factors' coded ranges.</summary>
+    [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(HasCartesian))]
+    private double[,]? _evalSurface;
+
+    public bool HasCartesian => EvalSurface is not null;
+
+    /// <summary>The colour range of the surface: its predictions and the observed values together.</summary>
+    [ObservableProperty] private double _predMin;
+
+    [ObservableProperty] private double _predMax;
+
+    // ── Residual plots ───────────────────────────────────────────────────────
+    public double[]? ResidVsFitX { get; set; }
+
+    public double[]? ResidVsFitY { get; set; }
+
+    public double[]? ResidOrderX { get; set; }
+
+    public double[]? ResidOrderY { get; set; }
+
+    public double[]? QQTheoretical { get; set; }
+
+    public double[]? QQSample { get; set; }
+
+    /// <summary>The run of each sorted QQ sample value.</summary>
+    public int[]? QQRows { get; set; }
+
+    public double[]? ResidHistogram { get; set; }
+
+    // ── Effect plots (half-normal, Pareto) ───────────────────────────────────
+    [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(HasScreeningPlots))]
+    private string? _halfNormalSpecJson;
+
+    [ObservableProperty] private string? _paretoSpecJson;
+
+    public bool HasScreeningPlots => HalfNormalSpecJson is not null;
+
+    // ── Robustness (propagation of error) ────────────────────────────────────
+    [ObservableProperty] private bool _hasInputVariation;
+
+    /// <summary>The propagated response standard deviation at the profiler's point.</summary>
+    [ObservableProperty] private string _poeAtCurrent = string.Empty;
+
+    /// <summary>Samples the fitted blend surface over the simplex of the three components.</summary>
+    /// <param name="pseudo">True: the axes run over the pseudo-components (each from its lower bound).</param>
+    /// <param name="margin">The constraint margin of a blend (negative outside).</param>
+    public void RebuildTernary(bool pseudo, Func<double[], double> margin)
+    {
+        if (Fit is null || MixtureComponents is not { Count: 3 } parts) return;
+        int[] index = parts.Select(p => Factors.ToList().IndexOf(p)).ToArray();
+        double lowerSum = parts.Sum(p => p.Lower);
+        int r = SurfaceResolution;
+        var values = new double[r + 1, r + 1];
+        var margins = new double[r + 1, r + 1];
+        for (int ct = 0; ct <= r; ct++)
+        {
+            for (int dk = 0; ct + dk <= r; dk++)
+            {
+                double[] share = [ct / (double)r, dk / (double)r, (r - ct - dk) / (double)r];
+                var point = new double[Factors.Count];
+                double bound = double.PositiveInfinity;
+                for (int k = 0; k < 3; k++)
+                {
+                    double x = pseudo ? parts[k].Lower + (1 - lowerSum) * share[k] : share[k];
+                    point[index[k]] = x;
+                    bound = Math.Min(bound, Math.Min(x - parts[k].Lower, parts[k].Upper - x));
+                }
+                values[ct, dk] = Transform.Inverse(Fit.Predict(point));
+                margins[ct, dk] = Math.Min(bound, margin(point));
+            }
+        }
+        Ternary = new TernarySurfaceData(r, values, margins, pseudo);
+    }
+
+    /// <summary>Samples the fitted surface over the two surface factors, the others at the profiler's setting.</summary>
+    public void RebuildCartesianSurface()
+    {
+        if (Fit is null || !SupportsCartesian) return;
+        var fx = Factors[SurfaceXIndex];
+        var fy = Factors[SurfaceYIndex];
+        var point = CurrentPoint();
+        int r = SurfaceResolution;
+        var surface = new double[r + 1, r + 1];
+        for (int iy = 0; iy <= r; iy++)
+        {
+            point[SurfaceYIndex] = fy.CodedMin + (fy.CodedMax - fy.CodedMin) * iy / r;
+            for (int ix = 0; ix <= r; ix++)
+            {
+                point[SurfaceXIndex] = fx.CodedMin + (fx.CodedMax - fx.CodedMin) * ix / r;
+                surface[iy, ix] = Transform.Inverse(Fit.Predict(point));
+            }
+        }
+        EvalSurface = surface;
+    }
+
+    /// <summary>The half-normal and Pareto plots of the fit's effects.</summary>
+    public void RebuildEffectPlots()
+    {
+        if (Fit is null) return;
+        ParetoSpecJson = ParetoSpecBuilder.BuildJson(ParetoPlotBuilder.FromFit(Fit, Name));
+        HalfNormalSpecJson = HalfNormalSpecBuilder.BuildJson(HalfNormalPlotBuilder.FromFit(Fit, Name, alpha: Fit.Alpha));
+    }
+
+    /// <summary>The response spread propagated from the input variation to the profiler's point.</summary>
+    public void RebuildRobustnessSpecs()
+    {
+        if (Fit is null || Factors.Count == 0) return;
+        var poe = new PropagationOfError(Fit, Factors, InputVariation);
+        HasInputVariation = poe.HasInputVariation;
+        PoeAtCurrent = poe.At(CurrentPoint()).ToString("0.####", CultureInfo.CurrentCulture);
+    }
+
+    /// <summary>Sets the colour range to span the shown surface and the observed values.</summary>
+    public void UpdateGlobalPredictedRange()
+    {
+        var values = new List<double>(ObservedValues);
+        if (Ternary is { } ternary)
+        {
+            values.Add(ternary.Min);
+            values.Add(ternary.Max);
+        }
+        if (EvalSurface is { } surface) values.AddRange(surface.Cast<double>());
+        var finite = values.Where(double.IsFinite).ToList();
+        if (finite.Count == 0) return;
+        PredMin = finite.Min();
+        PredMax = finite.Max();
+    }
+
+    private double[] CurrentPoint()
+    {
+        var point = new double[Factors.Count];
+        if (Profiler is { } profiler)
+            for (int i = 0; i < point.Length && i < profiler.Current.Count; i++) point[i] = profiler.Current[i];
+        return point;
+    }
+}
