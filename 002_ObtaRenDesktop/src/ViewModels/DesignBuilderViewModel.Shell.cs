@@ -118,8 +118,9 @@ public sealed partial class DesignBuilderViewModel
         {
             (l.DesignSection, g => WriteDesignSection(g, _project, l, ci)),
         };
+        // The run sheet lists every run of the design, so it reads the responses of all runs.
         if (design is not null)
-            sections.Add((Loc.T("Report.RunSheet"), g => WriteRunSheetSection(g, _analysisData, design, l, ci)));
+            sections.Add((Loc.T("Report.RunSheet"), g => WriteRunSheetSection(g, _analysisData is { } all ? all with { Data = all.FullData } : null, design, l, ci)));
         if (design is not null && _analysisData is { } data)
             sections.Add((l.ResponsesSection, g => WriteResponseDataSection(g, data, design, l, ci)));
         if (_project.RunExclusions is { Count: > 0 } exclusions)
