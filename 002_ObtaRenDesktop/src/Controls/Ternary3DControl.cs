@@ -32,7 +32,7 @@ public sealed class Ternary3DControl : Control
     private static readonly (double X, double Y) B = (-1, -2 * TernaryMath.Height / 3);
     private static readonly (double X, double Y) C = (1, -2 * TernaryMath.Height / 3);
 
-    private double _azimuth = 0.5;
+    private double _azimuth = 0.25;
     private double _elevation = 1.0;
     private Point? _lastDrag;
 
@@ -119,12 +119,16 @@ public sealed class Ternary3DControl : Control
 
         void Cell(int ct1, int dk1, int ct2, int dk2, int ct3, int dk3)
         {
-            var points = new[] { Vertex(ct1, dk1, false), Vertex(ct2, dk2, false), Vertex(ct3, dk3, false) };
             // A cell whose corners lie outside the constraints on average is masked grey, as in
             // the contour view.
             bool infeasible = surface.Margin(ct1, dk1) + surface.Margin(ct2, dk2) + surface.Margin(ct3, dk3) < 0;
             var color = infeasible ? mask : TernaryMath.Ramp((Norm(ct1, dk1) + Norm(ct2, dk2) + Norm(ct3, dk3)) / 3.0);
-            cells.Add(((points[0].Z + points[1].Z + points[2].Z) / 3, points, color));
+            // Each cell also casts a translucent shadow on the floor, as the Cartesian surface does.
+            foreach (bool floor in new[] { true, false })
+            {
+                var points = new[] { Vertex(ct1, dk1, floor), Vertex(ct2, dk2, floor), Vertex(ct3, dk3, floor) };
+                cells.Add(((points[0].Z + points[1].Z + points[2].Z) / 3, points, floor ? Color.FromArgb(112, color.R, color.G, color.B) : color));
+            }
         }
 
         for (int ct = 0; ct < r; ct++)
@@ -189,9 +193,17 @@ public sealed class Ternary3DControl : Control
         string labelA = (names is { Count: > 0 } ? names[0] : "A") + suffix;
         string labelB = names is { Count: > 1 } ? names[1] : "B";
         string labelC = names is { Count: > 2 } ? names[2] : "C";
-        TernaryMath.Label(context, labelA, To(floorA) + new Point(-6, 4), bold: true);
-        TernaryMath.Label(context, labelB, To(floorB) + new Point(-12, 4), bold: true);
-        TernaryMath.Label(context, labelC, To(floorC) + new Point(-6, 4), bold: true);
+        // Each name sits just outside its corner of the surface, away from the triangle's centre.
+        var corners = new[] { To(Vertex(r, 0, false)), To(Vertex(0, r, false)), To(Vertex(0, 0, false)) };
+        var centre = (corners[0] + corners[1] + corners[2]) / 3;
+        string[] cornerLabels = [labelA, labelB, labelC];
+        for (int i = 0; i < 3; i++)
+        {
+            var away = corners[i] - centre;
+            double length = Math.Max(1e-9, Math.Sqrt(away.X * away.X + away.Y * away.Y));
+            var at = corners[i] + away * (16 / length);
+            TernaryMath.Label(context, cornerLabels[i], new Point(at.X - 3.5 * cornerLabels[i].Length, at.Y - 8), bold: true);
+        }
 
         double barHeight = Math.Min(bounds.Height * 0.55, 190.0);
         TernaryMath.DrawScale(context, new Rect(bounds.Width - Gutter + 6, (bounds.Height - barHeight) / 2, 14, barHeight), min, surface.Max);

@@ -30,13 +30,14 @@ public class ControlsTests
     public void DocumentView_ShowsTheGroupsAndTableCellsOfAnOutputDocument()
     {
         var document = new OutputDocumentBuilder("Fit")
-            .Group("ANOVA", configure: b => b.TableHeader("Term", "F").TableRow("A", 12.5).TableRow("B", 0.25))
+            .Group("ANOVA", configure: b => b.TableHeader("Term", "F").TableRow(null, "A", 12.5).TableRow(null, "B", 0.25))
             .Build();
         var window = Show(new DocumentView { Document = document });
 
         var texts = window.GetVisualDescendants().OfType<TextBlock>().Where(t => t.IsEffectivelyVisible).Select(t => t.Text).ToList();
         Assert.Contains("ANOVA", texts);
         Assert.Contains("Term", texts);
+        Assert.Contains("A", texts);
         Assert.Contains("12.5", texts);
         Assert.Contains("0.25", texts);
         window.Close();
