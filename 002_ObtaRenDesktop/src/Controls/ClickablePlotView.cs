@@ -108,7 +108,9 @@ public sealed class ClickablePlotView : ContentControl
                     var category = x[i] is JsonValue v && v.TryGetValue(out string? s) ? s : null;
                     xs.Add(category is null ? Number(x[i]) : i + 1);
                     ys.Add(Number(y[i]));
-                    indices.Add(trace["customdata"]?[i] is JsonArray data && data.Count > 0 ? (int)Number(data[0]) : i);
+                    indices.Add(trace["customdata"] is JsonArray ids && i < ids.Count && ids[i] is JsonArray { Count: > 0 } data
+                        ? (int)Number(data[0])
+                        : i);
                     brushes.Add(Brush(trace["marker"]?["color"] is JsonArray colors ? colors[i] : trace["marker"]?["color"]));
                     labels.Add(!labelled ? null : category ?? (text is not null && i < text.Count ? (string?)text[i] : null));
                 }
