@@ -14,18 +14,6 @@ namespace ObtaRen.Desktop.Views;
 
 public partial class MainWindow : Window
 {
-    private static void SetMarkupValue(AvaloniaObject target, AvaloniaProperty property, object? value)
-    {
-        if (value is IBinding binding)
-        {
-            target.Bind(property, binding);
-        }
-        else
-        {
-            target.SetValue(property, value);
-        }
-    }
-
     private static Control BuildModelSelectionDocumentPanel(IServiceProvider serviceProvider)
     {
         var panel = new StackPanel();
