@@ -53,6 +53,9 @@ public sealed partial class DesignBuilderViewModel
     /// <summary>The number of groups (blocks or whole plots) of the last design.</summary>
     private int LastGroupCount => _design.LastBlocks is { Length: > 0 } blocks ? blocks.Distinct().Count() : 0;
 
+    /// <summary>The confirmation runs, under the report's name.</summary>
+    private IReadOnlyList<ConfirmationRunVm> ConfirmationRunRows => ConfirmationRuns;
+
     private string StrategyName => LocalizeEnum(_project.Config.Strategy);
 
     private string ModelDescription => string.IsNullOrWhiteSpace(_project.Config.CustomTerms)
