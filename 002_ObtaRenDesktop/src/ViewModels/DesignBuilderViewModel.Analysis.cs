@@ -9,7 +9,6 @@ using Dortetro.Output.Documents;
 using Dortetro.Output.Values;
 using MathNet.Numerics.Distributions;
 using ObtaRen.Core.Analysis;
-using ObtaRen.Core.Constraints;
 using ObtaRen.Core.Design;
 using ObtaRen.Core.Factors;
 using ObtaRen.Core.Models;
@@ -82,8 +81,7 @@ public sealed partial class DesignBuilderViewModel
             var coded = Enumerable.Range(0, data.Design.RunCount)
                 .Select(i => Enumerable.Range(0, data.Design.FactorCount).Select(f => data.Design.Coded[i, f]).ToArray())
                 .ToList();
-            var constraints = new ConstraintSet((_project.Constraints ?? [])
-                .SelectMany(text => ConstraintParser.Parse(text, factors).Constraints).ToList());
+            var constraints = CoreConstraints(factors);
             Func<double[], double> ternaryMargin = point => constraints.IsFeasible(point, factors) ? double.PositiveInfinity : -1;
 
             DetachResponseHandlers();
@@ -162,8 +160,7 @@ public sealed partial class DesignBuilderViewModel
 
     /// <summary>The changeability of each design factor (covariates are not in the design).</summary>
     private IReadOnlyList<Changeability> ActiveChangeabilities()
-        => _project.Factors
-            .Where(f => f.Type != nameof(FactorType.Covariate))
+        => DesignFactorSpecs(_project)
             .Select(f => Enum.TryParse<Changeability>(f.Changeability, out var c) ? c : Changeability.Easy)
             .ToList();
 

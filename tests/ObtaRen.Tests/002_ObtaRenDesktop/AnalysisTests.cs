@@ -1,0 +1,114 @@
+using System;
+using System.IO;
+using System.Linq;
+using Dortetro.Output.Blocks;
+using ObtaRen.Core.Persistence;
+using ObtaRen.Core.Responses;
+using ObtaRen.Desktop.Localization;
+using ObtaRen.Desktop.Services;
+using ObtaRen.Desktop.ViewModels;
+using ObtaRen.Licensing;
+using Xunit;
+
+namespace ObtaRen.Tests.Desktop;
+
+/// <summary>The evaluate job: the measured responses of the design table are fitted through the builder.</summary>
+[Collection("Loc")]
+public class AnalysisTests
+{
+    /// <summary>A 2² factorial (A, B in coded ±1) with one measured response per run.</summary>
+    private static DesignBuilderViewModel TwoSquared(double?[][] measured)
+    {
+        Loc.Instance.Language = AppLanguage.En;
+        LicenseManager.ResetForTests();
+        var vm = new DesignBuilderViewModel(new AutoSaveService(Directory.CreateTempSubdirectory().FullName, new AutoSaveOptions()));
+        vm.LoadProjectJson(DoeProjectSerializer.Save(new DoeProject(
+            DoeProjectSerializer.CurrentVersion,
+            [new FactorSpec("A", "Continuous", 0, 10), new FactorSpec("B", "Continuous", 1, 2)],
+            [new ResponseSpec("Y", "Maximize")],
+            new DesignConfig("FullFactorial", "Rsm", "MainEffects", "", "", 2, "Circumscribed", 0, 2, "", 0, 0, 0, "DOptimal", 0),
+            DesignCoded: [[-1, -1], [1, -1], [-1, 1], [1, 1]],
+            SimulatedResponseNames: ["Y"],
+            SimulatedValues: measured,
+            ProjectId: "p1")), null);
+        return vm;
+    }
+
+    [Fact]
+    public void Evaluate_TwoSquaredFactorial_GivesTheHandComputedCoefficients()
+    {
+        // y = 10, 18, 14, 26: b0 = 68/4 = 17, bA = (-10 + 18 - 14 + 26)/4 = 5, bB = (-10 - 18 + 14 + 26)/4 = 3;
+        // the AB contrast (10 - 18 - 14 + 26)/4 = 1 is left as residual, ±1 per run, SS 4 on 1 df.
+        var vm = TwoSquared([[10], [18], [14], [26]]);
+        vm.SelectedTransform = TransformChoice.None;
+
+        vm.EvaluateCommand.Execute(null);
+
+        Assert.True(vm.HasEvalResult);
+        var fit = Assert.Single(vm.AnalysisResponses).Fit!;
+        Assert.Equal(new[] { 17.0, 5.0, 3.0 }, fit.Coefficients.Select(c => Math.Round(c.Estimate, 9)));
+        Assert.Equal(4.0, fit.Anova.SsResidual, 9);
+        Assert.Equal(136.0 / 140.0, fit.RSquared, 9);
+        Assert.StartsWith("Y", vm.EvalResultsText);
+        Assert.NotNull(vm.Profiler);
+        Assert.False(vm.HasStaleResults);
+    }
+
+    [Fact]
+    public void Viewer_IsRefusedTheEvaluation_AndTheWindowIsAskedForTheLicence()
+    {
+        var vm = TwoSquared([[10], [18], [14], [26]]);
+        LicenseBlockedEventArgs? blocked = null;
+        vm.LicenseActionBlocked += (_, e) => blocked = e;
+        try
+        {
+            LicenseManager.OverrideForTests(new LicenseStatus { Mode = LicenseMode.Viewer, CanCreateDesigns = false });
+            vm.EvaluateCommand.Execute(null);
+            Assert.NotNull(blocked);
+            Assert.False(vm.HasEvalResult);
+            Assert.Empty(vm.AnalysisResponses);
+        }
+        finally
+        {
+            LicenseManager.ResetForTests();
+        }
+    }
+
+    [Fact]
+    public void BinomialResponse_IsFittedByTheLogisticGlm()
+    {
+        // 2, 8, 2, 8 successes of 10: p = 0.2 at A = -1 and 0.8 at A = +1 whatever B, so the
+        // logistic fit is b0 = 0, bA = logit(0.8) = ln 4, bB = 0.
+        var vm = TwoSquared([[2], [8], [2], [8]]);
+        vm.Responses[0].Distribution = ResponseDistribution.Binomial;
+        vm.Responses[0].Trials = 10;
+
+        vm.EvaluateCommand.Execute(null);
+
+        var response = Assert.Single(vm.AnalysisResponses);
+        Assert.Null(response.Fit);
+        Assert.Equal(new[] { 0.0, Math.Log(4), 0.0 }, response.Glm!.Coefficients.Select(c => c.Estimate), new ToleranceComparer(1e-6));
+    }
+
+    [Fact]
+    public void Report_WritesTheDesignSectionWithItsRuns()
+    {
+        var vm = TwoSquared([[10], [18], [14], [26]]);
+        var labels = DoeReportLabels.Default;
+
+        var report = vm.BuildFullReport();
+
+        var design = report.Document.Blocks.OfType<GroupBlock>().Single(g => g.Title == labels.DesignSection);
+        var pairs = design.Children.OfType<KeyValueBlock>().SelectMany(b => b.Pairs).ToDictionary(p => p.Key, p => p.Value.ToString());
+        Assert.Equal(Loc.T("Enum.DesignKind.FullFactorial"), pairs[labels.TypeLabel]);
+        Assert.Equal("4", pairs[labels.RunsLabel]);
+        Assert.Equal(new[] { labels.RunLabel, "A", "B", "A (coded)", "B (coded)" }, design.Children.OfType<TableBlock>().Single().Headers);
+    }
+
+    private sealed class ToleranceComparer(double tolerance) : System.Collections.Generic.IEqualityComparer<double>
+    {
+        public bool Equals(double x, double y) => Math.Abs(x - y) <= tolerance;
+
+        public int GetHashCode(double obj) => 0;
+    }
+}
