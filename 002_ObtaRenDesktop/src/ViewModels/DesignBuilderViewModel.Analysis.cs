@@ -158,6 +158,33 @@ public sealed partial class DesignBuilderViewModel
 
     partial void DetachAnalysisHandlers() => DetachResponseHandlers();
 
+    partial void OnProfilerChanged(PredictionProfiler? value) => RebuildProfilerSettings();
+
+    /// <summary>The profiler card's rows: each factor's setting; a numeric factor takes a typed natural value.</summary>
+    private void RebuildProfilerSettings()
+    {
+        ProfilerSettings.Clear();
+        if (Profiler is not { } profiler || PrimaryResponse is not { } primary) return;
+        for (int i = 0; i < primary.Factors.Count && i < profiler.Current.Count; i++)
+        {
+            double coded = profiler.Current[i];
+            object natural = primary.Factors[i].ToNatural(coded);
+            ProfilerSettings.Add(new ProfilerSettingRowVm(i, primary.Factors[i].Name, natural is double d ? d : coded, coded,
+                natural is double, CommitProfilerSetting));
+        }
+    }
+
+    /// <summary>Moves the profiler to a typed natural value and redraws the surface at the new point.</summary>
+    private void CommitProfilerSetting(int index, double natural)
+    {
+        if (Profiler is not { } profiler || PrimaryResponse is not { } primary) return;
+        profiler.SetFactor(index, primary.Factors[index].ToCoded(natural));
+        primary.RebuildCartesianSurface();
+        primary.RebuildRobustnessSpecs();
+        EvalSurface = primary.EvalSurface;
+        RebuildProfilerSettings();
+    }
+
     /// <summary>The changeability of each design factor (covariates are not in the design).</summary>
     private IReadOnlyList<Changeability> ActiveChangeabilities()
         => DesignFactorSpecs(_project)

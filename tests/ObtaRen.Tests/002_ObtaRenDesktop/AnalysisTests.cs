@@ -55,6 +55,23 @@ public class AnalysisTests
     }
 
     [Fact]
+    public void ProfilerSetting_TypedInNaturalUnits_MovesThePrediction()
+    {
+        // A runs 0..10: natural 5 is coded 0, natural 10 is coded +1, so the prediction goes from b0 = 17 to 17 + 5.
+        var vm = TwoSquared([[10], [18], [14], [26]]);
+        vm.SelectedTransform = TransformChoice.None;
+        vm.EvaluateCommand.Execute(null);
+        var a = vm.ProfilerSettings[0];
+        Assert.Equal(("A", 5.0.ToString(System.Globalization.CultureInfo.CurrentCulture)), (a.Name, a.Natural));
+
+        a.Natural = 10.0.ToString(System.Globalization.CultureInfo.CurrentCulture);
+        a.CommitCommand.Execute(null);
+
+        Assert.Equal(22.0, vm.Profiler!.CurrentPrediction, 9);
+        Assert.Equal(1.0, vm.ProfilerSettings[0].Coded);
+    }
+
+    [Fact]
     public void Viewer_IsRefusedTheEvaluation_AndTheWindowIsAskedForTheLicence()
     {
         var vm = TwoSquared([[10], [18], [14], [26]]);
