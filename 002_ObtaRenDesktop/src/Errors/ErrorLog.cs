@@ -36,7 +36,7 @@ public static class ErrorLog
     /// <summary>Verzeichnis des Protokolls (<c>%APPDATA%/ObtaRen/Logs</c>).</summary>
     public static string DirectoryPath =>
         _directoryOverride
-        ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "ObtaRen", "Logs");
+        ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create), "ObtaRen", "Logs");
 
     /// <summary>Tagesdatei des aktuellen Tages (<c>obtaren-JJJJ-MM-TT.log</c>, UTC).</summary>
     public static string CurrentFilePath =>

@@ -44,7 +44,7 @@ public static class SupportReport
     /// <summary>Verzeichnis der Supportpakete (<c>%APPDATA%/ObtaRen/Support</c>).</summary>
     public static string DirectoryPath =>
         _directoryOverride
-        ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "ObtaRen", "Support");
+        ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create), "ObtaRen", "Support");
 
     /// <summary>Testhaken: leitet ins angegebene Verzeichnis (<see langword="null"/> hebt auf).</summary>
     internal static void OverrideDirectoryForTests(string? directory) => _directoryOverride = directory;

@@ -30,7 +30,7 @@ public sealed class AutoSaveService
     public DateTime LastSaveUtc { get; private set; } = DateTime.UtcNow;
 
     public static string DefaultRoot => Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "ObtaRen", "AutoSave");
+        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create), "ObtaRen", "AutoSave");
 
     /// <summary>True when auto-save is on, not suspended and the interval has passed since the last snapshot.</summary>
     public bool IsDue(DateTime nowUtc) => Options.Enabled && !Suspended && nowUtc - LastSaveUtc >= Options.Interval;

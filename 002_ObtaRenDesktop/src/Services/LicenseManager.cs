@@ -68,9 +68,9 @@ public static class LicenseManager
             // roots.
             Service = new LicenseService(
                 roamingAppDirectory: Path.Combine(
-                    Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "ObtaRen"),
+                    Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create), "ObtaRen"),
                 localAppDirectory: Path.Combine(
-                    Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "ObtaRen"),
+                    Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create), "ObtaRen"),
                 trustedKeys: LicenseKeys.Trusted);
             Provider = Service;
             // When LicenseSpring is available it replaces the local service as Provider; the local

@@ -15,7 +15,7 @@ public static class ValidationService
     /// Where validation PDFs live: <c>ObtaRen/Validation</c> under <c>ApplicationData</c>.
     /// </summary>
     public static string ValidationDirectory => Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
+        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create),
         "ObtaRen",
         "Validation");
 

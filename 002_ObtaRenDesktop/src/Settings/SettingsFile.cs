@@ -13,7 +13,7 @@ namespace ObtaRen.Desktop.Settings;
 internal static class SettingsFile
 {
     public static string DefaultPath =>
-        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "ObtaRen", "settings.json");
+        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create), "ObtaRen", "settings.json");
 
     public static void Merge<T>(string path, T model, JsonSerializerOptions options)
     {
