@@ -669,7 +669,6 @@ public sealed partial class Loc
         ["Audit.View.Title"] = ("Audit trail", "Audit-Trail"),
         ["Stale.Export.Message"] = ("The project changed after the results were computed, so the report's results are out of date. Export anyway?", "Das Projekt wurde nach der Berechnung der Ergebnisse geändert; die Ergebnisse im Bericht sind veraltet. Trotzdem exportieren?"),
         ["Report.Title"] = ("Experiment report", "Versuchsbericht"),
-        ["Msg.SwitchedToOptimal"] = ("The design kind is now optimal: generate the design.", "Die Planart ist jetzt optimal: Erzeugen Sie den Versuchsplan."),
         ["License.Viewer.ComputeBlocked"] = ("This needs a licence or an active trial.", "Dafür braucht es eine Lizenz oder eine aktive Testversion."),
         ["Enum.RandomizeScope.All"] = ("All runs", "Alle Versuche"),
         ["Enum.RandomizeScope.WithinBlocks"] = ("Within blocks", "Innerhalb der Blöcke"),

@@ -206,6 +206,7 @@ public sealed partial class DesignBuilderViewModel
     /// <summary>Takes the generated design as the project's runs and rebuilds the table.</summary>
     private void ApplyDesign(DesignResult result)
     {
+        result = ReplicatedInRandomOrder(result);
         var design = result.Design;
         _design.LastDesign = result;
         _design.LastWasSplitPlot = false;
@@ -230,5 +231,20 @@ public sealed partial class DesignBuilderViewModel
         RebuildTable();
         StatusMessage = string.Format(CultureInfo.CurrentCulture, Loc.T("Msg.DesignGenerated"), design.RunCount);
         StatusIsError = false;
+    }
+
+    /// <summary>
+    /// The design options applied: each run taken <see cref="Replications"/> times, all runs in an
+    /// order shuffled from <see cref="RandomSeed"/> (the same seed gives the same order).
+    /// </summary>
+    private DesignResult ReplicatedInRandomOrder(DesignResult result)
+    {
+        var design = result.Design;
+        var order = Enumerable.Range(0, design.RunCount * Math.Max(1, Replications)).Select(i => i % design.RunCount).ToArray();
+        new Random(RandomSeed).Shuffle(order);
+        var coded = new double[order.Length, design.FactorCount];
+        for (int i = 0; i < order.Length; i++)
+            for (int j = 0; j < design.FactorCount; j++) coded[i, j] = design.Coded[order[i], j];
+        return result with { Design = new DesignMatrix(design.Factors, coded, order.Select(r => design.RunKinds[r]).ToList()) };
     }
 }

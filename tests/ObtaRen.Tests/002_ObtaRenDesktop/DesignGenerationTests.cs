@@ -34,6 +34,20 @@ public class DesignGenerationTests
     private static void Licensed() => LicenseManager.OverrideForTests(new LicenseStatus { Mode = LicenseMode.Trial, CanCreateDesigns = true, DaysRemaining = 9 });
 
     [Fact]
+    public void DesignOptions_ReplicateEachRun_InAnOrderTheSeedRepeats()
+    {
+        var vm = TwoFactorVm();
+        vm.Replications = 2;
+        vm.RandomSeed = 7;
+        vm.GenerateCommand.Execute(null);
+        var runs = vm.DesignRows.Select(r => ((double)r.Cells[1]!, (double)r.Cells[2]!)).ToArray();
+        Assert.Equal(8, runs.Length);
+        Assert.All(runs.GroupBy(r => r), g => Assert.Equal(2, g.Count()));
+        vm.GenerateCommand.Execute(null);
+        Assert.Equal(runs, vm.DesignRows.Select(r => ((double)r.Cells[1]!, (double)r.Cells[2]!)));
+    }
+
+    [Fact]
     public void FullFactorial_OfTwoFactors_FillsTheTableWithItsFourCorners_AndTheFactorsAreSaved()
     {
         var vm = TwoFactorVm();
