@@ -53,7 +53,11 @@ public sealed partial class DesignBuilderViewModel
         }
     }
 
-    public string ComputeProjectHash() => DoeProjectSerializer.ComputeIntegrityHash(_project);
+    public string ComputeProjectHash()
+    {
+        TakeTableValues();
+        return DoeProjectSerializer.ComputeIntegrityHash(_project);
+    }
 
     public AuditVerificationResult VerifyAuditTrail()
         => AuditVerifier.Verify(Audit.Entries, Audit.Entries.Count == 0 ? null : ComputeProjectHash(), Audit.MalformedLineCount);

@@ -116,7 +116,29 @@ public sealed partial class DesignBuilderViewModel
         StatusIsError = false;
     }
 
-    public string SaveProjectJson() => DoeProjectSerializer.Save(_project);
+    public string SaveProjectJson()
+    {
+        TakeTableValues();
+        return DoeProjectSerializer.Save(_project);
+    }
+
+    /// <summary>
+    /// Takes the responses typed into the design table into the project (an empty or unreadable
+    /// cell stays empty); a change marks the project unsaved.
+    /// </summary>
+    public void TakeTableValues()
+    {
+        if (DesignRows.Count == 0) return;
+        int first = 1 + DesignFactorSpecs(_project).Count();
+        var names = ColumnHeaders.Skip(first).ToList();
+        var values = DesignRows.Select(row => names.Select((_, k) =>
+            first + k < row.Cells.Length && CellValue(row.Cells[first + k]) is var v && !double.IsNaN(v) ? v : (double?)null).ToArray()).ToArray();
+        var before = _project.SimulatedValues ?? [];
+        bool same = before.Length == values.Length && before.Zip(values).All(p => p.First.SequenceEqual(p.Second));
+        if (same || (_project.SimulatedValues is null && values.All(r => r.All(v => v is null)))) return;
+        _project = _project with { SimulatedResponseNames = names, SimulatedValues = values };
+        IsDirty = true;
+    }
 
     /// <summary>Loads a project read from <paramref name="path"/> (the audit lines come with a container).</summary>
     public ProjectLoadResult LoadProjectJson(string json, string? path, IReadOnlyList<string>? auditLines = null)
@@ -173,6 +195,7 @@ public sealed partial class DesignBuilderViewModel
     /// <summary>Called by the window's timer: writes a snapshot when the project changed and the interval passed.</summary>
     public void AutoSaveTick()
     {
+        TakeTableValues();
         if (!IsDirty || !AutoSave.IsDue(DateTime.UtcNow)) return;
         try { AutoSave.Save(_project.ProjectId, SaveProjectJson(), DateTime.UtcNow); }
         catch (Exception ex) { ReportError(ex, UserErrorContext.SaveProject); }
@@ -205,6 +228,12 @@ public sealed partial class DesignBuilderViewModel
         foreach (var exclusion in project.RunExclusions ?? []) _excludedRuns.Add(exclusion.RunIndex);
         FillDefinition(project);
         _design.LastDesign = RestoredDesign(project);
+        // The results of the project shown before do not carry over.
+        DetachResponseHandlers();
+        AnalysisResponses.Clear();
+        UpdateProxyFromResponses();
+        HasEvalResult = false;
+        _evaluatedProjectHash = null;
         RebuildTable();
     }
 

@@ -52,6 +52,14 @@ public class AnalysisTests
         Assert.StartsWith("Y", vm.EvalResultsText);
         Assert.NotNull(vm.Profiler);
         Assert.False(vm.HasStaleResults);
+
+        // A changed measurement makes the results stale; a new project drops them.
+        vm.DesignRows[0].Cells[3] = 11.0;
+        Assert.True(vm.HasStaleResults);
+        vm.ResetToNewProject();
+        Assert.Empty(vm.AnalysisResponses);
+        Assert.False(vm.HasEvalResult);
+        Assert.Null(vm.Profiler);
     }
 
     [Fact]

@@ -48,6 +48,20 @@ public class DesignGenerationTests
     }
 
     [Fact]
+    public void ResponsesTypedIntoTheTable_AreSaved_AndMarkTheProjectUnsaved()
+    {
+        var vm = TwoFactorVm();
+        vm.GenerateCommand.Execute(null);
+        vm.MarkSaved("p.doeprj");
+        vm.DesignRows[2].Cells[3] = "12.5";
+        var reopened = TwoFactorVm();
+        reopened.LoadProjectJson(vm.SaveProjectJson(), null);
+        Assert.True(vm.IsDirty);
+        Assert.Equal(12.5, reopened.DesignRows[2].Cells[3]);
+        Assert.Null(reopened.DesignRows[1].Cells[3]);
+    }
+
+    [Fact]
     public void FullFactorial_OfTwoFactors_FillsTheTableWithItsFourCorners_AndTheFactorsAreSaved()
     {
         var vm = TwoFactorVm();
