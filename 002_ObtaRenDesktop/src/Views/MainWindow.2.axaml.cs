@@ -41,6 +41,8 @@ public partial class MainWindow : Window
     /// <summary>Na zavření okna s neuloženými změnami nabídne „neukládat"; potvrzené zavření proběhne skutečně.</summary>
     private async void OnClosing(object? sender, WindowClosingEventArgs e)
     {
+        // Responses typed into the table count as unsaved changes too.
+        _vm?.TakeTableValues();
         if (_closeConfirmed || _vm is null || !_vm.IsDirty)
         {
             return;
