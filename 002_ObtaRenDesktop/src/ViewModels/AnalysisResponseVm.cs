@@ -1,11 +1,13 @@
 using System.Globalization;
 using CommunityToolkit.Mvvm.ComponentModel;
+using CommunityToolkit.Mvvm.Input;
 using ObtaRen.Core.Analysis;
 using ObtaRen.Core.Factors;
 using ObtaRen.Core.Plots;
 using ObtaRen.Core.Simulation;
 using ObtaRen.Core.Transforms;
 using Dortetro.Output.Documents;
+using ObtaRen.Desktop.Localization;
 
 namespace ObtaRen.Desktop.ViewModels;
 
@@ -113,6 +115,64 @@ public sealed partial class AnalysisResponseVm : ObservableObject
 
     public double[]? ResidHistogram { get; set; }
 
+    /// <summary>The one-based run number of each residual (the analysed runs, excluded ones left out).</summary>
+    public IReadOnlyList<int> RunNumbers { get; set; } = [];
+
+    /// <summary>The runs clicked in the residual plots, which the exclude buttons leave out.</summary>
+    private readonly SortedSet<int> _markedRuns = new();
+
+    public IReadOnlyCollection<int> MarkedRuns => _markedRuns;
+
+    [ObservableProperty] private string? _residVsFitSpecJson;
+
+    [ObservableProperty] private string? _qqSpecJson;
+
+    [ObservableProperty] private string? _residOrderSpecJson;
+
+    [ObservableProperty] private string? _residHistSpecJson;
+
+    /// <summary>The marked runs, or how to mark one.</summary>
+    [ObservableProperty] private string _headline = string.Empty;
+
+    /// <summary>The fit's quality in one line.</summary>
+    public string FitLine => Fit is { } fit
+        ? string.Format(CultureInfo.InvariantCulture, "R² = {0:0.0000} · Adj-R² = {1:0.0000} · RMSE = {2:0.####}",
+            fit.RSquared, fit.AdjustedRSquared, fit.RootMeanSquareError)
+        : string.Empty;
+
+    /// <summary>Why no power transform (Box-Cox) can be fitted, or null when one can.</summary>
+    public string? BoxCoxUnavailable => Fit is null || ObservedValues.All(y => y > 0 && double.IsFinite(y))
+        ? null
+        : Loc.T("Fit.TransformNeedsPositive");
+
+    /// <summary>The residual plots as specs; marked runs are drawn grey.</summary>
+    public void RebuildResidualSpecs()
+    {
+        string residual = Loc.T("Eval.Doc.Residual");
+        ResidVsFitSpecJson = ResidVsFitX is { } fx && ResidVsFitY is { } fy
+            ? ResidualSpecBuilder.ScatterJson(fx, fy, RunNumbers, Loc.T("Resid.Fitted"), residual, 0, _markedRuns)
+            : null;
+        ResidOrderSpecJson = ResidOrderX is { } ox && ResidOrderY is { } oy
+            ? ResidualSpecBuilder.ScatterJson(ox, oy, RunNumbers, Loc.T("Resid.RunOrder"), residual, 0, _markedRuns)
+            : null;
+        QqSpecJson = QQTheoretical is { } qt && QQSample is { } qs && QQRows is { } rows
+            ? ResidualSpecBuilder.QqJson(qt, qs, rows.Select(r => r < RunNumbers.Count ? RunNumbers[r] : r + 1).ToList(),
+                Loc.T("Resid.NormalQuantile"), Loc.T("Resid.Standardized"), _markedRuns)
+            : null;
+        ResidHistSpecJson = ResidHistogram is { } h ? ResidualSpecBuilder.HistogramJson(h, residual, Loc.T("Resid.Count")) : null;
+        Headline = _markedRuns.Count == 0
+            ? Loc.T("Resid.ClickHint")
+            : string.Format(CultureInfo.CurrentCulture, Loc.T("Resid.Marked"), string.Join(", ", _markedRuns));
+    }
+
+    /// <summary>Marks a run clicked in a residual plot, or unmarks it.</summary>
+    [RelayCommand]
+    private void ToggleResidualPoint(int runNumber)
+    {
+        if (!_markedRuns.Remove(runNumber)) _markedRuns.Add(runNumber);
+        RebuildResidualSpecs();
+    }
+
     // ── Effect plots (half-normal, Pareto) ───────────────────────────────────
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(HasScreeningPlots))]
@@ -121,6 +181,87 @@ public sealed partial class AnalysisResponseVm : ObservableObject
     [ObservableProperty] private string? _paretoSpecJson;
 
     public bool HasScreeningPlots => HalfNormalSpecJson is not null;
+
+    private HalfNormalPlotData? _halfNormal;
+
+    private ParetoPlotData? _pareto;
+
+    /// <summary>The effects chosen by clicking the plots; null: the half-normal plot's active effects.</summary>
+    private HashSet<string>? _importantEffects;
+
+    /// <summary>The important effects, in the fit's term order.</summary>
+    public IReadOnlyList<string> ImportantEffects
+    {
+        get
+        {
+            if (Fit is null || _halfNormal is null) return [];
+            var chosen = _importantEffects
+                ?? _halfNormal.Points.Where(p => p.IsActive).Select(p => p.Label).ToHashSet(StringComparer.Ordinal);
+            return Fit.Coefficients.Select(c => c.Term).Where(chosen.Contains).ToList();
+        }
+    }
+
+    public bool HasImportantEffects => ImportantEffects.Count > 0;
+
+    public string ImportantEffectsCaption => HasImportantEffects
+        ? string.Format(CultureInfo.CurrentCulture, Loc.T("Screening.Important"), string.Join(", ", ImportantEffects))
+        : Loc.T("Screening.NoneImportant");
+
+    /// <summary>Which scale the Pareto bars and limits are on.</summary>
+    public string ScreeningNote => _pareto is null || _halfNormal is null ? string.Empty
+        : _pareto.Scale == ParetoScale.Residual
+            ? string.Format(CultureInfo.CurrentCulture, Loc.T("Screening.Note.Residual"), _pareto.ResidualDf, _pareto.Alpha)
+            : string.Format(CultureInfo.CurrentCulture, Loc.T("Screening.Note.Lenth"), _halfNormal.Scale.MarginOfError);
+
+    [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(HasInteractionPlot))]
+    private string? _interactionSpecJson;
+
+    [ObservableProperty] private string _interactionTitle = string.Empty;
+
+    public bool HasInteractionPlot => InteractionSpecJson is not null;
+
+    [RelayCommand]
+    private void ToggleHalfNormalEffect(int index) => ToggleEffect(_halfNormal?.LabelAt(index));
+
+    [RelayCommand]
+    private void ToggleParetoEffect(int index) => ToggleEffect(_pareto?.LabelAt(index));
+
+    [RelayCommand]
+    private void ResetImportantEffects()
+    {
+        _importantEffects = null;
+        RebuildEffectPlots();
+    }
+
+    private void ToggleEffect(string? label)
+    {
+        if (label is null) return;
+        _importantEffects ??= new HashSet<string>(ImportantEffects, StringComparer.Ordinal);
+        if (!_importantEffects.Remove(label)) _importantEffects.Add(label);
+        RebuildEffectPlots();
+    }
+
+    /// <summary>The first two-factor interaction of the model, its second factor traced at −1 and +1.</summary>
+    private void RebuildInteractionPlot()
+    {
+        InteractionSpecJson = null;
+        if (Fit is null) return;
+        var names = Factors.Select(f => f.Name).ToList();
+        foreach (var term in Fit.Coefficients.Select(c => c.Term))
+        {
+            var parts = term.Split('·');
+            int a = parts.Length == 2 ? names.IndexOf(parts[0]) : -1;
+            int b = parts.Length == 2 ? names.IndexOf(parts[1]) : -1;
+            if (a < 0 || b < 0 || a == b) continue;
+            var data = InteractionPlotBuilder.FromFit(Fit, Factors.Count, CurrentPoint(), InteractionAxis.Coded(a, names[a]), b, names[b],
+                [new InteractionLevel(-1, "−1"), new InteractionLevel(1, "+1")], Name,
+                codedRuns: CodedRuns, observed: ObservedValues.Select(Transform.Forward).ToList());
+            InteractionTitle = names[a] + " × " + names[b];
+            InteractionSpecJson = InteractionSpecBuilder.BuildJson(data);
+            return;
+        }
+    }
 
     // ── Robustness (propagation of error) ────────────────────────────────────
     [ObservableProperty] private bool _hasInputVariation;
@@ -184,8 +325,15 @@ public sealed partial class AnalysisResponseVm : ObservableObject
     public void RebuildEffectPlots()
     {
         if (Fit is null) return;
-        ParetoSpecJson = ParetoSpecBuilder.BuildJson(ParetoPlotBuilder.FromFit(Fit, Name));
-        HalfNormalSpecJson = HalfNormalSpecBuilder.BuildJson(HalfNormalPlotBuilder.FromFit(Fit, Name, alpha: Fit.Alpha));
+        _pareto = ParetoPlotBuilder.FromFit(Fit, Name) with { Selected = _importantEffects };
+        _halfNormal = HalfNormalPlotBuilder.FromFit(Fit, Name, alpha: Fit.Alpha) with { Selected = _importantEffects };
+        ParetoSpecJson = ParetoSpecBuilder.BuildJson(_pareto);
+        HalfNormalSpecJson = HalfNormalSpecBuilder.BuildJson(_halfNormal);
+        OnPropertyChanged(nameof(ImportantEffects));
+        OnPropertyChanged(nameof(HasImportantEffects));
+        OnPropertyChanged(nameof(ImportantEffectsCaption));
+        OnPropertyChanged(nameof(ScreeningNote));
+        RebuildInteractionPlot();
     }
 
     /// <summary>The response spread propagated from the input variation to the profiler's point.</summary>

@@ -12,6 +12,7 @@ using ObtaRen.Core.Analysis;
 using ObtaRen.Core.Design;
 using ObtaRen.Core.Factors;
 using ObtaRen.Core.Models;
+using ObtaRen.Core.Persistence;
 using ObtaRen.Core.Simulation;
 using ObtaRen.Core.Transforms;
 using ObtaRen.Desktop.Errors;
@@ -74,13 +75,14 @@ public sealed partial class DesignBuilderViewModel
         }
         try
         {
-            var data = AnalysisData.From(design, MeasuredData(design), IsRunExcluded);
+            var measured = MeasuredData(design);
+            var data = AnalysisData.From(design, measured, IsRunExcluded);
             var factors = design.Factors;
             bool isMixture = factors.Any(f => f is MixtureComponent);
             var model = AnalysisModel(factors);
-            var coded = Enumerable.Range(0, data.Design.RunCount)
-                .Select(i => Enumerable.Range(0, data.Design.FactorCount).Select(f => data.Design.Coded[i, f]).ToArray())
-                .ToList();
+            var coded = CodedRows(data.Design);
+            var cellExclusions = _project.CellExclusions ?? [];
+            string? shown = PrimaryResponse?.Name;
             var constraints = CoreConstraints(factors);
             Func<double[], double> ternaryMargin = point => constraints.IsFeasible(point, factors) ? double.PositiveInfinity : -1;
 
@@ -90,16 +92,24 @@ public sealed partial class DesignBuilderViewModel
             var unmeasured = new List<string>();
             for (int j = 0; j < data.Data.ResponseNames.Count; j++)
             {
-                if (Enumerable.Range(0, data.Design.RunCount).Any(i => !double.IsFinite(data.Data.Values[i, j])))
+                // A response with excluded values is fitted on the runs left after those too.
+                string name = data.Data.ResponseNames[j];
+                var own = cellExclusions.Any(c => c.ResponseName == name)
+                    ? AnalysisData.From(design, measured, i => IsRunExcluded(i) || cellExclusions.Any(c => c.RunIndex == i && c.ResponseName == name))
+                    : data;
+                if (Enumerable.Range(0, own.Design.RunCount).Any(i => !double.IsFinite(own.Data.Values[i, j])))
                 {
-                    unmeasured.Add(data.Data.ResponseNames[j]);
+                    unmeasured.Add(name);
                     continue;
                 }
-                var response = BuildAnalysisResponse(data.Data, j, factors, isMixture, model, coded, data.Design, ternaryMargin);
+                var response = BuildAnalysisResponse(own.Data, j, factors, isMixture, model, ReferenceEquals(own, data) ? coded : CodedRows(own.Design), own.Design, ternaryMargin);
+                response.RunNumbers = own.Rows.Select(i => i + 1).ToList();
+                response.RebuildResidualSpecs();
                 response.PropertyChanged += OnAnalysisResponsePropertyChanged;
                 AnalysisResponses.Add(response);
             }
-            if (AnalysisResponses.Count > 0) AnalysisResponses[0].IsSelected = true;
+            if (AnalysisResponses.Count > 0)
+                (AnalysisResponses.FirstOrDefault(r => r.Name == shown) ?? AnalysisResponses[0]).IsSelected = true;
             UpdateProxyFromResponses();
             HasEvalResult = AnalysisResponses.Count > 0;
             _evaluatedProjectHash = HasEvalResult ? ComputeProjectHash() : null;
@@ -112,6 +122,61 @@ public sealed partial class DesignBuilderViewModel
         {
             ReportError(ex, UserErrorContext.Evaluate);
         }
+    }
+
+    private static List<double[]> CodedRows(DesignMatrix design)
+        => Enumerable.Range(0, design.RunCount)
+            .Select(i => Enumerable.Range(0, design.FactorCount).Select(f => design.Coded[i, f]).ToArray())
+            .ToList();
+
+    /// <summary>Leaves the runs marked in a response's residual plots out of the analysis, each with its reason, and evaluates again.</summary>
+    [RelayCommand]
+    private Task ExcludeRunFromResiduals(AnalysisResponseVm? response) => ExcludeMarkedRunsAsync(response, valueOnly: false);
+
+    /// <summary>Leaves only that response's values of the marked runs out, and evaluates again.</summary>
+    [RelayCommand]
+    private Task ExcludeValueFromResiduals(AnalysisResponseVm? response) => ExcludeMarkedRunsAsync(response, valueOnly: true);
+
+    private async Task ExcludeMarkedRunsAsync(AnalysisResponseVm? response, bool valueOnly)
+    {
+        if (response is null || ExclusionReasonPrompt is null) return;
+        if (response.MarkedRuns.Count == 0)
+        {
+            StatusMessage = Loc.T("Resid.ClickHint");
+            StatusIsError = false;
+            return;
+        }
+        var runs = (_project.RunExclusions ?? []).ToList();
+        var cells = (_project.CellExclusions ?? []).ToList();
+        var excluded = new List<int>();
+        foreach (int run in response.MarkedRuns.ToList())
+        {
+            string? reason = await ExclusionReasonPrompt(new ExclusionReasonRequest(run, valueOnly ? response.Name : null));
+            if (string.IsNullOrWhiteSpace(reason)) continue;
+            int index = run - 1;
+            if (valueOnly) cells.Add(new CellExclusionSpec(index, response.Name, reason, DateTime.UtcNow));
+            else if (_excludedRuns.Add(index)) runs.Add(new RunExclusionSpec(index, reason, DateTime.UtcNow));
+            excluded.Add(run);
+        }
+        if (excluded.Count == 0) return;
+        _project = _project with { RunExclusions = runs, CellExclusions = cells };
+        IsDirty = true;
+        Evaluate();
+        if (!StatusIsError)
+            StatusMessage = string.Format(CultureInfo.CurrentCulture, Loc.T("Msg.RunsExcluded"), string.Join(", ", excluded));
+    }
+
+    /// <summary>Takes a response's important screening effects as the model's terms and evaluates again.</summary>
+    [RelayCommand]
+    private void AdoptScreeningSelection(AnalysisResponseVm? response)
+    {
+        if (response is not { HasImportantEffects: true }) return;
+        string terms = string.Join(", ", response.ImportantEffects);
+        _project = _project with { Config = _project.Config with { CustomTerms = terms } };
+        IsDirty = true;
+        Evaluate();
+        if (!StatusIsError)
+            StatusMessage = string.Format(CultureInfo.CurrentCulture, Loc.T("Msg.ScreeningAdopted"), terms);
     }
 
     /// <summary>The responses typed into the design table, one row per run (NaN where a cell is empty).</summary>

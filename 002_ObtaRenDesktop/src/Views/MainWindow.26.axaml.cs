@@ -5,6 +5,7 @@ using Avalonia.Data;
 using Avalonia.Data.Converters;
 using Avalonia.Input;
 using Avalonia.Layout;
+using Avalonia.Markup.Xaml.MarkupExtensions;
 using Avalonia.Media;
 using Avalonia.Media.Immutable;
 using ObtaRen.Desktop.Controls;
@@ -84,7 +85,7 @@ public partial class MainWindow : Window
         // The adopt command lives on the window's view model, so it is reached through the element
         // named "Root" rather than the item context; the parameter binding with no path passes the
         // item itself, telling that command which item's selection to adopt.
-        adoptButton.Bind(Button.CommandProperty, new Binding("DataContext.AdoptScreeningSelectionCommand") { ElementName = "Root" });
+        adoptButton.Bind(Button.CommandProperty, new ReflectionBindingExtension("DataContext.AdoptScreeningSelectionCommand") { ElementName = "Root" }.ProvideValue(serviceProvider));
         adoptButton.Bind(Button.CommandParameterProperty, new Binding());
         selectionButtons.Children.Add(adoptButton);
 

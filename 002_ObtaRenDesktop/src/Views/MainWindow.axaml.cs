@@ -34,6 +34,7 @@ public partial class MainWindow : Window
     public MainWindow()
     {
         InitializeComponent();
+        WireAnalysisArea();
 
         if (this.FindControl<Button>("ExportButton") is { } export)
             export.Click += OnExportClick;

@@ -1,0 +1,65 @@
+using System;
+using System.ComponentModel;
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Controls.Primitives;
+using Avalonia.Controls.Templates;
+using Avalonia.Data;
+using ObtaRen.Desktop.ViewModels;
+
+namespace ObtaRen.Desktop.Views;
+
+/// <summary>
+/// The evaluation tab: a check box per evaluated response, and for each selected one its
+/// evaluation document, residual plots and screening plots, built by the template builders.
+/// </summary>
+public partial class MainWindow
+{
+    private DesignBuilderViewModel? _analysisVm;
+
+    private void WireAnalysisArea()
+    {
+        // The builders resolve the window's names (Root) through this provider.
+        var services = new WindowServices(NameScope.GetNameScope(this));
+        if (this.FindControl<ItemsControl>("AnalysisResponseSelector") is { } selector)
+            selector.ItemTemplate = new FuncDataTemplate<AnalysisResponseVm>((_, _) => BuildSelectableItemTemplate());
+        if (this.FindControl<ItemsControl>("AnalysisResponsePanels") is { } panels)
+            panels.ItemTemplate = new FuncDataTemplate<AnalysisResponseVm>((_, _) => BuildAnalysisResponsePanel(services));
+        DataContextChanged += (_, _) =>
+        {
+            if (_analysisVm is not null) _analysisVm.PropertyChanged -= OnAnalysisVmPropertyChanged;
+            _analysisVm = DataContext as DesignBuilderViewModel;
+            if (_analysisVm is not null) _analysisVm.PropertyChanged += OnAnalysisVmPropertyChanged;
+        };
+    }
+
+    /// <summary>A new evaluation result brings the evaluation tab to the front.</summary>
+    private void OnAnalysisVmPropertyChanged(object? sender, PropertyChangedEventArgs e)
+    {
+        if (e.PropertyName == nameof(DesignBuilderViewModel.HasEvalResult) && _analysisVm is { HasEvalResult: true }
+            && this.FindControl<TabItem>("EvaluationTab") is { } tab)
+            tab.IsSelected = true;
+    }
+
+    private static Control BuildAnalysisResponsePanel(IServiceProvider services)
+    {
+        var panel = new StackPanel { Spacing = 6 };
+        panel.Bind(Visual.IsVisibleProperty, new Binding(nameof(AnalysisResponseVm.IsSelected)));
+        panel.Children.Add(BuildEvaluationTemplate());
+        panel.Children.Add(ResidualTemplates.BuildResidualHeader(services));
+        var plots = new UniformGrid { Columns = 2 };
+        plots.Children.Add(BuildResidualPlotTemplate());
+        plots.Children.Add(ResidualTemplates.BuildQqPlot());
+        plots.Children.Add(ResidualTemplates.BuildResidualOrderPlot());
+        plots.Children.Add(ResidualTemplates.BuildResidualHistogram());
+        panel.Children.Add(plots);
+        panel.Children.Add(BuildScreeningSection(services));
+        return panel;
+    }
+
+    /// <summary>The services a markup extension asks for outside XAML: the window's name scope.</summary>
+    private sealed class WindowServices(INameScope? nameScope) : IServiceProvider
+    {
+        public object? GetService(Type serviceType) => serviceType == typeof(INameScope) ? nameScope : null;
+    }
+}
