@@ -92,6 +92,14 @@ public sealed partial class AnalysisResponseVm : ObservableObject
 
     public bool HasCartesian => EvalSurface is not null;
 
+    /// <summary>The coded span of the two surface factors, which the surface grid covers.</summary>
+    public SurfaceExtent? SurfaceSpan => SupportsCartesian && Factors.Count > Math.Max(SurfaceXIndex, SurfaceYIndex)
+        ? new SurfaceExtent(Factors[SurfaceXIndex].CodedMin, Factors[SurfaceXIndex].CodedMax, Factors[SurfaceYIndex].CodedMin, Factors[SurfaceYIndex].CodedMax)
+        : null;
+
+    /// <summary>The analysed runs over the surface; a run whose other factors are not at the profiler's setting is off the slice.</summary>
+    [ObservableProperty] private IReadOnlyList<SurfaceRunPoint>? _observedPoints;
+
     /// <summary>The colour range of the surface: its predictions and the observed values together.</summary>
     [ObservableProperty] private double _predMin;
 
@@ -171,6 +179,7 @@ public sealed partial class AnalysisResponseVm : ObservableObject
     {
         if (!_markedRuns.Remove(runNumber)) _markedRuns.Add(runNumber);
         RebuildResidualSpecs();
+        RebuildObservedPoints();
     }
 
     // ── Effect plots (half-normal, Pareto) ───────────────────────────────────
@@ -319,6 +328,21 @@ public sealed partial class AnalysisResponseVm : ObservableObject
             }
         }
         EvalSurface = surface;
+        RebuildObservedPoints();
+    }
+
+    public void RebuildObservedPoints()
+    {
+        if (Fit is null || !SupportsCartesian) return;
+        var current = CurrentPoint();
+        ObservedPoints = CodedRuns.Select((run, i) =>
+        {
+            int number = i < RunNumbers.Count ? RunNumbers[i] : i + 1;
+            bool offSlice = Enumerable.Range(0, Math.Min(run.Length, current.Length))
+                .Any(f => f != SurfaceXIndex && f != SurfaceYIndex && Math.Abs(run[f] - current[f]) > 1e-9);
+            return new SurfaceRunPoint(number, run[SurfaceXIndex], run[SurfaceYIndex],
+                i < ObservedValues.Length ? ObservedValues[i] : double.NaN, Transform.Inverse(Fit.Predict(run)), offSlice, _markedRuns.Contains(number));
+        }).ToList();
     }
 
     /// <summary>The half-normal and Pareto plots of the fit's effects.</summary>

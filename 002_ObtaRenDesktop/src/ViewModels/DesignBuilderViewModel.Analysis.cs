@@ -105,6 +105,7 @@ public sealed partial class DesignBuilderViewModel
                 var response = BuildAnalysisResponse(own.Data, j, factors, isMixture, model, ReferenceEquals(own, data) ? coded : CodedRows(own.Design), own.Design, ternaryMargin);
                 response.RunNumbers = own.Rows.Select(i => i + 1).ToList();
                 response.RebuildResidualSpecs();
+                response.RebuildObservedPoints();
                 response.PropertyChanged += OnAnalysisResponsePropertyChanged;
                 AnalysisResponses.Add(response);
             }

@@ -105,12 +105,9 @@ public partial class MainWindow : Window
     /// </summary>
     private static MultiBinding CartesianVisibility(bool usePlotly)
     {
-        // Resolved against the element named "Root", not this card's DataContext, so every card
-        // follows the one window-level renderer setting.
-        var plotlySetting = new Binding("DataContext.UsePlotlyContour")
-        {
-            ElementName = "Root",
-        };
+        // Resolved against the window, not this card's DataContext, so every card follows the one
+        // window-level renderer setting.
+        var plotlySetting = AncestorWindowBinding("DataContext.UsePlotlyContour");
         // For the native contour the setting is negated, so the native and Plotly contours are
         // never both visible for a Cartesian surface.
         if (!usePlotly)

@@ -11,7 +11,7 @@ namespace ObtaRen.Desktop.Views;
 
 /// <summary>
 /// The evaluation tab: a check box per evaluated response, and for each selected one its
-/// evaluation document, residual plots and screening plots, built by the template builders.
+/// evaluation document, response surface, residual plots and screening plots, built by the template builders.
 /// </summary>
 public partial class MainWindow
 {
@@ -46,6 +46,7 @@ public partial class MainWindow
         var panel = new StackPanel { Spacing = 6 };
         panel.Bind(Visual.IsVisibleProperty, new Binding(nameof(AnalysisResponseVm.IsSelected)));
         panel.Children.Add(BuildEvaluationTemplate());
+        panel.Children.Add(BuildSurfacePlotCard());
         panel.Children.Add(ResidualTemplates.BuildResidualHeader(services));
         var plots = new UniformGrid { Columns = 2 };
         plots.Children.Add(BuildResidualPlotTemplate());
