@@ -46,6 +46,8 @@ public sealed partial class AnalysisResponseVm : ObservableObject
 
     public OutputDocument? ModelSelDocument { get; set; }
 
+    public bool HasModelSelDocument => ModelSelDocument is not null;
+
     public string ProfilerResponseName { get; set; }
 
     public string EvalRobustnessText { get; set; } = string.Empty;

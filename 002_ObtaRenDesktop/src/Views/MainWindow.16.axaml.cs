@@ -54,8 +54,8 @@ public partial class MainWindow : Window
         // Export is turned on for the built-in and ternary controls only, not for the Plotly view.
         PlotExport.SetEnabled(surface, true);
         // Shown only when the item has a Cartesian surface and the window's UsePlotly3D is false.
-        // The second binding reads the window's DataContext through the element named "Root",
-        // because this item's own DataContext is the response.
+        // The second binding reads the window's DataContext through the window, because this
+        // item's own DataContext is the response.
         surface.Bind(
             Visual.IsVisibleProperty,
             new MultiBinding
@@ -66,7 +66,7 @@ public partial class MainWindow : Window
                     new Binding("HasCartesian"),
                     new Binding("DataContext.UsePlotly3D")
                     {
-                        ElementName = "Root",
+                        RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(Window) },
                         Converter = BoolConverters.Not,
                     },
                 },
@@ -87,7 +87,7 @@ public partial class MainWindow : Window
                 Bindings =
                 {
                     new Binding("HasCartesian"),
-                    new Binding("DataContext.UsePlotly3D") { ElementName = "Root" },
+                    AncestorWindowBinding("DataContext.UsePlotly3D"),
                 },
             }
         );

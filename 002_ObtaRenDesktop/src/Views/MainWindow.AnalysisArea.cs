@@ -11,7 +11,7 @@ namespace ObtaRen.Desktop.Views;
 
 /// <summary>
 /// The evaluation tab: a check box per evaluated response, and for each selected one its
-/// evaluation document, response surface, residual plots and screening plots, built by the template builders.
+/// evaluation document, model-selection document (definitive screening), contour and 3D surface, residual plots and screening plots, built by the template builders.
 /// </summary>
 public partial class MainWindow
 {
@@ -46,7 +46,11 @@ public partial class MainWindow
         var panel = new StackPanel { Spacing = 6 };
         panel.Bind(Visual.IsVisibleProperty, new Binding(nameof(AnalysisResponseVm.IsSelected)));
         panel.Children.Add(BuildEvaluationTemplate());
-        panel.Children.Add(BuildSurfacePlotCard());
+        panel.Children.Add(BuildModelSelectionDocumentPanel(services));
+        var surfaces = new UniformGrid { Columns = 2 };
+        surfaces.Children.Add(BuildSurfacePlotCard());
+        surfaces.Children.Add(BuildSurfaceItem());
+        panel.Children.Add(surfaces);
         panel.Children.Add(ResidualTemplates.BuildResidualHeader(services));
         var plots = new UniformGrid { Columns = 2 };
         plots.Children.Add(BuildResidualPlotTemplate());

@@ -16,7 +16,7 @@ using Xunit;
 
 namespace ObtaRen.Tests.Desktop;
 
-/// <summary>The evaluation tab of the main window: the evaluation document and the residual plots' run exclusion.</summary>
+/// <summary>The evaluation tab of the main window: the evaluation document, the residual plots' run exclusion, the screening selection.</summary>
 [Collection("Loc")]
 public class AnalysisDisplayTests
 {
@@ -78,6 +78,29 @@ public class AnalysisDisplayTests
         Assert.Equal(new[] { 1, 2, 3, 4 }, response.RunNumbers);
         Assert.Equal(new[] { 17.0, 5.0, 3.0 }, response.Fit!.Coefficients.Select(c => System.Math.Round(c.Estimate, 9)));
         Assert.Contains("17.0000", VisibleTexts(window));
+        vm.IsDirty = false; // no unsaved-changes dialog on close
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public void AdoptScreeningSelection_TakesTheClickedEffectsAsTheModel()
+    {
+        // Effects A = 10 and B = 6 in ascending order B, A: clicking point 1 of the half-normal plot picks A.
+        // The model y = b0 + bA·A on the five runs: b0 = 98 / 5 = 19.6, bA = 5 (the centre point adds nothing to A).
+        var (window, vm) = Evaluated();
+        var halfNormal = window.GetVisualDescendants().OfType<ClickablePlotView>()
+            .First(p => p.IsEffectivelyVisible && p.SpecJson!.Contains("customdata[2]"));
+        halfNormal.PointClickedCommand!.Execute(1);
+        Dispatcher.UIThread.RunJobs();
+        var adopt = window.GetVisualDescendants().OfType<Button>()
+            .Single(b => b.IsEffectivelyVisible && Equals(b.Content, Loc.T("Screening.Selection.Adopt")));
+        adopt.Command!.Execute(adopt.CommandParameter);
+        Dispatcher.UIThread.RunJobs();
+
+        var fit = Assert.Single(vm.AnalysisResponses).Fit!;
+        Assert.Equal(new[] { "Intercept", "A" }, fit.Coefficients.Select(c => c.Term));
+        Assert.Equal(new[] { 19.6, 5.0 }, fit.Coefficients.Select(c => System.Math.Round(c.Estimate, 9)));
+        vm.IsDirty = false; // no unsaved-changes dialog on close
         window.Close();
     }
 }
