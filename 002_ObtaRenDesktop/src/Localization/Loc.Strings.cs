@@ -319,7 +319,7 @@ public sealed partial class Loc
         ["Screening.Pareto"] = ("Pareto chart of effects", "Pareto-Diagramm der Effekte"),
         ["Screening.Selection.Hint"] = ("Click effects in the plots to select them for the follow-up design.", "Klicken Sie Effekte in den Diagrammen an, um sie für den Folgeplan auszuwählen."),
         ["Screening.Selection.Adopt"] = ("Adopt selection", "Auswahl übernehmen"),
-        ["Screening.Selection.Adopt.Tip"] = ("Keep only the selected factors for the next design.", "Nur die ausgewählten Faktoren für den nächsten Plan behalten."),
+        ["Screening.Selection.Adopt.Tip"] = ("Take the selected effects as the model terms and evaluate again.", "Die ausgewählten Effekte als Modellterme übernehmen und neu auswerten."),
         ["Screening.Selection.Reset"] = ("Reset", "Zurücksetzen"),
         ["Screening.Selection.Reset.Tip"] = ("Clear the selection.", "Die Auswahl aufheben."),
         ["Screening.Interaction"] = ("Interaction plots", "Wechselwirkungsdiagramme"),
