@@ -245,6 +245,7 @@ public sealed partial class DesignBuilderViewModel
     {
         if (Profiler is not { } profiler || PrimaryResponse is not { } primary) return;
         profiler.SetFactor(index, primary.Factors[index].ToCoded(natural));
+        ProfilerRevision++;
         primary.RebuildCartesianSurface();
         primary.RebuildRobustnessSpecs();
         EvalSurface = primary.EvalSurface;

@@ -1,3 +1,4 @@
+using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using ObtaRen.Desktop.Controls;
 
@@ -6,6 +7,9 @@ namespace ObtaRen.Desktop.ViewModels;
 /// <summary>The commands of the profiler and the power legend.</summary>
 public sealed partial class DesignBuilderViewModel
 {
+    /// <summary>Raised when the profiler's settings change in place, so its plot redraws.</summary>
+    [ObservableProperty] private int _profilerRevision;
+
     /// <summary>
     /// A factor dragged in the profiler: the profiler already holds the new setting, so the
     /// surface and the setting rows follow it.

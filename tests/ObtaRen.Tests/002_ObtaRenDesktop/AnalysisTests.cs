@@ -77,6 +77,13 @@ public class AnalysisTests
 
         Assert.Equal(22.0, vm.Profiler!.CurrentPrediction, 9);
         Assert.Equal(1.0, vm.ProfilerSettings[0].Coded);
+
+        // B dragged in the profiler plot to coded -1 (natural 1): the rows follow, 22 - 3 = 19.
+        vm.Profiler.SetFactor(1, -1);
+        vm.ProfilerFactorChangedCommand.Execute(new ObtaRen.Desktop.Controls.ProfilerFactorChange(1, -1));
+        Assert.Equal(-1.0, vm.ProfilerSettings[1].Coded);
+        Assert.Equal(1.0.ToString(System.Globalization.CultureInfo.CurrentCulture), vm.ProfilerSettings[1].Natural);
+        Assert.Equal(19.0, vm.Profiler.CurrentPrediction, 9);
     }
 
     [Fact]
