@@ -8,6 +8,13 @@ public sealed partial class DesignBuilderViewModel
     [ObservableProperty] private int _randomSeed;
     [ObservableProperty] private int _replications = 1;
 
+    /// <summary>
+    /// Whether the profiler and desirability plots are drawn by the Plotly web view instead of the
+    /// native controls (as UsePlotlyContour/UsePlotly3D for the surfaces); off, as no web view is available.
+    /// </summary>
+    [ObservableProperty] private bool _usePlotlyProfiler;
+    [ObservableProperty] private bool _usePlotlyDesirability;
+
     public IReadOnlyList<RandomizeScope> RandomizationModes { get; } = Enum.GetValues<RandomizeScope>();
 
     /// <summary>The dialog's name for <see cref="RandomizeScope"/>.</summary>

@@ -6,6 +6,7 @@ using CommunityToolkit.Mvvm.Input;
 using Dortetro.Output.Blocks;
 using Dortetro.Output.Builders;
 using ObtaRen.Core.Audit;
+using ObtaRen.Core.Export;
 using ObtaRen.Core.Import;
 using ObtaRen.Core.Persistence;
 using ObtaRen.Desktop.Localization;
@@ -99,11 +100,18 @@ public sealed partial class DesignBuilderViewModel
 
     public string? BuildGridSimulationTableCsv() => HasGridResult ? BuildCsv() : NoResult("Msg.NoSimulation");
 
-    /// <summary>The prediction equations as a workbook, or null with a status message before a model was fitted.</summary>
-    public byte[]? BuildPredictionWorkbook() => _analysisWorkbook?.Invoke() ?? NoResult<byte[]>("Msg.NoModel");
-
-    /// <summary>Set by the analysis once it holds fitted models.</summary>
-    private Func<byte[]?>? _analysisWorkbook;
+    /// <summary>
+    /// The prediction equations of the fitted responses (the GLM ones aside) as a workbook, or null
+    /// with a status message before a model was fitted.
+    /// </summary>
+    public byte[]? BuildPredictionWorkbook()
+    {
+        var fitted = AnalysisResponses.Where(r => r.Fit is not null).ToList();
+        if (fitted.Count == 0) return NoResult<byte[]>("Msg.NoModel");
+        var factors = BuildFactorList();
+        return PredictionWorkbook.Build(factors, AnalysisModel(factors),
+            fitted.Select(r => new PredictionResponse(r.Name, r.Fit!.Coefficients.Select(c => c.Estimate).ToList(), r.Transform)).ToList());
+    }
 
     public static string BuildReportFooter()
         => string.Format(CultureInfo.InvariantCulture, "ObtaRen {0} · {1:yyyy-MM-dd}", AppVersion, DateTime.Now);

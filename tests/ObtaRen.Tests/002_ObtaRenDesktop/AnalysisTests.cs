@@ -53,6 +53,9 @@ public class AnalysisTests
         Assert.NotNull(vm.Profiler);
         Assert.False(vm.HasStaleResults);
 
+        // The prediction equations go to a workbook (an xlsx package); none without a model.
+        Assert.Equal("PK"u8.ToArray(), vm.BuildPredictionWorkbook()![..2]);
+
         // A changed measurement makes the results stale; a new project drops them.
         vm.DesignRows[0].Cells[3] = 11.0;
         Assert.True(vm.HasStaleResults);
@@ -60,6 +63,7 @@ public class AnalysisTests
         Assert.Empty(vm.AnalysisResponses);
         Assert.False(vm.HasEvalResult);
         Assert.Null(vm.Profiler);
+        Assert.Null(vm.BuildPredictionWorkbook());
     }
 
     [Fact]
