@@ -141,6 +141,22 @@ public class AnalysisTests
         Assert.Equal(new[] { labels.RunLabel, "A", "B", "A (coded)", "B (coded)" }, design.Children.OfType<TableBlock>().Single().Headers);
     }
 
+    [Avalonia.Headless.XUnit.AvaloniaFact]
+    public void Report_OfAnEvaluatedProject_ExportsAsPdfWithItsResidualPlots()
+    {
+        var vm = TwoSquared([[10], [18], [14], [26]]);
+        vm.EvaluateCommand.Execute(null);
+
+        var report = vm.BuildFullReport();
+        var images = ReportPlotRenderer.Render(report.Plots);
+        var pdf = new ObtaRen.Core.Report.PdfReportExporter().Export(report.Document, Dortetro.Output.Export.ExportOptions.WithCurrentCulture(),
+            images, DesignBuilderViewModel.BuildReportFooter());
+
+        Assert.NotEmpty(report.Plots);
+        Assert.Equal(report.Plots.Count, images.Count);
+        Assert.Equal("%PDF"u8.ToArray(), pdf[..4]);
+    }
+
     private sealed class ToleranceComparer(double tolerance) : System.Collections.Generic.IEqualityComparer<double>
     {
         public bool Equals(double x, double y) => Math.Abs(x - y) <= tolerance;
