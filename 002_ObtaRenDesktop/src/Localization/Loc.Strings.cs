@@ -725,5 +725,12 @@ public sealed partial class Loc
         ["Report.Plot.Residual"] = ("Residual", "Residuum"),
         ["Report.Plot.Theoretical"] = ("Normal quantile", "Normalquantil"),
         ["Report.Plot.StdResidual"] = ("Standardized residual", "Standardisiertes Residuum"),
+        ["Main.Optimization"] = ("Optimization", "Optimierung"),
+        ["Main.Optimize"] = ("Optimize", "Optimieren"),
+        ["Msg.OptimizeNoFit"] = ("Evaluate the responses first: the optimization runs on their fitted models.", "Werten Sie zuerst die Zielgrößen aus: Die Optimierung läuft auf ihren angepassten Modellen."),
+        ["Msg.OptimizeMixedMixture"] = ("The optimization handles either process factors or mixture components, not both together.", "Die Optimierung behandelt entweder Prozessfaktoren oder Mischungskomponenten, nicht beide zusammen."),
+        ["Msg.Optimized"] = ("Optimum found: overall desirability {0:0.###}.", "Optimum gefunden: Gesamterwünschtheit {0:0.###}."),
+        ["Opt.Overall"] = ("Optimum (overall desirability {0:0.###}):", "Optimum (Gesamterwünschtheit {0:0.###}):"),
+        ["Opt.Prediction"] = ("  {0}: predicted {1:0.####} (desirability {2:0.###})", "  {0}: vorhergesagt {1:0.####} (Erwünschtheit {2:0.###})"),
     };
 }
