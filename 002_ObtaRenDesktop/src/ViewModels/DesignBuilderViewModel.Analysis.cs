@@ -73,6 +73,7 @@ public sealed partial class DesignBuilderViewModel
             StatusIsError = true;
             return;
         }
+        ClearOptimization();
         try
         {
             var measured = MeasuredData(design);

@@ -106,4 +106,13 @@ public sealed partial class DesignBuilderViewModel
         }
         return text.ToString().TrimEnd();
     }
+
+    /// <summary>The optimum found on earlier fits does not outlive them.</summary>
+    private void ClearOptimization()
+    {
+        _analysis.LastOptimizationResult = null;
+        _analysis.LastOptimizationFits = null;
+        OptimizeResultsText = string.Empty;
+        HasOptimizeResult = false;
+    }
 }

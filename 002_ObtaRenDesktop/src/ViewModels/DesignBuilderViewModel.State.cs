@@ -233,6 +233,7 @@ public sealed partial class DesignBuilderViewModel
         AnalysisResponses.Clear();
         UpdateProxyFromResponses();
         HasEvalResult = false;
+        ClearOptimization();
         _evaluatedProjectHash = null;
         RebuildTable();
     }

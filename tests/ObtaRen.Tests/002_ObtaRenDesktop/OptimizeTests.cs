@@ -56,6 +56,11 @@ public class OptimizeTests
         var settings = section.Children.OfType<TableBlock>().First();
         Assert.Equal(new[] { "A", "B" }, settings.Columns[0].Values.Select(v => v.ToString()));
         Assert.Equal(new[] { "10", "2" }, settings.Columns[1].Values.Select(v => v.ToString()));
+
+        // The optimum belongs to the fits it was found on: evaluating again drops it.
+        vm.EvaluateCommand.Execute(null);
+        Assert.False(vm.HasOptimizeResult);
+        Assert.Empty(vm.OptimizeResultsText);
     }
 
     [Fact]
