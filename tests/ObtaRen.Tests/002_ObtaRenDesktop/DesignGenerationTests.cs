@@ -62,6 +62,24 @@ public class DesignGenerationTests
     }
 
     [Fact]
+    public void DesignVariant_IsTakenAsTheDesign_OrDroppedFromTheComparison()
+    {
+        var vm = TwoFactorVm();
+        var factors = new ObtaRen.Core.Factors.Factor[] { new ObtaRen.Core.Factors.ContinuousFactor("Temp", 20, 80), new ObtaRen.Core.Factors.ContinuousFactor("Time", 1, 5) };
+        var design = new ObtaRen.Core.Design.DesignMatrix(factors, new double[,] { { -1, -1 }, { 1, 1 }, { 0, 0 } },
+            [ObtaRen.Core.Design.RunKind.Interior, ObtaRen.Core.Design.RunKind.Interior, ObtaRen.Core.Design.RunKind.Center]);
+        var variant = new DesignEvaluationVariant { Label = "3 runs", Design = design };
+        vm.StrategyRsmVariants = [variant, new DesignEvaluationVariant { Label = "other" }];
+
+        vm.ApplyVariantCommand.Execute(variant);
+        Assert.Equal(3, vm.DesignRows.Count);
+        Assert.Contains(vm.DesignRows, r => (double)r.Cells[1]! == 0 && (double)r.Cells[2]! == 0);
+
+        vm.RemoveVariantCommand.Execute(variant);
+        Assert.Equal("other", Assert.Single(vm.StrategyRsmVariants!).Label);
+    }
+
+    [Fact]
     public void FullFactorial_OfTwoFactors_FillsTheTableWithItsFourCorners_AndTheFactorsAreSaved()
     {
         var vm = TwoFactorVm();
