@@ -9,6 +9,15 @@ public sealed partial class Loc
     private static Dictionary<string, (string En, string Tr)> BuildMap() => new(StringComparer.Ordinal)
     {
         ["Dialog.Ok"] = ("OK", "OK"),
+        ["Main.Confirmation"] = ("Confirmation runs", "Bestätigungsversuche"),
+        ["Main.ConfirmationHint"] = ("Paste or import a table: factor columns, then response columns (tab or semicolon separated).", "Tabelle einfügen oder importieren: Faktorspalten, dann Antwortspalten (Tab oder Semikolon getrennt)."),
+        ["Main.CheckConfirmation"] = ("Check against prediction intervals", "Gegen Vorhersageintervalle prüfen"),
+        ["Msg.ConfirmationRead"] = ("{0} confirmation run(s) read.", "{0} Bestätigungsversuch(e) gelesen."),
+        ["Msg.ConfirmationNoRuns"] = ("No confirmation runs to check.", "Keine Bestätigungsversuche zu prüfen."),
+        ["Confirm.NoFit"] = ("{0}: no fitted model to check against.", "{0}: kein angepasstes Modell zum Prüfen."),
+        ["Confirm.Summary"] = ("{0}: {1} of {2} run(s) within the {3:0%} prediction interval; joint test F = {4:0.###} ({5}, {6} df), p = {7:0.####}: {8}.", "{0}: {1} von {2} Versuch(en) im {3:0%}-Vorhersageintervall; gemeinsamer Test F = {4:0.###} ({5}, {6} FG), p = {7:0.####}: {8}."),
+        ["Confirm.Confirmed"] = ("model confirmed", "Modell bestätigt"),
+        ["Confirm.NotConfirmed"] = ("model not confirmed", "Modell nicht bestätigt"),
         ["Dialog.Cancel"] = ("Cancel", "Abbrechen"),
         ["Design.AddFactor"] = ("+ Factor", "+ Faktor"),
         ["Design.AddResponse"] = ("+ Response", "+ Zielgröße"),

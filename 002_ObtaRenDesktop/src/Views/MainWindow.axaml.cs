@@ -63,6 +63,7 @@ public partial class MainWindow : Window
         SetRowTemplate("FactorList", BuildFactorRow);
         SetRowTemplate("ResponseList", BuildResponseRow);
         SetRowTemplate("ConstraintList", _ => BuildConstraintRow());
+        SetRowTemplate("ConfirmationRunList", _ => BuildConfirmationRunRow());
 
         DataContextChanged += OnDataContextChanged;
 

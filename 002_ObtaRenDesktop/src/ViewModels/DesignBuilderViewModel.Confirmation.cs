@@ -1,0 +1,115 @@
+using System.Globalization;
+using CommunityToolkit.Mvvm.Input;
+using ObtaRen.Core.Analysis;
+using ObtaRen.Core.Factors;
+using ObtaRen.Core.Transforms;
+using ObtaRen.Desktop.Errors;
+using ObtaRen.Desktop.Localization;
+using ObtaRen.Desktop.Services;
+
+namespace ObtaRen.Desktop.ViewModels;
+
+/// <summary>
+/// The confirmation job: runs measured after the evaluation (imported or typed as a table) are
+/// checked against the prediction interval of their response's fit.
+/// </summary>
+public sealed partial class DesignBuilderViewModel
+{
+    /// <summary>Reads the confirmation table against the design's factors and the project's responses into <see cref="ConfirmationRuns"/>.</summary>
+    partial void OnConfirmationTableTextChanged(string value)
+    {
+        if (string.IsNullOrWhiteSpace(value)) return;
+        var factors = BuildFactorList();
+        var names = _project.Responses.Select(r => r.Name).ToList();
+        if (!ConfirmationTableParser.TryParse(value, factors, names, out var table, out var error))
+        {
+            StatusMessage = error ?? string.Empty;
+            StatusIsError = true;
+            return;
+        }
+        var ci = CultureInfo.CurrentCulture;
+        ConfirmationRuns.Clear();
+        foreach (var row in table!.Rows)
+        {
+            string settings = string.Join(", ", factors.Select((f, i) =>
+                $"{f.Name} = {(f.ToNatural(row.Coded[i]) is double d ? d.ToString("0.####", ci) : f.ToNatural(row.Coded[i]))}"));
+            foreach (string name in table.ResponseColumns)
+            {
+                if (!row.Observed.TryGetValue(name, out double observed)) continue;
+                ConfirmationRuns.Add(new ConfirmationRunVm(row.Coded, name, observed)
+                {
+                    SettingsText = settings,
+                    ObservedText = observed.ToString("0.####", ci),
+                });
+            }
+        }
+        HasConfirmationRuns = ConfirmationRuns.Count > 0;
+        ConfirmationSummaryText = string.Empty;
+        IsDirty = true;
+        StatusIsError = false;
+        StatusMessage = table.Warnings.Count > 0
+            ? string.Join(Environment.NewLine, table.Warnings)
+            : string.Format(ci, Loc.T("Msg.ConfirmationRead"), ConfirmationRuns.Count);
+    }
+
+    /// <summary>Checks each confirmation run's observed value against its response's prediction interval.</summary>
+    [RelayCommand]
+    private void CheckConfirmation()
+    {
+        if (!LicenseAllows(LicenseManager.Status.CanCompute)) return;
+        HasConfirmationRuns = ConfirmationRuns.Count > 0;
+        if (!HasConfirmationRuns)
+        {
+            StatusMessage = Loc.T("Msg.ConfirmationNoRuns");
+            StatusIsError = true;
+            return;
+        }
+        try
+        {
+            var ci = CultureInfo.CurrentCulture;
+            var summary = new List<string>();
+            foreach (var group in ConfirmationRuns.GroupBy(r => r.Response))
+            {
+                var runs = group.ToList();
+                if (AnalysisResponses.FirstOrDefault(r => r.Name == group.Key && r.Fit is not null) is not { } response)
+                {
+                    runs.ForEach(r => r.ClearResult());
+                    summary.Add(string.Format(ci, Loc.T("Confirm.NoFit"), group.Key));
+                    continue;
+                }
+                // The fit is on the transformed scale: the observation is compared there, and the
+                // prediction and its interval are shown back-transformed.
+                ResponseTransform transform = response.Transform;
+                var result = ConfirmationAnalyzer.Analyze(response.Fit!,
+                    runs.Select(r => new ConfirmationRun(r.Coded, transform.Forward(r.Observed))).ToList());
+                for (int i = 0; i < runs.Count; i++)
+                    ShowConfirmationResult(runs[i], result.Runs[i], transform, ci);
+                summary.Add(string.Format(ci, Loc.T("Confirm.Summary"), group.Key,
+                    result.Runs.Count(r => r.WithinInterval), result.Runs.Count, 1 - response.Fit!.Alpha,
+                    result.FStatistic, result.DfNumerator, result.DfDenominator, result.PValue,
+                    Loc.T(result.ModelConfirmed ? "Confirm.Confirmed" : "Confirm.NotConfirmed")));
+            }
+            ConfirmationSummaryText = string.Join(Environment.NewLine, summary);
+            StatusIsError = false;
+            StatusMessage = ConfirmationSummaryText;
+        }
+        catch (Exception ex)
+        {
+            ReportError(ex, UserErrorContext.Evaluate);
+        }
+    }
+
+    private static void ShowConfirmationResult(ConfirmationRunVm row, ConfirmationRunResult result, ResponseTransform transform, CultureInfo ci)
+    {
+        double predicted = transform.Inverse(result.Predicted);
+        double a = transform.Inverse(result.PiLower), b = transform.Inverse(result.PiUpper);
+        row.PredictedText = predicted.ToString("0.####", ci);
+        row.ResidualText = (row.Observed - predicted).ToString("0.####", ci);
+        row.PiText = $"[{Math.Min(a, b).ToString("0.####", ci)}; {Math.Max(a, b).ToString("0.####", ci)}]";
+        row.TText = double.IsFinite(result.TStatistic) ? result.TStatistic.ToString("0.###", ci) : "—";
+        row.PText = double.IsFinite(result.PValue) ? result.PValue.ToString("0.####", ci) : "—";
+        row.WithinPi = result.WithinInterval;
+        // Without a usable t the interval gave no verdict: the glyph stays empty.
+        row.VerdictGlyph = result.IncludedInJointTest ? (result.WithinInterval ? "✓" : "✗") : string.Empty;
+    }
+}

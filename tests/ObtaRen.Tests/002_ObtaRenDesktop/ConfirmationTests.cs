@@ -1,0 +1,75 @@
+using System.IO;
+using System.Linq;
+using Dortetro.Output.Blocks;
+using ObtaRen.Core.Persistence;
+using ObtaRen.Desktop.Localization;
+using ObtaRen.Desktop.Services;
+using ObtaRen.Desktop.ViewModels;
+using ObtaRen.Licensing;
+using Xunit;
+
+namespace ObtaRen.Tests.Desktop;
+
+/// <summary>The confirmation job: runs measured after the evaluation are checked against the fit's prediction interval.</summary>
+[Collection("Loc")]
+public class ConfirmationTests
+{
+    /// <summary>A 2² factorial (A 0..10, B 1..2, coded ±1), y = 10, 18, 14, 26, evaluated untransformed.</summary>
+    private static DesignBuilderViewModel EvaluatedTwoSquared()
+    {
+        Loc.Instance.Language = AppLanguage.En;
+        LicenseManager.ResetForTests();
+        var vm = new DesignBuilderViewModel(new AutoSaveService(Directory.CreateTempSubdirectory().FullName, new AutoSaveOptions()));
+        vm.LoadProjectJson(DoeProjectSerializer.Save(new DoeProject(
+            DoeProjectSerializer.CurrentVersion,
+            [new FactorSpec("A", "Continuous", 0, 10), new FactorSpec("B", "Continuous", 1, 2)],
+            [new ResponseSpec("Y", "Maximize")],
+            new DesignConfig("FullFactorial", "Rsm", "MainEffects", "", "", 2, "Circumscribed", 0, 2, "", 0, 0, 0, "DOptimal", 0),
+            DesignCoded: [[-1, -1], [1, -1], [-1, 1], [1, 1]],
+            SimulatedResponseNames: ["Y"],
+            SimulatedValues: [[10], [18], [14], [26]],
+            ProjectId: "p1")), null);
+        vm.SelectedTransform = TransformChoice.None;
+        vm.EvaluateCommand.Execute(null);
+        return vm;
+    }
+
+    [Fact]
+    public void Check_RunsAtTheHighCorner_OneInsideAndOneOutsideThePredictionInterval_AndTheReportListsThem()
+    {
+        // y = 17 + 5·A + 3·B predicts 25 at A = 10, B = 2 (coded +1, +1). MSE = 4 on 1 df, leverage 3/4,
+        // so the 95% interval is 25 ± t(0.975; 1)·2·√1.75 = 25 ± 12.706·2.6458 ≈ [-8.62; 58.62].
+        var vm = EvaluatedTwoSquared();
+
+        vm.ConfirmationTableText = "A\tB\tY\n10\t2\t25\n10\t2\t60\n";
+        Assert.Equal(2, vm.ConfirmationRuns.Count);
+        Assert.True(vm.HasConfirmationRuns);
+
+        vm.CheckConfirmationCommand.Execute(null);
+
+        var (inside, outside) = (vm.ConfirmationRuns[0], vm.ConfirmationRuns[1]);
+        Assert.True(inside.WithinPi);
+        Assert.False(outside.WithinPi);
+        Assert.Equal(25.0.ToString(System.Globalization.CultureInfo.CurrentCulture), inside.PredictedText);
+        Assert.Equal(35.0.ToString(System.Globalization.CultureInfo.CurrentCulture), outside.ResidualText);
+        Assert.StartsWith("[-8.6", inside.PiText.Replace(',', '.'));
+        Assert.Contains("1 of 2", vm.ConfirmationSummaryText);
+
+        var section = vm.BuildFullReport().Document.Blocks.OfType<GroupBlock>().Single(g => g.Title == Loc.T("Report.Confirmation"));
+        var table = section.Children.OfType<TableBlock>().Single();
+        Assert.Equal(new[] { "yes", "no" }, table.Columns.Last().Values.Select(v => v.ToString()));
+    }
+
+    [Fact]
+    public void Table_WithAnUnknownColumn_IsRefusedWithAMessage_AndLeavesTheRuns()
+    {
+        var vm = EvaluatedTwoSquared();
+        vm.ConfirmationTableText = "A\tB\tY\n10\t2\t25\n";
+
+        vm.ConfirmationTableText = "A\tC\tY\n10\t2\t25\n";
+
+        Assert.True(vm.StatusIsError);
+        Assert.Contains("C", vm.StatusMessage);
+        Assert.Single(vm.ConfirmationRuns);
+    }
+}
