@@ -74,6 +74,9 @@ public sealed partial class DesignBuilderViewModel
             return;
         }
         ClearOptimization();
+        // The confirmation verdicts of the earlier fits do not carry over either.
+        foreach (var run in ConfirmationRuns) run.ClearResult();
+        ConfirmationSummaryText = string.Empty;
         try
         {
             var measured = MeasuredData(design);

@@ -189,6 +189,7 @@ public sealed partial class DesignBuilderViewModel
     private void RemoveConfirmationRun(ConfirmationRunVm? run)
     {
         if (run is not null && ConfirmationRuns.Remove(run)) IsDirty = true;
+        HasConfirmationRuns = ConfirmationRuns.Count > 0;
     }
 
     private static string NumberText(double? value) => value?.ToString(CultureInfo.CurrentCulture) ?? string.Empty;
