@@ -117,7 +117,7 @@ public sealed partial class DesignBuilderViewModel
                 (AnalysisResponses.FirstOrDefault(r => r.Name == shown) ?? AnalysisResponses[0]).IsSelected = true;
             UpdateProxyFromResponses();
             HasEvalResult = AnalysisResponses.Count > 0;
-            _evaluatedProjectHash = HasEvalResult ? ComputeProjectHash() : null;
+            _evaluatedProjectHash = HasEvalResult ? ResultsHash() : null;
             StatusIsError = !HasEvalResult;
             StatusMessage = unmeasured.Count == 0
                 ? string.Format(CultureInfo.CurrentCulture, Loc.T("Msg.Evaluated"), AnalysisResponses.Count)

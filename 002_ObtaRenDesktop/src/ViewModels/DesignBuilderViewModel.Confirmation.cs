@@ -2,6 +2,7 @@ using System.Globalization;
 using CommunityToolkit.Mvvm.Input;
 using ObtaRen.Core.Analysis;
 using ObtaRen.Core.Factors;
+using ObtaRen.Core.Persistence;
 using ObtaRen.Core.Transforms;
 using ObtaRen.Desktop.Errors;
 using ObtaRen.Desktop.Localization;
@@ -31,19 +32,14 @@ public sealed partial class DesignBuilderViewModel
         ConfirmationRuns.Clear();
         foreach (var row in table!.Rows)
         {
-            string settings = string.Join(", ", factors.Select((f, i) =>
-                $"{f.Name} = {(f.ToNatural(row.Coded[i]) is double d ? d.ToString("0.####", ci) : f.ToNatural(row.Coded[i]))}"));
             foreach (string name in table.ResponseColumns)
             {
                 if (!row.Observed.TryGetValue(name, out double observed)) continue;
-                ConfirmationRuns.Add(new ConfirmationRunVm(row.Coded, name, observed)
-                {
-                    SettingsText = settings,
-                    ObservedText = observed.ToString("0.####", ci),
-                });
+                ConfirmationRuns.Add(ConfirmationRow(row.Coded, name, observed, factors));
             }
         }
         HasConfirmationRuns = ConfirmationRuns.Count > 0;
+        StoreConfirmationRuns();
         ConfirmationSummaryText = string.Empty;
         IsDirty = true;
         StatusIsError = false;
@@ -111,5 +107,42 @@ public sealed partial class DesignBuilderViewModel
         row.WithinPi = result.WithinInterval;
         // Without a usable t the interval gave no verdict: the glyph stays empty.
         row.VerdictGlyph = result.IncludedInJointTest ? (result.WithinInterval ? "✓" : "✗") : string.Empty;
+    }
+
+    /// <summary>A confirmation run as a row: its settings in natural units and its observed value.</summary>
+    private static ConfirmationRunVm ConfirmationRow(IReadOnlyList<double> coded, string response, double observed, IReadOnlyList<Factor> factors)
+    {
+        var ci = CultureInfo.CurrentCulture;
+        string settings = string.Join(", ", factors.Select((f, i) =>
+            $"{f.Name} = {(f.ToNatural(coded[i]) is double d ? d.ToString("0.####", ci) : f.ToNatural(coded[i]))}"));
+        return new ConfirmationRunVm(coded, response, observed)
+        {
+            SettingsText = settings,
+            ObservedText = observed.ToString("0.####", ci),
+        };
+    }
+
+    /// <summary>The project's confirmation runs as rows, once its design is restored.</summary>
+    private void FillConfirmationRuns(DoeProject project)
+    {
+        ConfirmationRuns.Clear();
+        var factors = BuildFactorList();
+        foreach (var spec in project.ConfirmationRuns ?? [])
+            if (spec.Coded.Count == factors.Count) ConfirmationRuns.Add(ConfirmationRow(spec.Coded, spec.Response, spec.Observed, factors));
+        HasConfirmationRuns = ConfirmationRuns.Count > 0;
+    }
+
+    /// <summary>The confirmation rows written into the project, so they are saved with it.</summary>
+    private void StoreConfirmationRuns()
+        => _project = _project with { ConfirmationRuns = ConfirmationRuns.Select(r => new ConfirmationRunSpec(r.Coded, r.Response, r.Observed)).ToList() };
+
+    /// <summary>
+    /// The hash of what the shown results rest on: the project without its confirmation runs,
+    /// which are checked against the results rather than fitted.
+    /// </summary>
+    private string ResultsHash()
+    {
+        TakeTableValues();
+        return DoeProjectSerializer.ComputeIntegrityHash(_project with { ConfirmationRuns = null });
     }
 }

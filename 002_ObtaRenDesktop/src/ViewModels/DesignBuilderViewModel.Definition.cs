@@ -188,7 +188,11 @@ public sealed partial class DesignBuilderViewModel
     [RelayCommand]
     private void RemoveConfirmationRun(ConfirmationRunVm? run)
     {
-        if (run is not null && ConfirmationRuns.Remove(run)) IsDirty = true;
+        if (run is not null && ConfirmationRuns.Remove(run))
+        {
+            StoreConfirmationRuns();
+            IsDirty = true;
+        }
         HasConfirmationRuns = ConfirmationRuns.Count > 0;
     }
 

@@ -64,7 +64,7 @@ public sealed partial class DesignBuilderViewModel
         => AuditVerifier.Verify(Audit.Entries, Audit.Entries.Count == 0 ? null : ComputeProjectHash(), Audit.MalformedLineCount);
 
     /// <summary>True when results are shown that were computed from an earlier state of the project.</summary>
-    public bool HasStaleResults => _evaluatedProjectHash is not null && _evaluatedProjectHash != ComputeProjectHash();
+    public bool HasStaleResults => _evaluatedProjectHash is not null && _evaluatedProjectHash != ResultsHash();
 
     public string StaleExportWarning => Loc.T("Stale.Export.Message");
 

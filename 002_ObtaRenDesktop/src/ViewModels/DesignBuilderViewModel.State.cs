@@ -228,6 +228,7 @@ public sealed partial class DesignBuilderViewModel
         foreach (var exclusion in project.RunExclusions ?? []) _excludedRuns.Add(exclusion.RunIndex);
         FillDefinition(project);
         _design.LastDesign = RestoredDesign(project);
+        FillConfirmationRuns(project);
         // The results of the project shown before do not carry over.
         DetachResponseHandlers();
         AnalysisResponses.Clear();

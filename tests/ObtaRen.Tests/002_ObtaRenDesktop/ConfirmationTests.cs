@@ -58,6 +58,13 @@ public class ConfirmationTests
         var section = vm.BuildFullReport().Document.Blocks.OfType<GroupBlock>().Single(g => g.Title == Loc.T("Report.Confirmation"));
         var table = section.Children.OfType<TableBlock>().Single();
         Assert.Equal(new[] { "yes", "no" }, table.Columns.Last().Values.Select(v => v.ToString()));
+
+        // The runs are checked against the results, not fitted: the results stay current, and
+        // the runs are saved with the project.
+        Assert.False(vm.HasStaleResults);
+        vm.LoadProjectJson(vm.SaveProjectJson(), null);
+        Assert.Equal(new[] { "25", "60" }, vm.ConfirmationRuns.Select(r => r.ObservedText));
+        Assert.Equal("A = 10, B = 2", vm.ConfirmationRuns[0].SettingsText);
     }
 
     [Fact]
