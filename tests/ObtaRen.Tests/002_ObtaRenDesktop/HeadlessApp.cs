@@ -11,3 +11,18 @@ public static class HeadlessApp
     public static AppBuilder BuildAvaloniaApp()
         => AppBuilder.Configure<ObtaRen.Desktop.App>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
 }
+
+/// <summary>
+/// The tests keep their settings, licence state, logs and reports in a folder of their own, not in
+/// the user's: set before any test runs, so the program's stores resolve there.
+/// </summary>
+internal static class IsolatedUserFolders
+{
+    [System.Runtime.CompilerServices.ModuleInitializer]
+    internal static void Use()
+    {
+        string root = System.IO.Directory.CreateTempSubdirectory("obtaren-tests-").FullName;
+        System.Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", System.IO.Path.Combine(root, "config"));
+        System.Environment.SetEnvironmentVariable("XDG_DATA_HOME", System.IO.Path.Combine(root, "data"));
+    }
+}
