@@ -337,6 +337,7 @@ public sealed partial class Loc
         ["Trace.Ranking"] = ("Component ranking", "Rangfolge der Komponenten"),
         ["Power.LegendHint"] = ("Click a term to highlight its power curve.", "Klicken Sie auf einen Term, um seine Trennschärfekurve hervorzuheben."),
         ["A11y.RemoveRow"] = ("Remove row", "Zeile entfernen"),
+        ["ModelSel.ManualTerms"] = ("Model terms", "Modellterme"),
         ["ModelSel.InModel"] = ("In model", "Im Modell"),
         ["ModelSel.Effect"] = ("Effect", "Effekt"),
         ["Response.Watermark"] = ("Response name", "Name der Zielgröße"),

@@ -118,6 +118,7 @@ public sealed partial class DesignBuilderViewModel
             UpdateProxyFromResponses();
             HasEvalResult = AnalysisResponses.Count > 0;
             _evaluatedProjectHash = HasEvalResult ? ResultsHash() : null;
+            RebuildManualTerms();
             StatusIsError = !HasEvalResult;
             StatusMessage = unmeasured.Count == 0
                 ? string.Format(CultureInfo.CurrentCulture, Loc.T("Msg.Evaluated"), AnalysisResponses.Count)

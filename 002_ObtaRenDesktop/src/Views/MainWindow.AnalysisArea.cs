@@ -25,6 +25,17 @@ public partial class MainWindow
             selector.ItemTemplate = new FuncDataTemplate<AnalysisResponseVm>((_, _) => BuildSelectableItemTemplate());
         if (this.FindControl<ItemsControl>("AnalysisResponsePanels") is { } panels)
             panels.ItemTemplate = new FuncDataTemplate<AnalysisResponseVm>((_, _) => BuildAnalysisResponsePanel(services));
+        foreach (var (name, build) in new (string, Func<Control>)[]
+                 {
+                     ("ManualTermNames", () => BuildColumnHeaderText(services)),
+                     ("ManualTermHeaders", () => BuildManualTermsHeader(services)),
+                     ("ManualTermRows", () => BuildManualTermsRow(services)),
+                 })
+        {
+            if (this.FindControl<ItemsControl>(name) is not { } list) continue;
+            list.ItemTemplate = new FuncDataTemplate<object>((_, _) => build());
+            if (name != "ManualTermRows") list.ItemsPanel = new FuncTemplate<Panel?>(() => BuildHeaderItemsPanel(services));
+        }
         DataContextChanged += (_, _) =>
         {
             if (_analysisVm is not null) _analysisVm.PropertyChanged -= OnAnalysisVmPropertyChanged;

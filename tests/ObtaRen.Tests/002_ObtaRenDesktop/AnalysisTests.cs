@@ -91,6 +91,25 @@ public class AnalysisTests
     }
 
     [Fact]
+    public void ManualTerms_SortByPValue_AndATermTakenOut_IsFittedWithoutIt()
+    {
+        var vm = TwoSquared([[10], [18], [14], [26]]);
+        vm.SelectedTransform = TransformChoice.None;
+        vm.EvaluateCommand.Execute(null);
+        Assert.Equal(new[] { "A", "B" }, vm.ManualTerms.Where(r => r.Cells[0].IsIncluded).Select(r => r.Label));
+
+        vm.SortManualTermsCommand.Execute("p:0");
+        Assert.Equal("A", vm.ManualTerms[0].Label);
+        vm.ManualTerms.Single(r => r.Label == "B").Cells[0].IsIncluded = false;
+
+        // Without B: b0 = 17, bA = 5, and B's contrast (±3 per run) joins the residual: SS 4 + 36.
+        var fit = Assert.Single(vm.AnalysisResponses).Fit!;
+        Assert.Equal(new[] { 17.0, 5.0 }, fit.Coefficients.Select(c => Math.Round(c.Estimate, 9)));
+        Assert.Equal(40.0, fit.Anova.SsResidual, 9);
+        Assert.False(vm.ManualTerms.Single(r => r.Label == "B").Cells[0].IsIncluded);
+    }
+
+    [Fact]
     public void Viewer_IsRefusedTheEvaluation_AndTheWindowIsAskedForTheLicence()
     {
         var vm = TwoSquared([[10], [18], [14], [26]]);
