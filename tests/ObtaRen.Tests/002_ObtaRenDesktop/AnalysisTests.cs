@@ -17,7 +17,7 @@ namespace ObtaRen.Tests.Desktop;
 public class AnalysisTests
 {
     /// <summary>A 2² factorial (A, B in coded ±1) with one measured response per run.</summary>
-    private static DesignBuilderViewModel TwoSquared(double?[][] measured)
+    internal static DesignBuilderViewModel TwoSquared(double?[][] measured)
     {
         Loc.Instance.Language = AppLanguage.En;
         LicenseManager.ResetForTests();

@@ -1,11 +1,7 @@
-using System.IO;
 using System.Linq;
 using Dortetro.Output.Blocks;
-using ObtaRen.Core.Persistence;
 using ObtaRen.Desktop.Localization;
-using ObtaRen.Desktop.Services;
 using ObtaRen.Desktop.ViewModels;
-using ObtaRen.Licensing;
 using Xunit;
 
 namespace ObtaRen.Tests.Desktop;
@@ -17,18 +13,7 @@ public class ConfirmationTests
     /// <summary>A 2² factorial (A 0..10, B 1..2, coded ±1), y = 10, 18, 14, 26, evaluated untransformed.</summary>
     private static DesignBuilderViewModel EvaluatedTwoSquared()
     {
-        Loc.Instance.Language = AppLanguage.En;
-        LicenseManager.ResetForTests();
-        var vm = new DesignBuilderViewModel(new AutoSaveService(Directory.CreateTempSubdirectory().FullName, new AutoSaveOptions()));
-        vm.LoadProjectJson(DoeProjectSerializer.Save(new DoeProject(
-            DoeProjectSerializer.CurrentVersion,
-            [new FactorSpec("A", "Continuous", 0, 10), new FactorSpec("B", "Continuous", 1, 2)],
-            [new ResponseSpec("Y", "Maximize")],
-            new DesignConfig("FullFactorial", "Rsm", "MainEffects", "", "", 2, "Circumscribed", 0, 2, "", 0, 0, 0, "DOptimal", 0),
-            DesignCoded: [[-1, -1], [1, -1], [-1, 1], [1, 1]],
-            SimulatedResponseNames: ["Y"],
-            SimulatedValues: [[10], [18], [14], [26]],
-            ProjectId: "p1")), null);
+        var vm = AnalysisTests.TwoSquared([[10], [18], [14], [26]]);
         vm.SelectedTransform = TransformChoice.None;
         vm.EvaluateCommand.Execute(null);
         return vm;
