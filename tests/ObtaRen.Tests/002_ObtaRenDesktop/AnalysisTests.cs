@@ -34,15 +34,21 @@ public class AnalysisTests
         return vm;
     }
 
+    /// <summary>The 2² factorial with y = 10, 18, 14, 26 (Y to be maximized), evaluated untransformed.</summary>
+    internal static DesignBuilderViewModel EvaluatedTwoSquared()
+    {
+        var vm = TwoSquared([[10], [18], [14], [26]]);
+        vm.SelectedTransform = TransformChoice.None;
+        vm.EvaluateCommand.Execute(null);
+        return vm;
+    }
+
     [Fact]
     public void Evaluate_TwoSquaredFactorial_GivesTheHandComputedCoefficients()
     {
         // y = 10, 18, 14, 26: b0 = 68/4 = 17, bA = (-10 + 18 - 14 + 26)/4 = 5, bB = (-10 - 18 + 14 + 26)/4 = 3;
         // the AB contrast (10 - 18 - 14 + 26)/4 = 1 is left as residual, ±1 per run, SS 4 on 1 df.
-        var vm = TwoSquared([[10], [18], [14], [26]]);
-        vm.SelectedTransform = TransformChoice.None;
-
-        vm.EvaluateCommand.Execute(null);
+        var vm = EvaluatedTwoSquared();
 
         Assert.True(vm.HasEvalResult);
         var fit = Assert.Single(vm.AnalysisResponses).Fit!;
@@ -70,9 +76,7 @@ public class AnalysisTests
     public void ProfilerSetting_TypedInNaturalUnits_MovesThePrediction()
     {
         // A runs 0..10: natural 5 is coded 0, natural 10 is coded +1, so the prediction goes from b0 = 17 to 17 + 5.
-        var vm = TwoSquared([[10], [18], [14], [26]]);
-        vm.SelectedTransform = TransformChoice.None;
-        vm.EvaluateCommand.Execute(null);
+        var vm = EvaluatedTwoSquared();
         var a = vm.ProfilerSettings[0];
         Assert.Equal(("A", 5.0.ToString(System.Globalization.CultureInfo.CurrentCulture)), (a.Name, a.Natural));
 
@@ -93,9 +97,7 @@ public class AnalysisTests
     [Fact]
     public void ManualTerms_SortByPValue_AndATermTakenOut_IsFittedWithoutIt()
     {
-        var vm = TwoSquared([[10], [18], [14], [26]]);
-        vm.SelectedTransform = TransformChoice.None;
-        vm.EvaluateCommand.Execute(null);
+        var vm = EvaluatedTwoSquared();
         Assert.Equal(new[] { "A", "B" }, vm.ManualTerms.Where(r => r.Cells[0].IsIncluded).Select(r => r.Label));
 
         vm.SortManualTermsCommand.Execute("p:0");

@@ -10,21 +10,12 @@ namespace ObtaRen.Tests.Desktop;
 [Collection("Loc")]
 public class ConfirmationTests
 {
-    /// <summary>A 2² factorial (A 0..10, B 1..2, coded ±1), y = 10, 18, 14, 26, evaluated untransformed.</summary>
-    private static DesignBuilderViewModel EvaluatedTwoSquared()
-    {
-        var vm = AnalysisTests.TwoSquared([[10], [18], [14], [26]]);
-        vm.SelectedTransform = TransformChoice.None;
-        vm.EvaluateCommand.Execute(null);
-        return vm;
-    }
-
     [Fact]
     public void Check_RunsAtTheHighCorner_OneInsideAndOneOutsideThePredictionInterval_AndTheReportListsThem()
     {
         // y = 17 + 5·A + 3·B predicts 25 at A = 10, B = 2 (coded +1, +1). MSE = 4 on 1 df, leverage 3/4,
         // so the 95% interval is 25 ± t(0.975; 1)·2·√1.75 = 25 ± 12.706·2.6458 ≈ [-8.62; 58.62].
-        var vm = EvaluatedTwoSquared();
+        var vm = AnalysisTests.EvaluatedTwoSquared();
 
         vm.ConfirmationTableText = "A\tB\tY\n10\t2\t25\n10\t2\t60\n";
         Assert.Equal(2, vm.ConfirmationRuns.Count);
@@ -55,7 +46,7 @@ public class ConfirmationTests
     [Fact]
     public void Table_WithAnUnknownColumn_IsRefusedWithAMessage_AndLeavesTheRuns()
     {
-        var vm = EvaluatedTwoSquared();
+        var vm = AnalysisTests.EvaluatedTwoSquared();
         vm.ConfirmationTableText = "A\tB\tY\n10\t2\t25\n";
 
         vm.ConfirmationTableText = "A\tC\tY\n10\t2\t25\n";

@@ -14,21 +14,12 @@ namespace ObtaRen.Tests.Desktop;
 [Collection("Loc")]
 public class OptimizeTests
 {
-    /// <summary>A 2² factorial (A 0..10, B 1..2, coded ±1), y = 10, 18, 14, 26 to be maximized, evaluated untransformed.</summary>
-    private static DesignBuilderViewModel EvaluatedTwoSquared()
-    {
-        var vm = AnalysisTests.TwoSquared([[10], [18], [14], [26]]);
-        vm.SelectedTransform = TransformChoice.None;
-        vm.EvaluateCommand.Execute(null);
-        return vm;
-    }
-
     [Fact]
     public void Optimize_MaximizedResponse_FindsTheHighCorner_AndTheReportListsIt()
     {
         // y = 17 + 5·A + 3·B (coded) is largest at A = +1, B = +1: natural A = 10, B = 2, y = 25.
         // The bounds default to the observed range 10..26, so d = (25 - 10)/16 = 0.9375.
-        var vm = EvaluatedTwoSquared();
+        var vm = AnalysisTests.EvaluatedTwoSquared();
 
         vm.OptimizeCommand.Execute(null);
 
@@ -54,7 +45,7 @@ public class OptimizeTests
     [Fact]
     public void Viewer_IsRefusedTheOptimization()
     {
-        var vm = EvaluatedTwoSquared();
+        var vm = AnalysisTests.EvaluatedTwoSquared();
         try
         {
             LicenseManager.OverrideForTests(new LicenseStatus { Mode = LicenseMode.Viewer, CanCreateDesigns = false });
