@@ -188,12 +188,13 @@ public sealed partial class DesignBuilderViewModel
     /// <summary>The responses typed into the design table, one row per run (NaN where a cell is empty).</summary>
     private SimulatedData MeasuredData(DesignMatrix design)
     {
-        int first = 1 + design.FactorCount;
-        var names = ColumnHeaders.Skip(first).ToList();
+        TakeTableValues();
+        var names = ColumnHeaders.Skip(1 + design.FactorCount).ToList();
+        var measured = _project.SimulatedValues ?? [];
         var values = new double[design.RunCount, names.Count];
         for (int i = 0; i < design.RunCount; i++)
             for (int k = 0; k < names.Count; k++)
-                values[i, k] = i < DesignRows.Count && first + k < DesignRows[i].Cells.Length ? CellValue(DesignRows[i].Cells[first + k]) : double.NaN;
+                values[i, k] = i < measured.Length && k < measured[i].Length ? measured[i][k] ?? double.NaN : double.NaN;
         return new SimulatedData(names, values);
     }
 
