@@ -17,6 +17,7 @@ using ObtaRen.Core.Simulation;
 using ObtaRen.Core.Transforms;
 using ObtaRen.Desktop.Errors;
 using ObtaRen.Desktop.Help;
+using ObtaRen.Desktop.Controls;
 using ObtaRen.Desktop.Localization;
 using ObtaRen.Desktop.Services;
 
@@ -250,12 +251,10 @@ public sealed partial class DesignBuilderViewModel
     private void CommitProfilerSetting(int index, double natural)
     {
         if (Profiler is not { } profiler || PrimaryResponse is not { } primary) return;
-        profiler.SetFactor(index, primary.Factors[index].ToCoded(natural));
+        double coded = primary.Factors[index].ToCoded(natural);
+        profiler.SetFactor(index, coded);
         ProfilerRevision++;
-        primary.RebuildCartesianSurface();
-        primary.RebuildRobustnessSpecs();
-        EvalSurface = primary.EvalSurface;
-        RebuildProfilerSettings();
+        ProfilerFactorChanged(new ProfilerFactorChange(index, coded));
     }
 
     /// <summary>The changeability of each design factor (covariates are not in the design).</summary>
