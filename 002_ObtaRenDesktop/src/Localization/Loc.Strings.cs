@@ -742,5 +742,21 @@ public sealed partial class Loc
         ["Msg.Optimized"] = ("Optimum found: overall desirability {0:0.###}.", "Optimum gefunden: Gesamterwünschtheit {0:0.###}."),
         ["Opt.Overall"] = ("Optimum (overall desirability {0:0.###}):", "Optimum (Gesamterwünschtheit {0:0.###}):"),
         ["Opt.Prediction"] = ("  {0}: predicted {1:0.####} (desirability {2:0.###})", "  {0}: vorhergesagt {1:0.####} (Erwünschtheit {2:0.###})"),
+
+        // Design generation: the other kinds, split-plot, blocks, power-based replications
+
+        // The design's data store: measurement import, column roles, column dialogs
+
+        // Design evaluation, strategy comparison, power curve, augmentation
+
+        // Simulation: responses from equations, Monte-Carlo and grid
+
+        // Evaluation: transform choice, back-transformed predictions, interpretation, prediction and diagnostic tiles
+
+        // Optimization: goals, desirability plots, Pareto front, robust optimum, sensitivity, ramps, mixture trace, PoE
+
+        // Reports and output: paper size, Markdown, plot images, support package
+
+        // Project files: recent projects, integrity warnings, project information, recovered auto-save
     };
 }
