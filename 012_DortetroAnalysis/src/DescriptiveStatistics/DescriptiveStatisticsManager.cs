@@ -4,6 +4,7 @@ using MathNet.Numerics.Distributions;
 using MathNet.Numerics.Statistics;
 using Microsoft.Extensions.Logging;
 using Dortetro.Analysis.Logging;
+using Dortetro.Analysis.NormalDistributionTests;
 
 namespace Dortetro.Analysis.DescriptiveStatistics;
 
@@ -1763,7 +1764,7 @@ public class DescriptiveStatisticsManager
         }
     }
 
-    // ── Shapiro-Wilk test (Royston 1982/1995) ───────────────────────
+    // ── Shapiro-Wilk test (Royston 1995, AS R94: ShapiroWilkComputation) ──
     private static void CalculateShapiroWilk(DescriptiveStatisticsResultEntry entry, List<double> sorted)
     {
         int n = sorted.Count;
@@ -1781,70 +1782,11 @@ public class DescriptiveStatisticsManager
             return; // zero variance
         }
 
-        // Compute m_i = Phi^{-1}((i - 3/8) / (n + 1/4)), i = 1..n
-        // These are the expected normal order statistics (approx E[Z_(i)])
-        var m = new double[n];
-        for (var i = 0; i < n; i++)
-        {
-            // These are Blom approximations to the expected normal order statistics, the same
-            // positions used for the Q-Q data.
-            m[i] = Normal.InvCDF(0, 1, (i + 1 - 0.375) / (n + 0.25));
-        }
-
-        // S = sum(m_i^2); normalized weights a_i = m_i / sqrt(S)
-        var sSum = m.Sum(v => v * v);
-        var a = new double[n];
-        var sqrtS = Math.Sqrt(sSum);
-        for (var i = 0; i < n; i++)
-        {
-            a[i] = m[i] / sqrtS;
-        }
-
-        // W = (sum a_i * x_(i))^2 / sum(x_i - xbar)^2
-        double numerator = 0;
-        for (var i = 0; i < n; i++)
-        {
-            numerator += a[i] * sorted[i];
-        }
-
-        // W is the squared correlation-type ratio, so it lies in 0..1 for sorted input. Values
-        // near 1 indicate normality.
-        var w = numerator * numerator / sumSqDev;
-
-        entry.ShapiroWilkW = w;
+        // The library's one Shapiro–Wilk: Royston's weights and p-value, as the normality tests use.
+        var sw = ShapiroWilkComputation.Compute(sorted.ToArray());
+        entry.ShapiroWilkW = sw.W;
+        entry.ShapiroWilkPValue = sw.PValue;
         entry.ShapiroWilkPerformed = true;
-
-        // ── Royston (1995) AS R94 transformation for p-value ───────────
-        // log(1 - W) ~ N(mu_n, sigma_n^2)
-        try
-        {
-            double nn = n;
-            double mu, sigma;
-            if (n is >= 3 and <= 11)
-            {
-                // Royston (1995) AS R94 — small-n polynomial constants.
-                var gammaExtra = 0.459 * nn - 2.273;
-                mu = -1.2725 + (1.0521 * gammaExtra);
-                sigma = 1.0308 - (0.26758 * gammaExtra);
-            }
-            else
-            {
-                // Royston 1982 polynomials for n > 11.
-                var logn = Math.Log(nn);
-                mu = (0.0038915 * logn * logn * logn) - (0.083751 * logn * logn) - (0.31082 * logn) - 1.5861;
-                sigma = Math.Exp((0.0030302 * logn * logn * logn) - (0.082676 * logn * logn) - 0.4803);
-            }
-
-            // log(1 − W) is standardised, so W = 1 would give log(0) = −∞ and a p-value of 1.
-            var z = (Math.Log(1.0 - w) - mu) / sigma;
-            var stdNormal = new Normal(0, 1);
-            // This is an upper-tail p-value: a larger z, meaning a smaller W, gives a smaller p.
-            entry.ShapiroWilkPValue = 1.0 - stdNormal.CumulativeDistribution(z);
-        }
-        catch
-        {
-            entry.ShapiroWilkPValue = double.NaN;
-        }
     }
 
     // ── Winsorized mean ────────────────────────────────────────────────

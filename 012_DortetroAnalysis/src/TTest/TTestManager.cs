@@ -439,8 +439,13 @@ public class TTestManager
             var normParam = new NormalDistributionTests.NormalDistributionTestParameter();
             normParam.Alpha = parameter.Alpha;
 
-            // Calculate residuals depending on test type (paired or unpaired)
-            if (!parameter.Paired)
+            // Calculate residuals depending on test type (one-sample, paired or unpaired):
+            // a one-sample test's residuals are its values less their mean.
+            if (parameter.OneSample)
+            {
+                normParam.Residuals = GetResidualsUnpaired([parameter.Data1]);
+            }
+            else if (!parameter.Paired)
             {
                 normParam.Residuals = GetResidualsUnpaired(parameter.Data1, parameter.Data2);
             }
@@ -455,8 +460,8 @@ public class TTestManager
             tTestResult.Residuals = normParam.Residuals;
             
         }
-        // Variance tests (only for unpaired samples)
-        if (parameter.PerformVarianceTests && !parameter.Paired)
+        // Variance tests (only for two unpaired samples)
+        if (parameter.PerformVarianceTests && !parameter.Paired && !parameter.OneSample)
         {
             var varSamples = new double[][] { parameter.Data1, parameter.Data2 };
             var varParam = new VarianceTests.VarianceTestParameter(parameter.Alpha, varSamples);
