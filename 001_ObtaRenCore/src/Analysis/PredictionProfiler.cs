@@ -1,4 +1,6 @@
 using System.Globalization;
+using ObtaRen.Core.Desirability;
+using ObtaRen.Core.Transforms;
 
 namespace ObtaRen.Core.Analysis;
 
@@ -20,7 +22,8 @@ namespace ObtaRen.Core.Analysis;
 /// </remarks>
 public sealed class PredictionProfiler : IProfilerSource
 {
-    private readonly RsmModelFit _fit;
+    /// <summary>The fit, its predictions and limits taken back to the response's units.</summary>
+    private readonly RsmResponsePredictor _fit;
     private readonly double[] _current;
     /// <summary>The design's factors in coded order, or <c>null</c> for an anonymous fit.</summary>
     private readonly IReadOnlyList<Factors.Factor>? _factors;
@@ -32,11 +35,13 @@ public sealed class PredictionProfiler : IProfilerSource
 
     /// <summary>
     /// A profiler at the design's own coded point (all factors at their center unless
-    /// <paramref name="initial"/> overrides), over one fitted model.
+    /// <paramref name="initial"/> overrides), over one fitted model; a model fitted on a
+    /// transformed response is profiled back-transformed through <paramref name="transform"/>.
     /// </summary>
     public PredictionProfiler(RsmModelFit fit, int factorCount,
         IReadOnlyList<double>? initial = null,
-        IReadOnlyList<Factors.Factor>? factors = null)
+        IReadOnlyList<Factors.Factor>? factors = null,
+        ResponseTransform? transform = null)
     {
         ArgumentNullException.ThrowIfNull(fit);
         if (factorCount < 1)
@@ -44,7 +49,7 @@ public sealed class PredictionProfiler : IProfilerSource
             throw new ArgumentException("factorCount must be positive.",
                 nameof(factorCount));
         }
-        _fit = fit;
+        _fit = new RsmResponsePredictor(fit, transform);
         _factors = factors;
         _components = MixtureBlend.ComponentIndices(factors);
         _current = new double[factorCount];
@@ -66,10 +71,10 @@ public sealed class PredictionProfiler : IProfilerSource
     public IReadOnlyList<double> Current => _current;
 
     /// <summary>The prediction at <see cref="Current"/>.</summary>
-    public double CurrentPrediction => _fit.Predict(_current);
+    public double CurrentPrediction => _fit.PredictNatural(_current);
 
     /// <summary>The current point with both intervals attached.</summary>
-    public RsmPrediction CurrentPredictionWithIntervals => _fit.PredictWithIntervals(_current);
+    public RsmPrediction CurrentPredictionWithIntervals => _fit.PredictNaturalWithIntervals(_current);
 
     /// <summary>
     /// The prediction at <see cref="Current"/> for the headline, formatted
@@ -200,7 +205,7 @@ public sealed class PredictionProfiler : IProfilerSource
             xs[i] = value;
             if (withLimits)
             {
-                RsmPrediction p = _fit.PredictWithIntervals(scratch);
+                RsmPrediction p = _fit.PredictNaturalWithIntervals(scratch);
                 yFit[i] = p.Fit;
                 (yLo[i], yHi[i]) = Bounds(p);
                 // Non-finite limits are kept out of the extent here; if any turn up, the whole
@@ -216,7 +221,7 @@ public sealed class PredictionProfiler : IProfilerSource
             }
             else
             {
-                yFit[i] = _fit.Predict(scratch);
+                yFit[i] = _fit.PredictNatural(scratch);
             }
             if (yFit[i] < yMin)
             {

@@ -752,6 +752,20 @@ public sealed partial class Loc
         // Simulation: responses from equations, Monte-Carlo and grid
 
         // Evaluation: transform choice, back-transformed predictions, interpretation, prediction and diagnostic tiles
+        ["Eval.Transform"] = ("Transform", "Transformation"),
+        ["Enum.TransformChoice.Auto"] = ("Automatic (Box-Cox advice)", "Automatisch (Box-Cox-Empfehlung)"),
+        ["Enum.TransformChoice.None"] = ("None", "Keine"),
+        ["Enum.TransformChoice.Log"] = ("ln(y)", "ln(y)"),
+        ["Enum.TransformChoice.Sqrt"] = ("√y", "√y"),
+        ["Enum.TransformChoice.Inverse"] = ("1/y", "1/y"),
+        ["Enum.TransformChoice.BoxCox"] = ("Box-Cox power", "Box-Cox-Potenz"),
+        ["Eval.Predictions"] = ("Predictions at the factor settings", "Vorhersagen bei den Faktoreinstellungen"),
+        ["Eval.Pred.Ci"] = ("CI [{0} … {1}]", "KI [{0} … {1}]"),
+        ["Eval.Pred.Pi"] = ("PI [{0} … {1}]", "VI [{0} … {1}]"),
+        ["Eval.Pred.D"] = ("d = {0}", "d = {0}"),
+        ["Eval.Influence"] = ("Influence of the runs", "Einfluss der Versuche"),
+        ["Diag.Leverage"] = ("Leverage", "Hebelwirkung"),
+        ["Diag.Cooks"] = ("Cook's distance", "Cook-Distanz"),
 
         // Optimization: goals, desirability plots, Pareto front, robust optimum, sensitivity, ramps, mixture trace, PoE
 

@@ -38,6 +38,9 @@ public sealed partial class AnalysisResponseVm : ObservableObject
     /// <summary>The transform the fit was made on; predictions are shown back-transformed.</summary>
     public ResponseTransform Transform { get; set; } = ResponseTransform.None;
 
+    /// <summary>The transform chosen for this response; a change evaluates again.</summary>
+    [ObservableProperty] private TransformChoice _transformChoice;
+
     public int FactorCount { get; set; }
 
     public string FitText { get; set; } = string.Empty;

@@ -1,6 +1,7 @@
 using System.Globalization;
 using ObtaRen.Core.Analysis;
 using ObtaRen.Core.Design;
+using ObtaRen.Core.Desirability;
 using ObtaRen.Core.Factors;
 using ObtaRen.Core.Persistence;
 using ObtaRen.Core.Report;
@@ -147,8 +148,9 @@ public sealed partial class DesignBuilderViewModel
                 foreach ((string response, RsmModelFit fit) in fits)
                 {
                     // Each response model is evaluated at the coded optimum, not the natural
-                    // settings shown above.
-                    RsmPrediction prediction = fit.PredictWithIntervals(best.BestCoded);
+                    // settings shown above, and taken back to the response's units.
+                    var transform = AnalysisResponses.FirstOrDefault(r => r.Name == response)?.Transform;
+                    RsmPrediction prediction = new RsmResponsePredictor(fit, transform).PredictNaturalWithIntervals(best.BestCoded);
                     g.TableRow(null, new object[]
                     {
                         response,

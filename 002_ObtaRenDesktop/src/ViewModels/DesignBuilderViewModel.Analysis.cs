@@ -87,7 +87,7 @@ public sealed partial class DesignBuilderViewModel
             var model = AnalysisModel(factors);
             var coded = CodedRows(data.Design);
             var cellExclusions = _project.CellExclusions ?? [];
-            string? shown = PrimaryResponse?.Name;
+            var shown = AnalysisResponses.Where(r => r.IsSelected).Select(r => r.Name).ToList();
             var constraints = CoreConstraints(factors);
             Func<double[], double> ternaryMargin = point => constraints.IsFeasible(point, factors) ? double.PositiveInfinity : -1;
 
@@ -114,8 +114,8 @@ public sealed partial class DesignBuilderViewModel
                 response.PropertyChanged += OnAnalysisResponsePropertyChanged;
                 AnalysisResponses.Add(response);
             }
-            if (AnalysisResponses.Count > 0)
-                (AnalysisResponses.FirstOrDefault(r => r.Name == shown) ?? AnalysisResponses[0]).IsSelected = true;
+            foreach (var response in AnalysisResponses.Where(r => shown.Contains(r.Name))) response.IsSelected = true;
+            if (AnalysisResponses.Count > 0 && PrimaryResponse is null) AnalysisResponses[0].IsSelected = true;
             UpdateProxyFromResponses();
             HasEvalResult = AnalysisResponses.Count > 0;
             _evaluatedProjectHash = HasEvalResult ? ResultsHash() : null;
@@ -233,9 +233,10 @@ public sealed partial class DesignBuilderViewModel
 
     partial void OnProfilerChanged(PredictionProfiler? value) => RebuildProfilerSettings();
 
-    /// <summary>The profiler card's rows: each factor's setting; a numeric factor takes a typed natural value.</summary>
+    /// <summary>The profiler card's rows: each factor's setting (a numeric factor takes a typed natural value), and the predictions there.</summary>
     private void RebuildProfilerSettings()
     {
+        RebuildProfilerPredictions();
         ProfilerSettings.Clear();
         if (Profiler is not { } profiler || PrimaryResponse is not { } primary) return;
         for (int i = 0; i < primary.Factors.Count && i < profiler.Current.Count; i++)
@@ -303,25 +304,25 @@ public sealed partial class DesignBuilderViewModel
     /// when its advice recommends one. Transforms need positive responses; without them the fit
     /// stays untransformed and the note says so.
     /// </summary>
-    private (ResponseTransform Transform, string Note) ResolveTransform(IReadOnlyList<double[]> coded, double[] observed, ModelSpec model)
+    private (ResponseTransform Transform, string Note) ResolveTransform(TransformChoice choice, IReadOnlyList<double[]> coded, double[] observed, ModelSpec model)
     {
-        if (SelectedTransform == TransformChoice.None) return (ResponseTransform.None, string.Empty);
+        if (choice == TransformChoice.None) return (ResponseTransform.None, string.Empty);
         if (!observed.All(y => y > 0 && double.IsFinite(y)))
         {
-            return SelectedTransform == TransformChoice.Auto
+            return choice == TransformChoice.Auto
                 ? (ResponseTransform.None, string.Empty)
                 : (ResponseTransform.None, " · " + Loc.T("Fit.TransformNeedsPositive"));
         }
         ResponseTransform transform;
         string name;
-        switch (SelectedTransform)
+        switch (choice)
         {
             case TransformChoice.Log: transform = ResponseTransform.Log; name = "ln(y)"; break;
             case TransformChoice.Sqrt: transform = ResponseTransform.Sqrt; name = "√y"; break;
             case TransformChoice.Inverse: transform = ResponseTransform.Reciprocal; name = "1/y"; break;
             default:
                 var advice = BoxCoxAdvice.From(BoxCoxEstimator.Estimate(coded, observed, model));
-                if (SelectedTransform == TransformChoice.Auto && !advice.Recommended) return (ResponseTransform.None, string.Empty);
+                if (choice == TransformChoice.Auto && !advice.Recommended) return (ResponseTransform.None, string.Empty);
                 transform = ResponseTransform.BoxCox(advice.SuggestedLambda);
                 name = advice.TransformName == "y^λ"
                     ? "y^" + advice.SuggestedLambda.ToString("0.##", CultureInfo.InvariantCulture)
@@ -340,7 +341,7 @@ public sealed partial class DesignBuilderViewModel
         builder.Group(
             string.Format(inv, Loc.T("Eval.Doc.Group"), responseName),
             level: 1,
-            useCard: false,
+            useCard: true,
             configure: g =>
             {
                 g.SubSectionHeader(Loc.T("Eval.Doc.SetupSection"));

@@ -78,12 +78,14 @@ public sealed partial class DesignBuilderViewModel
                 ResponseTransform transform = response.Transform;
                 var result = ConfirmationAnalyzer.Analyze(response.Fit!,
                     runs.Select(r => new ConfirmationRun(r.Coded, transform.Forward(r.Observed))).ToList());
+                // A run whose interval can't be taken back to the response's units confirms nothing.
+                bool intervalsKnown = true;
                 for (int i = 0; i < runs.Count; i++)
-                    ShowConfirmationResult(runs[i], result.Runs[i], transform, ci);
+                    intervalsKnown &= ShowConfirmationResult(runs[i], result.Runs[i], transform, ci);
                 summary.Add(string.Format(ci, Loc.T("Confirm.Summary"), group.Key,
-                    result.Runs.Count(r => r.WithinInterval), result.Runs.Count, 1 - response.Fit!.Alpha,
+                    runs.Count(r => r.WithinPi), result.Runs.Count, 1 - response.Fit!.Alpha,
                     result.FStatistic, result.DfNumerator, result.DfDenominator, result.PValue,
-                    Loc.T(result.ModelConfirmed ? "Confirm.Confirmed" : "Confirm.NotConfirmed")));
+                    Loc.T(result.ModelConfirmed && intervalsKnown ? "Confirm.Confirmed" : "Confirm.NotConfirmed")));
             }
             ConfirmationSummaryText = string.Join(Environment.NewLine, summary);
             StatusIsError = false;
@@ -95,18 +97,21 @@ public sealed partial class DesignBuilderViewModel
         }
     }
 
-    private static void ShowConfirmationResult(ConfirmationRunVm row, ConfirmationRunResult result, ResponseTransform transform, CultureInfo ci)
+    /// <summary>Shows a run's result in the response's units; false when its interval can't be computed there.</summary>
+    private static bool ShowConfirmationResult(ConfirmationRunVm row, ConfirmationRunResult result, ResponseTransform transform, CultureInfo ci)
     {
         double predicted = transform.Inverse(result.Predicted);
         double a = transform.Inverse(result.PiLower), b = transform.Inverse(result.PiUpper);
+        bool known = double.IsFinite(a) && double.IsFinite(b);
         row.PredictedText = predicted.ToString("0.####", ci);
         row.ResidualText = (row.Observed - predicted).ToString("0.####", ci);
-        row.PiText = $"[{Math.Min(a, b).ToString("0.####", ci)}; {Math.Max(a, b).ToString("0.####", ci)}]";
+        row.PiText = known ? $"[{Math.Min(a, b).ToString("0.####", ci)}; {Math.Max(a, b).ToString("0.####", ci)}]" : "—";
         row.TText = double.IsFinite(result.TStatistic) ? result.TStatistic.ToString("0.###", ci) : "—";
         row.PText = double.IsFinite(result.PValue) ? result.PValue.ToString("0.####", ci) : "—";
-        row.WithinPi = result.WithinInterval;
-        // Without a usable t the interval gave no verdict: the glyph stays empty.
-        row.VerdictGlyph = result.IncludedInJointTest ? (result.WithinInterval ? "✓" : "✗") : string.Empty;
+        row.WithinPi = known && result.WithinInterval;
+        // Without a usable t or interval the run gave no verdict: the glyph stays empty.
+        row.VerdictGlyph = known && result.IncludedInJointTest ? (result.WithinInterval ? "✓" : "✗") : string.Empty;
+        return known;
     }
 
     /// <summary>A confirmation run as a row: its settings in natural units and its observed value.</summary>

@@ -232,6 +232,7 @@ public sealed partial class DesignBuilderViewModel
         // The results of the project shown before do not carry over.
         DetachResponseHandlers();
         AnalysisResponses.Clear();
+        _transformChoices.Clear();
         RebuildManualTerms();
         UpdateProxyFromResponses();
         HasEvalResult = false;

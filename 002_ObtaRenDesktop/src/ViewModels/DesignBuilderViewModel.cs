@@ -51,7 +51,8 @@ public sealed partial class DesignBuilderViewModel : ObservableObject, IRunExclu
             return vm;
         }
 
-        var (transform, transformNote) = ResolveTransform(coded, observedRaw, model);
+        vm.TransformChoice = TransformChoiceOf(name);
+        var (transform, transformNote) = ResolveTransform(vm.TransformChoice, coded, observedRaw, model);
         var observed = observedRaw.Select(transform.Forward).ToArray();
         var inv = CultureInfo.InvariantCulture;
         var splitPlotNote = string.Empty;
@@ -134,7 +135,7 @@ public sealed partial class DesignBuilderViewModel : ObservableObject, IRunExclu
         if (isMixture)
         {
             var trace = MixtureTraceBuilder.Centroid(factors);
-            vm.Profiler = new PredictionProfiler(fit, factors.Count, trace, factors);
+            vm.Profiler = new PredictionProfiler(fit, factors.Count, trace, factors, transform);
             vm.ProfilerFactorNames = factors.Select(f => f.Name).ToList();
             vm.Factors = factors;
             vm.CodedRuns = coded;
@@ -150,7 +151,7 @@ public sealed partial class DesignBuilderViewModel : ObservableObject, IRunExclu
         }
         else
         {
-            vm.Profiler = new PredictionProfiler(fit, factors.Count, null, factors);
+            vm.Profiler = new PredictionProfiler(fit, factors.Count, null, factors, transform);
             vm.ProfilerFactorNames = factors.Select(f => f.Name).ToList();
             vm.Factors = factors;
             vm.CodedRuns = coded;
@@ -197,6 +198,7 @@ public sealed partial class DesignBuilderViewModel : ObservableObject, IRunExclu
             Ternary = null;
             TernaryComponentNames = null;
             ClearResidualPlots();
+            DiagnosticsPanels = null;
             _analysis.LastEvalFit = null;
             return;
         }
@@ -219,6 +221,7 @@ public sealed partial class DesignBuilderViewModel : ObservableObject, IRunExclu
         QQTheoretical = primary.QQTheoretical;
         QQSample = primary.QQSample;
         ResidHistogram = primary.ResidHistogram;
+        DiagnosticsPanels = InfluencePanels(primary);
         _analysis.LastEvalFit = primary.Fit;
     }
 
@@ -228,6 +231,12 @@ public sealed partial class DesignBuilderViewModel : ObservableObject, IRunExclu
         if (e.PropertyName == nameof(AnalysisResponseVm.IsSelected))
         {
             UpdateProxyFromResponses();
+        }
+        else if (e.PropertyName == nameof(AnalysisResponseVm.TransformChoice) && sender is AnalysisResponseVm response)
+        {
+            // The response's own transform holds for the later evaluations too.
+            _transformChoices[response.Name] = response.TransformChoice;
+            Evaluate();
         }
     }
 
@@ -329,7 +338,7 @@ public sealed partial class DesignBuilderViewModel : ObservableObject, IRunExclu
         builder.Group(
             string.Format(inv, T("Eval.Doc.Group"), responseName),
             level: 1,
-            useCard: false,
+            useCard: true,
             configure: g =>
             {
                 g.SubSectionHeader(T("Eval.Doc.SetupSection"));

@@ -5,13 +5,17 @@ using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
 using Avalonia.Controls.Templates;
 using Avalonia.Data;
+using Avalonia.Data.Converters;
+using Avalonia.Layout;
+using ObtaRen.Desktop.Localization;
 using ObtaRen.Desktop.ViewModels;
 
 namespace ObtaRen.Desktop.Views;
 
 /// <summary>
 /// The evaluation tab: a check box per evaluated response, and for each selected one its
-/// evaluation document, model-selection document (definitive screening), contour and 3D surface, residual plots and screening plots, built by the template builders.
+/// evaluation document, transform choice, model-selection document (definitive screening), contour and 3D surface, residual plots and screening plots, built by the template builders;
+/// beside them every response's prediction at the profiler's settings and the influence of the shown fit's runs.
 /// </summary>
 public partial class MainWindow
 {
@@ -25,6 +29,10 @@ public partial class MainWindow
             selector.ItemTemplate = new FuncDataTemplate<AnalysisResponseVm>((_, _) => BuildSelectableItemTemplate());
         if (this.FindControl<ItemsControl>("AnalysisResponsePanels") is { } panels)
             panels.ItemTemplate = new FuncDataTemplate<AnalysisResponseVm>((_, _) => BuildAnalysisResponsePanel(services));
+        if (this.FindControl<ItemsControl>("ProfilerPredictionRows") is { } predictions)
+            predictions.ItemTemplate = new FuncDataTemplate<PredictionRowVm>((_, _) => BuildPredictionRow());
+        if (this.FindControl<ItemsControl>("DiagnosticTiles") is { } tiles)
+            tiles.ItemTemplate = new FuncDataTemplate<DiagnosticPanel>((_, _) => BuildScatterTile());
         foreach (var (name, build) in new (string, Func<Control>)[]
                  {
                      ("ManualTermNames", () => BuildColumnHeaderText(services)),
@@ -57,6 +65,7 @@ public partial class MainWindow
         var panel = new StackPanel { Spacing = 6 };
         panel.Bind(Visual.IsVisibleProperty, new Binding(nameof(AnalysisResponseVm.IsSelected)));
         panel.Children.Add(BuildEvaluationTemplate());
+        panel.Children.Add(BuildTransformChoice());
         panel.Children.Add(BuildModelSelectionDocumentPanel(services));
         var surfaces = new UniformGrid { Columns = 2 };
         surfaces.Children.Add(BuildSurfacePlotCard());
@@ -71,6 +80,24 @@ public partial class MainWindow
         panel.Children.Add(plots);
         panel.Children.Add(BuildScreeningSection(services));
         return panel;
+    }
+
+    /// <summary>The response's transform (a least-squares or REML fit only); a new choice evaluates again.</summary>
+    private static Control BuildTransformChoice()
+    {
+        var row = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8 };
+        row.Bind(Visual.IsVisibleProperty, new Binding(nameof(AnalysisResponseVm.Fit)) { Converter = ObjectConverters.IsNotNull });
+        var label = new TextBlock { VerticalAlignment = VerticalAlignment.Center };
+        if (new TrExtension("Eval.Transform").ProvideValue(null!) is IBinding text) label.Bind(TextBlock.TextProperty, text);
+        row.Children.Add(label);
+        var choice = new ComboBox
+        {
+            ItemsSource = Enum.GetValues<TransformChoice>(),
+            ItemTemplate = new FuncDataTemplate<TransformChoice>((_, _) => BuildEnumLabel()),
+        };
+        choice.Bind(SelectingItemsControl.SelectedItemProperty, new Binding(nameof(AnalysisResponseVm.TransformChoice)) { Mode = BindingMode.TwoWay });
+        row.Children.Add(choice);
+        return row;
     }
 
     /// <summary>The services a markup extension asks for outside XAML: the window's name scope.</summary>
