@@ -107,7 +107,7 @@ public static class CombinedMixtureModelSpec
             }
         }
 
-        return new ModelSpec(factors.Count, terms);
+        return new ModelSpec(factors.Count, terms, hasIntercept: false);
     }
 
     /// <summary>
@@ -213,7 +213,7 @@ public static class CombinedMixtureModelSpec
                 terms.Count / blendingDegrees.Count, blendingDegrees.Count - 1, terms.Count,
                 RunCountValidator.MaxModelParameters));
 
-        return new ModelSpec(factors.Count, terms);
+        return new ModelSpec(factors.Count, terms, hasIntercept: false);
     }
 
     /// <summary>

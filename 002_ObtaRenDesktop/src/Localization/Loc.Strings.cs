@@ -744,6 +744,25 @@ public sealed partial class Loc
         ["Opt.Prediction"] = ("  {0}: predicted {1:0.####} (desirability {2:0.###})", "  {0}: vorhergesagt {1:0.####} (Erwünschtheit {2:0.###})"),
 
         // Design generation: the other kinds, split-plot, blocks, power-based replications
+        ["Table.Block"] = ("Block", "Block"),
+        ["Table.WholePlot"] = ("Whole plot", "Großparzelle"),
+        ["Table.Subplot"] = ("Subplot", "Kleinparzelle"),
+        ["Options.PowerInfo"] = ("{0} replications: {1} runs, power {2:0.00}.", "{0} Wiederholungen: {1} Versuche, Trennschärfe {2:0.00}."),
+        ["Options.PowerNotReached"] = ("Target power not reached: {0} replications ({1} runs) give {2:0.00}.", "Ziel-Trennschärfe nicht erreicht: {0} Wiederholungen ({1} Versuche) ergeben {2:0.00}."),
+        ["Design.Nested.Title"] = ("Nested hierarchy", "Geschachtelte Hierarchie"),
+        ["Design.Nested.Hint"] = ("Each level with its units per parent, the replicates last, e.g. Batch: 3 > Sample: 2 > n: 2. The levels become the factors.", "Jede Ebene mit ihren Einheiten je übergeordneter Einheit, zuletzt die Wiederholungen, z. B. Charge: 3 > Probe: 2 > n: 2. Die Ebenen werden zu den Faktoren."),
+        ["Design.Nested.TopLevelFixed"] = ("Top level is a fixed factor", "Oberste Ebene ist ein fester Faktor"),
+        ["Design.Combined.Title"] = ("Mixture with process factors", "Mischung mit Prozessfaktoren"),
+        ["Design.Combined.BlendingModel"] = ("Blending model", "Mischungsmodell"),
+        ["Design.Combined.ProcessModel"] = ("Process model", "Prozessmodell"),
+        ["Design.Combined.AmountFactor"] = ("Amount factor", "Mengenfaktor"),
+        ["Design.Combined.AmountFactorHint"] = ("the factor that is no mixture component", "der Faktor, der keine Mischungskomponente ist"),
+        ["Design.Combined.AmountDegrees"] = ("Blending models by power of the amount (A⁰, A¹, …), comma-separated", "Mischungsmodelle je Potenz der Menge (A⁰, A¹, …), durch Kommas getrennt"),
+        ["Enum.MixtureModel.Linear"] = ("Linear", "Linear"),
+        ["Enum.MixtureModel.Quadratic"] = ("Quadratic", "Quadratisch"),
+        ["Enum.MixtureModel.SpecialCubic"] = ("Special cubic", "Speziell kubisch"),
+        ["Enum.MixtureModel.FullCubic"] = ("Full cubic", "Voll kubisch"),
+        ["Enum.MixtureModel.FourthOrderCornell"] = ("Fourth order (Cornell)", "Vierte Ordnung (Cornell)"),
 
         // The design's data store: measurement import, column roles, column dialogs
 

@@ -190,7 +190,7 @@ public sealed partial class DesignBuilderViewModel
     private SimulatedData MeasuredData(DesignMatrix design)
     {
         TakeTableValues();
-        var names = ColumnHeaders.Skip(1 + design.FactorCount).ToList();
+        var names = ColumnHeaders.Skip(1 + GroupColumnCount + design.FactorCount).ToList();
         var measured = _project.SimulatedValues ?? [];
         var values = new double[design.RunCount, names.Count];
         for (int i = 0; i < design.RunCount; i++)

@@ -33,6 +33,7 @@ public sealed partial class DesignBuilderViewModel
     public IReadOnlyList<DesignKindDescriptor> DesignKinds => DesignKindRegistry.All;
 
     [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(ShowsNestedOptions), nameof(ShowsCombinedMixtureOptions), nameof(ShowsAmountOptions), nameof(ShowsProcessModel))]
     private DesignKindDescriptor _selectedDesignKind = DesignKindRegistry.For(DesignKind.FullFactorial);
 
     partial void OnSelectedDesignKindChanged(DesignKindDescriptor value)

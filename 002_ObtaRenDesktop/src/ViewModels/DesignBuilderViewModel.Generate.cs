@@ -1,7 +1,9 @@
 using System.Globalization;
+using System.Runtime.InteropServices;
 using CommunityToolkit.Mvvm.Input;
 using ObtaRen.Core.Constraints;
 using ObtaRen.Core.Design;
+using ObtaRen.Core.Evaluation;
 using ObtaRen.Core.Factors;
 using ObtaRen.Core.Generators;
 using ObtaRen.Core.Models;
@@ -103,7 +105,8 @@ public sealed partial class DesignBuilderViewModel
             DesignKind.SimplexLattice => RunCountValidator.EstimateSimplexLattice(factors.Count, c.SimplexDegree),
             DesignKind.SimplexCentroid => RunCountValidator.EstimateSimplexCentroid(factors.Count),
             DesignKind.LatinHypercube => c.LhsRuns,
-            DesignKind.Optimal or DesignKind.MixtureOptimal => c.OptimalRuns,
+            DesignKind.Optimal or DesignKind.MixtureOptimal or DesignKind.MixtureProcessCrossed or DesignKind.MixtureAmount => c.OptimalRuns,
+            DesignKind.Nested => NestedDesignSpec.Parse(c.NestedSpec ?? string.Empty).TotalRuns,
             _ => 0,
         };
     }
@@ -124,6 +127,13 @@ public sealed partial class DesignBuilderViewModel
         var c = _project.Config;
         try
         {
+            if (kind == DesignKind.Optimal && SplitPlotChangeabilities() is { } changeabilities)
+            {
+                var splitPlot = GenerateSplitPlot(factors, changeabilities);
+                SetPowerBasedReplications(splitPlot.Design);
+                ApplyDesign(new DesignResult(splitPlot.Design, splitPlot.Warnings), splitPlot.WholePlot, splitPlot.NumStrata == 3 ? splitPlot.Subplot : null);
+                return;
+            }
             DesignResult result = kind switch
             {
                 DesignKind.FullFactorial => new FullFactorialGenerator().Generate(factors,
@@ -148,10 +158,17 @@ public sealed partial class DesignBuilderViewModel
                 DesignKind.SimplexLattice => new SimplexLatticeGenerator().Generate(factors, new SimplexLatticeOptions { Degree = Math.Max(1, c.SimplexDegree) }, constraints),
                 DesignKind.SimplexCentroid => new SimplexCentroidGenerator().Generate(factors, constraints),
                 DesignKind.ExtremeVertices => new ExtremeVerticesGenerator().Generate(factors, null, constraints),
-                DesignKind.Optimal or DesignKind.MixtureOptimal => GenerateOptimal(factors, constraints),
+                DesignKind.Optimal or DesignKind.MixtureOptimal => GenerateOptimal(factors, constraints, OptimalModel(factors)),
+                DesignKind.MixtureProcessCrossed => GenerateOptimal(factors, constraints, CombinedMixtureModelSpec.Crossed(factors, MixtureModelOf(c.MixtureModel),
+                    Enum.TryParse<RsmModelKind>(c.ProcessModelKind, out var processKind) ? processKind : RsmModelKind.TwoFactorInteraction)),
+                DesignKind.MixtureAmount => GenerateOptimal(factors, constraints, CombinedMixtureModelSpec.MixtureAmount(factors,
+                    AmountFactor, AmountBlendingModels(c))),
+                DesignKind.RobustParameterDesign => GenerateRobust(factors),
+                DesignKind.Nested => NestedDesign(new NestedDesignGenerator().Generate(NestedDesignSpec.Parse(c.NestedSpec ?? string.Empty))),
                 _ => throw new InvalidOperationException(string.Format(CultureInfo.CurrentCulture,
                     Loc.T("Design.KindNeedsOptions"), Loc.T(DesignKindRegistry.For(kind).LabelKey))),
             };
+            SetPowerBasedReplications(result.Design);
             ApplyDesign(result);
         }
         catch (Exception ex)
@@ -160,13 +177,18 @@ public sealed partial class DesignBuilderViewModel
         }
     }
 
-    /// <summary>A coordinate-exchange design for the configured model, criterion and run count (the model's size plus 4 when none is set).</summary>
-    private DesignResult GenerateOptimal(IReadOnlyList<Factor> factors, ConstraintSet constraints)
+    /// <summary>The configured standard model over the factors.</summary>
+    private ModelSpec OptimalModel(IReadOnlyList<Factor> factors)
+        => ModelSpec.Standard(factors, Enum.TryParse<RsmModelKind>(_project.Config.ModelKind, out var mk) ? mk : RsmModelKind.MainEffects);
+
+    private OptimalityCriterion OptimalCriterion
+        => Enum.TryParse<OptimalityCriterion>(_project.Config.Criterion.Replace("Optimal", string.Empty), out var cr) ? cr : OptimalityCriterion.D;
+
+    /// <summary>A coordinate-exchange design for the model, the configured criterion and run count (the model's size plus 4 when none is set).</summary>
+    private DesignResult GenerateOptimal(IReadOnlyList<Factor> factors, ConstraintSet constraints, ModelSpec model)
     {
         var c = _project.Config;
-        var modelKind = Enum.TryParse<RsmModelKind>(c.ModelKind, out var mk) ? mk : RsmModelKind.MainEffects;
-        var model = ModelSpec.Standard(factors, modelKind);
-        var criterion = Enum.TryParse<OptimalityCriterion>(c.Criterion.Replace("Optimal", string.Empty), out var cr) ? cr : OptimalityCriterion.D;
+        var criterion = OptimalCriterion;
         var options = new OptimalDesignOptions
         {
             Seed = c.RandomSeed ?? 0,
@@ -177,6 +199,88 @@ public sealed partial class DesignBuilderViewModel
         int runs = c.OptimalRuns > 0 ? c.OptimalRuns : model.ParameterCount + 4;
         var optimal = new CoordinateExchangeDesignBuilder().Build(factors, model, runs, criterion, options, constraints);
         return new DesignResult(optimal.Design, optimal.Warnings);
+    }
+
+    /// <summary>The changeability of each factor when some factor is hard to change (a split-plot design), else null.</summary>
+    private IReadOnlyList<Changeability>? SplitPlotChangeabilities()
+        => ActiveChangeabilities() is var all && all.Any(c => c != Changeability.Easy) ? all : null;
+
+    /// <summary>
+    /// An optimal split-plot design for the configured model, criterion and run count (the model's
+    /// size plus 4 when none is set), spread over the default number of whole plots.
+    /// </summary>
+    private SplitPlotDesignResult GenerateSplitPlot(IReadOnlyList<Factor> factors, IReadOnlyList<Changeability> changeabilities)
+    {
+        var c = _project.Config;
+        var model = OptimalModel(factors);
+        var defaults = new SplitPlotOptions();
+        int runsPerPlot = (int)Math.Ceiling((c.OptimalRuns > 0 ? c.OptimalRuns : model.ParameterCount + 4) / (double)defaults.WholePlots);
+        return SplitPlotDesignBuilder.Build(factors, changeabilities, model, defaults with
+        {
+            RunsPerWholePlot = Math.Max(2, runsPerPlot),
+            RunsPerSubplot = Math.Max(1, (int)Math.Ceiling(runsPerPlot / (double)defaults.SubplotsPerWholePlot)),
+            Criterion = OptimalCriterion,
+            Seed = c.RandomSeed ?? 0,
+        });
+    }
+
+    /// <summary>
+    /// A robust parameter design: the inner array of the control factors crossed with the outer
+    /// array of the noise factors (typed as environmental variables), in the project's column order.
+    /// </summary>
+    private DesignResult GenerateRobust(IReadOnlyList<Factor> factors)
+    {
+        var isNoise = DesignFactorSpecs(_project).Select(f => f.Type == nameof(FactorType.EnvironmentalVariable)).ToList();
+        var robust = new RobustParameterDesignGenerator().Generate(
+            factors.Where((_, i) => !isNoise[i]).ToList(), factors.Where((_, i) => isNoise[i]).ToList());
+        var crossed = robust.Crossed;
+        var columns = factors.Select(f => crossed.Factors.ToList().IndexOf(f)).ToArray();
+        var coded = new double[crossed.RunCount, factors.Count];
+        for (int i = 0; i < crossed.RunCount; i++)
+            for (int j = 0; j < factors.Count; j++) coded[i, j] = crossed.Coded[i, columns[j]];
+        return new DesignResult(new DesignMatrix(factors, coded, crossed.RunKinds), robust.Warnings);
+    }
+
+    /// <summary>A nested design's own factors become the project's: one random factor per level of the hierarchy, its units as levels.</summary>
+    private DesignResult NestedDesign(DesignResult result)
+    {
+        _project = _project with
+        {
+            Factors = result.Design.Factors.Select(f => new FactorSpec(f.Name, nameof(FactorType.RandomFactor), 0, 0,
+                string.Join(", ", ((CategoricalFactor)f).Levels))).ToList(),
+        };
+        FillDefinition(_project);
+        return result;
+    }
+
+    private static MixtureModel MixtureModelOf(string? name) => Enum.TryParse<MixtureModel>(name, out var m) ? m : MixtureModel.Linear;
+
+    /// <summary>The blending models of a mixture-amount design by power of the amount; unset, the mixture model at A⁰ and A¹.</summary>
+    private static IReadOnlyList<MixtureModel> AmountBlendingModels(DesignConfig c)
+    {
+        var names = (c.AmountBlendingDegrees ?? string.Empty).Split([',', ';'], StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+        return names.Length > 0
+            ? names.Select(n => Enum.Parse<MixtureModel>(n, ignoreCase: true)).ToList()
+            : [MixtureModelOf(c.MixtureModel), MixtureModelOf(c.MixtureModel)];
+    }
+
+    /// <summary>
+    /// With power-based replications, sets <see cref="Replications"/> to the fewest copies of the design
+    /// whose model F-test reaches <see cref="PowerTarget"/> for the effect <see cref="PowerEffectF2"/>.
+    /// </summary>
+    private void SetPowerBasedReplications(DesignMatrix design)
+    {
+        if (!PowerBasedReplications)
+        {
+            PowerInfo = string.Empty;
+            return;
+        }
+        var power = ReplicationPowerCalculator.Compute(design.RunCount, AnalysisModel(design.Factors).ParameterCount,
+            PowerEffectF2, PowerAlpha, PowerTarget);
+        Replications = power.Replications;
+        PowerInfo = string.Format(CultureInfo.CurrentCulture,
+            Loc.T(power.AchievedPower >= PowerTarget ? "Options.PowerInfo" : "Options.PowerNotReached"),
+            power.Replications, power.TotalRuns, power.AchievedPower);
     }
 
     /// <summary>
@@ -203,15 +307,21 @@ public sealed partial class DesignBuilderViewModel
         }
     }
 
-    /// <summary>Takes the generated design as the project's runs and rebuilds the table.</summary>
-    private void ApplyDesign(DesignResult result)
+    /// <summary>
+    /// Takes the generated design as the project's runs and rebuilds the table; a split-plot design
+    /// brings its whole plots (and the sub-plots of a split-split-plot design), any other design is
+    /// split into the <see cref="Blocks"/> of the design options.
+    /// </summary>
+    private void ApplyDesign(DesignResult result, IReadOnlyList<int>? wholePlots = null, IReadOnlyList<int>? subplots = null)
     {
-        result = ReplicatedInRandomOrder(result);
+        (result, var groups, var subgroups) = wholePlots is null
+            ? ReplicatedInRandomOrder(result)
+            : ReplicatedPlotsInRandomOrder(result, wholePlots, subplots);
         var design = result.Design;
         _design.LastDesign = result;
-        _design.LastWasSplitPlot = false;
-        _design.LastBlocks = null;
-        _design.LastBlocks2 = null;
+        _design.LastWasSplitPlot = wholePlots is not null;
+        _design.LastBlocks = groups;
+        _design.LastBlocks2 = subgroups;
         var coded = new double[design.RunCount][];
         for (int i = 0; i < design.RunCount; i++)
         {
@@ -222,8 +332,8 @@ public sealed partial class DesignBuilderViewModel
         {
             DesignCoded = coded,
             RunKinds = design.RunKinds.Select(k => k.ToString()).ToList(),
-            SimulatedResponseNames = null, SimulatedValues = null, RunGroups = null, RunSubgroups = null,
-            IsSplitPlot = null, RunAddedAt = null, RunExclusions = null, CellExclusions = null,
+            SimulatedResponseNames = null, SimulatedValues = null, RunGroups = groups, RunSubgroups = subgroups,
+            IsSplitPlot = wholePlots is not null ? true : null, RunAddedAt = null, RunExclusions = null, CellExclusions = null,
         };
         _excludedRuns.Clear();
         IsDirty = true;
@@ -234,17 +344,74 @@ public sealed partial class DesignBuilderViewModel
     }
 
     /// <summary>
-    /// The design options applied: each run taken <see cref="Replications"/> times, all runs in an
-    /// order shuffled from <see cref="RandomSeed"/> (the same seed gives the same order).
+    /// The design options applied: each run taken <see cref="Replications"/> times, then split into
+    /// <see cref="Blocks"/> blocks of consecutive runs, in an order shuffled from <see cref="RandomSeed"/>
+    /// (the same seed gives the same order). All runs are shuffled before the split, or with
+    /// <see cref="RandomizeScope.WithinBlocks"/> the runs of each block after it.
     /// </summary>
-    private DesignResult ReplicatedInRandomOrder(DesignResult result)
+    private (DesignResult Result, int[]? Blocks, int[]? None) ReplicatedInRandomOrder(DesignResult result)
     {
         var design = result.Design;
         var order = Enumerable.Range(0, design.RunCount * Math.Max(1, Replications)).Select(i => i % design.RunCount).ToArray();
-        new Random(RandomSeed).Shuffle(order);
+        int blocks = Math.Clamp(Blocks, 1, Math.Max(1, order.Length));
+        var random = new Random(RandomSeed);
+        int BlockOf(int position) => position * blocks / order.Length;
+        if (blocks > 1 && RandomizeScope == RandomizeScope.WithinBlocks)
+        {
+            for (int b = 0, start = 0; b < blocks; b++)
+            {
+                int end = start;
+                while (end < order.Length && BlockOf(end) == b) end++;
+                random.Shuffle(order.AsSpan(start, end - start));
+                start = end;
+            }
+        }
+        else random.Shuffle(order);
+        int[]? blockOfRun = blocks > 1 ? Enumerable.Range(0, order.Length).Select(p => BlockOf(p) + 1).ToArray() : null;
+        return (result with { Design = Reordered(design, order) }, blockOfRun, null);
+    }
+
+    /// <summary>
+    /// A split-plot design under the design options: each whole plot taken <see cref="Replications"/>
+    /// times as a new whole plot; the whole plots in an order shuffled from <see cref="RandomSeed"/>, and
+    /// within each the sub-plots and runs, so that a whole plot's runs stay together.
+    /// </summary>
+    private (DesignResult Result, int[] WholePlots, int[]? Subplots) ReplicatedPlotsInRandomOrder(
+        DesignResult result, IReadOnlyList<int> wholePlots, IReadOnlyList<int>? subplots)
+    {
+        var design = result.Design;
+        var random = new Random(RandomSeed);
+        var plots = new List<List<List<int>>>();
+        for (int copy = 0; copy < Math.Max(1, Replications); copy++)
+            foreach (var plot in Enumerable.Range(0, design.RunCount).GroupBy(i => wholePlots[i]))
+                plots.Add(plot.GroupBy(i => subplots?[i] ?? 0).Select(sub => sub.ToList()).ToList());
+        random.Shuffle(CollectionsMarshal.AsSpan(plots));
+        var order = new List<int>();
+        var whole = new List<int>();
+        var sub = new List<int>();
+        for (int p = 0, subplot = 0; p < plots.Count; p++)
+        {
+            random.Shuffle(CollectionsMarshal.AsSpan(plots[p]));
+            foreach (var runs in plots[p])
+            {
+                random.Shuffle(CollectionsMarshal.AsSpan(runs));
+                subplot++;
+                foreach (int run in runs)
+                {
+                    order.Add(run);
+                    whole.Add(p + 1);
+                    sub.Add(subplot);
+                }
+            }
+        }
+        return (result with { Design = Reordered(design, order.ToArray()) }, whole.ToArray(), subplots is null ? null : sub.ToArray());
+    }
+
+    private static DesignMatrix Reordered(DesignMatrix design, int[] order)
+    {
         var coded = new double[order.Length, design.FactorCount];
         for (int i = 0; i < order.Length; i++)
             for (int j = 0; j < design.FactorCount; j++) coded[i, j] = design.Coded[order[i], j];
-        return result with { Design = new DesignMatrix(design.Factors, coded, order.Select(r => design.RunKinds[r]).ToList()) };
+        return new DesignMatrix(design.Factors, coded, order.Select(r => design.RunKinds[r]).ToList());
     }
 }

@@ -52,6 +52,8 @@ public sealed partial class DesignBuilderViewModel
         _selectedReportPaper = Settings.UserSettings.Load().ResolveReportPaperSize();
         _powerAlpha = 0.05;
         _powerTarget = 0.8;
+        _powerEffectF2 = 0.35;
+        _blocks = 1;
         _selectionAlpha = 0.1;
         _effectPowerAlpha = 0.05;
         Onboarding = new OnboardingViewModel();
@@ -129,7 +131,7 @@ public sealed partial class DesignBuilderViewModel
     public void TakeTableValues()
     {
         if (DesignRows.Count == 0) return;
-        int first = 1 + DesignFactorSpecs(_project).Count();
+        int first = 1 + GroupColumnCount + DesignFactorSpecs(_project).Count();
         var names = ColumnHeaders.Skip(first).ToList();
         var values = DesignRows.Select(row => names.Select((_, k) =>
             first + k < row.Cells.Length && CellValue(row.Cells[first + k]) is var v && !double.IsNaN(v) ? v : (double?)null).ToArray()).ToArray();
@@ -227,6 +229,7 @@ public sealed partial class DesignBuilderViewModel
         _excludedRuns.Clear();
         foreach (var exclusion in project.RunExclusions ?? []) _excludedRuns.Add(exclusion.RunIndex);
         FillDefinition(project);
+        RestoreGeneration(project);
         _design.LastDesign = RestoredDesign(project);
         FillConfirmationRuns(project);
         // The results of the project shown before do not carry over.
@@ -240,12 +243,17 @@ public sealed partial class DesignBuilderViewModel
         RebuildTable();
     }
 
-    /// <summary>The design table (run, design factors, responses) from the project's runs.</summary>
+    /// <summary>
+    /// The design table (run, blocks or whole plots, design factors in natural units, responses)
+    /// from the project's runs.
+    /// </summary>
     private void RebuildTable()
     {
         var project = _project;
         var factors = DesignFactorSpecs(project).ToList();
         var headers = new List<string> { Loc.T("Table.Run") };
+        headers.AddRange(GroupColumnHeaders());
+        int first = headers.Count;
         headers.AddRange(factors.Select(f => f.Name));
         var responseNames = project.SimulatedResponseNames ?? project.Responses.Select(r => r.Name).ToList();
         headers.AddRange(responseNames);
@@ -253,14 +261,19 @@ public sealed partial class DesignBuilderViewModel
 
         DesignRows.Clear();
         var coded = project.DesignCoded ?? [];
+        // The settings show in natural units through the design's factors, where the design fits the runs.
+        var design = _design.LastDesign?.Design is { } d && d.RunCount == coded.Length && d.FactorCount == factors.Count ? d : null;
         for (int i = 0; i < coded.Length; i++)
         {
             var cells = new object?[headers.Count];
             cells[0] = i + 1;
-            for (int j = 0; j < factors.Count && j < coded[i].Length; j++) cells[j + 1] = coded[i][j];
+            if (_design.LastBlocks is { } blocks && i < blocks.Length) cells[1] = blocks[i];
+            if (_design.LastBlocks2 is { } subplots && i < subplots.Length) cells[2] = subplots[i];
+            for (int j = 0; j < factors.Count && j < coded[i].Length; j++)
+                cells[first + j] = design?.NaturalValue(i, j) is { } natural ? natural is double v ? Math.Round(v, 10) : natural : coded[i][j];
             var values = project.SimulatedValues is { } sv && i < sv.Length ? sv[i] : null;
             for (int k = 0; k < responseNames.Count; k++)
-                cells[factors.Count + 1 + k] = values is not null && k < values.Length ? values[k] : null;
+                cells[first + factors.Count + k] = values is not null && k < values.Length ? values[k] : null;
             DesignRows.Add(new DesignRowViewModel(cells));
         }
         HasDesign = DesignRows.Count > 0;

@@ -45,7 +45,8 @@ public sealed partial class FactorRowViewModel : ObservableObject
     [ObservableProperty]
     private string _levelsText = string.Empty;
 
-    public bool IsLevelBased => Type is FactorType.Categorical or FactorType.Ordinal or FactorType.Cardinal;
+    public bool IsLevelBased => Type is FactorType.Categorical or FactorType.Ordinal or FactorType.Cardinal
+        or FactorType.Block or FactorType.RandomFactor;
 
     public bool IsExcluded => Type == FactorType.Covariate;
 

@@ -40,7 +40,7 @@ public class DesignBuilderStartTests
         vm.LoadProjectJson(TwoFactorProject(), "/tmp/p1.doeprj");
         Assert.Equal(new[] { Loc.T("Table.Run"), "A", "B", "Y" }, vm.ColumnHeaders);
         Assert.Equal(3, vm.DesignRows.Count);
-        Assert.Equal(new object?[] { 2, 1.0, -1.0, null }, vm.DesignRows[1].Cells);
+        Assert.Equal(new object?[] { 2, 10.0, 1.0, null }, vm.DesignRows[1].Cells);
         Assert.False(vm.IsStartScreenVisible);
 
         vm.ResetToNewProject();

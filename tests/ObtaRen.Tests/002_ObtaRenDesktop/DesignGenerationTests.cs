@@ -73,7 +73,7 @@ public class DesignGenerationTests
 
         vm.ApplyVariantCommand.Execute(variant);
         Assert.Equal(3, vm.DesignRows.Count);
-        Assert.Contains(vm.DesignRows, r => (double)r.Cells[1]! == 0 && (double)r.Cells[2]! == 0);
+        Assert.Contains(vm.DesignRows, r => (double)r.Cells[1]! == 50 && (double)r.Cells[2]! == 3);
 
         vm.RemoveVariantCommand.Execute(variant);
         Assert.Equal("other", Assert.Single(vm.StrategyRsmVariants!).Label);
@@ -90,7 +90,7 @@ public class DesignGenerationTests
             Assert.Equal(new[] { Loc.T("Table.Run"), "Temp", "Time", "Yield" }, vm.ColumnHeaders);
             Assert.Equal(4, vm.DesignRows.Count);
             var corners = vm.DesignRows.Select(r => ((double)r.Cells[1]!, (double)r.Cells[2]!)).OrderBy(c => c).ToArray();
-            Assert.Equal(new[] { (-1.0, -1.0), (-1.0, 1.0), (1.0, -1.0), (1.0, 1.0) }, corners);
+            Assert.Equal(new[] { (20.0, 1.0), (20.0, 5.0), (80.0, 1.0), (80.0, 5.0) }, corners);
 
             vm.Factors[1].Name = "Pressure";
             vm.Factors[1].Max = "9";
