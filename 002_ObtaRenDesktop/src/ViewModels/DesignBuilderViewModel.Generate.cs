@@ -218,7 +218,7 @@ public sealed partial class DesignBuilderViewModel
         return SplitPlotDesignBuilder.Build(factors, changeabilities, model, defaults with
         {
             RunsPerWholePlot = Math.Max(2, runsPerPlot),
-            RunsPerSubplot = Math.Max(1, (int)Math.Ceiling(runsPerPlot / (double)defaults.SubplotsPerWholePlot)),
+            RunsPerSubplot = Math.Max(2, (int)Math.Ceiling(runsPerPlot / (double)defaults.SubplotsPerWholePlot)),
             Criterion = OptimalCriterion,
             Seed = c.RandomSeed ?? 0,
         });
