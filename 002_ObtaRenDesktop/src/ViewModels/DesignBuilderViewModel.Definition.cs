@@ -76,6 +76,7 @@ public sealed partial class DesignBuilderViewModel
                     TargetText = NumberText(spec.Target),
                     LowerText = NumberText(spec.Lower),
                     UpperText = NumberText(spec.Upper),
+                    EquationFactorNames = EquationFactorNames,
                 };
                 row.PropertyChanged += OnDefinitionRowChanged;
                 Responses.Add(row);
@@ -153,7 +154,7 @@ public sealed partial class DesignBuilderViewModel
     [RelayCommand]
     private void AddResponse()
     {
-        var row = new ResponseRowViewModel { Name = "Y" + (Responses.Count + 1).ToString(CultureInfo.InvariantCulture) };
+        var row = new ResponseRowViewModel { Name = "Y" + (Responses.Count + 1).ToString(CultureInfo.InvariantCulture), EquationFactorNames = EquationFactorNames };
         row.PropertyChanged += OnDefinitionRowChanged;
         Responses.Add(row);
         WriteBackDefinition();

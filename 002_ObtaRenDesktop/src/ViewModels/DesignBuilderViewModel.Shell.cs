@@ -96,9 +96,11 @@ public sealed partial class DesignBuilderViewModel
     });
 
     /// <summary>The simulated response table as CSV, or null with a status message before a simulation ran.</summary>
-    public string? BuildSimulationTableCsv() => HasSimulatorResult ? BuildCsv() : NoResult("Msg.NoSimulation");
+    public string? BuildSimulationTableCsv()
+        => HasSimulatorResult && _simulationTable is { } table ? SimulationCsv(table) : NoResult("Msg.NoSimulation");
 
-    public string? BuildGridSimulationTableCsv() => HasGridResult ? BuildCsv() : NoResult("Msg.NoSimulation");
+    public string? BuildGridSimulationTableCsv()
+        => HasGridResult && _gridSimulationTable is { } table ? GridSimulationCsv(table) : NoResult("Msg.NoSimulation");
 
     /// <summary>
     /// The prediction equations of the fitted responses (the GLM ones aside) as a workbook, or null

@@ -49,6 +49,8 @@ public sealed partial class DesignBuilderViewModel
         _modelSelEmptyHint = Loc.T("ModelSel.EmptyHint");
         _simulatorRows = new ObservableCollection<SimulatorFactorRow>();
         _simulatorResponseRows = new ObservableCollection<SimulatorResponseRow>();
+        _simulatorDraws = 10000;
+        _gridDrawsPerCell = 200;
         _selectedReportPaper = Settings.UserSettings.Load().ResolveReportPaperSize();
         _powerAlpha = 0.05;
         _powerTarget = 0.8;
@@ -267,6 +269,7 @@ public sealed partial class DesignBuilderViewModel
         Summary = HasDesign
             ? string.Format(CultureInfo.CurrentCulture, Loc.T("Msg.DesignSummary"), project.Config.DesignKind, DesignRows.Count, factors.Count)
             : string.Empty;
+        SyncSimulatorRows();
         TableStructureChanged?.Invoke(this, EventArgs.Empty);
     }
 

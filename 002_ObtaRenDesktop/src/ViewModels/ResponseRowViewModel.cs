@@ -1,6 +1,8 @@
 using System.Globalization;
 using CommunityToolkit.Mvvm.ComponentModel;
 using ObtaRen.Core.Responses;
+using ObtaRen.Core.Simulation;
+using ObtaRen.Desktop.Localization;
 
 namespace ObtaRen.Desktop.ViewModels;
 
@@ -57,5 +59,43 @@ public sealed partial class ResponseRowViewModel : ObservableObject
     {
         get => Trials.ToString(CultureInfo.CurrentCulture);
         set => Trials = int.TryParse(value, NumberStyles.Integer, CultureInfo.CurrentCulture, out var n) ? n : 0;
+    }
+
+    // ── Simulation: the equation the response is simulated from ──
+
+    /// <summary>The factor names an equation may use (the design's), asked at each check.</summary>
+    public Func<IReadOnlyList<string>>? EquationFactorNames { get; set; }
+
+    [ObservableProperty] private string _simulationEquation = string.Empty;
+
+    /// <summary>What the typed equation means, or why it does not parse; empty while none is typed.</summary>
+    [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(HasEquationMeaning))]
+    private string _equationMeaning = string.Empty;
+
+    [ObservableProperty] private bool _equationHasError;
+
+    public bool HasEquationMeaning => EquationMeaning.Length > 0;
+
+    /// <summary>The checked equation; null while none is typed or it does not parse.</summary>
+    public ModelEquation? Equation { get; private set; }
+
+    partial void OnSimulationEquationChanged(string value) => CheckEquation();
+
+    /// <summary>Parses the equation over the current factor names (001 <see cref="ModelEquation.TryParse"/>).</summary>
+    public void CheckEquation()
+    {
+        Equation = null;
+        if (string.IsNullOrWhiteSpace(SimulationEquation))
+        {
+            EquationHasError = false;
+            EquationMeaning = string.Empty;
+            return;
+        }
+        EquationHasError = !ModelEquation.TryParse(SimulationEquation, EquationFactorNames?.Invoke() ?? [], out var equation, out var error);
+        Equation = equation;
+        EquationMeaning = equation is null
+            ? error ?? string.Empty
+            : string.Format(CultureInfo.CurrentCulture, Loc.T("Sim.EquationMeaning"), Name, equation.Display, equation.Degree);
     }
 }
