@@ -776,6 +776,9 @@ public sealed partial class Loc
         ["Sim.CaptionSpec"] = (" · out of spec {0:0.##%} · Cpk {1:0.##}", " · außerhalb der Spezifikation {0:0.##%} · Cpk {1:0.##}"),
         ["Sim.EffectTitle"] = ("{0} over {1}", "{0} über {1}"),
         ["Sim.Doc.Title"] = ("Monte-Carlo simulation", "Monte-Carlo-Simulation"),
+        ["Sim.Doc.Setup"] = ("Setup", "Einstellungen"),
+        ["Sim.Doc.Stats"] = ("Simulated responses", "Simulierte Zielgrößen"),
+        ["Sim.Grid.Cells"] = ("Grid points", "Rasterpunkte"),
         ["Sim.Doc.Draws"] = ("Draws", "Ziehungen"),
         ["Sim.Doc.DrawsPerCell"] = ("Draws per grid point", "Ziehungen je Rasterpunkt"),
         ["Sim.Doc.OverallDefect"] = ("Draws out of spec (any response)", "Ziehungen außerhalb der Spezifikation (irgendeine Zielgröße)"),
@@ -787,6 +790,7 @@ public sealed partial class Loc
         ["Sim.Grid.Title"] = ("Grid simulation", "Raster-Simulation"),
         ["Sim.Csv.Draw"] = ("Draw", "Ziehung"),
         ["Sim.Csv.Cell"] = ("Grid point", "Rasterpunkt"),
+        ["Sim.OnScale"] = ("{0} [{1}]", "{0} [{1}]"),
         ["Enum.InputDistribution.Normal"] = ("Normal", "Normal"),
         ["Enum.InputDistribution.Uniform"] = ("Uniform", "Gleichverteilt"),
 

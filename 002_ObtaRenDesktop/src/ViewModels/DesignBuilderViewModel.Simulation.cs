@@ -8,6 +8,7 @@ using ObtaRen.Core.Models;
 using ObtaRen.Core.Persistence;
 using ObtaRen.Core.Responses;
 using ObtaRen.Core.Simulation;
+using ObtaRen.Core.Transforms;
 using ObtaRen.Desktop.Controls;
 using ObtaRen.Desktop.Errors;
 using ObtaRen.Desktop.Localization;
@@ -183,16 +184,23 @@ public sealed partial class DesignBuilderViewModel
 
     /// <summary>
     /// The least-squares fits with their spec limits and the residual SD of their simulator rows
-    /// (GLM fits have no residual SD and stay out).
+    /// (GLM fits have no residual SD and stay out). A transformed fit is simulated on the scale it
+    /// was fitted on: its name says which, and its spec limits are carried onto that scale.
     /// </summary>
     private List<FittedResponse> FittedResponses()
         => AnalysisResponses.Where(r => r.Fit is not null).Select(r =>
         {
             var spec = _project.Responses.FirstOrDefault(s => s.Name == r.Name);
-            var response = new Response(r.Name, Enum.TryParse<Goal>(spec?.Goal, out var goal) ? goal : Goal.Maximize)
+            var t = r.Transform;
+            bool none = t.Name == ResponseTransform.None.Name;
+            double lower = t.Forward(spec?.Lower ?? double.NaN), upper = t.Forward(spec?.Upper ?? double.NaN);
+            // A decreasing transform (1/y) turns the upper limit into the lower one.
+            if (t.Forward(2) < t.Forward(1)) (lower, upper) = (upper, lower);
+            var response = new Response(none ? r.Name : string.Format(CultureInfo.CurrentCulture, Loc.T("Sim.OnScale"), r.Name, t.Name),
+                Enum.TryParse<Goal>(spec?.Goal, out var goal) ? goal : Goal.Maximize)
             {
-                LowerBound = spec?.Lower ?? double.NaN,
-                UpperBound = spec?.Upper ?? double.NaN,
+                LowerBound = lower,
+                UpperBound = upper,
             };
             return new FittedResponse(r.Fit!, response, SimulatorResponseRows.FirstOrDefault(s => s.Name == r.Name)?.ResidualSd);
         }).ToList();
@@ -318,9 +326,11 @@ public sealed partial class DesignBuilderViewModel
         var builder = new OutputDocumentBuilder(Loc.T("Sim.Doc.Title"));
         builder.Group(Loc.T("Sim.Doc.Title"), level: 1, useCard: false, configure: g =>
         {
+            g.SubSectionHeader(Loc.T("Sim.Doc.Setup"));
             g.Param(Loc.T("Sim.Doc.Draws"), draws.ToString(inv));
             if (double.IsFinite(outcome.OverallDefectRate))
                 g.Param(Loc.T("Sim.Doc.OverallDefect"), outcome.OverallDefectRate.ToString("0.##%", inv));
+            g.SubSectionHeader(Loc.T("Sim.Doc.Stats"));
             g.TableHeader([Loc.T("Sim.Doc.Response"), Loc.T("Sim.Doc.Mean"), Loc.T("Sim.Doc.Sd"), "P5", Loc.T("Sim.Doc.Median"), "P95",
                 Loc.T("Sim.Doc.Defect"), "Cpk"]);
             foreach (var s in outcome.Responses.Select(d => d.Stats))
@@ -339,7 +349,9 @@ public sealed partial class DesignBuilderViewModel
         var builder = new OutputDocumentBuilder(Loc.T("Sim.Grid.Title"));
         builder.Group(Loc.T("Sim.Grid.Title"), level: 1, useCard: false, configure: g =>
         {
+            g.SubSectionHeader(Loc.T("Sim.Doc.Setup"));
             g.Param(Loc.T("Sim.Doc.DrawsPerCell"), draws.ToString(inv));
+            g.SubSectionHeader(Loc.T("Sim.Grid.Cells"));
             var header = result.FactorNames.ToList();
             foreach (var name in result.ResponseNames)
                 header.AddRange([name + " " + Loc.T("Sim.Doc.Mean"), name + " " + Loc.T("Sim.Doc.Sd")]);

@@ -89,6 +89,22 @@ public class SimulationTests
     }
 
     [Fact]
+    public void MonteCarlo_OfALogFit_RunsOnTheLogScale_WithTheSpecLimitCarriedOver()
+    {
+        var vm = AnalysisTests.TwoSquared([[10], [18], [14], [26]]);
+        vm.Responses[0].UpperText = "20";
+        vm.SelectedTransform = TransformChoice.Log;
+        vm.EvaluateCommand.Execute(null);
+
+        vm.RunSimulationCommand.Execute(null);
+
+        var panel = Assert.Single(vm.SimulatorPanels!);
+        Assert.Equal("Y [Log]", panel.Response);
+        Assert.Equal(Math.Log(20), panel.UpperSpec, 12);
+        Assert.True(double.IsNaN(panel.LowerSpec));
+    }
+
+    [Fact]
     public void GridSimulation_OverThreeLevelsOfA_GivesTheModelAtEachLevel_AndTheCsvHoldsEveryDraw()
     {
         // A at -1, 0, +1 with B at 0 and no noise: 12, 17, 22 in every draw.
