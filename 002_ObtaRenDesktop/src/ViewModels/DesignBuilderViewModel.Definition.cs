@@ -77,6 +77,7 @@ public sealed partial class DesignBuilderViewModel
                     TargetText = NumberText(spec.Target),
                     LowerText = NumberText(spec.Lower),
                     UpperText = NumberText(spec.Upper),
+                    EquationFactorNames = EquationFactorNames,
                 };
                 row.PropertyChanged += OnDefinitionRowChanged;
                 Responses.Add(row);
@@ -154,7 +155,7 @@ public sealed partial class DesignBuilderViewModel
     [RelayCommand]
     private void AddResponse()
     {
-        var row = new ResponseRowViewModel { Name = "Y" + (Responses.Count + 1).ToString(CultureInfo.InvariantCulture) };
+        var row = new ResponseRowViewModel { Name = "Y" + (Responses.Count + 1).ToString(CultureInfo.InvariantCulture), EquationFactorNames = EquationFactorNames };
         row.PropertyChanged += OnDefinitionRowChanged;
         Responses.Add(row);
         WriteBackDefinition();
