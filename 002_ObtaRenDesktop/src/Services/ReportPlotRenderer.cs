@@ -92,7 +92,9 @@ public static class ReportPlotRenderer
         {
             var target = new Avalonia.Rect(0, 0, pixelSize.Width, pixelSize.Height);
             context.DrawRectangle(Avalonia.Media.Brushes.White, null, target);
-            context.DrawImage(temp, target);
+            // The source rectangle is in the bitmap's pixels: the whole image, not its size in
+            // device-independent units (which at 96 × scale DPI is only its top-left corner).
+            context.DrawImage(temp, target, target);
         }
         using var ms = new MemoryStream();
         flattened.Save(ms);

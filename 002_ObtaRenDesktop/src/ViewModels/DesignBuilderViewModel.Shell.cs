@@ -147,11 +147,11 @@ public sealed partial class DesignBuilderViewModel
             sections.Add((Loc.T("Report.Validation"), WriteValidationSection));
 
         var builder = new OutputDocumentBuilder(Loc.T("Report.Title"));
-        builder.Group(Loc.T("Report.Contents"), level: 1, useCard: false, configure: g => WriteTableOfContents(g, sections.Select(s => s.Title)));
+        builder.Group(Loc.T("Report.Contents"), level: 1, configure: g => WriteTableOfContents(g, sections.Select(s => s.Title)));
         foreach (var (title, write) in sections)
-            builder.Group(title, level: 1, useCard: false, configure: write);
+            builder.Group(title, level: 1, configure: write);
         foreach (var response in fitted)
-            builder.Group(Loc.T("Report.Diagnostics") + " — " + response.Name, level: 1, useCard: false, blockId: "report-diag-" + response.Name);
+            builder.Group(Loc.T("Report.Diagnostics") + " — " + response.Name, level: 1, blockId: "report-diag-" + response.Name);
         var document = builder.Build();
 
         // The residual plots are queued for native rendering into their response's diagnostics group.
@@ -167,19 +167,6 @@ public sealed partial class DesignBuilderViewModel
                 AddReportPlot(plots, group, response, Loc.T("Report.Plot.ResidVsOrder"), order, residOrder, Loc.T("Table.Run"), Loc.T("Report.Plot.Residual"), connectLine: true, referenceY: 0);
         }
         return new ReportModel(document, plots);
-    }
-
-    public string BuildReportMarkdown()
-    {
-        var sb = new StringBuilder();
-        sb.AppendLine("# " + Loc.T("Report.Title")).AppendLine();
-        sb.AppendLine("## " + Loc.T("Main.DesignTable")).AppendLine();
-        sb.AppendLine(Loc.T("Main.DesignKind") + ": " + _project.Config.DesignKind).AppendLine();
-        sb.AppendLine("| " + string.Join(" | ", ColumnHeaders) + " |");
-        sb.AppendLine("|" + string.Concat(Enumerable.Repeat("---|", ColumnHeaders.Count)));
-        foreach (var row in DesignRows)
-            sb.AppendLine("| " + string.Join(" | ", row.Cells.Select(c => Convert.ToString(c, CultureInfo.CurrentCulture))) + " |");
-        return sb.ToString();
     }
 
     /// <summary>Asked by the "design incompatible" dialog: switch the design to an optimal one, which is then generated.</summary>

@@ -220,8 +220,8 @@ public partial class MainWindow : Window
             if (file.Name.EndsWith(".md", StringComparison.OrdinalIgnoreCase))
             {
                 await SafeStorageWriter.WriteTextAsync(file, _vm.BuildReportMarkdown());
-                // Markdown needs no model or rendered plots, so it returns before the heavier
-                // report build.
+                // Markdown carries the report's text and tables, its plots by title only, so it
+                // returns before the plots are rendered.
                 return;
             }
             var model = _vm.BuildFullReport();
@@ -235,7 +235,7 @@ public partial class MainWindow : Window
             var bytes = data.Export(
                 model.Document, exportOptions, images, footer,
                 Loc.T("Report.HashLabel"),
-                _settings.ResolveReportPaperSize());
+                _vm.SelectedReportPaper);
             await SafeStorageWriter.WriteBytesAsync(file, bytes);
         }
         catch (Exception ex)

@@ -207,7 +207,8 @@ public static class DocumentPdfExporter
 
     /// <summary>TableBlock -> fixed-width text grid: a header row followed by
     /// one line per row, each column padded to its widest cell so values stay
-    /// aligned in the monospace font. Transposed tables are flipped before
+    /// aligned in the monospace font; the widest cells wrap where the table would
+    /// be wider than the page. Transposed tables are flipped before
     /// layout.</summary>
     private static Cursor WriteTable(PdfDocument doc, Fonts f, Cursor c, TableBlock tb, CultureInfo culture)
     {
@@ -243,22 +244,59 @@ public static class DocumentPdfExporter
             for (int i = 0; i <= rowCount; i++)
                 width[j] = Math.Max(width[j], (cells[i, j] ?? "").Length);
 
+        // A table wider than the text column narrows its widest columns, one character at a time,
+        // until a line fits; their cells then wrap onto further lines of the row.
+        int fit = (int)((c.Page.Width.Point - 2 * Margin) / c.Gfx.MeasureString("0", f.Mono).Width);
+        while (width.Sum() + 2 * (n - 1) > fit && width.Max() > 1)
+            width[Array.IndexOf(width, width.Max())]--;
+
         for (int i = 0; i <= rowCount; i++)
         {
-            // Room is checked per row, so long tables split across pages without repeating the
-            // header row.
-            c = EnsureRoom(doc, f, c, LineHeight);
-            var sb = new System.Text.StringBuilder();
+            var parts = new List<string>[n];
             for (int j = 0; j < n; j++)
+                parts[j] = WrapCell(cells[i, j] ?? "", width[j]);
+            int lines = parts.Max(p => p.Count);
+            // Room is checked per row, so long tables split across pages without repeating the
+            // header row, and a row's wrapped lines stay together.
+            c = EnsureRoom(doc, f, c, LineHeight * lines);
+            for (int k = 0; k < lines; k++)
             {
-                // Two spaces separate columns.
-                if (j > 0) sb.Append("  ");
-                sb.Append((cells[i, j] ?? "").PadRight(width[j]));
+                var sb = new System.Text.StringBuilder();
+                for (int j = 0; j < n; j++)
+                {
+                    // Two spaces separate columns.
+                    if (j > 0) sb.Append("  ");
+                    sb.Append((k < parts[j].Count ? parts[j][k] : "").PadRight(width[j]));
+                }
+                c = WriteLine(c, i == 0 ? f.HeadingMono : f.Mono, sb.ToString().TrimEnd());
             }
-            c = WriteLine(c, i == 0 ? f.HeadingMono : f.Mono, sb.ToString());
         }
         c.Y += 4;
         return c;
+    }
+
+    /// <summary>A cell's text in lines of at most <paramref name="width"/> characters, broken
+    /// at spaces where a word fits and inside a longer word.</summary>
+    private static List<string> WrapCell(string text, int width)
+    {
+        var lines = new List<string>();
+        var line = new System.Text.StringBuilder();
+        foreach (string word in text.Split(' '))
+        {
+            string rest = word;
+            if (line.Length > 0 && line.Length + 1 + rest.Length > width)
+            {
+                lines.Add(line.ToString());
+                line.Clear();
+            }
+            if (line.Length > 0) line.Append(' ');
+            // Only a word longer than a whole line gets here with an empty line: it is cut.
+            for (; line.Length + rest.Length > width; rest = rest[width..])
+                lines.Add(rest[..width]);
+            line.Append(rest);
+        }
+        lines.Add(line.ToString());
+        return lines;
     }
 
     /// <summary>Plot slot: embed the pre-rendered PNG when provided; otherwise
@@ -345,6 +383,9 @@ public static class DocumentPdfExporter
     private static Cursor NewPage(PdfDocument doc, Fonts f, string title)
     {
         PdfPage page = doc.AddPage();
+        // The report layout is A4 (the report exporter reflows it onto other paper), whatever
+        // PDFsharp's default for the machine's region is.
+        page.Size = PdfSharp.PageSize.A4;
         XGraphics gfx = XGraphics.FromPdfPage(page);
         var c = new Cursor { Page = page, Gfx = gfx, Y = Margin };
 

@@ -5,11 +5,11 @@ using Avalonia.Headless;
 
 namespace ObtaRen.Tests.Desktop;
 
-/// <summary>The program's own App (App.axaml: themes, tokens, styles) on the headless platform.</summary>
+/// <summary>The program's own App (App.axaml: themes, tokens, styles) on the headless platform, drawn by Skia so rendered images hold pixels.</summary>
 public static class HeadlessApp
 {
     public static AppBuilder BuildAvaloniaApp()
-        => AppBuilder.Configure<ObtaRen.Desktop.App>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
+        => AppBuilder.Configure<ObtaRen.Desktop.App>().UseSkia().UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = false });
 }
 
 /// <summary>

@@ -24,7 +24,7 @@ namespace ObtaRen.Tests.Desktop;
 [Collection("Loc")]
 public class MainWindowStartTests
 {
-    private static (MainWindow Window, DesignBuilderViewModel Vm) Open()
+    internal static (MainWindow Window, DesignBuilderViewModel Vm) Open()
     {
         var vm = new DesignBuilderViewModel(new AutoSaveService(Directory.CreateTempSubdirectory().FullName, new AutoSaveOptions()));
         vm.IsStartScreenVisible = true;

@@ -37,10 +37,10 @@ public partial class SupportReportDialog : Window
             Title = Loc.T("Support.Dialog.Title")
         };
         dialog._projectFile = projectFile;
-        dialog.IntroText.Text = Loc.T("Support.Dialog.Intro");
-        dialog.PrivacyText.Text = Loc.T("Support.Dialog.Privacy");
+        dialog.FindControl<TextBlock>("IntroText")!.Text = Loc.T("Support.Dialog.Intro");
+        dialog.FindControl<TextBlock>("PrivacyText")!.Text = Loc.T("Support.Dialog.Privacy");
 
-        var includeProject = dialog.IncludeProjectCheck;
+        var includeProject = dialog.FindControl<CheckBox>("IncludeProjectCheck")!;
         // The checkbox stays hidden and unchecked when the project file is absent, so
         // CreatePackage then passes null.
         if (!String.IsNullOrEmpty(projectFile) && System.IO.File.Exists(projectFile))
@@ -50,19 +50,19 @@ public partial class SupportReportDialog : Window
             includeProject.IsVisible = true;
         }
 
-        var create = dialog.CreateButton;
+        var create = dialog.FindControl<Button>("CreateButton")!;
         create.Content = Loc.T("Support.Dialog.Create");
         create.Click += (_, _) => dialog.CreatePackage();
 
-        var mail = dialog.MailButton;
+        var mail = dialog.FindControl<Button>("MailButton")!;
         mail.Content = Loc.T("Support.Dialog.Mail");
         mail.Click += (_, _) => dialog.OpenMail();
 
-        var open = dialog.OpenFolderButton;
+        var open = dialog.FindControl<Button>("OpenFolderButton")!;
         open.Content = Loc.T("Support.Dialog.OpenFolder");
         open.Click += (_, _) => SupportReport.OpenFolder(dialog._packagePath);
 
-        var close = dialog.CloseButton;
+        var close = dialog.FindControl<Button>("CloseButton")!;
         close.Content = Loc.T("Support.Dialog.Close");
         // IsCancel lets Escape close the dialog.
         close.IsCancel = true;
@@ -73,9 +73,9 @@ public partial class SupportReportDialog : Window
 
     internal void CreatePackage()
     {
-        var includeProject = IncludeProjectCheck.IsChecked == true;
+        var includeProject = this.FindControl<CheckBox>("IncludeProjectCheck")!.IsChecked == true;
         _packagePath = SupportReport.Create(new SupportReportRequest(null, includeProject ? _projectFile : null));
-        var status = StatusText;
+        var status = this.FindControl<SelectableTextBlock>("StatusText")!;
         status.IsVisible = true;
         // A null path means creation failed; Create stays visible so the user can try again.
         if (_packagePath == null)
@@ -85,14 +85,14 @@ public partial class SupportReportDialog : Window
         }
 
         status.Text = String.Format(System.Globalization.CultureInfo.CurrentCulture, Loc.T("Support.Package"), _packagePath);
-        var hint = AttachHintText;
+        var hint = this.FindControl<TextBlock>("AttachHintText")!;
         hint.Text = String.Format(System.Globalization.CultureInfo.CurrentCulture, Loc.T("Support.AttachHint"), "sales@vendor.example");
         hint.IsVisible = true;
         // Create is hidden after a success, so one dialog builds at most one package, and Mail and
         // Open Folder only ever see a non-null path.
-        CreateButton.IsVisible = false;
-        MailButton.IsVisible = true;
-        OpenFolderButton.IsVisible = true;
+        this.FindControl<Button>("CreateButton")!.IsVisible = false;
+        this.FindControl<Button>("MailButton")!.IsVisible = true;
+        this.FindControl<Button>("OpenFolderButton")!.IsVisible = true;
     }
 
     internal void OpenMail()
@@ -103,6 +103,6 @@ public partial class SupportReportDialog : Window
             return;
 
         SupportReport.OpenFolder(_packagePath);
-        AttachHintText.Text = Loc.T("Support.MailFailed");
+        this.FindControl<TextBlock>("AttachHintText")!.Text = Loc.T("Support.MailFailed");
     }
 }
