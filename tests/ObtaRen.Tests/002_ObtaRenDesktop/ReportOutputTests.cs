@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Runtime.InteropServices;
@@ -29,22 +30,34 @@ public class ReportOutputTests
     [AvaloniaFact]
     public void PaperChosenInTheReportMenu_IsThePdfPageSize()
     {
-        var (window, vm) = MainWindowStartTests.Open();
-        var report = vm.BuildFullReport().Document;
-        foreach (var (item, width, height) in new[] { ("ReportPaperLetterItem", 612.0, 792.0), ("ReportPaperA4Item", 595.3, 841.9) })
+        // A user in the US, whose region's paper is Letter, chooses each paper in turn.
+        var culture = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = CultureInfo.GetCultureInfo("en-US");
+        CultureInfo.CurrentCulture.ClearCachedData();
+        try
         {
-            window.FindControl<MenuItem>(item)!.RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
-            byte[] pdf = new PdfReportExporter().Export(report, ExportOptions.WithCurrentCulture(), null,
-                DesignBuilderViewModel.BuildReportFooter(), "SHA-256", vm.SelectedReportPaper);
-
-            using var read = PdfSharp.Pdf.IO.PdfReader.Open(new MemoryStream(pdf), PdfSharp.Pdf.IO.PdfDocumentOpenMode.Import);
-            Assert.All(read.Pages.Cast<PdfSharp.Pdf.PdfPage>(), page =>
+            var (window, vm) = MainWindowStartTests.Open();
+            var report = vm.BuildFullReport().Document;
+            foreach (var (item, width, height) in new[] { ("ReportPaperA4Item", 595.3, 841.9), ("ReportPaperLetterItem", 612.0, 792.0) })
             {
-                Assert.Equal(width, page.Width.Point, 0.5);
-                Assert.Equal(height, page.Height.Point, 0.5);
-            });
+                window.FindControl<MenuItem>(item)!.RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
+                byte[] pdf = new PdfReportExporter().Export(report, ExportOptions.WithCurrentCulture(), null,
+                    DesignBuilderViewModel.BuildReportFooter(), "SHA-256", vm.SelectedReportPaper);
+
+                using var read = PdfSharp.Pdf.IO.PdfReader.Open(new MemoryStream(pdf), PdfSharp.Pdf.IO.PdfDocumentOpenMode.Import);
+                Assert.All(read.Pages.Cast<PdfSharp.Pdf.PdfPage>(), page =>
+                {
+                    Assert.Equal(width, page.Width.Point, 0.5);
+                    Assert.Equal(height, page.Height.Point, 0.5);
+                });
+            }
+            window.Close();
         }
-        window.Close();
+        finally
+        {
+            CultureInfo.CurrentCulture = culture;
+            CultureInfo.CurrentCulture.ClearCachedData();
+        }
     }
 
     [Fact]
