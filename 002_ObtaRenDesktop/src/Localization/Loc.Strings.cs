@@ -754,6 +754,34 @@ public sealed partial class Loc
         // Evaluation: transform choice, back-transformed predictions, interpretation, prediction and diagnostic tiles
 
         // Optimization: goals, desirability plots, Pareto front, robust optimum, sensitivity, ramps, mixture trace, PoE
+        ["Opt.Goals"] = ("Goals and weights", "Ziele und Gewichte"),
+        ["Opt.WeightS"] = ("Weight ↓", "Gewicht ↓"),
+        ["Opt.WeightS.Tip"] = ("Shape of the desirability below the target (or of its single ramp): above 1 it rises late, below 1 early.", "Form der Erwünschtheit unterhalb des Zielwerts (oder ihrer einzigen Rampe): über 1 steigt sie spät, unter 1 früh."),
+        ["Opt.WeightT"] = ("Weight ↑", "Gewicht ↑"),
+        ["Opt.WeightT.Tip"] = ("Shape of the desirability above the target.", "Form der Erwünschtheit oberhalb des Zielwerts."),
+        ["Opt.Importance"] = ("Importance", "Bedeutung"),
+        ["Opt.Importance.Tip"] = ("The response's weight in the overall desirability (0.1 to 10).", "Gewicht der Zielgröße in der Gesamterwünschtheit (0,1 bis 10)."),
+        ["Opt.Robust"] = ("Robust optimum, factor spread σ (coded):", "Robustes Optimum, Streuung σ der Faktoren (kodiert):"),
+        ["Opt.Robust.Tip"] = ("Also keeps each response's propagated spread (PoE) low. The simulator's spreads are used where set, else this σ for every factor.", "Hält zusätzlich die fortgepflanzte Streuung (PoE) jeder Zielgröße klein. Es gelten die Streuungen des Simulators, sonst dieses σ für jeden Faktor."),
+        ["Opt.Robust.Title"] = ("Robust optimum", "Robustes Optimum"),
+        ["Opt.Robust.Nominal"] = ("Nominal optimum", "Nominales Optimum"),
+        ["Opt.Robust.Robust"] = ("Robust optimum", "Robustes Optimum"),
+        ["Opt.Robust.NoPoe"] = ("No response's propagated spread changes over the factor space: set a spread, or fit a model with curvature or interactions.", "Die fortgepflanzte Streuung keiner Zielgröße ändert sich im Faktorraum: Setzen Sie eine Streuung oder passen Sie ein Modell mit Krümmung oder Wechselwirkungen an."),
+        ["Opt.OverallD"] = ("Overall desirability", "Gesamterwünschtheit"),
+        ["Opt.Sensitivity"] = ("Operating window (overall desirability at least {0:0} % of the optimum's {1:0.###}, the other factors at the optimum):", "Arbeitsfenster (Gesamterwünschtheit mindestens {0:0} % der des Optimums {1:0.###}, die anderen Faktoren im Optimum):"),
+        ["Opt.Pareto"] = ("Pareto front", "Pareto-Front"),
+        ["Opt.Pareto.Hint"] = ("Settings no other setting beats on every goal at once. Pick one to move the settings there.", "Einstellungen, die keine andere bei allen Zielen zugleich übertrifft. Wählen Sie eine, um die Einstellungen dorthin zu setzen."),
+        ["Opt.Ramps"] = ("Ramps at the settings", "Rampen bei den Einstellungen"),
+        ["Opt.Ramps.Hint"] = ("Drag a factor's ramp to move the settings.", "Ziehen Sie die Rampe eines Faktors, um die Einstellungen zu verschieben."),
+        ["Opt.Plots"] = ("Desirability plots", "Erwünschtheitsdiagramme"),
+        ["Opt.NoResult"] = ("Set the goals and run the optimization; its ramps and desirability plots show here.", "Legen Sie die Ziele fest und starten Sie die Optimierung; ihre Rampen und Erwünschtheitsdiagramme erscheinen hier."),
+        ["Opt.Poe"] = ("Propagation of error", "Fehlerfortpflanzung"),
+        ["Opt.TraceDirection"] = ("Mixture trace direction", "Richtung der Mischungsspur"),
+        ["Enum.MixtureDirection.Piepel"] = ("Piepel", "Piepel"),
+        ["Enum.MixtureDirection.Cox"] = ("Cox", "Cox"),
+        ["Trace.Deviation"] = ("Deviation from the reference blend", "Abweichung von der Referenzmischung"),
+        ["Msg.Pareto"] = ("Pareto front: {0} settings of {1} feasible.", "Pareto-Front: {0} Einstellungen von {1} zulässigen."),
+        ["Msg.ParetoMixture"] = ("The Pareto front is computed for process factors, not for mixture components.", "Die Pareto-Front wird für Prozessfaktoren berechnet, nicht für Mischungskomponenten."),
 
         // Reports and output: paper size, Markdown, plot images, support package
 

@@ -6,6 +6,7 @@ using ObtaRen.Core.Factors;
 using ObtaRen.Core.Plots;
 using ObtaRen.Core.Simulation;
 using ObtaRen.Core.Transforms;
+using ObtaRen.Desktop.Controls;
 using Dortetro.Output.Documents;
 using ObtaRen.Desktop.Localization;
 
@@ -280,6 +281,41 @@ public sealed partial class AnalysisResponseVm : ObservableObject
     /// <summary>The propagated response standard deviation at the profiler's point.</summary>
     [ObservableProperty] private string _poeAtCurrent = string.Empty;
 
+    /// <summary>The propagated standard deviation over the surface factors ([y step, x step]), the others at the profiler's point.</summary>
+    [ObservableProperty] private double[,]? _poeSurface;
+
+    [ObservableProperty] private string? _poeSpecJson;
+
+    // ── Mixture trace ────────────────────────────────────────────────────────
+    [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(HasMixtureTrace))]
+    private string? _mixtureTraceSpecJson;
+
+    public bool HasMixtureTrace => MixtureTraceSpecJson is not null;
+
+    /// <summary>The trace curves drawn natively: deviation from the reference blend against the fitted response.</summary>
+    [ObservableProperty] private IReadOnlyList<LineSeries>? _mixtureTraceSeries;
+
+    /// <summary>The components by the response range their trace spans, largest first.</summary>
+    [ObservableProperty] private IReadOnlyList<TraceRankingRow> _traceRanking = [];
+
+    private static readonly string[] TraceColors = ["#1e66c0", "#d6602a", "#349658", "#9458b4", "#c4a428", "#3ca8be", "#be4878", "#787c84"];
+
+    /// <summary>
+    /// The mixture trace from the profiler's blend: each component swept over the range it can
+    /// reach, the others rebalanced along <paramref name="direction"/>.
+    /// </summary>
+    public void RebuildMixtureTrace(MixtureDirection direction)
+    {
+        if (Fit is null || MixtureBlend.ComponentIndices(Factors).Count < 2) return;
+        if (Profiler is { } profiler) profiler.Direction = direction;
+        var plot = MixtureTraceBuilder.Build(Fit, Factors, CurrentPoint(), direction);
+        MixtureTraceSeries = plot.Curves.Select((c, i) => new LineSeries(c.ComponentName, c.Deviation.ToArray(), c.Response.ToArray(),
+            TraceColors[i % TraceColors.Length])).ToList();
+        TraceRanking = MixtureTraceSpecBuilder.RankingRows(plot).Select(r => new TraceRankingRow(r.Component, r.DisplayText)).ToList();
+        MixtureTraceSpecJson = MixtureTraceSpecBuilder.BuildJson(plot, Name, Loc.T("Trace.Deviation"));
+    }
+
     /// <summary>Samples the fitted blend surface over the simplex of the three components.</summary>
     /// <param name="pseudo">True: the axes run over the pseudo-components (each from its lower bound).</param>
     /// <param name="margin">The constraint margin of a blend (negative outside).</param>
@@ -315,6 +351,13 @@ public sealed partial class AnalysisResponseVm : ObservableObject
     public void RebuildCartesianSurface()
     {
         if (Fit is null || !SupportsCartesian) return;
+        EvalSurface = SurfaceOf(point => Transform.Inverse(Fit.Predict(point)));
+        RebuildObservedPoints();
+    }
+
+    /// <summary>A value sampled over the two surface factors' coded ranges, the others at the profiler's setting.</summary>
+    private double[,] SurfaceOf(Func<double[], double> value)
+    {
         var fx = Factors[SurfaceXIndex];
         var fy = Factors[SurfaceYIndex];
         var point = CurrentPoint();
@@ -326,11 +369,10 @@ public sealed partial class AnalysisResponseVm : ObservableObject
             for (int ix = 0; ix <= r; ix++)
             {
                 point[SurfaceXIndex] = fx.CodedMin + (fx.CodedMax - fx.CodedMin) * ix / r;
-                surface[iy, ix] = Transform.Inverse(Fit.Predict(point));
+                surface[iy, ix] = value(point);
             }
         }
-        EvalSurface = surface;
-        RebuildObservedPoints();
+        return surface;
     }
 
     public void RebuildObservedPoints()
@@ -366,9 +408,13 @@ public sealed partial class AnalysisResponseVm : ObservableObject
     public void RebuildRobustnessSpecs()
     {
         if (Fit is null || Factors.Count == 0) return;
-        var poe = new PropagationOfError(Fit, Factors, InputVariation);
+        var poe = new PropagationOfError(Fit, Factors, InputVariation) { Direction = Profiler?.Direction ?? default };
         HasInputVariation = poe.HasInputVariation;
         PoeAtCurrent = poe.At(CurrentPoint()).ToString("0.####", CultureInfo.CurrentCulture);
+        PoeSurface = poe.HasInputVariation && SupportsCartesian ? SurfaceOf(poe.At) : null;
+        PoeSpecJson = PoeSurface is { } surface
+            ? ResponseSurfaceSpecBuilder.BuildContourJson(surface, new SurfaceLabels(CartesianXName, CartesianYName, "PoE " + Name), extent: SurfaceSpan)
+            : null;
     }
 
     /// <summary>Sets the colour range to span the shown surface and the observed values.</summary>

@@ -76,6 +76,9 @@ public sealed partial class DesignBuilderViewModel
                     TargetText = NumberText(spec.Target),
                     LowerText = NumberText(spec.Lower),
                     UpperText = NumberText(spec.Upper),
+                    Importance = spec.Importance,
+                    WeightS = spec.WeightS,
+                    WeightT = spec.WeightT,
                 };
                 row.PropertyChanged += OnDefinitionRowChanged;
                 Responses.Add(row);
@@ -93,8 +96,7 @@ public sealed partial class DesignBuilderViewModel
     private void OnDefinitionRowChanged(object? sender, PropertyChangedEventArgs e) => WriteBackDefinition();
 
     /// <summary>
-    /// Writes the rows into the project. Row i stands for the project's spec i, so a response
-    /// keeps what its row does not show (importance and desirability weights).
+    /// Writes the rows into the project. Row i stands for the project's spec i.
     /// </summary>
     private void WriteBackDefinition()
     {
@@ -118,6 +120,9 @@ public sealed partial class DesignBuilderViewModel
                 Target = ParseNumber(row.TargetText),
                 Lower = ParseNumber(row.LowerText),
                 Upper = ParseNumber(row.UpperText),
+                Importance = row.Importance,
+                WeightS = row.WeightS,
+                WeightT = row.WeightT,
             }).ToList(),
             Constraints = constraints.Count > 0 ? constraints : null,
         };

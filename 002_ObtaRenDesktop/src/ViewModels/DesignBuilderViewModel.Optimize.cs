@@ -31,34 +31,40 @@ public sealed partial class DesignBuilderViewModel
             StatusIsError = true;
             return;
         }
+        bool isMixture = factors.All(f => f is MixtureComponent);
+        if (!isMixture && factors.Any(f => f is MixtureComponent))
+        {
+            StatusMessage = Loc.T("Msg.OptimizeMixedMixture");
+            StatusIsError = true;
+            return;
+        }
         try
         {
-            var responses = evaluated.Select(r => new DesirabilityResponse(
-                r.Fit is { } fit ? new RsmResponsePredictor(fit, r.Transform) : new GlmResponsePredictor(r.Glm!),
-                DesirabilityGoal(r))).ToList();
-            double spread = RobustOptimize ? RobustOptSpread : 0;
+            var responses = DesirabilityResponses(evaluated);
             OptimizationResult result;
-            if (factors.All(f => f is MixtureComponent))
+            if (RobustOptimize)
             {
-                result = new MixtureDesirabilityOptimizer().Optimize(responses, factors.Cast<MixtureComponent>().ToList(),
-                    new MixtureDesirabilityOptions { RobustSpread = spread });
-            }
-            else if (factors.Any(f => f is MixtureComponent))
-            {
-                StatusMessage = Loc.T("Msg.OptimizeMixedMixture");
-                StatusIsError = true;
-                return;
+                // The nominal optimum first, then the one that also keeps each response's
+                // propagated spread low (a minimized PoE goal beside each response).
+                var nominal = RunOptimizer(responses, factors, 0);
+                var poe = PoeResponses(evaluated, factors);
+                responses = [.. responses, .. poe.Select(p => p.Goal)];
+                result = RunOptimizer(responses, factors, RobustOptSpread);
+                RobustDocument = BuildRobustDocument(nominal, result, responses.Take(evaluated.Count).ToList(), poe, factors);
+                HasRobustResult = true;
             }
             else
             {
-                result = new DesirabilityOptimizer().Optimize(responses, factors, CoreConstraints(factors),
-                    new DesirabilityOptions { RobustSpread = spread });
+                result = RunOptimizer(responses, factors, 0);
+                RobustDocument = null;
+                HasRobustResult = false;
             }
 
             _analysis.LastOptimizationResult = result;
             _analysis.LastOptimizationFits = evaluated.Where(r => r.Fit is not null).Select(r => (r.Name, r.Fit!)).ToList();
             OptimizeResultsText = OptimizeText(result, factors);
             HasOptimizeResult = true;
+            if (!isMixture) ShowOptimum(responses, factors, result.BestCoded);
             StatusIsError = false;
             StatusMessage = string.Format(CultureInfo.CurrentCulture, Loc.T("Msg.Optimized"), result.OverallDesirability);
         }
@@ -67,6 +73,20 @@ public sealed partial class DesignBuilderViewModel
             ReportError(ex, UserErrorContext.Optimize);
         }
     }
+
+    /// <summary>Each evaluated response with its predictor and goal.</summary>
+    private List<DesirabilityResponse> DesirabilityResponses(IEnumerable<AnalysisResponseVm> evaluated)
+        => evaluated.Select(r => new DesirabilityResponse(
+            r.Fit is { } fit ? new RsmResponsePredictor(fit, r.Transform) : new GlmResponsePredictor(r.Glm!),
+            DesirabilityGoal(r))).ToList();
+
+    /// <summary>The desirability optimum: mixture components through the mixture optimizer, process factors through the general one.</summary>
+    private OptimizationResult RunOptimizer(IReadOnlyList<DesirabilityResponse> responses, IReadOnlyList<Factor> factors, double spread)
+        => factors.All(f => f is MixtureComponent)
+            ? new MixtureDesirabilityOptimizer().Optimize(responses, factors.Cast<MixtureComponent>().ToList(),
+                new MixtureDesirabilityOptions { RobustSpread = spread })
+            : new DesirabilityOptimizer().Optimize(responses, factors, CoreConstraints(factors),
+                new DesirabilityOptions { RobustSpread = spread });
 
     /// <summary>
     /// The response with the goal, bounds, importance and weights of its project spec. An unset
@@ -114,5 +134,6 @@ public sealed partial class DesignBuilderViewModel
         _analysis.LastOptimizationFits = null;
         OptimizeResultsText = string.Empty;
         HasOptimizeResult = false;
+        ClearOptimizationSurface();
     }
 }

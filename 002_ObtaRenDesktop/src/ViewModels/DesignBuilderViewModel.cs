@@ -147,6 +147,7 @@ public sealed partial class DesignBuilderViewModel : ObservableObject, IRunExclu
             }
             BuildResidualPlots(vm, fit);
             vm.RebuildRobustnessSpecs();
+            vm.RebuildMixtureTrace(TraceDirection);
         }
         else
         {

@@ -1,6 +1,7 @@
 using Avalonia.Controls;
 using Avalonia.Platform.Storage;
 using ObtaRen.Core;
+using ObtaRen.Core.Plots;
 using System.IO.Compression;
 using System.Text.Json;
 
@@ -20,4 +21,19 @@ public sealed class DesignRowViewModel
     public object?[] Cells { get; }
 }
 
-public sealed record DesirabilityTrace(string Name, double[] X, double[] D, double OptimumY);
+/// <summary>
+/// One desirability plot of the optimum: the overall or one response's desirability along the
+/// first surface factor through the optimum (X, D; OptimumY at the optimum) and over both surface
+/// factors (Surface, [y step, x step]), the other factors at the optimum.
+/// </summary>
+public sealed record DesirabilityTrace(string Name, double[] X, double[] D, double OptimumY)
+{
+    public double[,]? Surface { get; init; }
+
+    /// <summary>The optimum on the surface, drawn as a marked point.</summary>
+    public IReadOnlyList<SurfaceRunPoint>? OptimumPoint { get; init; }
+
+    public string? ContourSpecJson { get; init; }
+
+    public string? Surface3DSpecJson { get; init; }
+}

@@ -45,6 +45,11 @@ public sealed partial class ResponseRowViewModel : ObservableObject
     [NotifyPropertyChangedFor(nameof(TrialsText), nameof(ShowTrialsWarning))]
     private int _trials = 1;
 
+    // ── Optimization: the desirability's importance and shape weights (as 001 Response) ──
+    [ObservableProperty] private double _importance = 1;
+    [ObservableProperty] private double _weightS = 1;
+    [ObservableProperty] private double _weightT = 1;
+
     public bool IsTarget => Goal == Goal.Target;
 
     public bool IsBinomial => Distribution == ResponseDistribution.Binomial;

@@ -41,21 +41,21 @@ public partial class MainWindow : Window
         Grid.SetColumn(goalBox, 1);
         row.Children.Add(goalBox);
 
-        row.Children.Add(CreateResponseTextBox(2, "Lower"));
-        row.Children.Add(CreateResponseTextBox(3, "Upper"));
+        row.Children.Add(CreateResponseTextBox(2, "LowerText"));
+        row.Children.Add(CreateResponseTextBox(3, "UpperText"));
 
-        var targetBox = CreateResponseTextBox(4, "Target");
-        // Target is editable only while ShowsTarget is true; the bound value is kept when the box
+        var targetBox = CreateResponseTextBox(4, "TargetText");
+        // Target is editable only while IsTarget is true; the bound value is kept when the box
         // is disabled.
-        targetBox[!InputElement.IsEnabledProperty] = new Binding("ShowsTarget");
+        targetBox[!InputElement.IsEnabledProperty] = new Binding("IsTarget");
         row.Children.Add(targetBox);
 
         row.Children.Add(CreateResponseNumberBox(5, "WeightS", 0.1m));
 
         var weightTBox = CreateResponseNumberBox(6, "WeightT", 0.1m);
-        // WeightT follows the same ShowsTarget rule as Target, so both enable and disable
+        // WeightT follows the same IsTarget rule as Target, so both enable and disable
         // together.
-        weightTBox[!InputElement.IsEnabledProperty] = new Binding("ShowsTarget");
+        weightTBox[!InputElement.IsEnabledProperty] = new Binding("IsTarget");
         row.Children.Add(weightTBox);
 
         row.Children.Add(CreateResponseNumberBox(7, "Importance", 0.5m));

@@ -36,10 +36,10 @@ public partial class MainWindow : Window
         var contour = new ContourControl();
         contour.Bind(ContourControl.SurfaceProperty, new Binding("Surface"));
         contour.Levels = 12;
-        // Axis names come from the window's view model, reached through the element named "Root",
+        // Axis names come from the window's view model, reached through the item's window,
         // because the item itself does not carry them.
-        contour.Bind(ContourControl.XNameProperty, new Binding("DataContext.CartesianXName") { ElementName = "Root" });
-        contour.Bind(ContourControl.YNameProperty, new Binding("DataContext.CartesianYName") { ElementName = "Root" });
+        contour.Bind(ContourControl.XNameProperty, new Binding("DataContext.CartesianXName") { RelativeSource = WindowAncestor });
+        contour.Bind(ContourControl.YNameProperty, new Binding("DataContext.CartesianYName") { RelativeSource = WindowAncestor });
         contour.Bind(ContourControl.ResponseNameProperty, new Binding("Name"));
         // Fixed 0..1 colour range, so every response's plots share one colour scale rather than
         // each stretching to its own data.
@@ -50,7 +50,7 @@ public partial class MainWindow : Window
         // without Not, so exactly one of the pair is visible.
         contour.Bind(Visual.IsVisibleProperty, new Binding("DataContext.UsePlotlyDesirability")
         {
-            ElementName = "Root",
+            RelativeSource = WindowAncestor,
             Converter = BoolConverters.Not,
         });
         PlotExport.SetEnabled(contour, true);
@@ -58,15 +58,15 @@ public partial class MainWindow : Window
 
         var surface = new Surface3DControl();
         surface.Bind(Surface3DControl.SurfaceProperty, new Binding("Surface"));
-        surface.Bind(Surface3DControl.XNameProperty, new Binding("DataContext.CartesianXName") { ElementName = "Root" });
-        surface.Bind(Surface3DControl.YNameProperty, new Binding("DataContext.CartesianYName") { ElementName = "Root" });
+        surface.Bind(Surface3DControl.XNameProperty, new Binding("DataContext.CartesianXName") { RelativeSource = WindowAncestor });
+        surface.Bind(Surface3DControl.YNameProperty, new Binding("DataContext.CartesianYName") { RelativeSource = WindowAncestor });
         surface.Bind(Surface3DControl.ResponseNameProperty, new Binding("Name"));
         surface.ColorMin = 0;
         surface.ColorMax = 1;
         surface.Bind(Surface3DControl.ObservedPointsProperty, new Binding("OptimumPoint"));
         surface.Bind(Visual.IsVisibleProperty, new Binding("DataContext.UsePlotlyDesirability")
         {
-            ElementName = "Root",
+            RelativeSource = WindowAncestor,
             Converter = BoolConverters.Not,
         });
         PlotExport.SetEnabled(surface, true);
@@ -94,7 +94,7 @@ public partial class MainWindow : Window
 
         var webPlot = new PlotlySpecView();
         webPlot.Bind(PlotlySpecView.SpecJsonProperty, new Binding(specJsonPath));
-        webPlot.Bind(Visual.IsVisibleProperty, new Binding("DataContext.UsePlotlyDesirability") { ElementName = "Root" });
+        webPlot.Bind(Visual.IsVisibleProperty, new Binding("DataContext.UsePlotlyDesirability") { RelativeSource = WindowAncestor });
         host.Children.Add(webPlot);
 
         return border;

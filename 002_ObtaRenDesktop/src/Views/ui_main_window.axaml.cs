@@ -57,19 +57,19 @@ namespace ObtaRen.Desktop.Views
             atCurrentRow.Children.Add(atCurrentValue);
             card.Children.Add(atCurrentRow);
 
-            var chartBorder = new Border();
+            // The native contour of the spread shares the frame with the web chart, which shows
+            // only while the desirability plots are drawn by the web view.
+            var contour = new ContourControl { Levels = 12 };
+            contour.Bind(ContourControl.SurfaceProperty, new Binding("PoeSurface"));
+            contour.Bind(ContourControl.XNameProperty, new Binding("CartesianXName"));
+            contour.Bind(ContourControl.YNameProperty, new Binding("CartesianYName"));
+            contour.Bind(ContourControl.ExtentProperty, new Binding("SurfaceSpan"));
+            contour.Bind(Visual.IsVisibleProperty, new Binding("DataContext.UsePlotlyDesirability") { RelativeSource = WindowAncestor, Converter = BoolConverters.Not });
+            var chartBorder = CreatePlotFrame(contour, "PoeSpecJson");
             chartBorder.Classes.Add("gfx");
-            // The ARGB value 0x22000000 is black at low alpha, giving a faint frame on light
-            // backgrounds.
-            chartBorder.BorderBrush = new ImmutableSolidColorBrush(0x22000000u);
-            chartBorder.BorderThickness = new Thickness(1);
             // The chart frame is hidden while PoeSpecJson is null, so a card without a
             // specification shows no empty bordered box.
             chartBorder.Bind(Visual.IsVisibleProperty, new Binding("PoeSpecJson") { Converter = ObjectConverters.IsNotNull });
-
-            var chart = new PlotlySpecView();
-            chart.Bind(PlotlySpecView.SpecJsonProperty, new Binding("PoeSpecJson"));
-            chartBorder.Child = chart;
             card.Children.Add(chartBorder);
 
             return card;

@@ -16,19 +16,20 @@ namespace ObtaRen.Tests.Desktop;
 [Collection("Loc")]
 public class AnalysisTests
 {
-    /// <summary>A 2² factorial (A, B in coded ±1) with one measured response per run.</summary>
-    internal static DesignBuilderViewModel TwoSquared(double?[][] measured)
+    /// <summary>A 2² factorial (A, B in coded ±1) with its measured responses (one, Y to be maximized, unless given).</summary>
+    internal static DesignBuilderViewModel TwoSquared(double?[][] measured, ResponseSpec[]? responses = null, string model = "MainEffects")
     {
+        responses ??= [new ResponseSpec("Y", "Maximize")];
         Loc.Instance.Language = AppLanguage.En;
         LicenseManager.ResetForTests();
         var vm = new DesignBuilderViewModel(new AutoSaveService(Directory.CreateTempSubdirectory().FullName, new AutoSaveOptions()));
         vm.LoadProjectJson(DoeProjectSerializer.Save(new DoeProject(
             DoeProjectSerializer.CurrentVersion,
             [new FactorSpec("A", "Continuous", 0, 10), new FactorSpec("B", "Continuous", 1, 2)],
-            [new ResponseSpec("Y", "Maximize")],
-            new DesignConfig("FullFactorial", "Rsm", "MainEffects", "", "", 2, "Circumscribed", 0, 2, "", 0, 0, 0, "DOptimal", 0),
+            responses,
+            new DesignConfig("FullFactorial", "Rsm", model, "", "", 2, "Circumscribed", 0, 2, "", 0, 0, 0, "DOptimal", 0),
             DesignCoded: [[-1, -1], [1, -1], [-1, 1], [1, 1]],
-            SimulatedResponseNames: ["Y"],
+            SimulatedResponseNames: responses.Select(r => r.Name).ToList(),
             SimulatedValues: measured,
             ProjectId: "p1")), null);
         return vm;
