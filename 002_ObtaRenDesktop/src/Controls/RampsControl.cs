@@ -37,6 +37,8 @@ public sealed class RampsControl : Control
     static RampsControl()
     {
         AffectsRender<RampsControl>(SolutionProperty, RevisionProperty);
+        // More or fewer rows change the height the grid wants.
+        AffectsMeasure<RampsControl>(SolutionProperty);
     }
 
     public RampsControl()
@@ -192,6 +194,9 @@ public sealed class RampsControl : Control
     public override void Render(DrawingContext context)
     {
         base.Render(context);
+        // A transparent fill makes the whole area hit-testable, so a press anywhere on a track
+        // starts a drag, not only one on the drawn line or dot.
+        context.FillRectangle(Brushes.Transparent, new Rect(Bounds.Size));
         var solution = Solution;
         if (solution == null || solution.Rows.Count == 0 || Bounds.Width <= 0) return;
 

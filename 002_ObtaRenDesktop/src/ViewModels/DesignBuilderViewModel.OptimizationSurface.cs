@@ -10,6 +10,7 @@ using ObtaRen.Core.Factors;
 using ObtaRen.Core.Plots;
 using ObtaRen.Core.Responses;
 using ObtaRen.Core.Simulation;
+using ObtaRen.Core.Transforms;
 using ObtaRen.Desktop.Controls;
 using ObtaRen.Desktop.Errors;
 using ObtaRen.Desktop.Localization;
@@ -242,6 +243,8 @@ public sealed partial class DesignBuilderViewModel
         builder.Group(Loc.T("Opt.Robust.Title"), level: 1, useCard: false, configure: g =>
         {
             if (poe.Count == 0) g.Text(Loc.T("Opt.Robust.NoPoe"));
+            foreach (var (source, goal) in poe.Where(p => p.Source.Transform.Name != ResponseTransform.None.Name))
+                g.Text(goal.Response.Name + ": " + string.Format(ci, Loc.T("Eval.Robust.Scale"), source.Transform.Name));
             g.TableHeader(new[] { string.Empty, Loc.T("Opt.Robust.Nominal"), Loc.T("Opt.Robust.Robust") });
             g.TableRow(null, new object[] { Loc.T("Opt.OverallD"), OverallAt(goals, nominal.BestCoded).ToString("0.###", ci), OverallAt(goals, robust.BestCoded).ToString("0.###", ci) });
             for (int i = 0; i < factors.Count; i++)
