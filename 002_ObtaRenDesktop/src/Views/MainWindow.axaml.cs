@@ -36,6 +36,7 @@ public partial class MainWindow : Window
         InitializeComponent();
         WireAnalysisArea();
         WireSimulationArea();
+        WireOptimization();
 
         if (this.FindControl<Button>("ExportButton") is { } export)
             export.Click += OnExportClick;
