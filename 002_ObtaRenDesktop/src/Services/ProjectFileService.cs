@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Threading.Tasks;
 using Avalonia.Platform.Storage;
+using CommunityToolkit.Mvvm.Input;
 using ObtaRen.Core.Persistence;
 using ObtaRen.Desktop.Errors;
 using ObtaRen.Desktop.ViewModels;
@@ -12,7 +13,7 @@ namespace ObtaRen.Desktop.Services;
 /// Save / Open / New for the design, backed by <c>.obtaren</c> containers with plain JSON project files as the alternative.
 /// File writes are atomic by default, and every failure is reported through the view model with its context rather than as a bare exception.
 /// </summary>
-public sealed class ProjectFileService
+public sealed partial class ProjectFileService
 {
     private readonly DesignBuilderViewModel vm;
 
@@ -113,6 +114,7 @@ public sealed class ProjectFileService
     }
 
     /// <summary>Opens a specific path (drag-and-drop, or the recent-files list). Same dirty guard and load as <see cref="OpenAsync"/>.</summary>
+    [RelayCommand]
     public async Task<bool> OpenPathAsync(string path)
     {
         bool ok = await ConfirmDiscardAsync().ConfigureAwait(true);
