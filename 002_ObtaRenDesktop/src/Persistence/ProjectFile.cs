@@ -14,7 +14,9 @@ public static class ProjectFile
         if (DoeProjectContainer.LooksLikeContainer(bytes))
         {
             var read = DoeProjectContainer.Read(bytes);
-            return new ProjectFileContent(read.ProjectJson, read.AuditLines, read.Status, read.ChangedEntries);
+            // The container reports entries that differ from its manifest as Corrupt; the window warns on Tampered.
+            var status = read.Status is ContainerIntegrityStatus.Corrupt ? ContainerIntegrityStatus.Tampered : read.Status;
+            return new ProjectFileContent(read.ProjectJson, read.AuditLines, status, read.ChangedEntries);
         }
         return new ProjectFileContent(System.Text.Encoding.UTF8.GetString(bytes).TrimStart('\uFEFF'), [], null, []);
     }

@@ -177,9 +177,9 @@ public sealed partial class ProjectFileService
             return false;
         }
 
-        // The loaded file becomes the current path and the design counts as clean, so an immediate
-        // Save writes back to the same file.
-        vm.MarkSaved(path);
+        // The loaded file becomes the current path, so an immediate Save writes back to the same
+        // file; the loader leaves the design clean, or unsaved when it took a recovered auto-save.
+        vm.CurrentProjectPath = path;
         Remember(path);
         return true;
     }

@@ -138,11 +138,11 @@ public sealed partial class DesignBuilderViewModel
 
     /// <summary>
     /// The hash of what the shown results rest on: the project without its confirmation runs,
-    /// which are checked against the results rather than fitted.
+    /// which are checked against the results rather than fitted, and without its metadata (a save stamps it).
     /// </summary>
     private string ResultsHash()
     {
         TakeTableValues();
-        return DoeProjectSerializer.ComputeIntegrityHash(_project with { ConfirmationRuns = null });
+        return DoeProjectSerializer.ComputeIntegrityHash(_project with { ConfirmationRuns = null, Meta = null });
     }
 }

@@ -71,10 +71,12 @@ public sealed partial class DesignBuilderViewModel
     /// <summary>The container bytes for <paramref name="path"/>, with the save entry of the audit trail (appended once written).</summary>
     public ProjectContainerPayload BuildProjectContainer(string path)
     {
+        // The JSON first: it stamps the modified time, which the hash of the saved state covers.
+        string json = SaveProjectJson();
         string after = ComputeProjectHash();
         var entry = Audit.Make("Save", Path.GetFileName(path), Audit.LastAfterHash ?? string.Empty, after);
         var lines = Audit.ToJsonLines().Append(AuditTrailSerializer.ToJsonLine(entry));
-        var bytes = DoeProjectContainer.Write(SaveProjectJson(), lines, Audit.User, AppVersion, ProjectMetadata.CreatedUtc);
+        var bytes = DoeProjectContainer.Write(json, lines, Audit.User, AppVersion, ProjectMetadata.CreatedUtc);
         return new ProjectContainerPayload(bytes, entry);
     }
 

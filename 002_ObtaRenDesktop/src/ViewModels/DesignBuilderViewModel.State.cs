@@ -116,10 +116,12 @@ public sealed partial class DesignBuilderViewModel
         StatusIsError = false;
     }
 
+    /// <summary>The project as JSON signed with its integrity hash; the last-modified time and user become now and this user.</summary>
     public string SaveProjectJson()
     {
         TakeTableValues();
-        return DoeProjectSerializer.Save(_project);
+        _project = _project with { Meta = ProjectMetadata with { LastModifiedUtc = DateTime.UtcNow, LastModifiedByUser = Environment.UserName } };
+        return DoeProjectSerializer.SaveSigned(_project);
     }
 
     /// <summary>
@@ -144,6 +146,8 @@ public sealed partial class DesignBuilderViewModel
     public ProjectLoadResult LoadProjectJson(string json, string? path, IReadOnlyList<string>? auditLines = null)
     {
         var result = DoeProjectSerializer.LoadVerified(json);
+        // A hash that no longer matches the content comes back as Invalid; the window warns on Tampered.
+        if (result.Status is ProjectIntegrityStatus.Invalid) result = result with { Status = ProjectIntegrityStatus.Tampered };
         ApplyProject(result.Project);
         Audit.LoadFromLines(auditLines ?? [], path is not null && DoeProjectContainer.IsContainerPath(path) ? path : null);
         CurrentProjectPath = path;

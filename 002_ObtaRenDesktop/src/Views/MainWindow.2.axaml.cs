@@ -229,6 +229,8 @@ public partial class MainWindow : Window
         try
         {
             loadResult = _vm.LoadProjectJson(content, localPath, auditLines);
+            // A recovered auto-save is not what the file holds: it stays unsaved.
+            _vm.IsDirty = !ReferenceEquals(content, originalJson);
         }
         catch (System.Exception) when (!ReferenceEquals(content, originalJson))
         {

@@ -1,20 +1,24 @@
 using System;
 using System.IO;
+using System.IO.Compression;
 using System.Linq;
 using System.Threading.Tasks;
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
+using Avalonia.Interactivity;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
 using ObtaRen.Core.Persistence;
+using ObtaRen.Desktop.Localization;
 using ObtaRen.Desktop.Services;
 using ObtaRen.Desktop.ViewModels;
 using ObtaRen.Desktop.Views;
+using ObtaRen.Desktop.Views.Dialogs;
 using Xunit;
 
 namespace ObtaRen.Tests.Desktop;
 
-/// <summary>Project files through the window: recent projects, tampered files, project information, a recovered auto-save.</summary>
+/// <summary>Project files through the window: recent projects, changed files, project information, a recovered auto-save.</summary>
 [Collection("Loc")]
 public class ProjectFilesTests
 {
@@ -28,17 +32,16 @@ public class ProjectFilesTests
         return (window, vm);
     }
 
-    /// <summary>A saved container with one factor, as the file service writes it.</summary>
-    private static string SavedContainer()
+    /// <summary>Saves the builder's project through the file service under a new path with <paramref name="extension"/>.</summary>
+    private static async Task<string> SaveAs(DesignBuilderViewModel vm, string extension)
     {
-        string path = Path.Combine(Directory.CreateTempSubdirectory().FullName, "p.doeprj");
-        var vm = new DesignBuilderViewModel(new AutoSaveService(Directory.CreateTempSubdirectory().FullName, new AutoSaveOptions()));
-        vm.LoadProjectJson(DoeProjectSerializer.Save(new DoeProject(1, [new FactorSpec("Temp", "Continuous", 20, 80)], [],
-            new DesignConfig("FullFactorial", "Rsm", "Linear", "", "", 2, "Circumscribed", 0, 3, "", 0, 0, 0, "DOptimal", 0.0),
-            ProjectId: Guid.NewGuid().ToString("N"))), null);
-        File.WriteAllBytes(path, vm.BuildProjectContainer(path).Bytes);
+        string path = Path.Combine(Directory.CreateTempSubdirectory().FullName, "p" + extension);
+        vm.ProjectFiles.SaveAsPicker = () => Task.FromResult<string?>(path);
+        Assert.True(await vm.ProjectFiles.SaveAsAsync());
         return path;
     }
+
+    private static Task<string> Saved(string extension) => SaveAs(AnalysisTests.TwoSquared([[10], [18], [14], [26]]), extension);
 
     private static async Task Until(Func<bool> done)
     {
@@ -50,10 +53,19 @@ public class ProjectFilesTests
         Assert.True(done());
     }
 
+    private static async Task<T> Dialog<T>(Window owner) where T : Window
+    {
+        await Until(() => owner.OwnedWindows.OfType<T>().Any());
+        return owner.OwnedWindows.OfType<T>().Single();
+    }
+
+    private static void Click(Window dialog, string button)
+        => dialog.FindControl<Button>(button)!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+
     [AvaloniaFact]
     public async Task ARecentProject_OnTheStartScreen_OpensWhenClicked()
     {
-        string path = SavedContainer();
+        string path = await Saved(".doeprj");
         var (window, vm) = Open();
         vm.SetRecentFiles([path]);
         Dispatcher.UIThread.RunJobs();
@@ -62,6 +74,85 @@ public class ProjectFilesTests
         tile.Command!.Execute(tile.CommandParameter);
         await Until(() => vm.CurrentProjectPath == path);
         Assert.False(vm.IsStartScreenVisible);
+        Assert.Equal(4, vm.DesignRows.Count);
+        window.Close();
+    }
+
+    [AvaloniaTheory]
+    [InlineData(".doeprj", "Container.TamperedWarning")]
+    [InlineData(".doejson", "Integrity.TamperedWarning")]
+    public async Task AProjectChangedAfterSaving_WarnsWhenOpened(string extension, string warning)
+    {
+        string path = await Saved(extension);
+        static string Changed(string json) => json.Replace("\"Name\": \"A\"", "\"Name\": \"Z\"");
+        if (extension == ".doeprj")
+        {
+            using var zip = ZipFile.Open(path, ZipArchiveMode.Update);
+            var entry = zip.GetEntry(DoeProjectContainer.ProjectEntry)!;
+            string json;
+            using (var r = new StreamReader(entry.Open())) json = r.ReadToEnd();
+            entry.Delete();
+            using var w = new StreamWriter(zip.CreateEntry(DoeProjectContainer.ProjectEntry).Open());
+            w.Write(Changed(json));
+        }
+        else
+        {
+            File.WriteAllText(path, Changed(File.ReadAllText(path)));
+        }
+
+        var (window, vm) = Open();
+        var opening = window.OpenProjectFileAsync(path);
+        var dialog = await Dialog<ConfirmDialog>(window);
+        Assert.StartsWith(Loc.T(warning), dialog.FindControl<TextBlock>("MessageText")!.Text);
+        Click(dialog, "CancelButton");
+        await opening;
+        // Closing the warning goes on with the opened project, as it now reads.
+        Assert.Equal(path, vm.CurrentProjectPath);
+        Assert.Equal("Z", DoeProjectSerializer.Load(vm.SaveProjectJson()).Factors[0].Name);
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task ProjectInformation_AfterASecondSave_ShowsTheLaterModifiedTime()
+    {
+        var vm = AnalysisTests.EvaluatedTwoSquared();
+        string path = await SaveAs(vm, ".doeprj");
+        var first = vm.ProjectMetadata;
+        await Task.Delay(20);
+        Assert.True(await vm.ProjectFiles.SaveAsync());
+        var second = vm.ProjectMetadata;
+
+        Assert.Equal(first.CreatedUtc, second.CreatedUtc);
+        Assert.True(second.LastModifiedUtc > first.LastModifiedUtc);
+        Assert.Equal(Environment.UserName, second.LastModifiedByUser);
+        // The file holds the stamp; the save changes neither the fitted results nor the audit trail's last state.
+        var saved = DoeProjectSerializer.LoadVerified((await ProjectFile.ReadAsync(path)).Json);
+        Assert.Equal(ProjectIntegrityStatus.Valid, saved.Status);
+        Assert.Equal(second.LastModifiedUtc, saved.Project.Meta!.LastModifiedUtc);
+        Assert.False(vm.HasStaleResults);
+        Assert.True(vm.VerifyAuditTrail().IsValid);
+    }
+
+    [AvaloniaFact]
+    public async Task ARecoveredAutoSave_IsUnsaved_SoNewAsksToSaveIt()
+    {
+        string path = await Saved(".doeprj");
+        var (window, vm) = Open();
+        string recovered = DoeProjectSerializer.SaveSigned(DoeProjectSerializer.Load((await ProjectFile.ReadAsync(path)).Json)
+            with { Factors = [new FactorSpec("A", "Continuous", 0, 10), new FactorSpec("Recovered", "Continuous", 1, 2)] });
+        string snapshot = vm.AutoSave.Save("p1", recovered, DateTime.UtcNow)!;
+        File.SetLastWriteTimeUtc(snapshot, File.GetLastWriteTimeUtc(path).AddMinutes(1));
+
+        var opening = window.OpenProjectFileAsync(path);
+        Click(await Dialog<ConfirmDialog>(window), "AcceptButton");
+        await opening;
+        Assert.Equal("Recovered", DoeProjectSerializer.Load(vm.SaveProjectJson()).Factors[1].Name);
+        Assert.True(vm.IsDirty);
+
+        var starting = vm.ProjectFiles.NewAsync();
+        Click(await Dialog<UnsavedChangesDialog>(window), "DiscardButton");
+        Assert.True(await starting);
+        Assert.Null(vm.CurrentProjectPath);
         window.Close();
     }
 }
