@@ -227,7 +227,10 @@ public sealed partial class DesignBuilderViewModel
                     Distribution = Enum.TryParse<InputDistribution>(spec.Distribution, out var d) ? d : InputDistribution.Normal,
                     GridLevelsText = spec.GridLevels ?? string.Empty,
                 };
-            SimulatorRows.Add(row ?? new SimulatorFactorRow(factor.Name, 0, 0));
+            row ??= new SimulatorFactorRow(factor.Name, 0, 0);
+            row.PropertyChanged -= OnSimulatorFactorRowChanged;
+            row.PropertyChanged += OnSimulatorFactorRowChanged;
+            SimulatorRows.Add(row);
         }
         SimulatorResponseRows.Clear();
         foreach (var response in AnalysisResponses.Where(r => r.Fit is not null))
@@ -244,6 +247,17 @@ public sealed partial class DesignBuilderViewModel
         HasSimulatorResult = false;
         HasGridResult = false;
         OnPropertyChanged(nameof(NoiseSd));
+    }
+
+    /// <summary>A factor's setting or spread typed into the simulator reaches each fit's PoE at once.</summary>
+    private void OnSimulatorFactorRowChanged(object? sender, System.ComponentModel.PropertyChangedEventArgs e)
+    {
+        var variation = SimulatorVariation();
+        foreach (var response in AnalysisResponses.Where(r => r.Fit is not null))
+        {
+            response.InputVariation = variation;
+            response.RebuildRobustnessSpecs();
+        }
     }
 
     /// <summary>The simulator's settings go with the project.</summary>

@@ -176,9 +176,9 @@ public class OptimizationSurfaceTests
     {
         // s = 2 (SS 4 on 1 df) and slope 5 of A with σ = 0.1: √(4 + 0.25) = 2.0616.
         var vm = AnalysisTests.TwoSquared([[10], [18], [14], [26]]);
-        vm.SimulatorRows.Add(new SimulatorFactorRow("A", 0, 0.1));
         vm.SelectedTransform = TransformChoice.None;
         vm.EvaluateCommand.Execute(null);
+        vm.SimulatorRows.Single(r => r.Name == "A").Spread = 0.1;
 
         var response = Assert.Single(vm.AnalysisResponses);
         Assert.True(response.HasInputVariation);
@@ -191,11 +191,11 @@ public class OptimizationSurfaceTests
     public void OptimizeButton_ShowsTheRampsPlotsAndPoeCards_InTheOptimizationTab()
     {
         var vm = AnalysisTests.TwoSquared([[10], [18], [14], [26]]);
-        vm.SimulatorRows.Add(new SimulatorFactorRow("A", 0, 0.1));
         vm.SelectedTransform = TransformChoice.None;
         var window = new MainWindow { DataContext = vm };
         window.Show();
         vm.EvaluateCommand.Execute(null);
+        vm.SimulatorRows.Single(r => r.Name == "A").Spread = 0.1;
         Dispatcher.UIThread.RunJobs();
 
         var goalRow = window.GetVisualDescendants().OfType<NumericUpDown>().Where(n => n.IsEffectivelyVisible).ToList();
