@@ -21,25 +21,6 @@ namespace ObtaRen.Desktop.Views;
 
 public partial class MainWindow : Window
 {
-    /// <summary>
-    /// Register Avalonia (Desktop) as a host for the in-app browser. On platforms where
-    /// this host's remote-URL navigation doesn't open an external window (Linux) it falls
-    /// back to the system browser — same end result as before, just decided by the host.
-    /// </summary>
-    public MainWindow()
-    {
-        InitializeComponent();
-
-        ObtaRen.Desktop.Services.PathEnvironment.Configure();
-
-        new ObtaRen.Desktop.Services.AvaloniaBrowserHost().Register();
-
-        Opened += (_, _) =>
-        {
-            if (Content is Control root) DevSectionPanels.Attach(root);
-        };
-    }
-
     private static void SetTranslatedText(TextBlock target, string key)
     {
         // TrExtension is asked for its value outside XAML, with no service provider, so it may
@@ -180,74 +161,5 @@ public partial class MainWindow : Window
         row.Children.Add(span);
 
         return row;
-    }
-
-    private sealed class HelpOutputHost : IHelpOutputHost
-    {
-        private readonly Func<HelpOutputView?> _getView;
-        private readonly Func<TopLevel?> _topLevel;
-
-        public HelpOutputHost(Func<HelpOutputView?> getView, Func<TopLevel?> topLevel)
-        {
-            _getView = getView;
-            _topLevel = topLevel;
-        }
-
-        /// <summary>
-        /// This returns null when there is no path, no PNG could be produced, or the read fails, so
-        /// callers never see an exception from loading the image.
-        /// </summary>
-        private async Task<byte[]?> ToPngAsync(string? scalableImagePath)
-        {
-            if (string.IsNullOrEmpty(scalableImagePath)) return null;
-            var pngPath = PlotHelper.EnsurePngForScalable(scalableImagePath);
-            if (pngPath == null) return null;
-            try { return await System.IO.File.ReadAllBytesAsync(pngPath); }
-            catch { return null; }
-        }
-
-        public Task ShowAnalysisAsync(OutputRendering output, string? title,
-                                       string? presetProfile, string? scalableImagePath)
-        {
-            // The text is formatted now, on the calling thread, before the image work starts, so
-            // the continuation only has to pass along values it already holds.
-            var body = OutputFormatter.ToText(output);
-            // The result of the PNG task is never read; the continuation only waits for the
-            // conversion to finish before the view is updated.
-            ToPngAsync(scalableImagePath).ContinueWith(_ =>
-            {
-                // Posting at Background priority lets pending layout and input run before the
-                // output view is filled.
-                Avalonia.Threading.Dispatcher.UIThread.Post(() =>
-                {
-                    var view = _getView();
-                    // The view may not exist yet or may have gone away by the time the
-                    // continuation runs; in that case the output is dropped.
-                    if (view == null) return;
-                    view.ShowOutput(body, title, presetProfile, scalableImagePath,
-                        rawOutput: output.AllOutput, langKey: output.Result == null ? null : "TraceLang");
-                }, Avalonia.Threading.DispatcherPriority.Background);
-            }, TaskScheduler.FromCurrentSynchronizationContext());
-            // This returns at once, so callers do not wait for the image or for the view to
-            // update.
-            return Task.CompletedTask;
-        }
-
-        public Task ShowOptimizeAsync(string text, string? title,
-                                       string? scalableImagePath, bool completed)
-        {
-            // The same order as in ShowAnalysisAsync applies here: the PNG conversion finishes
-            // first, then the view update is posted to the UI thread.
-            ToPngAsync(scalableImagePath).ContinueWith(_ =>
-            {
-                Avalonia.Threading.Dispatcher.UIThread.Post(() =>
-                {
-                    var view = _getView();
-                    if (view == null) return;
-                    view.ShowMlrMinuteAsync(text, title, scalableImagePath, completed);
-                }, Avalonia.Threading.DispatcherPriority.Background);
-            }, TaskScheduler.FromCurrentSynchronizationContext());
-            return Task.CompletedTask;
-        }
     }
 }
