@@ -102,16 +102,12 @@ public partial class MainWindow : Window
         noMixture.Bind(Visual.IsVisibleProperty, new Binding("!HasMixtureTrace"));
         panel.Children.Add(noMixture);
 
-        var plotFrame = new Border
-        {
-            BorderBrush = new ImmutableSolidColorBrush(0x22000000),
-            BorderThickness = new Thickness(1)
-        };
+        // The trace is drawn natively (the Plotly view only where the window uses it), as the desirability plots are.
+        var trace = new MultiLinePlotControl();
+        trace.Bind(MultiLinePlotControl.SeriesProperty, new Binding("MixtureTraceSeries"));
+        var plotFrame = CreatePlotFrame(trace, "MixtureTraceSpecJson");
         plotFrame.Classes.Add("gfx");
         plotFrame.Bind(Visual.IsVisibleProperty, new Binding("HasMixtureTrace"));
-        var plot = new PlotlySpecView();
-        plot.Bind(PlotlySpecView.SpecJsonProperty, new Binding("MixtureTraceSpecJson"));
-        plotFrame.Child = plot;
         panel.Children.Add(plotFrame);
 
         var ranking = new StackPanel { Spacing = 2 };

@@ -27,6 +27,7 @@ public partial class MainWindow
         SetRowTemplate("ParetoList", _ => BuildParetoRow());
         SetRowTemplate("DesirabilityPlotList", _ => BuildResponsePlots());
         SetRowTemplate("PoeCardList", BuildPoeSpecCardTemplate);
+        SetRowTemplate("MixtureTraceList", _ => BuildMixtureTracePanel());
         DataContextChanged += (_, _) =>
         {
             if (_optimizationVm is not null) _optimizationVm.PropertyChanged -= OnOptimizationVmPropertyChanged;
