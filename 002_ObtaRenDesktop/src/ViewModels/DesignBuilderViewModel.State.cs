@@ -54,6 +54,9 @@ public sealed partial class DesignBuilderViewModel
         _powerTarget = 0.8;
         _selectionAlpha = 0.1;
         _effectPowerAlpha = 0.05;
+        _effectSignalToNoise = 2;
+        _strategyValidationRuns = 4;
+        _strategyCenterPoints = 3;
         Onboarding = new OnboardingViewModel();
     }
 
@@ -264,6 +267,8 @@ public sealed partial class DesignBuilderViewModel
             DesignRows.Add(new DesignRowViewModel(cells));
         }
         HasDesign = DesignRows.Count > 0;
+        HasAugmentedRuns = project.RunAddedAt?.Any(t => !string.IsNullOrEmpty(t)) == true;
+        RandomizationReshuffled = false;
         Summary = HasDesign
             ? string.Format(CultureInfo.CurrentCulture, Loc.T("Msg.DesignSummary"), project.Config.DesignKind, DesignRows.Count, factors.Count)
             : string.Empty;

@@ -35,6 +35,7 @@ public partial class MainWindow : Window
     {
         InitializeComponent();
         WireAnalysisArea();
+        WireDesignEvaluationArea();
 
         if (this.FindControl<Button>("ExportButton") is { } export)
             export.Click += OnExportClick;
