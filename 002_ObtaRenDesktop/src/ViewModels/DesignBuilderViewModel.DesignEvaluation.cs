@@ -198,10 +198,18 @@ public sealed partial class DesignBuilderViewModel
         try
         {
             var model = AnalysisModel(design.Factors);
+            // By replicates, the search runs over whole replicates; where the curves saturate they
+            // are drawn again, finer, up to there.
             var curves = PowerByEffectSize
                 ? PowerAnalysisCalculator.PowerVersusEffectSize(design, model, PowerAlphaLevel, PowerDelta)
-                : PowerAnalysisCalculator.PowerVersusReplicates(design, model, PowerDelta, PowerAlphaLevel,
-                    PowerMaxReplicates, Math.Max(1, 240 / Math.Max(1, PowerMaxReplicates)));
+                : PowerAnalysisCalculator.PowerVersusReplicates(design, model, PowerDelta, PowerAlphaLevel, PowerMaxReplicates, 1);
+            double end = SaturatedAt(curves);
+            if (!PowerByEffectSize && double.IsFinite(end))
+            {
+                curves = PowerAnalysisCalculator.PowerVersusReplicates(design, model, PowerDelta, PowerAlphaLevel,
+                    Math.Max(2, (int)Math.Round(end / design.RunCount)));
+                end = SaturatedAt(curves);
+            }
             if (curves.Count == 0)
             {
                 PowerSeries = [];
@@ -210,7 +218,6 @@ public sealed partial class DesignBuilderViewModel
                 StatusIsError = true;
                 return;
             }
-            double end = curves.Max(c => c.X.Where((_, i) => c.Power[i] >= 0.99).DefaultIfEmpty(double.PositiveInfinity).First());
             PowerCurveSaturated = double.IsFinite(end);
             PowerHighlight = null;
             PowerSeries = curves.Select((c, n) =>
@@ -225,6 +232,11 @@ public sealed partial class DesignBuilderViewModel
             ReportError(ex, UserErrorContext.Evaluate);
         }
     }
+
+    /// <summary>Where every curve has reached power 0.99 (infinite when one never does).</summary>
+    private static double SaturatedAt(IReadOnlyList<PowerCurve> curves)
+        => curves.Count == 0 ? double.PositiveInfinity
+            : curves.Max(c => c.X.Where((_, i) => c.Power[i] >= 0.99).DefaultIfEmpty(double.PositiveInfinity).First());
 
     /// <summary>Per term: its power at the design as it is (or at the effect δ), and where the curve reaches the target power.</summary>
     private OutputDocument PowerCurveDocument(IReadOnlyList<PowerCurve> curves, int runs, double end)

@@ -57,6 +57,8 @@ public sealed partial class DesignBuilderViewModel
         _effectSignalToNoise = 2;
         _strategyValidationRuns = 4;
         _strategyCenterPoints = 3;
+        _strategyScreeningDesign = Core.Evaluation.ScreeningStrategyDesign.FractionalFactorial;
+        _strategyRsmDesign = Core.Evaluation.RsmStrategyDesign.CentralComposite;
         Onboarding = new OnboardingViewModel();
     }
 
