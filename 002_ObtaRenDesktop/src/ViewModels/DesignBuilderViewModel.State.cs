@@ -58,6 +58,11 @@ public sealed partial class DesignBuilderViewModel
         _blocks = 1;
         _selectionAlpha = 0.1;
         _effectPowerAlpha = 0.05;
+        _effectSignalToNoise = 2;
+        _strategyValidationRuns = 4;
+        _strategyCenterPoints = 3;
+        _strategyScreeningDesign = Core.Evaluation.ScreeningStrategyDesign.FractionalFactorial;
+        _strategyRsmDesign = Core.Evaluation.RsmStrategyDesign.CentralComposite;
         Onboarding = new OnboardingViewModel();
     }
 
@@ -284,6 +289,8 @@ public sealed partial class DesignBuilderViewModel
             DesignRows.Add(new DesignRowViewModel(cells));
         }
         HasDesign = DesignRows.Count > 0;
+        HasAugmentedRuns = project.RunAddedAt?.Any(t => !string.IsNullOrEmpty(t)) == true;
+        RandomizationReshuffled = false;
         Summary = HasDesign
             ? string.Format(CultureInfo.CurrentCulture, Loc.T("Msg.DesignSummary"), project.Config.DesignKind, DesignRows.Count, factors.Count)
             : string.Empty;

@@ -37,6 +37,7 @@ public partial class MainWindow : Window
         WireAnalysisArea();
         WireSimulationArea();
         WireOptimization();
+        WireDesignEvaluationArea();
 
         if (this.FindControl<Button>("ExportButton") is { } export)
             export.Click += OnExportClick;
