@@ -6,5 +6,6 @@ public enum TableColumnRole
     Ignore,
     Factor,
     Response,
-    Empty,
+    /// <summary>The name the import's role picker gives <see cref="Ignore"/>.</summary>
+    Empty = Ignore,
 }

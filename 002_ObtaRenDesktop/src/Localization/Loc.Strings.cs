@@ -746,6 +746,17 @@ public sealed partial class Loc
         // Design generation: the other kinds, split-plot, blocks, power-based replications
 
         // The design's data store: measurement import, column roles, column dialogs
+        ["Data.Roles.Title"] = ("Imported table: column roles", "Importierte Tabelle: Spaltenrollen"),
+        ["Data.Roles.Hint"] = ("Choose for each column whether it is a factor, a response or ignored.", "Wählen Sie für jede Spalte, ob sie ein Faktor, eine Zielgröße oder ignoriert ist."),
+        ["Data.Roles.Apply"] = ("Build the design from the table", "Versuchsplan aus der Tabelle bilden"),
+        ["Msg.TableApplied"] = ("Design from the table: {0} (runs × factors → responses); {1} rows without every factor setting left out.", "Versuchsplan aus der Tabelle: {0} (Versuche × Faktoren → Zielgrößen); {1} Zeilen ohne alle Faktoreinstellungen weggelassen."),
+        ["Enum.TableColumnRole.Ignore"] = ("Ignore", "Ignorieren"),
+        ["Enum.TableColumnRole.Empty"] = ("Ignore", "Ignorieren"),
+        ["Enum.TableColumnRole.Factor"] = ("Factor", "Faktor"),
+        ["Enum.TableColumnRole.Response"] = ("Response", "Zielgröße"),
+        ["Column.Properties"] = ("Properties…", "Eigenschaften…"),
+        ["Column.Limits"] = ("Limits…", "Grenzen…"),
+        ["Column.Recode"] = ("Recode…", "Umkodieren…"),
 
         // Design evaluation, strategy comparison, power curve, augmentation
 

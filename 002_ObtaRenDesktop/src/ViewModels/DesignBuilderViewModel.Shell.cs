@@ -215,6 +215,7 @@ public sealed partial class DesignBuilderViewModel
     /// <summary>The response columns of the data store that measurements can fill.</summary>
     public IReadOnlyList<(int Index, string Name)> ImportTargetColumns()
     {
+        SyncDataStore();
         if (DataStore is null) return [];
         var responses = new HashSet<string>(_project.Responses.Select(r => r.Name), StringComparer.Ordinal);
         return Enumerable.Range(0, DataStore.ColumnCount)
@@ -227,6 +228,7 @@ public sealed partial class DesignBuilderViewModel
     {
         var result = MeasurementImporter.Apply(DataStore!, table, plan);
         IsDirty = true;
+        TakeDataStore();
         return result;
     }
 

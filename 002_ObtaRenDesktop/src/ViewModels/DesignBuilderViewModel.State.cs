@@ -267,6 +267,7 @@ public sealed partial class DesignBuilderViewModel
         Summary = HasDesign
             ? string.Format(CultureInfo.CurrentCulture, Loc.T("Msg.DesignSummary"), project.Config.DesignKind, DesignRows.Count, factors.Count)
             : string.Empty;
+        RebuildDataStore();
         TableStructureChanged?.Invoke(this, EventArgs.Empty);
     }
 

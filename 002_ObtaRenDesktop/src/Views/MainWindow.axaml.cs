@@ -64,6 +64,7 @@ public partial class MainWindow : Window
         SetRowTemplate("ResponseList", BuildResponseRow);
         SetRowTemplate("ConstraintList", _ => BuildConstraintRow());
         SetRowTemplate("ConfirmationRunList", _ => BuildConfirmationRunRow());
+        SetRowTemplate("ImportedColumnList", _ => BuildFactorRoleRow());
 
         DataContextChanged += OnDataContextChanged;
 
@@ -313,7 +314,7 @@ public partial class MainWindow : Window
         grid.Columns.Clear();
         for (int i = 0; i < _vm.ColumnHeaders.Count; i++)
         {
-            grid.Columns.Add(new DataGridTextColumn
+            grid.Columns.Add(StoreColumnFor(i) ?? new DataGridTextColumn
             {
                 Header = _vm.ColumnHeaders[i],
                 Binding = new Binding($"Cells[{i}]"),
