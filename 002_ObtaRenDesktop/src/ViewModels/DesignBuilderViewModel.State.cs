@@ -295,6 +295,7 @@ public sealed partial class DesignBuilderViewModel
             ? string.Format(CultureInfo.CurrentCulture, Loc.T("Msg.DesignSummary"), project.Config.DesignKind, DesignRows.Count, factors.Count)
             : string.Empty;
         SyncSimulatorRows();
+        RebuildDataStore();
         TableStructureChanged?.Invoke(this, EventArgs.Empty);
     }
 
