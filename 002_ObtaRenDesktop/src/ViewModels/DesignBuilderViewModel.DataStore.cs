@@ -40,14 +40,18 @@ public sealed partial class DesignBuilderViewModel
             ? kept
             : DesignDataStore.Build(design, responseNames: responses);
         var headers = ColumnHeaders.ToList();
+        void Set(int run, int column, object value)
+        {
+            if (!Equals(store.GetValue(run, column), value)) store.SetValue(run, column, value);
+        }
         store.BeginBulkLoad();
         for (int run = 0; run < design.RunCount; run++)
         {
-            for (int c = 0; c < design.FactorCount; c++) store.SetValue(run, c, design.NaturalValue(run, c));
+            for (int c = 0; c < design.FactorCount; c++) Set(run, c, design.NaturalValue(run, c));
             for (int k = 0; k < responses.Count; k++)
             {
                 int cell = headers.IndexOf(responses[k]);
-                store.SetValue(run, design.FactorCount + k, cell >= 0 ? CellValue(DesignRows[run].Cells[cell]) : double.NaN);
+                Set(run, design.FactorCount + k, cell >= 0 ? CellValue(DesignRows[run].Cells[cell]) : double.NaN);
             }
         }
         store.EndBulkLoad();
@@ -88,7 +92,8 @@ public sealed partial class DesignBuilderViewModel
                 // Each level takes the value its runs now hold; levels that became equal merge.
                 var levels = categorical.Levels.ToList();
                 for (int run = 0; run < design.RunCount; run++)
-                    if (store.GetValue(run, c)?.ToString() is { Length: > 0 } text) levels[(int)Math.Round(coded[run][c])] = text;
+                    if (store.GetValue(run, c) is { } v and not double.NaN && Convert.ToString(v, CultureInfo.InvariantCulture) is { Length: > 0 } text)
+                        levels[(int)Math.Round(coded[run][c])] = text;
                 var merged = levels.Distinct().ToList();
                 factors[spec] = factors[spec] with { LevelsText = string.Join(", ", merged) };
                 for (int run = 0; run < design.RunCount; run++) coded[run][c] = merged.IndexOf(levels[(int)Math.Round(coded[run][c])]);
