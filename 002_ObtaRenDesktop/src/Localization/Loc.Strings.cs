@@ -976,9 +976,5 @@ public sealed partial class Loc
         ["Trace.Deviation"] = ("Deviation from the reference blend", "Abweichung von der Referenzmischung"),
         ["Msg.Pareto"] = ("Pareto front: {0} settings of {1} feasible.", "Pareto-Front: {0} Einstellungen von {1} zulässigen."),
         ["Msg.ParetoMixture"] = ("The Pareto front is computed for process factors, not for mixture components.", "Die Pareto-Front wird für Prozessfaktoren berechnet, nicht für Mischungskomponenten."),
-
-        // Reports and output: paper size, Markdown, plot images, support package
-
-        // Project files: recent projects, integrity warnings, project information, recovered auto-save
     };
 }
