@@ -22,15 +22,7 @@ namespace ObtaRen.Tests.Desktop;
 [Collection("Loc")]
 public class ProjectFilesTests
 {
-    private static (MainWindow Window, DesignBuilderViewModel Vm) Open()
-    {
-        var vm = new DesignBuilderViewModel(new AutoSaveService(Directory.CreateTempSubdirectory().FullName, new AutoSaveOptions()));
-        vm.IsStartScreenVisible = true;
-        var window = new MainWindow { DataContext = vm };
-        window.Show();
-        Dispatcher.UIThread.RunJobs();
-        return (window, vm);
-    }
+    private static (MainWindow Window, DesignBuilderViewModel Vm) Open() => MainWindowStartTests.Open();
 
     /// <summary>Saves the builder's project through the file service under a new path with <paramref name="extension"/>.</summary>
     private static async Task<string> SaveAs(DesignBuilderViewModel vm, string extension)
