@@ -276,6 +276,8 @@ public sealed partial class Loc
         ["ProjectInfo.Hash"] = ("Hash", "Hash"),
         ["Container.TamperedWarning"] = ("The project container was changed outside ObtaRen.", "Der Projektcontainer wurde außerhalb von ObtaRen verändert."),
         ["Integrity.TamperedWarning"] = ("The project file was changed outside ObtaRen. Check the data before you continue.", "Die Projektdatei wurde außerhalb von ObtaRen verändert. Prüfen Sie die Daten, bevor Sie fortfahren."),
+        ["Integrity.GoOn"] = ("Open it anyway", "Trotzdem öffnen"),
+        ["Integrity.Stop"] = ("Don't open", "Nicht öffnen"),
         ["Integrity.NewerSchemaWarning"] = ("The project was saved by a newer ObtaRen version; some content may be lost when you save.", "Das Projekt wurde mit einer neueren ObtaRen-Version gespeichert; beim Speichern können Inhalte verloren gehen."),
         ["Import.PickerTitle"] = ("Import Design-Expert project", "Design-Expert-Projekt importieren"),
         ["Import.FileType"] = ("Design-Expert project", "Design-Expert-Projekt"),

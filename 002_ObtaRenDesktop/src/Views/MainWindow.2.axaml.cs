@@ -260,25 +260,32 @@ public partial class MainWindow : Window
         }
 
         // Only one warning is shown. A tampered container outranks a tampered project, which
-        // outranks a newer schema.
+        // outranks a newer schema. At a tampered file the user goes on with it or stops: the
+        // project is closed and the start screen shows.
         if (container?.ContainerStatus is ContainerIntegrityStatus.Tampered)
         {
-            await ConfirmDialog.ShowAsync(
-                this,
-                Loc.T("ProjectInfo.Title"),
-                Loc.T("Container.TamperedWarning")
-                    + "\n\n" + string.Join(", ", container.ChangedEntries),
-                null,
-                Loc.T("ProjectInfo.Close"));
+            if (!await ConfirmDialog.ShowAsync(
+                    this,
+                    Loc.T("ProjectInfo.Title"),
+                    Loc.T("Container.TamperedWarning")
+                        + "\n\n" + string.Join(", ", container.ChangedEntries),
+                    Loc.T("Integrity.GoOn"),
+                    Loc.T("Integrity.Stop")))
+            {
+                return StopTamperedLoad();
+            }
         }
         else if (loadResult is not null && loadResult.Status is ProjectIntegrityStatus.Tampered)
         {
-            await ConfirmDialog.ShowAsync(
-                this,
-                Loc.T("ProjectInfo.Title"),
-                Loc.T("Integrity.TamperedWarning"),
-                null,
-                Loc.T("ProjectInfo.Close"));
+            if (!await ConfirmDialog.ShowAsync(
+                    this,
+                    Loc.T("ProjectInfo.Title"),
+                    Loc.T("Integrity.TamperedWarning"),
+                    Loc.T("Integrity.GoOn"),
+                    Loc.T("Integrity.Stop")))
+            {
+                return StopTamperedLoad();
+            }
         }
         else if (loadResult is not null && loadResult.NewerSchema)
         {
@@ -382,6 +389,15 @@ public partial class MainWindow : Window
             _vm.StatusMessage = Loc.T("Lock.LostStatus");
             _vm.StatusIsError = true;
         });
+    }
+
+    /// <summary>A tampered file the user did not go on with: its lock is released and an empty project takes its place.</summary>
+    private bool StopTamperedLoad()
+    {
+        ReleaseProjectLock();
+        _vm!.ResetToNewProject();
+        _vm.IsStartScreenVisible = true;
+        return false;
     }
 
     private void ReleaseProjectLock()

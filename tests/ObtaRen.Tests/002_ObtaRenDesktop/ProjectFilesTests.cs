@@ -71,9 +71,9 @@ public class ProjectFilesTests
     }
 
     [AvaloniaTheory]
-    [InlineData(".doeprj", "Container.TamperedWarning")]
-    [InlineData(".doejson", "Integrity.TamperedWarning")]
-    public async Task AProjectChangedAfterSaving_WarnsWhenOpened(string extension, string warning)
+    [InlineData(".doeprj", "Container.TamperedWarning", true)]
+    [InlineData(".doejson", "Integrity.TamperedWarning", false)]
+    public async Task AProjectChangedAfterSaving_WarnsWhenOpened_AndTheUserGoesOnOrStops(string extension, string warning, bool goOn)
     {
         string path = await Saved(extension);
         static string Changed(string json) => json.Replace("\"Name\": \"A\"", "\"Name\": \"Z\"");
@@ -96,11 +96,21 @@ public class ProjectFilesTests
         var opening = window.OpenProjectFileAsync(path);
         var dialog = await Dialog<ConfirmDialog>(window);
         Assert.StartsWith(Loc.T(warning), dialog.FindControl<TextBlock>("MessageText")!.Text);
-        Click(dialog, "CancelButton");
+        Click(dialog, goOn ? "AcceptButton" : "CancelButton");
         await opening;
-        // Closing the warning goes on with the opened project, as it now reads.
-        Assert.Equal(path, vm.CurrentProjectPath);
-        Assert.Equal("Z", DoeProjectSerializer.Load(vm.SaveProjectJson()).Factors[0].Name);
+        if (goOn)
+        {
+            // Going on opens the project as it now reads.
+            Assert.Equal(path, vm.CurrentProjectPath);
+            Assert.Equal("Z", DoeProjectSerializer.Load(vm.SaveProjectJson()).Factors[0].Name);
+        }
+        else
+        {
+            // Stopping leaves it unopened: the start screen over an empty project.
+            Assert.Null(vm.CurrentProjectPath);
+            Assert.True(vm.IsStartScreenVisible);
+            Assert.Empty(vm.Factors);
+        }
         window.Close();
     }
 
