@@ -25,13 +25,7 @@ public sealed partial class DesignBuilderViewModel
         ["#1E66C0", "#D9480F", "#2B8A3E", "#862E9C", "#C92A2A", "#0B7285", "#E67700", "#5C940D", "#364FC7", "#A61E4D"];
 
     /// <summary>The design of the project, or null with a status message when there is none.</summary>
-    private DesignMatrix? CurrentDesign()
-    {
-        if (_design.LastDesign?.Design is { } design) return design;
-        StatusMessage = Loc.T("Msg.NoDesign");
-        StatusIsError = true;
-        return null;
-    }
+    private DesignMatrix? CurrentDesign() => _design.LastDesign?.Design ?? NoResult<DesignMatrix>("Msg.NoDesign");
 
     private static string Number(double value, string format)
         => double.IsFinite(value) ? value.ToString(format, CultureInfo.InvariantCulture) : "—";

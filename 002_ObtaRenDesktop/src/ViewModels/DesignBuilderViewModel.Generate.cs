@@ -349,7 +349,7 @@ public sealed partial class DesignBuilderViewModel
     /// (the same seed gives the same order). All runs are shuffled before the split, or with
     /// <see cref="RandomizeScope.WithinBlocks"/> the runs of each block after it.
     /// </summary>
-    private (DesignResult Result, int[]? Blocks, int[]? None) ReplicatedInRandomOrder(DesignResult result)
+    private (DesignResult Result, int[]? Blocks, int[]? Subplots) ReplicatedInRandomOrder(DesignResult result)
     {
         var design = result.Design;
         var order = Enumerable.Range(0, design.RunCount * Math.Max(1, Replications)).Select(i => i % design.RunCount).ToArray();

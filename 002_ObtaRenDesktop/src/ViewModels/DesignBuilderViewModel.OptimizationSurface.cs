@@ -246,7 +246,9 @@ public sealed partial class DesignBuilderViewModel
             foreach (var (source, goal) in poe.Where(p => p.Source.Transform.Name != ResponseTransform.None.Name))
                 g.Text(goal.Response.Name + ": " + string.Format(ci, Loc.T("Eval.Robust.Scale"), source.Transform.Name));
             g.TableHeader(new[] { string.Empty, Loc.T("Opt.Robust.Nominal"), Loc.T("Opt.Robust.Robust") });
-            g.TableRow(null, new object[] { Loc.T("Opt.OverallD"), OverallAt(goals, nominal.BestCoded).ToString("0.###", ci), OverallAt(goals, robust.BestCoded).ToString("0.###", ci) });
+            // The overall desirability of the goals alone, as the desirability profiler measures it.
+            string Overall(OptimizationResult r) => new DesirabilityProfiler(goals, factors, initial: r.BestCoded).CurrentDesirability.ToString("0.###", ci);
+            g.TableRow(null, new object[] { Loc.T("Opt.OverallD"), Overall(nominal), Overall(robust) });
             for (int i = 0; i < factors.Count; i++)
                 g.TableRow(null, new object[] { factors[i].Name, Setting(nominal, i), Setting(robust, i) });
             foreach (var goal in goals)
@@ -255,19 +257,6 @@ public sealed partial class DesignBuilderViewModel
                 g.TableRow(null, new object[] { goal.Response.Name, F(goal.Predictor.PredictNatural(nominal.BestCoded)), F(goal.Predictor.PredictNatural(robust.BestCoded)) });
         }, blockId: "robust-optimum");
         return builder.Build();
-    }
-
-    /// <summary>The importance-weighted geometric mean of the goals' desirabilities at a coded point.</summary>
-    private static double OverallAt(IReadOnlyList<DesirabilityResponse> goals, IReadOnlyList<double> coded)
-    {
-        double log = 0;
-        foreach (var goal in goals)
-        {
-            double d = DesirabilityFunctions.FromResponse(goal.Response).Evaluate(goal.Predictor.PredictNatural(coded));
-            if (d <= 0) return 0;
-            log += goal.Response.Importance * Math.Log(d);
-        }
-        return Math.Exp(log / goals.Sum(g => g.Response.Importance));
     }
 
     /// <summary>What the optimum of earlier fits showed goes with it.</summary>

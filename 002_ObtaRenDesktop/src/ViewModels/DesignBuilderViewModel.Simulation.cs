@@ -58,11 +58,7 @@ public sealed partial class DesignBuilderViewModel
     {
         if (!LicenseAllows(LicenseManager.Status.CanCompute)) return;
         var ci = CultureInfo.CurrentCulture;
-        if (_design.LastDesign?.Design is not { } design)
-        {
-            NoResult("Msg.NoDesign");
-            return;
-        }
+        if (CurrentDesign() is not { } design) return;
         foreach (var row in Responses) row.CheckEquation();
         if (Responses.FirstOrDefault(r => r.EquationHasError) is { } wrong)
         {

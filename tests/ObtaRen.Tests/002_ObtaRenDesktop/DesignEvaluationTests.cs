@@ -27,12 +27,8 @@ public class DesignEvaluationTests
     {
         Loc.Instance.Language = AppLanguage.En;
         LicenseManager.ResetForTests();
-        var vm = new DesignBuilderViewModel(new AutoSaveService(Directory.CreateTempSubdirectory().FullName, new AutoSaveOptions()));
-        vm.LoadImportedProjectJson(DoeProjectSerializer.Save(new DoeProject(
-            DoeProjectSerializer.CurrentVersion,
-            [new FactorSpec("A", "Continuous", 0, 10), new FactorSpec("B", "Continuous", 1, 2), new FactorSpec("C", "Continuous", 20, 80)],
-            [new ResponseSpec("Y", "Maximize")],
-            new DesignConfig("FullFactorial", "Rsm", "MainEffects", "", "", 2, "Rotatable", 0, 2, "", 0, 0, 0, "D", 0))));
+        var vm = DesignGenerationKindsTests.Vm("FullFactorial",
+            new FactorSpec("A", "Continuous", 0, 10), new FactorSpec("B", "Continuous", 1, 2), new FactorSpec("C", "Continuous", 20, 80));
         vm.GenerateCommand.Execute(null);
         for (int i = 0; i < 8; i++) vm.DesignRows[i].Cells[4] = 10.0 + i;
         return vm;

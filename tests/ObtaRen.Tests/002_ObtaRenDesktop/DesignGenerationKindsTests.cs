@@ -23,7 +23,7 @@ namespace ObtaRen.Tests.Desktop;
 [Collection("Loc")]
 public class DesignGenerationKindsTests
 {
-    private static DesignBuilderViewModel Vm(string kind, params FactorSpec[] factors)
+    internal static DesignBuilderViewModel Vm(string kind, params FactorSpec[] factors)
     {
         var vm = new DesignBuilderViewModel(new AutoSaveService(Directory.CreateTempSubdirectory().FullName, new AutoSaveOptions()));
         vm.LoadImportedProjectJson(DoeProjectSerializer.Save(new DoeProject(
