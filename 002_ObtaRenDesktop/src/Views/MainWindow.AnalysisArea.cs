@@ -52,12 +52,21 @@ public partial class MainWindow
         };
     }
 
-    /// <summary>A new evaluation result brings the evaluation tab to the front.</summary>
+    /// <summary>The result flags that bring their tab to the front when they turn true.</summary>
+    private static readonly (string Flag, Func<DesignBuilderViewModel, bool> IsSet, string Tab)[] TabOfResult =
+    [
+        (nameof(DesignBuilderViewModel.HasEvalResult), vm => vm.HasEvalResult, "EvaluationTab"),
+        (nameof(DesignBuilderViewModel.HasOptimizeResult), vm => vm.HasOptimizeResult, "OptimizationTab"),
+        (nameof(DesignBuilderViewModel.HasSimulatorResult), vm => vm.HasSimulatorResult, "SimulationTab"),
+        (nameof(DesignBuilderViewModel.HasGridResult), vm => vm.HasGridResult, "SimulationTab"),
+    ];
+
+    /// <summary>A new evaluation, optimum or simulation brings its tab to the front.</summary>
     private void OnAnalysisVmPropertyChanged(object? sender, PropertyChangedEventArgs e)
     {
-        if (e.PropertyName == nameof(DesignBuilderViewModel.HasEvalResult) && _analysisVm is { HasEvalResult: true }
-            && this.FindControl<TabItem>("EvaluationTab") is { } tab)
-            tab.IsSelected = true;
+        foreach (var (flag, isSet, tabName) in TabOfResult)
+            if (e.PropertyName == flag && _analysisVm is { } vm && isSet(vm) && this.FindControl<TabItem>(tabName) is { } tab)
+                tab.IsSelected = true;
     }
 
     private static Control BuildAnalysisResponsePanel(IServiceProvider services)

@@ -1,4 +1,3 @@
-using System.ComponentModel;
 using Avalonia.Controls;
 using Avalonia.Data;
 using Avalonia.Layout;
@@ -13,7 +12,6 @@ namespace ObtaRen.Desktop.Views;
 /// </summary>
 public partial class MainWindow
 {
-    private DesignBuilderViewModel? _optimizationVm;
 
     /// <summary>
     /// The item's window, where the builders read the window's view model: a binding made in code
@@ -28,20 +26,6 @@ public partial class MainWindow
         SetRowTemplate("DesirabilityPlotList", _ => BuildResponsePlots());
         SetRowTemplate("PoeCardList", BuildPoeSpecCardTemplate);
         SetRowTemplate("MixtureTraceList", _ => BuildMixtureTracePanel());
-        DataContextChanged += (_, _) =>
-        {
-            if (_optimizationVm is not null) _optimizationVm.PropertyChanged -= OnOptimizationVmPropertyChanged;
-            _optimizationVm = DataContext as DesignBuilderViewModel;
-            if (_optimizationVm is not null) _optimizationVm.PropertyChanged += OnOptimizationVmPropertyChanged;
-        };
-    }
-
-    /// <summary>A new optimum brings the optimization tab to the front.</summary>
-    private void OnOptimizationVmPropertyChanged(object? sender, PropertyChangedEventArgs e)
-    {
-        if (e.PropertyName == nameof(DesignBuilderViewModel.HasOptimizeResult) && _optimizationVm is { HasOptimizeResult: true }
-            && this.FindControl<TabItem>("OptimizationTab") is { } tab)
-            tab.IsSelected = true;
     }
 
     /// <summary>One solution of the Pareto front: rank, overall desirability, settings and predictions.</summary>

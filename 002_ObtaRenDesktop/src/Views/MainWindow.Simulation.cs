@@ -1,5 +1,4 @@
 using System;
-using System.ComponentModel;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Templates;
@@ -14,12 +13,10 @@ namespace ObtaRen.Desktop.Views;
 /// <summary>
 /// The simulation parts: the response-equation rows, the simulator's factor and response rows
 /// (the templates MainWindow.g.cs documents), and the histogram and effect cards of the
-/// simulation tab, which comes to the front with a new result.
+/// simulation tab.
 /// </summary>
 public partial class MainWindow
 {
-    private DesignBuilderViewModel? _simulationVm;
-
     private void WireSimulationArea()
     {
         SetRowTemplate("ResponseEquationList", _ => BuildResponseEquationRow());
@@ -29,20 +26,6 @@ public partial class MainWindow
             histograms.ItemTemplate = new FuncDataTemplate<SimulatorPanel>((_, _) => BuildHistogramCard(RowTemplateServices.Instance));
         if (this.FindControl<ItemsControl>("SimulatorEffectList") is { } effects)
             effects.ItemTemplate = new FuncDataTemplate<SimulatorEffectPanel>((_, _) => BuildFactorPlotCard(RowTemplateServices.Instance));
-        DataContextChanged += (_, _) =>
-        {
-            if (_simulationVm is not null) _simulationVm.PropertyChanged -= OnSimulationVmPropertyChanged;
-            _simulationVm = DataContext as DesignBuilderViewModel;
-            if (_simulationVm is not null) _simulationVm.PropertyChanged += OnSimulationVmPropertyChanged;
-        };
-    }
-
-    private void OnSimulationVmPropertyChanged(object? sender, PropertyChangedEventArgs e)
-    {
-        if (e.PropertyName is nameof(DesignBuilderViewModel.HasSimulatorResult) or nameof(DesignBuilderViewModel.HasGridResult)
-            && _simulationVm is { } vm && (vm.HasSimulatorResult || vm.HasGridResult)
-            && this.FindControl<TabItem>("SimulationTab") is { } tab)
-            tab.IsSelected = true;
     }
 
     /// <summary>Simulator factor row: name, nominal and spread (coded), distribution and the number of grid levels.</summary>
