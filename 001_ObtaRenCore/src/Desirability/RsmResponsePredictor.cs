@@ -26,16 +26,10 @@ public sealed class RsmResponsePredictor : IIntervalResponsePredictor
     public RsmPrediction PredictNaturalWithIntervals(IReadOnlyList<double> codedPoint)
     {
         RsmPrediction p = _fit.PredictWithIntervals(codedPoint);
-        // A decreasing transform (1/y) swaps the bounds, so each band is ordered again. The
+        // Each band is taken back within the transform's range and ordered again. The
         // standard errors stay on the fitted scale and are left out.
-        (double ciLower, double ciUpper) = Band(p.CiLower, p.CiUpper);
-        (double piLower, double piUpper) = Band(p.PiLower, p.PiUpper);
+        (double ciLower, double ciUpper) = _transform.InverseInterval(p.CiLower, p.CiUpper);
+        (double piLower, double piUpper) = _transform.InverseInterval(p.PiLower, p.PiUpper);
         return new RsmPrediction(_transform.Inverse(p.Fit), ciLower, ciUpper, piLower, piUpper, double.NaN, double.NaN);
-    }
-
-    private (double Lower, double Upper) Band(double lower, double upper)
-    {
-        double a = _transform.Inverse(lower), b = _transform.Inverse(upper);
-        return (Math.Min(a, b), Math.Max(a, b));
     }
 }

@@ -44,6 +44,20 @@ namespace ObtaRen.Core.Transforms
         /// <summary>Back-transform a fitted value to the original scale (Presentation Guide §6.5).</summary>
         public abstract double Inverse(double z);
 
+        /// <summary>The fitted-scale values of positive responses: the whole line unless a transform says otherwise.</summary>
+        protected virtual (double Min, double Max) Range => (double.NegativeInfinity, double.PositiveInfinity);
+
+        /// <summary>
+        /// An interval of the fitted scale taken back to the original scale and ordered again (a decreasing
+        /// transform such as 1/y swaps its bounds). A bound outside <see cref="Range"/> stands at its edge
+        /// first, so the interval holds its prediction: √y's interval reaching below 0 starts at 0.
+        /// </summary>
+        public (double Lower, double Upper) InverseInterval(double lower, double upper)
+        {
+            double a = Inverse(Math.Clamp(lower, Range.Min, Range.Max)), b = Inverse(Math.Clamp(upper, Range.Min, Range.Max));
+            return (Math.Min(a, b), Math.Max(a, b));
+        }
+
         /// <summary>
         /// Excel worksheet formula for the back-transform (<c>naming-register.md</c> §4.8), referencing
         /// <paramref name="cell"/> — e.g. the fitted value's address.
@@ -80,6 +94,8 @@ namespace ObtaRen.Core.Transforms
 
             public override double Inverse(double z) => z * z;
 
+            protected override (double Min, double Max) Range => (0d, double.PositiveInfinity);
+
             /// <summary>
             /// cell is wrapped in brackets so that an expression passed as cell keeps its
             /// precedence. Excel's ^ binds tighter than unary minus.
@@ -95,6 +111,8 @@ namespace ObtaRen.Core.Transforms
 
             public override double Inverse(double z) => 1d / (z * z);
 
+            protected override (double Min, double Max) Range => (0d, double.PositiveInfinity);
+
             /// <summary>
             /// Like Inverse, this formula gives the same result for z and -z, so the sign of the
             /// transformed value is lost.
@@ -109,6 +127,8 @@ namespace ObtaRen.Core.Transforms
             public override double Forward(double y) => 1d / y;
 
             public override double Inverse(double z) => 1d / z;
+
+            protected override (double Min, double Max) Range => (0d, double.PositiveInfinity);
 
             public override string InverseExcelFormula(string cell) => $"1/({cell})";
         }
@@ -154,6 +174,10 @@ namespace ObtaRen.Core.Transforms
             // NaN.
             return Math.Abs(Lambda) < 1e-12d ? Math.Exp(z) : Math.Pow(Lambda * z + 1d, 1d / Lambda);
         }
+
+        /// <summary>(y^λ-1)/λ of a positive y lies above -1/λ for λ &gt; 0 and below it for λ &lt; 0.</summary>
+        protected override (double Min, double Max) Range => Math.Abs(Lambda) < 1e-12d ? base.Range
+            : Lambda > 0 ? (-1d / Lambda, double.PositiveInfinity) : (double.NegativeInfinity, -1d / Lambda);
 
         public override string InverseExcelFormula(string cell)
         {

@@ -101,11 +101,11 @@ public sealed partial class DesignBuilderViewModel
     private static bool ShowConfirmationResult(ConfirmationRunVm row, ConfirmationRunResult result, ResponseTransform transform, CultureInfo ci)
     {
         double predicted = transform.Inverse(result.Predicted);
-        double a = transform.Inverse(result.PiLower), b = transform.Inverse(result.PiUpper);
-        bool known = double.IsFinite(a) && double.IsFinite(b);
+        var (lower, upper) = transform.InverseInterval(result.PiLower, result.PiUpper);
+        bool known = double.IsFinite(lower) && double.IsFinite(upper);
         row.PredictedText = predicted.ToString("0.####", ci);
         row.ResidualText = (row.Observed - predicted).ToString("0.####", ci);
-        row.PiText = known ? $"[{Math.Min(a, b).ToString("0.####", ci)}; {Math.Max(a, b).ToString("0.####", ci)}]" : "—";
+        row.PiText = known ? $"[{lower.ToString("0.####", ci)}; {upper.ToString("0.####", ci)}]" : "—";
         row.TText = double.IsFinite(result.TStatistic) ? result.TStatistic.ToString("0.###", ci) : "—";
         row.PText = double.IsFinite(result.PValue) ? result.PValue.ToString("0.####", ci) : "—";
         row.WithinPi = known && result.WithinInterval;

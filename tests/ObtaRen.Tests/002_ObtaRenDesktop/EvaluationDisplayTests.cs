@@ -126,4 +126,25 @@ public class EvaluationDisplayTests
         Assert.Equal(new[] { 1.0, 2, 3, 4 }, leverage.X);
         window.Close();
     }
+
+    [Fact]
+    public void SqrtFit_WhoseIntervalReachesBelowZero_ShowsItFromZero_AroundItsPrediction()
+    {
+        // √y = 1, 2, 3, √30 on 1 residual df: at the centre and the low corner (A = 0, B = 1) the √y intervals run
+        // from below 0, so in y's units they start at 0, not at the square of their lower bound (above the prediction).
+        var vm = AnalysisTests.TwoSquared([[1], [4], [9], [30]]);
+        vm.SelectedTransform = TransformChoice.Sqrt;
+        vm.EvaluateCommand.Execute(null);
+        vm.ConfirmationTableText = "A\tB\tY\n0\t1\t0.09\n";
+
+        vm.CheckConfirmationCommand.Execute(null);
+
+        var p = vm.Profiler!.CurrentPredictionWithIntervals;
+        Assert.Equal(0, p.PiLower);
+        Assert.InRange(p.Fit, p.PiLower, p.PiUpper);
+        Assert.StartsWith($"PI [{Number(0)} … ", Assert.Single(vm.ProfilerPredictions).Prediction);
+        var run = Assert.Single(vm.ConfirmationRuns);
+        Assert.StartsWith($"[{Number(0)}; ", run.PiText);
+        Assert.True(run.WithinPi);
+    }
 }
