@@ -120,7 +120,7 @@ public sealed partial class DesignBuilderViewModel
             HasEvalResult = AnalysisResponses.Count > 0;
             _evaluatedProjectHash = HasEvalResult ? ResultsHash() : null;
             RebuildManualTerms();
-            SyncSimulatorRows();
+            SyncSimulatorRows(refit: true);
             StatusIsError = !HasEvalResult;
             StatusMessage = unmeasured.Count == 0
                 ? string.Format(CultureInfo.CurrentCulture, Loc.T("Msg.Evaluated"), AnalysisResponses.Count)

@@ -203,9 +203,10 @@ public sealed partial class DesignBuilderViewModel
 
     /// <summary>
     /// The simulator rows follow the design's factors and the fitted responses; a row that stays
-    /// keeps its settings, a loaded project brings its saved ones. Results of earlier fits go.
+    /// keeps its settings, a loaded project brings its saved ones. A new fit (<paramref name="refit"/>)
+    /// puts its RMSE into its response's row. Results of earlier fits go.
     /// </summary>
-    private void SyncSimulatorRows()
+    private void SyncSimulatorRows(bool refit = false)
     {
         bool sameProject = _simulatorProjectId == _project.ProjectId;
         _simulatorProjectId = _project.ProjectId;
@@ -230,10 +231,14 @@ public sealed partial class DesignBuilderViewModel
         }
         SimulatorResponseRows.Clear();
         foreach (var response in AnalysisResponses.Where(r => r.Fit is not null))
-            SimulatorResponseRows.Add(oldResponses.FirstOrDefault(r => r.Name == response.Name)
-                ?? (savedResponses.FirstOrDefault(s => s.Name == response.Name) is { } spec
+        {
+            // The saved row serves a response's first fit after a load, not a refit.
+            var old = oldResponses.FirstOrDefault(r => r.Name == response.Name);
+            SimulatorResponseRows.Add((refit ? null : old)
+                ?? (old is null && savedResponses.FirstOrDefault(s => s.Name == response.Name) is { } spec
                     ? new SimulatorResponseRow(spec.Name, spec.ResidualSd)
                     : new SimulatorResponseRow(response.Name, response.Fit!.RootMeanSquareError)));
+        }
         _simulationTable = null;
         _gridSimulationTable = null;
         SimulatorDocument = null;

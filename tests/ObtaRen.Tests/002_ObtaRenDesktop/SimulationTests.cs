@@ -123,4 +123,19 @@ public class SimulationTests
         foreach (var (cell, a, y) in new[] { (1, -1.0, 12.0), (2, 0, 17), (3, 1, 22) })
             Assert.All(rows.Where(r => r[0] == cell), r => { Assert.Equal(a, r[1]); Assert.Equal(y, r[4], 9); });
     }
+
+    [Fact]
+    public void MonteCarlo_AfterTheResponseIsSwitchedToLog_TakesTheLogFitsResidualSd()
+    {
+        // The untransformed fit's RMSE is 2; a simulation stores it with the project; the log refit brings its own.
+        var vm = AnalysisTests.EvaluatedTwoSquared();
+        vm.RunSimulationCommand.Execute(null);
+
+        vm.AnalysisResponses[0].TransformChoice = TransformChoice.Log;
+        vm.RunSimulationCommand.Execute(null);
+
+        var fit = Assert.Single(vm.AnalysisResponses).Fit!;
+        Assert.Equal(fit.RootMeanSquareError, Assert.Single(vm.SimulatorResponseRows).ResidualSd);
+        Assert.NotEqual(2.0, fit.RootMeanSquareError, 6);
+    }
 }
