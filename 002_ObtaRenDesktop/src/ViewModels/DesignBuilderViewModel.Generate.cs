@@ -144,10 +144,11 @@ public sealed partial class DesignBuilderViewModel
                 DesignKind.DefinitiveScreening => new DsdGenerator().Generate(factors, new DsdOptions { Seed = c.RandomSeed ?? 0 }, constraints),
                 DesignKind.MinRunResIV => new MinRunResolutionGenerator(4).Generate(factors, constraints),
                 DesignKind.MinRunResV => new MinRunResolutionGenerator(5).Generate(factors, constraints),
-                DesignKind.Taguchi => new TaguchiGenerator().Generate(factors, null, constraints),
+                DesignKind.Taguchi => new TaguchiGenerator().Generate(factors,
+                    new TaguchiOptions { ArrayName = c.TaguchiArrayName, ContinuousLevels = TaguchiLevels }, constraints),
                 DesignKind.CentralComposite => new CcdGenerator().Generate(factors, new CcdOptions
                 {
-                    Type = Enum.TryParse<CcdType>(c.CcdType, out var ccdType) ? ccdType : CcdType.Rotatable,
+                    Type = CcdType,
                     CenterPoints = c.CenterPoints,
                     FractionalCorners = CcdFractional,
                     AlphaOverride = CcdAlpha > 0 ? CcdAlpha : null,
@@ -155,10 +156,18 @@ public sealed partial class DesignBuilderViewModel
                 DesignKind.BoxBehnken => new BoxBehnkenGenerator().Generate(factors, new BoxBehnkenOptions { CenterPoints = c.CenterPoints }, constraints),
                 DesignKind.LatinHypercube => new LatinHypercubeGenerator().Generate(factors,
                     new LatinHypercubeOptions { Runs = c.LhsRuns > 0 ? c.LhsRuns : 10 * factors.Count, Seed = c.LhsSeed }, constraints),
-                DesignKind.SimplexLattice => new SimplexLatticeGenerator().Generate(factors, new SimplexLatticeOptions { Degree = Math.Max(1, c.SimplexDegree) }, constraints),
-                DesignKind.SimplexCentroid => new SimplexCentroidGenerator().Generate(factors, constraints),
-                DesignKind.ExtremeVertices => new ExtremeVerticesGenerator().Generate(factors, null, constraints),
-                DesignKind.Optimal or DesignKind.MixtureOptimal => GenerateOptimal(factors, constraints, OptimalModel(factors)),
+                DesignKind.SimplexLattice => new SimplexLatticeGenerator().Generate(factors, new SimplexLatticeOptions
+                    { Degree = Math.Max(1, c.SimplexDegree), Augmentation = SimplexAugmentation }, constraints),
+                DesignKind.SimplexCentroid => new SimplexCentroidGenerator().Generate(factors, constraints,
+                    new SimplexCentroidOptions { Augmentation = SimplexAugmentation! }),
+                DesignKind.ExtremeVertices => new ExtremeVerticesGenerator().Generate(factors, new ExtremeVerticesOptions
+                {
+                    MaxFaceCentroidDimension = ExtremeVerticesFaceCentroids,
+                    IncludeOverallCentroid = ExtremeVerticesOverallCentroid,
+                }, constraints),
+                DesignKind.Optimal => GenerateOptimal(factors, constraints, OptimalModel(factors)),
+                DesignKind.MixtureOptimal => GenerateOptimal(factors, constraints,
+                    MixtureModelSpec.Build(factors.Count, MixtureModelOf(c.MixtureModel), factors.Select(f => f.Name).ToList())),
                 DesignKind.MixtureProcessCrossed => GenerateOptimal(factors, constraints, CombinedMixtureModelSpec.Crossed(factors, MixtureModelOf(c.MixtureModel),
                     Enum.TryParse<RsmModelKind>(c.ProcessModelKind, out var processKind) ? processKind : RsmModelKind.TwoFactorInteraction)),
                 DesignKind.MixtureAmount => GenerateOptimal(factors, constraints, CombinedMixtureModelSpec.MixtureAmount(factors,
@@ -181,8 +190,14 @@ public sealed partial class DesignBuilderViewModel
     private ModelSpec OptimalModel(IReadOnlyList<Factor> factors)
         => ModelSpec.Standard(factors, Enum.TryParse<RsmModelKind>(_project.Config.ModelKind, out var mk) ? mk : RsmModelKind.MainEffects);
 
-    private OptimalityCriterion OptimalCriterion
-        => Enum.TryParse<OptimalityCriterion>(_project.Config.Criterion.Replace("Optimal", string.Empty), out var cr) ? cr : OptimalityCriterion.D;
+    public OptimalityCriterion OptimalCriterion
+    {
+        get => Enum.TryParse<OptimalityCriterion>(_project.Config.Criterion.Replace("Optimal", string.Empty), out var cr) ? cr : OptimalityCriterion.D;
+        set => SetConfig(c => c with { Criterion = value.ToString() });
+    }
+
+    /// <summary>The overall centroid and axial check blends of an augmented simplex design, with its replicates; null when not augmented.</summary>
+    private MixtureAugmentationOptions? SimplexAugmentation => MixtureAugment ? new() { ReplicatedRuns = MixtureReplicates } : null;
 
     /// <summary>A coordinate-exchange design for the model, the configured criterion and run count (the model's size plus 4 when none is set).</summary>
     private DesignResult GenerateOptimal(IReadOnlyList<Factor> factors, ConstraintSet constraints, ModelSpec model)

@@ -110,7 +110,7 @@ public sealed partial class DesignBuilderViewModel
     // ── Project state ─────────────────────────────────────────────────────────
     private static DoeProject NewProject() => new(
         DoeProjectSerializer.CurrentVersion, [], [],
-        new DesignConfig("FullFactorial", "Rsm", "Linear", string.Empty, string.Empty, 2, "Circumscribed", 0, 3,
+        new DesignConfig("FullFactorial", "Rsm", "Linear", string.Empty, string.Empty, 2, "Rotatable", 0, 3,
             string.Empty, 0, 0, 0, "DOptimal", 0.0),
         ProjectId: Guid.NewGuid().ToString("N"));
 

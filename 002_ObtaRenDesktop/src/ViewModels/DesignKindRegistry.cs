@@ -137,7 +137,7 @@ public static class DesignKindRegistry
             Purposes = ScreeningValidation,
             DefaultForPurposes = ScreeningValidation,
             FactorGate = NonMixtureGate,
-            Panels = DesignOptionPanel.FractionTable | DesignOptionPanel.ClassicalRobustness,
+            Panels = DesignOptionPanel.FractionTable | DesignOptionPanel.CenterPoints | DesignOptionPanel.ClassicalRobustness,
         },
         new()
         {

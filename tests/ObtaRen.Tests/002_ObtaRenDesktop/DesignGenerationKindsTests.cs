@@ -6,6 +6,7 @@ using Avalonia.Headless.XUnit;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
 using ObtaRen.Core.Evaluation;
+using ObtaRen.Core.Generators;
 using ObtaRen.Core.Persistence;
 using ObtaRen.Desktop.Localization;
 using ObtaRen.Desktop.Services;
@@ -17,8 +18,9 @@ using Xunit;
 namespace ObtaRen.Tests.Desktop;
 
 /// <summary>
-/// The design kinds that need more than the factors (robust, nested, combined mixture), split-plot
-/// designs from hard-to-change factors, and the design options (blocks, power-based replications).
+/// The design kinds that need more than the factors (robust, nested, combined mixture), the option
+/// panels of the kinds, split-plot designs from hard-to-change factors, and the design options
+/// (blocks, power-based replications).
 /// </summary>
 [Collection("Loc")]
 public class DesignGenerationKindsTests
@@ -160,5 +162,108 @@ public class DesignGenerationKindsTests
         Assert.Equal(expected.Replications, vm.Replications);
         Assert.Equal(4 * expected.Replications, vm.DesignRows.Count);
         Assert.Contains(expected.TotalRuns.ToString(), vm.PowerInfo);
+    }
+
+    private static FactorSpec[] Components(int count, double max = 1)
+        => Enumerable.Range(1, count).Select(i => new FactorSpec("X" + i, "Mixture", 0, max)).ToArray();
+
+    [AvaloniaFact]
+    public void FullFactorial_TwoLevelsAndThreeCentrePointsInItsPanels_Gives11Runs_AndTheyAreSaved()
+    {
+        var vm = Vm("FullFactorial", new FactorSpec("A", "Continuous", 0, 1), new FactorSpec("B", "Continuous", 0, 1), new FactorSpec("C", "Continuous", 0, 1));
+        var window = new MainWindow { DataContext = vm };
+        window.Show();
+        vm.ContinuousLevels = 3;
+        Dispatcher.UIThread.RunJobs();
+        var levels = window.FindControl<NumericUpDown>("ContinuousLevelsBox")!;
+        var centre = window.FindControl<NumericUpDown>("CenterPointsBox")!;
+        Assert.True(levels.IsEffectivelyVisible && centre.IsEffectivelyVisible);
+        Assert.False(window.FindControl<ComboBox>("CcdTypeBox")!.IsEffectivelyVisible);
+        levels.Value = 2;
+        centre.Value = 3;
+        Generate(vm);
+
+        Assert.Equal(11, vm.DesignRows.Count);
+        Assert.Equal(3, vm.DesignRows.Count(r => Cell(r, 1) == 0.5 && Cell(r, 2) == 0.5 && Cell(r, 3) == 0.5));
+        var reopened = Vm("FullFactorial");
+        reopened.LoadProjectJson(vm.SaveProjectJson(), null);
+        Assert.Equal((2, 3), (reopened.ContinuousLevels, reopened.CenterPoints));
+        vm.IsDirty = false;
+        window.Close();
+    }
+
+    [Fact]
+    public void FaceCentredCcd_KeepsItsAxialPointsOnTheFaces()
+    {
+        var vm = Vm("CentralComposite", new FactorSpec("A", "Continuous", 10, 20), new FactorSpec("B", "Continuous", 10, 20));
+        vm.CcdType = CcdType.FaceCentered;
+        vm.CenterPoints = 1;
+        Generate(vm);
+
+        // 4 corners, 4 axial points on the faces, 1 centre point.
+        Assert.Equal(9, vm.DesignRows.Count);
+        Assert.All(vm.DesignRows, r => Assert.All(new[] { Cell(r, 1), Cell(r, 2) }, v => Assert.Contains(v, new[] { 10.0, 15.0, 20.0 })));
+    }
+
+    [Fact]
+    public void LatinHypercube_TakesTheRunsOfItsPanel()
+    {
+        var vm = Vm("LatinHypercube", new FactorSpec("A", "Continuous", 0, 1), new FactorSpec("B", "Continuous", 0, 1));
+        vm.LhsRuns = 12;
+        Generate(vm);
+
+        Assert.Equal(12, vm.DesignRows.Count);
+        Assert.Equal(12, vm.DesignRows.Select(r => Cell(r, 1)).Distinct().Count());
+    }
+
+    [Fact]
+    public void Taguchi_TheChosenL9_SetsEachFactorAtThreeLevels()
+    {
+        var vm = Vm("Taguchi", new FactorSpec("A", "Continuous", 0, 2), new FactorSpec("B", "Continuous", 0, 2), new FactorSpec("C", "Continuous", 0, 2));
+        vm.TaguchiArrayName = "L9";
+        vm.TaguchiLevels = 3;
+        Generate(vm);
+
+        Assert.Equal(9, vm.DesignRows.Count);
+        Assert.All(new[] { 1, 2, 3 }, c => Assert.Equal(new[] { 0.0, 1.0, 2.0 }, vm.DesignRows.Select(r => Cell(r, c)).Distinct().Order()));
+    }
+
+    [Fact]
+    public void ExtremeVertices_TakesTheCentroidsOfItsPanel()
+    {
+        var vm = Vm("ExtremeVertices", Components(3));
+        vm.ExtremeVerticesFaceCentroids = 0;
+        vm.ExtremeVerticesOverallCentroid = true;
+        Generate(vm);
+
+        // The three vertices and the overall centroid, no edge centroids.
+        Assert.Equal(4, vm.DesignRows.Count);
+        Assert.Single(vm.DesignRows, r => Math.Abs(Cell(r, 1) - 1.0 / 3) < 1e-9 && Math.Abs(Cell(r, 2) - 1.0 / 3) < 1e-9);
+    }
+
+    [Fact]
+    public void SimplexLattice_Augmented_AddsTheCentroidTheCheckBlendsAndTheReplicates()
+    {
+        var vm = Vm("SimplexLattice", Components(3));
+        vm.SimplexDegree = 2;
+        vm.MixtureAugment = true;
+        vm.MixtureReplicates = 2;
+        Generate(vm);
+
+        // 6 lattice points, the centroid, 3 axial check blends and 2 replicated runs.
+        Assert.Equal(6 + 1 + 3 + 2, vm.DesignRows.Count);
+        Assert.Equal(3, vm.DesignRows.Count(r => Math.Abs(Cell(r, 1) - 2.0 / 3) < 1e-9 || Math.Abs(Cell(r, 2) - 2.0 / 3) < 1e-9 || Math.Abs(Cell(r, 3) - 2.0 / 3) < 1e-9));
+    }
+
+    [Fact]
+    public void MixtureOptimal_OverTheLinearMixtureModel_PutsItsRunsOnTheVertices()
+    {
+        var vm = Vm("MixtureOptimal", Components(3));
+        Generate(vm);
+
+        // The three blending terms plus four runs, each a pure component, every component at least once.
+        Assert.Equal(7, vm.DesignRows.Count);
+        Assert.All(vm.DesignRows, r => Assert.Equal(1.0, new[] { Cell(r, 1), Cell(r, 2), Cell(r, 3) }.Max(), 6));
+        Assert.All(new[] { 1, 2, 3 }, c => Assert.Contains(vm.DesignRows, r => Math.Abs(Cell(r, c) - 1) < 1e-6));
     }
 }
