@@ -129,6 +129,9 @@ public sealed partial class DesignBuilderViewModel
             Constraints = constraints.Count > 0 ? constraints : null,
         };
         IsDirty = true;
+        // The fractions on offer follow the number and names of the factors.
+        OnPropertyChanged(nameof(FractionPlans));
+        OnPropertyChanged(nameof(SelectedFractionPlan));
     }
 
     private ConstraintRowViewModel NewConstraintRow(string expression = "")
