@@ -69,7 +69,7 @@ public sealed partial class DesignBuilderViewModel
     /// <summary>
     /// Takes what the measurement import or a column dialog wrote into the data store into the
     /// project and the table: renamed columns rename their factor or response, recoded factor
-    /// values become the runs (a categorical factor's levels follow), response values the measured
+    /// values become the runs (a categorical or discrete-numeric factor's levels follow), response values the measured
     /// values.
     /// </summary>
     public void TakeDataStore()
@@ -98,6 +98,19 @@ public sealed partial class DesignBuilderViewModel
                 factors[spec] = factors[spec] with { LevelsText = string.Join(", ", merged) };
                 for (int run = 0; run < design.RunCount; run++) coded[run][c] = merged.IndexOf(levels[(int)Math.Round(coded[run][c])]);
                 runsChanged |= !levels.SequenceEqual(categorical.Levels);
+                continue;
+            }
+            if (design.Factors[c] is DiscreteNumericFactor discrete)
+            {
+                // Each level takes the value its runs now hold, as a categorical one does; the runs code on the new levels.
+                var levels = discrete.Levels.ToList();
+                var at = coded.Select(row => levels.IndexOf((double)discrete.ToNatural(row[c]))).ToArray();
+                for (int run = 0; run < design.RunCount; run++)
+                    if (CellValue(store.GetValue(run, c)) is var v && double.IsFinite(v)) levels[at[run]] = v;
+                var recoded = new DiscreteNumericFactor(discrete.Name, levels);
+                factors[spec] = factors[spec] with { LevelsText = string.Join(", ", recoded.Levels.Select(l => l.ToString(CultureInfo.InvariantCulture))) };
+                for (int run = 0; run < design.RunCount; run++) coded[run][c] = recoded.ToCoded(levels[at[run]]);
+                runsChanged |= !levels.SequenceEqual(discrete.Levels);
                 continue;
             }
             for (int run = 0; run < design.RunCount; run++)

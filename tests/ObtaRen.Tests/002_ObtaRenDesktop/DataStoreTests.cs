@@ -13,6 +13,7 @@ using ObtaRen.Core.Persistence;
 using ObtaRen.Desktop.ViewModels;
 using ObtaRen.Desktop.Views;
 using ObtaRen.Desktop.Views.Dialogs;
+using ObtaRen.Desktop.Services;
 using Xunit;
 
 namespace ObtaRen.Tests.Desktop;
@@ -163,5 +164,26 @@ public class DataStoreTests
         var cell = grid.GetVisualDescendants().OfType<TextBlock>().Single(t => t.Text == "26");
         Assert.Equal(Brushes.Firebrick, cell.Foreground);
         window.Close();
+    }
+
+    [Fact]
+    public void Recode_OfADiscreteNumericLevel_AndOfACategoricalOneToAnExistingLevel_BecomesTheFactorsLevels()
+    {
+        LicenseManager.ResetForTests();
+        var vm = DesignGenerationKindsTests.Vm("FullFactorial",
+            new FactorSpec("Speed", "DiscreteNumeric", 100, 300, "100, 200, 300"), new FactorSpec("Tool", "Categorical", -1, 1, "A, B, C"));
+        vm.GenerateCommand.Execute(null);
+
+        // As the column header's Recode does: the dialog writes into the data store, the builder takes it over.
+        foreach (var (column, map) in new[] { (0, "100=120"), (1, "C=B") })
+        {
+            vm.SyncDataStore();
+            RecodeColumnDialog.Apply(vm.DataStore!, column, RecodeColumnDialog.ParseMap(map));
+            vm.TakeDataStore();
+        }
+
+        Assert.Equal(new[] { "120, 200, 300", "A, B" }, DoeProjectSerializer.Load(vm.SaveProjectJson()).Factors.Select(f => f.LevelsText));
+        Assert.Equal(new object[] { 120.0, 200.0, 300.0 }, vm.DesignRows.Select(r => r.Cells[1]).Distinct().Order());
+        Assert.Equal(new object[] { "A", "B" }, vm.DesignRows.Select(r => r.Cells[2]).Distinct().Order());
     }
 }
