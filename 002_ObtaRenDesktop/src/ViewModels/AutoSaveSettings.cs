@@ -17,7 +17,7 @@ internal static class AutoSaveSettings
 
     /// <summary>
     /// Loads the persisted auto-save preferences; defaults to enabled @ 2-min when
-    /// the file does not exist or cannot be read. The interval is
+    /// the file does not exist, cannot be read or lacks the fields. The interval is
     /// clamped to a plausible 1..120 minutes range so a hand-edited/corrupt value
     /// cannot create an absurd (or zero) timer period.
     /// </summary>
@@ -31,8 +31,8 @@ internal static class AutoSaveSettings
                 var model = JsonSerializer.Deserialize<Model>(File.ReadAllText(path));
                 if (model is not null)
                 {
-                    // Example: a stored 0 becomes 1 and 500 becomes 120. A missing interval
-                    // property deserializes to 0, so it also becomes 1.
+                    // Example: a stored 0 becomes 1 and 500 becomes 120. A missing field takes
+                    // its default (enabled, 2 minutes).
                     var interval = Math.Clamp(model.AutoSaveIntervalMinutes, 1, 120);
                     return (model.AutoSaveEnabled, interval);
                 }
@@ -70,5 +70,5 @@ internal static class AutoSaveSettings
 
     private static readonly JsonSerializerOptions WriteOptions = new() { WriteIndented = true };
 
-    private sealed record Model(bool AutoSaveEnabled, int AutoSaveIntervalMinutes);
+    private sealed record Model(bool AutoSaveEnabled = true, int AutoSaveIntervalMinutes = 2);
 }

@@ -55,4 +55,24 @@ public class SettingsFileTests
             Directory.Delete(dir, true);
         }
     }
+
+    [Fact]
+    public void AutoSave_WhenTheSettingsFileLacksItsFields_IsEnabledAtTwoMinutes()
+    {
+        // The settings file as the first start leaves it, without the auto-save fields.
+        string dir = Directory.CreateTempSubdirectory().FullName;
+        string path = Path.Combine(dir, "settings.json");
+        File.WriteAllText(path, """{ "Language": "En" }""");
+        AutoSaveSettings.PathOverride = path;
+        try
+        {
+            var vm = new DesignBuilderViewModel();
+            Assert.Equal((true, 2), (vm.AutoSaveEnabled, vm.AutoSaveIntervalMinutes));
+        }
+        finally
+        {
+            AutoSaveSettings.PathOverride = null;
+            Directory.Delete(dir, true);
+        }
+    }
 }
