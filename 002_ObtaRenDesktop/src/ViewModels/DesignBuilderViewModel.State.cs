@@ -118,6 +118,7 @@ public sealed partial class DesignBuilderViewModel
     public void ResetToNewProject()
     {
         ApplyProject(NewProject());
+        Audit.Reset();
         CurrentProjectPath = null;
         IsDirty = false;
         IsStartScreenVisible = false;

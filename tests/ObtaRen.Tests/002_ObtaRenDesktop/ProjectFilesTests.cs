@@ -157,4 +157,16 @@ public class ProjectFilesTests
         Assert.Null(vm.CurrentProjectPath);
         window.Close();
     }
+
+    [AvaloniaFact]
+    public async Task New_AfterASavedProject_SavesATrailOfItsOwnSaveOnly()
+    {
+        var vm = AnalysisTests.TwoSquared([[10], [18], [14], [26]]);
+        await SaveAs(vm, ".doeprj");
+        Assert.True(await vm.ProjectFiles.NewAsync());
+        string path = await SaveAs(vm, ".doeprj");
+
+        // The new project's trail holds its own save, none of the earlier project's.
+        Assert.Single((await ProjectFile.ReadAsync(path)).AuditLines);
+    }
 }
