@@ -108,7 +108,8 @@ public sealed partial class DesignBuilderViewModel
                 for (int run = 0; run < design.RunCount; run++)
                     if (CellValue(store.GetValue(run, c)) is var v && double.IsFinite(v)) levels[at[run]] = v;
                 var recoded = new DiscreteNumericFactor(discrete.Name, levels);
-                factors[spec] = factors[spec] with { LevelsText = string.Join(", ", recoded.Levels.Select(l => l.ToString(CultureInfo.InvariantCulture))) };
+                var recodedSpec = TableFactorSpec(recoded);
+                factors[spec] = factors[spec] with { Min = recodedSpec.Min, Max = recodedSpec.Max, LevelsText = recodedSpec.LevelsText };
                 for (int run = 0; run < design.RunCount; run++) coded[run][c] = recoded.ToCoded(levels[at[run]]);
                 runsChanged |= !levels.SequenceEqual(discrete.Levels);
                 continue;
