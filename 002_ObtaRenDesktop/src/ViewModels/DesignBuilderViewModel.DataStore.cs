@@ -69,8 +69,8 @@ public sealed partial class DesignBuilderViewModel
     /// <summary>
     /// Takes what the measurement import or a column dialog wrote into the data store into the
     /// project and the table: renamed columns rename their factor or response, recoded factor
-    /// values become the runs (a categorical or discrete-numeric factor's levels follow), response values the measured
-    /// values.
+    /// values become the runs (a categorical or discrete-numeric factor's levels follow), response
+    /// values the measured values.
     /// </summary>
     public void TakeDataStore()
     {
