@@ -82,6 +82,9 @@ public sealed partial class DesignBuilderViewModel
     /// <summary>The design table's headers; each row's Cells[i] stands under header i.</summary>
     public IReadOnlyList<string> ColumnHeaders { get; private set; } = [];
 
+    /// <summary>The first of the table's response columns, the ones typed into (after the run, groups and factors).</summary>
+    public int FirstResponseColumn => 1 + GroupColumnCount + DesignFactorSpecs(_project).Count();
+
     public ObservableCollection<DesignRowViewModel> DesignRows { get; } = new();
 
     /// <summary>Asks the window for the reason of an exclusion; null means cancelled.</summary>
@@ -140,7 +143,7 @@ public sealed partial class DesignBuilderViewModel
     public void TakeTableValues()
     {
         if (DesignRows.Count == 0) return;
-        int first = 1 + GroupColumnCount + DesignFactorSpecs(_project).Count();
+        int first = FirstResponseColumn;
         var names = ColumnHeaders.Skip(first).ToList();
         var values = DesignRows.Select(row => names.Select((_, k) =>
             first + k < row.Cells.Length && CellValue(row.Cells[first + k]) is var v && !double.IsNaN(v) ? v : (double?)null).ToArray()).ToArray();

@@ -40,7 +40,7 @@ public partial class MainWindow
         };
         header.Tapped += (_, _) => header.ContextMenu.Open(header);
         var binding = new Binding($"Cells[{i}]") { Converter = new CellConverter(Meta) };
-        return new StoreColumn(Meta) { Header = header, Binding = binding };
+        return new StoreColumn(Meta) { Header = header, Binding = binding, IsReadOnly = i < vm.FirstResponseColumn };
     }
 
     private MenuItem ColumnMenuItem(string key, string column, Func<IDataStore, int, Window> dialog)

@@ -313,7 +313,8 @@ public partial class MainWindow : Window
 
         // Columns are rebuilt from scratch because the number and order of headers can change;
         // each column binds by index, so header i shows Cells[i], e.g. the third header binds to
-        // "Cells[2]".
+        // "Cells[2]". The grid counts a column bound into the get-only Cells as read-only unless the
+        // column says otherwise, so the response columns, where the measured values are typed, do.
         grid.Columns.Clear();
         for (int i = 0; i < _vm.ColumnHeaders.Count; i++)
         {
@@ -321,6 +322,7 @@ public partial class MainWindow : Window
             {
                 Header = _vm.ColumnHeaders[i],
                 Binding = new Binding($"Cells[{i}]"),
+                IsReadOnly = i < _vm.FirstResponseColumn,
             });
         }
     }

@@ -194,4 +194,41 @@ public class DesignGenerationTests
         vm.IsDirty = false; // no unsaved-changes question on closing
         window.Close();
     }
+
+    [AvaloniaFact]
+    public void ResponsesTypedIntoTheWindowsTable_ReachTheFit_WhereANonNumberLeavesTheRunUnmeasured()
+    {
+        // y = 10 + 2·A + 3·B (coded) typed into the 2³'s response column, the last run first as "n/a".
+        LicenseManager.ResetForTests();
+        var vm = DesignGenerationKindsTests.Vm("FullFactorial", new FactorSpec("A", "Continuous", 0, 10),
+            new FactorSpec("B", "Continuous", 1, 2), new FactorSpec("C", "Continuous", 20, 80));
+        var window = new MainWindow { DataContext = vm };
+        window.Show();
+        vm.GenerateCommand.Execute(null);
+        Dispatcher.UIThread.RunJobs();
+        var grid = window.FindControl<DataGrid>("DesignGrid")!;
+        void Type(int run, string text)
+        {
+            grid.SelectedIndex = run;
+            grid.CurrentColumn = grid.Columns[4];
+            Assert.True(grid.BeginEdit());
+            Dispatcher.UIThread.RunJobs();
+            grid.GetVisualDescendants().OfType<TextBox>().Single().Text = text;
+            grid.CommitEdit();
+        }
+        string Y(int run) => (10 + 2 * ((double)vm.DesignRows[run].Cells[1]! - 5) / 5 + 3 * ((double)vm.DesignRows[run].Cells[2]! - 1.5) / 0.5)
+            .ToString(System.Globalization.CultureInfo.CurrentCulture);
+        for (int i = 0; i < 8; i++) Type(i, i < 7 ? Y(i) : "n/a");
+        vm.SelectedTransform = TransformChoice.None;
+        vm.EvaluateCommand.Execute(null);
+        Assert.Empty(vm.AnalysisResponses);
+        Assert.Null(DoeProjectSerializer.Load(vm.SaveProjectJson()).SimulatedValues![7][0]);
+
+        Type(7, Y(7));
+        vm.EvaluateCommand.Execute(null);
+        var fit = Assert.Single(vm.AnalysisResponses).Fit!;
+        Assert.Equal(new[] { 10.0, 2.0, 3.0, 0.0 }, fit.Coefficients.Select(c => Math.Round(c.Estimate, 9)));
+        vm.IsDirty = false; // no unsaved-changes question on closing
+        window.Close();
+    }
 }
