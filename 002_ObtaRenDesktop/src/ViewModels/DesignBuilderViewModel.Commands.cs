@@ -30,11 +30,12 @@ public sealed partial class DesignBuilderViewModel
     [RelayCommand]
     private void HighlightPowerTerm(string? term) => PowerHighlight = PowerHighlight == term ? null : term;
 
-    /// <summary>Takes a compared design variant that carries its design as the project's design.</summary>
+    /// <summary>Takes a compared design variant that carries its design, and its design kind, as the project's.</summary>
     [RelayCommand]
     private void ApplyVariant(DesignEvaluationVariant? variant)
     {
         if (variant is not { CanApply: true } || !LicenseAllows(LicenseManager.Status.CanCreateDesigns)) return;
+        SelectedDesignKind = DesignKindRegistry.For(variant.Kind);
         ApplyDesign(new DesignResult(variant.Design!, []));
     }
 

@@ -101,9 +101,7 @@ public sealed partial class DesignBuilderViewModel
             });
             StrategyComparisonDocument = StrategyDocument(result);
             StrategyScreeningVariants = Variants(DesignFamilyCatalog.ScreeningCandidates(k, StrategyCenterPoints), factors);
-            ScreeningComparisonDocument = VariantDocument(string.Format(CultureInfo.CurrentCulture, Loc.T("Strategy.ScreeningCandidates"), k), StrategyScreeningVariants);
             StrategyRsmVariants = Variants(DesignFamilyCatalog.RsmCandidates(k, StrategyCenterPoints), factors);
-            RsmComparisonDocument = VariantDocument(string.Format(CultureInfo.CurrentCulture, Loc.T("Strategy.RsmCandidates"), k), StrategyRsmVariants);
         }
         catch (Exception ex)
         {
@@ -151,6 +149,7 @@ public sealed partial class DesignBuilderViewModel
             {
                 Label = candidate.Detail.Length > 0 ? Loc.T(candidate.LabelKey) + " " + candidate.Detail : Loc.T(candidate.LabelKey),
                 ColorHex = SeriesColors[variants.Count % SeriesColors.Length],
+                Kind = KindOf(candidate.LabelKey),
                 Runs = design.RunCount,
                 DEfficiency = diagnostics.DEfficiency,
                 AEfficiency = diagnostics.AEfficiency,
@@ -166,6 +165,25 @@ public sealed partial class DesignBuilderViewModel
         }
         return variants;
     }
+
+    /// <summary>The comparison tables list the variants as they stand: the candidates compared, less those removed.</summary>
+    partial void OnStrategyScreeningVariantsChanged(IReadOnlyList<DesignEvaluationVariant>? value) => ScreeningComparisonDocument =
+        VariantDocument(string.Format(CultureInfo.CurrentCulture, Loc.T("Strategy.ScreeningCandidates"), StrategyFactorCount), value ?? []);
+
+    partial void OnStrategyRsmVariantsChanged(IReadOnlyList<DesignEvaluationVariant>? value) => RsmComparisonDocument =
+        VariantDocument(string.Format(CultureInfo.CurrentCulture, Loc.T("Strategy.RsmCandidates"), StrategyFactorCount), value ?? []);
+
+    /// <summary>The design kind of a candidate's family, which its variant's Apply makes the project's.</summary>
+    private static DesignKind KindOf(string labelKey) => labelKey switch
+    {
+        "Strategy.Design.Full" => DesignKind.FullFactorial,
+        "Strategy.Design.Fractional" => DesignKind.FractionalFactorial,
+        "Strategy.Design.PB" => DesignKind.PlackettBurman,
+        "Strategy.Design.Dsd" => DesignKind.DefinitiveScreening,
+        "Strategy.Design.Ccd" => DesignKind.CentralComposite,
+        "Strategy.Design.Bbd" => DesignKind.BoxBehnken,
+        _ => DesignKind.Optimal,
+    };
 
     private static OutputDocument VariantDocument(string title, IReadOnlyList<DesignEvaluationVariant> variants)
     {

@@ -90,6 +90,7 @@ public sealed partial class DesignEvaluationVariant : ObservableObject
     public int LackOfFitDf { get; init; }
     public int PureErrorDf { get; init; }
     public DesignMatrix? Design { get; init; }
+    public DesignKind Kind { get; init; }
     /// <summary>
     /// Only a candidate that carries its design matrix can be applied.
     /// </summary>

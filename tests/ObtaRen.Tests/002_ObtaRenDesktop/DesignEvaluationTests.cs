@@ -68,6 +68,7 @@ public class DesignEvaluationTests
         apply.Command!.Execute(apply.CommandParameter);
 
         Assert.Equal(17, vm.DesignRows.Count);
+        Assert.Equal(string.Format(Loc.T("Msg.DesignSummary"), "CentralComposite", 17, 3), vm.Summary);
         vm.IsDirty = false; // closing an unsaved project would ask first
         window.Close();
     }
@@ -144,5 +145,27 @@ public class DesignEvaluationTests
         Assert.Equal(9, vm.DesignRows.Count);
         Assert.Equal(vm.DesignRows[2].Cells.Skip(1).Take(3), vm.DesignRows[8].Cells.Skip(1).Take(3));
         Assert.Null(vm.DesignRows[8].Cells[4]);
+    }
+
+    [AvaloniaFact]
+    public void RemoveInTheWindow_DropsTheVariantFromTheComparisonTable()
+    {
+        var vm = Generated2Cubed();
+        var window = new MainWindow { DataContext = vm };
+        window.Show();
+        vm.CompareStrategiesCommand.Execute(null);
+        Dispatcher.UIThread.RunJobs();
+
+        var bbd = vm.StrategyRsmVariants!.First(v => v.Label == Loc.T("Strategy.Design.Bbd"));
+        var remove = window.GetVisualDescendants().OfType<Button>()
+            .Single(b => b.IsEffectivelyVisible && b.DataContext == bbd && b.Classes.Contains("rowRemove"));
+        remove.Command!.Execute(remove.CommandParameter);
+
+        var table = vm.RsmComparisonDocument!.Blocks.OfType<GroupBlock>().Single().Children.OfType<TableBlock>().Single();
+        Assert.Equal(vm.StrategyRsmVariants!.Select(v => v.Label), table.Columns[0].Values.Select(v => v.ToString()));
+        Assert.DoesNotContain(bbd.Label, table.Columns[0].Values.Select(v => v.ToString()));
+        vm.TakeTableValues();
+        vm.IsDirty = false; // closing an unsaved project (the typed values taken) would ask first
+        window.Close();
     }
 }
