@@ -180,7 +180,7 @@ public sealed class FractionalFactorialGenerator : IDesignGenerator
     }
 
     /// <summary>Parses a generator such as <c>D=ABC</c> (or <c>D=A*B*C</c>) into its factor name and factor list.</summary>
-    private static (string LeftHand, IReadOnlyList<string> RightHand) ParseGenerator(string generator)
+    public static (string LeftHand, IReadOnlyList<string> RightHand) ParseGenerator(string generator)
     {
         string[] sides = generator.Split('=');
         if (sides.Length != 2)

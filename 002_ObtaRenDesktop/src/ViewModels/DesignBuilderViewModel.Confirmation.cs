@@ -142,12 +142,12 @@ public sealed partial class DesignBuilderViewModel
         => _project = _project with { ConfirmationRuns = ConfirmationRuns.Select(r => new ConfirmationRunSpec(r.Coded, r.Response, r.Observed)).ToList() };
 
     /// <summary>
-    /// The hash of what the shown results rest on: the project without its confirmation runs,
-    /// which are checked against the results rather than fitted, and without its metadata (a save stamps it).
+    /// The hash of what the shown results rest on: the project without its confirmation runs and simulator
+    /// settings, which are checked against or run on the results rather than fitted, and without its metadata (a save stamps it).
     /// </summary>
     private string ResultsHash()
     {
         TakeTableValues();
-        return DoeProjectSerializer.ComputeIntegrityHash(_project with { ConfirmationRuns = null, Meta = null });
+        return DoeProjectSerializer.ComputeIntegrityHash(_project with { ConfirmationRuns = null, SimulatorSettings = null, SimulatorResponseSettings = null, Meta = null });
     }
 }

@@ -111,15 +111,27 @@ public sealed partial class DesignBuilderViewModel
         };
     }
 
-    /// <summary>The fractional generators of the configuration, else the catalogue's plan of highest resolution.</summary>
+    /// <summary>The fractional generators of the configuration where they fit the factors, else the catalogue's plan of highest resolution.</summary>
     private List<string> FractionGenerators(IReadOnlyList<Factor> factors)
     {
         var configured = _project.Config.FractionalGenerators
             .Split([',', ';'], StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
-        if (configured.Length > 0) return configured.ToList();
+        if (configured.Length > 0 && FitFactors(configured, factors)) return configured.ToList();
         return FractionalFactorialCatalog.For(factors.Count) is { Count: > 0 } plans
             ? FractionalFactorialCatalog.ToGenerators(plans[0], factors)
             : [];
+    }
+
+    /// <summary>Whether stored generators fit the factors: each, well formed, generates one of the last factors from the basic ones before them.</summary>
+    private static bool FitFactors(string[] generators, IReadOnlyList<Factor> factors)
+    {
+        var names = factors.Select(f => f.Name).ToList();
+        int basic = names.Count - generators.Length;
+        if (basic < 1 || generators.Any(g => g.Split('=') is not [var left, var right] || string.IsNullOrWhiteSpace(left) || string.IsNullOrWhiteSpace(right)))
+            return false;
+        var parsed = generators.Select(FractionalFactorialGenerator.ParseGenerator).ToList();
+        return parsed.Select(g => g.LeftHand).Order().SequenceEqual(names.Skip(basic).Order())
+            && parsed.All(g => g.RightHand.All(names.Take(basic).Contains));
     }
 
     private void GenerateNow(DesignKind kind, IReadOnlyList<Factor> factors, ConstraintSet constraints)

@@ -81,7 +81,7 @@ public sealed partial class DesignBuilderViewModel
     /// <summary>The catalogue's fractions for the number of factors, most runs first.</summary>
     public IReadOnlyList<FractionOption> FractionPlans => FractionalFactorialCatalog.For(DesignFactorSpecs(_project).Count());
 
-    /// <summary>The fraction whose generators the design takes (unset, the first plan); choosing one writes its generators.</summary>
+    /// <summary>The fraction whose generators the design takes (unset or not fitting the factors, the first plan); choosing one writes its generators.</summary>
     public FractionOption? SelectedFractionPlan
     {
         get

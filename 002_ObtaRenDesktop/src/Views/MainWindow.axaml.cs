@@ -68,6 +68,14 @@ public partial class MainWindow : Window
         SetRowTemplate("ConstraintList", _ => BuildConstraintRow());
         SetRowTemplate("ConfirmationRunList", _ => BuildConfirmationRunRow());
         SetRowTemplate("ImportedColumnList", _ => BuildFactorRoleRow());
+        // The fraction box shows the project's plan one way: its list follows the factors, and the choice it
+        // drops on a new list would, written back, keep it empty. A plan the user picks goes to the project.
+        if (this.FindControl<ComboBox>("FractionPlanBox") is { } fractionBox)
+            fractionBox.SelectionChanged += (_, _) =>
+            {
+                if (fractionBox.SelectedItem is Core.Generators.FractionOption plan && _vm is not null && plan != _vm.SelectedFractionPlan)
+                    _vm.SelectedFractionPlan = plan;
+            };
 
         DataContextChanged += OnDataContextChanged;
 

@@ -192,6 +192,30 @@ public class DesignGenerationKindsTests
         window.Close();
     }
 
+    [AvaloniaFact]
+    public void Fractional_TheBoxShowsTheImportedPlan_AndAfterASixthFactorGeneratesTheFirstSixFactorPlan()
+    {
+        var vm = Vm("FractionalFactorial", new FactorSpec("A", "Continuous", 0, 1), new FactorSpec("B", "Continuous", 0, 1), new FactorSpec("C", "Continuous", 0, 1));
+        var window = new MainWindow { DataContext = vm };
+        window.Show();
+        var box = window.FindControl<ComboBox>("FractionPlanBox")!;
+        Assert.Same(FractionalFactorialCatalog.For(3)[0], box.SelectedItem);
+        vm.LoadImportedProjectJson(Vm("FractionalFactorial", "ABCDE".Select(c => new FactorSpec(c.ToString(), "Continuous", 0, 1)).ToArray()).SaveProjectJson());
+        Dispatcher.UIThread.RunJobs();
+        Assert.Same(FractionalFactorialCatalog.For(5)[0], box.SelectedItem);
+
+        // The 2^(5-2) plan picked in the box; its generators D=AB, E=AC do not fit six factors: the 2^(6-1) plan takes their place.
+        box.SelectedItem = FractionalFactorialCatalog.For(5)[1];
+        Assert.Same(FractionalFactorialCatalog.For(5)[1], vm.SelectedFractionPlan);
+        vm.AddFactorCommand.Execute(null);
+        Dispatcher.UIThread.RunJobs();
+        Assert.Same(FractionalFactorialCatalog.For(6)[0], box.SelectedItem);
+        Generate(vm);
+        Assert.Equal(32, vm.DesignRows.Count);
+        vm.IsDirty = false;
+        window.Close();
+    }
+
     [Fact]
     public void FaceCentredCcd_KeepsItsAxialPointsOnTheFaces()
     {

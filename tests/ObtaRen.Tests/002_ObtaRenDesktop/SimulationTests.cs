@@ -71,6 +71,8 @@ public class SimulationTests
         vm.RunSimulationCommand.Execute(null);
 
         Assert.True(vm.HasSimulatorResult);
+        // The simulator settings stored with the project leave the results current; a changed measurement does not.
+        Assert.False(vm.HasStaleResults);
         Assert.NotNull(vm.SimulatorDocument);
         Assert.Equal("Y", Assert.Single(vm.SimulatorPanels!).Response);
         var effect = Assert.Single(vm.SimulatorEffectPanels!);
@@ -81,6 +83,8 @@ public class SimulationTests
         Assert.StartsWith("Draw;A;B;Y", csv);
         var rows = CsvRows(csv);
         Assert.Equal(2000, rows.Length);
+        vm.DesignRows[0].Cells[3] = 11.0;
+        Assert.True(vm.HasStaleResults);
         Assert.All(rows, r => Assert.Equal(-1, r[2]));
         Assert.Equal(16.5, rows.Average(r => r[3]), 0.1);
         // SD of y: √((5·0.1)² + 0.5²) ≈ 0.71.
@@ -117,6 +121,7 @@ public class SimulationTests
         vm.RunGridSimulationCommand.Execute(null);
 
         Assert.True(vm.HasGridResult);
+        Assert.False(vm.HasStaleResults);
         Assert.NotNull(vm.GridSimulatorDocument);
         var rows = CsvRows(vm.BuildGridSimulationTableCsv()!);
         Assert.Equal(30, rows.Length);
