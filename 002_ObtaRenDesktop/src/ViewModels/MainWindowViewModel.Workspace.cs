@@ -1,5 +1,6 @@
 using Avalonia.Controls;
 using Avalonia.Platform.Storage;
+using CommunityToolkit.Mvvm.ComponentModel;
 using ObtaRen.Core;
 using ObtaRen.Core.Plots;
 using System.IO.Compression;
@@ -12,13 +13,27 @@ namespace ObtaRen.Desktop.ViewModels;
 /// </summary>
 public sealed record DiagnosticPanel(string Title, string XName, string YName, double[] X, double[] Y, double Threshold);
 
-public sealed class DesignRowViewModel
+public sealed class DesignRowViewModel : ObservableObject
 {
     /// <summary>
     /// Keeps the caller's array itself, so later edits to it change this row.
     /// </summary>
     public DesignRowViewModel(object?[] cells) { Cells = cells; }
     public object?[] Cells { get; }
+
+    /// <summary>Cell i as the design table binds it ("[i]"); a value typed into the table goes into Cells.</summary>
+    public object? this[int i]
+    {
+        get => Cells[i];
+        set => Cells[i] = value;
+    }
+
+    /// <summary>
+    /// Tells every cell element bound to this row of a typed value, also one the grid put aside
+    /// before the value was typed and shows again later. Called once the edit ends: told at each
+    /// key, the cell being typed into would rewrite its text (71. read back as 71).
+    /// </summary>
+    public void TellCellsChanged() => OnPropertyChanged("Item");
 }
 
 /// <summary>

@@ -39,7 +39,7 @@ public partial class MainWindow
             },
         };
         header.Tapped += (_, _) => header.ContextMenu.Open(header);
-        var binding = new Binding($"Cells[{i}]") { Converter = new CellConverter(Meta) };
+        var binding = new Binding($"[{i}]") { Converter = new CellConverter(Meta) };
         return new StoreColumn(Meta) { Header = header, Binding = binding, IsReadOnly = i < vm.FirstResponseColumn };
     }
 

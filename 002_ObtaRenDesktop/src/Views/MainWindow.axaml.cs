@@ -51,6 +51,8 @@ public partial class MainWindow : Window
         Wire("ImportConfirmationTableButton", OnImportConfirmationTableClick);
         Wire("ImportTableButton", OnImportTableClick);
         Wire("ExportTableButton", OnExportClick);
+        if (this.FindControl<DataGrid>("DesignGrid") is { } designGrid)
+            designGrid.CellEditEnded += (_, e) => (e.Row.DataContext as DesignRowViewModel)?.TellCellsChanged();
         WireReportMenu();
         Wire("EquationExcelButton", OnEquationExcelClick);
         Wire("LanguageButton", (_, _) =>
@@ -313,15 +315,16 @@ public partial class MainWindow : Window
 
         // Columns are rebuilt from scratch because the number and order of headers can change;
         // each column binds by index, so header i shows Cells[i], e.g. the third header binds to
-        // "Cells[2]". The grid counts a column bound into the get-only Cells as read-only unless the
-        // column says otherwise, so the response columns, where the measured values are typed, do.
+        // "[2]", the row's indexer, so the row can tell its cells of a typed value. The grid counts
+        // a column bound by index as read-only unless the column says otherwise, so the response
+        // columns, where the measured values are typed, do.
         grid.Columns.Clear();
         for (int i = 0; i < _vm.ColumnHeaders.Count; i++)
         {
             grid.Columns.Add(StoreColumnFor(i) ?? new DataGridTextColumn
             {
                 Header = _vm.ColumnHeaders[i],
-                Binding = new Binding($"Cells[{i}]"),
+                Binding = new Binding($"[{i}]"),
                 IsReadOnly = i < _vm.FirstResponseColumn,
             });
         }

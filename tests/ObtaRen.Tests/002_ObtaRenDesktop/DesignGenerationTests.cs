@@ -2,7 +2,9 @@ using System;
 using System.IO;
 using System.Linq;
 using Avalonia.Controls;
+using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
+using Avalonia.Input;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
 using ObtaRen.Core.Generators;
@@ -228,6 +230,47 @@ public class DesignGenerationTests
         vm.EvaluateCommand.Execute(null);
         var fit = Assert.Single(vm.AnalysisResponses).Fit!;
         Assert.Equal(new[] { 10.0, 2.0, 3.0, 0.0 }, fit.Coefficients.Select(c => Math.Round(c.Estimate, 9)));
+        vm.IsDirty = false; // no unsaved-changes question on closing
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public void AResponseTypedIntoTheWindowsTable_StaysShownAfterTheTabsAreSwitched()
+    {
+        // 2³ with 3 centre points; run 1's response typed as a user does (F2, the value, Enter).
+        LicenseManager.ResetForTests();
+        var vm = DesignGenerationKindsTests.Vm("FullFactorial", new FactorSpec("A", "Continuous", -1, 1),
+            new FactorSpec("B", "Continuous", -1, 1), new FactorSpec("C", "Continuous", -1, 1));
+        vm.ContinuousLevels = 2;
+        vm.CenterPoints = 3;
+        var window = new MainWindow { DataContext = vm };
+        window.Show();
+        vm.GenerateCommand.Execute(null);
+        Dispatcher.UIThread.RunJobs();
+        Assert.Equal(11, vm.DesignRows.Count);
+        var grid = window.FindControl<DataGrid>("DesignGrid")!;
+        string typed = 71.4.ToString(System.Globalization.CultureInfo.CurrentCulture);
+        grid.SelectedIndex = 0;
+        grid.CurrentColumn = grid.Columns[4];
+        grid.Focus();
+        window.KeyPressQwerty(PhysicalKey.F2, RawInputModifiers.None);
+        Dispatcher.UIThread.RunJobs();
+        foreach (char ch in typed) { window.KeyTextInput(ch.ToString()); Dispatcher.UIThread.RunJobs(); }
+        window.KeyPressQwerty(PhysicalKey.Enter, RawInputModifiers.None);
+        Dispatcher.UIThread.RunJobs();
+        Assert.Equal(71.4, vm.DesignRows[0].Cells[4]);
+
+        var tabs = window.FindControl<TabControl>("ResultTabs")!;
+        for (int trip = 0; trip < 2; trip++)
+        {
+            tabs.SelectedIndex = 1;
+            Dispatcher.UIThread.RunJobs();
+            tabs.SelectedIndex = 0;
+            Dispatcher.UIThread.RunJobs();
+            window.UpdateLayout();
+            Assert.Equal(typed, Assert.IsType<TextBlock>(grid.Columns[4].GetCellContent(vm.DesignRows[0])).Text);
+        }
+        vm.TakeTableValues();
         vm.IsDirty = false; // no unsaved-changes question on closing
         window.Close();
     }
