@@ -582,9 +582,9 @@ public static class MixedModelAnalyzer
         // formulas with the OLS path (Cook 1977; Belsley, Kuh &amp; Welsch
         // 1980, §2; Montgomery, Peck &amp; Vining 2012, §6).
         var xtxInverse = OlsDiagnosticsGuard.TryCholeskyInverse(x.TransposeThisAndMultiply(x), p);
-        // The diagnostics scale uses the total variance, not the residual one, floored at 1e-300
+        // The diagnostics scale uses the residual variance, floored at 1e-300
         // so the helpers never divide by zero.
-        double mse = Math.Max(yhatVariance, 1e-300);
+        double mse = Math.Max(residualVariance, 1e-300);
         double[] leverage;
         double[] studentized;
         double[] cooks;
@@ -618,8 +618,11 @@ public static class MixedModelAnalyzer
         // The model df leaves out the intercept column when the model has one.
         var anova = new RsmAnova(ssTotal - ssResid, Math.Max(0, p - (encoder.Model.HasIntercept ? 1 : 0)), ssResid, errorDf, ssTotal, n - 1, double.NaN, double.NaN);
 
+        // The fit itself keeps the total variance, as the split-plot fits do, so a new run's
+        // prediction band still includes the random effects.
+        double totalVariance = Math.Max(yhatVariance, 1e-300);
         return new RsmModelFit(
-            encoder, beta.ToArray(), betaCov.Divide(mse), mse, errorDf, alpha, coefficients, anova,
+            encoder, beta.ToArray(), betaCov.Divide(totalVariance), totalVariance, errorDf, alpha, coefficients, anova,
             r2, r2Adj, double.NaN, Math.Sqrt(residualVariance), aic, bic, aicc, diagnostics,
             double.NaN, false, 0);
     }
