@@ -63,10 +63,10 @@ public static class AuditVerifier
             AuditEntry entry = entries[i];
 
             // The chain itself: entry i must start where entry i-1 ended.
-            if (i > 0 && !HashEquals(entry.BeforeHash, entries[i - 1].AfterHash)
-                // "-" is only legitimate when the log was adopted mid-life
-                // and this is its first entry; a later entry never has one.
-                && entry.BeforeHash != "-")
+            // "-" is only legitimate when the log was adopted mid-life
+            // and this is its first entry; a later entry never has one,
+            // so it is compared like any other hash.
+            if (i > 0 && !HashEquals(entry.BeforeHash, entries[i - 1].AfterHash))
             {
                 // Index is one-based: the break between zero-based entries i-1 and i is
                 // reported against entry i+1, matching the message text.
