@@ -78,9 +78,10 @@ public static class LackOfFitAugmenter
                 {
                     double d = SquaredDistance(candidate, s);
                     if (d < score) { score = d; }
-                    // Once the nearest distance can no longer beat the current best, the remaining
-                    // points cannot raise the score, so the scan stops early.
-                    if (score <= bestScore) { break; }
+                    // Once the nearest distance falls clearly below the current best, it can neither
+                    // beat nor tie it, and the remaining points cannot raise the score, so the scan
+                    // stops early.
+                    if (score < bestScore - 1e-12) { break; }
                 }
 
                 if (score > bestScore)
