@@ -158,6 +158,10 @@ public static class ConstraintParser
     {
         parsed = null;
 
+        var trimmedBody = body.Trim();
+        if (trimmedBody.Length >= 2 && trimmedBody[0] == '(' && trimmedBody[^1] == ')')
+            body = trimmedBody[1..^1];
+
         if (!TryParsePattern(body, factors, out Dictionary<string, object>? pattern, out var labels, out error))
             return false;
 

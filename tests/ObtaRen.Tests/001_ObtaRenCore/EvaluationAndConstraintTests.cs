@@ -59,6 +59,14 @@ public class EvaluationAndConstraintTests
     }
 
     [Fact]
+    public void Bracketed_not_constraint_forbids_only_its_corner()
+    {
+        var set = new ConstraintSet(ConstraintParser.Parse("nicht (A = niedrig und B = hoch)", AB()).Constraints);
+        Assert.False(set.IsFeasible([-1, 1], AB()));
+        Assert.True(set.IsFeasible([1, 1], AB()));
+    }
+
+    [Fact]
     public void Feasibility_of_half_square_blocks_one_corner_and_half_the_volume()
     {
         var set = new ConstraintSet(ConstraintParser.Parse("A + B <= 10", AB()).Constraints);
