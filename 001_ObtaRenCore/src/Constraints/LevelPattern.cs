@@ -63,11 +63,11 @@ internal static class LevelPattern
                 return natural is double zoneValue && zone.Contains(zoneValue);
 
             case string text:
-                // A non-string natural value is compared through its default ToString, which
-                // follows the current culture.
+                // A non-string natural value is compared through its invariant-culture text, so
+                // the match does not depend on the current culture.
                 return natural is string level
                     ? string.Equals(text, level, StringComparison.Ordinal)
-                    : string.Equals(text, natural.ToString(), StringComparison.Ordinal);
+                    : string.Equals(text, Convert.ToString(natural, CultureInfo.InvariantCulture), StringComparison.Ordinal);
 
             default:
                 // A numeric level is compared within 1e-9 rather than exactly, so a level typed as
