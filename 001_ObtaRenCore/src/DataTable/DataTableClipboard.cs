@@ -305,7 +305,8 @@ public static partial class DataTableClipboard
                 string groupSep = CultureInfo.CurrentCulture.NumberFormat.NumberGroupSeparator;
                 // The culture's group separator is matched only when it is a single character; a
                 // multi-character one never breaks the tie.
-                bool groupsAsGiven = groupSep.Length == 1 && groupSep[0] == sep;
+                bool groupsAsGiven = groupSep.Length == 1 && groupSep[0] == sep
+                    && cleaned.TrimStart('+', '-')[0] != '0';
                 // Example: under a culture grouping with ',', "1,234" is read as 1234; when ',' is
                 // not the group separator, it is read as 1.234.
                 decimalChar = groupsAsGiven ? (sep == ',' ? '.' : ',') : sep;

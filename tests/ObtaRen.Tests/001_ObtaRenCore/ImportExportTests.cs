@@ -111,6 +111,24 @@ public class ImportExportTests
     }
 
     [Fact]
+    public void Clipboard_paste_reads_a_leading_zero_group_as_decimals_under_comma_grouping()
+    {
+        var culture = System.Globalization.CultureInfo.CurrentCulture;
+        System.Globalization.CultureInfo.CurrentCulture = System.Globalization.CultureInfo.GetCultureInfo("en-US");
+        try
+        {
+            var store = DesignDataStore.Build(new FullFactorialGenerator().Generate(Continuous(1)).Design, responseNames: ["Y"]);
+            DataTableClipboard.Paste(store, [["0,125"], ["1,250"]], new CellRange(0, 1, 0, 1));
+            Assert.Equal(0.125, (double)store.GetValue(0, 1));
+            Assert.Equal(1250.0, (double)store.GetValue(1, 1));
+        }
+        finally
+        {
+            System.Globalization.CultureInfo.CurrentCulture = culture;
+        }
+    }
+
+    [Fact]
     public void Report_exports_write_docx_and_pdf_files()
     {
         var document = new OutputDocumentBuilder("Report").Text("Body text").Build();
