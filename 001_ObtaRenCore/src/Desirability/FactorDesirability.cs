@@ -92,10 +92,18 @@ public sealed class FactorDesirability
     {
         object? low = factor.ToNatural(factor.CodedMin);
         object? high = factor.ToNatural(factor.CodedMax);
-        double a = low is double d1 ? d1 : low is int i1 ? i1 : factor.CodedMin;
-        double b = high is double d2 ? d2 : high is int i2 ? i2 : factor.CodedMax;
+        double a = AsDouble(low, factor.CodedMin);
+        double b = AsDouble(high, factor.CodedMax);
         // Ordered here because a decreasing transform maps coded minimum to the larger natural
         // value.
         return a <= b ? (a, b) : (b, a);
     }
+
+    private static double AsDouble(object? raw, double coded) => raw switch
+    {
+        double d => d,
+        int i => i,
+        null => coded,
+        _ => double.TryParse(raw.ToString(), NumberStyles.Float, CultureInfo.InvariantCulture, out double p) ? p : coded,
+    };
 }
