@@ -8,7 +8,7 @@ namespace ObtaRen.Core.Generators;
 /// <item>double skew Paley for n = 16, built from the order-8 Paley matrix.</item>
 /// </list>
 /// Arithmetic over GF(q) works on base-p digits, reduced modulo the smallest
-/// root-free monic polynomial when q = p^m with m > 1.
+/// irreducible monic polynomial when q = p^m with m > 1.
 /// </summary>
 internal static class ConferenceMatrix
 {
@@ -204,8 +204,8 @@ internal static class ConferenceMatrix
             return d;
         }
 
-        /// <summary>Brute-force the smallest monic degree-m polynomial over Z_p with no
-        /// roots in Z_p.</summary>
+        /// <summary>Brute-force the smallest monic irreducible degree-m polynomial over
+        /// Z_p.</summary>
         private int[] FindIrreducible()
         {
             // A prime field needs no reduction; this value is never used by the m = 1 arithmetic.
@@ -214,7 +214,7 @@ internal static class ConferenceMatrix
                 return [0, 1]; // x
             }
 
-            // The codes enumerate the lower coefficients in base p, so the first root-free
+            // The codes enumerate the lower coefficients in base p, so the first irreducible
             // polynomial found is the smallest by this ordering.
             for (int code = 0; code < IntPow(_p, _m); code++)
             {
@@ -241,13 +241,63 @@ internal static class ConferenceMatrix
                     hasRoot = acc == 0;
                 }
 
-                if (!hasRoot)
+                if (!hasRoot && IsIrreducible(poly, _p))
                 {
                     return poly;
                 }
             }
 
             throw new InvalidOperationException($"No irreducible polynomial found for GF({_q}).");
+        }
+
+        private static bool IsIrreducible(int[] poly, int p)
+        {
+            int m = poly.Length - 1;
+            for (int k = 1; 2 * k <= m; k++)
+            {
+                for (int code = 0; code < IntPow(p, k); code++)
+                {
+                    var d = new int[k + 1];
+                    int rest = code;
+                    for (int i = 0; i < k; i++)
+                    {
+                        d[i] = rest % p;
+                        rest /= p;
+                    }
+
+                    d[k] = 1;
+                    var r = (int[])poly.Clone();
+                    for (int deg = m; deg >= k; deg--)
+                    {
+                        int lead = r[deg];
+                        if (lead == 0)
+                        {
+                            continue;
+                        }
+
+                        for (int i = 0; i <= k; i++)
+                        {
+                            r[deg - k + i] = (((r[deg - k + i] - (lead * d[i])) % p) + p) % p;
+                        }
+                    }
+
+                    bool divides = true;
+                    for (int i = 0; i < k; i++)
+                    {
+                        if (r[i] != 0)
+                        {
+                            divides = false;
+                        }
+                    }
+
+                    if (divides)
+                    {
+                        return false;
+                    }
+                }
+            }
+
+            return true;
         }
 
         private static int IntPow(int b, int e)
