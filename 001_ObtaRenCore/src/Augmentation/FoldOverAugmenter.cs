@@ -112,8 +112,8 @@ public static class FoldOverAugmenter
         int before = TwoLevelAliasAnalyzer.Resolution(design);
         int after = TwoLevelAliasAnalyzer.Resolution(augmented);
         // int.MaxValue means the seed has no defining contrast, so a full factorial never triggers
-        // this warning.
-        if (after <= before && before != int.MaxValue)
+        // this warning; past MaxFactors the resolution is not analyzed, so neither does such a seed.
+        if (after <= before && before != int.MaxValue && k <= TwoLevelAliasAnalyzer.MaxFactors)
         {
             warnings.Add(CoreMessages.Localized("Augment.ResolutionUnchanged", RomanOrDash(after)));
         }

@@ -125,14 +125,15 @@ public static class TwoLevelAliasAnalyzer
 
     /// <summary>
     /// Design resolution: the shortest defining word's order. When <see cref="Analyze"/> returns
-    /// <see langword="null"/>, the design is reported as <c>int.MaxValue</c> (resolution ∞) if at least
-    /// one run has every coded value at ±1, else 0.
+    /// <see langword="null"/>, the design is reported as <c>int.MaxValue</c> (resolution ∞) if it has at
+    /// most <see cref="MaxFactors"/> factors and at least one run has every coded value at ±1, else 0.
     /// </summary>
     public static int Resolution(DesignMatrix design)
     {
         ArgumentNullException.ThrowIfNull(design);
         var structure = Analyze(design);
         if (structure is not null) return structure.Resolution;
+        if (design.FactorCount > MaxFactors) return 0;   // not analyzed, so no resolution can be claimed
 
         // No word found — either a genuine 2^k factorial (resolution ∞) or not a 2-level design at all.
         for (int i = 0; i < design.RunCount; i++)
