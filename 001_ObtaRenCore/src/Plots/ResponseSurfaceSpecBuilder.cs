@@ -78,6 +78,8 @@ public static class ResponseSurfaceSpecBuilder
             trace.ZMin = colorMin;
             trace.ZMax = colorMax;
         }
+        else
+            (colorMin, colorMax) = ValueRange(surface);
         spec.Data.Add(trace);
         // The run points are added after the contour trace so that they are drawn on top of it.
         AddRunPoints(spec, labels, points, colorMin, colorMax);
@@ -209,6 +211,8 @@ public static class ResponseSurfaceSpecBuilder
             trace.ZMin = colorMin;
             trace.ZMax = colorMax;
         }
+        else
+            (colorMin, colorMax) = ValueRange(surface);
         spec.Data.Add(trace);
         // The sticks and points are added after the surface trace so that they are drawn over it.
         AddRunPoints3D(spec, labels, points, colorMin, colorMax);
@@ -352,6 +356,13 @@ public static class ResponseSurfaceSpecBuilder
                 HoverTemplate = "#%{customdata[1]} (nicht auf diesem Schnitt)<br>"
                     + labels.ResponseName + " = %{customdata[2]:.4g}<extra></extra>",
             });
+    }
+
+    /// <summary>The smallest and largest finite value of the grid, or NaN bounds when there is none.</summary>
+    private static (double Min, double Max) ValueRange(double[,] values)
+    {
+        var finite = values.Cast<double>().Where(double.IsFinite).ToList();
+        return finite.Count == 0 ? (double.NaN, double.NaN) : (finite.Min(), finite.Max());
     }
 
     /// <summary>
