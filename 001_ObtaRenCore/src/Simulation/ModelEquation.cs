@@ -88,8 +88,8 @@ public sealed class ModelEquation
         if (Math.Abs(poly.ConstantPart) > 0 || terms.Count == 0)
             terms.Add(new ConstraintTerm(new Dictionary<string, int>(StringComparer.Ordinal), poly.ConstantPart));
 
-        // A parser warning, when present, replaces the written text as the display.
-        equation = new ModelEquation(terms, warning ?? rhsText.Trim());
+        // The written text is the display; a parser warning does not replace it.
+        equation = new ModelEquation(terms, rhsText.Trim());
         return true;
     }
 
