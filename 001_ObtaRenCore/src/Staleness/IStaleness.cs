@@ -27,7 +27,7 @@ namespace ObtaRen.Core.Staleness
         /// <summary>Stamps the given input fingerprint.</summary>
         void MarkComputed(string fingerprint);
 
-        /// <summary>Forgets the stamp, so the section is no longer stale.</summary>
+        /// <summary>Forgets the stamp; a section with a result is then stale until it is computed again.</summary>
         void Invalidate();
     }
 }

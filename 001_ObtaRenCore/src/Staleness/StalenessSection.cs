@@ -12,6 +12,7 @@ namespace ObtaRen.Core.Staleness
     {
         private readonly Func<bool> _hasResult;
         private readonly Func<string> _fingerprint;
+        private bool _invalidated;
 
         /// <param name="kind">The analysis section this tracks.</param>
         /// <param name="hasResult">True once a result has been computed (an unrun section is never stale).</param>
@@ -41,9 +42,19 @@ namespace ObtaRen.Core.Staleness
         {
             get
             {
-                // A section that has no result, or that was never stamped or was invalidated, is
-                // reported as not stale.
-                if (!HasResult || ComputedFrom is null)
+                // A section that has no result, or that was never stamped, is reported as not stale.
+                // A section with a result that was invalidated is reported as stale.
+                if (!HasResult)
+                {
+                    return false;
+                }
+
+                if (_invalidated)
+                {
+                    return true;
+                }
+
+                if (ComputedFrom is null)
                 {
                     return false;
                 }
@@ -69,6 +80,7 @@ namespace ObtaRen.Core.Staleness
         /// <inheritdoc />
         public void MarkComputed()
         {
+            _invalidated = false;
             try
             {
                 // The stamp is taken from the current inputs at the moment of computing. A change
@@ -83,9 +95,17 @@ namespace ObtaRen.Core.Staleness
         }
 
         /// <inheritdoc />
-        public void MarkComputed(string fingerprint) => ComputedFrom = fingerprint;
+        public void MarkComputed(string fingerprint)
+        {
+            ComputedFrom = fingerprint;
+            _invalidated = false;
+        }
 
         /// <inheritdoc />
-        public void Invalidate() => ComputedFrom = null;
+        public void Invalidate()
+        {
+            ComputedFrom = null;
+            _invalidated = true;
+        }
     }
 }
