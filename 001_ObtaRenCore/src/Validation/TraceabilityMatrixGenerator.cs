@@ -87,7 +87,7 @@ public static class TraceabilityMatrixGenerator
             // Backlog sections restate future work and are not traceable methods.
             if (!match.Success
                 || currentArea is null
-                || currentArea.StartsWith("Primary", StringComparison.OrdinalIgnoreCase)
+                || currentArea.StartsWith("New work", StringComparison.OrdinalIgnoreCase)
                 || currentArea.StartsWith("In development", StringComparison.OrdinalIgnoreCase)
                 || currentArea.StartsWith("External validation", StringComparison.OrdinalIgnoreCase))
             {
