@@ -190,6 +190,11 @@ namespace ObtaRen.Desktop.Controls
                 cmax = zmax;
             }
             double crange = cmax - cmin;
+            if (crange <= 1e-12)
+            {
+                crange = zrange;
+                cmax = cmin + crange;
+            }
 
             // margins: left for y axis labels, right for the colour scale, bottom for x axis labels
             const double LeftMargin = 50.0;
