@@ -442,11 +442,11 @@ public sealed class MultiLinePlotControl : Control
         if (double.IsFinite(limitMax)) hi = Math.Min(hi, limitMax);
         // Clamping can leave an empty or inverted range, for example data 10..12 with YLimitMax 5
         // gives lo 9.88 and hi 5. The range is then rebuilt from the hard limits where set, or
-        // widened by 0.5 on each side where not.
+        // placed 0.5 beyond the other end where not.
         if (hi - lo < 1e-9)
         {
-            lo = double.IsFinite(limitMin) ? limitMin : lo - 0.5;
-            hi = double.IsFinite(limitMax) ? limitMax : hi + 0.5;
+            lo = double.IsFinite(limitMin) ? limitMin : Math.Min(lo, hi) - 0.5;
+            hi = double.IsFinite(limitMax) ? limitMax : Math.Max(lo, hi) + 0.5;
         }
         return (lo, hi);
     }
