@@ -246,6 +246,11 @@ public sealed class Surface3DControl : Control
             for (var i = 0; i < 4; i++)
             {
                 var (rr, cc) = corners[i];
+                if (double.IsNaN(surface[rr, cc]))
+                {
+                    return;
+                }
+
                 pts[i] = Projected(ColX(cc), ColY(rr), floor ? FloorZ : ColZ(rr, cc));
                 depth += pts[i].Z;
                 mean += flat ? 0.5 : Math.Clamp((surface[rr, cc] - cmin) / crange, 0, 1);
