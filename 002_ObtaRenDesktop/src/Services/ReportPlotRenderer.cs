@@ -14,8 +14,16 @@ public static class ReportPlotRenderer
         IEnumerable<ReportPlotRequest> plots)
     {
         // Blocks the caller until every plot is rendered; the async path continues on the captured
-        // context because the controls it builds need the UI thread.
-        return RenderAsync(plots, default).GetAwaiter().GetResult();
+        // context because the controls it builds need the UI thread, so on that thread the
+        // dispatcher keeps running until the rendering completes.
+        var task = RenderAsync(plots, default);
+        if (!task.IsCompleted && Avalonia.Threading.Dispatcher.UIThread.CheckAccess())
+        {
+            var cts = new CancellationTokenSource();
+            task.ContinueWith(_ => cts.Cancel(), TaskScheduler.Default);
+            Avalonia.Threading.Dispatcher.UIThread.MainLoop(cts.Token);
+        }
+        return task.GetAwaiter().GetResult();
     }
 
     public static async Task<IReadOnlyDictionary<Dortetro.Output.Blocks.OutputBlock, byte[]>> RenderAsync(
