@@ -108,6 +108,8 @@ public sealed partial class DisallowedCornerViewModel : ObservableObject
             Terms.RemoveAt(0);
         }
 
+        CornerSharePercent = 0;
+
         foreach (var (name, level) in parsed)
         {
             // Names match after trimming and ignoring case, but the term stores the factor's own
