@@ -72,7 +72,7 @@ public partial class MeasurementImportDialog : Window
         header.IsCheckedChanged += (_, _) => Reload();
 
         // These handlers also fire while BuildRunIdBox toggles the radios, when the mapping boxes
-        // may still be stale. ApplyTable calls Validate last, so that final result is what stays
+        // may not be built yet. ApplyTable calls Validate last, so that final result is what stays
         // on screen.
         Get<RadioButton>("MatchRowOrderRadio").IsCheckedChanged += (_, _) => Validate();
         Get<RadioButton>("MatchRunIdRadio").IsCheckedChanged += (_, _) => Validate();
@@ -125,6 +125,11 @@ public partial class MeasurementImportDialog : Window
         note.IsVisible = warnings.Count > 0;
 
         BuildPreview();
+        if (resetMapping)
+        {
+            _mappingBoxes.Clear();
+        }
+
         BuildRunIdBox();
         if (resetMapping)
         {
