@@ -302,6 +302,8 @@ public partial class MainWindow : Window
         _vm.AutoSave.Suspended = readOnly || !SingleInstanceGuard.IsPrimary;
         if (readOnly)
         {
+            // The previously open project is no longer shown, so its lock and heartbeat are released.
+            ReleaseProjectLock();
             _vm.StatusMessage = Loc.T("Lock.ReadOnlyStatus");
             _vm.StatusIsError = false;
         }
