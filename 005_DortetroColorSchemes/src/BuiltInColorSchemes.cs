@@ -37,7 +37,8 @@ namespace Dortetro.ColorSchemes
                     YAxisMinorGridLineHex = "#11000000",
                     SeriesHex = new()
                     {
-                        "#FF1D4ED8", "#FF0EA5E9"
+                        "#FF1D4ED8", "#FF0EA5E9", "#FF14B8A6", "#FF22C55E",
+                        "#FFF59E0B", "#FFEF4444", "#FF8B5CF6", "#FF64748B", "#FF06B6D4", "#FF84CC16"
                     }
                 },
                 new()
