@@ -90,13 +90,13 @@ namespace Dortetro.DataTable.Arrow
             double[] code;
             if (GetColumnMetadata(def.SourceColumnName).DataType == Enums.ColumnDataTypes.Numerical)
             {
-                var src = GetNumericVector(def.SourceColumnName);
+                var src = GetRawNumericVector(def.SourceColumnName);
                 if (src == null) return false;
                 (kind, labels, code) = Recoding.RecodingEngine.Apply(src, def.Pipeline);
             }
             else
             {
-                var src = GetCategoricalVector(def.SourceColumnName);
+                var src = GetRawCategoricalVector(def.SourceColumnName);
                 if (src == null) return false;
                 (kind, labels, code) = Recoding.RecodingEngine.Apply(src, def.Pipeline);
             }
@@ -153,6 +153,31 @@ namespace Dortetro.DataTable.Arrow
             def.Materialized = true;
             OnDataChanged();
             return true;
+        }
+
+        private double[] GetRawNumericVector(string columnName)
+        {
+            if (!_columnIndex.TryGetValue(columnName, out int idx)) return null;
+            var result = new double[_rowCount];
+            for (int r = 0; r < _rowCount; r++)
+            {
+                var v = GetValue(r, idx);
+                if (v == null || v == DBNull.Value) result[r] = double.NaN;
+                else if (v is double d) result[r] = d;
+                else if (v is int iv) result[r] = iv;
+                else if (v is long lv) result[r] = lv;
+                else result[r] = RobustDoubleParser.ParseOrNaN(v.ToString());
+            }
+            return result;
+        }
+
+        private string[] GetRawCategoricalVector(string columnName)
+        {
+            if (!_columnIndex.TryGetValue(columnName, out int idx)) return null;
+            var result = new string[_rowCount];
+            for (int r = 0; r < _rowCount; r++)
+                result[r] = GetValue(r, idx)?.ToString();
+            return result;
         }
 
         /// <summary>Number of columns.</summary>
@@ -1584,6 +1609,7 @@ namespace Dortetro.DataTable.Arrow
             {
                 result[k] = new double[_rowCount];
                 colIndices[k] = _columnIndex.TryGetValue(columnNames[k], out int idx) ? idx : -1;
+                if (colIndices[k] >= 0) EnsureComputedFresh(_columns[colIndices[k]]);
                 // The out variable is left null when the column has no cell exclusions. The ?.
                 // below handles that case.
                 _excludedCells.TryGetValue(columnNames[k], out hidden[k]);

@@ -38,6 +38,20 @@ public class RecodingAndPreprocessingTests
     }
 
     [Fact]
+    public void Numeric_recoding_keeps_the_values_of_excluded_rows()
+    {
+        var s = Groups();
+        s.SetRowExcluded(1, true);
+        var def = new RecodingDefinition { SourceColumnName = "Y" };
+        def.Pipeline.Rules.Add(new NumericTransformRule { Op = NumericOp.Clip, ParamA = 1.5, ParamB = 2.5 });
+        s.SetColumnRecoding("Y2", def);
+
+        Assert.True(s.MaterializeColumnRecoding("Y2"));
+        s.SetRowExcluded(1, false);
+        Assert.Equal(new[] { 2.5, 1.5, 2.0 }, s.GetNumericVector("Y2"));
+    }
+
+    [Fact]
     public void Pipeline_becomes_a_chain_of_computed_columns()
     {
         var s = Groups();
