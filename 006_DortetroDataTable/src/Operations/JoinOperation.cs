@@ -284,7 +284,7 @@ public sealed class JoinOperation : ITableOperation
             {
                 // Dividing by eps sets the bin width; an eps of zero or below gives infinite or
                 // flipped bins.
-                double bin = Math.Round(d / eps);
+                double bin = Math.Round(d / eps) + 0.0;
                 options[i] = new[]
                 {
                     bin.ToString("R", CultureInfo.InvariantCulture),
@@ -344,7 +344,7 @@ public sealed class JoinOperation : ITableOperation
         if (TryToDouble(value, out double d))
         {
             if (double.IsNaN(d)) return "<NULL>";
-            double bin = Math.Round(d / eps);
+            double bin = Math.Round(d / eps) + 0.0;
             return bin.ToString("R", CultureInfo.InvariantCulture);
         }
         // Non-numeric keys compare by their invariant text, so 1 and the string "1" are both
