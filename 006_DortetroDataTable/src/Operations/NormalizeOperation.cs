@@ -59,12 +59,11 @@ public sealed class NormalizeOperation : ITableOperation
             return TableOperationResult<IDataStore>.Fail("Input table is null.");
         if (p.Columns == null || p.Columns.Count == 0)
             return TableOperationResult<IDataStore>.Fail("Normalize requires at least one column.");
-        // The N check runs only for MeanFirstN on the zero side and MeanLastN on the hundred side;
-        // the other pairings take their N from the opposite setting without a check.
-        if (p.ZeroMethod == NormalizeBound.MeanFirstN && p.ZeroNRows < 1)
-            return TableOperationResult<IDataStore>.Fail("ZeroNRows must be >= 1 for MeanFirstN.");
-        if (p.HundredMethod == NormalizeBound.MeanLastN && p.HundredNRows < 1)
-            return TableOperationResult<IDataStore>.Fail("HundredNRows must be >= 1 for MeanLastN.");
+        // The N check runs for either N-row method on each side, against that side's own N.
+        if ((p.ZeroMethod == NormalizeBound.MeanFirstN || p.ZeroMethod == NormalizeBound.MeanLastN) && p.ZeroNRows < 1)
+            return TableOperationResult<IDataStore>.Fail("ZeroNRows must be >= 1 for MeanFirstN or MeanLastN.");
+        if ((p.HundredMethod == NormalizeBound.MeanFirstN || p.HundredMethod == NormalizeBound.MeanLastN) && p.HundredNRows < 1)
+            return TableOperationResult<IDataStore>.Fail("HundredNRows must be >= 1 for MeanFirstN or MeanLastN.");
 
         var columnNames = p.Columns.Select(ColumnReference.ExtractColumnName).ToList();
         foreach (var name in columnNames)
@@ -84,10 +83,10 @@ public sealed class NormalizeOperation : ITableOperation
         foreach (var col in columnNames)
         {
             var values = ReadNumeric(input, col, liveRows);
-            // Both N counts go to both calls; ResolveBound picks zeroN for MeanFirstN and hundredN
-            // for MeanLastN regardless of which bound is being resolved.
-            double zero = ResolveBound(p.ZeroMethod, values, p.ZeroCustomValue, p.ZeroNRows, p.HundredNRows);
-            double hundred = ResolveBound(p.HundredMethod, values, p.HundredCustomValue, p.ZeroNRows, p.HundredNRows);
+            // Each call passes its own side's N count as both zeroN and hundredN, so either N-row
+            // method uses the N of the bound being resolved.
+            double zero = ResolveBound(p.ZeroMethod, values, p.ZeroCustomValue, p.ZeroNRows, p.ZeroNRows);
+            double hundred = ResolveBound(p.HundredMethod, values, p.HundredCustomValue, p.HundredNRows, p.HundredNRows);
             if (double.IsNaN(zero) || double.IsNaN(hundred))
                 return TableOperationResult<IDataStore>.Fail(
                     $"Column '{col}': normalization bound could not be determined.");
