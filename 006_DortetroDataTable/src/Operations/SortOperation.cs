@@ -81,20 +81,30 @@ public sealed class SortOperation : ITableOperation
                 new ColumnMetadata { DataType = meta?.DataType ?? ColumnDataTypes.Categorical }, true);
         }
 
-        // Maps names to positions in the output row arrays; a sort key on a hidden column is not
-        // in this map.
+        // Maps names to positions in the row arrays; a sort key on a hidden column is placed
+        // after the output columns, and the last slot of each row holds its source row index.
         var colIndexByName = new Dictionary<string, int>(StringComparer.Ordinal);
         for (int i = 0; i < outputColumnNames.Count; i++)
             colIndexByName[outputColumnNames[i]] = i;
+        var rowColumnNames = new List<string>(outputColumnNames);
+        var rowColumnIsNumeric = new List<bool>(outputColumnIsNumeric);
+        foreach (var entry in entries)
+        {
+            if (colIndexByName.ContainsKey(entry.ColumnName)) continue;
+            colIndexByName[entry.ColumnName] = rowColumnNames.Count;
+            rowColumnNames.Add(entry.ColumnName);
+            rowColumnIsNumeric.Add(entry.IsNumeric);
+        }
 
         var liveRows = new List<object?[]>(input.RowCount);
         for (int srcRow = 0; srcRow < input.RowCount; srcRow++)
         {
             if (input.IsRowExcluded(srcRow)) continue;
-            var row = new object?[outputColumnNames.Count];
-            for (int c = 0; c < outputColumnNames.Count; c++)
+            var row = new object?[rowColumnNames.Count + 1];
+            row[^1] = srcRow;
+            for (int c = 0; c < rowColumnNames.Count; c++)
             {
-                var raw = input.GetValue(srcRow, outputColumnNames[c]);
+                var raw = input.GetValue(srcRow, rowColumnNames[c]);
                 if (raw is null || raw is DBNull)
                 {
                     row[c] = null;
@@ -102,7 +112,7 @@ public sealed class SortOperation : ITableOperation
                 }
                 // Numeric column values are converted to double so they compare numerically;
                 // values that fail conversion stay in their raw form.
-                if (outputColumnIsNumeric[c] && TryToDouble(raw, out double d))
+                if (rowColumnIsNumeric[c] && TryToDouble(raw, out double d))
                     row[c] = d;
                 else
                     row[c] = raw;
@@ -116,9 +126,10 @@ public sealed class SortOperation : ITableOperation
         foreach (var row in sorted)
         {
             int newRow = result.AddRow();
+            int sourceRow = (int)row[^1]!;
             for (int c = 0; c < outputColumnNames.Count; c++)
             {
-                var value = row[c];
+                var value = input.GetValue(sourceRow, outputColumnNames[c]);
                 if (value is not null && value is not DBNull)
                     result.SetValue(newRow, c, value);
             }
