@@ -109,11 +109,11 @@ public static class PreprocessingCompiler
             TransformLogit _        => $"{sourceName}_logit",
             TransformArcsinSqrt _   => $"{sourceName}_arcsinsqrt",
             TransformBoxCox bc      => $"{sourceName}_boxcox{Num(bc.Lambda)}",
-            TransformLinear _       => $"{sourceName}_lin",
+            TransformLinear lin     => $"{sourceName}_lin{Num(lin.Multiplier)}_{Num(lin.Offset)}",
             TransformCenter _       => $"{sourceName}_centered",
             TransformZScore _       => $"{sourceName}_z",
-            NormalizeRange _        => $"{sourceName}_norm",
-            NormalizePercentOfTotal _ => $"{sourceName}_pct",
+            NormalizeRange nr       => $"{sourceName}_norm{RangeSuffix(nr)}",
+            NormalizePercentOfTotal p => p.Output == NormalizeOutput.Percent ? $"{sourceName}_pct" : $"{sourceName}_frac",
             TransformSubtractBaseline sb => $"{sourceName}_baseline{BaselineSuffix(sb)}",
             _                       => $"{sourceName}_pp"
         };
@@ -239,6 +239,25 @@ public static class PreprocessingCompiler
         BaselineAnchor.Max          => "_max",
         BaselineAnchor.Custom       => $"_const{Num(s.CustomValue)}",
         _                           => ""
+    };
+
+    /// <summary>
+    /// The suffix encodes both references, their constants and the output mode so differently
+    /// configured normalizations on one column get distinct names.
+    /// </summary>
+    private static string RangeSuffix(NormalizeRange s) =>
+        $"_{RangeRefSuffix(s.Lower, s.LowerCustom)}_{RangeRefSuffix(s.Upper, s.UpperCustom)}"
+        + (s.Output == NormalizeOutput.Percent ? "_pct" : "");
+
+    private static string RangeRefSuffix(NormalizeReference r, double custom) => r switch
+    {
+        NormalizeReference.Min    => "min",
+        NormalizeReference.Max    => "max",
+        NormalizeReference.First  => "first",
+        NormalizeReference.Last   => "last",
+        NormalizeReference.Mean   => "mean",
+        NormalizeReference.Median => "median",
+        _                         => $"const{Num(custom)}"
     };
 
     // ─── Utilities ───────────────────────────────────────────────────────

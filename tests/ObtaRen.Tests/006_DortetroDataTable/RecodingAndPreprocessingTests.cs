@@ -61,9 +61,19 @@ public class RecodingAndPreprocessingTests
             new TransformCenter("ignored"),
         });
 
-        Assert.Equal("Y_lin_centered", last);
-        Assert.Equal(new[] { 7.0, 3.0, 5.0 }, s.GetNumericVector("Y_lin"));
+        Assert.Equal("Y_lin2_1_centered", last);
+        Assert.Equal(new[] { 7.0, 3.0, 5.0 }, s.GetNumericVector("Y_lin2_1"));
         Assert.Equal(new[] { 2.0, -2.0, 0.0 }, s.GetNumericVector(last));
+    }
+
+    [Fact]
+    public void Linear_steps_with_other_parameters_do_not_reuse_a_column()
+    {
+        var s = Groups();
+        PreprocessingCompiler.Apply(s, new PreprocessingStep[] { new TransformLinear("Y", 2, 1) });
+        string col = PreprocessingCompiler.Apply(s, new PreprocessingStep[] { new TransformLinear("Y", 10, 0) });
+
+        Assert.Equal(new[] { 30.0, 10.0, 20.0 }, s.GetNumericVector(col));
     }
 
     [Theory]
