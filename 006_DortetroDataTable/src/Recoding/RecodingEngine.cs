@@ -20,8 +20,8 @@ public static class RecodingEngine
         IReadOnlyList<string?> source,
         RecodingPipeline pipeline)
     {
-        // ResolveStep never switches back to categorical. Once a step is numeric, every later rule
-        // runs through the numeric branch on labels parsed back from the strings.
+        // A categorical rule switches back to categorical; otherwise, once a step is numeric, later
+        // rules run through the numeric branch on labels parsed back from the strings.
         var n = source.Count;
         var currentKind = RecodingKind.Categorical;
         var strings = new string?[n];
@@ -31,7 +31,9 @@ public static class RecodingEngine
 
         foreach (var rule in pipeline.Rules)
         {
-            currentKind = ResolveStep(currentKind, rule.OutputKind);
+            currentKind = rule.OutputKind == RecodingKind.Categorical
+                ? RecodingKind.Categorical
+                : ResolveStep(currentKind, rule.OutputKind);
             if (currentKind == RecodingKind.Categorical)
             {
                 for (int i = 0; i < n; i++) strings[i] = rule.ApplyToString(strings[i]);
@@ -79,9 +81,15 @@ public static class RecodingEngine
 
         foreach (var rule in pipeline.Rules)
         {
-            var stepKind = ResolveStep(currentKind, rule.OutputKind);
+            var stepKind = rule.OutputKind == RecodingKind.Categorical
+                ? RecodingKind.Categorical
+                : ResolveStep(currentKind, rule.OutputKind);
             if (stepKind == RecodingKind.Numeric)
             {
+                // After a categorical step the labels are parsed back, as in the categorical overload.
+                if (currentKind == RecodingKind.Categorical)
+                    for (int i = 0; i < n; i++)
+                        numerics[i] = strings[i] is { } s && double.TryParse(s, NumberStyles.Float, CultureInfo.InvariantCulture, out var v) ? v : double.NaN;
                 for (int i = 0; i < n; i++) numerics[i] = rule.ApplyToDouble(numerics[i]);
             }
             else

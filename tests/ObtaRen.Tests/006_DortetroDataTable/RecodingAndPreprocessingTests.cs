@@ -52,6 +52,21 @@ public class RecodingAndPreprocessingTests
     }
 
     [Fact]
+    public void Numeric_column_is_binned_into_labels()
+    {
+        var s = Groups();
+        var bins = new NumericBinRule();
+        bins.Bins.Add(new BinDefinition { Low = 0, High = 2, Label = "low" });
+        bins.Bins.Add(new BinDefinition { Low = 2, High = 4, Label = "high" });
+        var def = new RecodingDefinition { SourceColumnName = "Y" };
+        def.Pipeline.Rules.Add(bins);
+        s.SetColumnRecoding("Band", def);
+
+        Assert.True(s.MaterializeColumnRecoding("Band"));
+        Assert.Equal(new[] { "high", "low", "high" }, s.GetCategoricalVector("Band"));
+    }
+
+    [Fact]
     public void Pipeline_becomes_a_chain_of_computed_columns()
     {
         var s = Groups();
