@@ -25,7 +25,9 @@ internal static class ParseHelpers
 
         // Anything else is parsed as text with invariant culture, so "1.5" parses but "1,5" does
         // not.
-        var text = value.ToString();
+        var text = value is IFormattable formattable
+            ? formattable.ToString(null, CultureInfo.InvariantCulture)
+            : value.ToString();
         if (string.IsNullOrWhiteSpace(text)) return null;
         return double.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out var parsed) && !double.IsNaN(parsed)
             ? parsed

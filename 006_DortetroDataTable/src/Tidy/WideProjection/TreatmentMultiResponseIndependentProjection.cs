@@ -161,7 +161,9 @@ public sealed class TreatmentMultiResponseIndependentProjection : IWideProjectio
         if (value is float f1) return float.IsNaN(f1) ? null : f1;
         if (value is int i) return i;
         if (value is long l) return l;
-        var text = value.ToString();
+        var text = value is IFormattable formattable
+            ? formattable.ToString(null, CultureInfo.InvariantCulture)
+            : value.ToString();
         if (string.IsNullOrWhiteSpace(text)) return null;
         return double.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out var parsed) && !double.IsNaN(parsed)
             ? parsed
