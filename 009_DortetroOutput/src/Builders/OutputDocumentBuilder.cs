@@ -17,6 +17,7 @@ public sealed class OutputDocumentBuilder {
 
     private readonly OutputDocument _document;
     private int _autoIdCounter;
+    private OutputDocumentBuilder? _idSource;
     private readonly Stack<List<OutputBlock>> _scope = new();
 
     // Buffered state for the "TableHeader + TableRow + Build" idiom
@@ -38,8 +39,8 @@ public sealed class OutputDocumentBuilder {
 
     /// <summary>
     /// Lets a sub-builder append into a group of a shared document while sharing the document's Id
-    /// for block references. Its id counter starts again at zero, so ids can repeat those of the
-    /// parent builder.
+    /// for block references. When created by CreateSecondarySheet it draws ids from the parent
+    /// builder, so ids do not repeat those of the parent.
     /// </summary>
     internal OutputDocumentBuilder(OutputDocument sharedDocument, List<OutputBlock> scopeBlocks) {
         _document = sharedDocument ?? throw new ArgumentNullException(nameof(sharedDocument));
@@ -62,7 +63,7 @@ public sealed class OutputDocumentBuilder {
             OutlineIconKind = OutlineIconKind.Section,
         };
         _document.Blocks.Add(group);
-        return new OutputDocumentBuilder(_document, group.Children);
+        return new OutputDocumentBuilder(_document, group.Children) { _idSource = this };
     }
 
     /// <summary>
@@ -769,7 +770,8 @@ public sealed class OutputDocumentBuilder {
 
     // ---------- helpers ----------
 
-    private string NextId(string prefix) => $"{prefix}-{++_autoIdCounter}";
+    private string NextId(string prefix)
+        => _idSource is not null ? _idSource.NextId(prefix) : $"{prefix}-{++_autoIdCounter}";
 
     private void FlushPending() {
         FlushPendingTable();
