@@ -130,9 +130,10 @@ public sealed class OutputDocumentUndoManager(OutputDocument document, int maxSt
             _isUndoRedo = false;
         }
 
-        // Unlike Undo and Redo, this does not call NotifyChanged. Listeners of Changed are not
+        // Like Undo and Redo, this calls NotifyChanged. Listeners of Changed are
         // told about this operation.
         PushBounded(_redoStack, op);
+        _document.NotifyChanged();
         return true;
     }
 
