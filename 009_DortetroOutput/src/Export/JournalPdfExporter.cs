@@ -387,15 +387,41 @@ public static class JournalPdfExporter
     {
         if (string.IsNullOrEmpty(text)) return cursor;
         cursor = EnsureRoom(doc, fonts, cursor, LineHeight);
-        // Wrap width is the page width minus both margins. The layout box reaches down to the
-        // bottom margin.
+        // Wrap width is the page width minus both margins. Each wrapped line checks room, so
+        // long text continues on a new page.
         var maxWidth = cursor.Page.Width.Point - Margin * 2;
-        var layoutRect = new XRect(Margin, cursor.Y, maxWidth, cursor.Page.Height.Point - cursor.Y - Margin);
-        var formatter = new XTextFormatter(cursor.Gfx) { Alignment = XParagraphAlignment.Left };
-        formatter.DrawString(text, font, XBrushes.Black, layoutRect, XStringFormats.TopLeft);
-        // Approximate the consumed height by counting newlines.
-        var lineCount = Math.Max(1, text.Split('\n').Length);
-        cursor.Y += LineHeight * lineCount + 2;
+        foreach (var line in WrapLines(cursor.Gfx, font, text, maxWidth))
+        {
+            cursor = EnsureRoom(doc, fonts, cursor, LineHeight);
+            cursor = WriteLine(cursor, font, line);
+        }
+        cursor.Y += 2;
         return cursor;
+    }
+
+    private static List<string> WrapLines(XGraphics gfx, XFont font, string text, double maxWidth)
+    {
+        var lines = new List<string>();
+        foreach (var paragraph in text.Split('\n'))
+        {
+            var line = "";
+            var started = false;
+            foreach (var word in paragraph.TrimEnd('\r').Split(' '))
+            {
+                var candidate = started ? line + " " + word : word;
+                if (started && gfx.MeasureString(candidate, font).Width > maxWidth)
+                {
+                    lines.Add(line);
+                    line = word;
+                }
+                else
+                {
+                    line = candidate;
+                }
+                started = true;
+            }
+            lines.Add(line);
+        }
+        return lines;
     }
 }

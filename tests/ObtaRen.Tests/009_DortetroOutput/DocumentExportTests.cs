@@ -99,4 +99,16 @@ public class DocumentExportTests
         Assert.Contains("Term", html);
         Assert.StartsWith("%PDF-", Encoding.Latin1.GetString(pdf));
     }
+
+    [Fact]
+    public void Journal_pdf_continues_long_text_on_the_next_page()
+    {
+        OutputBlock text = new OutputDocumentBuilder().Text(string.Join(" ", Enumerable.Repeat("interpretation", 1500))).Build().Blocks[0];
+        var journals = JournalService.CreateDefaultJournals();
+        new JournalService(journals).AddEntry(journals[0].Id, new JournalEntry { SourceBlockId = text.BlockId });
+
+        string pdf = Encoding.Latin1.GetString(JournalPdfExporter.ExportToBytes(journals[0], _ => text));
+
+        Assert.True(Regex.Matches(pdf, @"/Type\s*/Page\b").Count >= 2);
+    }
 }
