@@ -151,14 +151,33 @@ public sealed class OutputTemplateRegistry
         var deleteMethod = store.GetType().GetMethod(nameof(OutputTemplateStore<IPresentationOptions>.Delete))!;
 
         // Rename branch: delete the old file so the new file owns the slug.
-        if (!string.Equals(targetName, existing.Name, StringComparison.OrdinalIgnoreCase))
+        var renamed = !string.Equals(targetName, existing.Name, StringComparison.OrdinalIgnoreCase);
+        if (renamed)
             deleteMethod.Invoke(store, [existing.Name]);
+
+        // Writes the original template back under its old name if the renamed save fails.
+        void RestoreOld() => saveMethod.Invoke(store, [existing.Name,
+            JsonSerializer.Deserialize(existing.OptionsJson.GetRawText(), t) ?? Activator.CreateInstance(t)!,
+            existing.Description]);
 
         // A null description keeps the existing one, so Update cannot reset the description to
         // null.
         var d = description ?? existing.Description;
-        var saved = saveMethod.Invoke(store, [targetName, options, d]);
-        if (saved is null) return null;
+        object? saved;
+        try
+        {
+            saved = saveMethod.Invoke(store, [targetName, options, d]);
+        }
+        catch
+        {
+            if (renamed) RestoreOld();
+            throw;
+        }
+        if (saved is null)
+        {
+            if (renamed) RestoreOld();
+            return null;
+        }
         return ToInfo(typeId, saved);
     }
 
