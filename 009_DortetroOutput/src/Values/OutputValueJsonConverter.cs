@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 
@@ -64,6 +65,9 @@ public sealed class OutputValueJsonConverter : JsonConverter<OutputValue>
                     else if (reader.TokenType == JsonTokenType.String)
                     {
                         str = reader.GetString();
+                        // Non-finite doubles (NaN, Infinity) are written as strings.
+                        if (double.TryParse(str, NumberStyles.Float, CultureInfo.InvariantCulture, out var sd))
+                            v = sd;
                     }
                     else if (reader.TokenType == JsonTokenType.True)
                     {
@@ -133,7 +137,7 @@ public sealed class OutputValueJsonConverter : JsonConverter<OutputValue>
         switch (value.Kind)
         {
             case OutputValueKind.Double:
-                writer.WriteNumber("v", value.Double);
+                WriteDoubleV(writer, value.Double);
                 break;
             case OutputValueKind.Long:
                 writer.WriteNumber("v", value.Long);
@@ -146,7 +150,7 @@ public sealed class OutputValueJsonConverter : JsonConverter<OutputValue>
                 writer.WriteBoolean("v", value.Bool);
                 break;
             case OutputValueKind.PValue:
-                writer.WriteNumber("v", value.Double);
+                WriteDoubleV(writer, value.Double);
                 writer.WriteNumber("alpha", value.PValueAlpha);
                 if (value.Polarity != PValuePolarity.SignificantIsGood)
                     writer.WriteString("polarity", value.Polarity.ToString());
@@ -157,5 +161,13 @@ public sealed class OutputValueJsonConverter : JsonConverter<OutputValue>
                 break; // no v key
         }
         writer.WriteEndObject();
+    }
+
+    private static void WriteDoubleV(Utf8JsonWriter writer, double d)
+    {
+        if (double.IsFinite(d))
+            writer.WriteNumber("v", d);
+        else
+            writer.WriteString("v", d.ToString(CultureInfo.InvariantCulture));
     }
 }
