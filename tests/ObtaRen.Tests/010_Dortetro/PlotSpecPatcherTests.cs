@@ -34,4 +34,15 @@ public class PlotSpecPatcherTests
         Assert.True((bool)trace["box"]!["visible"]!);
         Assert.Null(trace["boxmean"]);
     }
+
+    [Fact]
+    public void Ticks_of_a_second_y_axis_span_the_y_data()
+    {
+        var patcher = new PlotSpecPatcher("""{"data":[{"type":"scatter","x":[1,2,3],"y":[10,20,30],"yaxis":"y2"}],"layout":{}}""");
+
+        patcher.SetAxisTicks("yaxis2", null, null, 3, null);
+
+        var ticks = JsonNode.Parse(patcher.ToJson())!["layout"]!["yaxis2"]!["tickvals"]!.AsArray();
+        Assert.Equal(new[] { 10.0, 20.0, 30.0 }, ticks.Select(t => (double)t!));
+    }
 }

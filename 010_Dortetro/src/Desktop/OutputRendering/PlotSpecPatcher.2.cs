@@ -246,7 +246,7 @@ public sealed partial class PlotSpecPatcher
         double? spacing = null;
         // Fall back to the range of the panel's own trace data when tick0 or
         // tickEnd is missing.
-        var scan = ScanAxisDataRange(axisKey == "yaxis" ? "y" : "x");
+        var scan = ScanAxisDataRange(axisKey.StartsWith("yaxis", StringComparison.Ordinal) ? "y" : "x");
         var first = tick0;
         var last = tickEnd;
 
@@ -387,7 +387,7 @@ public sealed partial class PlotSpecPatcher
         else
         {
             // Derive ticks from the range of the panel's trace data.
-            var range = ScanAxisDataRange(axisKey == "yaxis" ? "y" : "x");
+            var range = ScanAxisDataRange(axisKey.StartsWith("yaxis", StringComparison.Ordinal) ? "y" : "x");
             if (range is (double lo, double hi))
             {
                 foreach (var v in NiceTicks(lo, hi, 7))

@@ -765,9 +765,8 @@ public sealed partial class PlotSpecPatcher
             // arrays already shortened by an earlier one.
             foreach (var (axis, bFrom, bTo) in breaks)
             {
-                // Only "yaxis" tests y values. Any other axis key tests x, so a break on "yaxis2"
-                // filters by x.
-                var sourceKey = axis == "yaxis" ? "y" : "x";
+                // Every y axis key ("yaxis", "yaxis2", ...) tests y values; x axis keys test x.
+                var sourceKey = axis.StartsWith("yaxis", StringComparison.Ordinal) ? "y" : "x";
                 if (trace[sourceKey] is not JsonArray sourceArr)
                 {
                     continue;

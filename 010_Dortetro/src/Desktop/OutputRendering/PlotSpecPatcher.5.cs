@@ -48,7 +48,7 @@ public sealed partial class PlotSpecPatcher
     /// range.</returns>
     public (double Center, double HalfWidth)? CompressAxisAroundBreak(string axisKey, double from, double to, double belowPct)
     {
-        var arrayKey = axisKey == "yaxis" ? "y" : "x";
+        var arrayKey = axisKey.StartsWith("yaxis", StringComparison.Ordinal) ? "y" : "x";
 
         // This also covers an empty or inverted gap. NaN bounds fail the range check below because
         // every comparison with NaN is false.
