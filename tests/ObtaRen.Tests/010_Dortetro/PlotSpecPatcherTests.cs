@@ -45,4 +45,14 @@ public class PlotSpecPatcherTests
         var ticks = JsonNode.Parse(patcher.ToJson())!["layout"]!["yaxis2"]!["tickvals"]!.AsArray();
         Assert.Equal(new[] { 10.0, 20.0, 30.0 }, ticks.Select(t => (double)t!));
     }
+
+    [Fact]
+    public void Significance_label_sits_over_the_middle_category()
+    {
+        var patcher = new PlotSpecPatcher("""{"data":[{"type":"box","x":["10","10","20","20","50","50"],"y":[1,2,3,4,5,6]}],"layout":{"xaxis":{"type":"category"}}}""");
+
+        patcher.AddSignificanceBracket("10", "50", 7, "*");
+
+        Assert.Equal(1, (double)JsonNode.Parse(patcher.ToJson())!["layout"]!["annotations"]![0]!["x"]!);
+    }
 }

@@ -234,7 +234,8 @@ public sealed partial class PlotSpecPatcher
         var anns = layout["annotations"]?.AsArray();
         if (anns == null) { anns = new JsonArray(); layout["annotations"] = anns; }
         anns.Add(new JsonObject {
-            ["x"] = xFrom, ["y"] = y, ["xref"] = "x", ["yref"] = "y",
+            ["x"] = BracketMidpoint(xFrom, xTo) is double mid ? JsonValue.Create(mid) : JsonValue.Create(xFrom),
+            ["y"] = y, ["xref"] = "x", ["yref"] = "y",
             ["text"] = label,
             ["showarrow"] = false,
             ["yanchor"] = "bottom",
@@ -242,6 +243,31 @@ public sealed partial class PlotSpecPatcher
             ["ax"] = 0, ["ay"] = 0,
             ["font"] = new JsonObject { ["size"] = 12, ["color"] = color }
         });
+    }
+
+    /// <summary>Axis position halfway between two x values: numeric values are averaged unless
+    /// the x axis is a category axis; categories use their index in the axis' categoryarray,
+    /// then in order of first appearance. Null when not found.</summary>
+    private double? BracketMidpoint(string a, string b) {
+        var inv = System.Globalization.CultureInfo.InvariantCulture;
+        var xaxis = _root["layout"]?["xaxis"] as JsonObject;
+        if ((xaxis?["type"] as JsonValue)?.ToString() != "category"
+            && double.TryParse(a, System.Globalization.NumberStyles.Float, inv, out var na)
+            && double.TryParse(b, System.Globalization.NumberStyles.Float, inv, out var nb))
+            return (na + nb) / 2;
+        var sources = new List<JsonArray>();
+        if (xaxis?["categoryarray"] is JsonArray order) sources.Add(order);
+        if (_root["data"] is JsonArray data)
+            foreach (var tr in data)
+                if (tr is JsonObject o && o["x"] is JsonArray xs) sources.Add(xs);
+        var cats = new List<string>();
+        foreach (var src in sources)
+            foreach (var v in src) {
+                var s = v?.ToString();
+                if (s != null && !cats.Contains(s)) cats.Add(s);
+            }
+        int ia = cats.IndexOf(a), ib = cats.IndexOf(b);
+        return ia >= 0 && ib >= 0 ? (ia + ib) / 2.0 : null;
     }
 
     // ==============================================================
