@@ -55,4 +55,16 @@ public class PlotSpecPatcherTests
 
         Assert.Equal(1, (double)JsonNode.Parse(patcher.ToJson())!["layout"]!["annotations"]![0]!["x"]!);
     }
+
+    [Fact]
+    public void Density_overlay_keeps_x_and_y_of_each_point_together()
+    {
+        var patcher = new PlotSpecPatcher("""{"data":[{"type":"scatter","x":[1,2,3],"y":[10,null,30]}],"layout":{}}""");
+
+        patcher.AppendHeatmapDensityFromFirstNumericTrace();
+
+        var heat = JsonNode.Parse(patcher.ToJson())!["data"]![1]!;
+        Assert.Equal(new[] { 1.0, 3.0 }, heat["x"]!.AsArray().Select(v => (double)v!));
+        Assert.Equal(new[] { 10.0, 30.0 }, heat["y"]!.AsArray().Select(v => (double)v!));
+    }
 }

@@ -58,6 +58,15 @@ public sealed partial class PlotSpecPatcher
             if (node is not JsonObject trace) continue;
             if (!TryExtractNumericArray(trace, "x", out var xs)) continue;
             if (!TryExtractNumericArray(trace, "y", out var ys)) continue;
+            // Keep only indices where both x and y are present so each point stays paired.
+            var xArr = trace["x"]!.AsArray();
+            var yArr = trace["y"]!.AsArray();
+            var pairs = Enumerable.Range(0, Math.Min(xArr.Count, yArr.Count))
+                .Where(i => xArr[i] != null && yArr[i] != null)
+                .Select(i => (X: xArr[i]!.GetValue<double>(), Y: yArr[i]!.GetValue<double>()))
+                .ToArray();
+            xs = pairs.Select(p => p.X).ToArray();
+            ys = pairs.Select(p => p.Y).ToArray();
             // Only x length is checked; a trace with one point is skipped and the search goes on
             // to the next trace.
             if (xs.Length < 2) continue;
