@@ -153,8 +153,8 @@ public sealed class PortablePlotlyAreaChartFactory : IPlotSpecFactory
 
         var allPoints = nonEmpty.SelectMany(s => s.Points).ToList();
 
-        double yMax = allPoints.Max(p => p.Y);
-        double yMin = allPoints.Min(p => p.Y);
+        double yMax = allPoints.Max(p => double.IsFinite(p.Y) ? p.Y : 0d);
+        double yMin = allPoints.Min(p => double.IsFinite(p.Y) ? p.Y : 0d);
 
         // If Max or Min yields NaN, the range falls back to 0..1 bounds rather than passing NaN to
         // the axis.
@@ -194,7 +194,7 @@ public sealed class PortablePlotlyAreaChartFactory : IPlotSpecFactory
 
         // The X range is not padded. It spans exactly the smallest and largest X.
         double xMax = allPoints.Max(p => p.X);
-        double xMin = allPoints.Min(p => p.X);
+        double xMin = allPoints.Select(p => p.X).Where(x => !double.IsNaN(x)).DefaultIfEmpty(double.NaN).Min();
         if (double.IsNaN(xMax))
         {
             xMax = 1d;
@@ -413,12 +413,19 @@ public sealed class PortablePlotlyAreaChartFactory : IPlotSpecFactory
                 foreach (ScatterPoint p in series.Points)
                 {
                     // A negative SourceRowIndex maps to an empty list, so that point is left out
-                    // of selection. Points keep their series position even when BuildAreaTrace
-                    // later drops them.
+                    // of selection. Points that BuildAreaTrace drops are skipped here too.
+                    if (double.IsNaN(p.X) || double.IsInfinity(p.X))
+                    {
+                        continue;
+                    }
                     perPoint.Add(p.SourceRowIndex >= 0
                         ? new[] { p.SourceRowIndex }
                         : Array.Empty<int>());
                 }
+            }
+            if (perPoint.Count == 0)
+            {
+                continue;
             }
             result.Add(perPoint);
         }
