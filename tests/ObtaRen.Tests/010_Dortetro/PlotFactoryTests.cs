@@ -62,6 +62,15 @@ public class PlotFactoryTests
     }
 
     [Fact]
+    public void BarPlot_horizontal_puts_the_value_range_on_the_x_axis()
+    {
+        var (_, root) = Build(new PortablePlotlyBarPlotFactory(), new TestPlotDataSource { Bars = Bars }, c => c with { Bar = new BarOptions(HorizontalBars: true) });
+        var layout = root.GetProperty("layout");
+        Assert.Equal(new[] { 0, 5.25 }, Nums(layout.GetProperty("xaxis").GetProperty("range")));
+        Assert.False(layout.GetProperty("yaxis").TryGetProperty("range", out _));
+    }
+
+    [Fact]
     public void BarScatter_overlays_the_raw_points_on_the_bars()
     {
         var (_, root) = Build(new PortablePlotlyBarScatterPlotFactory(), new TestPlotDataSource { Bars = Bars, Boxes = Group });

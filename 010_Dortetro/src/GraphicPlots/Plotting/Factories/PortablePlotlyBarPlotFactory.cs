@@ -17,8 +17,8 @@ public sealed class PortablePlotlyBarPlotFactory : IPlotSpecFactory
         ArgumentNullException.ThrowIfNull(context);
 
         var assembled = Assemble(context);
-        // The row mapping keeps one entry per series and per original point, including points no
-        // trace draws, so it lines up with the source series rather than with the traces.
+        // The row mapping keeps one entry per drawn trace and per drawn point, so it lines up with
+        // the traces.
         var rowMapping = BuildRowMapping(assembled.DataSeries);
 
         // The mapping is injected before serialising, so the JSON carries the row data for each
@@ -172,9 +172,9 @@ public sealed class PortablePlotlyBarPlotFactory : IPlotSpecFactory
 
         var allPoints = validSeries.SelectMany(s => s.Points).ToList();
         var xMax = allPoints.Max(p => p.X);
-        var xMin = allPoints.Min(p => p.X);
-        // Max and Min over doubles yield NaN when any X is NaN, so one bad category resets the X
-        // bound to its default rather than failing.
+        var xMin = allPoints.Select(p => p.X).Where(x => !double.IsNaN(x)).DefaultIfEmpty(double.NaN).Min();
+        // Max and Min over doubles yield NaN when every X is NaN, so the X bound then falls back to
+        // its default rather than failing.
         if (double.IsNaN(xMax))
         {
             xMax = 1.0;
@@ -243,22 +243,26 @@ public sealed class PortablePlotlyBarPlotFactory : IPlotSpecFactory
                 : null,
             ShowLine = true,
             ShowGrid = true,
-            Range = new List<double> { range.YMin, range.YMax },
         };
 
-        // Categorical X axis: map the numeric category keys back to their
-        // labels via the x-axis ticks.
+        // The value range goes on the value axis: X for horizontal bars, Y otherwise.
+        var valueAxis = opts.HorizontalBars ? layout.XAxis : layout.YAxis;
+        valueAxis.Range = new List<double> { range.YMin, range.YMax };
+
+        // Categorical axis: map the numeric category keys back to their
+        // labels via the category axis ticks.
         var categoricalLabels = context.CategoricalXLabels;
+        var categoryAxis = opts.HorizontalBars ? layout.YAxis : layout.XAxis;
         // Ticks are emitted in dictionary enumeration order; TickVals and TickText are filled
         // together so their indices stay paired.
-        if (categoricalLabels is { Count: > 0 })
+        if (categoricalLabels is { Count: > 0 } && !opts.SortByValue)
         {
-            layout.XAxis.TickVals = new List<double>();
-            layout.XAxis.TickText = new List<string>();
+            categoryAxis.TickVals = new List<double>();
+            categoryAxis.TickText = new List<string>();
             foreach (var (key, label) in categoricalLabels)
             {
-                layout.XAxis.TickVals.Add(key);
-                layout.XAxis.TickText.Add(label);
+                categoryAxis.TickVals.Add(key);
+                categoryAxis.TickText.Add(label);
             }
         }
 
@@ -354,8 +358,8 @@ public sealed class PortablePlotlyBarPlotFactory : IPlotSpecFactory
         if (opts.SortByValue)
         {
             // Sorting reorders only the filtered points of this trace, so its bars no longer
-            // follow the order of Points; the row mapping is built from the unsorted, unfiltered
-            // Points of each series.
+            // follow the order of Points; the row mapping is built from the unsorted Points of
+            // each series.
             validPoints = validPoints.OrderByDescending(p => p.Y).ToList();
         }
 
@@ -469,6 +473,12 @@ public sealed class PortablePlotlyBarPlotFactory : IPlotSpecFactory
             {
                 foreach (var p in series.Points)
                 {
+                    // Points that BuildBarTrace drops for a non-finite X are skipped here too.
+                    if (double.IsNaN(p.X) || double.IsInfinity(p.X))
+                    {
+                        continue;
+                    }
+
                     // A negative source row index means the point has no source row and maps to an
                     // empty list.
                     perPoint.Add(p.SourceRowIndex >= 0
@@ -476,7 +486,11 @@ public sealed class PortablePlotlyBarPlotFactory : IPlotSpecFactory
                         : Array.Empty<int>());
                 }
             }
-            perSeries.Add(perPoint);
+            // Series without a trace get no entry, so entries follow the trace order.
+            if (perPoint.Count > 0)
+            {
+                perSeries.Add(perPoint);
+            }
         }
         return new PlotSpecRowMapping(perSeries);
     }
