@@ -119,12 +119,13 @@ public sealed class PortablePlotlyBarScatterPlotFactory : IPlotSpecFactory
 
         // The top edge is the highest bar plus its upper error; a NaN error counts as no error.
         // For example, Y=10 with +2 gives 12.
+        // A non-finite Y counts as 0, the height BuildBarTrace draws for it.
         var tops = nonEmpty.Max(s => s.Points.Max(p =>
-            double.IsNaN(p.PositiveErrorY) ? p.Y : p.Y + p.PositiveErrorY));
+            (double.IsFinite(p.Y) ? p.Y : 0d) + (double.IsNaN(p.PositiveErrorY) ? 0d : p.PositiveErrorY)));
         var bottoms = nonEmpty.Min(s => s.Points.Min(p =>
-            double.IsNaN(p.NegativeErrorY) ? p.Y : p.Y - p.NegativeErrorY));
-        // NaN bar values carry through Max and Min, so missing extremes fall back to 1 at the top
-        // and 0 at the bottom.
+            (double.IsFinite(p.Y) ? p.Y : 0d) - (double.IsNaN(p.NegativeErrorY) ? 0d : p.NegativeErrorY)));
+        // A NaN error arm can still carry through Max and Min, so missing extremes fall back to 1
+        // at the top and 0 at the bottom.
         if (double.IsNaN(tops)) tops = 1d;
         if (double.IsNaN(bottoms)) bottoms = 0d;
 
@@ -137,8 +138,9 @@ public sealed class PortablePlotlyBarScatterPlotFactory : IPlotSpecFactory
             foreach (var sg in box.SubGroups ?? System.Array.Empty<BoxSubGroup>())
             {
                 if (sg.Values == null || sg.Values.Count == 0) continue;
-                var localMax = sg.Values.Max();
-                var localMin = sg.Values.Min();
+                // Non-finite values are not drawn by BuildScatterOverlayTrace, so they are left out.
+                var localMax = sg.Values.Where(double.IsFinite).DefaultIfEmpty(tops).Max();
+                var localMin = sg.Values.Where(double.IsFinite).DefaultIfEmpty(bottoms).Min();
                 if (localMax > tops) tops = localMax;
                 if (localMin < bottoms) bottoms = localMin;
             }
@@ -156,7 +158,7 @@ public sealed class PortablePlotlyBarScatterPlotFactory : IPlotSpecFactory
         // the jitter amount.
         var allPoints = nonEmpty.SelectMany(s => s.Points).ToList();
         var xMax = allPoints.Max(p => p.X);
-        var xMin = allPoints.Min(p => p.X);
+        var xMin = allPoints.Select(p => p.X).Where(x => !double.IsNaN(x)).DefaultIfEmpty(double.NaN).Min();
         if (double.IsNaN(xMax)) xMax = 1d;
         if (double.IsNaN(xMin)) xMin = 0d;
 
@@ -436,9 +438,8 @@ public sealed class PortablePlotlyBarScatterPlotFactory : IPlotSpecFactory
         // behind it, and is empty when the row index is negative.
         var traceRowIndices = new List<IReadOnlyList<IReadOnlyList<int>>>(barSeries.Count * 2);
 
-        // Bar traces are listed for every series, including those whose bar trace Assemble skipped
-        // for having no points, and bar points with a NaN or infinite X are still counted here
-        // even though BuildBarTrace drops them.
+        // Bar traces are listed only for series whose bar trace Assemble added, and bar points with
+        // a NaN or infinite X are skipped here just as BuildBarTrace drops them.
         foreach (var bs in barSeries)
         {
             // Bar trace.
@@ -447,10 +448,12 @@ public sealed class PortablePlotlyBarScatterPlotFactory : IPlotSpecFactory
             {
                 foreach (var p in bs.Points)
                 {
+                    if (double.IsNaN(p.X) || double.IsInfinity(p.X)) continue;
                     perPointRowIndices.Add(p.SourceRowIndex >= 0 ? new[] { p.SourceRowIndex } : System.Array.Empty<int>());
                 }
             }
-            traceRowIndices.Add(perPointRowIndices);
+            if (perPointRowIndices.Count > 0)
+                traceRowIndices.Add(perPointRowIndices);
 
             // Scatter-overlay trace.
             if (barScatter.ShowScatterPoints)
@@ -462,6 +465,7 @@ public sealed class PortablePlotlyBarScatterPlotFactory : IPlotSpecFactory
                     foreach (var sg in matchingBox.SubGroups)
                     {
                         if (sg.Values == null) continue;
+                        if (double.IsNaN(sg.Argument) || double.IsInfinity(sg.Argument)) continue;
                         for (int i = 0; i < sg.Values.Count; i++)
                         {
                             // Skipped values must match the skips in BuildScatterOverlayTrace
@@ -476,7 +480,8 @@ public sealed class PortablePlotlyBarScatterPlotFactory : IPlotSpecFactory
                         }
                     }
                 }
-                traceRowIndices.Add(overlayRowIndices);
+                if (overlayRowIndices.Count > 0)
+                    traceRowIndices.Add(overlayRowIndices);
             }
         }
 
