@@ -112,7 +112,10 @@ public sealed class PortablePlotlyBubblePlotFactory : IPlotSpecFactory
         if (nonEmpty.Count == 0)
             return new AxisRange(0, 1, 0, 1);
 
-        var flat = nonEmpty.SelectMany(s => s.Points).ToList();
+        var flat = nonEmpty.SelectMany(s => s.Points)
+            .Where(p => double.IsFinite(p.X) && double.IsFinite(p.Y)).ToList();
+        if (flat.Count == 0)
+            return new AxisRange(0, 1, 0, 1);
         double xMax = flat.Max(p => p.X);
         double xMin = flat.Min(p => p.X);
         double yMax = flat.Max(p => p.Y);
@@ -290,15 +293,17 @@ public sealed class PortablePlotlyBubblePlotFactory : IPlotSpecFactory
         var all = new List<IReadOnlyList<IReadOnlyList<int>>>(dataSeries.Count);
         foreach (var s in dataSeries)
         {
-            // One entry is added per point, in point order. A negative SourceRowIndex becomes an
+            // One entry is added per point kept in the trace, in point order; series without a trace
+            // add none. A negative SourceRowIndex becomes an
             // empty array, meaning the point has no source row.
             var perTrace = new List<IReadOnlyList<int>>(s.Points?.Count ?? 0);
             if (s.Points is not null)
-                foreach (var p in s.Points)
+                foreach (var p in s.Points.Where(q => double.IsFinite(q.X) && double.IsFinite(q.Y)))
                     perTrace.Add(p.SourceRowIndex >= 0
                         ? new[] { p.SourceRowIndex }
                         : Array.Empty<int>());
-            all.Add(perTrace);
+            if (perTrace.Count > 0)
+                all.Add(perTrace);
         }
         return new PlotSpecRowMapping(all);
     }
