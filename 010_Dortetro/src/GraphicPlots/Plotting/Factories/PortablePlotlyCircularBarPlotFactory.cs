@@ -19,8 +19,8 @@ public sealed class PortablePlotlyCircularBarPlotFactory : IPlotSpecFactory
         // Build and BuildPlotlySpec both go through Assemble and attach the same row mapping, so
         // the JSON and the returned spec stay in step.
         var assembled = Assemble(context);
-        // Row mapping is built from every series, including ones whose trace was skipped for
-        // having no points, so its outer index follows series order, not trace order.
+        // Row mapping skips series whose trace was skipped for having no points, so its outer
+        // index follows trace order.
         var rowMapping = BuildRowMapping(assembled.DataSeries);
         assembled.Spec.InjectFromRowMapping(rowMapping);
 
@@ -260,6 +260,12 @@ public sealed class PortablePlotlyCircularBarPlotFactory : IPlotSpecFactory
 
         foreach (var series in dataSeries)
         {
+            // Series with no points give no trace, so they get no entry either.
+            if (series.Points == null || series.Points.Count == 0)
+            {
+                continue;
+            }
+
             var seriesMap = new List<IReadOnlyList<int>>(series.Points?.Count ?? 0);
 
             if (series.Points != null)

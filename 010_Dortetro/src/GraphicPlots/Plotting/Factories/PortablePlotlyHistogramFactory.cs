@@ -678,6 +678,12 @@ public sealed class PortablePlotlyHistogramFactory : IPlotSpecFactory
         {
             SeriesBins seriesBins = bins[si];
             BoxNumericalSeries series = dataSeries[si];
+            // A series without bins gets no bar trace, so it gets no entry either.
+            if (seriesBins.BinCount == 0)
+            {
+                continue;
+            }
+
             List<IReadOnlyList<int>> seriesBins_ =
                 new List<IReadOnlyList<int>>(seriesBins.BinCount);
 
