@@ -118,11 +118,12 @@ public sealed class PortablePlotlyForestPlotFactory : IPlotSpecFactory
         }
 
         // The reach of each whisker counts toward the range, and a missing error half falls back
-        // to the point itself. NaN survives Max/Min here and is handled just below.
+        // to the point itself. A non-finite estimate counts as 0, where BuildSeriesTrace draws it.
+        // NaN survives Max/Min here and is handled just below.
         double yMax = nonEmpty.Max(s => s.Points.Max(p =>
-            double.IsNaN(p.PositiveErrorY) ? p.Y : p.Y + p.PositiveErrorY));
+            (double.IsFinite(p.Y) ? p.Y : 0) + (double.IsNaN(p.PositiveErrorY) ? 0 : p.PositiveErrorY)));
         double yMin = nonEmpty.Min(s => s.Points.Min(p =>
-            double.IsNaN(p.NegativeErrorY) ? p.Y : p.Y - p.NegativeErrorY));
+            (double.IsFinite(p.Y) ? p.Y : 0) - (double.IsNaN(p.NegativeErrorY) ? 0 : p.NegativeErrorY)));
 
         if (double.IsNaN(yMax))
         {
@@ -151,7 +152,7 @@ public sealed class PortablePlotlyForestPlotFactory : IPlotSpecFactory
 
         var allPoints = nonEmpty.SelectMany(s => s.Points).ToList();
         double xMax = allPoints.Max(p => p.X);
-        double xMin = allPoints.Min(p => p.X);
+        double xMin = allPoints.Select(p => p.X).Where(x => !double.IsNaN(x)).DefaultIfEmpty(double.NaN).Min();
         if (double.IsNaN(xMax))
         {
             xMax = 0.5;
@@ -384,13 +385,13 @@ public sealed class PortablePlotlyForestPlotFactory : IPlotSpecFactory
     }
 
     /// <summary>
-    /// Trace i+1 holds dataSeries[i]'s points in source order, one row list per point. Empty series
-    /// and points with a non-finite X are kept here although BuildSeriesTrace drops them, so point
-    /// indices line up with the trace data only when no point is skipped.
+    /// Each series trace holds its series' points in source order, one row list per point. Series
+    /// that produce no trace and points with a non-finite X are skipped here, as BuildSeriesTrace
+    /// drops them, so point indices line up with the trace data.
     /// </summary>
     private static PlotSpecRowMapping BuildRowMapping(IReadOnlyList<BarPointSeries> dataSeries)
     {
-        // trace index 0 is the reference line (no source row); trace i+1 = dataSeries[i].
+        // trace index 0 is the reference line (no source row); later traces follow the series that produce a trace.
         var traces = new List<IReadOnlyList<IReadOnlyList<int>>>(dataSeries.Count + 1)
         {
             Array.Empty<IReadOnlyList<int>>(),
@@ -398,11 +399,21 @@ public sealed class PortablePlotlyForestPlotFactory : IPlotSpecFactory
 
         foreach (var series in dataSeries)
         {
+            if (series.Points is not { Count: > 0 } || !series.Points.Any(p => double.IsFinite(p.X)))
+            {
+                continue;
+            }
+
             var pointRows = new List<IReadOnlyList<int>>(series.Points?.Count ?? 0);
             if (series.Points is not null)
             {
                 foreach (var p in series.Points)
                 {
+                    if (double.IsNaN(p.X) || double.IsInfinity(p.X))
+                    {
+                        continue;
+                    }
+
                     // A negative SourceRowIndex means the point has no source row, so it gets an
                     // empty list rather than an entry pointing at a row.
                     pointRows.Add(p.SourceRowIndex >= 0 ? new[] { p.SourceRowIndex } : Array.Empty<int>());
