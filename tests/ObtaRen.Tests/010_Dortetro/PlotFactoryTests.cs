@@ -199,6 +199,14 @@ public class PlotFactoryTests
     }
 
     [Fact]
+    public void LineChart_keeps_negative_values_in_range_when_a_value_is_missing()
+    {
+        var src = new TestPlotDataSource { Scatter = new[] { new ScatterPointSeries("A", new[] { new ScatterPoint(1, -2, 0), new ScatterPoint(2, double.NaN, 1), new ScatterPoint(3, 3, 2) }) } };
+        var (spec, _) = Build(new PortablePlotlyLineChartFactory(), src);
+        Assert.Equal(-2.25, spec.Axes.YMin, 9); // -2 less 5% of the span -2..3
+    }
+
+    [Fact]
     public void Lollipop_pairs_a_stem_with_a_head()
     {
         var (_, root) = Build(new PortablePlotlyLollipopPlotFactory(), new TestPlotDataSource { Scatter = TwoSeries });

@@ -101,8 +101,9 @@ public sealed class PortablePlotlyLineChartFactory : IPlotSpecFactory
         var allPoints = nonEmpty.SelectMany(s => s.Points!).ToList();
         // Include 0 in the Y range so the bottom boundary lines up with the X axis
         // (y=0) instead of cutting the chart below the zero crossing.
-        double yMax = allPoints.Max(p => p.Y);
-        double yMin = allPoints.Min(p => p.Y);
+        // A non-finite Y is drawn as a gap, so it does not count here.
+        double yMax = allPoints.Where(p => double.IsFinite(p.Y)).Select(p => p.Y).DefaultIfEmpty(double.NaN).Max();
+        double yMin = allPoints.Where(p => double.IsFinite(p.Y)).Select(p => p.Y).DefaultIfEmpty(double.NaN).Min();
         // NaN results fall back to 1 and 0, so the range stays finite.
         if (double.IsNaN(yMax)) yMax = 1d;
         if (double.IsNaN(yMin)) yMin = 0d;
@@ -121,7 +122,7 @@ public sealed class PortablePlotlyLineChartFactory : IPlotSpecFactory
         // The X range gets no padding and does not include 0. It is returned in the axes metadata
         // but is not set on the layout X axis.
         double xMax = allPoints.Max(p => p.X);
-        double xMin = allPoints.Min(p => p.X);
+        double xMin = allPoints.Select(p => p.X).Where(x => !double.IsNaN(x)).DefaultIfEmpty(double.NaN).Min();
         if (double.IsNaN(xMax)) xMax = 1d;
         if (double.IsNaN(xMin)) xMin = 0d;
 
@@ -351,13 +352,18 @@ public sealed class PortablePlotlyLineChartFactory : IPlotSpecFactory
         var rows = new List<IReadOnlyList<IReadOnlyList<int>>>(dataSeries.Count);
         foreach (var series in dataSeries)
         {
-            // There is one entry per source point, including points whose X was skipped in the
-            // trace. The list order follows Points.
+            // There is one entry per point the trace draws; points whose X was skipped in the
+            // trace are skipped here too. The list order follows Points.
             var seriesRows = new List<IReadOnlyList<int>>(series.Points?.Count ?? 0);
             if (series.Points != null)
             {
                 foreach (var point in series.Points)
                 {
+                    if (double.IsNaN(point.X) || double.IsInfinity(point.X))
+                    {
+                        continue;
+                    }
+
                     // A negative SourceRowIndex means the point has no source row and maps to an
                     // empty list.
                     seriesRows.Add(point.SourceRowIndex >= 0
@@ -366,9 +372,11 @@ public sealed class PortablePlotlyLineChartFactory : IPlotSpecFactory
                 }
             }
 
-            // Series with null Points still add an empty list, so the outer list stays aligned
-            // with dataSeries.
-            rows.Add(seriesRows);
+            // Series without a trace add no entry, so the outer list stays aligned with the traces.
+            if (seriesRows.Count > 0)
+            {
+                rows.Add(seriesRows);
+            }
         }
 
         return new PlotSpecRowMapping(rows);
