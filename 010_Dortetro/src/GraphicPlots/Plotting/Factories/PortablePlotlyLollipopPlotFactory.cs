@@ -88,8 +88,8 @@ public sealed class PortablePlotlyLollipopPlotFactory : IPlotSpecFactory
 
         var allPoints = nonEmpty.SelectMany(s => s.Points).ToList();
 
-        double yMax = allPoints.Max(p => p.Y);
-        double yMin = allPoints.Min(p => p.Y);
+        double yMax = allPoints.Max(p => double.IsFinite(p.Y) ? p.Y : 0.0);
+        double yMin = allPoints.Min(p => double.IsFinite(p.Y) ? p.Y : 0.0);
         // A NaN from Max or Min would make every later calculation NaN, so each bound falls back
         // to a fixed value.
         if (double.IsNaN(yMax))
@@ -128,7 +128,7 @@ public sealed class PortablePlotlyLollipopPlotFactory : IPlotSpecFactory
         }
 
         double xMax = allPoints.Max(p => p.X);
-        double xMin = allPoints.Min(p => p.X);
+        double xMin = allPoints.Select(p => p.X).Where(x => !double.IsNaN(x)).DefaultIfEmpty(double.NaN).Min();
         if (double.IsNaN(xMax))
         {
             xMax = 1;
@@ -166,7 +166,7 @@ public sealed class PortablePlotlyLollipopPlotFactory : IPlotSpecFactory
             PaperBgColor = "#ffffff",
             HoverMode = "closest",
             ShowLegend = true,
-            BarMode = "group",
+            BarMode = "overlay",
             Margin = new PlotlyMargin(),
             XAxis = new PlotlyAxis
             {
@@ -339,9 +339,19 @@ public sealed class PortablePlotlyLollipopPlotFactory : IPlotSpecFactory
             var stemTrace = new List<IReadOnlyList<int>>(series.Points.Count);
             foreach (ScatterPoint point in series.Points)
             {
+                if (double.IsNaN(point.X) || double.IsInfinity(point.X))
+                {
+                    continue;
+                }
+
                 // A negative SourceRowIndex means the point has no source row. It maps to an empty
                 // list rather than to an invalid index.
                 stemTrace.Add(point.SourceRowIndex >= 0 ? new[] { point.SourceRowIndex } : Array.Empty<int>());
+            }
+
+            if (stemTrace.Count == 0)
+            {
+                continue;
             }
 
             // bar + marker traces share identical X/Y, so they share an identical
