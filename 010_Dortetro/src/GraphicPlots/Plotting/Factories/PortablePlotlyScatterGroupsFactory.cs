@@ -24,8 +24,8 @@ namespace Dortetro.GraphicPlots.Plotting.Factories
             ArgumentNullException.ThrowIfNull(context);
 
             var assembled = Assemble(context);
-            // The row mapping is built from the series as returned, one entry per point, including
-            // points whose X later causes them to be left out of a trace.
+            // The row mapping follows the emitted traces, one entry per plotted point, leaving out
+            // points whose X keeps them out of a trace and series that yield no trace.
             PlotSpecRowMapping rowMapping = BuildRowMapping(assembled.DataSeries);
             assembled.Spec.InjectFromRowMapping(rowMapping);
             BrushSelectionHelper.EnableBrushSelection(assembled.Spec);
@@ -112,9 +112,9 @@ namespace Dortetro.GraphicPlots.Plotting.Factories
             // Error bars widen the bounds so whiskers are not clipped. A NaN error counts as no
             // error for that side.
             double yMax = seriesWithPoints.Max(s => s.Points!.Max(p =>
-                double.IsNaN(p.PositiveErrorY) ? p.Y : (p.Y + p.PositiveErrorY)));
+                double.IsNaN(p.PositiveErrorY) ? PlottedY(p.Y) : (PlottedY(p.Y) + p.PositiveErrorY)));
             double yMin = seriesWithPoints.Min(s => s.Points!.Min(p =>
-                double.IsNaN(p.NegativeErrorY) ? p.Y : (p.Y - p.NegativeErrorY)));
+                double.IsNaN(p.NegativeErrorY) ? PlottedY(p.Y) : (PlottedY(p.Y) - p.NegativeErrorY)));
 
             // If the aggregates come out NaN, Y falls back to 0..1.
             if (double.IsNaN(yMax)) yMax = 1;
@@ -134,11 +134,16 @@ namespace Dortetro.GraphicPlots.Plotting.Factories
             // the layout sets an explicit range for Y alone.
             var allPoints = seriesWithPoints.SelectMany(s => s.Points!).ToList();
             double xMax = allPoints.Max(p => p.X);
-            double xMin = allPoints.Min(p => p.X);
+            double xMin = allPoints.Select(p => p.X).Where(x => !double.IsNaN(x)).DefaultIfEmpty(double.NaN).Min();
             if (double.IsNaN(xMax)) xMax = 1;
             if (double.IsNaN(xMin)) xMin = 0;
 
             return new AxisRange(xMin, xMax, yMin, yMax);
+        }
+
+        private static double PlottedY(double y)
+        {
+            return double.IsNaN(y) || double.IsInfinity(y) ? 0 : y;
         }
 
         private static (string XTitle, string YTitle, string PlotTitle) ResolveTitles(PlotSpecContext context)
@@ -223,8 +228,8 @@ namespace Dortetro.GraphicPlots.Plotting.Factories
             IReadOnlyDictionary<int, string>? categoricalLabels,
             int totalPointCount)
         {
-            // Series without points produce no trace. They are still kept in the metadata and row
-            // mapping, which follow the input order.
+            // Series without points produce no trace. They are still kept in the metadata, which
+            // follows the input order.
             if (series.Points == null || series.Points.Count == 0) return null;
 
             var xs = new List<double>(series.Points.Count);
@@ -336,6 +341,7 @@ namespace Dortetro.GraphicPlots.Plotting.Factories
                 {
                     foreach (var point in series.Points)
                     {
+                        if (double.IsNaN(point.X) || double.IsInfinity(point.X)) continue;
                         // Every point gets an entry so indices line up by position. A negative
                         // SourceRowIndex maps to an empty list rather than being skipped.
                         inner.Add(point.SourceRowIndex >= 0
@@ -343,7 +349,7 @@ namespace Dortetro.GraphicPlots.Plotting.Factories
                             : Array.Empty<int>());
                     }
                 }
-                outer.Add(inner);
+                if (inner.Count > 0) outer.Add(inner);
             }
 
             return new PlotSpecRowMapping(outer);
