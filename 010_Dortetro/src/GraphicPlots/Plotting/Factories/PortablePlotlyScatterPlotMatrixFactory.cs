@@ -382,9 +382,10 @@ public sealed class PortablePlotlyScatterPlotMatrixFactory : IPlotSpecFactory
                 double r = ComputePearsonCorrelation(dimensions[i].Values, dimensions[j].Values);
                 // Plotly names the first axis "x" and later ones "x2", "x3"; dimension i (from 0)
                 // maps to x{i+1} when i is above 0.
-                string xRef = i == 0 ? "x" : $"x{i + 1}";
+                // The "domain" suffix makes 0.5 the centre of the subplot cell rather than a data value.
+                string xRef = i == 0 ? "x domain" : $"x{i + 1} domain";
                 // j is always above 0 here, so this always produces the numbered form.
-                string yRef = j == 0 ? "y" : $"y{j + 1}";
+                string yRef = j == 0 ? "y domain" : $"y{j + 1} domain";
                 layout.Annotations.Add(new PlotlyAnnotation
                 {
                     X = 0.5,
