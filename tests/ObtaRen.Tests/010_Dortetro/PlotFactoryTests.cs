@@ -285,6 +285,15 @@ public class PlotFactoryTests
     }
 
     [Fact]
+    public void ScatterPoints_keeps_rows_in_step_when_a_point_has_no_y()
+    {
+        var src = new TestPlotDataSource { Scatter = new[] { new ScatterPointSeries("A", new[] { new ScatterPoint(1, 2, 0), new ScatterPoint(2, double.NaN, 1), new ScatterPoint(3, 5, 2) }) } };
+        var (_, root) = Build(new PortablePlotlyScatterPointsFactory(), src);
+        Assert.Equal(new double[] { 1, 3 }, Nums(Trace(root, 0).GetProperty("x")));
+        Assert.Equal(new double[] { 0, 2 }, Nums(Trace(root, 0).GetProperty("customdata")));
+    }
+
+    [Fact]
     public void StackedArea_sizes_the_axis_to_the_stacked_sum()
     {
         var (spec, root) = Build(new PortablePlotlyStackedAreaPlotFactory(), new TestPlotDataSource { Scatter = TwoSeries });

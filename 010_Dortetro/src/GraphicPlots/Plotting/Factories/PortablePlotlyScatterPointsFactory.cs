@@ -128,13 +128,15 @@ public sealed class PortablePlotlyScatterPointsFactory : IPlotSpecFactory
 
         // Y range covers the error bar extent so the top/bottom of the error
         // bar is never clipped.
-        double xMax = nonEmpty.Max(s => s.Points!.Max(p => p.X));
-        double xMin = nonEmpty.Min(s => s.Points!.Min(p => p.X));
+        var finiteX = nonEmpty.SelectMany(s => s.Points!).Select(p => p.X).Where(double.IsFinite).ToList();
+        double xMax = finiteX.Count > 0 ? finiteX.Max() : double.NaN;
+        double xMin = finiteX.Count > 0 ? finiteX.Min() : double.NaN;
         if (double.IsNaN(xMax)) xMax = 1;
         if (double.IsNaN(xMin)) xMin = 0;
 
-        double yMax = nonEmpty.Max(s => s.Points!.Max(p => double.IsNaN(p.PositiveErrorY) ? p.Y : p.Y + p.PositiveErrorY));
-        double yMin = nonEmpty.Min(s => s.Points!.Min(p => double.IsNaN(p.NegativeErrorY) ? p.Y : p.Y - p.NegativeErrorY));
+        var finiteY = nonEmpty.SelectMany(s => s.Points!).Where(p => double.IsFinite(p.Y)).ToList();
+        double yMax = finiteY.Count > 0 ? finiteY.Max(p => double.IsNaN(p.PositiveErrorY) ? p.Y : p.Y + p.PositiveErrorY) : double.NaN;
+        double yMin = finiteY.Count > 0 ? finiteY.Min(p => double.IsNaN(p.NegativeErrorY) ? p.Y : p.Y - p.NegativeErrorY) : double.NaN;
         if (double.IsNaN(yMax)) yMax = 1;
         if (double.IsNaN(yMin)) yMin = 0;
         // Pulls a positive minimum down to zero so the Y axis always starts at or below the
@@ -546,8 +548,8 @@ public sealed class PortablePlotlyScatterPointsFactory : IPlotSpecFactory
     }
 
     /// <summary>
-    /// Holds one entry per point in each series, in source order, including points that
-    /// BuildScatterTrace skips. A negative SourceRowIndex maps to an empty array, which marks a
+    /// Holds one entry per finite point in each series that yields a trace, in source order,
+    /// matching the points BuildScatterTrace keeps. A negative SourceRowIndex maps to an empty array, which marks a
     /// point that has no source row.
     /// </summary>
     private static PlotSpecRowMapping BuildRowMapping(IReadOnlyList<ScatterPointSeries> dataSeries)
@@ -558,8 +560,12 @@ public sealed class PortablePlotlyScatterPointsFactory : IPlotSpecFactory
             var points = new List<IReadOnlyList<int>>(s.Points?.Count ?? 0);
             if (s.Points is not null)
                 foreach (ScatterPoint p in s.Points)
+                {
+                    if (!double.IsFinite(p.X) || !double.IsFinite(p.Y)) continue;
                     points.Add(p.SourceRowIndex >= 0 ? new[] { p.SourceRowIndex } : Array.Empty<int>());
-            series.Add(points);
+                }
+            if (points.Count > 0)
+                series.Add(points);
         }
         return new PlotSpecRowMapping(series);
     }
