@@ -22,9 +22,8 @@ public sealed class PortablePlotlyStackedAreaPlotFactory : IPlotSpecFactory
         ArgumentNullException.ThrowIfNull(context);
 
         var assembled = Assemble(context);
-        // The row mapping is built from the full series list, including series that
-        // BuildStackedTrace dropped, so its outer index follows the series order rather than the
-        // index of spec.Data.
+        // The row mapping skips series that BuildStackedTrace dropped, so its outer index follows
+        // the index of spec.Data.
         var rowMapping = BuildRowMapping(assembled.DataSeries);
 
         assembled.Spec.InjectFromRowMapping(rowMapping);
@@ -325,9 +324,9 @@ public sealed class PortablePlotlyStackedAreaPlotFactory : IPlotSpecFactory
     }
 
     /// <summary>
-    /// One inner list per series and one entry per point, including points skipped from the trace
-    /// for a non-finite X; a negative SourceRowIndex maps to an empty list rather than being
-    /// dropped, so positions stay aligned with the point order of the source series.
+    /// One inner list per drawn trace and one entry per plotted point, skipping series and points
+    /// that BuildStackedTrace drops; a negative SourceRowIndex maps to an empty list rather than
+    /// being dropped, so positions stay aligned with the point order of each trace.
     /// </summary>
     private static PlotSpecRowMapping BuildRowMapping(IReadOnlyList<ScatterPointSeries> dataSeries)
     {
@@ -337,7 +336,11 @@ public sealed class PortablePlotlyStackedAreaPlotFactory : IPlotSpecFactory
             var inner = new List<IReadOnlyList<int>>(series.Points?.Count ?? 0);
             if (series.Points is not null)
                 foreach (var p in series.Points)
+                {
+                    if (double.IsNaN(p.X) || double.IsInfinity(p.X)) continue;
                     inner.Add(p.SourceRowIndex >= 0 ? [p.SourceRowIndex] : Array.Empty<int>());
+                }
+            if (inner.Count == 0) continue;
             outer.Add(inner);
         }
         return new PlotSpecRowMapping(outer);
