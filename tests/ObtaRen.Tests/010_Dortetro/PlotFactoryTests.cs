@@ -310,6 +310,13 @@ public class PlotFactoryTests
     }
 
     [Fact]
+    public void StackedBars_in_percent_mode_span_the_hundred()
+    {
+        var (spec, _) = Build(new PortablePlotlyStackedBarPlotFactory(), new TestPlotDataSource { Bars = Bars }, c => c with { StackedBar = new StackedBarOptions(FullStacked: true) });
+        Assert.Equal(105, spec.Axes.YMax, 9); // 100 plus 5%
+    }
+
+    [Fact]
     public void StreamPlot_normalises_to_percent()
     {
         var (spec, root) = Build(new PortablePlotlyStreamPlotFactory(), new TestPlotDataSource { Scatter = TwoSeries });

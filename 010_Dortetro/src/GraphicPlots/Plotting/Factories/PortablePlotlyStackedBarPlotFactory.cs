@@ -17,9 +17,8 @@ public sealed class PortablePlotlyStackedBarPlotFactory : IPlotSpecFactory
         var assembly = Assemble(context);
         // §9.2 row mapping (Spec §3.4.3): map each rendered draw pos to its SourceRowIndex.
         var rowMapping = BuildRowMapping(assembly.DataSeries);
-        // The mapping is indexed by series position and point position in the source data, not by
-        // trace, so it still has an entry for a series whose trace was dropped and for points
-        // skipped for a non-finite X.
+        // The mapping is indexed by trace and drawn point, so it leaves out a series whose trace
+        // was dropped and points skipped for a non-finite X.
         assembly.Spec.InjectFromRowMapping(rowMapping);
 
         return new PlotSpec(
@@ -69,6 +68,9 @@ public sealed class PortablePlotlyStackedBarPlotFactory : IPlotSpecFactory
         var range = ComputeAxisRange(dataSeries);
         var (xTitle, yTitle, plotTitle) = ResolveTitles(context);
         var stackedOpts = context.StackedBar ?? new StackedBarOptions(false, 0d);
+        // §3.6 percent normalization: stacks reach ±100, with the §6.3 5% padding.
+        if (stackedOpts.FullStacked)
+            range = range with { YMin = range.YMin < 0.0 ? -105.0 : 0.0, YMax = 105.0 };
         var layout = BuildLayout(context, range, xTitle, yTitle, plotTitle, stackedOpts);
 
         var spec = new PlotlySpec { Layout = layout };
@@ -109,14 +111,18 @@ public sealed class PortablePlotlyStackedBarPlotFactory : IPlotSpecFactory
             .ToList();
 
         double yMax = 0.0;
+        double yMin = 0.0;
         foreach (var cat in allCategories)
         {
-            // The stack height for a category is the plain sum over series. NaN and infinite Y
-            // count as 0, and negative values lower the sum.
-            var sumForCategory = nonEmpty
-                .SelectMany(s => s.Points.Where(p => p.X == cat))
-                .Sum(p => (double.IsNaN(p.Y) || double.IsInfinity(p.Y)) ? 0.0 : p.Y);
-            if (sumForCategory > yMax) yMax = sumForCategory;
+            // Bars stack in trace order, as barmode "stack" draws them, so every running total
+            // bounds the stack. NaN and infinite Y count as 0.
+            var sum = 0.0;
+            foreach (var p in nonEmpty.SelectMany(s => s.Points.Where(p => p.X == cat)))
+            {
+                sum += (double.IsNaN(p.Y) || double.IsInfinity(p.Y)) ? 0.0 : p.Y;
+                if (sum > yMax) yMax = sum;
+                if (sum < yMin) yMin = sum;
+            }
         }
 
         // A value of 0 or less, such as all-NaN or all-negative data, falls back to 1, so the Y
@@ -124,17 +130,18 @@ public sealed class PortablePlotlyStackedBarPlotFactory : IPlotSpecFactory
         if (yMax <= 0.0) yMax = 1.0;
         // §6.3 5% padding above the tallest stack.
         var paddedYMax = yMax + (yMax * 0.05);
+        var paddedYMin = yMin + (yMin * 0.05);
 
         // Only series with at least one point reach this line, so Max and Min always have
         // elements.
         var allPoints = nonEmpty.SelectMany(s => s.Points).ToList();
         var xMax = allPoints.Max(p => p.X);
-        var xMin = allPoints.Min(p => p.X);
+        var xMin = allPoints.Select(p => p.X).Where(x => !double.IsNaN(x)).DefaultIfEmpty(double.NaN).Min();
         // Only NaN is replaced here. Infinite X values pass through into the range.
         if (double.IsNaN(xMax)) xMax = 1.0;
         if (double.IsNaN(xMin)) xMin = 0.0;
 
-        return new AxisRange(XMin: xMin, XMax: xMax, YMin: 0.0, YMax: paddedYMax);
+        return new AxisRange(XMin: xMin, XMax: xMax, YMin: paddedYMin, YMax: paddedYMax);
     }
 
     private static (string XTitle, string YTitle, string PlotTitle) ResolveTitles(PlotSpecContext context)
@@ -281,8 +288,8 @@ public sealed class PortablePlotlyStackedBarPlotFactory : IPlotSpecFactory
     }
 
     /// <summary>
-    /// §9.2 row mapping (Spec §3.4.3): build a per-series, per-draw-pos
-    /// SourceRowIndex list. Each point in each series gets one entry.
+    /// §9.2 row mapping (Spec §3.4.3): build a per-trace, per-draw-pos
+    /// SourceRowIndex list, with the same skip rules as BuildBarTrace.
     /// Entries without a source row get an empty array.
     ///
     /// Cardinality: 1 SourceRow per draw position (categorical buckets are 1 row each).
@@ -297,11 +304,14 @@ public sealed class PortablePlotlyStackedBarPlotFactory : IPlotSpecFactory
             if (series.Points != null)
             {
                 foreach (var p in series.Points)
+                {
+                    if (double.IsNaN(p.X) || double.IsInfinity(p.X)) continue;
                     sources.Add(p.SourceRowIndex >= 0
                         ? new[] { p.SourceRowIndex }
                         : System.Array.Empty<int>());
+                }
             }
-            ySeries.Add(sources);
+            if (sources.Count > 0) ySeries.Add(sources);
         }
         return new PlotSpecRowMapping(ySeries);
     }
