@@ -327,7 +327,7 @@ namespace Dortetro.GraphicPlots.Plotting.Factories
         }
 
         /// <summary>
-        /// Builds PlotSpecRowMapping where rowMapping[seriesIndex][pointIndex] = [SourceRowIndex].
+        /// Builds PlotSpecRowMapping where rowMapping[traceIndex][pointIndex] = [SourceRowIndex].
         /// </summary>
         private static PlotSpecRowMapping BuildRowMapping(IReadOnlyList<ScatterPointSeries> dataSeries)
         {
@@ -335,14 +335,15 @@ namespace Dortetro.GraphicPlots.Plotting.Factories
 
             foreach (var series in dataSeries)
             {
-                // A series with null points still adds an empty entry, so entry positions keep
-                // matching series positions.
+                // Points and series are skipped exactly as BuildStreamTrace skips them, so entry
+                // positions keep matching trace and drawn point positions.
                 var seriesMapping = new List<IReadOnlyList<int>>(series.Points?.Count ?? 0);
 
                 if (series.Points != null)
                 {
                     foreach (var point in series.Points)
                     {
+                        if (double.IsNaN(point.X) || double.IsInfinity(point.X)) continue;
                         // A negative source row index means the point has no source row and maps
                         // to an empty list; otherwise it maps to a one-element list.
                         seriesMapping.Add(point.SourceRowIndex >= 0
@@ -351,7 +352,7 @@ namespace Dortetro.GraphicPlots.Plotting.Factories
                     }
                 }
 
-                entries.Add(seriesMapping);
+                if (seriesMapping.Count > 0) entries.Add(seriesMapping);
             }
 
             return new PlotSpecRowMapping(entries);
