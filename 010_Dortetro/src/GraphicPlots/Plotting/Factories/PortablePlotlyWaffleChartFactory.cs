@@ -119,7 +119,11 @@ public sealed class PortablePlotlyWaffleChartFactory : IPlotSpecFactory
         int[] cellCounts = AllocateCells(slices, totalValue);
         (double[][] zMatrix, string[][] textMatrix) = BuildMatrices(slices, cellCounts);
 
-        List<object[]> colorscale = BuildColorscale(colors);
+        // The heatmap scales z to the indices actually present, so the colorscale covers only
+        // the slices from the first to the last one that received cells.
+        int firstUsed = Array.FindIndex(cellCounts, c => c > 0);
+        int lastUsed = Array.FindLastIndex(cellCounts, c => c > 0);
+        List<object[]> colorscale = BuildColorscale(colors[firstUsed..(lastUsed + 1)]);
 
         var heatmapTrace = new PlotlyTrace
         {
