@@ -744,13 +744,15 @@ public class AUCManager
             var sorted = comparisons.OrderBy(c => c.PValue_Z).ToList();
             int numTests = sorted.Count;
 
+            double runningMax = 0.0;
             for (int idx = 0; idx < numTests; idx++)
             {
                 double rawP = sorted[idx].PValue_Z;
                 // The smallest p is multiplied by the number of tests, the next by one less, and
                 // so on, capped at 1. Example: three tests with p = .01, .02, .04 give .03, .04,
                 // .04.
-                double adjustedP = Math.Min(rawP * (numTests - idx), 1.0);
+                double adjustedP = Math.Max(runningMax, Math.Min(rawP * (numTests - idx), 1.0));
+                runningMax = adjustedP;
                 sorted[idx].PValue_Holm = adjustedP;
                 sorted[idx].Significant = adjustedP < param.Alpha;
             }
