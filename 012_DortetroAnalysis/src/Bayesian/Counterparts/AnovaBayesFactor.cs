@@ -49,15 +49,15 @@ public static class AnovaBayesFactor
             // These are the Simpson weights 1,4,2,…,2,4,1. They need the even interval count from
             // the step above.
             int w = (i == 0 || i == 1000) ? 1 : (i % 2 == 1 ? 4 : 2);
-            double t1 = Pow(1.0 + gg, 0.5 * df2);
-            double t2 = Pow(1.0 + gg * (1.0 - fBeta), -0.5 * (n - 1));
+            double t1 = 0.5 * df2 * Log(1.0 + gg);
+            double t2 = -0.5 * (n - 1) * Log(1.0 + gg * (1.0 - fBeta));
             double t3 = Sqrt(r2 / 2.0) / Sqrt(PI) * Pow(gg, -1.5) * Exp(-r2 / (2.0 * gg));
             // The extra factor gg is the Jacobian of substituting u = ln g.
-            double integrand = t1 * t2 * t3 * gg;
+            double integrand = Exp(t1 + t2) * t3 * gg;
             sum += w * integrand;
         }
         double bf10 = sum * b / 3.0;
-        // Pow can overflow for large n or F. Any NaN or infinity is mapped to positive infinity,
+        // The integrand can overflow for large n or F. Any NaN or infinity is mapped to positive infinity,
         // so it reads as strong evidence for H1.
         if (double.IsNaN(bf10) || double.IsInfinity(bf10)) bf10 = double.PositiveInfinity;
         double bf01 = bf10 > 0 ? 1.0 / bf10 : double.PositiveInfinity;
