@@ -46,8 +46,8 @@ public static class LinearRegressionBayesFactor
         {
             double g = Exp(lo + i * h);
             int w = (i == 0 || i == 1000) ? 1 : (i % 2 == 1 ? 4 : 2);
-            double t1 = Pow(1.0 + g, 0.5 * (n - p - 1));
-            double t2 = Pow(1.0 + g * (1.0 - r2), -0.5 * (n - 1));
+            double t1 = Exp(0.5 * (n - p - 1) * Log(1.0 + g) - 0.5 * (n - 1) * Log(1.0 + g * (1.0 - r2)));
+            double t2 = 1.0;
             // This is an inverse-gamma(½, n/2) density on g, which is the g-prior form of a Cauchy
             // prior with scale √n.
             double t3 = Sqrt(n / 2.0) / Sqrt(PI) * Pow(g, -1.5) * Exp(-n / (2.0 * g));
