@@ -63,6 +63,11 @@ public static class LaplaceApproximation
             invHess = hess.PseudoInverse();
         }
 
+        if (invHess.Exists(v => !double.IsFinite(v)))
+        {
+            invHess = hess.PseudoInverse();
+        }
+
         var covariance = new double[p, p];
         var stdErrors = new double[p];
         for (int i = 0; i < p; i++)
