@@ -390,13 +390,13 @@ public class BlandAltmanManager
         int negCount = slopes.Count(s => s < -1.0);
         int nSlopes = slopes.Count;
 
-        // Passing-Bablok slope = K-th smallest slope where K = (N + Negcount) / 2 rounded.
-        int kIdx = (nSlopes + negCount) / 2;
+        // Passing-Bablok slope = median of the slopes shifted up by Negcount positions.
+        int kIdx = nSlopes / 2 + negCount;
         double slope;
-        // Example: nSlopes = 45 and negCount = 3 give a sum of 48, which is even, so kIdx = 24 and
-        // the slope is the average of slopes[23] and slopes[24]. The clamps keep both indices in
-        // range when negCount is large.
-        if ((nSlopes + negCount) % 2 == 0)
+        // Example: nSlopes = 45 is odd and negCount = 3, so kIdx = 25 and the slope is slopes[25];
+        // with nSlopes = 44 it is the average of slopes[24] and slopes[25]. The clamps keep both
+        // indices in range when negCount is large.
+        if (nSlopes % 2 == 0)
             slope = (slopes[Math.Max(0, kIdx - 1)] + slopes[Math.Min(nSlopes - 1, kIdx)]) / 2.0;
         else
             slope = slopes[Math.Min(nSlopes - 1, kIdx)];
@@ -416,8 +416,8 @@ public class BlandAltmanManager
 
         // Ranks are rounded and then clamped, so with a wide cN both bounds can reach the smallest
         // or largest slope.
-        int mIdx = (int)Math.Round((nSlopes - cN) / 2.0);
-        int pIdx = (int)Math.Round((nSlopes + cN) / 2.0) + 1;
+        int mIdx = (int)Math.Round((nSlopes - cN) / 2.0) - 1 + negCount;
+        int pIdx = nSlopes - (int)Math.Round((nSlopes - cN) / 2.0) + negCount;
         mIdx = Math.Max(0, Math.Min(nSlopes - 1, mIdx));
         pIdx = Math.Max(0, Math.Min(nSlopes - 1, pIdx));
         double slopeCiL = slopes[mIdx];
@@ -431,9 +431,9 @@ public class BlandAltmanManager
         // CUSUM test for linearity
         double[] residuals = new double[n];
         for (int i = 0; i < n; i++) residuals[i] = y[i] - intercept - slope * x[i];
-        // The CUSUM runs over residuals sorted by value, not by x; a residual of exactly 0 counts
+        // The CUSUM runs over residuals ordered by x; a residual of exactly 0 counts
         // as -1.
-        Array.Sort(residuals);
+        Array.Sort((double[])x.Clone(), residuals);
 
         // Signed CUSUM
         double cusum = 0;
@@ -656,7 +656,7 @@ public class BlandAltmanManager
                     SDDiff = sdDiff,
                     UpperLoA = bias + result.ZMultiplier * sdDiff,
                     LowerLoA = bias - result.ZMultiplier * sdDiff,
-                    ICC = (ssxx + ssyy) > 0 ? ssxy / Math.Sqrt(ssxx * ssyy) : 0,
+                    ICC = (ssxx + ssyy) > 0 ? 2.0 * ssxy / (ssxx + ssyy) : 0,
                     CCC = ccc
                 });
             }

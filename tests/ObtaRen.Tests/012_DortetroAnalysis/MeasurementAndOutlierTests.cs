@@ -77,6 +77,25 @@ public class MeasurementAndOutlierTests
     }
 
     [Fact]
+    public void BlandAltman_PassingBablokSlopeShiftedByNegativeSlopes()
+    {
+        // 45 pairwise slopes, 2 of them below −1: the estimate is the 25th smallest slope
+        // ((45 + 1)/2 + 2), which is 1.
+        var p = new BlandAltmanParameter
+        {
+            DataColumns = new()
+            {
+                new() { 1, 2, 3, 4, 5, 6, 7, 8, 9, 10 },
+                new() { 1.2, 2.1, 2.8, 4.3, 3.0, 5.7, 7.4, 6.0, 9.2, 9.8 },
+            },
+        };
+
+        var r = new BlandAltmanManager().PerformBlandAltman(p);
+
+        Assert.Equal(1.0, r.PassingBablok.Slope, 10);
+    }
+
+    [Fact]
     public void FractionOfTotal_WilsonInterval()
     {
         // 5 of 10, z = 1.959964: centre 0.5, half-width z·√(0.025 + z²/400)/(1 + z²/10) = 0.26341.
