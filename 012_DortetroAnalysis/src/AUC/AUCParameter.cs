@@ -186,7 +186,21 @@ public class AUCParameter : ObservableObject, IAnalysisParameter, IPresentationO
     public AUCOutputOptions OutputOptions { get; set; } = new();
 
     /// <inheritdoc />
-    public IPresentationOptions ExportOptions() => OutputOptions;
+    public IPresentationOptions ExportOptions()
+    {
+        OutputOptions.ComputeIncrementalAUC = ComputeIncrementalAUC;
+        OutputOptions.ComputePartialAUC = ComputePartialAUC;
+        OutputOptions.ComputeAUCSplit = ComputeAUCSplit;
+        OutputOptions.ComputeNormalizedAUC = ComputeNormalizedAUC;
+        OutputOptions.ComputeBootstrapCI = ComputeBootstrapCI;
+        OutputOptions.CompareGroups = CompareGroups;
+        OutputOptions.PairedComparison = PairedComparison;
+        OutputOptions.ComputeEffectSize = ComputeEffectSize;
+        OutputOptions.ShowAssumptionSummary = ShowAssumptionSummary;
+        OutputOptions.ShowAPAFormat = ShowAPAFormat;
+        OutputOptions.ShowReproductionCode = ShowReproductionCode;
+        return OutputOptions;
+    }
 
     /// <inheritdoc />
     public void ImportOptions(IPresentationOptions options)

@@ -186,7 +186,29 @@ public class BlandAltmanParameter : ObservableObject, IAnalysisParameter, IPrese
     /// Returns the same options object that the parameter holds, so changes made through it show up
     /// in OutputOptions.
     /// </summary>
-    public IPresentationOptions ExportOptions() => OutputOptions;
+    public IPresentationOptions ExportOptions()
+    {
+        OutputOptions.UseRatio = UseRatio;
+        OutputOptions.UsePercentage = UsePercentage;
+        OutputOptions.IncludeDeming = IncludeDeming;
+        OutputOptions.IncludePassingBablok = IncludePassingBablok;
+        OutputOptions.ComputeCCC = ComputeCCC;
+        OutputOptions.ComputeNonParametricLoA = ComputeNonParametricLoA;
+        OutputOptions.ShowRepeatability = ShowRepeatability;
+        OutputOptions.ComputeBootstrapCI = ComputeBootstrapCI;
+        OutputOptions.TestHeteroscedasticity = TestHeteroscedasticity;
+        OutputOptions.DetectOutliers = DetectOutliers;
+        OutputOptions.ShowSampleSize = ShowSampleSize;
+        OutputOptions.ShowExtendedICC = ShowExtendedICC;
+        OutputOptions.ShowToleranceInterval = ShowToleranceInterval;
+        OutputOptions.ShowAssumptionSummary = ShowAssumptionSummary;
+        OutputOptions.ShowOmnibusSummary = ShowOmnibusSummary;
+        OutputOptions.ShowDiagnosticPlotData = ShowDiagnosticPlotData;
+        OutputOptions.ShowReproductionCode = ShowReproductionCode;
+        OutputOptions.ShowMountainPlot = ShowMountainPlot;
+        OutputOptions.ProportionalBiasTest = ProportionalBiasTest;
+        return OutputOptions;
+    }
 
     /// <summary>
     /// Silently ignores null or any other options type, leaving every current setting in place.

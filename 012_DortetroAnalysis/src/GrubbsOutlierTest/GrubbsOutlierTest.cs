@@ -168,7 +168,22 @@ public class GrubbsOutlierTestParameter : ObservableObject, IAnalysisParameter, 
     /// </summary>
     public GrubbsOutlierTestParameter(uint roundTo = 4) => RoundTo = roundTo;
 
-    public IPresentationOptions ExportOptions() => OutputOptions;
+    public IPresentationOptions ExportOptions()
+    {
+        OutputOptions.RunAllMethods = RunAllMethods;
+        OutputOptions.RunTietjenMoore = RunTietjenMoore;
+        OutputOptions.RunModifiedZScore = RunModifiedZScore;
+        OutputOptions.RunChauvenet = RunChauvenet;
+        OutputOptions.RunMaskingDiag = RunMaskingDiag;
+        OutputOptions.RunBootstrapOutlier = RunBootstrapOutlier;
+        OutputOptions.ShowImpactAnalysis = ShowImpactAnalysis;
+        OutputOptions.ShowNormalityComparison = ShowNormalityComparison;
+        OutputOptions.ShowRobustDescriptives = ShowRobustDescriptives;
+        OutputOptions.ShowConsensusTable = ShowConsensusTable;
+        OutputOptions.ShowAssumptionSummary = ShowAssumptionSummary;
+        OutputOptions.ShowReproductionCode = ShowReproductionCode;
+        return OutputOptions;
+    }
     /// <summary>
     /// Only the run and show flags are copied back. Method choice, thresholds, alpha and the
     /// Mahalanobis, MCD, bivariate and Cook's flags keep their current values.

@@ -334,10 +334,28 @@ public partial class HierarchicalClusteringParameter
     }
 
     /// <summary>
-    /// Returns the live OutputOptions instance. Edits made afterwards to the mirrored properties
-    /// are not copied back into it here.
+    /// Returns the live OutputOptions instance, with the mirrored properties copied back into it.
     /// </summary>
-    public IPresentationOptions ExportOptions() => OutputOptions;
+    public IPresentationOptions ExportOptions()
+    {
+        OutputOptions.Standardize = Standardize;
+        OutputOptions.ComputeInconsistency = ComputeInconsistency;
+        OutputOptions.ComputeGapStatistic = ComputeGapStatistic;
+        OutputOptions.ShowSeparationMatrix = ShowSeparationMatrix;
+        OutputOptions.UseMahalanobis = UseMahalanobis;
+        OutputOptions.ComputeFeatureImportance = ComputeFeatureImportance;
+        OutputOptions.ShowWithinClusterCorrelations = ShowWithinClusterCorrelations;
+        OutputOptions.ShowExtendedProfiles = ShowExtendedProfiles;
+        OutputOptions.ComputeStability = ComputeStability;
+        OutputOptions.ShowSilhouettePlotData = ShowSilhouettePlotData;
+        OutputOptions.ShowDiagnosticPlotData = ShowDiagnosticPlotData;
+        OutputOptions.CompareLinkageMethods = CompareLinkageMethods;
+        OutputOptions.ShowAPAFormat = ShowAPAFormat;
+        OutputOptions.ShowAssumptionSummary = ShowAssumptionSummary;
+        OutputOptions.ShowOmnibusSummary = ShowOmnibusSummary;
+        OutputOptions.ShowReproductionCode = ShowReproductionCode;
+        return OutputOptions;
+    }
 
     public void ImportOptions(IPresentationOptions options)
     {

@@ -266,7 +266,25 @@ namespace Dortetro.Analysis.KMeansClustering
         /// <summary>
         /// Returns the live OutputOptions object, not a copy.
         /// </summary>
-        public IPresentationOptions ExportOptions() => OutputOptions;
+        public IPresentationOptions ExportOptions()
+        {
+            OutputOptions.Standardize = Standardize;
+            OutputOptions.ShowConvergenceDiagnostics = ShowConvergenceDiagnostics;
+            OutputOptions.ComputeStability = ComputeStability;
+            OutputOptions.ShowSeparationMatrix = ShowSeparationMatrix;
+            OutputOptions.ComputeFeatureImportance = ComputeFeatureImportance;
+            OutputOptions.UseMahalanobis = UseMahalanobis;
+            OutputOptions.ShowWithinClusterCorrelations = ShowWithinClusterCorrelations;
+            OutputOptions.ShowSilhouettePlotData = ShowSilhouettePlotData;
+            OutputOptions.ShowExtendedProfiles = ShowExtendedProfiles;
+            OutputOptions.RunKMedoids = RunKMedoids;
+            OutputOptions.ShowDiagnosticPlotData = ShowDiagnosticPlotData;
+            OutputOptions.ShowAPAFormat = ShowAPAFormat;
+            OutputOptions.ShowAssumptionSummary = ShowAssumptionSummary;
+            OutputOptions.ShowOmnibusSummary = ShowOmnibusSummary;
+            OutputOptions.ShowReproductionCode = ShowReproductionCode;
+            return OutputOptions;
+        }
 
         public void ImportOptions(IPresentationOptions options)
         {

@@ -179,7 +179,23 @@ public class MonteCarloParameter : IAnalysisParameter, IPresentationOptionsSourc
 
     public MonteCarloSimulationOutputOptions OutputOptions { get; set; } = new();
 
-    public IPresentationOptions ExportOptions() => OutputOptions;
+    public IPresentationOptions ExportOptions()
+    {
+        OutputOptions.CompareAlternativeTests = CompareAlternativeTests;
+        OutputOptions.SimulateTypeIError = SimulateTypeIError;
+        OutputOptions.GeneratePowerCurveByN = GeneratePowerCurveByN;
+        OutputOptions.GeneratePowerCurveByES = GeneratePowerCurveByES;
+        OutputOptions.SimulatePermutationTest = SimulatePermutationTest;
+        OutputOptions.SimulateBootstrapCoverage = SimulateBootstrapCoverage;
+        OutputOptions.RunRobustnessCheck = RunRobustnessCheck;
+        OutputOptions.ShowPValueDistribution = ShowPValueDistribution;
+        OutputOptions.ShowConvergence = ShowConvergence;
+        OutputOptions.ShowAssumptionSummary = ShowAssumptionSummary;
+        OutputOptions.ShowAPAFormat = ShowAPAFormat;
+        OutputOptions.ShowReproductionCode = ShowReproductionCode;
+        OutputOptions.UseMixture = UseMixture;
+        return OutputOptions;
+    }
     /// <summary>
     /// Accepts only the simulation output options type; any other implementation is ignored and
     /// leaves every setting unchanged.

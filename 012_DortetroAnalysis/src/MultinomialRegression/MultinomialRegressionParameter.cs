@@ -192,7 +192,22 @@ namespace Dortetro.Analysis.MultinomialRegression
         /// Returns the live OutputOptions object; the switch properties above are not written back
         /// into it here.
         /// </summary>
-        public IPresentationOptions ExportOptions() => OutputOptions;
+        public IPresentationOptions ExportOptions()
+        {
+            OutputOptions.ShowPredictedProbabilities = ShowPredictedProbabilities;
+            OutputOptions.ComputeVIF = ComputeVIF;
+            OutputOptions.PerformPowerAnalysis = PerformPowerAnalysis;
+            OutputOptions.ShowPerCategoryMetrics = ShowPerCategoryMetrics;
+            OutputOptions.PerformCrossValidation = PerformCrossValidation;
+            OutputOptions.PerformNormalDistributionTests = PerformNormalDistributionTests;
+            OutputOptions.PerformHosmerLemeshow = PerformHosmerLemeshow;
+            OutputOptions.ShowAPAFormat = ShowAPAFormat;
+            OutputOptions.ShowAssumptionSummary = ShowAssumptionSummary;
+            OutputOptions.ShowOmnibusSummary = ShowOmnibusSummary;
+            OutputOptions.ShowResidualPlotData = ShowResidualPlotData;
+            OutputOptions.ShowReproductionCode = ShowReproductionCode;
+            return OutputOptions;
+        }
 
         public void ImportOptions(IPresentationOptions options)
         {

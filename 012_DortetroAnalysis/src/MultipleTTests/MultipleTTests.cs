@@ -290,7 +290,19 @@ public class MultipleTTestsParameter : ObservableObject, IAnalysisParameter, IPr
     /// Returns the same OutputOptions instance rather than a copy, so ImportOptions followed by
     /// ExportOptions round-trips that object itself.
     /// </summary>
-    public IPresentationOptions ExportOptions() => OutputOptions;
+    public IPresentationOptions ExportOptions()
+    {
+        OutputOptions.UseWelch = UseWelch;
+        OutputOptions.UseNonParametric = UseNonParametric;
+        OutputOptions.ComputeEffectSize = ComputeEffectSize;
+        OutputOptions.ComputeStoreyQ = ComputeStoreyQ;
+        OutputOptions.PerformPermutationTest = PerformPermutationTest;
+        OutputOptions.PerformPowerAnalysis = PerformPowerAnalysis;
+        OutputOptions.SortByPValue = SortByPValue;
+        OutputOptions.SortByAdjustedP = SortByAdjustedP;
+        OutputOptions.ShowReproductionCode = ShowReproductionCode;
+        return OutputOptions;
+    }
 
     public void ImportOptions(IPresentationOptions options)
     {

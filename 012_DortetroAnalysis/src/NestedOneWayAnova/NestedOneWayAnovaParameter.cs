@@ -456,6 +456,45 @@ public class NestedOneWayAnovaParameter : IAnalysisParameter, INotifyPropertyCha
 	/// </summary>
 	public IPresentationOptions ExportOptions()
 	{
+		OutputOptions.UseREML = UseREML;
+		OutputOptions.RequireSignificantOmnibus = RequireSignificantOmnibus;
+		OutputOptions.PerformNormalityTest = PerformNormalityTest;
+		OutputOptions.PerformLeveneTest = PerformLeveneTest;
+		OutputOptions.PerformBrownForsytheTest = PerformBrownForsytheTest;
+		OutputOptions.PerformPermutationTest = PerformPermutationTest;
+		OutputOptions.PerformBartlettClusterTest = PerformBartlettClusterTest;
+		OutputOptions.ShowResidualDiagnostics = ShowResidualDiagnostics;
+		OutputOptions.ShowResidualPlotData = ShowResidualPlotData;
+		OutputOptions.ShowStandardizedResiduals = ShowStandardizedResiduals;
+		OutputOptions.ShowR2 = ShowR2;
+		OutputOptions.ShowVPC = ShowVPC;
+		OutputOptions.ShowPower = ShowPower;
+		OutputOptions.ComputeRequiredSampleSize = ComputeRequiredSampleSize;
+		OutputOptions.ShowForestPlotData = ShowForestPlotData;
+		OutputOptions.ShowCaterpillarPlotData = ShowCaterpillarPlotData;
+		OutputOptions.ShowClusterBLUPs = ShowClusterBLUPs;
+		OutputOptions.ShowExtendedDescriptives = ShowExtendedDescriptives;
+		OutputOptions.ShowClusterImbalance = ShowClusterImbalance;
+		OutputOptions.ShowLOCO = ShowLOCO;
+		OutputOptions.ComputeCooksDistance = ComputeCooksDistance;
+		OutputOptions.ComputeBayesFactor = ComputeBayesFactor;
+		OutputOptions.ComputeProfileCI = ComputeProfileCI;
+		OutputOptions.UseBootstrapCI = UseBootstrapCI;
+		OutputOptions.UseBCaBootstrap = UseBCaBootstrap;
+		OutputOptions.UseMultilevelBootstrap = UseMultilevelBootstrap;
+		OutputOptions.UseSandwichSE = UseSandwichSE;
+		OutputOptions.ComputeGlassDelta = ComputeGlassDelta;
+		OutputOptions.ShowEtaSquaredCI = ShowEtaSquaredCI;
+		OutputOptions.ShowICCBootstrapCI = ShowICCBootstrapCI;
+		OutputOptions.PerformEquivalenceTest = PerformEquivalenceTest;
+		OutputOptions.UseHeteroscedasticREML = UseHeteroscedasticREML;
+		OutputOptions.UseWinsorizedMeans = UseWinsorizedMeans;
+		OutputOptions.ShowEMMs = ShowEMMs;
+		OutputOptions.UseDunnettComparisons = UseDunnettComparisons;
+		OutputOptions.ShowPredictionIntervals = ShowPredictionIntervals;
+		OutputOptions.ShowModelComparison = ShowModelComparison;
+		OutputOptions.ShowMethodsSection = ShowMethodsSection;
+		OutputOptions.ShowReproductionCode = ShowReproductionCode;
 		return OutputOptions;
 	}
 

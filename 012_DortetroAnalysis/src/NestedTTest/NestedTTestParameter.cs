@@ -25,7 +25,50 @@ namespace Dortetro.Analysis.NestedTTest
         /// changes what every later export sees. Flags set directly on this class are not written
         /// back into that object here.
         /// </summary>
-        public IPresentationOptions ExportOptions() => OutputOptions;
+        public IPresentationOptions ExportOptions()
+        {
+            OutputOptions.PerformNormalityTest = PerformNormalityTest;
+            OutputOptions.PerformLeveneTest = PerformLeveneTest;
+            OutputOptions.PerformBrownForsytheTest = PerformBrownForsytheTest;
+            OutputOptions.PerformPermutationTest = PerformPermutationTest;
+            OutputOptions.PerformNormalityTestPerGroup = PerformNormalityTestPerGroup;
+            OutputOptions.PerformResidualNormalityTest = PerformResidualNormalityTest;
+            OutputOptions.PerformWilcoxonTest = PerformWilcoxonTest;
+            OutputOptions.ShowResidualDiagnostics = ShowResidualDiagnostics;
+            OutputOptions.ShowClusterImbalance = ShowClusterImbalance;
+            OutputOptions.ShowLeaveOneClusterOut = ShowLeaveOneClusterOut;
+            OutputOptions.ShowCooksDistance = ShowCooksDistance;
+            OutputOptions.PerformClusterResidualNormality = PerformClusterResidualNormality;
+            OutputOptions.ComputeEffectSizeCI = ComputeEffectSizeCI;
+            OutputOptions.ComputeGlassDelta = ComputeGlassDelta;
+            OutputOptions.ShowEtaOmega = ShowEtaOmega;
+            OutputOptions.ComputeCliffsDelta = ComputeCliffsDelta;
+            OutputOptions.ComputeCLES = ComputeCLES;
+            OutputOptions.ComputeICES = ComputeICES;
+            OutputOptions.ShowR2 = ShowR2;
+            OutputOptions.ComputeBayesFactor = ComputeBayesFactor;
+            OutputOptions.PerformEquivalenceTest = PerformEquivalenceTest;
+            OutputOptions.ShowPower = ShowPower;
+            OutputOptions.ShowRequiredClusters = ShowRequiredClusters;
+            OutputOptions.ShowMDE = ShowMDE;
+            OutputOptions.ComputeICCCI = ComputeICCCI;
+            OutputOptions.UseProfileLikelihoodCI = UseProfileLikelihoodCI;
+            OutputOptions.UseBCaBootstrap = UseBCaBootstrap;
+            OutputOptions.UseHeteroscedasticREML = UseHeteroscedasticREML;
+            OutputOptions.UseWinsorizedMeans = UseWinsorizedMeans;
+            OutputOptions.UseClusterRobustSE = UseClusterRobustSE;
+            OutputOptions.ShowEffectiveNPerGroup = ShowEffectiveNPerGroup;
+            OutputOptions.ShowPredictionInterval = ShowPredictionInterval;
+            OutputOptions.ShowForestPlotData = ShowForestPlotData;
+            OutputOptions.ShowCaterpillarPlotData = ShowCaterpillarPlotData;
+            OutputOptions.ShowMethodRecommendation = ShowMethodRecommendation;
+            OutputOptions.ShowMethodsSection = ShowMethodsSection;
+            OutputOptions.ShowVPC = ShowVPC;
+            OutputOptions.ShowModelComparison = ShowModelComparison;
+            OutputOptions.ShowStandardizedResiduals = ShowStandardizedResiduals;
+            OutputOptions.ShowReproductionCode = ShowReproductionCode;
+            return OutputOptions;
+        }
 
         /// <summary>
         /// Copies a fixed list of switches from a shared options object into this parameter set.

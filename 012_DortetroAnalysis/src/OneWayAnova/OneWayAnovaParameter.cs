@@ -319,7 +319,20 @@ namespace Dortetro.Analysis.OneWayAnova
         [Description("Pairwise comparisons robust to unequal variances and sample sizes (same as Games-Howell)")]
         public bool PerformDunnettT3 { get; set; } = false;
 
-        public IPresentationOptions ExportOptions() => OutputOptions;
+        public IPresentationOptions ExportOptions()
+        {
+            OutputOptions.PerformNormalDistributionTests = PerformNormalDistributionTests;
+            OutputOptions.PerformVarianceTests = PerformVarianceTests;
+            OutputOptions.UseLogTransform = UseLogTransform;
+            OutputOptions.ComputeEffectSizeCI = ComputeEffectSizeCI;
+            OutputOptions.PerformPowerAnalysis = PerformPowerAnalysis;
+            OutputOptions.PerformBayesian = PerformBayesian;
+            OutputOptions.PerformModelComparisonAIC = PerformModelComparisonAIC;
+            OutputOptions.PerformPermutationF = PerformPermutationF;
+            OutputOptions.ShowOmnibusSummary = ShowOmnibusSummary;
+            OutputOptions.ShowReproductionCode = ShowReproductionCode;
+            return OutputOptions;
+        }
 
         /// <summary>
         /// Options of any other type are ignored without an error. Only the flags copied below are

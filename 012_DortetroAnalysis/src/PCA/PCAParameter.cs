@@ -196,7 +196,16 @@ public class PCAParameter : ObservableObject, IAnalysisParameter, IPresentationO
 
     public PCAOutputOptions OutputOptions { get; set; } = new PCAOutputOptions();
 
-    public IPresentationOptions ExportOptions() => OutputOptions;
+    public IPresentationOptions ExportOptions()
+    {
+        OutputOptions.Standardize = Standardize;
+        OutputOptions.ComputeBootstrapCIs = ComputeBootstrapCIs;
+        OutputOptions.ComputeCongruence = ComputeCongruence;
+        OutputOptions.DetectOutliers = DetectOutliers;
+        OutputOptions.ShowDiagnosticPlotData = ShowDiagnosticPlotData;
+        OutputOptions.ShowReproductionCode = ShowReproductionCode;
+        return OutputOptions;
+    }
 
     /// <summary>
     /// Only options of type PCAOutputOptions are taken; any other type leaves the whole parameter

@@ -214,6 +214,7 @@ namespace Dortetro.Analysis.PoissonRegression
 
         public IPresentationOptions ExportOptions()
         {
+            OutputOptions.ShowResidualPlotData = ShowResidualPlotData;
             return OutputOptions;
         }
 

@@ -391,7 +391,20 @@ namespace Dortetro.Analysis.PowerAnalysis
         }
 
         /// <inheritdoc/>
-        public IPresentationOptions ExportOptions() => OutputOptions;
+        public IPresentationOptions ExportOptions()
+        {
+            OutputOptions.GenerateSampleSizeTable = GenerateSampleSizeTable;
+            OutputOptions.ComputeBayesianAssurance = ComputeBayesianAssurance;
+            OutputOptions.GenerateSensitivityCurve = GenerateSensitivityCurve;
+            OutputOptions.ComputePrecisionBasedN = ComputePrecisionBasedN;
+            OutputOptions.ShowEffectSizeConversions = ShowEffectSizeConversions;
+            OutputOptions.ShowAssumptionSummary = ShowAssumptionSummary;
+            OutputOptions.ShowCrossTestComparison = ShowCrossTestComparison;
+            OutputOptions.ShowGPowerNotation = ShowGPowerNotation;
+            OutputOptions.ShowReproductionCode = ShowReproductionCode;
+            OutputOptions.ValidateViaSimulation = ValidateViaSimulation;
+            return OutputOptions;
+        }
 
         /// <inheritdoc/>
         public void ImportOptions(IPresentationOptions options)

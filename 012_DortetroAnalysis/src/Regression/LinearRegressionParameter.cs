@@ -496,7 +496,11 @@ public class LinearRegressionParameter : ObservableObject, IAnalysisParameter, I
     /// <summary>
     /// The live OutputOptions instance is returned, not a copy.
     /// </summary>
-    public IPresentationOptions ExportOptions() => OutputOptions;
+    public IPresentationOptions ExportOptions()
+    {
+        OutputOptions.ShowResidualPlotData = ShowResidualPlotData;
+        return OutputOptions;
+    }
 
     public void ImportOptions(IPresentationOptions options)
     {

@@ -519,7 +519,12 @@ public class NonlinearRegressionParameter:ObservableObject, IAnalysisParameter, 
     /// <summary>
     /// This returns the live OutputOptions instance, not a snapshot.
     /// </summary>
-    public IPresentationOptions ExportOptions() => OutputOptions;
+    public IPresentationOptions ExportOptions()
+    {
+        OutputOptions.ShowResidualPlotData = ShowResidualPlotData;
+        OutputOptions.ComputeInfluenceDiagnostics = ComputeInfluenceDiagnostics;
+        return OutputOptions;
+    }
 
     /// <summary>
     /// Only options of the nonlinear-regression type are accepted. Any other implementation is
@@ -533,8 +538,7 @@ public class NonlinearRegressionParameter:ObservableObject, IAnalysisParameter, 
         // here.
         OutputOptions = typed;
         // Two settings exist both on this class and on the output options. They are copied over so
-        // the analysis flags follow the imported presentation choices. ExportOptions does not copy
-        // them back the other way.
+        // the analysis flags follow the imported presentation choices; ExportOptions copies them back.
         ShowResidualPlotData = typed.ShowResidualPlotData;
         ComputeInfluenceDiagnostics = typed.ComputeInfluenceDiagnostics;
     }

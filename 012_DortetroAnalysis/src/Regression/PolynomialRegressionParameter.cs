@@ -213,6 +213,7 @@ public class PolynomialRegressionParameter : ObservableObject, IAnalysisParamete
 
     public IPresentationOptions ExportOptions()
     {
+        OutputOptions.ShowResidualPlotData = ShowResidualPlotData;
         return OutputOptions;
     }
 

@@ -219,7 +219,17 @@ public class RmAnovaParameter : ObservableObject, IAnalysisParameter, IPresentat
         RoundTo = (uint)_preferencesService.Current.DecimalPlaces;
     }
 
-    public IPresentationOptions ExportOptions() => OutputOptions;
+    public IPresentationOptions ExportOptions()
+    {
+        OutputOptions.UseLogTransform = UseLogTransform;
+        OutputOptions.PerformNormalDistributionTests = PerformNormalDistributionTests;
+        OutputOptions.PerformVarianceTests = PerformVarianceTests;
+        OutputOptions.PerformPowerAnalysis = PerformPowerAnalysis;
+        OutputOptions.PerformBayesian = PerformBayesian;
+        OutputOptions.PerformPermutationF = PerformPermutationF;
+        OutputOptions.ShowReproductionCode = ShowReproductionCode;
+        return OutputOptions;
+    }
     public void ImportOptions(IPresentationOptions options)
     {
         // A mismatched options type is ignored without error, leaving OutputOptions and every flag

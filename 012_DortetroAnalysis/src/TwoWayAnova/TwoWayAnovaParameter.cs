@@ -22,7 +22,21 @@ namespace Dortetro.Analysis.TwoWayAnova;
 public partial class TwoWayAnovaParameter : ObservableObject, Dortetro.Main.Interfaces.IAnalysisParameter, Dortetro.Output.Options.IPresentationOptionsSource
 {
     // ==================== IPresentationOptionsSource ====================
-    public IPresentationOptions ExportOptions() => OutputOptions;
+    public IPresentationOptions ExportOptions()
+    {
+        OutputOptions.PerformNormalDistributionTests = PerformNormalDistributionTests;
+        OutputOptions.PerformVarianceTests = PerformVarianceTests;
+        OutputOptions.ComputeEffectSizeCI = ComputeEffectSizeCI;
+        OutputOptions.PerformPowerAnalysis = PerformPowerAnalysis;
+        OutputOptions.ShowCLD = ShowCLD;
+        OutputOptions.PerformSimpleEffects = PerformSimpleEffects;
+        OutputOptions.PerformBayesian = PerformBayesian;
+        OutputOptions.PerformPermutationF = PerformPermutationF;
+        OutputOptions.PerformModelComparisonAIC = PerformModelComparisonAIC;
+        OutputOptions.ShowOmnibusSummary = ShowOmnibusSummary;
+        OutputOptions.ShowReproductionCode = ShowReproductionCode;
+        return OutputOptions;
+    }
     /// <summary>
     /// Restores saved display options. An options object of any other type is ignored and leaves
     /// every setting as it was.
