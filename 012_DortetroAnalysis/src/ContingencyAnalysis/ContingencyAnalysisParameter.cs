@@ -251,7 +251,23 @@ public class ContingencyAnalysisParameter : ObservableObject, IAnalysisParameter
         RoundTo = roundTo;
     }
 
-    public IPresentationOptions ExportOptions() => OutputOptions;
+    public IPresentationOptions ExportOptions()
+    {
+        OutputOptions.ShowCohensKappa = ShowCohensKappa;
+        OutputOptions.PerformCMH = PerformCMH;
+        OutputOptions.PerformStuartMaxwell = PerformStuartMaxwell;
+        OutputOptions.PerformCochranQ = PerformCochranQ;
+        OutputOptions.PerformCorrespondenceAnalysis = PerformCorrespondenceAnalysis;
+        OutputOptions.ShowGoodmanKruskal = ShowGoodmanKruskal;
+        OutputOptions.ComputeBootstrapCramersV = ComputeBootstrapCramersV;
+        OutputOptions.PerformFreemanHalton = PerformFreemanHalton;
+        OutputOptions.ShowAssumptionSummary = ShowAssumptionSummary;
+        OutputOptions.ShowAPAFormat = ShowAPAFormat;
+        OutputOptions.ShowMosaicData = ShowMosaicData;
+        OutputOptions.ShowOmnibusSummary = ShowOmnibusSummary;
+        OutputOptions.ShowReproductionCode = ShowReproductionCode;
+        return OutputOptions;
+    }
 
     /// <summary>
     /// Adopts the given options object itself, not a copy, then copies selected flags onto this
