@@ -22,7 +22,7 @@ public static class BoxMTest
         int k = groups.Count;
         // p is taken from the first row of the first group. Every row in every group is read as
         // having p columns.
-        int p = groups[0][0]?.Length ?? 0;
+        int p = groups[0] is { Length: > 0 } first ? first[0]?.Length ?? 0 : 0;
         if (p < 1) return null;
 
         // Je Gruppe: Stichprobenkovarianz S_i (verzerrungsfreier Schaetzer, /(n_i − 1))
