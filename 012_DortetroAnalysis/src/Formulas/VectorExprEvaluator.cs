@@ -754,6 +754,7 @@ public static class VectorExprEvaluator
             var avg = (avgRank + avgRank + (j - i) - 1) / 2.0;
             for (int k = i; k < j; k++) ranks[sorted[k]] = avg;
             avgRank += j - i;
+            i = j - 1;
         }
         // Missing inputs keep NaN instead of the default 0 left in the array.
         for (int i = 0; i < n; i++) if (double.IsNaN(vals[i])) ranks[i] = double.NaN;

@@ -31,6 +31,15 @@ public class FormulaAndAutoDiffTests
     }
 
     [Fact]
+    public void VectorFormula_RankAveragesTies()
+    {
+        // Values 0, 1, 1: the tied pair shares positions 2 and 3, so both get 2.5.
+        var r = VectorFormulaEngine.Evaluate("rank(if([a] >= 2, 1, 0))", new Columns());
+
+        Assert.Equal(new[] { 1.0, 2.5, 2.5 }, r.NumericValues);
+    }
+
+    [Fact]
     public void AutoDiff_GradientOfParsedRegressionFormula()
     {
         // f = a·x² + exp(b·x): ∂f/∂a = x², ∂f/∂b = x·exp(b·x); at a = 2, b = 0.5, x = 2:
