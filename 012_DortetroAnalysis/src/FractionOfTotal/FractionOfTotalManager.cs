@@ -40,19 +40,19 @@ namespace Dortetro.Analysis.FractionOfTotal
             double lower = (numerator - discriminant) / denominator;
             double upper = (numerator + discriminant) / denominator;
 
-            // For x of 0 or 1 the lower bound is replaced by the one-sided form −ln(α/2)/(2n); x =
+            // For x of 0 or 1 the lower bound is replaced by the one-sided form −ln(1−α)/n; x =
             // 0 pins it to exactly 0.
             if (x <= 1)
             {
-                lower = -Math.Log(alpha / 2.0) / (2.0 * n);
+                lower = -Math.Log(1.0 - alpha) / n;
                 if (x == 0)
                     lower = 0.0;
             }
-            // The same replacement mirrored at the top: x of n−1 or n uses 1 − (−ln(α/2)/(2n)),
+            // The same replacement mirrored at the top: x of n−1 or n uses 1 − (−ln(1−α)/n),
             // and x = n pins it to exactly 1.
             if (x >= n - 1)
             {
-                upper = 1.0 - (-Math.Log(alpha / 2.0) / (2.0 * n));
+                upper = 1.0 - (-Math.Log(1.0 - alpha) / n);
                 if (x == n)
                     upper = 1.0;
             }
@@ -651,7 +651,7 @@ namespace Dortetro.Analysis.FractionOfTotal
             const double epsilon = 1e-14;
             double result = 1.0;
             double c = 1.0;
-            double d = 1.0;
+            double d = 0.0;
 
             // Lentz's method: odd terms use −(a+k)(a+b+k)x / ((a+2k)(a+2k+1)), even terms use
             // k(b−k)x / ((a+2k−1)(a+2k)).
@@ -673,7 +673,8 @@ namespace Dortetro.Analysis.FractionOfTotal
                     aPrime = k * (b - k) * x / ((a + 2 * k - 1) * (a + 2 * k));
                 }
 
-                // The m = 0 term only seeds result; c and d start at 1 as Lentz requires.
+                // The m = 0 term only seeds result; c starts at 1 and d at 0 as Lentz requires,
+                // so result converges to the reciprocal of the continued fraction.
                 if (m == 0)
                 {
                     result = 1.0;
@@ -697,7 +698,7 @@ namespace Dortetro.Analysis.FractionOfTotal
                     break;
             }
 
-            return Math.Exp(lnBetaFactor) * result;
+            return Math.Exp(lnBetaFactor) / result;
         }
 
         internal static double LogBeta(double a, double b)

@@ -105,6 +105,16 @@ public class MeasurementAndOutlierTests
     }
 
     [Fact]
+    public void FractionOfTotal_ClopperPearsonInterval()
+    {
+        // 5 of 10: the exact bounds are the 2.5% quantile of Beta(5, 6) and the 97.5% quantile of
+        // Beta(6, 5), 0.187086 and 0.812914.
+        var (lo, hi) = FractionOfTotalManager.ClopperPearsonCI(5, 10);
+        Assert.Equal(0.187086, lo, 4);
+        Assert.Equal(0.812914, hi, 4);
+    }
+
+    [Fact]
     public void VarianceTests_LeveneBrownForsytheBartlett()
     {
         // (1,2,3) and (2,4,6): absolute deviations (1,0,1) and (2,0,2) from both mean and median →
