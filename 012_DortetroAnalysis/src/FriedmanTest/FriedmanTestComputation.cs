@@ -226,7 +226,7 @@ namespace Dortetro.Analysis.FriedmanTest
         // ============================================================
         // Nemenyi (1963)
         // q = |R̄_i − R̄_j| / sqrt(k(k+1) / (6n))
-        // Normal-Approximation mit q/sqrt(2) als z (ohne Studentized-Range-Tabelle).
+        // Normal-Approximation mit q als z (ohne Studentized-Range-Tabelle).
         // ============================================================
         private static List<FriedmanPostHocPair> NemenyiPairs(double[] rankSums, int n, int k,
             IReadOnlyList<string> labels, double alpha)
@@ -245,9 +245,9 @@ namespace Dortetro.Analysis.FriedmanTest
                 {
                     double diff = (rankSums[i] - rankSums[j]) / n;
                     double qStat = Math.Abs(diff) / divisor;
-                    // Dividing q by √2 turns the studentized-range scale into an approximate
-                    // standard normal. Example: q = 2.83 gives z ≈ 2.0.
-                    double z = qStat / Math.Sqrt(2.0);
+                    // The divisor is the standard error of the mean-rank difference, so q is
+                    // already an approximate standard normal. Example: q = 2.0 gives z = 2.0.
+                    double z = qStat;
                     double rawP = 2.0 * (1.0 - normal.CumulativeDistribution(z));
 
                     pairs.Add(new FriedmanPostHocPair
