@@ -692,16 +692,17 @@ public class GrubbsOutlierTestManager
     {
         // For each detected outlier, remove it and re-run, checking if other outliers are revealed
         colRes.MaskingDiagnostics = new List<MaskingDiagEntry>();
+        var baseline = RunGrubbsOnColumn(data, colRes.ColumnName, alpha);
         foreach (int outIdx in colRes.OutlierIndices)
         {
             // Only the single outlier is removed here, the other detected outliers stay in the
             // rerun sample.
             var remaining = data.Where((v, i) => i != outIdx).ToArray();
             var sub = RunGrubbsOnColumn(remaining, colRes.ColumnName, alpha);
-            // Compares the rerun count with the original count minus the removed value, so a
-            // positive number means values appeared that were hidden; it can be negative, which is
-            // clamped to 0 below.
-            int revealed = sub.OutlierCount - (colRes.OutlierCount - 1); // subtract the one we removed
+            // Compares the rerun count with the Grubbs count on the full sample minus the removed
+            // value when Grubbs flagged it, so a positive number means values appeared that were
+            // hidden; it can be negative, which is clamped to 0 below.
+            int revealed = sub.OutlierCount - (baseline.OutlierCount - (baseline.OutlierIndices.Contains(outIdx) ? 1 : 0)); // subtract the one we removed
 
             string note = revealed > 0
                 ? $"Removing row {outIdx + 1} reveals {revealed} new outlier(s) (masking)"
