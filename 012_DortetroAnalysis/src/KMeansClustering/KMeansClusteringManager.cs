@@ -805,7 +805,7 @@ namespace Dortetro.Analysis.KMeansClustering
             }
 
             // Store plot data
-            result.PlotData = data;
+            result.PlotData = plotData;
             result.NumFeatures = numFeatures;
 
             // PCA for visualization (when numFeatures >= 2)
@@ -1153,17 +1153,28 @@ namespace Dortetro.Analysis.KMeansClustering
 
             // Initialize medoids from the K-means centroids (closest data points)
             int[] medoids = new int[K];
-            // Starting medoids are the points nearest each K-means centroid, with result.Centroids
-            // in original units while data is in the analysis scale. Under standardization these
-            // two scales differ. Two centroids can pick the same point, which gives a duplicate
-            // medoid.
+            // Starting medoids are the points nearest each K-means cluster mean, computed from
+            // result.Assignments in the same scale as data. Two centroids can pick the same
+            // point, which gives a duplicate medoid.
+            double[][] startCentroids = new double[K][];
+            int[] startCounts = new int[K];
+            for (int k = 0; k < K; k++) startCentroids[k] = new double[numFeatures];
+            for (int i = 0; i < n; i++)
+            {
+                int c = result.Assignments[i];
+                startCounts[c]++;
+                for (int j = 0; j < numFeatures; j++) startCentroids[c][j] += data[i][j];
+            }
+            for (int k = 0; k < K; k++)
+                if (startCounts[k] > 0)
+                    for (int j = 0; j < numFeatures; j++) startCentroids[k][j] /= startCounts[k];
             for (int k = 0; k < K; k++)
             {
                 double minDist = double.MaxValue;
                 int bestPoint = 0;
                 for (int i = 0; i < n; i++)
                 {
-                    double d = EuclideanDistanceSq(data[i], result.Centroids[k], numFeatures);
+                    double d = EuclideanDistanceSq(data[i], startCentroids[k], numFeatures);
                     if (d < minDist) { minDist = d; bestPoint = i; }
                 }
                 medoids[k] = bestPoint;
@@ -1379,11 +1390,10 @@ namespace Dortetro.Analysis.KMeansClustering
             {
                 double xN = ((k + 1) - xMin) / (xMax - xMin);
                 double yN = (wssPerK[k] - yMax) / (yMin - yMax);
-                // The difference is measured from the falling diagonal y = 1 − x. Example with
-                // kMax = 5, WSS = [100, 40, 30, 25, 20]: k = 2 gives yN = 0.25 and xN = 0.25, so
-                // diff = 0.25 − 0.75 = −0.5. No point rises above the chord, and the default 2 is
-                // returned.
-                double diff = yN - (1.0 - xN);
+                // The difference is measured below the falling diagonal y = 1 − x. Example with
+                // kMax = 5, WSS = [100, 40, 30, 25, 20]: K = 2 gives yN = 0.25 and xN = 0.25, so
+                // diff = 0.75 − 0.25 = 0.5, the largest on the curve, and K = 2 is returned.
+                double diff = (1.0 - xN) - yN;
                 if (diff > bestDiff)
                 {
                     bestDiff = diff;
@@ -1666,8 +1676,8 @@ namespace Dortetro.Analysis.KMeansClustering
         /// </summary>
         public static void RecalculateMetrics(KMeansClusteringResult result)
         {
-            // PlotData holds the analysis-scale data, so after this call centroids and SS are in
-            // that scale rather than the original units.
+            // PlotData holds the data in the original units, so after this call centroids and SS
+            // stay in the original units.
             double[][] plotData = result.PlotData;
             int n = plotData.Length;
             int numFeatures = result.NumFeatures;
