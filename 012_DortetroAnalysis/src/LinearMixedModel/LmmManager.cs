@@ -50,9 +50,8 @@ public class LmmManager
                 categoricalLevels[name] = levels;
 
                 int start = colIdx;
-                // A single-level factor adds no columns, yet its range still records count 1,
-                // pointing at the next column.
-                int count = Math.Max(levels.Count - 1, 1);
+                // A single-level factor adds no columns, so its range records count 0.
+                int count = levels.Count - 1;
 
                 // Reference coding: last level = reference, others = 0/1 indicators
                 for (int li = 0; li < levels.Count - 1; li++)
@@ -109,9 +108,8 @@ public class LmmManager
 
         // Optionally perform cluster mean centering
         var centeredFixedEffectCols = new List<string>();
-        // Centring uses the first random-effect column as the cluster. It appends within and
-        // between columns after the raw column, so the raw column stays in X next to its two
-        // parts.
+        // Centring uses the first random-effect column as the cluster. The raw column is
+        // replaced by its within part and the between column is appended at the end.
         if (parameter.UseClusterMeanCentering && parameter.RandomEffectData?.Count > 0)
         {
             // Compute cluster means for each fixed effect numeric variable
@@ -153,9 +151,10 @@ public class LmmManager
                 }
 
                 string baseName = parameter.FixedEffectColumnNames[fi];
-                designNames.Add(baseName + "_within");
+                int rawIdx = designNames.IndexOf(baseName);
+                designNames[rawIdx] = baseName + "_within";
                 designNames.Add(baseName + "_between");
-                designCols.Add(wSingle);
+                designCols[rawIdx] = wSingle;
                 designCols.Add(bSingle);
                 centeredFixedEffectCols.Add(baseName);
             }
@@ -321,7 +320,8 @@ public class LmmManager
         // ---- AIC/BIC with REML (Stage 0O) ----
         // AIC_REML = -2 * logLik + 2 * (number of fixed + random parameters)
         // BIC_REML = -2 * logLik + ln(n) * numParams
-        int numParams = n + parameter.RandomEffectColumnNames.Count + 1; // fixed + random + residual
+        int numParams = n + parameter.RandomEffectColumnNames.Count + 1 // fixed + random + residual
+            + (parameter.IncludeRandomSlopes ? randomSlopeCols.Count : 0);
         result.AIC = -2.0 * solverResult.LogLikelihood + 2.0 * numParams;
         result.BIC = -2.0 * solverResult.LogLikelihood + Math.Log(N) * numParams;
 
@@ -535,9 +535,9 @@ public class LmmManager
                 if (solverResult.BLUPs.ContainsKey(reIdx))
                 {
                     var blups = solverResult.BLUPs[reIdx];
-                    // For nested models, level 0 holds "outer:inner" keys while reData holds the
-                    // raw inner label. IndexOf then returns -1 and the row gets no BLUP added.
-                    var reData = parameter.RandomEffectData[reIdx];
+                    // For nested models, level 0 holds "outer:inner" keys, so the row labels are
+                    // built the same way before the lookup.
+                    var reData = RandomEffectLabels(parameter, reIdx);
                     for (int i = 0; i < N; i++)
                     {
                         int lvl = randomLevels[reIdx].IndexOf(reData[i]);
@@ -823,7 +823,7 @@ public class LmmManager
                 for (int l = 0; l < levels.Count; l++)
                     reEffects[l] = MathNet.Numerics.Distributions.Normal.Sample(rng2, 0, sigmaRe);
 
-                var reData = parameter.RandomEffectData![re];
+                var reData = RandomEffectLabels(parameter, re);
                 for (int i = 0; i < N; i++)
                 {
                     int lvl = levels.IndexOf(reData[i]);
@@ -1389,6 +1389,18 @@ public class LmmManager
     private static readonly ILogger<LmmManager> _logger = LogHost.For<LmmManager>();
     // Bootstrap: fester Start-Seed, pro Iteration ein eigener Seed statt eines shared `Random`.
     private static int _bootstrapSeed = 42;
+
+    private static string[] RandomEffectLabels(LmmParameter parameter, int reIdx)
+    {
+        var reData = parameter.RandomEffectData![reIdx];
+        if (reIdx != 0 || !parameter.NestedRandomEffects || parameter.RandomEffectColumnNames.Count < 2)
+            return reData;
+        var inner = parameter.RandomEffectData[1];
+        var labels = new string[reData.Length];
+        for (int i = 0; i < reData.Length; i++)
+            labels[i] = inner[i] + ":" + reData[i];
+        return labels;
+    }
 
     // =====================================================================
     //  MMRM (repeated measures with an analytic residual covariance)
