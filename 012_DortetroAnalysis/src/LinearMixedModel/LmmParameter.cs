@@ -341,6 +341,31 @@ public class LmmParameter : ObservableObject, IAnalysisParameter, IPresentationO
 	{
 		// Returns the stored instance itself, so changes made by the caller show up in this
 		// object.
+		OutputOptions.UseClusterMeanCentering = UseClusterMeanCentering;
+		OutputOptions.NestedRandomEffects = NestedRandomEffects;
+		OutputOptions.CrossedRandomEffects = CrossedRandomEffects;
+		OutputOptions.IncludeRandomSlopes = IncludeRandomSlopes;
+		OutputOptions.UseML = UseML;
+		OutputOptions.UseSatterthwaiteDf = UseSatterthwaiteDf;
+		OutputOptions.ShowICC = ShowICC;
+		OutputOptions.ShowR2 = ShowR2;
+		OutputOptions.PerformTypeIIITests = PerformTypeIIITests;
+		OutputOptions.PerformLRTest = PerformLRTest;
+		OutputOptions.ShowEMMs = ShowEMMs;
+		OutputOptions.PerformBootstrapCI = PerformBootstrapCI;
+		OutputOptions.ComputeObservationDiagnostics = ComputeObservationDiagnostics;
+		OutputOptions.PerformHomoscedasticity = PerformHomoscedasticity;
+		OutputOptions.PerformGroupInfluence = PerformGroupInfluence;
+		OutputOptions.PerformDurbinWatson = PerformDurbinWatson;
+		OutputOptions.ShowAPAFormat = ShowAPAFormat;
+		OutputOptions.ShowAssumptionSummary = ShowAssumptionSummary;
+		OutputOptions.ShowOmnibusSummary = ShowOmnibusSummary;
+		OutputOptions.ShowResidualPlotData = ShowResidualPlotData;
+		OutputOptions.ShowReproductionCode = ShowReproductionCode;
+		OutputOptions.PerformNormalDistributionTests = PerformNormalDistributionTests;
+		OutputOptions.ComputeRobustSE = ComputeRobustSE;
+		OutputOptions.ComputePredictionIntervals = ComputePredictionIntervals;
+		OutputOptions.PerformModelComparison = PerformModelComparison;
 		return OutputOptions;
 	}
 
