@@ -109,10 +109,11 @@ namespace Dortetro.Analysis.LinearMixedModel
                 catch (Exception ex)
                 {
                     _logger.LogDebug(ex, "REML: X'V⁻¹X singular, stopping iteration");
-                    // Leaving the loop here keeps beta and bCov from the previous iteration. If
-                    // this happens on the first iteration, beta is still null and X.Multiply(beta)
-                    // after the loop fails.
-                    break;
+                    // Leaving the loop here keeps beta and bCov from the previous iteration. On
+                    // the first iteration there is no previous beta, so the pseudo-inverse is
+                    // used instead.
+                    if (beta != null) break;
+                    XtVinvX_inv = XtVinvX.PseudoInverse();
                 }
 
                 beta = XtVinvX_inv.Multiply(XtVinv.Multiply(y));
