@@ -76,7 +76,11 @@ public static class MmrmSolver
 
         // Iterate: average-information scoring on θ with REML β profiling.
         R0 = model.BuildR(theta);
-        if (!IsPositiveDefinite(R0)) R0 = ProjectToPd(R0, 1e-4); // degenerate start → indefinite R → every step would fail until maxIter
+        if (!IsPositiveDefinite(R0)) // degenerate start → indefinite R → every step would fail until maxIter
+        {
+            theta = model.InitTheta(Matrix<double>.Build.DenseOfDiagonalVector(R0.Diagonal()));
+            R0 = model.BuildR(theta);
+        }
         var prevLL = double.NegativeInfinity;
         bool converged = false;
         int iter = 0;
