@@ -342,7 +342,7 @@ public class LogisticRegressionManager
             result.StepwiseLog = stepLog;
 
             // Refit with only selected predictors if stepwise removed some
-            if (activeSet.Count > 0 && activeSet.Count < pRaw)
+            if (activeSet.Count < pRaw)
             {
                 int pReduced = activeSet.Count;
                 int pTotal = pReduced + 1; // +1 for intercept
@@ -471,10 +471,10 @@ public class LogisticRegressionManager
         result.McFaddenR2 = nullLL != 0 ? 1 - ll / nullLL : 0;
 
         // Cox-Snell R²
-        result.CoxSnellR2 = 1 - Math.Pow(Math.Exp(nullLL - ll), 2.0 / n);
+        result.CoxSnellR2 = 1 - Math.Exp((nullLL - ll) * 2.0 / n);
 
         // Nagelkerke R²
-        double maxR2 = 1 - Math.Pow(Math.Exp(nullLL), 2.0 / n);
+        double maxR2 = 1 - Math.Exp(nullLL * 2.0 / n);
         // The denominator is the largest Cox-Snell value the null model allows. For nullLL =
         // −61.09 and n = 100, exp(−61.09)^0.02 ≈ 0.295, so the maximum is about 0.705.
         result.NagelkerkeR2 = maxR2 > 0 ? result.CoxSnellR2 / maxR2 : 0;
