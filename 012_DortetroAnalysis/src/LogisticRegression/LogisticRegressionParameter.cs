@@ -255,6 +255,18 @@ namespace Dortetro.Analysis.LogisticRegression
         /// </summary>
         public Dortetro.Output.Options.IPresentationOptions ExportOptions()
         {
+            OutputOptions.UseFirthCorrection = UseFirthCorrection;
+            OutputOptions.PerformHosmerLemeshow = PerformHosmerLemeshow;
+            OutputOptions.ComputeVIF = ComputeVIF;
+            OutputOptions.PerformBoxTidwell = PerformBoxTidwell;
+            OutputOptions.PerformPowerAnalysis = PerformPowerAnalysis;
+            OutputOptions.PerformCrossValidation = PerformCrossValidation;
+            OutputOptions.PerformNormalDistributionTests = PerformNormalDistributionTests;
+            OutputOptions.ShowAPAFormat = ShowAPAFormat;
+            OutputOptions.ShowAssumptionSummary = ShowAssumptionSummary;
+            OutputOptions.ShowOmnibusSummary = ShowOmnibusSummary;
+            OutputOptions.ShowResidualPlotData = ShowResidualPlotData;
+            OutputOptions.ShowReproductionCode = ShowReproductionCode;
             return OutputOptions;
         }
 
