@@ -1079,19 +1079,20 @@ namespace Dortetro.Analysis.MultinomialRegression
             // P(reject H0) = 1 - CDF_noncentral_chi2(alpha_quantile, df, ncp)
             double criticalValue = new ChiSquared(df).InverseCumulativeDistribution(1 - alpha);
             double power = 0;
-            double term = Math.Exp(-ncp / 2.0);
+            double lambda = Math.Max(ncp, 0.0) / 2.0;
+            double logTerm = -lambda;
             double sumAll = 0;
-            for (int i = 0; i < 200; i++)
+            for (int i = 0; ; i++)
             {
                 if (i > 0)
-                    term *= (ncp / 2.0) / i;
+                    logTerm += Math.Log(lambda / i);
+                double term = Math.Exp(logTerm);
                 sumAll += term;
                 double tailProb = 1 - new ChiSquared(df + 2 * i).CumulativeDistribution(criticalValue);
                 power += term * tailProb;
-                // The sum stops once the Poisson weights sum almost to 1 and the current weight is
-                // negligible, with 200 terms at most. For a very large ncp, the weights are still
-                // significant at 200 terms, so power is underestimated.
-                if (sumAll > 0.999999999999 && term < 1e-15) break;
+                // The weights are computed in log space so they do not underflow for a large ncp.
+                // The sum stops once past the Poisson mode and the current weight is negligible.
+                if (i > lambda && !(term >= 1e-15)) break;
             }
             // The result is clamped to [0,1] so rounding in the series cannot report a power
             // outside the valid range.
