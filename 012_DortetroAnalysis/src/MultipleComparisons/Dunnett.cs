@@ -45,7 +45,7 @@ public static class Dunnett
         }
         
         var pValues = PValue(rho, parameter.WithinDf, statisticResult.TestStatistics);
-        var ci = ConfidenceInterval(parameter.GroupArrays, parameter.ControlGroupId, rho,parameter.WithinDf, statisticResult.TestStatistics, Math.Sqrt(parameter.WithinMeanSquares));
+        var ci = ConfidenceInterval(parameter.GroupArrays, parameter.ControlGroupId, rho,parameter.WithinDf, statisticResult.TestStatistics, Math.Sqrt(parameter.WithinMeanSquares), parameter.alpha);
         
         var offset = 0;
         
@@ -91,8 +91,13 @@ public static class Dunnett
 
     public static ConfidenceIntervalResult ConfidenceInterval(double[][] samples, int controlGroupId, double[,] rho, double df, double[] statistics, double std)
     {
+        return ConfidenceInterval(samples, controlGroupId, rho, df, statistics, std, 0.05);
+    }
+
+    private static ConfidenceIntervalResult ConfidenceInterval(double[][] samples, int controlGroupId, double[,] rho, double df, double[] statistics, double std, double alpha)
+    {
         var meanDiffs = GetMeanDifferences(samples, controlGroupId);
-        var allowances = Allowance(samples, controlGroupId, rho, df, statistics, std);
+        var allowances = Allowance(samples, controlGroupId, rho, df, statistics, std, alpha);
         
         var lowers = new double[allowances.Length];
         var uppers = new double[allowances.Length];
