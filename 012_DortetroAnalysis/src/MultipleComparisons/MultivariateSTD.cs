@@ -96,7 +96,8 @@ namespace Dortetro.Analysis.MultipleComparisons
                 double[] high= new double[x.Length];
                 for(int j=0;j< x.Length; j++)
                 {
-                    low[j]= -x[i];
+                    // x[i] has already been shifted by loc, so the lower bound subtracts loc twice.
+                    low[j]= loc != null ? -x[i] - 2 * loc[i] : -x[i];
                     high[j]= x[i];
                 
                 }
@@ -302,6 +303,7 @@ namespace Dortetro.Analysis.MultipleComparisons
                     for (int j = 0; j < nQmcSamples; j++)
                     {
                         errorForOneBatch[j] = v2[j] - v1[j];
+                        v2[j] = errorForOneBatch[j];
                         // The sample weight is the product of the conditional box probabilities
                         // over all dimensions.
                         p[j] *= errorForOneBatch[j];
