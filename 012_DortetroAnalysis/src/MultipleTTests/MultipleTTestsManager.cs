@@ -91,8 +91,7 @@ public class MultipleTTestsManager
                 // The smaller U is used, so this z is never positive. The two-sided normal p
                 // treats both signs alike. No tie correction is made to the variance.
                 tStat = uSd > 0.0 ? (uMin - uMean) / uSd : 0.0;
-                // This df is not used by the normal p-value. It only makes the confidence interval
-                // and power blocks run.
+                // This df is not used by the normal p-value. It only makes the power block run.
                 dof = n1 + n2 - 2;
                 se = uSd;
                 pValue = PValueHelpers.TwoSidedNormal(tStat);
@@ -162,7 +161,7 @@ public class MultipleTTestsManager
             double quantile = 1.0 - (100.0 - parameter.ConfidenceLevel) / 200.0;
             // A standard error of zero, for example from constant data, leaves the interval as
             // NaN.
-            if (dof > 0 && se > 0)
+            if (dof > 0 && se > 0 && !parameter.UseNonParametric)
             {
                 double tCrit = MathNet.Numerics.Distributions.StudentT.InvCDF(0.0, 1.0, dof, quantile);
                 ciLower = diff - tCrit * se;
@@ -177,7 +176,8 @@ public class MultipleTTestsManager
                 double[] shuffled = values1.Concat(values2).ToArray();
                 int permTotal = shuffled.Length;
                 int extremeCount = 0;
-                double observed = Math.Abs(tStat);
+                double obsSe = Math.Sqrt(sd1 * sd1 / n1 + sd2 * sd2 / n2);
+                double observed = obsSe > 0 ? Math.Abs(diff / obsSe) : 0;
                 for (int iter = 0; iter < permutations; iter++)
                 {
                     // Fisher–Yates shuffle over the pooled values. The first n1 slots then form
@@ -213,8 +213,8 @@ public class MultipleTTestsManager
                 double size1 = n1;
                 double size2 = n2;
                 double dfPower = dof;
-                // This is the two-sample scaling. It is applied to paired rows as well.
-                double dz = Math.Sqrt(size1 * size2 / (size1 + size2));
+                // Paired rows scale by the square root of the pair count. Other rows use the two-sample scaling.
+                double dz = parameter.Paired ? Math.Sqrt(Math.Min(size1, size2)) : Math.Sqrt(size1 * size2 / (size1 + size2));
                 double ncp = Math.Abs(cohensD) * dz;
                 try
                 {
@@ -225,7 +225,7 @@ public class MultipleTTestsManager
                     double fCrit = f_dist.InverseCumulativeDistribution(1 - parameter.Alpha);
                     double tc = Math.Sqrt(fCrit);
                     // Power adds both rejection tails of a central t shifted by the noncentrality
-                    // |d|·sqrt(n1·n2/(n1+n2)). For d = 1 and n1 = n2 = 8 the shift is 2. The sum
+                    // |d|·dz. For unpaired d = 1 and n1 = n2 = 8 the shift is 2. The sum
                     // is clamped to [0, 1].
                     power = (1 - MathNet.Numerics.Distributions.StudentT.CDF(0, 1, dfPower, tc - ncp))
                          + MathNet.Numerics.Distributions.StudentT.CDF(0, 1, dfPower, -tc - ncp);
