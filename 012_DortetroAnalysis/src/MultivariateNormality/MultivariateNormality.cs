@@ -199,7 +199,7 @@ public static class RoystonMvTest
         // column's Shapiro-Wilk W.
         double sigmaMean = -1.5861 - 0.31082 * meanLogN - 0.083751 * meanLogN * meanLogN
                            + 0.0038915 * meanLogN * meanLogN * meanLogN;
-        double sigmaSd = Math.Exp(-0.4803 + 0.082676 * meanLogN - 0.0030302 * meanLogN * meanLogN);
+        double sigmaSd = Math.Exp(-0.4803 - 0.082676 * meanLogN + 0.0030302 * meanLogN * meanLogN);
         if (sigmaSd <= 0.0)
         {
             return null;
