@@ -54,7 +54,7 @@ public static class HenzeZirklerTest
             var S = Matrix<double>.Build.DenseOfArray(cov);
             // A near-zero determinant is treated as singular, and any failure from Inverse also
             // yields null.
-            if (Math.Abs(S.Determinant()) < 1e-15) return null;
+            if (Math.Abs(S.Determinant()) <= 1e-15 * S.Diagonal().Aggregate(1.0, (a, v) => a * v)) return null;
             invCov = S.Inverse();
         }
         catch

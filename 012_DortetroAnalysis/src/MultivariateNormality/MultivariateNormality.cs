@@ -83,7 +83,7 @@ public static class MardiaTest
             s = Matrix<double>.Build.DenseOfArray(covarianceSum);
             // A near-singular matrix would give a meaningless inverse, so degenerate data such as
             // a constant or collinear column returns null instead.
-            if (Math.Abs(s.Determinant()) < 1e-15)
+            if (Math.Abs(s.Determinant()) <= 1e-15 * s.Diagonal().Aggregate(1.0, (a, v) => a * v))
             {
                 return null;
             }

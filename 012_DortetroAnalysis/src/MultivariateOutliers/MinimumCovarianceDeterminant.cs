@@ -140,9 +140,16 @@ namespace Dortetro.Analysis.MultivariateOutliers
             try
             {
                 var m = Matrix<double>.Build.DenseOfArray(subCov);
-                double det = m.Determinant();
-                // Near-singular subset covariance stops the step: the caller breaks or skips the
-                // start.
+                var scale = new double[p];
+                for (int j = 0; j < p; j++)
+                {
+                    if (!(subCov[j, j] > 0)) return null;
+                    scale[j] = 1.0 / Math.Sqrt(subCov[j, j]);
+                }
+                var corr = Matrix<double>.Build.Dense(p, p, (r, c) => subCov[r, c] * scale[r] * scale[c]);
+                double det = corr.Determinant();
+                // Near-singular subset covariance (judged on its correlation matrix, so the units
+                // of the data do not matter) stops the step: the caller breaks or skips the start.
                 if (Math.Abs(det) < 1e-15) return null;
                 covInv = m.Inverse();
             }
