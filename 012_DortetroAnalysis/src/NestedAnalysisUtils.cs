@@ -242,7 +242,9 @@ public static class NestedAnalysisUtils
             var cm = statsByGroup[gName].Select(c => c.Mean).ToArray();
             // Robust center: median of cluster means for BF
             var sorted = cm.OrderBy(m => m).ToArray();
-            // An empty group makes this index throw.
+            // An empty group has no median, so the test cannot be computed.
+            if (sorted.Length == 0)
+                return (double.NaN, double.NaN);
             double median = sorted.Length % 2 == 1
                 ? sorted[sorted.Length / 2]
                 : (sorted[sorted.Length / 2 - 1] + sorted[sorted.Length / 2]) / 2.0;
@@ -310,6 +312,8 @@ public static class NestedAnalysisUtils
             var cm = statsByGroup[gName].Select(c => c.Mean).ToArray();
             // Differs from Brown-Forsythe only in centring on the group mean instead of the
             // median.
+            if (cm.Length == 0)
+                return (double.NaN, double.NaN);
             double groupMean = cm.Average();
             var devs = cm.Select(m => Math.Abs(m - groupMean)).ToArray();
             groupDevs.Add(devs);
