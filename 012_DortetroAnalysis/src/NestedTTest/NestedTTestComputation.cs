@@ -84,8 +84,8 @@ public static class NestedTTestComputation
             // Prior: inverse-gamma(1/2, r²/2)
             double priorDensity = Math.Pow(1.0 + nEff * g, -0.5);
             double term = Math.Pow(1.0 + t2 / (nu * (1.0 + nEff * g)), -(nu + 1) / 2.0);
-            double priorR = 1.0 / (r * Math.Sqrt(2.0 * Math.PI))
-                * Math.Pow(g, -1.5) * Math.Exp(-1.0 / (2.0 * g * r * r));
+            double priorR = r / Math.Sqrt(2.0 * Math.PI)
+                * Math.Pow(g, -1.5) * Math.Exp(-(r * r) / (2.0 * g));
             return priorDensity * term * priorR;
         };
 
@@ -112,7 +112,7 @@ public static class NestedTTestComputation
             integral += weight * fg;
         }
         // Simpson's rule scales the weighted sum by h/3, here h = dg = 20/10000 = 0.002.
-        integral *= dg / 3.0;
+        integral *= dg / 3.0 * Math.Exp(LogGamma((nu + 1) / 2) - LogGamma(nu / 2) - 0.5 * Math.Log(nu * Math.PI));
 
         // Ratio of the integrated density of t under the prior to the Student t density under the
         // null; NaN only when the null density underflows to zero.
@@ -362,7 +362,7 @@ public static class NestedTTestComputation
         // 2((z_a + z_b)/d)^2 inflated by the design effect; d = 0.5 at 5% two-sided and 80% power
         // gives 2 * (2.8/0.5)^2 ≈ 62.7 before that factor.
         double requiredNPerArm = 2.0 * Math.Pow((zCrit + zBeta) / Math.Abs(cohensD), 2)
-            * designEffect;
+            * designEffect / meanClusterSize;
         // Rounded up and never below 2.
         return Math.Max(2, (int)Math.Ceiling(requiredNPerArm));
     }
@@ -604,9 +604,8 @@ public static class NestedTTestComputation
             if (ci is null) continue;
             double fittedVal = ci.Mean;
             double raw = y[i] - fittedVal;
-            // h = n σB²/(σE² + n σB²) is the cluster's shrinkage weight, used here as the leverage
-            // of each of its observations.
-            double h = sigmaE2 + ci.N * sigmaB2 > 0 ? ci.N * sigmaB2 / (sigmaE2 + ci.N * sigmaB2) : 0;
+            // h = 1/n is the leverage of each observation on its own cluster mean.
+            double h = ci.N > 0 ? 1.0 / ci.N : 0;
             // 1 - h is floored at 1e-15 so the square root and the division stay finite when h
             // reaches 1.
             double sqrtSigmaE2_adj = Math.Sqrt(sigmaE2) * Math.Sqrt(Math.Max(1e-15, 1.0 - h));
@@ -790,8 +789,8 @@ public static class NestedTTestComputation
         // Compared with chi-square on G - 1 df, the number of means dropped when the groups
         // collapse to one.
         double lrtP = 1.0 - MathNet.Numerics.Distributions.ChiSquared.CDF(G - 1, lrtStat);
-        return (devianceFull / 2, devianceFull + 2 * nParamFull, devianceFull + nParamFull * Math.Log(N),
-                devianceNull / 2, devianceNull + 2 * nParamNull, devianceNull + nParamNull * Math.Log(N), lrtStat, lrtP);
+        return (-devianceFull / 2, devianceFull + 2 * nParamFull, devianceFull + nParamFull * Math.Log(N),
+                -devianceNull / 2, devianceNull + 2 * nParamNull, devianceNull + nParamNull * Math.Log(N), lrtStat, lrtP);
     }
 
     /// <summary>Computes cluster-robust SE (Liang-Zeger sandwich estimator).</summary>
