@@ -856,15 +856,15 @@ public class NestedTTestManager
                     double lnN = Math.Log(nPooled);
                     double lnOneMinusW = Math.Log(1.0 - result.ShapiroWilkW);
                     double muLog, sigmaLog;
-                    // For at most 11 pooled means the z statistic uses the negated log of one
-                    // minus W with its own mean and spread fitted in log n; the else branch uses
-                    // the unnegated log for larger samples. Swapping the signs or the threshold
+                    // For at most 11 pooled means the z statistic uses the log of one minus W
+                    // with its own mean and spread fitted in log n; the else branch uses the
+                    // same log with another fit for larger samples. Swapping the signs or the threshold
                     // shifts every p-value.
                     if (nPooled <= 11)
                     {
                         muLog = -1.2725 + 1.0521 * lnN;
                         sigmaLog = 1.0308 - 0.26758 * lnN;
-                        double zSmall = (-lnOneMinusW - muLog) / sigmaLog;
+                        double zSmall = (lnOneMinusW - muLog) / sigmaLog;
                         result.ShapiroWilkP = Math.Max(0, Math.Min(1, 1.0 - stdNormal.CumulativeDistribution(zSmall)));
                     }
                     else

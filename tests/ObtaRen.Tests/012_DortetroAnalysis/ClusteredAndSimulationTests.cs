@@ -27,6 +27,22 @@ public class ClusteredAndSimulationTests
     }
 
     [Fact]
+    public void NestedTTest_NormalLookingClusterMeansAreNotRejected()
+    {
+        // Pooled cluster means 1, 3, 4, 5, 6, 8 lie close to the normal scores (W ≈ 0.98).
+        var p = new NestedTTestParameter
+        {
+            DataColumns = new() { new() { 0, 2, 2, 4, 3, 5, 4, 6, 5, 7, 7, 9 } },
+            GroupColumn = new() { "A", "A", "A", "A", "A", "A", "B", "B", "B", "B", "B", "B" },
+            ClusterColumn = new() { "a1", "a1", "a2", "a2", "a3", "a3", "b1", "b1", "b2", "b2", "b3", "b3" },
+        };
+
+        var r = new NestedTTestManager().Perform(p);
+
+        Assert.True(r.ShapiroWilkP > 0.05);
+    }
+
+    [Fact]
     public void MultipleTTests_OneTestPerColumn()
     {
         // Column 1: (1,2,3) vs (3,4,5) → t = −2/√(2/3); column 2: (5,6,7) vs (5,6,7) → t = 0.
