@@ -16,8 +16,8 @@ public static class NormalDistributionTestComputation
     {
         logger ??= NullLogger.Instance;
 
-        // The tests compare against a fixed 0.05; parameter.Alpha is not read here.
-        double alpha = 0.05;
+        // The tests compare against the significance level given in parameter.Alpha.
+        double alpha = parameter.Alpha;
 
         // Fewer than three residuals leaves every result field at its default, with no test marked
         // performed.

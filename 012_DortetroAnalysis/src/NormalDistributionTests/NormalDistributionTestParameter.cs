@@ -7,7 +7,7 @@ public class NormalDistributionTestParameter
 {
     public double[] Residuals { get; set; }
     /// <summary>
-    /// Not read by NormalDistributionTestComputation, which uses 0.05.
+    /// Significance level NormalDistributionTestComputation judges each test against.
     /// </summary>
     public double Alpha { get; set; }
 }
