@@ -200,7 +200,7 @@ public class OneSampleAnalysisManager
 
     /// <summary>
     /// Computes BF₁₀ using the Jeffreys-Zellner-Siow (JZS) prior on effect size
-    /// (Rouder et al. 2009). Numerical integration over g = u² with u = r·tan(·) grid points.
+    /// (Rouder et al. 2009). Numerical integration over g = u² with u = r / |z| at half-normal quantile grid points.
     /// </summary>
     private static double JzsBf10(double t, int n, double r)
     {
@@ -211,12 +211,12 @@ public class OneSampleAnalysisManager
         // H0 log-likelihood kernel: log (1 + t²/df)^(-(df+1)/2)
         double logBf0 = -(df + 1.0) / 2.0 * Math.Log(1.0 + t * t / df);
 
-        // H1: average the likelihood ratio over g = u², u = r·tan(π(i+½)/(2·steps))
+        // H1: average the likelihood ratio over g = u², u = r / Φ⁻¹(½ + (i+½)/(2·steps)), so g ~ InvGamma(½, r²/2)
         int steps = 10_000;
         double sum = 0.0;
         for (int i = 0; i < steps; i++)
         {
-            double u = (Math.Tan(Math.PI * (i + 0.5) / steps / 2.0)) * r;
+            double u = r / Normal.InvCDF(0.0, 1.0, 0.5 + (i + 0.5) / steps / 2.0);
             double g = u * u;
             double logF1 =
                 -0.5 * Math.Log(1.0 + n * g)
