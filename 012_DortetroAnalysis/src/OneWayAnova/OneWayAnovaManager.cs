@@ -403,7 +403,11 @@ public class OneWayAnovaManager
         if (parameter.AnovaType == OneWayAnovaTypes.KruskalWallisTest)
         {
             // Kruskal-Wallis H-test (non-parametric version AKA one-way ANOVA on ranks).
+            var kwIsLogTransformed = oneWayAnovaResult.IsLogTransformed;
+            var kwOriginalGroupArrays = oneWayAnovaResult.OriginalGroupArrays;
             oneWayAnovaResult = KruskalWallis.PerformKruskalWallisTest(nonParametricDataArray);
+            oneWayAnovaResult.IsLogTransformed = kwIsLogTransformed;
+            oneWayAnovaResult.OriginalGroupArrays = kwOriginalGroupArrays;
             oneWayAnovaResult.KruskalWallisH = oneWayAnovaResult.FTestStatistic;
             oneWayAnovaResult.KruskalWallisP = oneWayAnovaResult.FTestPValue;
             // Compute epsilon-squared and eta-squared proxies for Kruskal-Wallis effect sizes
@@ -600,7 +604,7 @@ public class OneWayAnovaManager
                 }
                 if (preferred == PreferredPostHocTest.ConoverIman || preferred == PreferredPostHocTest.None)
                 {
-                    try { oneWayAnovaResult.ConoverImanTestResult = Dortetro.Analysis.MultipleComparisons.ConoverIman.PerformConoverImanTest(groupArrays, labelCategoryDictionary, oneWayAnovaResult.FTestStatistic, parameter.Alpha); }
+                    try { oneWayAnovaResult.ConoverImanTestResult = Dortetro.Analysis.MultipleComparisons.ConoverIman.PerformConoverImanTest(groupArrays, labelCategoryDictionary, KruskalWallis.PerformKruskalWallisTest(nonParametricDataArray).FTestStatistic, parameter.Alpha); }
                     catch (Exception ex) { _logger.LogDebug(ex, "Failed to compute Conover-Iman test"); }
                 }
             }
@@ -1251,15 +1255,15 @@ public class OneWayAnovaManager
             // APA style drops the leading zero. Example: 0.037 becomes ".037", and p below 0.001
             // is written as "< .001".
             string kwP = result.FTestPValue < 0.001 ? "< .001" : result.FTestPValue.ToString("F3", System.Globalization.CultureInfo.InvariantCulture).TrimStart('0');
-            // BetweenDF is written by the classic F-test path only, so the df shown for H and
-            // Welch depends on what the result object already held.
-            result.APAText = string.Create(System.Globalization.CultureInfo.InvariantCulture, $"H({result.BetweenDF}) = {result.FTestStatistic:F2}, p = {kwP}");
+            // BetweenDF is written by the classic F-test path only, so the df for H is k − 1
+            // taken from the group count.
+            result.APAText = string.Create(System.Globalization.CultureInfo.InvariantCulture, $"H({result.GroupArrays.Length - 1}) = {result.FTestStatistic:F2}, p = {kwP}");
         }
         else if (param.AnovaType == OneWayAnovaTypes.WelchAnova)
         {
             string wlP = result.FTestPValue < 0.001 ? "< .001" : result.FTestPValue.ToString("F3", System.Globalization.CultureInfo.InvariantCulture).TrimStart('0');
             string dfStr = double.IsNaN(result.WelchDF2) ? "?" : result.WelchDF2.ToString("F1", System.Globalization.CultureInfo.InvariantCulture);
-            result.APAText = string.Create(System.Globalization.CultureInfo.InvariantCulture, $"F({result.BetweenDF}, {dfStr}) = {result.FTestStatistic:F2}, p = {wlP}");
+            result.APAText = string.Create(System.Globalization.CultureInfo.InvariantCulture, $"F({result.WelchDF1}, {dfStr}) = {result.FTestStatistic:F2}, p = {wlP}");
         }
         else
         {
