@@ -1019,7 +1019,7 @@ public class PoissonRegressionManager
                 double vMu = mu[i] / (1.0 + mu[i] / theta);
                 vMu = Math.Max(vMu, 1e-10);
 
-                double resid = y[i] - mu[i];
+                double resid = (y[i] - mu[i]) / (1.0 + mu[i] / theta);
                 for (int j = 0; j < pFull; j++)
                 {
                     score[j] += X[i, j] * resid;
@@ -1432,17 +1432,19 @@ public class PoissonRegressionManager
         double total = 0.0;
         // Power is a Poisson mixture of central chi-square tails. The weights e^(-λ/2)(λ/2)^i/i!
         // are built incrementally with λ = ncp.
-        double prob = Math.Exp(-ncp / 2.0);
+        double logProb = -ncp / 2.0;
+        double prob;
         double cumProb = 0.0;
-        for (int i = 0; i < 200; i++)
+        for (int i = 0; i < 200 || i <= ncp; i++)
         {
             if (i > 0)
-                prob *= (ncp / 2.0) / i;
+                logProb += Math.Log((ncp / 2.0) / i);
+            prob = Math.Exp(logProb);
             cumProb += prob;
             double upper = 1.0 - new ChiSquared(df + 2 * i).CumulativeDistribution(cv);
             total += prob * upper;
             // Stops once the mixture weights sum to 1 within 1e-12 and the current term is
-            // negligible, or after 200 terms.
+            // negligible, or after 200 terms or ncp terms, whichever is more.
             if (cumProb > 0.999999999999 && prob < 1e-15)
                 break;
         }

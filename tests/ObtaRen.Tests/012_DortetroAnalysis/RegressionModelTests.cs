@@ -84,6 +84,22 @@ public class RegressionModelTests
     }
 
     [Fact]
+    public void PoissonRegression_StrongEffectHasFullPower()
+    {
+        // Mean count 5 at x = 0 and 100 at x = 1 (six rows each): LR χ² ≈ 630 on 1 df, so power ≈ 1.
+        var p = new PoissonRegressionParameter(TestPreferences.Service)
+        {
+            XYTuples = Tuples(new double[] { 0, 0, 0, 0, 0, 0, 1, 1, 1, 1, 1, 1 }, new double[] { 4, 5, 6, 5, 4, 6, 95, 100, 105, 98, 102, 100 }),
+            XNames = new() { "x" },
+            ExpandedXNames = new() { "x" },
+        };
+
+        var r = new PoissonRegressionManager().PerformPoissonRegression(p);
+
+        Assert.True(r.PostHocPower > 0.99);
+    }
+
+    [Fact]
     public void LinearMixedModel_RandomInterceptVarianceComponents()
     {
         // Three subjects (1,3), (4,6), (8,10): MSW = 6/3 = 2, MSB = 2·[(2−16/3)² + (5−16/3)² + (9−16/3)²]/2 = 74/3;
