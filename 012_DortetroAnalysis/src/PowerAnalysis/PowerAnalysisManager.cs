@@ -99,12 +99,12 @@ public class PowerAnalysisManager
         param.Alpha = alphaOriginal;
 
         // Apply allocation ratio adjustment for two-group designs (N_group * ratio approach)
-        if (Math.Abs(param.AllocationRatio - 1.0) > 0.01 && result.ResultN > 0)
+        if (Math.Abs(param.AllocationRatio - 1.0) > 0.01 && result.ResultN > 0 && param.SolveFor == PowerSolveFor.SampleSize)
         {
             double ratio = param.AllocationRatio;
             // Total N adjustment for unequal allocation: N_total = N_base * (1+r)^2 / (4*r)
             double adjustFactor = (1.0 + ratio) * (1.0 + ratio) / (4.0 * ratio);
-            int nGroup1 = (int)Math.Ceiling(result.ResultN * adjustFactor);
+            int nGroup1 = (int)Math.Ceiling(result.ResultN * adjustFactor * 2.0 / (1.0 + ratio));
             int nGroup2 = (int)Math.Ceiling(nGroup1 * ratio);
             result.ResultN = nGroup1;
             result.ResultN_Group2 = nGroup2;
