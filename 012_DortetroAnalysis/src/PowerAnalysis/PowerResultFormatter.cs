@@ -1,3 +1,4 @@
+using System.Globalization;
 using Microsoft.Extensions.Logging;
 using Dortetro.Analysis.Logging;
 
@@ -76,7 +77,7 @@ internal static class PowerResultFormatter
         }
 
         // EffectSize and Power use fixed decimals, but α is interpolated with the current
-        // culture's default formatting. The same applies to the R and Python code strings.
+        // culture's default formatting. The R and Python code strings use invariant formatting.
         return $"Test family: {test}\n" +
                $"Statistical test: {y}\n" +
                $"Type of power analysis: {x}\n" +
@@ -86,46 +87,59 @@ internal static class PowerResultFormatter
 
     #region R Code Generation
 
+    private static string SolvedOr(bool solved, string missing, double value, string format) =>
+        solved ? missing : value.ToString(format, CultureInfo.InvariantCulture);
+
+    private static string SizeArg(PowerAnalysisParameter param, string prefix, int value) =>
+        param.SolveFor == PowerSolveFor.SampleSize ? "" : $"{prefix}{value}, ";
+
     /// <summary>
     /// Generate equivalent R code using the pwr package for the current parameters.
     /// </summary>
     internal static string GenerateRCode(PowerAnalysisParameter param, PowerAnalysisResult result)
     {
         string code = "library(pwr)\n\n";
+        var inv = CultureInfo.InvariantCulture;
+        string es = SolvedOr(param.SolveFor == PowerSolveFor.EffectSize, "NULL", param.EffectSize, "F3");
+        string alpha = param.Alpha.ToString(inv);
+        string power = SolvedOr(param.SolveFor == PowerSolveFor.Power, "NULL", param.Power, "G");
+        string n = SizeArg(param, "n = ", param.SampleSize);
 
         switch (param.TestType)
         {
             case PowerTestType.TwoSampleT:
-                code += $"pwr.t.test(d = {param.EffectSize:F3}, sig.level = {param.Alpha}, " +
-                        $"power = {param.Power}, type = \"two.sample\", alternative = \"{(param.TwoTailed ? "two.sided" : "greater")}\")";
+                code += $"pwr.t.test({n}d = {es}, sig.level = {alpha}, " +
+                        $"power = {power}, type = \"two.sample\", alternative = \"{(param.TwoTailed ? "two.sided" : "greater")}\")";
                 break;
             case PowerTestType.PairedT:
-                code += $"pwr.t.test(d = {param.EffectSize:F3}, sig.level = {param.Alpha}, " +
-                        $"power = {param.Power}, type = \"paired\", alternative = \"{(param.TwoTailed ? "two.sided" : "greater")}\")";
+                code += $"pwr.t.test({n}d = {es}, sig.level = {alpha}, " +
+                        $"power = {power}, type = \"paired\", alternative = \"{(param.TwoTailed ? "two.sided" : "greater")}\")";
                 break;
             case PowerTestType.OneSampleT:
-                code += $"pwr.t.test(d = {param.EffectSize:F3}, sig.level = {param.Alpha}, " +
-                        $"power = {param.Power}, type = \"one.sample\", alternative = \"{(param.TwoTailed ? "two.sided" : "greater")}\")";
+                code += $"pwr.t.test({n}d = {es}, sig.level = {alpha}, " +
+                        $"power = {power}, type = \"one.sample\", alternative = \"{(param.TwoTailed ? "two.sided" : "greater")}\")";
                 break;
             case PowerTestType.OneWayAnova:
-                code += $"pwr.anova.test(f = {param.EffectSize:F3}, k = {param.NGroups}, " +
-                        $"sig.level = {param.Alpha}, power = {param.Power})";
+                code += $"pwr.anova.test(f = {es}, k = {param.NGroups}, {n}" +
+                        $"sig.level = {alpha}, power = {power})";
                 break;
             case PowerTestType.Regression:
-                code += $"pwr.f2.test(f2 = {param.EffectSize:F3}, u = {param.NPredictors}, " +
-                        $"sig.level = {param.Alpha}, power = {param.Power})";
+                code += $"pwr.f2.test(f2 = {es}, u = {param.NPredictors}, {SizeArg(param, "v = ", param.SampleSize - param.NPredictors - 1)}" +
+                        $"sig.level = {alpha}, power = {power})";
                 break;
             case PowerTestType.ChiSquared:
-                code += $"pwr.chisq.test(w = {param.EffectSize:F3}, df = {param.DfChiSquared}, " +
-                        $"sig.level = {param.Alpha}, power = {param.Power})";
+                code += $"pwr.chisq.test(w = {es}, {SizeArg(param, "N = ", param.SampleSize)}df = {param.DfChiSquared}, " +
+                        $"sig.level = {alpha}, power = {power})";
                 break;
             case PowerTestType.Correlation:
-                code += $"pwr.r.test(r = {param.EffectSize:F3}, sig.level = {param.Alpha}, " +
-                        $"power = {param.Power}, alternative = \"{(param.TwoTailed ? "two.sided" : "greater")}\")";
+                code += $"pwr.r.test({n}r = {es}, sig.level = {alpha}, " +
+                        $"power = {power}, alternative = \"{(param.TwoTailed ? "two.sided" : "greater")}\")";
                 break;
             case PowerTestType.ProportionTest:
-                code += $"pwr.2p.test(h = ES.h({param.ProportionP1:F3}, {param.ProportionP2:F3}), " +
-                        $"sig.level = {param.Alpha}, power = {param.Power}, alternative = \"{(param.TwoTailed ? "two.sided" : "greater")}\")";
+                string h = param.SolveFor == PowerSolveFor.EffectSize ? "NULL"
+                    : "ES.h(" + param.ProportionP1.ToString("F3", inv) + ", " + param.ProportionP2.ToString("F3", inv) + ")";
+                code += $"pwr.2p.test(h = {h}, {n}" +
+                        $"sig.level = {alpha}, power = {power}, alternative = \"{(param.TwoTailed ? "two.sided" : "greater")}\")";
                 break;
             default:
                 code += $"# {GetTestDescription(param.TestType)}: see G*Power or custom code";
@@ -144,33 +158,36 @@ internal static class PowerResultFormatter
     internal static string GeneratePythonCode(PowerAnalysisParameter param, PowerAnalysisResult result)
     {
         string code = "from statsmodels.stats.power import *\n\n";
+        string es = SolvedOr(param.SolveFor == PowerSolveFor.EffectSize, "None", param.EffectSize, "F3");
+        string alpha = param.Alpha.ToString(CultureInfo.InvariantCulture);
+        string power = SolvedOr(param.SolveFor == PowerSolveFor.Power, "None", param.Power, "G");
 
         switch (param.TestType)
         {
             case PowerTestType.TwoSampleT:
-                code += $"TTestIndPower().solve_power(effect_size={param.EffectSize:F3}, alpha={param.Alpha}, " +
-                        $"power={param.Power}, ratio=1, alternative='{(param.TwoTailed ? "two-sided" : "larger")}')";
+                code += $"TTestIndPower().solve_power(effect_size={es}, {SizeArg(param, "nobs1=", param.SampleSize)}alpha={alpha}, " +
+                        $"power={power}, ratio=1, alternative='{(param.TwoTailed ? "two-sided" : "larger")}')";
                 break;
             case PowerTestType.PairedT:
             // statsmodels uses one TTestPower class for both paired and one-sample designs. For
             // paired data the effect size is dz.
             case PowerTestType.OneSampleT:
-                code += $"TTestPower().solve_power(effect_size={param.EffectSize:F3}, alpha={param.Alpha}, " +
-                        $"power={param.Power}, alternative='{(param.TwoTailed ? "two-sided" : "larger")}')";
+                code += $"TTestPower().solve_power(effect_size={es}, {SizeArg(param, "nobs=", param.SampleSize)}alpha={alpha}, " +
+                        $"power={power}, alternative='{(param.TwoTailed ? "two-sided" : "larger")}')";
                 break;
             case PowerTestType.OneWayAnova:
-                code += $"FTestAnovaPower().solve_power(effect_size={param.EffectSize:F3}, k_groups={param.NGroups}, " +
-                        $"alpha={param.Alpha}, power={param.Power})";
+                code += $"FTestAnovaPower().solve_power(effect_size={es}, {SizeArg(param, "nobs=", param.SampleSize * param.NGroups)}k_groups={param.NGroups}, " +
+                        $"alpha={alpha}, power={power})";
                 break;
             case PowerTestType.ChiSquared:
-                code += $"GofChisquarePower().solve_power(effect_size={param.EffectSize:F3}, " +
-                        $"alpha={param.Alpha}, power={param.Power}, n_bins={param.DfChiSquared + 1})";
+                code += $"GofChisquarePower().solve_power(effect_size={es}, {SizeArg(param, "nobs=", param.SampleSize)}" +
+                        $"alpha={alpha}, power={power}, n_bins={param.DfChiSquared + 1})";
                 break;
             case PowerTestType.ProportionTest:
                 // Passes EffectSize directly as Cohen's h. The R branch instead derives h from
                 // ProportionP1 and ProportionP2 with ES.h.
-                code += $"NormalIndPower().solve_power(effect_size={param.EffectSize:F3}, alpha={param.Alpha}, " +
-                        $"power={param.Power}, alternative='{(param.TwoTailed ? "two-sided" : "larger")}')";
+                code += $"NormalIndPower().solve_power(effect_size={es}, {SizeArg(param, "nobs1=", param.SampleSize)}alpha={alpha}, " +
+                        $"power={power}, alternative='{(param.TwoTailed ? "two-sided" : "larger")}')";
                 break;
             default:
                 code += $"# {GetTestDescription(param.TestType)}: see G*Power or custom implementation";
@@ -470,7 +487,7 @@ internal static class PowerResultFormatter
         {
             // The current test type is skipped, so the list only holds alternatives to the active
             // test.
-            if (tt == param.TestType) continue;
+            if (tt == param.TestType || Array.IndexOf(testTypes, param.TestType) < 0) continue;
             try
             {
                 // The clone is mutated, and the caller's param is never changed. The cloneParam
