@@ -419,10 +419,11 @@ namespace Dortetro.Analysis.ROCCurve
             if (aucBoot.Count > 10)
             {
                 aucBoot.Sort();
-                // Always 2.5th and 97.5th percentiles regardless of the confidence level; with
-                // 1000 replicates that is indices 25 and 975.
-                int lowerIdx = (int)Math.Floor(0.025 * aucBoot.Count);
-                int upperIdx = (int)Math.Floor(0.975 * aucBoot.Count);
+                // The tail share is recovered from the critical value, so the percentiles follow
+                // the confidence level.
+                double tail = 1 - Normal.CDF(0, 1, zAlpha);
+                int lowerIdx = (int)Math.Floor(tail * aucBoot.Count);
+                int upperIdx = (int)Math.Floor((1 - tail) * aucBoot.Count);
                 grp.AUCSE = MathNet.Numerics.Statistics.Statistics.StandardDeviation(aucBoot);
                 grp.AUCCILower = aucBoot[Math.Max(0, lowerIdx)];
                 grp.AUCCIUpper = aucBoot[Math.Min(aucBoot.Count - 1, upperIdx)];
