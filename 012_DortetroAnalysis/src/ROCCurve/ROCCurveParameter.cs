@@ -145,7 +145,14 @@ namespace Dortetro.Analysis.ROCCurve
 
         public ROCCurveOutputOptions OutputOptions { get; set; } = new ROCCurveOutputOptions();
 
-        public IPresentationOptions ExportOptions() => OutputOptions;
+        public IPresentationOptions ExportOptions()
+        {
+            OutputOptions.CompareGroups = CompareGroups;
+            OutputOptions.ShowAPAFormat = ShowAPAFormat;
+            OutputOptions.ShowReproductionCode = ShowReproductionCode;
+            OutputOptions.ComputePartialAUC = ComputePartialAUC;
+            return OutputOptions;
+        }
 
         /// <summary>
         /// Options of another type are ignored; otherwise the mirrored flags are copied so both
