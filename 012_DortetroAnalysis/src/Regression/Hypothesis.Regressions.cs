@@ -339,7 +339,7 @@ namespace Dortetro.Analysis.Regression
                                 }
                             }
 
-                            var k = (targetY - minY) / (maxY - minY);
+                            var k = maxY != minY ? (targetY - minY) / (maxY - minY) : 0.0;
 
                             startValueRules.Add(xVals[indMinY] + k * (xVals[indMaxY] - xVals[indMinY]));
                             break;
