@@ -384,6 +384,7 @@ namespace Dortetro.Analysis.Regression
                 catch (Exception ex)
                 {
                     _logger.LogDebug(ex, "Failed to compute DFBETAS");
+                    dfbetas = null;
                 }
 
                 // ─── Standardized Beta coefficients ───
@@ -517,11 +518,12 @@ namespace Dortetro.Analysis.Regression
                 try
                 {
                     var xtxInv = XtX.Inverse();
-                    // Index j of XtX assumes column 0 is the intercept. This only holds when an
-                    // intercept column exists.
+                    // Coefficient j maps to XtX column j when an intercept column exists, and to
+                    // column j−1 through the origin.
                     for (int j = 1; j <= l; j++) // skip intercept
                     {
-                        double varJ = xtxInv[j, j];
+                        int xj = constrainActive ? j - 1 : j;
+                        double varJ = xtxInv[xj, xj];
                         // SS_j = b_j²/[(XᵀX)⁻¹]_jj, which equals t_j²·MSE. The F on the next line
                         // is therefore t_j².
                         double ssJ = varJ > 0 ? (coefficients[j] * coefficients[j]) / varJ : 0;
@@ -1492,7 +1494,7 @@ namespace Dortetro.Analysis.Regression
                             }
                             try
                             {
-                                var permModel = new OrdinaryLeastSquares() { UseIntercept = true }.Learn(inputs, yPerm);
+                                var permModel = new OrdinaryLeastSquares() { UseIntercept = !constrainActive }.Learn(inputs, yPerm);
                                 var permPred = permModel.Transform(inputs);
                                 double permSse = 0;
                                 for (int i = 0; i < n; i++)
@@ -1504,7 +1506,7 @@ namespace Dortetro.Analysis.Regression
                                 var permCoefs = new[] { permModel.Intercept }.Concat(permModel.Weights).ToArray();
                                 for (int ci = 1; ci < coefficients.Length; ci++)
                                 {
-                                    double permSe = Math.Sqrt(permMse * permInv[ci, ci]);
+                                    double permSe = Math.Sqrt(permMse * permInv[constrainActive ? ci - 1 : ci, constrainActive ? ci - 1 : ci]);
                                     double permT = permSe > 0 ? Math.Abs(permCoefs[ci] / permSe) : 0;
                                     // Ties count as exceedances, which is the conservative
                                     // direction.
@@ -2284,7 +2286,7 @@ namespace Dortetro.Analysis.Regression
                 inputs = CodeNumericPredictors(inputs, expandedNames, out _);
 
             var effectiveInputs = parameter.CustomModelTerms != null && parameter.CustomModelTerms.Count > 0
-                ? BuildInputsFromCustomTerms(inputs, expandedNames, parameter.CustomModelTerms, n)
+                ? BuildInputsFromCustomTerms(inputs, expandedNames, LinRegTermExpansion.ExpandForDesign(parameter.CustomModelTerms, expandedNames), n)
                 : inputs;
             int dm = effectiveInputs[0].Length; // design dimension (excludes intercept)
             // The pooled fit needs more rows than design columns plus intercept, otherwise (XᵀX)
