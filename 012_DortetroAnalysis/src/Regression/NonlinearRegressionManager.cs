@@ -2270,17 +2270,15 @@ namespace Dortetro.Analysis.Regression
                 // against sqrt(w_i) * y_i.
                 var startCoeffs = (double[])result.Regression.Coefficients.Clone();
 
-                // Weights are looked up by the exact bit pattern of the input x value
                 var compiledModel = new AutoDiffCompiled(
                     parameter.FunctionFamily.Term,
                     parameter.FunctionFamily.ParameterNames.ToArray(),
                     "x");
 
-                // Duplicate x values map to the last index, so replicates share that point's
-                // weight.
-                var weightMap = new Dictionary<long, int>();
+                // Each input row carries its observation index as a trailing column.
+                var indexedInputs = new double[n][];
                 for (int i = 0; i < n; i++)
-                    weightMap[BitConverter.DoubleToInt64Bits(inputs[i][0])] = i;
+                    indexedInputs[i] = inputs[i].Concat(new double[] { i }).ToArray();
 
                 var nls = new NonlinearLeastSquares
                 {
@@ -2288,22 +2286,14 @@ namespace Dortetro.Analysis.Regression
                     StartValues = startCoeffs,
                     Function = (w, x) =>
                     {
-                        var xArr = w.Concat(x).ToArray();
+                        var xArr = w.Concat(x.Take(x.Length - 1)).ToArray();
                         double f = compiledModel.Evaluate(xArr);
-                        long key = BitConverter.DoubleToInt64Bits(x[0]);
-                        // Inputs not in the map are left unweighted.
-                        if (!weightMap.TryGetValue(key, out int idx)) return f;
-                        return sqrtW[idx] * f;
+                        return sqrtW[(int)x[x.Length - 1]] * f;
                     },
                     Gradient = (w, x, r) =>
                     {
-                        var xArr = w.Concat(x).ToArray();
-                        long key = BitConverter.DoubleToInt64Bits(x[0]);
-                        double wi;
-                        if (weightMap.TryGetValue(key, out int idx))
-                            wi = sqrtW[idx];
-                        else
-                            wi = 1.0;
+                        var xArr = w.Concat(x.Take(x.Length - 1)).ToArray();
+                        double wi = sqrtW[(int)x[x.Length - 1]];
                         for (int j = 0; j < p; j++)
                             r[j] = wi * compiledModel.Derivatives[j](xArr);
                     },
@@ -2311,12 +2301,34 @@ namespace Dortetro.Analysis.Regression
                     Tolerance = parameter.Tolerance
                 };
 
-                var weightedResult = nls.Learn(inputs, weightedOutputs);
+                var weightedResult = nls.Learn(indexedInputs, weightedOutputs);
                 if (!nls.HasConverged) return;
+
+                // The stored model evaluates the unweighted function at the weighted-fit
+                // coefficients.
+                Func<double[], double[], double> unweightedFunction = (w, x) => compiledModel.Evaluate(w.Concat(x).ToArray());
+                var unweightedModel = new NonlinearLeastSquares
+                {
+                    NumberOfParameters = p,
+                    StartValues = (double[])weightedResult.Coefficients.Clone(),
+                    Function = unweightedFunction,
+                    Gradient = (w, x, r) =>
+                    {
+                        var xArr = w.Concat(x).ToArray();
+                        for (int j = 0; j < p; j++)
+                            r[j] = compiledModel.Derivatives[j](xArr);
+                    },
+                    MaxIterations = parameter.MaxIterations,
+                    Tolerance = parameter.Tolerance
+                };
+                var unweightedRegression = new NonlinearRegression(p, unweightedFunction)
+                {
+                    Coefficients = (double[])weightedResult.Coefficients.Clone()
+                };
 
                 // Residuals stored after the refit are unweighted; the weights enter only the MSE
                 // and the covariance.
-                UpdateResultAfterRefit(result, weightedResult, nls, inputs, outputs, rawW, parameter);
+                UpdateResultAfterRefit(result, unweightedRegression, unweightedModel, inputs, outputs, rawW, parameter);
                 result.MethodUsed = "Weighted NLS (" + parameter.WeightStructure + ")";
             }
             catch (Exception ex) { _logger.LogDebug(ex, "Weighted NLS refit failed, keeping original fit"); }
@@ -3206,9 +3218,10 @@ namespace Dortetro.Analysis.Regression
                 double[] thetaNew;
                 try
                 {
-                    var weightMap = new Dictionary<long, int>();
+                    // Each input row carries its observation index as a trailing column.
+                    var indexedInputs = new double[n][];
                     for (int i = 0; i < n; i++)
-                        weightMap[BitConverter.DoubleToInt64Bits(inputs[i][0])] = i;
+                        indexedInputs[i] = inputs[i].Concat(new double[] { i }).ToArray();
 
                     var nls = new NonlinearLeastSquares
                     {
@@ -3216,14 +3229,13 @@ namespace Dortetro.Analysis.Regression
                         StartValues = (double[])theta.Clone(),
                         Function = (w, x) =>
                         {
-                            double f = compiled.Evaluate(w.Concat(x).ToArray());
-                            if (!weightMap.TryGetValue(BitConverter.DoubleToInt64Bits(x[0]), out int idx)) return f;
-                            return sqrtW[idx] * f;
+                            double f = compiled.Evaluate(w.Concat(x.Take(x.Length - 1)).ToArray());
+                            return sqrtW[(int)x[x.Length - 1]] * f;
                         },
                         Gradient = (w, x, r) =>
                         {
-                            var xArr = w.Concat(x).ToArray();
-                            double wi = weightMap.TryGetValue(BitConverter.DoubleToInt64Bits(x[0]), out int idx) ? sqrtW[idx] : 1.0;
+                            var xArr = w.Concat(x.Take(x.Length - 1)).ToArray();
+                            double wi = sqrtW[(int)x[x.Length - 1]];
                             for (int j = 0; j < p; j++)
                                 r[j] = wi * compiled.Derivatives[j](xArr);
                         },
@@ -3231,7 +3243,7 @@ namespace Dortetro.Analysis.Regression
                         Tolerance = parameter.Tolerance
                     };
 
-                    var nlsResult = nls.Learn(inputs, weightedOutputs);
+                    var nlsResult = nls.Learn(indexedInputs, weightedOutputs);
                     // A non-converged inner fit ends the loop and keeps the previous theta.
                     if (!nls.HasConverged) break;
 
