@@ -205,6 +205,20 @@ public class NonlinearRegressionParameter:ObservableObject, IAnalysisParameter, 
     }
 
     /// <summary>
+    /// Used when loading a saved template. Values not present in the JSON keep these defaults.
+    /// </summary>
+    [JsonConstructor]
+    private NonlinearRegressionParameter()
+    {
+        _preferencesService = null!;
+        AnalysisType = AllAnalysisTypes.NonlinearRegression;
+        Groups = [];
+        Alpha = 0.05;
+        PerformNormalDistributionTests = true;
+        IncompleteTuples = [];
+    }
+
+    /// <summary>
     /// Only the first two names are kept, matching the two slots, X and Y.
     /// </summary>
     public NonlinearRegressionParameter(PreferencesService preferencesService, List<string> possibleNames) : this(preferencesService)
