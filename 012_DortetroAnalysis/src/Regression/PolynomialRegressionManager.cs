@@ -134,6 +134,7 @@ public class PolynomialRegressionManager
                         for (int k = 0; k <= deg; k++)
                             fy += fit.Coefficients[k] * Math.Pow(x, k);
                         curve.Add(new XYTuple(x, fy, false, false));
+                        if (step <= 0) break;
                     }
                     fitCurves.Add((deg, fit.R2, curve));
                 }
@@ -402,8 +403,9 @@ public class PolynomialRegressionManager
 
         // -------- WEIGHTED LEAST SQUARES (WLS) REFIT --------
         string weightStructure = parameter.WeightStructure ?? "Uniform";
-        // Robust has already applied its own weights, so the second reweighting is skipped for it.
-        if (weightStructure != "Uniform" && selectedMethod != "Robust")
+        // Robust has already applied its own weights, and LASSO has no closed-form weighted
+        // solution here, so the second reweighting is skipped for both.
+        if (weightStructure != "Uniform" && selectedMethod != "Robust" && selectedMethod != "LASSO")
         {
             double[] W = new double[n];
             for (int i = 0; i < n; i++)
@@ -423,9 +425,11 @@ public class PolynomialRegressionManager
             try
             {
                 var XtWX = X.TransposeThisAndMultiply(Wmat.Multiply(X));
+                if (selectedMethod == "Ridge")
+                    for (int k = 1; k <= d; k++) XtWX[k, k] += parameter.Lambda > 0 ? parameter.Lambda : 0.1;
                 var XtWy = X.TransposeThisAndMultiply(Wmat.Multiply(y));
-                // On success, XtX_inv becomes (X'WX)^-1, so the standard errors, bands and
-                // leverage below use the weighted matrix.
+                // On success, XtX_inv becomes the inverse of the weighted matrix (penalised for
+                // Ridge), so the standard errors, bands and leverage below use it.
                 XtX_inv = XtWX.Inverse();
                 coeffs = XtX_inv.Multiply(XtWy);
 
@@ -595,6 +599,7 @@ public class PolynomialRegressionManager
                 plotLowerPI!.Add(new XYTuple(x, yFit - marginPred, false, false));
                 plotUpperPI!.Add(new XYTuple(x, yFit + marginPred, false, false));
             }
+            if (stepSize <= 0) break;
         }
 
         // ---- Critical Points (local max/min via root-finding on derivative) ----
@@ -1253,6 +1258,16 @@ public class PolynomialRegressionManager
         }
 
         var entry = BuildNonParametricEntry(xs, ys, fitted, n, group, parameter, "Spline");
+        // The fitted basis has numBasis columns, so the error df and criteria use that count.
+        int splineDfError = Math.Max(n - numBasis, 1);
+        double splineRmse = Math.Sqrt(entry.SSE / splineDfError);
+        entry.DfRegression = numBasis - 1;
+        entry.DfError = splineDfError;
+        entry.StandardErrorEstimate = splineRmse;
+        entry.AdjustedR2 = 1.0 - (1.0 - entry.R2) * (n - 1.0) / splineDfError;
+        entry.AIC = n * Math.Log(entry.SSE / n) + 2.0 * numBasis;
+        entry.BIC = n * Math.Log(entry.SSE / n) + Math.Log(n) * numBasis;
+        entry.StdResiduals = entry.Residuals!.Select(r => splineRmse > 0 ? r / splineRmse : 0.0).ToArray();
         entry.FunctionPoints = plotCurve;
         entry.SplineKnots = knots;
         // Store polynomial coefficients only (exclude spline knot terms)
