@@ -91,7 +91,7 @@ public static class RegressionDiagnosticsHelper
         for (int i = 0; i < n; i++)
         {
             double denom = Math.Max(1.0 - leverage[i], 1e-12);
-            cooksD[i] = denom > 1e-10
+            cooksD[i] = denom > 0
                 ? (stdResiduals[i] * stdResiduals[i] * leverage[i]) / (parameterCount * denom)
                 : 0.0;
         }
