@@ -551,8 +551,8 @@ public static class RegressionSolvers
         for (var j = 0; j < p; j++)
         {
             var s = 0.0;
-            // A column that is constant after centering has colSumSq 0; with lambdaL2 = 0 its
-            // soft-thresholded rho is also 0, giving 0/0.
+            // A column that is constant after centering has colSumSq 0; with lambdaL2 = 0 the
+            // denominator is then 0, so its coefficient is kept at 0.
             for (var i = 0; i < n; i++) s += X[i][j] * X[i][j];
             colSumSq[j] = s;
         }
@@ -570,7 +570,8 @@ public static class RegressionSolvers
                 for (var i = 0; i < n; i++) rho += X[i][j] * r[i];
 
                 // Lasso: soft-threshold lambdaL1 * n (since gradient of (1/2)||r||^2 w.r.t. beta is -X'r)
-                var newBeta = SoftThreshold(rho, n * lambdaL1) / (colSumSq[j] + n * lambdaL2);
+                var denom   = colSumSq[j] + n * lambdaL2;
+                var newBeta = denom > 0 ? SoftThreshold(rho, n * lambdaL1) / denom : 0.0;
                 var change  = Math.Abs(newBeta - beta[j]);
                 if (change > maxChange) maxChange = change;
                 beta[j] = newBeta;
@@ -940,7 +941,7 @@ public static class RegressionSolvers
             var beta = SolveOLSRaw(Z, y, n, Z.GetLength(1));
             if (beta == null) break;
 
-            // Update breakpoint: psi_new = psi - beta_ind / beta_psi
+            // Update breakpoint: psi_new = psi + beta_ind / beta_psi
             // Where beta_psi = coefficient of (x-psi)_+, beta_ind = coefficient of indicator
             var betaPsi = beta[1 + pOther];      // coefficient of (x-psi)_+ (slope 2 - slope 1)
             var betaInd = beta[1 + pOther + 1];  // coefficient of indicator (-1)
@@ -952,10 +953,10 @@ public static class RegressionSolvers
                 break;
             }
 
-            // For example betaInd = 0.3 and betaPsi = 1.5 give deltaPsi = 0.2, so psi moves down
+            // For example betaInd = 0.3 and betaPsi = 1.5 give deltaPsi = 0.2, so psi moves up
             // by 0.2.
             var deltaPsi = betaInd / betaPsi;
-            var newPsi = psi - deltaPsi;
+            var newPsi = psi + deltaPsi;
 
             // Constrain psi to be strictly within data range
             newPsi = Math.Max(sortedX[1], Math.Min(sortedX[n - 2], newPsi));
@@ -1092,8 +1093,8 @@ public static class RegressionSolvers
 
             // Despite its name this holds the updated psi value, not a difference; when the slope
             // change is near zero the breakpoint stays put.
-            var deltaPsi1 = (Math.Abs(betaPsi1) > 1e-10) ? psi1 - betaInd1 / betaPsi1 : psi1;
-            var deltaPsi2 = (Math.Abs(betaPsi2) > 1e-10) ? psi2 - betaInd2 / betaPsi2 : psi2;
+            var deltaPsi1 = (Math.Abs(betaPsi1) > 1e-10) ? psi1 + betaInd1 / betaPsi1 : psi1;
+            var deltaPsi2 = (Math.Abs(betaPsi2) > 1e-10) ? psi2 + betaInd2 / betaPsi2 : psi2;
 
             var newPsi1 = Math.Max(sortedX[1], Math.Min(sortedX[n - 2], deltaPsi1));
             var newPsi2 = Math.Max(sortedX[1], Math.Min(sortedX[n - 2], deltaPsi2));
