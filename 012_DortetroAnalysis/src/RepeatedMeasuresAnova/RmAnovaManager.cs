@@ -404,19 +404,32 @@ public class RmAnovaManager
         // === Sphericity correction (GG, HF) ===
         if (p >= 3)
         {
-            // Covariance matrix of the conditions
+            // Covariance matrix of the conditions, pooled within between-subject groups
+            var sphCenter = new double[sc, p];
+            for (int k2 = 0; k2 < sc; k2++)
+            {
+                for (int j = 0; j < p; j++)
+                {
+                    double sm = 0; int cnt = 0;
+                    for (int k3 = 0; k3 < sc; k3++)
+                    {
+                        if (D_group[k3] == D_group[k2]) { sm += D[k3, j]; cnt++; }
+                    }
+                    sphCenter[k2, j] = sm / cnt;
+                }
+            }
+            int sphDf = System.Math.Max(sc - D_group.Distinct().Count(), 1);
             var Sig = MathNet.Numerics.LinearAlgebra.Matrix<double>.Build.Dense(p, p);
             for (int i = 0; i < p; i++)
             {
                 for (int j = 0; j < p; j++)
                 {
-                    double ci = condMeans[i], cj2 = condMeans[j];
                     double sum = 0;
                     for (int k2 = 0; k2 < sc; k2++)
                     {
-                        sum += (D[k2, i] - ci) * (D[k2, j] - cj2);
+                        sum += (D[k2, i] - sphCenter[k2, i]) * (D[k2, j] - sphCenter[k2, j]);
                     }
-                    Sig[i, j] = sum / (sc - 1);
+                    Sig[i, j] = sum / sphDf;
                 }
             }
 
