@@ -312,6 +312,22 @@ internal static class RmAnovaPostHocTester
     {
         try
         {
+            // Friedman needs complete blocks: subjects with any missing cell are dropped (listwise).
+            int[] completeRows = Enumerable.Range(0, n).Where(i => Enumerable.Range(0, k).All(j => !double.IsNaN(D[i, j]))).ToArray();
+            if (completeRows.Length < n)
+            {
+                double[,] complete = new double[completeRows.Length, k];
+                for (int r = 0; r < completeRows.Length; r++)
+                {
+                    for (int j = 0; j < k; j++)
+                    {
+                        complete[r, j] = D[completeRows[r], j];
+                    }
+                }
+                D = complete;
+                n = completeRows.Length;
+            }
+
             // Fewer than two subjects or levels leaves all Friedman fields on the result unset.
             if (n < 2 || k < 2)
             {
@@ -322,8 +338,7 @@ internal static class RmAnovaPostHocTester
             double[,] ranks = new double[n, k];
             for (int i = 0; i < n; i++)
             {
-                // Each subject's row is ranked alone; NaN cells are not removed and take part in
-                // the ordering.
+                // Each subject's row is ranked alone; only complete rows remain at this point.
                 List<(double Value, int Col)> indexed = Enumerable.Range(0, k).Select(j => (Value: D[i, j], Col: j)).OrderBy(x => x.Value).ToList();
                 // Assign ranks with tie handling (average ranks)
                 int pos = 0;
