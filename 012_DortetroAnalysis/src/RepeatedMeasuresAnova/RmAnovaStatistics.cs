@@ -44,10 +44,9 @@ internal static class RmAnovaStatistics
         if (s > 0 && pillaiTrace < s)
         {
             double F_Pillai = ((2 * n + s + 1) / (2 * m + s + 1)) * (pillaiTrace / (s - pillaiTrace));
-            // Casting m and n to int truncates them, so for half-integer values the degrees of
-            // freedom come out lower than the exact 2m and 2n forms would give.
-            int df1_P = s * (2 * (int)m + s + 1);
-            int df2_P = s * (2 * (int)n + s + 1);
+            // The degrees of freedom use the exact 2m and 2n forms, which are whole numbers.
+            int df1_P = s * (int)(2 * m + s + 1);
+            int df2_P = s * (int)(2 * n + s + 1);
             if (df1_P <= 0) df1_P = p * dfH;
             if (df2_P <= 0) df2_P = p * dfE;
             result.PillaiF = F_Pillai;
@@ -60,16 +59,17 @@ internal static class RmAnovaStatistics
         double wilksLambda = lambdas.Aggregate(1.0, (acc, lam) => acc / (1 + lam));
         result.Wilks = wilksLambda;
         // With a single nonzero root, the F transform of Wilks' lambda is exact with degrees of
-        // freedom p and dfE − p + 1.
+        // freedom p·dfH and dfE − p + 1.
         if (s == 1)
         {
+            int df1_W = p * dfH;
             int df2_W = dfE - p + 1;
-            double F_Wilks = df2_W > 0 ? ((double)df2_W / p) * ((1 - wilksLambda) / wilksLambda) : 0.0;
+            double F_Wilks = df2_W > 0 ? ((double)df2_W / df1_W) * ((1 - wilksLambda) / wilksLambda) : 0.0;
             result.WilksF = F_Wilks;
-            result.WilksDf1 = p;
+            result.WilksDf1 = df1_W;
             result.WilksDf2 = df2_W;
-            if (p > 0 && df2_W > 0 && F_Wilks > 0)
-                result.WilksP = 1.0 - new FisherSnedecor(p, df2_W).CumulativeDistribution(F_Wilks);
+            if (df1_W > 0 && df2_W > 0 && F_Wilks > 0)
+                result.WilksP = 1.0 - new FisherSnedecor(df1_W, df2_W).CumulativeDistribution(F_Wilks);
         }
         else
         {
@@ -91,21 +91,23 @@ internal static class RmAnovaStatistics
 
         double hotellingT2 = lambdas.Sum();
         result.Hotelling = hotellingT2;
-        // With s = 1, Hotelling's trace times dfE / p is exactly F(p, dfE).
+        // With s = 1, Hotelling's trace times (dfE − p + 1) / (p·dfH) is exactly F(p·dfH, dfE − p + 1).
         if (s == 1)
         {
-            double F_Hotelling = hotellingT2 * dfE / p;
+            int df1_Hs = p * dfH;
+            int df2_Hs = dfE - p + 1;
+            double F_Hotelling = df2_Hs > 0 ? hotellingT2 * df2_Hs / df1_Hs : 0.0;
             result.HotellingF = F_Hotelling;
-            result.HotellingDf1 = p;
-            result.HotellingDf2 = dfE;
-            if (p > 0 && dfE > 0 && F_Hotelling > 0)
-                result.HotellingP = 1.0 - new FisherSnedecor(p, dfE).CumulativeDistribution(F_Hotelling);
+            result.HotellingDf1 = df1_Hs;
+            result.HotellingDf2 = df2_Hs;
+            if (df1_Hs > 0 && df2_Hs > 0 && F_Hotelling > 0)
+                result.HotellingP = 1.0 - new FisherSnedecor(df1_Hs, df2_Hs).CumulativeDistribution(F_Hotelling);
         }
         else
         {
             double F_Hotelling = (hotellingT2 / s) * (2.0 * (s * n + 1)) / (s * (2.0 * m + s + 1));
-            int df1_H = s * (2 * (int)m + s + 1);
-            int df2_H = 2 * (int)(s * n + 1);
+            int df1_H = s * (int)(2 * m + s + 1);
+            int df2_H = (int)(2 * (s * n + 1));
             result.HotellingF = F_Hotelling;
             result.HotellingDf1 = df1_H;
             result.HotellingDf2 = df2_H;
