@@ -32,24 +32,37 @@ public static class StatisticalUtils
         // 20 = 0.5.
         double x = df1 * f / (df1 * f + df2);
         double halfLambda = lambda / 2;
-        // Weight of the j = 0 Poisson term, e^(-λ/2); later weights come from the recurrence, not
-        // from factorials.
-        double poissonWeight = Math.Exp(-halfLambda);
+        // Weight of the Poisson term at the mode, computed in log space so it cannot underflow;
+        // the other weights come from the recurrence, not from factorials.
+        int mode = (int)Math.Floor(halfLambda);
+        double modeWeight = Math.Exp(-halfLambda + mode * Math.Log(halfLambda) - SpecialFunctions.GammaLn(mode + 1));
+        double poissonWeight = modeWeight;
         double sum = 0;
 
         // The cap of 1000 terms bounds the work when λ is large and terms decay slowly.
-        for (int j = 0; j < 1000; j++)
+        for (int j = mode; j < mode + 1000; j++)
         {
             double beta = SpecialFunctions.BetaRegularized(df1 / 2 + j, df2 / 2, x);
             double term = poissonWeight * beta;
             sum += term;
             // Stops only after a few terms and once a term is negligible relative to the running
             // sum; the floor keeps the test meaningful while the sum is still near zero.
-            if (j > 5 && Math.Abs(term) < 1e-14 * Math.Max(sum, 1e-15))
+            if (j > mode + 5 && Math.Abs(term) < 1e-14 * Math.Max(sum, 1e-15))
                 break;
             // Poisson recurrence w(j+1) = w(j)·(λ/2)/(j+1), e.g. λ = 4: 0.135, 0.271, 0.271,
             // 0.180, …
             poissonWeight *= halfLambda / (j + 1);
+        }
+
+        // Terms below the mode, using the reverse recurrence w(j-1) = w(j)·j/(λ/2).
+        poissonWeight = modeWeight * mode / halfLambda;
+        for (int j = mode - 1; j >= 0; j--)
+        {
+            double term = poissonWeight * SpecialFunctions.BetaRegularized(df1 / 2 + j, df2 / 2, x);
+            sum += term;
+            if (j < mode - 5 && Math.Abs(term) < 1e-14 * Math.Max(sum, 1e-15))
+                break;
+            poissonWeight *= j / halfLambda;
         }
 
         // Clamps rounding drift so callers can use 1 - CDF as a probability.
