@@ -700,11 +700,11 @@ public static class CoxProportionalHazards
                 var score0 = new double[p];
                 var info0 = new double[p, p];
 
-                foreach (double t in idxOrder.Where(i => obs[i].evt).Select(i => obs[i].time).Distinct().OrderBy(t => t))
+                foreach (var (t, st) in idxOrder.Where(i => obs[i].evt).Select(i => (obs[i].time, obsStrata[i])).Distinct().OrderBy(q => q.Item1))
                 {
-                    var riskSet = idxOrder.Where(i => obs[i].time >= t).ToList();
+                    var riskSet = idxOrder.Where(i => obs[i].time >= t && obsStrata[i] == st).ToList();
                     if (riskSet.Count == 0) continue;
-                    var eventSet = idxOrder.Where(i => obs[i].time == t && obs[i].evt).ToList();
+                    var eventSet = idxOrder.Where(i => obs[i].time == t && obs[i].evt && obsStrata[i] == st).ToList();
 
                     var xSumEvent = new double[p];
                     var xSumRisk = new double[p];
@@ -729,7 +729,7 @@ public static class CoxProportionalHazards
                         for (int l = 0; l < eventSet.Count; l++)
                             for (int j = 0; j < p; j++)
                                 for (int k = 0; k < p; k++)
-                                    info0[j, k] += P[j, k];
+                                    info0[j, k] += P[j, k] * (riskSet.Count - eventSet.Count) / Math.Max(riskSet.Count - 1, 1);
                         continue;
                     }
 
@@ -1257,7 +1257,7 @@ public static class CoxProportionalHazards
                 // Cumulative baseline hazard at each observation's event time
                 var obsCumHazard = new double[n];
                 double cumHazard = 0;
-                foreach (double t in Enumerable.Range(0, n).Where(i => events[i]).Select(i => times[i]).Distinct().OrderBy(t => t))
+                foreach (double t in Enumerable.Range(0, n).Select(i => times[i]).Distinct().OrderBy(t => t))
                 {
                     var eventAt = Enumerable.Range(0, n).Count(i => times[i] == t && events[i]);
 
