@@ -312,18 +312,18 @@ public static class ParametricSurvivalFitter
                     else
                     {
                         var q2 = q * q;
-                        var w = q2 * Math.Exp(q * z);
+                        var w = Math.Exp(q * z) / q2;
                         double logSurv, logDens;
                         try
                         {
-                            var lower = MathNet.Numerics.SpecialFunctions.GammaLowerRegularized(1.0 / q2, w / q2);
+                            var lower = MathNet.Numerics.SpecialFunctions.GammaLowerRegularized(1.0 / q2, w);
                             // The sign of Q decides which tail of the gamma CDF gives survival:
                             // the upper tail for Q > 0 and the lower tail for Q < 0.
                             logSurv = q > 0
                                 ? Math.Log(Math.Max(1 - lower, 1e-300))
                                 : Math.Log(Math.Max(lower, 1e-300));
-                            logDens = Math.Log(Math.Max(q2, 1e-10)) + (1.0 / q2 - 1) * Math.Log(w / q2) - w / q2
-                                      - MathNet.Numerics.SpecialFunctions.GammaLn(1.0 / q2) + q * z - Math.Log(sigma) - logT[i];
+                            logDens = Math.Log(Math.Max(Math.Abs(q), 1e-10)) + (1.0 / q2) * Math.Log(w) - w
+                                      - MathNet.Numerics.SpecialFunctions.GammaLn(1.0 / q2) - Math.Log(sigma) - logT[i];
                         }
                         catch (Exception ex)
                         {
@@ -348,9 +348,9 @@ public static class ParametricSurvivalFitter
                 convIterations = outer + 1;
                 // 1D search for Q (grid-based optimisation)
                 var bestQ = qGG;
-                // 0.01 stands in for Q = 0. It falls just under the lognormal-limit threshold used
+                // 0.0 stands for Q = 0. It falls under the lognormal-limit threshold used
                 // above.
-                var Qgrid = new[] { -2.0, -1.0, -0.5, 0.01, 0.5, 1.0, 2.0, 3.0 };
+                var Qgrid = new[] { -2.0, -1.0, -0.5, 0.0, 0.5, 1.0, 2.0, 3.0 };
                 var bestQVal = double.MaxValue;
                 foreach (var qTry in Qgrid)
                 {
@@ -618,7 +618,7 @@ public static class ParametricSurvivalFitter
                     // is applied. For example, n = 25 and D = 0.2 give λ ≈ 1.026.
                     var Lambda = (sqrtN + 0.12 + 0.11 / sqrtN) * D;
                     // Asymptotic Kolmogorov CDF approximation
-                    model.KSPValue = 2 * Math.Exp(-2 * Lambda * Lambda);
+                    model.KSPValue = Math.Min(1, 2 * Math.Exp(-2 * Lambda * Lambda));
 
                     // Anderson-Darling statistic (on probability scale)
                     var adSum = 0.0;
