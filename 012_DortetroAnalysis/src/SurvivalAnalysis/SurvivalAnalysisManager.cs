@@ -1125,13 +1125,12 @@ public class SurvivalAnalysisManager
                 var allObs = new List<(double time, bool isCensored)>();
                 for (int i = 0; i < n; i++)
                 {
-                    // Every subject whose event type is not the primary one counts as censored
-                    // here, including subjects with a competing event. So this step function
-                    // treats competing events as censoring as well as true censoring.
-                    allObs.Add((times[i], !(eventType[i] == primaryEvent))); // censored if not this event
+                    // Only subjects without a positive event code count as censored here, so
+                    // this step function estimates the true censoring distribution.
+                    allObs.Add((times[i], eventType[i] <= 0)); // censored if no event
                 }
 
-                // KM for censoring distribution (treat competing events as censored)
+                // KM for censoring distribution (competing events are not censoring)
                 var sortedAll = allObs.OrderBy(o => o.Item1).ToList();
                 var distinctTimes = sortedAll.Select(o => o.Item1).Distinct().OrderBy(t => t).ToList();
 
