@@ -577,7 +577,28 @@ public class SurvivalAnalysisParameter : ObservableObject, IAnalysisParameter, I
     /// <summary>
     /// Export the output options.
     /// </summary>
-    public IPresentationOptions ExportOptions() => OutputOptions;
+    public IPresentationOptions ExportOptions()
+    {
+        OutputOptions.PerformStepwise = PerformStepwise;
+        OutputOptions.StepwiseIncludeInteractions = StepwiseIncludeInteractions;
+        OutputOptions.UseFirthPenalization = UseFirthPenalization;
+        OutputOptions.ShowAFTModel = ShowAFTModel;
+        OutputOptions.ComputeTimeDependentAUC = ComputeTimeDependentAUC;
+        OutputOptions.ComputeBootstrapHR = ComputeBootstrapHR;
+        OutputOptions.ShowAdjustedSurvival = ShowAdjustedSurvival;
+        OutputOptions.ComputeNRI = ComputeNRI;
+        OutputOptions.ComputeUnoCStatistic = ComputeUnoCStatistic;
+        OutputOptions.ShowParametricGOF = ShowParametricGOF;
+        OutputOptions.ShowExtendedCompetingRisks = ShowExtendedCompetingRisks;
+        OutputOptions.ShowAssumptionSummary = ShowAssumptionSummary;
+        OutputOptions.ShowAPAFormat = ShowAPAFormat;
+        OutputOptions.ShowDiagnosticPlotData = ShowDiagnosticPlotData;
+        OutputOptions.ShowReproductionCode = ShowReproductionCode;
+        OutputOptions.ShowRiskScoreDeciles = ShowRiskScoreDeciles;
+        OutputOptions.ShowCalibrationPlot = ShowCalibrationPlot;
+        OutputOptions.ShowModelComparison = ShowModelComparison;
+        return OutputOptions;
+    }
 
     /// <summary>
     /// Import presentation options including analysis settings.
