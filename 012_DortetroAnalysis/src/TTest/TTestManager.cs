@@ -278,14 +278,16 @@ public class TTestManager
         {
             if (parameter.Data1.Length != parameter.Data2.Length)
             {
-                // Mutating Paired on the caller's object and calling recursively routes the same
-                // parameter into the unpaired branches. Warnings added here are replaced by
-                // ComputeValidationWarnings in that call.
+                // Paired is cleared on the caller's object for the recursive call, which routes the
+                // same parameter into the unpaired branches, and is restored afterwards. The warning
+                // is added to the result of that call.
                 parameter.Paired = false;
-                tTestResult.ValidationWarnings ??= new List<string>();
-                tTestResult.ValidationWarnings.Add(
+                TTestResult unpairedResult = PerformTTest(parameter); // unpaired t-test calculation
+                parameter.Paired = true;
+                unpairedResult.ValidationWarnings ??= new List<string>();
+                unpairedResult.ValidationWarnings.Add(
                     $"Paired test not possible (n₁={parameter.Data1.Length} ≠ n₂={parameter.Data2.Length}). Switched to unpaired t-Test.");
-                return PerformTTest(parameter); // unpaired t-test calculation
+                return unpairedResult;
             }
 
             double[] pairedData1 = parameter.SwapDirection ? parameter.Data2 : parameter.Data1;
@@ -509,14 +511,17 @@ public class TTestManager
             tTestResult.MeanCIUpper2 = tTestResult.Mean2 + tCrit2 * tTestResult.SE2;
         }
 
-        // Set shared fields used by both unpaired and paired paths
-        tTestResult.TStatistic = tTestResult.TStat;
-        // Unpaired df is always n1 + n2 − 2. Welch df is stored separately in WelchDF.
-        tTestResult.DegreesOfFreedom = parameter.OneSample
-            ? parameter.Data1.Length - 1
-            : parameter.Paired
+        // Set shared fields used by both unpaired and paired paths (the ratio paired path sets its own)
+        if (!(!parameter.OneSample && parameter.Paired && parameter.AssumeNormalDistribution && parameter.RatioPaired))
+        {
+            tTestResult.TStatistic = tTestResult.TStat;
+            // Unpaired df is always n1 + n2 − 2. Welch df is stored separately in WelchDF.
+            tTestResult.DegreesOfFreedom = parameter.OneSample
                 ? parameter.Data1.Length - 1
-                : parameter.Data1.Length + parameter.Data2.Length - 2;
+                : parameter.Paired
+                    ? parameter.Data1.Length - 1
+                    : parameter.Data1.Length + parameter.Data2.Length - 2;
+        }
 
         // Bayesian t-test
         if (parameter.PerformBayesian && !parameter.OneSample && parameter.Data1 != null && parameter.Data2 != null)
@@ -854,6 +859,25 @@ public class TTestManager
     {
         try
         {
+            // One-sample Cohen's d: (mean − reference) / SD
+            if (param.TestType == TTestTypes.OneSampleT)
+            {
+                double[] x = param.Data1;
+                int nOne = x.Length;
+                double mOne = x.Average();
+                double sdOne = Math.Sqrt(x.Sum(v => (v - mOne) * (v - mOne)) / (nOne - 1));
+                if (sdOne > 0)
+                {
+                    double zOne = new MathNet.Numerics.Distributions.Normal().InverseCumulativeDistribution(1 - param.Alpha / 2);
+                    double dOne = (mOne - param.ReferenceValue) / sdOne;
+                    double seOne = Math.Sqrt(1.0 / nOne + dOne * dOne / (2 * nOne));
+                    tTestResult.CohensD = dOne;
+                    tTestResult.CohensDCILower = dOne - zOne * seOne;
+                    tTestResult.CohensDCIUpper = dOne + zOne * seOne;
+                }
+                return;
+            }
+
             double[] s1 = param.Data1;
             double[] s2 = param.Data2;
             int n1 = s1.Length;
@@ -1290,7 +1314,8 @@ public class TTestManager
                 warnings.Add($"Shapiro-Wilk rejects normality. Consider a non-parametric alternative (Mann-Whitney/Wilcoxon).");
         }
 
-        // This replaces the whole list, dropping any warnings added earlier in this call.
+        // Warnings added earlier in this call are kept ahead of these.
+        if (tTestResult.ValidationWarnings != null) warnings.InsertRange(0, tTestResult.ValidationWarnings);
         tTestResult.ValidationWarnings = warnings;
     }
 
@@ -1442,6 +1467,14 @@ public class TTestManager
             pyCode.AppendLine(CultureInfo.InvariantCulture, $"# y = [...]  # {name2}");
             pyCode.AppendLine("stats.ttest_rel(x, y)");
         }
+        else if (!param.AssumeNormalDistribution && param.Paired)
+        {
+            rCode.AppendLine("# Wilcoxon signed-rank test");
+            rCode.AppendLine("wilcox.test(x, y, paired = TRUE, alternative = \"two.sided\")");
+            pyCode.AppendLine("# Wilcoxon signed-rank test");
+            pyCode.AppendLine("from scipy import stats");
+            pyCode.AppendLine("stats.wilcoxon(x, y, alternative='two-sided')");
+        }
         else if (!param.AssumeNormalDistribution && !param.Paired)
         {
             rCode.AppendLine("# Mann-Whitney U test");
@@ -1520,11 +1553,11 @@ public class TTestManager
         tTestResult.PrattW = W;
 
         // Normal approximation
-        double mW = nNonZero * (nNonZero + 1) / 4.0;
-        double varW = nNonZero * (nNonZero + 1) * (2.0 * nNonZero + 1) / 24.0;
+        double mW = ((double)n * (n + 1) - (double)zeroCount * (zeroCount + 1)) / 4.0;
+        double varW = ((double)n * (n + 1) * (2.0 * n + 1) - (double)zeroCount * (zeroCount + 1) * (2.0 * zeroCount + 1)) / 24.0;
 
         // Tie correction
-        var tieGroups = ranks.GroupBy(r => r).Where(g => g.Count() > 1);
+        var tieGroups = ranks.Where((r, idx) => diffs[idx] != 0).GroupBy(r => r).Where(g => g.Count() > 1);
         foreach (var tg in tieGroups)
         {
             double ties = tg.Count();

@@ -27,6 +27,22 @@ public class GroupComparisonTests
     }
 
     [Fact]
+    public void TTest_OneSampleCohensD()
+    {
+        // Mean 3 against reference 1 with SD √2.5: d = 2/√2.5 ≈ 1.2649.
+        var p = new TTestParameter(null!, TestPreferences.Service)
+        {
+            OneSample = true,
+            ReferenceValue = 1,
+            Data1 = new double[] { 1, 2, 3, 4, 5 },
+        };
+
+        var r = new TTestManager().PerformTTest(p);
+
+        Assert.Equal(2 / Math.Sqrt(2.5), r.CohensD, 8);
+    }
+
+    [Fact]
     public void OneWayAnova_ClassicF()
     {
         // Groups (1,2,3), (4,5,6), (7,8,9): SSB = 3·(9+0+9) = 54 on 2 df, SSW = 6 on 6 df → F = 27.
