@@ -847,10 +847,9 @@ namespace Dortetro.Analysis.TwoWayAnova
                     var fitRed = XreducedMarg.Multiply(betaRed);
                     var resRed = y - fitRed;
                     double rssRed = resRed.DotProduct(resRed);
-                    // Unlike ComputeTypeIISS, this version keeps the higher-order terms that
-                    // contain the effect. Its value therefore matches a Type III style drop-one
-                    // difference.
-                    result.TypeIISS[result.Effects[i].Name] = Math.Max(0, rssRed - rssFull);
+                    // The reported value comes from ComputeTypeIISS, which leaves out the
+                    // higher-order terms that contain the effect.
+                    result.TypeIISS[result.Effects[i].Name] = ComputeTypeIISS(i, effectSpecs, effectColRange, totalCols, X, y, N);
                 }
             }
             catch (Exception ex) { _logger.LogDebug(ex, "Type I/II SS comparison computation failed (non-critical)"); }
@@ -952,10 +951,9 @@ namespace Dortetro.Analysis.TwoWayAnova
                         {
                             double fCritical = new FisherSnedecor(effect.Df, dfE).InverseCumulativeDistribution(1.0 - parameter.Alpha);
 
-                            // The search runs on mid in [0,5], and mid is mapped to f² =
-                            // mid/(1-mid). Above 1 that ratio turns negative, so the value
-                            // returned is the bisection point, not an η².
-                            double lo = 0.0, hi = 5.0;
+                            // The search runs on partial η² = mid in [0,1), and mid is mapped to
+                            // f² = mid/(1-mid), so the value returned is a partial η².
+                            double lo = 0.0, hi = 1.0;
                             for (int iter = 0; iter < 100; iter++)
                             {
                                 double mid = (lo + hi) / 2.0;
@@ -1154,8 +1152,8 @@ namespace Dortetro.Analysis.TwoWayAnova
 
         /// <summary>
         /// Assigns letters greedily. Each pass takes, in groupNames order, the remaining groups
-        /// that are not significantly different from any group already taken. Each group receives
-        /// exactly one letter.
+        /// that are not significantly different from any group already taken, then adds already
+        /// lettered groups that are compatible with all of them, so a group can get several letters.
         /// </summary>
         private static Dictionary<string, string> ComputeCLD(
             List<TukeyResultEntry> tukeyResults,
@@ -1182,6 +1180,15 @@ namespace Dortetro.Analysis.TwoWayAnova
                 foreach (string g in groupNames)
                 {
                     if (!remaining.Contains(g)) continue;
+                    bool canJoin = group.All(existing =>
+                        !sigPairs.Contains((existing, g)) &&
+                        !sigPairs.Contains((g, existing)));
+                    if (canJoin)
+                        group.Add(g);
+                }
+                foreach (string g in groupNames)
+                {
+                    if (remaining.Contains(g)) continue;
                     bool canJoin = group.All(existing =>
                         !sigPairs.Contains((existing, g)) &&
                         !sigPairs.Contains((g, existing)));
