@@ -13,6 +13,8 @@ internal static class VarianceTests
     /// </summary>
     public static TestResult Bartlett(double[][] groups)
     {
+        // Groups with fewer than two values carry no variance information (zero degrees of freedom).
+        groups = groups.Where(g => g.Length >= 2).ToArray();
         int k = groups.Length;
         // With fewer than two groups there is nothing to compare; reports no evidence of
         // heterogeneity.
