@@ -205,6 +205,20 @@ public class NonlinearRegressionParameter:ObservableObject, IAnalysisParameter, 
     }
 
     /// <summary>
+    /// Used when loading a saved template. Values not present in the JSON keep these defaults.
+    /// </summary>
+    [JsonConstructor]
+    private NonlinearRegressionParameter()
+    {
+        _preferencesService = null!;
+        AnalysisType = AllAnalysisTypes.NonlinearRegression;
+        Groups = [];
+        Alpha = 0.05;
+        PerformNormalDistributionTests = true;
+        IncompleteTuples = [];
+    }
+
+    /// <summary>
     /// Only the first two names are kept, matching the two slots, X and Y.
     /// </summary>
     public NonlinearRegressionParameter(PreferencesService preferencesService, List<string> possibleNames) : this(preferencesService)
@@ -519,7 +533,12 @@ public class NonlinearRegressionParameter:ObservableObject, IAnalysisParameter, 
     /// <summary>
     /// This returns the live OutputOptions instance, not a snapshot.
     /// </summary>
-    public IPresentationOptions ExportOptions() => OutputOptions;
+    public IPresentationOptions ExportOptions()
+    {
+        OutputOptions.ShowResidualPlotData = ShowResidualPlotData;
+        OutputOptions.ComputeInfluenceDiagnostics = ComputeInfluenceDiagnostics;
+        return OutputOptions;
+    }
 
     /// <summary>
     /// Only options of the nonlinear-regression type are accepted. Any other implementation is
@@ -533,8 +552,7 @@ public class NonlinearRegressionParameter:ObservableObject, IAnalysisParameter, 
         // here.
         OutputOptions = typed;
         // Two settings exist both on this class and on the output options. They are copied over so
-        // the analysis flags follow the imported presentation choices. ExportOptions does not copy
-        // them back the other way.
+        // the analysis flags follow the imported presentation choices; ExportOptions copies them back.
         ShowResidualPlotData = typed.ShowResidualPlotData;
         ComputeInfluenceDiagnostics = typed.ComputeInfluenceDiagnostics;
     }

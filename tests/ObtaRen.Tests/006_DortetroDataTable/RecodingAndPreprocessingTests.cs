@@ -38,6 +38,35 @@ public class RecodingAndPreprocessingTests
     }
 
     [Fact]
+    public void Numeric_recoding_keeps_the_values_of_excluded_rows()
+    {
+        var s = Groups();
+        s.SetRowExcluded(1, true);
+        var def = new RecodingDefinition { SourceColumnName = "Y" };
+        def.Pipeline.Rules.Add(new NumericTransformRule { Op = NumericOp.Clip, ParamA = 1.5, ParamB = 2.5 });
+        s.SetColumnRecoding("Y2", def);
+
+        Assert.True(s.MaterializeColumnRecoding("Y2"));
+        s.SetRowExcluded(1, false);
+        Assert.Equal(new[] { 2.5, 1.5, 2.0 }, s.GetNumericVector("Y2"));
+    }
+
+    [Fact]
+    public void Numeric_column_is_binned_into_labels()
+    {
+        var s = Groups();
+        var bins = new NumericBinRule();
+        bins.Bins.Add(new BinDefinition { Low = 0, High = 2, Label = "low" });
+        bins.Bins.Add(new BinDefinition { Low = 2, High = 4, Label = "high" });
+        var def = new RecodingDefinition { SourceColumnName = "Y" };
+        def.Pipeline.Rules.Add(bins);
+        s.SetColumnRecoding("Band", def);
+
+        Assert.True(s.MaterializeColumnRecoding("Band"));
+        Assert.Equal(new[] { "high", "low", "high" }, s.GetCategoricalVector("Band"));
+    }
+
+    [Fact]
     public void Pipeline_becomes_a_chain_of_computed_columns()
     {
         var s = Groups();
@@ -47,9 +76,19 @@ public class RecodingAndPreprocessingTests
             new TransformCenter("ignored"),
         });
 
-        Assert.Equal("Y_lin_centered", last);
-        Assert.Equal(new[] { 7.0, 3.0, 5.0 }, s.GetNumericVector("Y_lin"));
+        Assert.Equal("Y_lin2_1_centered", last);
+        Assert.Equal(new[] { 7.0, 3.0, 5.0 }, s.GetNumericVector("Y_lin2_1"));
         Assert.Equal(new[] { 2.0, -2.0, 0.0 }, s.GetNumericVector(last));
+    }
+
+    [Fact]
+    public void Linear_steps_with_other_parameters_do_not_reuse_a_column()
+    {
+        var s = Groups();
+        PreprocessingCompiler.Apply(s, new PreprocessingStep[] { new TransformLinear("Y", 2, 1) });
+        string col = PreprocessingCompiler.Apply(s, new PreprocessingStep[] { new TransformLinear("Y", 10, 0) });
+
+        Assert.Equal(new[] { 30.0, 10.0, 20.0 }, s.GetNumericVector(col));
     }
 
     [Theory]

@@ -62,6 +62,15 @@ public class PlotFactoryTests
     }
 
     [Fact]
+    public void BarPlot_horizontal_puts_the_value_range_on_the_x_axis()
+    {
+        var (_, root) = Build(new PortablePlotlyBarPlotFactory(), new TestPlotDataSource { Bars = Bars }, c => c with { Bar = new BarOptions(HorizontalBars: true) });
+        var layout = root.GetProperty("layout");
+        Assert.Equal(new[] { 0, 5.25 }, Nums(layout.GetProperty("xaxis").GetProperty("range")));
+        Assert.False(layout.GetProperty("yaxis").TryGetProperty("range", out _));
+    }
+
+    [Fact]
     public void BarScatter_overlays_the_raw_points_on_the_bars()
     {
         var (_, root) = Build(new PortablePlotlyBarScatterPlotFactory(), new TestPlotDataSource { Bars = Bars, Boxes = Group });
@@ -190,6 +199,14 @@ public class PlotFactoryTests
     }
 
     [Fact]
+    public void LineChart_keeps_negative_values_in_range_when_a_value_is_missing()
+    {
+        var src = new TestPlotDataSource { Scatter = new[] { new ScatterPointSeries("A", new[] { new ScatterPoint(1, -2, 0), new ScatterPoint(2, double.NaN, 1), new ScatterPoint(3, 3, 2) }) } };
+        var (spec, _) = Build(new PortablePlotlyLineChartFactory(), src);
+        Assert.Equal(-2.25, spec.Axes.YMin, 9); // -2 less 5% of the span -2..3
+    }
+
+    [Fact]
     public void Lollipop_pairs_a_stem_with_a_head()
     {
         var (_, root) = Build(new PortablePlotlyLollipopPlotFactory(), new TestPlotDataSource { Scatter = TwoSeries });
@@ -268,6 +285,15 @@ public class PlotFactoryTests
     }
 
     [Fact]
+    public void ScatterPoints_keeps_rows_in_step_when_a_point_has_no_y()
+    {
+        var src = new TestPlotDataSource { Scatter = new[] { new ScatterPointSeries("A", new[] { new ScatterPoint(1, 2, 0), new ScatterPoint(2, double.NaN, 1), new ScatterPoint(3, 5, 2) }) } };
+        var (_, root) = Build(new PortablePlotlyScatterPointsFactory(), src);
+        Assert.Equal(new double[] { 1, 3 }, Nums(Trace(root, 0).GetProperty("x")));
+        Assert.Equal(new double[] { 0, 2 }, Nums(Trace(root, 0).GetProperty("customdata")));
+    }
+
+    [Fact]
     public void StackedArea_sizes_the_axis_to_the_stacked_sum()
     {
         var (spec, root) = Build(new PortablePlotlyStackedAreaPlotFactory(), new TestPlotDataSource { Scatter = TwoSeries });
@@ -281,6 +307,13 @@ public class PlotFactoryTests
         var (_, root) = Build(new PortablePlotlyStackedBarPlotFactory(), new TestPlotDataSource { Bars = Bars });
         Assert.Equal("stack", Str(root.GetProperty("layout"), "barmode"));
         Assert.Equal(new double[] { 3, 5 }, Nums(Trace(root, 0).GetProperty("y")));
+    }
+
+    [Fact]
+    public void StackedBars_in_percent_mode_span_the_hundred()
+    {
+        var (spec, _) = Build(new PortablePlotlyStackedBarPlotFactory(), new TestPlotDataSource { Bars = Bars }, c => c with { StackedBar = new StackedBarOptions(FullStacked: true) });
+        Assert.Equal(105, spec.Axes.YMax, 9); // 100 plus 5%
     }
 
     [Fact]

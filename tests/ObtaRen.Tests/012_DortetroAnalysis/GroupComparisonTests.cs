@@ -27,6 +27,22 @@ public class GroupComparisonTests
     }
 
     [Fact]
+    public void TTest_OneSampleCohensD()
+    {
+        // Mean 3 against reference 1 with SD √2.5: d = 2/√2.5 ≈ 1.2649.
+        var p = new TTestParameter(null!, TestPreferences.Service)
+        {
+            OneSample = true,
+            ReferenceValue = 1,
+            Data1 = new double[] { 1, 2, 3, 4, 5 },
+        };
+
+        var r = new TTestManager().PerformTTest(p);
+
+        Assert.Equal(2 / Math.Sqrt(2.5), r.CohensD, 8);
+    }
+
+    [Fact]
     public void OneWayAnova_ClassicF()
     {
         // Groups (1,2,3), (4,5,6), (7,8,9): SSB = 3·(9+0+9) = 54 on 2 df, SSW = 6 on 6 df → F = 27.
@@ -59,6 +75,25 @@ public class GroupComparisonTests
 
         Assert.Equal(8.0, r.Statistic, 8);
         Assert.Equal(1.0, r.KendallW, 8);
+    }
+
+    [Fact]
+    public void Friedman_NemenyiPValue()
+    {
+        // Same data: mean ranks 1 and 3 for a and c, SE √(k(k+1)/(6n)) = √0.5, so z = 2√2 and
+        // p = 2(1 − Φ(2.8284)) = 0.004678.
+        var p = new FriedmanTestParameter
+        {
+            NumericVector = new double[] { 1, 2, 3, 2, 5, 9, 0, 4, 6, 3, 7, 8 },
+            ConditionData = new[] { "a", "b", "c", "a", "b", "c", "a", "b", "c", "a", "b", "c" },
+            BlockData = new[] { "1", "1", "1", "2", "2", "2", "3", "3", "3", "4", "4", "4" },
+            PostHocMethod = FriedmanPostHocMethod.Nemenyi,
+        };
+
+        var r = new FriedmanTestManager().PerformFriedmanTest(p);
+
+        var ac = Assert.Single(r.PostHocPairs, x => x.Group1 == "a" && x.Group2 == "c");
+        Assert.Equal(2 * (1 - Normal.CDF(0, 1, 2 * Math.Sqrt(2))), ac.RawPValue, 8);
     }
 
     [Fact]
