@@ -6,7 +6,7 @@ namespace ObtaRen.Desktop.ViewModels;
 
 public sealed partial class DesignBuilderViewModel : ObservableObject, IRunExclusionSource, IDisposable
 {
-    // ── Step 6 Phase 3: Eval Surface ──────────────────────────────────────────
+    // ── Eval Surface ──────────────────────────────────────────
     [ObservableProperty] private double[,]? _evalSurface;
     /// <summary>
     /// Nothing ties this flag to EvalSurface; code that assigns the surface must set it too, since
@@ -15,7 +15,7 @@ public sealed partial class DesignBuilderViewModel : ObservableObject, IRunExclu
     [ObservableProperty] private bool _hasEvalResult;
     [ObservableProperty] private bool _show3D;
 
-    // ── Step 6 Phase 4: Prediction Profiler ──────────────────────────────────
+    // ── Prediction Profiler ──────────────────────────────────
     [ObservableProperty] private PredictionProfiler? _profiler;
     [ObservableProperty] private IReadOnlyList<string>? _profilerFactorNames;
     /// <summary>
@@ -23,11 +23,11 @@ public sealed partial class DesignBuilderViewModel : ObservableObject, IRunExclu
     /// </summary>
     [ObservableProperty] private string _profilerResponseName = "Response";
 
-    // ── Step 6 Phase 4: Cartesian slice view ─────────────────────────────────
+    // ── Cartesian slice view ─────────────────────────────────
     [ObservableProperty] private string _cartesianXName;
     [ObservableProperty] private string _cartesianYName;
 
-    // ── Step 6 Phase 5: Diagnostics ──────────────────────────────────────────
+    // ── Diagnostics ──────────────────────────────────────────
     [ObservableProperty] private double[]? _residVsFitX;
     /// <summary>
     /// The generated setter notifies only when the field is reassigned, so editing an existing
@@ -44,10 +44,10 @@ public sealed partial class DesignBuilderViewModel : ObservableObject, IRunExclu
     [ObservableProperty] private double[]? _qQSample;
     [ObservableProperty] private double[]? _residHistogram;
 
-    // ── Step 6 Phase 6: Desirability & Custom Design ─────────────────────────
+    // ── Desirability & Custom Design ─────────────────────────
     [ObservableProperty] private IReadOnlyList<DesirabilityTrace>? _desirabilityTraces;
 
-    // ── Step 6 Phase 7: Graphics / Power tab ─────────────────────────────────
+    // ── Graphics / Power tab ─────────────────────────────────
     /// <summary>
     /// Number of columns in the Graphics Overview grid (default 2).
     /// Set by user via the cols spinbox in DesignBuilderView.
@@ -100,14 +100,14 @@ public sealed partial class DesignBuilderViewModel : ObservableObject, IRunExclu
     /// </summary>
     [ObservableProperty] private double _robustOptSpread;
 
-    // ── Surploads Phase 3 — validation panel ─────────────────────────────────
+    // ── validation panel ─────────────────────────────────
     [ObservableProperty] private string _validationText = string.Empty;
     /// <summary>
     /// Kept separately from ValidationText and must be updated with it.
     /// </summary>
     [ObservableProperty] private bool _hasValidation;
 
-    // ── Surploads Phase 4 — Pareto front ─────────────────────────────────────
+    // ── Pareto front ─────────────────────────────────────
     [ObservableProperty] private IReadOnlyList<ParetoSolutionRow>? _paretoRows;
     /// <summary>
     /// Assigning the row already selected raises no notification, because the generated setter
@@ -119,10 +119,10 @@ public sealed partial class DesignBuilderViewModel : ObservableObject, IRunExclu
     /// </summary>
     [ObservableProperty] private bool _hasPareto;
 
-    // ── Surploads Phase 6 — sensitivity / operating window ───────────────────
+    // ── sensitivity / operating window ───────────────────
     [ObservableProperty] private string _sensitivityText = string.Empty;
     [ObservableProperty] private bool _hasSensitivity;
 
-    // ── Phase 7–11: Optimization chart data ───────────────────────────────────
+    // ── Optimization chart data ───────────────────────────────────
     [ObservableProperty] private OverlaySliceResult? _overlaySliceData;
 }
