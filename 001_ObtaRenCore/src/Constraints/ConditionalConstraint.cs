@@ -3,7 +3,7 @@ using ObtaRen.Core.Factors;
 namespace ObtaRen.Core.Constraints;
 
 /// <summary>
-/// A conditional constraint (D.5 of <c>elementy-rozsireni.md</c>) — "when A, then B" in its
+/// A conditional constraint — "when A, then B" in its
 /// general shape: the <c>IF</c> part is a level pattern (the same allow-list semantics as
 /// <see cref="DisallowedCombination"/>; see <see cref="LevelPattern"/>), and the <c>THEN</c>
 /// part is any other <see cref="IConstraint"/> — for a continuous ≤/≥ (heat-then-hold) or a level

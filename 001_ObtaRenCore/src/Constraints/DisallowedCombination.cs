@@ -3,7 +3,7 @@ using ObtaRen.Core.Factors;
 namespace ObtaRen.Core.Constraints;
 
 /// <summary>
-/// A disallowed level combination (D.5 of <c>elementy-rozsireni.md</c>, strand 4.#2) — e.g.
+/// A disallowed level combination — e.g.
 /// temperature ≥ 80 together with catalyst gel: a trial that cannot be run. A point is
 /// infeasible when it carries every factor level the pattern names; the pattern need not name a
 /// level of each factor; a factor not named is don't-care. The companion to

@@ -3,9 +3,9 @@ using ObtaRen.Core.Factors;
 namespace ObtaRen.Core.Constraints;
 
 /// <summary>
-/// Feasibility diagnostics for an experimental region (strand 4.#1): what fraction of the
+/// Feasibility diagnostics for an experimental region: what fraction of the
 /// region is realizable and which constraints cut the most — the prerequisite of a usable
-/// constraint-aware design (secondary subcase 2.1.1.b).
+/// constraint-aware design.
 /// </summary>
 public static class FeasibilityAnalyzer
 {
@@ -18,7 +18,7 @@ public static class FeasibilityAnalyzer
     /// <summary>
     /// <paramref name="volumeSamples"/> and <paramref name="seed"/> drive the deterministic
     /// (fixed-seed) Monte Carlo estimate of the feasible fraction — the verification, not the
-    /// construction, of a feasibility claim (secondary subcase 2.1.1.b).
+    /// construction, of a feasibility claim.
     /// </summary>
     public static FeasibilityReport Analyze(
         ConstraintSet set,

@@ -6,7 +6,7 @@ using ObtaRen.Core.Localization;
 namespace ObtaRen.Core.Constraints;
 
 /// <summary>
-/// Parses user-entered linear factor constraints (strand 4.#1) — e.g.
+/// Parses user-entered linear factor constraints — e.g.
 /// <c>0.8*Temperature + 0.5*Time &lt;= 1</c> in a factor's coded <c>[-1, +1]</c> units, or read
 /// in its <see cref="UnitSpace.Natural"/> units. The left-hand side goes through
 /// <see cref="ConstraintExpressionParser"/>; an expression of degree two or more is rejected.

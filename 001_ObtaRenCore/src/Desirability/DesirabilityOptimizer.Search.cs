@@ -22,7 +22,7 @@ public sealed class DesirabilityOptimizer
     private const double SameSettingTolerance = 0.001;
 
     // ---------------------------------------------------------------
-    // Phase‑4.5 desirabilized factors.
+    // Desirabilized factors.
     // ---------------------------------------------------------------
 
     /// <summary>Matches each factor‑desirability goal to its factor index (case‑sensitive), dropping unmatched goals.</summary>
@@ -97,7 +97,7 @@ public sealed class DesirabilityOptimizer
             throw new ArgumentException("At least one response is required.", nameof(responses));
         options ??= new DesirabilityOptions();
 
-        // A mixture factor must go through the mixture optimiser (Stage 3.6): the general
+        // A mixture factor must go through the mixture optimiser: the general
         // one would read the stored equal-share coded levels as computed natural amounts.
         foreach (Factor factor in factors)
             if (factor.Type == FactorType.Mixture)
@@ -115,7 +115,7 @@ public sealed class DesirabilityOptimizer
         // in CleanOverall divides by it.
         double weightSum = responses.Sum(r => r.Response.Importance);
 
-        // Phase 4.5 desirabilized factors: resolved goals joining the overall objective
+        // Desirabilized factors: resolved goals joining the overall objective
         // (geometric). Unmatched names are dropped.
         var factorGoals = ResolveFactorGoals(options.FactorGoals, factors);
         foreach (var fg in factorGoals)
@@ -298,7 +298,7 @@ public sealed class DesirabilityOptimizer
 
         // Keep only the 5 best *distinct* alternates: one per basin, best first
         // (a fixed design with few candidates yields fewer distinct points). The displayed
-        // alternates are the full objective (with robust/factor-goal terms) — Phase 4.5 fold-in.
+        // alternates are the full objective (with robust/factor-goal terms).
         var distinct = Distinct(refined.Where(a => a.OverallDesirability > 0).OrderByDescending(a => a.OverallDesirability), bestPoint, k)
             .Take(5)
             .ToList();

@@ -7,7 +7,7 @@ using System.Linq;
 namespace Dortetro.Analysis.Regression;
 
 /// <summary>
-/// Cook's distance for OLS multi-predictor fits (#71). Identifies
+/// Cook's distance for OLS multi-predictor fits. Identifies
 /// influential observations whose deletion would substantially
 /// change the coefficient estimates.
 ///

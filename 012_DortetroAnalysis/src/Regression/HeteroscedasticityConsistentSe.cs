@@ -5,7 +5,7 @@ namespace Dortetro.Analysis.Regression;
 /// <summary>
 /// Heteroscedasticity-consistent (HC) standard errors for OLS — the
 /// White / Eicker-Huber-White variance estimator that doesn't assume
-/// homoscedastic errors (#47/#66).
+/// homoscedastic errors.
 ///
 /// **Theory** (White 1980; Davidson + MacKinnon 1993 ER3):
 ///   Sandwich form: Cov(β̂) = (X'X)⁻¹ · (X' · Ω̂ · X) · (X'X)⁻¹

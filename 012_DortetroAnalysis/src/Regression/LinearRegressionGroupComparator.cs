@@ -10,7 +10,7 @@ namespace Dortetro.Analysis.Regression;
 
 /// <summary>
 /// Pairwise comparison of per-group regression coefficients.
-/// Extracted from LinearRegressionParameter (#599) — operates entirely
+/// Extracted from LinearRegressionParameter — operates entirely
 /// on inputs (parameter + result) so it can be unit-tested without
 /// standing up a full parameter object.
 ///

@@ -6,7 +6,7 @@ using System.Text.RegularExpressions;
 namespace Dortetro.Desktop.OutputRendering;
 
 /// <summary>
-/// Applies interactive appearance edits to the renderer's plot spec. Phase 1 scope:
+/// Applies interactive appearance edits to the renderer's plot spec. Scope:
 /// plot title, text annotations, ellipses (confidence regions), per-trace colour/name,
 /// pie hole. Takes an in-memory <c>JsonObject</c> so several edits can be applied and
 /// the result serialised once by the caller.
@@ -187,7 +187,7 @@ public sealed partial class PlotSpecPatcher
     private static string? TryGetString(JsonNode? node)
         => node is JsonValue v ? (v.TryGetValue<string>(out var s) ? s : null) : null;
 
-    /// <summary>Phase 1b — per-trace appearance setters (Plotly trace updates).</summary>
+    /// <summary>Per-trace appearance setters (Plotly trace updates).</summary>
     public void SetTraceName(int index, string name)
     {
         var traces = _root["data"]?.AsArray();
@@ -470,7 +470,7 @@ public sealed partial class PlotSpecPatcher
     }
 
     /// <summary>
-    /// Phase 3 — pin a categorical axis to an explicit label order. Writes Plotly's
+    /// Pin a categorical axis to an explicit label order. Writes Plotly's
     /// <c>categoryorder: "array"</c> plus <c>categoryarray: [...]</c> on the axis
     /// branch when <paramref name="orderedCategories"/> is non-empty; clears those keys
     /// when it is null or empty. <paramref name="axisKey"/> is one of <c>"xaxis"</c>

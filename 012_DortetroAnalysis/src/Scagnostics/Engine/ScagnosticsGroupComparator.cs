@@ -1,7 +1,7 @@
 namespace Dortetro.Analysis.Scagnostics.Engine;
 
 /// <summary>
-/// Phase-17 sub-feature C: Group Comparator.
+/// Group Comparator.
 /// Teilt die Daten in mehrere Gruppen (anhand einer oder mehrerer kategorialer
 /// Spalten) und wendet pro Gruppe independently den Scagnostics-Matrix an.
 /// Ergebnis: Pro-Gruppe-Matrix + Per-Measure-Range-Heatmap zum
@@ -10,7 +10,7 @@ namespace Dortetro.Analysis.Scagnostics.Engine;
 /// primär um Group-Comparator-Erweiterung.
 ///
 /// Group-Level-Komposition: Bei mehreren Group-Columns wird die Kombination
-/// als "A|B"-Key zusammengesetzt — gleicher Mode wie Phase 15 / H12 Pivot-Tabellen.
+/// als "A|B"-Key zusammengesetzt — gleicher Mode wie Pivot-Tabellen.
 /// </summary>
 public static class ScagnosticsGroupComparator
 {
@@ -20,14 +20,14 @@ public static class ScagnosticsGroupComparator
     /// Group-Level-Composition: bei mehreren Group-Columns wird die Kombination
     /// als "A|B"-Key zusammengesetzt — User sieht "Niedrig|Premium" als Gruppen-
     /// Header. Trennzeichen ist die U+7C-Pipe (nicht USV, da User-Strings
-    /// typischerweise keine Pipes enthalten — Phase-15-Pivot-Konvention).
+    /// typischerweise keine Pipes enthalten — Pivot-Konvention).
     /// </summary>
     public const string LevelSeparator = "|";
 
     public sealed record GroupResult(string GroupLevel, int RowCount, ScagnosticsMatrix.Result Matrix);
 
     /// <summary>Per-Measure-Range pro Spalten-Paar — Min/Max über alle Gruppen,
-    /// für die Inter-Group-Heatmap (Phase-17-Statistica-Reference C).</summary>
+    /// für die Inter-Group-Heatmap.</summary>
     public sealed record PerMeasureRange(int IndexI, int IndexJ,
         string ColumnNameI, string ColumnNameJ,
         string MeasureName, double Min, double Max, double Range,
