@@ -79,13 +79,13 @@ public static class LimitedValueService
         {
             // No metadata → no policies → return an empty report + the
             // defensive copy (one Dictionary alloc; zero column copies).
-            return new LimitedValueApplyResult(new LimitedValueReport(), (IReadOnlyDictionary<string, double[]>)working);
+            return new LimitedValueApplyResult(new LimitedValueReport(), working);
         }
 
         // Copy-on-write swaps cloned arrays into working, not into the caller's dictionary, which
         // is what keeps the input map unchanged.
         LimitedValueReport report = ApplyCore(working, metadata, copyOnWrite: true);
-        return new LimitedValueApplyResult(report, (IReadOnlyDictionary<string, double[]>)working);
+        return new LimitedValueApplyResult(report, working);
     }
 
     /// <summary>

@@ -78,7 +78,7 @@ public static class WideToTidyMigrator
                     factors: factorValues.Count > 0 ? new Dictionary<string, string?>(factorValues, StringComparer.Ordinal) : null,
                     numericValue: value.Value,
                     subject: subjectValue,
-                    replicate: replicateForThisRow <= 1 && !replicateValue.HasValue ? (int?)null : replicateForThisRow);
+                    replicate: replicateForThisRow <= 1 && !replicateValue.HasValue ? null : replicateForThisRow);
             }
         }
         return target;
