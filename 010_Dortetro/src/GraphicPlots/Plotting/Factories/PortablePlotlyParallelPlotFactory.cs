@@ -101,10 +101,10 @@ public sealed class PortablePlotlyParallelPlotFactory : IPlotSpecFactory
         // Exactly one trace entry, because BuildParcoordsTrace emits a single trace.
         var perTrace = new List<IReadOnlyList<IReadOnlyList<int>>>
         {
-            (IReadOnlyList<IReadOnlyList<int>>)rows,
+            rows,
         };
         return new PlotSpecRowMapping(
-            (IReadOnlyList<IReadOnlyList<IReadOnlyList<int>>>)perTrace);
+            perTrace);
     }
 
     /// <summary>

@@ -76,7 +76,7 @@ public sealed class PortablePlotlyPieChartFactory : IPlotSpecFactory
             Type   = "pie",
             Labels = labels,
             Values = values,
-            Hole   = holeFraction > 0 ? holeFraction : (double?)null,
+            Hole   = holeFraction > 0 ? holeFraction : null,
             Sort   = false,
             Direction = "clockwise",
             Marker = new PlotlyMarker
