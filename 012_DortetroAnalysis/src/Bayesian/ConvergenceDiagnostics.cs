@@ -303,7 +303,7 @@ public static class ConvergenceDiagnostics
 
             // Bartlett weights drop linearly to zero just past H; for H = 3 the weights are 0.75,
             // 0.5 and 0.25, which keeps the estimate non-negative.
-            double w = 1.0 - (double)lag / (H + 1.0);
+            double w = 1.0 - lag / (H + 1.0);
             spec += 2.0 * w * acov;
         }
 

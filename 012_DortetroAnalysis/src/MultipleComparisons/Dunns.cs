@@ -174,7 +174,7 @@ namespace Dortetro.Analysis.MultipleComparisons
             double n = 0;
             foreach (var sample in listList)
             {
-                n += (double)sample.Count;
+                n += sample.Count;
             }
 
             meanRankDifference = difference;

@@ -13,7 +13,7 @@ internal static class AndersonDarlingPValue
 
         // Small-sample correction of A². Example: n = 20, A² = 0.5 gives 0.5 × (1 + 0.0375 +
         // 0.005625) = 0.5216.
-        double modifiedStatistic = a2 * (1.0 + 0.75 / n + 2.25 / ((double)n * (double)n));
+        double modifiedStatistic = a2 * (1.0 + 0.75 / n + 2.25 / ((double)n * n));
         double p;
 
         // The branch thresholds decide which formula applies; values of 10 or more give p = 0.

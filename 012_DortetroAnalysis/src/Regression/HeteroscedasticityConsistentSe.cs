@@ -106,7 +106,7 @@ public static class HeteroscedasticityConsistentSe
                     weights[i] = ri2;
                     break;
                 case HcVariant.HC1:
-                    weights[i] = ri2 * (double)n / (n - p);
+                    weights[i] = ri2 * n / (n - p);
                     break;
                 case HcVariant.HC2:
                 {

@@ -192,7 +192,7 @@ public static class RobustAnova
 
             // Distinct seeds per chain (seed+1, seed+1001, …) keep chains different yet
             // reproducible; with no seed each chain seeds itself.
-            int? chainSeed = opt.RandomSeed.HasValue ? opt.RandomSeed.Value + c * 1000 + 1 : (int?)null;
+            int? chainSeed = opt.RandomSeed.HasValue ? opt.RandomSeed.Value + c * 1000 + 1 : null;
 
             chainResults[c] = MetropolisHastings.Run(
                 initialTheta: initTheta,

@@ -260,11 +260,11 @@ public class DendrogramLinkage
                     LinkageMethod.Ward =>
                         // Lance-Williams for Ward (on squared distances):
                         // d²(merged,k) = ((n_i+n_k)·d_ik + (n_j+n_k)·d_jk − n_k·d_ij) / (n_i+n_j+n_k)
-                        ((ni + size[k]) * dik + (nj + size[k]) * djk - size[k] * minDist) / (double)(ni + nj + size[k]),
+                        ((ni + size[k]) * dik + (nj + size[k]) * djk - size[k] * minDist) / (ni + nj + size[k]),
                     LinkageMethod.Centroid =>
                         // Centroid (on squared distances):
                         // (n_i·d_ik + n_j·d_jk)/(n_i+n_j) − (n_i·n_j / (n_i+n_j)²)·d_ij
-                        (ni * dik + nj * djk) / (double)(ni + nj) - (double)ni * nj / ((double)(ni + nj) * (ni + nj)) * minDist,
+                        (ni * dik + nj * djk) / (ni + nj) - (double)ni * nj / ((double)(ni + nj) * (ni + nj)) * minDist,
                     LinkageMethod.Median =>
                         // Median (on squared distances):
                         // ½·d_ik + ½·d_jk − ¼·d_ij
