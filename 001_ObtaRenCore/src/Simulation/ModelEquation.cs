@@ -77,7 +77,7 @@ public sealed class ModelEquation
             rhsText = text[(equals + 1)..];
         }
 
-        if (!ConstraintExpressionParser.TryParse(rhsText, factorNames, out var poly, out var warning, out error))
+        if (!ConstraintExpressionParser.TryParse(rhsText, factorNames, out var poly, out _, out error))
             return false;
 
         // The constant is carried as a term with no powers, so Evaluate needs no separate
@@ -88,7 +88,7 @@ public sealed class ModelEquation
         if (Math.Abs(poly.ConstantPart) > 0 || terms.Count == 0)
             terms.Add(new ConstraintTerm(new Dictionary<string, int>(StringComparer.Ordinal), poly.ConstantPart));
 
-        // The written text is the display; a parser warning does not replace it.
+        // The written text is the display; the parser's rendered display does not replace it.
         equation = new ModelEquation(terms, rhsText.Trim());
         return true;
     }
