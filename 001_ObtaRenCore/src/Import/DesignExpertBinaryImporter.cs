@@ -396,7 +396,7 @@ public static class DesignExpertBinaryImporter
                     Monomials = [.. monomials.Select(m =>
                         new ImportedMonomial(m.Coefficient,
                             [.. Enumerable.Range(0, factors.Count).Select(i =>
-                                i < m.Powers.Length ? (int)m.Powers[i] : 0)]))]
+                                i < m.Powers.Length ? m.Powers[i] : 0)]))]
                 });
             }
         }
