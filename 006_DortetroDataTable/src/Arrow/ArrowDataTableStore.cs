@@ -1953,7 +1953,7 @@ namespace Dortetro.DataTable.Arrow
             meta.DataType = wantNumerical ? Enums.ColumnDataTypes.Numerical : Enums.ColumnDataTypes.Categorical;
             TypedColumn rebuilt = wantNumerical
                 ? new NumericColumn(col.Name, _rowCount, meta)
-                : (TypedColumn)new CategoricalColumn(col.Name, _rowCount, meta);
+                : new CategoricalColumn(col.Name, _rowCount, meta);
             rebuilt.IsHidden = col.IsHidden;
             rebuilt.DefaultValue = col.DefaultValue;
             rebuilt.RestoreSnapshot(originalValues);
