@@ -136,7 +136,7 @@ public sealed partial class PlotSpecPatcher
             "max"              => "max",
             "q1"               => "q1",
             "q3"               => "q3",
-            _                  => (string?)null,   // "mean" or unknown → leave bar heights unchanged
+            _                  => null,   // "mean" or unknown → leave bar heights unchanged
         };
         // Returning here leaves barHeightType already written to meta, so the flag can change even
         // when no bar heights are rewritten.

@@ -386,8 +386,8 @@ public sealed class PortablePlotlyBarPlotFactory : IPlotSpecFactory
             Type = "bar",
             Name = series.Name,
             Orientation = horizontal ? "h" : null,
-            X = horizontal ? (object)yValues : (opts.SortByValue ? (object)labels : xValues),
-            Y = horizontal ? (opts.SortByValue ? (object)labels : xValues) : yValues,
+            X = horizontal ? yValues : (opts.SortByValue ? labels : xValues),
+            Y = horizontal ? (opts.SortByValue ? labels : xValues) : yValues,
             Marker = new PlotlyMarker
             {
                 Color = fillColor,

@@ -265,7 +265,7 @@ public sealed class PortablePlotlyLineChartFactory : IPlotSpecFactory
             bool isNullY = double.IsNaN(p.Y) || double.IsInfinity(p.Y);
 
             xValues.Add(p.X);
-            yValues.Add(isNullY ? null : (double?)p.Y);
+            yValues.Add(isNullY ? null : p.Y);
 
             // Resolve the X-axis label for the hover text:
             //   Date-time formats  → X is an OLE automation date, shown as a day.
