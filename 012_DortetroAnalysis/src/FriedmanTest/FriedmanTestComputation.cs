@@ -180,7 +180,7 @@ namespace Dortetro.Analysis.FriedmanTest
             {
                 for (int j = 0; j < k; j++) a += ranks[i, j] * ranks[i, j];
             }
-            double s = rankSums.Sum(r => r * r) / (double)n;
+            double s = rankSums.Sum(r => r * r) / n;
 
             // A − ΣR²/n is zero when all ranks are tied. Rounding can push it slightly below zero,
             // and in that case no pairs are returned.

@@ -1433,7 +1433,7 @@ namespace Dortetro.Analysis.KMeansClustering
                     int inter = 0;
                     foreach (int id in origSet) if (bootSet.Contains(id)) inter++;
                     int union = origSet.Count + bootSet.Count - inter;
-                    double jac = union > 0 ? (double)inter / (double)union : 0;
+                    double jac = union > 0 ? (double)inter / union : 0;
                     if (jac > best) { best = jac; bestB = g; }
                 }
                 matchMap[c] = bestB;

@@ -1603,7 +1603,7 @@ public class LmmManager
                 double pVal = 1.0;
                 if (fStat > 0 && count > 0 && denDf > 0)
                 {
-                    try { pVal = 1 - new MathNet.Numerics.Distributions.FisherSnedecor((double)count, denDf).CumulativeDistribution(fStat); }
+                    try { pVal = 1 - new MathNet.Numerics.Distributions.FisherSnedecor(count, denDf).CumulativeDistribution(fStat); }
                     catch (Exception ex)
                     {
                         _logger.LogDebug(ex, "MMRM Type III: F-distribution evaluation failed");
@@ -1707,7 +1707,7 @@ public class LmmManager
                 {
                     // An unknown component discards the whole term, so no partial interaction gets
                     // added.
-                    result.ValidationWarnings.Add((string)$"Interaction '{term}': '{comp}' is not a fixed effect; term skipped.");
+                    result.ValidationWarnings.Add($"Interaction '{term}': '{comp}' is not a fixed effect; term skipped.");
                     valid = false;
                     break;
                 }

@@ -1076,7 +1076,7 @@ public class LogisticRegressionManager
             for (int i = 0; i < n; i++)
             {
                 result.DevianceResidualVsFitted.Add((predProb[i], result.DevianceResiduals[i]));
-                result.LeveragePlotData.Add(((double)(i + 1), result.Leverage[i]));
+                result.LeveragePlotData.Add((i + 1, result.Leverage[i]));
             }
         }
 

@@ -231,7 +231,7 @@ namespace Dortetro.Analysis.MultinomialRegression
 
             // Adjusted Count R2: (Accuracy - null) / (1 - null), where null = max marginal share
             double nullShare = Enumerable.Range(0, k)
-                .Select(kk => (double)yIndex.Count(yi => yi == kk)).Max() / (double)n;
+                .Select(kk => (double)yIndex.Count(yi => yi == kk)).Max() / n;
             // nullShare is the accuracy of always predicting the commonest category. For example,
             // with 60 of 100 in one category and accuracy 0.8, the adjusted value is (0.8-0.6)/0.4
             // = 0.5.

@@ -84,10 +84,10 @@ public class MultipleTTestsManager
                 // group 1.
                 for (int idx = 0; idx < n1; idx++) rankSum1 += ranks[idx];
                 double u1 = rankSum1 - n1 * (n1 + 1.0) / 2.0;
-                double u2 = (double)n1 * (double)n2 - u1;
+                double u2 = (double)n1 * n2 - u1;
                 double uMin = Math.Min(u1, u2);
                 double uMean = n1 * n2 / 2.0;
-                double uSd = Math.Sqrt((double)n1 * (double)n2 * (n1 + n2 + 1) / 12.0);
+                double uSd = Math.Sqrt((double)n1 * n2 * (n1 + n2 + 1) / 12.0);
                 // The smaller U is used, so this z is never positive. The two-sided normal p
                 // treats both signs alike. No tie correction is made to the variance.
                 tStat = uSd > 0.0 ? (uMin - uMean) / uSd : 0.0;
@@ -454,7 +454,7 @@ public class MultipleTTestsManager
 
         // With n = 100, r = 20 and q = 0.05, the factor is 80/100 · 1.05 = 0.84. max(1, …) keeps
         // the factor above zero when every test is rejected.
-        double qScaled = (double)Math.Max(1, n - bhRejections) / (double)n * (1.0 + q);
+        double qScaled = (double)Math.Max(1, n - bhRejections) / n * (1.0 + q);
 
         // Stage 2: BH step-up with the scaled factor.
         double prev = 1.0;
@@ -546,7 +546,7 @@ public class MultipleTTestsManager
         }
         if (parameter.Correction == CorrectionMethod.None && nTests > 1)
             list.Add("⚠ No multiple-testing correction applied — inflated family-wise error rate.");
-        double num4 = ((nTests > 0) ? ((double)results.Count((RowTestResult r) => r.Significant) / (double)nTests) : 0.0);
+        double num4 = ((nTests > 0) ? ((double)results.Count((RowTestResult r) => r.Significant) / nTests) : 0.0);
         if (num4 > 0.5 && nTests >= 20)
             list.Add($"⚠ {num4 * 100.0:F0}% of tests are significant — verify data quality and assumptions.");
         return list;

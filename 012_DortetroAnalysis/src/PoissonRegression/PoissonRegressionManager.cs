@@ -290,7 +290,7 @@ public class PoissonRegressionManager
 
         // AIC / BIC
         double aic = -2.0 * ll + 2.0 * pFull;
-        double bic = -2.0 * ll + pFull * Math.Log((double)n);
+        double bic = -2.0 * ll + pFull * Math.Log(n);
 
         // Goodness-of-fit tests (deviance and Pearson chi2)
         double devianceGOF = residualDeviance;
@@ -744,10 +744,10 @@ public class PoissonRegressionManager
                 // BIC-style correction for the extra parameters. The ZIP has 2·pFull parameters
                 // and the Poisson has pFull, so the difference is pFull·ln(n)/2. For pFull = 3 and
                 // n = 100 this is ≈ 6.91.
-                double rawZVuong = ((2 * pFull - pFull) * Math.Log((double)n)) / 2.0;
+                double rawZVuong = ((2 * pFull - pFull) * Math.Log(n)) / 2.0;
                 // Vuong z = (Σ m_i - correction) / (√n · sd). A positive value favours the ZIP. A
                 // near-zero sd gives 0, meaning no preference.
-                double vuongZ = sdScore > 1e-12 ? (sumScore - rawZVuong) / (Math.Sqrt((double)n) * sdScore) : 0.0;
+                double vuongZ = sdScore > 1e-12 ? (sumScore - rawZVuong) / (Math.Sqrt(n) * sdScore) : 0.0;
                 double vuongP = PValueHelpers.TwoSidedNormal(vuongZ);
 
                 result.VuongZ = vuongZ;

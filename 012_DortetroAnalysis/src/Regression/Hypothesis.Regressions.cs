@@ -704,7 +704,7 @@ namespace Dortetro.Analysis.Regression
                 if (match is null || !match.IsConstantPerGroup) return null;
                 // Returns null when the parameter is not marked constant per group, or when this
                 // group has no stored value; in that case the group is fitted.
-                return match.PerGroupValues.TryGetValue(groupName, out var value) ? value : (double?)null;
+                return match.PerGroupValues.TryGetValue(groupName, out var value) ? value : null;
             }
 
             // Formats the number as plain invariant-culture decimal text with no exponent, so it

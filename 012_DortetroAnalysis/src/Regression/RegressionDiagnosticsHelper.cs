@@ -338,7 +338,7 @@ public static class RegressionDiagnosticsHelper
     public static double ComputeBIC(double sse, int n, int parameterCount)
     {
         if (n <= 0) return double.NaN;
-        return n * Math.Log(Math.Max(sse, 1e-15) / n) + Math.Log((double)n) * parameterCount;
+        return n * Math.Log(Math.Max(sse, 1e-15) / n) + Math.Log(n) * parameterCount;
     }
 
     /// <summary>

@@ -296,7 +296,7 @@ public static class RegressionSolvers
         var loss = n * sigma + sumSq + sumHuberExtra + alpha * ridgePenalty;
         // d(loss)/d(sigma): from n*sigma: n; from sumSq=sum(r_i^2)/sigma: -sumSq/sigma;
         // from the Huber extra term: -numOutlier*epsilon^2.
-        grad[p + 1] = n - (double)numOutlier * epsilon * epsilon - sumSq / sigma;
+        grad[p + 1] = n - numOutlier * epsilon * epsilon - sumSq / sigma;
         return (loss, grad);
     }
 

@@ -1283,8 +1283,8 @@ public class RmAnovaManager
         double s2 = sigma_e2 + k * sigma_u2;
         if (s > 0 && s2 > 0)
         {
-            double f = (double)(n - 1);
-            double g = (double)(k - 1);
+            double f = n - 1;
+            double g = k - 1;
 
             // −2 log-likelihood (REML) — full form
             double neg2LL = (n * k - k) * System.Math.Log(2 * System.Math.PI)

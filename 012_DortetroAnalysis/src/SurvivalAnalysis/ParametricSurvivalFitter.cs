@@ -239,7 +239,7 @@ public static class ParametricSurvivalFitter
             // log b starts at the log of the exponential rate estimate, which is the Gompertz
             // hazard when c = 0. The rate is floored at 1e-6 so the log stays finite when there
             // are no events.
-            var etaG0 = Math.Log(Math.Max((double)d.Count(x => x) / t.Sum(), 1e-6));
+            var etaG0 = Math.Log(Math.Max(d.Count(x => x) / t.Sum(), 1e-6));
             var cG0 = 0.01;
             // Nelder-Mead optimization for Gompertz log-likelihood
             var fGM = (double logB, double c) =>

@@ -394,7 +394,7 @@ public class SurvivalAnalysisManager
                         // unchanged.
                         double h = (double)entry.NEvents / entry.NAtRisk;
                         cumHaz += h;
-                        cumUncertainty += (double)entry.NEvents / ((double)entry.NAtRisk * entry.NAtRisk);
+                        cumUncertainty += entry.NEvents / ((double)entry.NAtRisk * entry.NAtRisk);
                     }
                     naList.Add((entry.Time, cumHaz, Math.Sqrt(cumUncertainty)));
                 }
@@ -564,7 +564,7 @@ public class SurvivalAnalysisManager
                 // term is skipped to avoid dividing by zero.
                 if (nAtRisk > nEvents)
                 {
-                    greenwoodSum += (double)nEvents / ((double)nAtRisk * (nAtRisk - nEvents));
+                    greenwoodSum += nEvents / ((double)nAtRisk * (nAtRisk - nEvents));
                 }
                 double se = s * Math.Sqrt(greenwoodSum);
                 // These are plain (linear) Greenwood limits, clipped to the range [0, 1].
@@ -873,7 +873,7 @@ public class SurvivalAnalysisManager
                 {
                     // The Greenwood term uses a 1e-10 offset to avoid dividing by zero when nRisk
                     // equals d.
-                    vSum += d / ((double)nRisk * (nRisk - d + 1e-10));
+                    vSum += d / (nRisk * (nRisk - d + 1e-10));
                     sCI *= (1.0 - (double)d / nRisk);
                 }
                 double sVal = sCI * Math.Sqrt(vSum);
@@ -958,7 +958,7 @@ public class SurvivalAnalysisManager
                     double integral = (tau - t) * st; // approximate area under remaining curve
                     // The 1e-10 term keeps the denominator positive when every subject at risk has
                     // the event at t.
-                    varSum += d / ((double)nRisk * (nRisk - d + 1e-10)) * integral * integral;
+                    varSum += d / (nRisk * (nRisk - d + 1e-10)) * integral * integral;
                 }
                 nRisk -= d + c;
             }
@@ -1381,7 +1381,7 @@ public class SurvivalAnalysisManager
                     {
                         // Math.Max(1, …) keeps the Greenwood denominator at least 1 when every
                         // subject at risk has the event.
-                        gwSum += (double)d / ((double)cumN * Math.Max(1, cumN - d));
+                        gwSum += d / ((double)cumN * Math.Max(1, cumN - d));
                         s *= (1.0 - (double)d / cumN);
                     }
                     cumN -= d + c;
