@@ -78,14 +78,13 @@ public sealed class FactorDesirability
         object? raw = _factor.ToNatural(coded);
         // A result that is neither double nor int is parsed from its invariant-culture text; if
         // that fails, the coded value itself is used.
-        double result = raw switch
+        return raw switch
         {
             double d => d,
             int i => i,
             null => coded,
             _ => double.TryParse(raw.ToString(), NumberStyles.Float, CultureInfo.InvariantCulture, out double p) ? p : coded,
         };
-        return result;
     }
 
     private static (double Low, double High) NaturalRange(Factor factor)
