@@ -103,7 +103,7 @@ public sealed class NumericTransformRule : RecodingRule
         // digits throws. Clip throws when ParamA exceeds ParamB. Log with base 10 turns 100 into
         // 2, and a base of 0 or 1 falls back to the natural log. Zero gives -Infinity and
         // negatives give NaN.
-        double result = Op switch
+        return Op switch
         {
             NumericOp.Round => Math.Round(value, (int)Math.Max(0, ParamA), MidpointRounding.AwayFromZero),
             NumericOp.Scale => value * ParamA + ParamB,
@@ -113,6 +113,5 @@ public sealed class NumericTransformRule : RecodingRule
                 : Math.Log(value),
             _ => value,
         };
-        return result;
     }
 }
