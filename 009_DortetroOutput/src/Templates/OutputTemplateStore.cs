@@ -126,8 +126,7 @@ public sealed class OutputTemplateStore<TOptions> where TOptions : class, IPrese
         try
         {
             string json = File.ReadAllText(path);
-            OutputTemplate<TOptions>? t = JsonSerializer.Deserialize<OutputTemplate<TOptions>>(json);
-            return t;
+            return JsonSerializer.Deserialize<OutputTemplate<TOptions>>(json);
         }
         catch { return null; }
     }
