@@ -742,8 +742,7 @@ namespace Dortetro.Analysis.Regression
 
             // Each row of the input matrix is one observation in the layout the model expects, and
             // yVals must be in the same order.
-            var nlsResult = nlls.Learn(dummyMatrix, yVals);
-            return nlsResult;
+            return nlls.Learn(dummyMatrix, yVals);
         }
 
         private static int ArgMin(double[] values)

@@ -2722,8 +2722,7 @@ namespace Dortetro.Analysis.Regression
                 catch (Exception ex) { _logger.LogDebug(ex, "Model comparison candidate failed, skipping"); }
             }
 
-            entries = entries.OrderBy(r => r.Converged ? 0 : 1).ThenBy(r => double.IsNaN(r.AICc) ? double.MaxValue : r.AICc).ToList();
-            return entries;
+            return entries.OrderBy(r => r.Converged ? 0 : 1).ThenBy(r => double.IsNaN(r.AICc) ? double.MaxValue : r.AICc).ToList();
         }
 
         /// <summary>

@@ -90,8 +90,7 @@ public static class StepwiseModelSelector
         }
 
         // Output
-        var output = chosen.OrderBy(i => i).Select(i => candidates[i].Name).ToList();
-        return output;
+        return chosen.OrderBy(i => i).Select(i => candidates[i].Name).ToList();
     }
 
     /// <summary>Bewertet ein Modell (kleiner ist besser) per OLS-Fit mit Intercept.

@@ -554,8 +554,7 @@ public class TTestManager
                     // turns the average directly into BF10.
                     double nTheta = System.Math.Pow(1 + tBayes * tBayes / dfBayes, -(dfBayes + 1) / 2.0);
 
-                    double temp = gTheta * dTheta / nTheta;
-                    numerator += temp;
+                    numerator += gTheta * dTheta / nTheta;
                 }
                 double bf10 = numerator / gaussQuadratureID;
                 // Overflow or 0/0 in the integrand is reported as NaN rather than infinity.
