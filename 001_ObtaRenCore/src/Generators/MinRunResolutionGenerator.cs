@@ -68,7 +68,7 @@ public static class MinRunResolutionCatalog
     /// <summary>Whether a catalog design exists for the factor count and target resolution.</summary>
     public static bool Supports(int factors, int resolution) => resolution switch
     {
-        4 => factors is >= 5 and <= ResolutionIvMaxFactors,
+        4 => factors is >= ResolutionIvMinFactors and <= ResolutionIvMaxFactors,
         5 => factors is >= ResolutionVMinFactors and <= ResolutionVMaxFactors,
         _ => false,
     };
