@@ -123,8 +123,8 @@ public static class ReportPlotRenderer
         wrap.Measure(size);
         wrap.Arrange(new Avalonia.Rect(size));
         // Same 3x as the Scale constant; both the pixel size and the 288 DPI must change together.
-        var pixelSize = new Avalonia.PixelSize(Width * 3, Height * 3);
-        var bmp = new Avalonia.Media.Imaging.RenderTargetBitmap(pixelSize, new Avalonia.Vector(96.0 * 3, 96.0 * 3));
+        var pixelSize = new Avalonia.PixelSize(Width * Scale, Height * Scale);
+        var bmp = new Avalonia.Media.Imaging.RenderTargetBitmap(pixelSize, new Avalonia.Vector(96.0 * Scale, 96.0 * Scale));
         bmp.Render(wrap);
         using var ms = new MemoryStream();
         bmp.Save(ms);
