@@ -93,13 +93,13 @@ public partial class MainWindow : Window
         // Several issues can share a source line, so lines are deduplicated and sorted before
         // display; the message count still uses all issues.
         var sourceLines = issues.Select(i => i.SourceLine).Distinct().OrderBy(n => n).ToList();
-        var shown = string.Join(", ", sourceLines.Take(8).Select(n => n.ToString(ci)));
+        var shown = string.Join(", ", sourceLines.Take(MaxReportedLines).Select(n => n.ToString(ci)));
         // With twelve distinct lines, the first eight are listed and the "more" text reports the
         // remaining four.
-        if (sourceLines.Count > 8)
+        if (sourceLines.Count > MaxReportedLines)
         {
             shown = shown + " " + string.Format(ci, Loc.T("DataImport.Report.More"),
-                sourceLines.Count - 8);
+                sourceLines.Count - MaxReportedLines);
         }
 
         lines.Add(string.Format(ci, Loc.T(messageKey), issues.Count, shown));
