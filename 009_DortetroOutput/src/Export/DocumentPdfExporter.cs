@@ -337,7 +337,7 @@ public static class DocumentPdfExporter
 
             // Width is capped at half the pixel width, e.g. an 800 px chart is at most 400 points
             // wide.
-            double maxW = Math.Min(c.Page.Width.Point - 2 * 36, xi.PixelWidth * 0.5);
+            double maxW = Math.Min(c.Page.Width.Point - 2 * Margin, xi.PixelWidth * 0.5);
             // Height keeps the aspect ratio; Max(1, …) avoids division by zero for a zero-width
             // image.
             double drawH = maxW * xi.PixelHeight / Math.Max(1, xi.PixelWidth);
