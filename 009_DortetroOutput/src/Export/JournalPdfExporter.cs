@@ -357,7 +357,7 @@ public static class JournalPdfExporter
             gfx.DrawString(metaText, fonts.Caption, XBrushes.Gray, new XPoint(Margin, cursor.Y + 10));
             cursor.Y += 18;
             gfx.DrawLine(XPens.LightGray, new XPoint(Margin, cursor.Y), new XPoint(page.Width.Point - Margin, cursor.Y));
-            cursor.Y += 8;
+            cursor.Y += SectionGap;
         }
         return cursor;
     }
