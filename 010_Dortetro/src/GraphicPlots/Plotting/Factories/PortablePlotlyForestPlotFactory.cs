@@ -136,8 +136,8 @@ public sealed class PortablePlotlyForestPlotFactory : IPlotSpecFactory
         }
 
         // Anchor around 0 (reference line) and add 8% padding to both ends.
-        yMax = Math.Max(yMax, 0);
-        yMin = Math.Min(yMin, 0);
+        yMax = Math.Max(yMax, ReferenceValue);
+        yMin = Math.Min(yMin, ReferenceValue);
         double span = yMax - yMin;
         // If all values sit at 0, the span is zero; using 1 still gives visible padding.
         if (span == 0)
@@ -249,7 +249,7 @@ public sealed class PortablePlotlyForestPlotFactory : IPlotSpecFactory
         Type = "scatter",
         Mode = "lines",
         Name = "Reference",
-        X = new[] { 0.0, 0.0 },
+        X = new[] { ReferenceValue, ReferenceValue },
         Y = new[] { range.YMin, range.YMax },
         Line = new PlotlyLine { Color = "#888888", Width = 1, Dash = "dash" },
         HoverInfo = "skip",
