@@ -2769,7 +2769,7 @@ namespace Dortetro.Analysis.Regression
         /// a greedy forward selection is used. The all-free configuration is always evaluated.
         /// Per-group constant parameters are excluded from the search.
         /// </summary>
-        public List<SharedParameterConfigEntry> RankSharedParameterConfigs(NonlinearRegressionParameter seed, int maxExhaustive = 6)
+        public List<SharedParameterConfigEntry> RankSharedParameterConfigs(NonlinearRegressionParameter seed, int maxExhaustive = SharedConfigMaxExhaustive)
         {
             if (seed is null) throw new ArgumentNullException(nameof(seed));
 
