@@ -159,7 +159,7 @@ public static class RegressionSolvers
                 for (var i = 0; i < parLen; i++) newParLs[i] = par[i] + step * direction[i];
                 // Sigma is clamped after the step so the trial point never has a non-positive
                 // scale, since the loss divides by sigma.
-                newParLs[p + 1] = Math.Max(newParLs[p + 1], 1e-4); // sigma >= delta
+                newParLs[p + 1] = Math.Max(newParLs[p + 1], delta); // sigma >= delta
                 var (lossNew, _) = HuberLossAndGradient(newParLs, inputs, outputs, n, p, huberEpsilon, delta);
                 // This is the Armijo sufficient-decrease test; directionalDeriv is negative for a
                 // descent direction, so the right side is below lossK.
