@@ -2722,8 +2722,7 @@ namespace Dortetro.Analysis.Regression
                 catch (Exception ex) { _logger.LogDebug(ex, "Model comparison candidate failed, skipping"); }
             }
 
-            entries = entries.OrderBy(r => r.Converged ? 0 : 1).ThenBy(r => double.IsNaN(r.AICc) ? double.MaxValue : r.AICc).ToList();
-            return entries;
+            return entries.OrderBy(r => r.Converged ? 0 : 1).ThenBy(r => double.IsNaN(r.AICc) ? double.MaxValue : r.AICc).ToList();
         }
 
         /// <summary>
@@ -2770,7 +2769,7 @@ namespace Dortetro.Analysis.Regression
         /// a greedy forward selection is used. The all-free configuration is always evaluated.
         /// Per-group constant parameters are excluded from the search.
         /// </summary>
-        public List<SharedParameterConfigEntry> RankSharedParameterConfigs(NonlinearRegressionParameter seed, int maxExhaustive = 6)
+        public List<SharedParameterConfigEntry> RankSharedParameterConfigs(NonlinearRegressionParameter seed, int maxExhaustive = SharedConfigMaxExhaustive)
         {
             if (seed is null) throw new ArgumentNullException(nameof(seed));
 
