@@ -66,17 +66,6 @@ public class MoreAnalysisTests
             [new RandomEffectSpec("Block", [.. Enumerable.Range(0, 16).Select(i => i / 4)])]);
         Assert.Equal(2, fit.Fit.Coefficients[1].Estimate, 6);
         Assert.True(fit.VarianceComponents[0].Estimate > fit.ResidualVariance);
-    }
-
-    [Fact]
-    public void Mixed_model_studentises_its_residuals_by_the_residual_variance()
-    {
-        var one = new FullFactorialGenerator().Generate(Continuous(2)).Design;
-        var design = CoreTestData.Matrix(Continuous(2), [.. Enumerable.Repeat(Rows(one), 4).SelectMany(r => r)]);
-        double[] block = [-1, 0.5, 1.5, -1];
-        double[] y = [.. Rows(design).Select((x, i) => 10 + 2 * x[0] + block[i / 4] + 0.1 * (i / 4 + 1) * x[0] * x[1])];
-        var fit = MixedModelAnalyzer.FitReml(design, y, ModelSpec.Standard(2, RsmModelKind.MainEffects),
-            [new RandomEffectSpec("Block", [.. Enumerable.Range(0, 16).Select(i => i / 4)])]);
         // The residuals already hold the block predictions, so only σ²_e is left to scale them.
         var d = fit.Fit.Diagnostics;
         Assert.Equal(d.Residuals[0] / Math.Sqrt(fit.ResidualVariance * (1 - d.Leverage[0])), d.StandardizedResiduals[0], 9);

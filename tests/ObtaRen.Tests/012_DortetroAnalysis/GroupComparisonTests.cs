@@ -69,29 +69,15 @@ public class GroupComparisonTests
             NumericVector = new double[] { 1, 2, 3, 2, 5, 9, 0, 4, 6, 3, 7, 8 },
             ConditionData = new[] { "a", "b", "c", "a", "b", "c", "a", "b", "c", "a", "b", "c" },
             BlockData = new[] { "1", "1", "1", "2", "2", "2", "3", "3", "3", "4", "4", "4" },
+            PostHocMethod = FriedmanPostHocMethod.Nemenyi,
         };
 
         var r = new FriedmanTestManager().PerformFriedmanTest(p);
 
         Assert.Equal(8.0, r.Statistic, 8);
         Assert.Equal(1.0, r.KendallW, 8);
-    }
-
-    [Fact]
-    public void Friedman_NemenyiPValue()
-    {
-        // Same data: mean ranks 1 and 3 for a and c, SE √(k(k+1)/(6n)) = √0.5, so z = 2√2 and
+        // Nemenyi: mean ranks 1 and 3 for a and c, SE √(k(k+1)/(6n)) = √0.5, so z = 2√2 and
         // p = 2(1 − Φ(2.8284)) = 0.004678.
-        var p = new FriedmanTestParameter
-        {
-            NumericVector = new double[] { 1, 2, 3, 2, 5, 9, 0, 4, 6, 3, 7, 8 },
-            ConditionData = new[] { "a", "b", "c", "a", "b", "c", "a", "b", "c", "a", "b", "c" },
-            BlockData = new[] { "1", "1", "1", "2", "2", "2", "3", "3", "3", "4", "4", "4" },
-            PostHocMethod = FriedmanPostHocMethod.Nemenyi,
-        };
-
-        var r = new FriedmanTestManager().PerformFriedmanTest(p);
-
         var ac = Assert.Single(r.PostHocPairs, x => x.Group1 == "a" && x.Group2 == "c");
         Assert.Equal(2 * (1 - Normal.CDF(0, 1, 2 * Math.Sqrt(2))), ac.RawPValue, 8);
     }
