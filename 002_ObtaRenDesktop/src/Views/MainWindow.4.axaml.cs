@@ -11,8 +11,8 @@ public partial class MainWindow : Window
 {
     private void WirePreReveal(MainWindowViewModel viewModel)
     {
-        var a4 = new MenuItem();
-        var letter = new MenuItem();
+        var a4 = this.FindControl<MenuItem>("ReportPaperA4Item")!;
+        var letter = this.FindControl<MenuItem>("ReportPaperLetterItem")!;
 
         void RefreshReportSizeChecks()
         {
