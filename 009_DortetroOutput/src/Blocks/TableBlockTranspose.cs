@@ -100,6 +100,7 @@ public static class TableBlockTranspose
                 if (src.CellStyles.TryGetValue(srcKey, out var style)) transposed.CellStyles[newKey] = style;
                 if (src.CellPlots.TryGetValue(srcKey, out var plot))   transposed.CellPlots[newKey]  = plot;
                 if (src.CellInterpretations.TryGetValue(srcKey, out var help)) transposed.CellInterpretations[newKey] = help;
+                if (src.CellActions.TryGetValue(srcKey, out var action)) transposed.CellActions[newKey] = action;
             }
             transposed.Columns.Add(newCol);
         }

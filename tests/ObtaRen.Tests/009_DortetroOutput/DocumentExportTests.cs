@@ -38,6 +38,8 @@ public class DocumentExportTests
         var table = Assert.IsType<TableBlock>(group.Children[1]);
         Assert.Equal(3, table.Columns.Count);
         Assert.Equal(2, table.Columns[0].Values.Count);
+        table.CellActions[TableBlock.CellKey(1, 2)] = new ActionButton { Caption = "Drop B" };
+        Assert.Equal("Drop B", TableBlockTranspose.Build(table, _ => string.Empty).CellActions[TableBlock.CellKey(2, 2)]!.Caption);
         var note = Assert.IsType<AnnotationBlock>(group.Children[2]);
         Assert.Equal(table.BlockId, note.Target.BlockId);
         Assert.Equal(doc.Id, note.Target.DocumentId);
