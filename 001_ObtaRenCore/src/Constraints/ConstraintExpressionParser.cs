@@ -183,7 +183,7 @@ internal static class ConstraintExpressionParser
 
         private bool TryReadProduct(out Polynomial result, out string? error)
         {
-            if (!TryReadPower(out result, out error)) return false;
+            if (!TryReadUnary(out result, out error)) return false;
             while (!AtEnd)
             {
                 // Implizite Multiplikation: Name oder Klammer direkt nach Zahl oder Klammer („10x“).
@@ -195,7 +195,7 @@ internal static class ConstraintExpressionParser
                 // Next() runs only for an explicit operator, so an implicit product does not
                 // consume the name or bracket it stands in front of.
                 var divide = !implicitProduct && Next().Kind == TokenKind.Divide;
-                if (!TryReadPower(out var right, out error)) return false;
+                if (!TryReadUnary(out var right, out error)) return false;
                 if (!divide)
                 {
                     result = result.Multiply(right);
@@ -216,7 +216,7 @@ internal static class ConstraintExpressionParser
 
         private bool TryReadPower(out Polynomial result, out string? error)
         {
-            if (!TryReadUnary(out result, out error)) return false;
+            if (!TryReadPrimary(out result, out error)) return false;
             // At most one "^" is read per operand, so powers do not chain.
             if (AtEnd || Peek().Kind != TokenKind.Power) return true;
             // Exponent: optionale Vorzeichen, dann eine ganze Zahl bis MaxExponent.
@@ -245,15 +245,15 @@ internal static class ConstraintExpressionParser
         }
 
         /// <summary>
-        /// The sign is applied before the power is taken, because TryReadPower calls this method
-        /// first. So "−x²" reads as (−x)², which equals x².
+        /// The sign is applied after the power is taken, because this method calls TryReadPower
+        /// for its operand. So "−x²" reads as −(x²).
         /// </summary>
         private bool TryReadUnary(out Polynomial result, out string? error)
         {
             var sign = 1.0;
             while (!AtEnd && Peek().Kind is TokenKind.Plus or TokenKind.Minus)
                 if (Next().Kind == TokenKind.Minus) sign = -sign;
-            if (!TryReadPrimary(out result, out error)) return false;
+            if (!TryReadPower(out result, out error)) return false;
             result = sign < 0 ? result.Scale(-1) : result;
             return true;
         }

@@ -56,6 +56,10 @@ public class EvaluationAndConstraintTests
         Assert.True(set.IsFeasible([1, -1], AB()));    // 10 + 0
         Assert.False(set.IsFeasible([1, 1], AB()));    // 10 + 10
         Assert.False(ConstraintParser.TryParse("A + Q <= 1", AB(), out _, out _));
+        // A leading minus negates the square: −A² + 50 ≥ 0 holds at A = 0 and fails at A = 10.
+        var square = new ConstraintSet(ConstraintParser.Parse("-A^2 + 50 >= 0", AB()).Constraints);
+        Assert.True(square.IsFeasible([-1, -1], AB()));
+        Assert.False(square.IsFeasible([1, -1], AB()));
     }
 
     [Fact]
