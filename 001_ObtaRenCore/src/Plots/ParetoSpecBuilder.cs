@@ -145,15 +145,15 @@ public static class ParetoSpecBuilder
     /// "|t| nach Lenth" only on the Lenth scale; plain "|t|" otherwise.
     /// </summary>
     private static string StatisticName(ParetoScale scale)
-        => scale == ParetoScale.LenthT ? "|t| nach Lenth" : "|t|";
+        => scale is ParetoScale.Lenth or ParetoScale.LenthT ? "|t| nach Lenth" : "|t|";
 
     /// <summary>
     /// On the Lenth scale the lines are labelled ME and SME; otherwise they carry the German names
     /// of the t limit and the Bonferroni limit.
     /// </summary>
     private static string LimitLabel(ParetoScale scale)
-        => scale == ParetoScale.LenthT ? "ME" : "t-Grenze";
+        => scale is ParetoScale.Lenth or ParetoScale.LenthT ? "ME" : "t-Grenze";
 
     private static string BonferroniLabel(ParetoScale scale)
-        => scale == ParetoScale.LenthT ? "SME" : "Bonferroni-Grenze";
+        => scale is ParetoScale.Lenth or ParetoScale.LenthT ? "SME" : "Bonferroni-Grenze";
 }

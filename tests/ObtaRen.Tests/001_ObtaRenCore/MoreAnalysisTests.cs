@@ -52,6 +52,9 @@ public class MoreAnalysisTests
         string json = ParetoSpecBuilder.BuildJson(ParetoPlotBuilder.FromFit(fit, "Y"));
         var spec = JsonNode.Parse(json)!;
         Assert.Contains(spec["data"]!.AsArray(), trace => trace!["y"]?.AsArray().Count == 2);
+        // Without residual df the builder falls back to Lenth, and the axis says so.
+        var lenth = JsonNode.Parse(ParetoSpecBuilder.BuildJson(ParetoPlotBuilder.Build(EffectEstimates.FromFit(fit), 0, "Y")))!;
+        Assert.Equal("|t| nach Lenth", (string?)lenth["layout"]!["yaxis"]!["title"]!["text"]);
     }
 
     [Fact]
