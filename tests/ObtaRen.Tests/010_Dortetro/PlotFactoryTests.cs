@@ -59,6 +59,11 @@ public class PlotFactoryTests
         Assert.Equal(new double[] { 3, 5 }, Nums(Trace(root, 0).GetProperty("y")));
         Assert.Equal(new double[] { 0, 1 }, Nums(Trace(root, 0).GetProperty("customdata")));
         Assert.Equal(5.25, spec.Axes.YMax, 9); // 5 + 5% of the span 0..5
+
+        // Sorted by value the bars run 5, 3, and their rows follow them.
+        var (_, sorted) = Build(new PortablePlotlyBarPlotFactory(), new TestPlotDataSource { Bars = Bars }, c => c with { Bar = new BarOptions(SortByValue: true) });
+        Assert.Equal(new double[] { 5, 3 }, Nums(Trace(sorted, 0).GetProperty("y")));
+        Assert.Equal(new double[] { 1, 0 }, Nums(Trace(sorted, 0).GetProperty("customdata")));
     }
 
     [Fact]

@@ -17,9 +17,9 @@ public sealed class PortablePlotlyBarPlotFactory : IPlotSpecFactory
         ArgumentNullException.ThrowIfNull(context);
 
         var assembled = Assemble(context);
-        // The row mapping keeps one entry per drawn trace and per drawn point, so it lines up with
-        // the traces.
-        var rowMapping = BuildRowMapping(assembled.DataSeries);
+        // The row mapping keeps one entry per drawn trace and per drawn point, in bar order, so it
+        // lines up with the traces.
+        var rowMapping = BuildRowMapping(assembled.DataSeries, context.Bar?.SortByValue == true);
 
         // The mapping is injected before serialising, so the JSON carries the row data for each
         // bar.
@@ -46,7 +46,7 @@ public sealed class PortablePlotlyBarPlotFactory : IPlotSpecFactory
         ArgumentNullException.ThrowIfNull(context);
 
         var assembled = Assemble(context);
-        assembled.Spec.InjectFromRowMapping(BuildRowMapping(assembled.DataSeries));
+        assembled.Spec.InjectFromRowMapping(BuildRowMapping(assembled.DataSeries, context.Bar?.SortByValue == true));
         return assembled.Spec;
     }
 
@@ -357,9 +357,8 @@ public sealed class PortablePlotlyBarPlotFactory : IPlotSpecFactory
 
         if (opts.SortByValue)
         {
-            // Sorting reorders only the filtered points of this trace, so its bars no longer
-            // follow the order of Points; the row mapping is built from the unsorted Points of
-            // each series.
+            // Sorting reorders the filtered points of this trace, so its bars no longer follow the
+            // order of Points; BuildRowMapping sorts its entries the same way.
             validPoints = validPoints.OrderByDescending(p => p.Y).ToList();
         }
 
@@ -463,7 +462,7 @@ public sealed class PortablePlotlyBarPlotFactory : IPlotSpecFactory
         return result;
     }
 
-    private static PlotSpecRowMapping BuildRowMapping(IReadOnlyList<BarPointSeries> dataSeries)
+    private static PlotSpecRowMapping BuildRowMapping(IReadOnlyList<BarPointSeries> dataSeries, bool sortByValue)
     {
         var perSeries = new List<IReadOnlyList<IReadOnlyList<int>>>(dataSeries.Count);
         foreach (var series in dataSeries)
@@ -471,7 +470,12 @@ public sealed class PortablePlotlyBarPlotFactory : IPlotSpecFactory
             var perPoint = new List<IReadOnlyList<int>>(series.Points?.Count ?? 0);
             if (series.Points is not null)
             {
-                foreach (var p in series.Points)
+                // Sorted bars run by value, descending, with non-finite values (drawn as NaN) last,
+                // as BuildBarTrace orders them.
+                IEnumerable<BarPoint> points = sortByValue
+                    ? series.Points.OrderByDescending(p => double.IsFinite(p.Y) ? p.Y : double.NaN)
+                    : series.Points;
+                foreach (var p in points)
                 {
                     // Points that BuildBarTrace drops for a non-finite X are skipped here too.
                     if (double.IsNaN(p.X) || double.IsInfinity(p.X))
