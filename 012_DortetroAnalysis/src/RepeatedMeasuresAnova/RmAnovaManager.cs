@@ -692,22 +692,12 @@ public class RmAnovaManager
                     result.RoysDf2 = condStats.RoyDf2;
                     result.RoysPValue = condStats.RoyP;
 
-                    // Hypothesis matrix (group effect): n_g * (x̄_g - x̄) (x̄_g - x̄)'
-                    var hypMatrix = MathNet.Numerics.LinearAlgebra.Matrix<double>.Build.Dense(dfH, dfH);
-                    foreach (var kv in grpIdx)
-                    {
-                        double[] gm = groupMeans[kv.Key];
-                        int ng = kv.Value.Count;
-                        for (int a = 0; a < dfH; a++)
-                        {
-                            for (int b = 0; b < dfH; b++)
-                            {
-                                hypMatrix[a, b] += ng * (gm[a] - overallMeans[a]) * (gm[b] - overallMeans[b]);
-                            }
-                        }
-                    }
+                    // Group effect on the subject means across conditions (one variable): SS_Between
+                    // against SS_Subjects(within groups), so it equals the univariate between test
+                    var hypMatrix = MathNet.Numerics.LinearAlgebra.Matrix<double>.Build.Dense(1, 1, ssBetween);
+                    var subjErrMatrix = MathNet.Numerics.LinearAlgebra.Matrix<double>.Build.Dense(1, 1, ssSubjectsWithinGroups2);
 
-                    result.BetweenMultivariate = RmAnovaStatistics.ComputeMultivariateStats(hypMatrix, errMatrix, dfH, g, sc);
+                    result.BetweenMultivariate = RmAnovaStatistics.ComputeMultivariateStats(hypMatrix, subjErrMatrix, 1, g, sc);
 
                     // Interaction hypothesis matrix: n_g * (x̄_g - x̄) (x̄_g - x̄)'
                     var intMatrix = MathNet.Numerics.LinearAlgebra.Matrix<double>.Build.Dense(dfH, dfH);

@@ -55,6 +55,29 @@ public class MoreAnalysesTests
     }
 
     [Fact]
+    public void RepeatedMeasuresAnova_MixedDesignBetweenMultivariate()
+    {
+        // Groups A (1,2), (2,4), (3,3) and B (5,7), (6,6), (4,8): subject means 1.5, 3, 3 and 6, 6, 6,
+        // SS between = 6·(1.75² + 1.75²) = 36.75, SS subjects within groups = 2·1.5 = 3 on 4 df
+        // → F = 49; the multivariate between test on the subject means gives the same F.
+        var p = new RmAnovaParameter(TestPreferences.Service)
+        {
+            NumericVector = new double[] { 1, 2, 2, 4, 3, 3, 5, 7, 6, 6, 4, 8 },
+            WithinFactorName = "time",
+            WithinFactorData = Enumerable.Repeat(new[] { "t1", "t2" }, 6).SelectMany(x => x).ToArray(),
+            SubjectData = new[] { "s1", "s1", "s2", "s2", "s3", "s3", "s4", "s4", "s5", "s5", "s6", "s6" },
+            BetweenFactorName = "group",
+            BetweenFactorData = new[] { "A", "A", "A", "A", "A", "A", "B", "B", "B", "B", "B", "B" },
+        };
+
+        var r = new RmAnovaManager().PerformRmAnova(p);
+
+        Assert.Equal(49.0, r.FBetween, 8);
+        Assert.Equal(49.0, r.BetweenMultivariate.WilksF, 8);
+        Assert.Equal(49.0, r.BetweenMultivariate.PillaiF, 8);
+    }
+
+    [Fact]
     public void AUC_Trapezoid()
     {
         // (0,0), (1,2), (2,2), (3,0): 1 + 2 + 1 = 4.
