@@ -670,7 +670,8 @@ public class RmAnovaManager
                             condMatrix[a, b] = sc * overallMeans[a] * overallMeans[b];
                         }
                     }
-                    var condStats = RmAnovaStatistics.ComputeMultivariateStats(condMatrix, errMatrix, dfH, g, sc);
+                    // One hypothesis df against the pooled sc − g error df: b = 2 and N = sc − g + 2
+                    var condStats = RmAnovaStatistics.ComputeMultivariateStats(condMatrix, errMatrix, dfH, 2, sc - g + 2);
                     result.PillaisTrace = condStats.Pillai;
                     result.PillaisF = condStats.PillaiF;
                     result.PillaisDf1 = condStats.PillaiDf1;

@@ -78,6 +78,30 @@ public class MoreAnalysesTests
     }
 
     [Fact]
+    public void RepeatedMeasuresAnova_MixedDesignConditionMultivariateWithThreeGroups()
+    {
+        // Three groups of two subjects, three conditions: mean successive differences (1.5, 4/3),
+        // pooled within-group error E = [[2.5, −1.5], [−1.5, 3]] on 6 − 3 = 3 df. The condition
+        // effect has one hypothesis df, so λ = 6·x̄ᵀE⁻¹x̄ = 6·17.1944/5.25 and Pillai's F on (2, 2)
+        // is (3 − 2 + 1)/2·λ.
+        var p = new RmAnovaParameter(TestPreferences.Service)
+        {
+            NumericVector = new double[] { 1, 2, 4, 2, 3, 4, 3, 5, 6, 2, 5, 7, 1, 1, 3, 2, 4, 4 },
+            WithinFactorName = "time",
+            WithinFactorData = Enumerable.Repeat(new[] { "t1", "t2", "t3" }, 6).SelectMany(x => x).ToArray(),
+            SubjectData = new[] { "s1", "s2", "s3", "s4", "s5", "s6" }.SelectMany(x => Enumerable.Repeat(x, 3)).ToArray(),
+            BetweenFactorName = "group",
+            BetweenFactorData = new[] { "A", "B", "C" }.SelectMany(x => Enumerable.Repeat(x, 6)).ToArray(),
+        };
+
+        var r = new RmAnovaManager().PerformRmAnova(p);
+
+        Assert.Equal(2, r.PillaisDf1);
+        Assert.Equal(6 * (3 * 2.25 + 6 + 2.5 * 16 / 9.0) / 5.25, r.PillaisF, 8);
+        Assert.Equal(r.PillaisF, r.WilksF, 8);
+    }
+
+    [Fact]
     public void AUC_Trapezoid()
     {
         // (0,0), (1,2), (2,2), (3,0): 1 + 2 + 1 = 4.
