@@ -140,8 +140,10 @@ public static class MmrmSolver
             if (!accepted) { converged = true; break; }
         }
 
-        // Final fit with the converged R.
-        Evaluate(X, y, blocks, R, p, N, out beta, out var betaCovFinal, out uFull, out Ainv, out var reml);
+        // Final fit with the converged R. It fails only when no Evaluate succeeded, i.e. XᵀR⁻¹X is
+        // not positive definite (a rank-deficient fixed-effect design), and then there is no fit.
+        if (!Evaluate(X, y, blocks, R, p, N, out beta, out var betaCovFinal, out uFull, out Ainv, out var reml))
+            throw new AnalysisValidationException("MMRM: the fixed-effect design is rank-deficient (aliased or empty terms), so the model cannot be fitted.");
         var fitted = X.Multiply(beta);
         var residuals = y - fitted;
         // The ML log-likelihood is evaluated at the REML β and R, with N rather than N − p in the

@@ -116,4 +116,25 @@ public class RegressionModelTests
         Assert.Equal(2.0, r.ResidualVariance, 2);
         Assert.Equal(34.0 / 3, r.RandomEffects[0].Variance, 2);
     }
+
+    [Fact]
+    public void LinearMixedModel_MmrmRankDeficientDesignFails()
+    {
+        // A dose column of 1 on every row duplicates the intercept, so XᵀR⁻¹X is singular and
+        // there is no MMRM fit to report.
+        var p = new LmmParameter
+        {
+            NumericVector = new double[] { 1, 2, 4, 3, 5, 4, 2, 6 },
+            FixedEffectColumnNames = new() { "visit", "dose" },
+            FixedEffectIsCategorical = new() { true, false },
+            FixedEffectCatData = new() { new[] { "v1", "v2", "v1", "v2", "v1", "v2", "v1", "v2" } },
+            FixedEffectNumData = new() { new double[] { 1, 1, 1, 1, 1, 1, 1, 1 } },
+            RandomEffectColumnNames = new() { "subject" },
+            RandomEffectData = new() { new[] { "s1", "s1", "s2", "s2", "s3", "s3", "s4", "s4" } },
+            CovarianceStructure = "CS",
+            RepeatedMeasuresFactor = "visit",
+        };
+
+        Assert.Throws<Dortetro.Analysis.AnalysisValidationException>(() => new LmmManager().PerformLmm(p));
+    }
 }
