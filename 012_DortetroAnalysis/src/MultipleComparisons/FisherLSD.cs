@@ -9,7 +9,7 @@ namespace Dortetro.Analysis.MultipleComparisons
 {
     /// <summary>
     /// Pairwise t comparisons that reuse the ANOVA pooled error term, with no multiplicity
-    /// adjustment; the interval is a fixed 95% and significance a fixed 0.05.
+    /// adjustment; the interval is at 1 − alpha and significance at alpha (default 0.05).
     /// </summary>
     public static class FisherLSD
     {
@@ -18,7 +18,8 @@ namespace Dortetro.Analysis.MultipleComparisons
             double[][] groupArrays,
             Dictionary<string, int> groupLabels,
             double msw,
-            int dfW)
+            int dfW,
+            double alpha = 0.05)
         {
             var result = new FisherLSDTestResult();
             int k = groupArrays.Length;
@@ -36,8 +37,8 @@ namespace Dortetro.Analysis.MultipleComparisons
                 return result;
             }
 
-            // Two-sided 95% critical value; with dfW = 20 this is about 2.086.
-            double tCrit = t.InverseCumulativeDistribution(0.975);
+            // Two-sided 1 − alpha critical value; with alpha = 0.05 and dfW = 20 this is about 2.086.
+            double tCrit = t.InverseCumulativeDistribution(1 - alpha / 2);
 
             for (int i = 0; i < k; i++)
             {
@@ -73,7 +74,7 @@ namespace Dortetro.Analysis.MultipleComparisons
                         PValue = pVal,
                         CILower = meanDiff - marginOfError,
                         CIUpper = meanDiff + marginOfError,
-                        Significant = pVal < 0.05
+                        Significant = pVal < alpha
                     });
                 }
             }

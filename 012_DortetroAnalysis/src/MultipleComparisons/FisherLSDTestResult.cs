@@ -22,7 +22,7 @@ namespace Dortetro.Analysis.MultipleComparisons
         public double CILower { get; set; }
         public double CIUpper { get; set; }
         /// <summary>
-        /// Set by p &lt; 0.05 with no multiplicity adjustment.
+        /// Set by p &lt; alpha (0.05 unless given) with no multiplicity adjustment.
         /// </summary>
         public bool Significant { get; set; }
     }

@@ -554,9 +554,9 @@ public class OneWayAnovaManager
                 if (preferred == PreferredPostHocTest.FisherLSD || preferred == PreferredPostHocTest.None)
                 {
                     // Fisher LSD only valid when ANOVA is significant (protected post-hoc)
-                    if (oneWayAnovaResult.FTestPValue < 0.05)
+                    if (oneWayAnovaResult.FTestPValue < parameter.Alpha)
                     {
-                        try { oneWayAnovaResult.FisherLSDTestResult = FisherLSD.PerformFisherLSD(groupArrays, labelCategoryDictionary, oneWayAnovaResult.WithinMeanSquares, oneWayAnovaResult.WithinDF); }
+                        try { oneWayAnovaResult.FisherLSDTestResult = FisherLSD.PerformFisherLSD(groupArrays, labelCategoryDictionary, oneWayAnovaResult.WithinMeanSquares, oneWayAnovaResult.WithinDF, parameter.Alpha); }
                         catch (Exception ex) { _logger.LogDebug(ex, "Failed to compute Fisher LSD test"); }
                     }
                 }

@@ -50,6 +50,9 @@ public class GroupComparisonTests
         {
             NumericVector = new double[] { 1, 2, 3, 4, 5, 6, 7, 8, 9 },
             Categories = new[] { "a", "a", "a", "b", "b", "b", "c", "c", "c" },
+            Alpha = 0.01,
+            PerformFollowUpTest = FollowUpTestTypes.AllGroups,
+            PreferredPostHoc = PreferredPostHocTest.FisherLSD,
         };
 
         var r = new OneWayAnovaManager().PerformOneWayAnova(p);
@@ -57,6 +60,14 @@ public class GroupComparisonTests
         Assert.Equal(27.0, r.FTestStatistic, 8);
         Assert.Equal(54.0, r.BetweenSumOfSquares, 8);
         Assert.Equal(1 - FisherSnedecor.CDF(2, 6, 27), r.FTestPValue, 8);
+        // Fisher LSD at alpha 0.01: a–b differ by 3 with SE √(2/3), t = 3.674 on 6 df, p = 0.0104,
+        // so not significant; the interval is ±t(0.995; 6)·√(2/3).
+        var lsd = Assert.Single(r.FisherLSDTestResult.Results, e => e.GroupName1 == "a" && e.GroupName2 == "b");
+        Assert.False(lsd.Significant);
+        Assert.Equal(2 * StudentT.InvCDF(0, 1, 6, 0.995) * Math.Sqrt(2.0 / 3), lsd.CIUpper - lsd.CILower, 8);
+        var row = Assert.Single(r.PostHocResults.Single(kv => kv.Key.TestId == "fisher_lsd").Value.Rows, x => x.Group1 == "a" && x.Group2 == "b");
+        Assert.False(row.Significant);
+        Assert.Equal(lsd.CIUpper - lsd.CILower, row.CIUpper - row.CILower, 8);
     }
 
     [Fact]

@@ -41,9 +41,8 @@ public sealed class FisherLsdPostHoc : IPostHocTest
             var idDictionary = new Dictionary<string, int>(StringComparer.Ordinal);
             for (int i = 0; i < keys.Count; i++) idDictionary[keys[i]] = i;
 
-            // No alpha is passed, so significance and interval width follow whatever level
-            // FisherLSD uses internally, not input.Alpha.
-            var raw = FisherLSD.PerformFisherLSD(groupArrays, idDictionary, input.PooledMSE, input.ResidualDf);
+            // Significance and interval width follow input.Alpha.
+            var raw = FisherLSD.PerformFisherLSD(groupArrays, idDictionary, input.PooledMSE, input.ResidualDf, input.Alpha);
             var rows = new List<PostHocRow>();
             if (raw?.Results != null)
             {
