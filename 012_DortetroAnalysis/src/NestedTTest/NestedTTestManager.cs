@@ -857,19 +857,20 @@ public class NestedTTestManager
                     double lnOneMinusW = Math.Log(1.0 - result.ShapiroWilkW);
                     double muLog, sigmaLog;
                     // For at most 11 pooled means the z statistic uses the log of one minus W
-                    // with its own mean and spread fitted in log n; the else branch uses the
-                    // same log with another fit for larger samples. Swapping the signs or the threshold
-                    // shifts every p-value.
+                    // with Royston's Shapiro-Francia mean and spread in u = ln n and v = ln u; the
+                    // else branch uses the same log with Royston's fit in ln n for larger samples.
+                    // Swapping the signs or the threshold shifts every p-value.
                     if (nPooled <= 11)
                     {
-                        muLog = -1.2725 + 1.0521 * lnN;
-                        sigmaLog = 1.0308 - 0.26758 * lnN;
+                        double lnLnN = Math.Log(lnN);
+                        muLog = -1.2725 + 1.0521 * (lnLnN - lnN);
+                        sigmaLog = 1.0308 - 0.26758 * (lnLnN + 2.0 / lnN);
                         double zSmall = (lnOneMinusW - muLog) / sigmaLog;
                         result.ShapiroWilkP = Math.Max(0, Math.Min(1, 1.0 - stdNormal.CumulativeDistribution(zSmall)));
                     }
                     else
                     {
-                        muLog = 0.0038915 * lnN * lnN - 0.083751 * lnN - 0.31082;
+                        muLog = 0.0038915 * lnN * lnN * lnN - 0.083751 * lnN * lnN - 0.31082 * lnN - 1.5861;
                         sigmaLog = Math.Exp(0.0030302 * lnN * lnN - 0.082676 * lnN - 0.4803);
                         double zLarge = (lnOneMinusW - muLog) / sigmaLog;
                         result.ShapiroWilkP = Math.Max(0, Math.Min(1, 1.0 - stdNormal.CumulativeDistribution(zLarge)));

@@ -43,6 +43,24 @@ public class ClusteredAndSimulationTests
     }
 
     [Fact]
+    public void NestedTTest_OutlyingClusterMeanIsRejected()
+    {
+        // One cluster mean far from the rest, in both p-value branches: the 8 means 1..7, 30 give
+        // W ≈ 0.60 (p ≈ 0.001), the 14 means below W ≈ 0.49 (p ≈ 5e-6).
+        foreach (var means in new[] { new double[] { 1, 2, 3, 30, 4, 5, 6, 7 }, new double[] { 1, 2, 3, 4, 5, 6, 30, 2, 3, 4, 5, 6, 7, 3 } })
+        {
+            var p = new NestedTTestParameter
+            {
+                DataColumns = new() { means.SelectMany(m => new[] { m - 1, m + 1 }).ToList() },
+                GroupColumn = means.SelectMany((m, i) => Enumerable.Repeat(i < means.Length / 2 ? "A" : "B", 2)).ToList(),
+                ClusterColumn = means.SelectMany((m, i) => Enumerable.Repeat("c" + i, 2)).ToList(),
+            };
+
+            Assert.True(new NestedTTestManager().Perform(p).ShapiroWilkP < 0.01);
+        }
+    }
+
+    [Fact]
     public void MultipleTTests_OneTestPerColumn()
     {
         // Column 1: (1,2,3) vs (3,4,5) → t = −2/√(2/3); column 2: (5,6,7) vs (5,6,7) → t = 0.
