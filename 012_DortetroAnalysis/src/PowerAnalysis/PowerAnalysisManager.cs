@@ -539,15 +539,18 @@ public class PowerAnalysisManager
 
     private double SolveForEffectSizeExtended(PowerAnalysisParameter param, CancellationToken cancellationToken = default)
     {
-        double low = 0.001, high = 5.0;
+        // McNemar's ncp has its pole at w = 2√pDisc and turns negative beyond it, so the search
+        // stays below the pole. TOST power falls as the true difference grows, so the search
+        // there runs the other way and finds the largest difference still shown equivalent.
+        double low = 0.001, high = param.TestType == PowerTestType.McNemar ? Math.Min(2.0 * Math.Sqrt(param.DiscordantProportion), 5.0) : 5.0;
         var testParam = CloneParam(param);
         for (int iter = 0; iter < 100; iter++)
         {
             if ((iter & 15) == 0) cancellationToken.ThrowIfCancellationRequested();
             double mid = (low + high) / 2d;
-            testParam.EffectSize = mid;
+            SetEffectSize(testParam, mid);
             double pwr = ComputePowerExtended(testParam, param.SampleSize);
-            if (pwr < param.Power) low = mid; else high = mid;
+            if ((pwr < param.Power) != (param.TestType == PowerTestType.Equivalence)) low = mid; else high = mid;
             if (high - low < 0.000001) break;
         }
         return (low + high) / 2d;
@@ -954,6 +957,28 @@ public class PowerAnalysisManager
         }
 
         result.SimValidation_Verdict = string.Join("\n", verdictLines);
+    }
+
+    /// <summary>
+    /// Sets the effect size on a working copy. The test types whose power reads their own effect
+    /// parameter take it from the effect size: the log of the odds, hazard or rate ratio,
+    /// Cohen's h above P₁ (P₂ stops at 1), the expected ICC, or the expected difference in SD
+    /// units.
+    /// </summary>
+    private static void SetEffectSize(PowerAnalysisParameter p, double es)
+    {
+        p.EffectSize = es;
+        switch (p.TestType)
+        {
+            case PowerTestType.LogisticRegression: p.OddsRatio = Math.Exp(es); break;
+            case PowerTestType.SurvivalLogRank: p.HazardRatio = Math.Exp(es); break;
+            case PowerTestType.PoissonRate: p.RateRatio = Math.Exp(es); break;
+            case PowerTestType.ProportionTest:
+                p.ProportionP2 = Math.Pow(Math.Sin(Math.Min(Math.Asin(Math.Sqrt(p.ProportionP1)) + es / 2.0, Math.PI / 2.0)), 2);
+                break;
+            case PowerTestType.ICC: p.ExpectedICC = es; break;
+            case PowerTestType.NonInferiority: p.ExpectedDifference = es; break;
+        }
     }
 
     private PowerAnalysisParameter CloneParam(PowerAnalysisParameter p)

@@ -85,4 +85,27 @@ public class MultivariateAndPowerTests
 
         Assert.Equal(0.8015, r.ResultPower, 3);
     }
+
+    [Fact]
+    public void Power_SolveForEffectSize_TypesWithTheirOwnEffectParameter()
+    {
+        // At n = 100 and 80 % power the normal approximations need effect/SE = z.975 + z.80 = 2.80158:
+        // ln OR and ln HR with SE 0.2 give 0.56032, Cohen's h with SE 0.1 gives 0.28016. Poisson
+        // (SE² = (1 + 1/IRR)/100) gives ln IRR 0.36468, McNemar (ncp = 100w²/(0.3 − w²/4)) w 0.15197.
+        // Non-inferiority at n = 30: (Δ + 0.5)/√(2/30) = z.95 + z.80 = 2.48647 gives Δ = 0.14201.
+        // TOST at n = 100, margin 0.5: the largest difference still shown equivalent is 0.14768.
+        static double Solve(PowerTestType type, int n) => new PowerAnalysisManager(TestPreferences.Service)
+            .PerformPowerAnalysis(new PowerAnalysisParameter { TestType = type, SolveFor = PowerSolveFor.EffectSize, SampleSize = n }).ResultEffectSize;
+
+        Assert.Equal(0.56032, Solve(PowerTestType.LogisticRegression, 100), 4);
+        Assert.Equal(0.56032, Solve(PowerTestType.SurvivalLogRank, 100), 4);
+        Assert.Equal(0.28016, Solve(PowerTestType.ProportionTest, 100), 4);
+        Assert.Equal(0.36468, Solve(PowerTestType.PoissonRate, 100), 4);
+        Assert.Equal(0.15197, Solve(PowerTestType.McNemar, 100), 3);
+        Assert.Equal(0.14201, Solve(PowerTestType.NonInferiority, 30), 4);
+        Assert.Equal(0.14768, Solve(PowerTestType.Equivalence, 100), 4);
+        // The ICC found is the one whose power at n = 30 is the target 0.8.
+        var icc = new PowerAnalysisParameter { TestType = PowerTestType.ICC, SolveFor = PowerSolveFor.Power, ExpectedICC = Solve(PowerTestType.ICC, 30) };
+        Assert.Equal(0.8, new PowerAnalysisManager(TestPreferences.Service).PerformPowerAnalysis(icc).ResultPower, 4);
+    }
 }
