@@ -594,7 +594,7 @@ public class PowerAnalysisManager
                 foreach (double power in powerLevels)
                 {
                     var testParam = CloneParam(param);
-                    testParam.EffectSize = es;
+                    SetEffectSize(testParam, es);
                     testParam.Power = power;
                     testParam.SolveFor = PowerSolveFor.SampleSize;
                     int n = isNewType ? SolveForNExtended(testParam, cancellationToken) : SolveForN(testParam, cancellationToken);
@@ -682,7 +682,7 @@ public class PowerAnalysisManager
                     Label = $"ES = {es:F2}"
                 };
                 var tp = CloneParam(param);
-                tp.EffectSize = es;
+                SetEffectSize(tp, es);
                 for (int n = 3; n <= maxN; n += step)
                 {
                     // The basic path takes the effect size directly. The extended path reads it
@@ -728,7 +728,7 @@ public class PowerAnalysisManager
             if (es <= 0.001) es = 0.001;
 
             var tp = CloneParam(param);
-            tp.EffectSize = es;
+            SetEffectSize(tp, es);
             int n = param.SolveFor == PowerSolveFor.SampleSize
                 ? param.SampleSize
                 : param.SampleSize;
@@ -784,7 +784,7 @@ public class PowerAnalysisManager
             if (isNewType)
             {
                 var tp = CloneParam(param);
-                tp.EffectSize = es;
+                SetEffectSize(tp, es);
                 pwr = ComputePowerExtended(tp, solvedN);
             }
             else

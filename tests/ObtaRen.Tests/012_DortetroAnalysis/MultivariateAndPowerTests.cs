@@ -108,4 +108,19 @@ public class MultivariateAndPowerTests
         var icc = new PowerAnalysisParameter { TestType = PowerTestType.ICC, SolveFor = PowerSolveFor.Power, ExpectedICC = Solve(PowerTestType.ICC, 30) };
         Assert.Equal(0.8, new PowerAnalysisManager(TestPreferences.Service).PerformPowerAnalysis(icc).ResultPower, 4);
     }
+
+    [Fact]
+    public void Power_SampleSizeTable_ProportionAndIccRowsFollowTheirEffectSize()
+    {
+        // Cohen's h of 0.10 and 0.20 need h·√n ≥ 2.80158: n = 785 and 197.
+        var prop = new PowerAnalysisParameter { TestType = PowerTestType.ProportionTest };
+        var rows = new PowerAnalysisManager(TestPreferences.Service).PerformPowerAnalysis(prop).SampleSizeTable;
+        Assert.Equal(785, rows[0].NPerPower[0.80]);
+        Assert.Equal(197, rows[1].NPerPower[0.80]);
+
+        // Expected ICCs 0.50 to 0.90 against ICC₀ = 0.2: the larger the ICC, the fewer subjects.
+        var icc = new PowerAnalysisParameter { TestType = PowerTestType.ICC, ICC0 = 0.2 };
+        var n = new PowerAnalysisManager(TestPreferences.Service).PerformPowerAnalysis(icc).SampleSizeTable.Select(r => r.NPerPower[0.80]).ToList();
+        Assert.True(n.Zip(n.Skip(1)).All(p => p.First > p.Second), string.Join(", ", n));
+    }
 }
