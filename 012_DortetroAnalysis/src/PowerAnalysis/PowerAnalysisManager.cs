@@ -559,6 +559,12 @@ public class PowerAnalysisManager
     private List<PowerCurvePoint> GeneratePowerCurveExtended(PowerAnalysisParameter param, CancellationToken cancellationToken = default)
     {
         var curve = new List<PowerCurvePoint>();
+        // As in GeneratePowerCurve, a sensitivity analysis draws the curve at the solved effect size.
+        if (param.SolveFor == PowerSolveFor.EffectSize)
+        {
+            param = CloneParam(param);
+            SetEffectSize(param, SolveForEffectSizeExtended(param, cancellationToken));
+        }
         int maxN = param.SolveFor == PowerSolveFor.SampleSize
             ? Math.Max(SolveForNExtended(param, cancellationToken) * 2, 50) : Math.Max(param.SampleSize * 2, 50);
         maxN = Math.Min(maxN, 500);
@@ -733,7 +739,7 @@ public class PowerAnalysisManager
                 ? param.SampleSize
                 : param.SampleSize;
             if (param.SolveFor == PowerSolveFor.SampleSize)
-                n = SolveForN(param, cancellationToken) > 0 ? SolveForN(param, cancellationToken) : param.SampleSize;
+                n = (isNewType ? SolveForNExtended(param, cancellationToken) : SolveForN(param, cancellationToken)) is > 0 and var solvedN ? solvedN : param.SampleSize;
 
             double pwr = isNewType
                 ? ComputePowerExtended(tp, n)

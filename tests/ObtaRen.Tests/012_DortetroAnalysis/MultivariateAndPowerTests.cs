@@ -123,4 +123,24 @@ public class MultivariateAndPowerTests
         var n = new PowerAnalysisManager(TestPreferences.Service).PerformPowerAnalysis(icc).SampleSizeTable.Select(r => r.NPerPower[0.80]).ToList();
         Assert.True(n.Zip(n.Skip(1)).All(p => p.First > p.Second), string.Join(", ", n));
     }
+
+    [Fact]
+    public void Power_RepeatedMeasures_CurveAndAssuranceUseTheSolvedValue()
+    {
+        // Sensitivity mode: the power curve is drawn at the solved f, so at the given n = 30 it
+        // shows the target power.
+        var es = new PowerAnalysisParameter { TestType = PowerTestType.RepeatedMeasuresAnova, SolveFor = PowerSolveFor.EffectSize };
+        var r = new PowerAnalysisManager(TestPreferences.Service).PerformPowerAnalysis(es);
+        Assert.Equal(0.8, r.PowerCurve.Single(p => p.N == 30).Power, 4);
+
+        // A priori mode with a narrow prior at f = 0.2: the assurance is the power at the solved n.
+        var nParam = new PowerAnalysisParameter
+        {
+            TestType = PowerTestType.RepeatedMeasuresAnova, EffectSize = 0.2,
+            ComputeBayesianAssurance = true, PriorMeanES = 0.2, PriorSDES = 0.001,
+        };
+        var a = new PowerAnalysisManager(TestPreferences.Service).PerformPowerAnalysis(nParam);
+        var atN = new PowerAnalysisParameter { TestType = PowerTestType.RepeatedMeasuresAnova, SolveFor = PowerSolveFor.Power, EffectSize = 0.2, SampleSize = a.ResultN };
+        Assert.Equal(new PowerAnalysisManager(TestPreferences.Service).PerformPowerAnalysis(atN).ResultPower, a.BayesianAssurance, 2);
+    }
 }
