@@ -976,9 +976,9 @@ public class DescriptiveStatisticsManager
                 var loAlpha = ciAlpha / 2.0;
                 var hiAlpha = 1.0 - (ciAlpha / 2.0);
 
-                // Lower order statistic: median order statistic whose
-                // binomial CDF first reaches the lower alpha threshold.
-                // This is the smallest k such that CDF(k) >= loAlpha.
+                // Lower order statistic: one below the smallest k such that
+                // CDF(k) >= loAlpha, so the chance that the median lies below
+                // it stays under loAlpha (the mirror of the upper one).
                 var lowIdx = n - 1;
                 var lo = 0;
                 var hi = n - 1;
@@ -1016,7 +1016,7 @@ public class DescriptiveStatisticsManager
                 }
 
                 // The clamps keep both order-statistic indices inside sorted.
-                entry.MedianCILo = sorted[Math.Max(0, lowIdx)];
+                entry.MedianCILo = sorted[Math.Max(0, lowIdx - 1)];
                 entry.MedianCIHi = sorted[Math.Min(n - 1, highIdx)];
             }
             catch (Exception ex)

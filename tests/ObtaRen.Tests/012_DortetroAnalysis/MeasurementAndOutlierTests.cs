@@ -25,6 +25,9 @@ public class MeasurementAndOutlierTests
         Assert.Equal(5.0, e.Mean, 10);
         Assert.Equal(Math.Sqrt(32.0 / 7), e.SD, 10);
         Assert.Equal(4.5, e.Median, 10);
+        // 95 % median CI for n = 8: P(B ≤ 0) = 0.0039 ≤ 0.025 < P(B ≤ 1), so x(1) and x(8).
+        Assert.Equal(2.0, e.MedianCILo, 10);
+        Assert.Equal(9.0, e.MedianCIHi, 10);
     }
 
     [Fact]
