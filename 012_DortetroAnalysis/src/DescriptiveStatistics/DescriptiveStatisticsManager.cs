@@ -114,7 +114,7 @@ public class DescriptiveStatisticsManager
             // The group data is rebuilt here from the raw columns rather than taken from RawData.
             // The same NaN filtering is applied, so the values match those used for the per-group
             // entries.
-            for (var ci = 0; ci < parameter.DataColumnNames.Count; ci++)
+            for (var ci = 0; ci < Math.Min(parameter.DataColumnNames.Count, parameter.DataColumns?.Count ?? 0); ci++)
             {
                 var colName = parameter.DataColumnNames[ci];
                 var groupData = new Dictionary<string, List<double>>();

@@ -28,6 +28,12 @@ public class MeasurementAndOutlierTests
         // 95 % median CI for n = 8: P(B ≤ 0) = 0.0039 ≤ 0.025 < P(B ≤ 1), so x(1) and x(8).
         Assert.Equal(2.0, e.MedianCILo, 10);
         Assert.Equal(9.0, e.MedianCIHi, 10);
+
+        // Grouped, with a name that has no data column: the groups of the one column are compared.
+        p.DataColumnNames = new(new[] { "v", "w" });
+        p.GroupColumn = new() { "a", "a", "a", "a", "b", "b", "b", "b" };
+        var g = new DescriptiveStatisticsManager().PerformDescriptiveStatistics(p);
+        Assert.Single(g.GroupComparisons);
     }
 
     [Fact]
