@@ -114,7 +114,7 @@ public class DescriptiveStatisticsManager
             // The group data is rebuilt here from the raw columns rather than taken from RawData.
             // The same NaN filtering is applied, so the values match those used for the per-group
             // entries.
-            for (var ci = 0; ci < parameter.DataColumnNames.Count; ci++)
+            for (var ci = 0; ci < Math.Min(parameter.DataColumnNames.Count, parameter.DataColumns?.Count ?? 0); ci++)
             {
                 var colName = parameter.DataColumnNames[ci];
                 var groupData = new Dictionary<string, List<double>>();
@@ -976,9 +976,9 @@ public class DescriptiveStatisticsManager
                 var loAlpha = ciAlpha / 2.0;
                 var hiAlpha = 1.0 - (ciAlpha / 2.0);
 
-                // Lower order statistic: median order statistic whose
-                // binomial CDF first reaches the lower alpha threshold.
-                // This is the smallest k such that CDF(k) >= loAlpha.
+                // Lower order statistic: one below the smallest k such that
+                // CDF(k) >= loAlpha, so the chance that the median lies below
+                // it stays under loAlpha (the mirror of the upper one).
                 var lowIdx = n - 1;
                 var lo = 0;
                 var hi = n - 1;
@@ -1016,7 +1016,7 @@ public class DescriptiveStatisticsManager
                 }
 
                 // The clamps keep both order-statistic indices inside sorted.
-                entry.MedianCILo = sorted[Math.Max(0, lowIdx)];
+                entry.MedianCILo = sorted[Math.Max(0, lowIdx - 1)];
                 entry.MedianCIHi = sorted[Math.Min(n - 1, highIdx)];
             }
             catch (Exception ex)

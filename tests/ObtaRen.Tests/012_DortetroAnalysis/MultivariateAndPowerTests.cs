@@ -85,4 +85,62 @@ public class MultivariateAndPowerTests
 
         Assert.Equal(0.8015, r.ResultPower, 3);
     }
+
+    [Fact]
+    public void Power_SolveForEffectSize_TypesWithTheirOwnEffectParameter()
+    {
+        // At n = 100 and 80 % power the normal approximations need effect/SE = z.975 + z.80 = 2.80158:
+        // ln OR and ln HR with SE 0.2 give 0.56032, Cohen's h with SE 0.1 gives 0.28016. Poisson
+        // (SE² = (1 + 1/IRR)/100) gives ln IRR 0.36468, McNemar (ncp = 100w²/(0.3 − w²/4)) w 0.15197.
+        // Non-inferiority at n = 30: (Δ + 0.5)/√(2/30) = z.95 + z.80 = 2.48647 gives Δ = 0.14201.
+        // TOST at n = 100, margin 0.5: the largest difference still shown equivalent is 0.14768.
+        static double Solve(PowerTestType type, int n) => new PowerAnalysisManager(TestPreferences.Service)
+            .PerformPowerAnalysis(new PowerAnalysisParameter { TestType = type, SolveFor = PowerSolveFor.EffectSize, SampleSize = n }).ResultEffectSize;
+
+        Assert.Equal(0.56032, Solve(PowerTestType.LogisticRegression, 100), 4);
+        Assert.Equal(0.56032, Solve(PowerTestType.SurvivalLogRank, 100), 4);
+        Assert.Equal(0.28016, Solve(PowerTestType.ProportionTest, 100), 4);
+        Assert.Equal(0.36468, Solve(PowerTestType.PoissonRate, 100), 4);
+        Assert.Equal(0.15197, Solve(PowerTestType.McNemar, 100), 3);
+        Assert.Equal(0.14201, Solve(PowerTestType.NonInferiority, 30), 4);
+        Assert.Equal(0.14768, Solve(PowerTestType.Equivalence, 100), 4);
+        // The ICC found is the one whose power at n = 30 is the target 0.8.
+        var icc = new PowerAnalysisParameter { TestType = PowerTestType.ICC, SolveFor = PowerSolveFor.Power, ExpectedICC = Solve(PowerTestType.ICC, 30) };
+        Assert.Equal(0.8, new PowerAnalysisManager(TestPreferences.Service).PerformPowerAnalysis(icc).ResultPower, 4);
+    }
+
+    [Fact]
+    public void Power_SampleSizeTable_ProportionAndIccRowsFollowTheirEffectSize()
+    {
+        // Cohen's h of 0.10 and 0.20 need h·√n ≥ 2.80158: n = 785 and 197.
+        var prop = new PowerAnalysisParameter { TestType = PowerTestType.ProportionTest };
+        var rows = new PowerAnalysisManager(TestPreferences.Service).PerformPowerAnalysis(prop).SampleSizeTable;
+        Assert.Equal(785, rows[0].NPerPower[0.80]);
+        Assert.Equal(197, rows[1].NPerPower[0.80]);
+
+        // Expected ICCs 0.50 to 0.90 against ICC₀ = 0.2: the larger the ICC, the fewer subjects.
+        var icc = new PowerAnalysisParameter { TestType = PowerTestType.ICC, ICC0 = 0.2 };
+        var n = new PowerAnalysisManager(TestPreferences.Service).PerformPowerAnalysis(icc).SampleSizeTable.Select(r => r.NPerPower[0.80]).ToList();
+        Assert.True(n.Zip(n.Skip(1)).All(p => p.First > p.Second), string.Join(", ", n));
+    }
+
+    [Fact]
+    public void Power_RepeatedMeasures_CurveAndAssuranceUseTheSolvedValue()
+    {
+        // Sensitivity mode: the power curve is drawn at the solved f, so at the given n = 30 it
+        // shows the target power.
+        var es = new PowerAnalysisParameter { TestType = PowerTestType.RepeatedMeasuresAnova, SolveFor = PowerSolveFor.EffectSize };
+        var r = new PowerAnalysisManager(TestPreferences.Service).PerformPowerAnalysis(es);
+        Assert.Equal(0.8, r.PowerCurve.Single(p => p.N == 30).Power, 4);
+
+        // A priori mode with a narrow prior at f = 0.2: the assurance is the power at the solved n.
+        var nParam = new PowerAnalysisParameter
+        {
+            TestType = PowerTestType.RepeatedMeasuresAnova, EffectSize = 0.2,
+            ComputeBayesianAssurance = true, PriorMeanES = 0.2, PriorSDES = 0.001,
+        };
+        var a = new PowerAnalysisManager(TestPreferences.Service).PerformPowerAnalysis(nParam);
+        var atN = new PowerAnalysisParameter { TestType = PowerTestType.RepeatedMeasuresAnova, SolveFor = PowerSolveFor.Power, EffectSize = 0.2, SampleSize = a.ResultN };
+        Assert.Equal(new PowerAnalysisManager(TestPreferences.Service).PerformPowerAnalysis(atN).ResultPower, a.BayesianAssurance, 2);
+    }
 }
