@@ -204,6 +204,7 @@ public class MonteCarloManager
         SimDistribution.Uniform => ContinuousUniform.Sample(rng, p1, Math.Max(p1 + 0.001, p2)),
         SimDistribution.Exponential => Exponential.Sample(rng, Math.Max(0.001, p1)),
         SimDistribution.Poisson => Poisson.Sample(rng, Math.Max(0.001, p1)),
+        SimDistribution.Binomial => Binomial.Sample(rng, Math.Clamp(p2, 0.001, 0.999), Math.Max(1, (int)p1)),
         SimDistribution.Gamma => Gamma.Sample(rng, Math.Max(0.001, p1), Math.Max(0.001, p2)),
         SimDistribution.Beta => MathNet.Numerics.Distributions.Beta.Sample(rng, Math.Max(0.001, p1), Math.Max(0.001, p2)),
         SimDistribution.Lognormal => LogNormal.Sample(rng, p1, Math.Max(0.001, p2)),

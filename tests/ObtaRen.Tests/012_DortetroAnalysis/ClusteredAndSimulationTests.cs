@@ -100,4 +100,26 @@ public class ClusteredAndSimulationTests
 
         Assert.InRange(r.SimulatedPower, 0.035, 0.065);
     }
+
+    [Fact]
+    public void MonteCarlo_BinomialMixtureDrawsWholeCounts()
+    {
+        // Binomial(10, .5) mixed with Binomial(20, .3): every draw is a count in 0..20.
+        var p = new MonteCarloParameter
+        {
+            Mode = MonteCarloMode.DataGeneration,
+            Distribution = SimDistribution.Binomial,
+            UseMixture = true,
+            Param1 = 10,
+            Param2 = 0.5,
+            MixParam1 = 20,
+            MixParam2 = 0.3,
+            SampleSize = 200,
+            Seed = 7,
+        };
+
+        var data = new MonteCarloManager().Perform(p).GeneratedData[0];
+
+        Assert.All(data, v => Assert.True(v == Math.Floor(v) && v >= 0 && v <= 20));
+    }
 }
