@@ -341,8 +341,9 @@ public class MonteCarloManager
             MedianCIWidth = ciWidths.OrderBy(v => v).ElementAt(nSim / 2),
         };
 
-        // Alternative tests comparison
-        if (param.CompareAlternativeTests && pValuesWelch != null)
+        // Alternative tests comparison. SimulateTest yields Welch and Mann-Whitney p-values only for
+        // the two-sample test; for the other tests they stay NaN.
+        if (param.CompareAlternativeTests && pValuesWelch != null && param.TestType == SimTestType.TwoSampleT)
         {
             result.Power_Parametric = power; // Already Welch/parametric
             result.Power_Welch = (double)pValuesWelch.Count(p => p < alpha) / nSim;

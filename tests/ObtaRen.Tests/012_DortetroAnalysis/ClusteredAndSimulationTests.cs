@@ -102,6 +102,25 @@ public class ClusteredAndSimulationTests
     }
 
     [Fact]
+    public void MonteCarlo_PairedTestReportsNoTwoSampleAlternatives()
+    {
+        // Welch and Mann-Whitney need two samples; a paired run has none to compare.
+        var p = new MonteCarloParameter
+        {
+            Mode = MonteCarloMode.PowerSimulation,
+            TestType = SimTestType.PairedT,
+            NSimulations = 200,
+            CompareAlternativeTests = true,
+            SimulateTypeIError = false,
+        };
+
+        var r = new MonteCarloManager().Perform(p);
+
+        Assert.True(double.IsNaN(r.Power_MannWhitney));
+        Assert.DoesNotContain("Mann-Whitney", r.InterpretationText);
+    }
+
+    [Fact]
     public void MonteCarlo_BinomialMixtureDrawsWholeCounts()
     {
         // Binomial(10, .5) mixed with Binomial(20, .3): every draw is a count in 0..20.
