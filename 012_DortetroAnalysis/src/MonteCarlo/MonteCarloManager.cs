@@ -302,13 +302,12 @@ public class MonteCarloManager
         double[] ciWidths = new double[nSim];
 
         var parallelOptions = new ParallelOptions { CancellationToken = cancellationToken };
-        // Each worker thread gets its own Random seeded from an incrementing counter, because
-        // System.Random is not safe to share across threads. The counter is baseSeed itself, so
-        // the later sub-simulations see the value left after these increments.
-        Parallel.For(0, nSim, parallelOptions,
-            () => new Random(Interlocked.Increment(ref baseSeed)),
-            (sim, state, localRng) =>
+        // Each replicate gets its own Random seeded with baseSeed + sim, because System.Random is
+        // not safe to share across threads. The draws of a replicate then do not depend on thread
+        // scheduling, and baseSeed is left unchanged for the later sub-simulations.
+        Parallel.For(0, nSim, parallelOptions, sim =>
             {
+                var localRng = new Random(baseSeed + sim);
                 double p = SimulateTest(param.TestType, nPerGroup, d, param.NGroups, alpha, localRng,
                     out double pWelch, out double pMW, out double ciW);
                 pValues[sim] = p;
@@ -316,9 +315,7 @@ public class MonteCarloManager
                 if (p < alpha) Interlocked.Increment(ref significant);
                 if (pValuesWelch != null) pValuesWelch[sim] = pWelch;
                 if (pValuesMW != null) pValuesMW[sim] = pMW;
-                return localRng;
-            },
-            _ => { });
+            });
 
         // Power is the share of replicates with p strictly below alpha. For example, 812 out of
         // 1000 gives 0.812.
@@ -637,21 +634,18 @@ public class MonteCarloManager
         int nPerGroup = param.NPerGroup;
         double alpha = param.SimAlpha;
         int sig = 0;
-        // The 100_000 offset keeps this stream's seeds away from the main power loop's. The other
-        // sub-simulations use 200_000, 300_000 and so on for the same reason.
+        // The 100_000 offset keeps this stream's seeds away from the main power loop's, which uses
+        // baseSeed + sim. The other sub-simulations use 200_000, 300_000 and so on for the same reason.
         int seed = baseSeed + 100_000;
 
         var parallelOptions = new ParallelOptions { CancellationToken = cancellationToken };
-        Parallel.For(0, nSim, parallelOptions,
-            () => new Random(Interlocked.Increment(ref seed)),
-            (sim, state, localRng) =>
+        Parallel.For(0, nSim, parallelOptions, sim =>
             {
+                var localRng = new Random(seed + sim);
                 double p = SimulateTest(param.TestType, nPerGroup, 0, param.NGroups, alpha, localRng,
                     out _, out _, out _);
                 if (p < alpha) Interlocked.Increment(ref sig);
-                return localRng;
-            },
-            _ => { });
+            });
 
         result.TypeIErrorRate = (double)sig / nSim;
         WilsonCI(result.TypeIErrorRate, nSim, out double cILo, out double cIHi);
@@ -748,10 +742,9 @@ public class MonteCarloManager
         int seed = baseSeed + 400_000;
 
         var opts = new ParallelOptions { CancellationToken = cancellationToken };
-        Parallel.For(0, nSim, opts,
-            () => new Random(Interlocked.Increment(ref seed)),
-            (sim, state, localRng) =>
+        Parallel.For(0, nSim, opts, sim =>
             {
+                var localRng = new Random(seed + sim);
                 var normal = new Normal(0, 1, localRng);
                 double[] g1 = Enumerable.Range(0, n).Select(_ => normal.Sample()).ToArray();
                 double[] g2 = Enumerable.Range(0, n).Select(_ => normal.Sample() + param.EffectSize).ToArray();
@@ -778,9 +771,7 @@ public class MonteCarloManager
                 // about 0.002 for 500 permutations.
                 double pPerm = (double)(moreExtreme + 1) / (nPerm + 1);
                 if (pPerm < alpha) Interlocked.Increment(ref sig);
-                return localRng;
-            },
-            _ => { });
+            });
 
         return (double)sig / nSim;
     }
@@ -798,10 +789,9 @@ public class MonteCarloManager
         int seed = baseSeed + 500_000;
 
         var opts = new ParallelOptions { CancellationToken = cancellationToken };
-        Parallel.For(0, nSim, opts,
-            () => new Random(Interlocked.Increment(ref seed)),
-            (sim, state, localRng) =>
+        Parallel.For(0, nSim, opts, sim =>
             {
+                var localRng = new Random(seed + sim);
                 var normal = new Normal(0, 1, localRng);
                 double[] data = Enumerable.Range(0, n).Select(_ => normal.Sample()).ToArray();
 
@@ -835,10 +825,7 @@ public class MonteCarloManager
                 int iLo = Math.Clamp((int)(pBCaLo * nBoot), 0, nBoot - 1);
                 int iHi = Math.Clamp((int)(pBCaHi * nBoot), 0, nBoot - 1);
                 if (trueMean >= bootMeans[iLo] && trueMean <= bootMeans[iHi]) Interlocked.Increment(ref covBCa);
-
-                return localRng;
-            },
-            _ => { });
+            });
 
         result.BootstrapCoverage_Percentile = (double)covPercentile / nSim;
         result.BootstrapCoverage_BCa = (double)covBCa / nSim;

@@ -97,8 +97,12 @@ public class ClusteredAndSimulationTests
         };
 
         var r = new MonteCarloManager().Perform(p);
+        var again = new MonteCarloManager().Perform(p);
 
         Assert.InRange(r.SimulatedPower, 0.035, 0.065);
+        // The default PowerSeed (42) makes a second run repeat every replicate.
+        Assert.Equal(r.PValues, again.PValues);
+        Assert.Equal(r.TypeIErrorRate, again.TypeIErrorRate);
     }
 
     [Fact]
