@@ -1048,13 +1048,18 @@ public class MonteCarloManager
 
     private string GenerateRCode(MonteCarloParameter param)
     {
+        // Each test draws its data the way SimulateTest does, then computes the p-value.
         string analysisR = param.TestType switch
         {
-            SimTestType.TwoSampleT => "t.test(g1, g2)$p.value",
-            SimTestType.PairedT => "t.test(diffs, mu = 0)$p.value",
-            SimTestType.OneWayANOVA => "summary(aov(y ~ group))[[1]]$`Pr(>F)`[1]",
-            SimTestType.Correlation => "cor.test(x, y)$p.value",
-            SimTestType.ChiSquared => "chisq.test(table(g, outcome))$p.value",
+            SimTestType.TwoSampleT => "g1 <- rnorm(n)\n  g2 <- rnorm(n, mean = d)\n  t.test(g1, g2)$p.value",
+            SimTestType.PairedT => "diffs <- rnorm(n, mean = d)\n  t.test(diffs, mu = 0)$p.value",
+            SimTestType.OneWayANOVA => $"k <- {Math.Max(2, param.NGroups)}\n  group <- factor(rep(1:k, each = n))\n" +
+                "  y <- rnorm(k * n, mean = rep(d * (2 * (0:(k - 1)) / (k - 1) - 1), each = n))\n" +
+                "  summary(aov(y ~ group))[[1]]$`Pr(>F)`[1]",
+            SimTestType.Correlation => "x <- rnorm(n)\n  y <- d * x + sqrt(max(1 - d^2, 0)) * rnorm(n)\n  cor.test(x, y)$p.value",
+            SimTestType.ChiSquared => "g <- rbinom(n, 1, 0.5)\n" +
+                "  outcome <- rbinom(n, 1, ifelse(g == 1, 0.5, min(max(0.5 + d / 2, 0.05), 0.95)))\n" +
+                "  chisq.test(table(factor(g, 0:1), factor(outcome, 0:1)), correct = FALSE)$p.value",
             _ => "# test p-value"
         };
 
@@ -1069,8 +1074,6 @@ public class MonteCarloManager
             B <- {{param.NSimulations}}
 
             p_values <- replicate(B, {
-              g1 <- rnorm(n)
-              g2 <- rnorm(n, mean = d)
               {{analysisR}}
             })
 

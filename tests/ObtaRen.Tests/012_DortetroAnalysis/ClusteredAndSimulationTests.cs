@@ -125,6 +125,24 @@ public class ClusteredAndSimulationTests
     }
 
     [Fact]
+    public void MonteCarlo_ReproductionCodeDrawsAndRunsTheSimulatedTest()
+    {
+        // A paired run: the script draws the differences and tests them against 0.
+        var p = new MonteCarloParameter
+        {
+            Mode = MonteCarloMode.PowerSimulation,
+            TestType = SimTestType.PairedT,
+            NSimulations = 100,
+            SimulateTypeIError = false,
+            ShowReproductionCode = true,
+        };
+
+        var r = new MonteCarloManager().Perform(p);
+
+        Assert.Contains("diffs <- rnorm(n, mean = d)\n  t.test(diffs, mu = 0)$p.value", r.RCode);
+    }
+
+    [Fact]
     public void MonteCarlo_BinomialMixtureDrawsWholeCounts()
     {
         // Binomial(10, .5) mixed with Binomial(20, .3): every draw is a count in 0..20.
