@@ -1087,6 +1087,26 @@ public class MonteCarloManager
 
     private string GeneratePythonCode(MonteCarloParameter param)
     {
+        // As in the R code, each test draws its data the way SimulateTest does. The two-sample
+        // test is Welch's, as in TwoSampleTTestPValue.
+        string analysisPy = param.TestType switch
+        {
+            SimTestType.TwoSampleT => "g1 = np.random.normal(0, 1, n)\n    g2 = np.random.normal(d, 1, n)\n" +
+                "    _, p_values[i] = stats.ttest_ind(g1, g2, equal_var=False)",
+            SimTestType.PairedT => "diffs = np.random.normal(d, 1, n)\n    _, p_values[i] = stats.ttest_1samp(diffs, 0)",
+            SimTestType.OneWayANOVA => $"k = {Math.Max(2, param.NGroups)}\n" +
+                "    groups = [np.random.normal(d * (2 * g / (k - 1) - 1), 1, n) for g in range(k)]\n" +
+                "    _, p_values[i] = stats.f_oneway(*groups)",
+            SimTestType.Correlation => "x = np.random.normal(0, 1, n)\n" +
+                "    y = d * x + np.sqrt(max(1 - d**2, 0)) * np.random.normal(0, 1, n)\n" +
+                "    _, p_values[i] = stats.pearsonr(x, y)",
+            SimTestType.ChiSquared => "g = np.random.rand(n) < 0.5\n" +
+                "    outcome = np.random.rand(n) < np.where(g, 0.5, min(max(0.5 + d / 2, 0.05), 0.95))\n" +
+                "    table = [[np.sum(g & outcome), np.sum(g & ~outcome)], [np.sum(~g & outcome), np.sum(~g & ~outcome)]]\n" +
+                "    p_values[i] = stats.chi2_contingency(table, correction=False)[1]",
+            _ => "pass  # test p-value"
+        };
+
         return $$"""
             # Monte Carlo Power Simulation in Python
             import numpy as np
@@ -1100,9 +1120,7 @@ public class MonteCarloManager
 
             p_values = np.zeros(B)
             for i in range(B):
-                g1 = np.random.normal(0, 1, n)
-                g2 = np.random.normal(d, 1, n)
-                _, p_values[i] = stats.ttest_ind(g1, g2)
+                {{analysisPy}}
 
             power = np.mean(p_values < alpha)
             print(f"Simulated Power: {power*100:.1f}%")

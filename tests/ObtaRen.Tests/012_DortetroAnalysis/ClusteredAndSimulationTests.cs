@@ -127,7 +127,7 @@ public class ClusteredAndSimulationTests
     [Fact]
     public void MonteCarlo_ReproductionCodeDrawsAndRunsTheSimulatedTest()
     {
-        // A paired run: the script draws the differences and tests them against 0.
+        // A paired run: both scripts draw the differences and test them against 0.
         var p = new MonteCarloParameter
         {
             Mode = MonteCarloMode.PowerSimulation,
@@ -140,6 +140,7 @@ public class ClusteredAndSimulationTests
         var r = new MonteCarloManager().Perform(p);
 
         Assert.Contains("diffs <- rnorm(n, mean = d)\n  t.test(diffs, mu = 0)$p.value", r.RCode);
+        Assert.Contains("diffs = np.random.normal(d, 1, n)\n    _, p_values[i] = stats.ttest_1samp(diffs, 0)", r.PythonCode);
     }
 
     [Fact]
