@@ -1064,12 +1064,13 @@ public class MonteCarloManager
         };
 
         // The seed falls back to 42 here only so the script runs. The C# run itself used a
-        // tick-count seed in that case.
-        return $$"""
+        // tick-count seed in that case. Numbers are written in invariant culture, with the full
+        // effect size, so the script reads them as the simulation used them.
+        return string.Create(System.Globalization.CultureInfo.InvariantCulture, $$"""
             # Monte Carlo Power Simulation in R
             set.seed({{(param.PowerSeed > 0 ? param.PowerSeed : 42)}})
             n <- {{param.NPerGroup}}
-            d <- {{param.EffectSize:F2}}
+            d <- {{param.EffectSize}}
             alpha <- {{param.SimAlpha}}
             B <- {{param.NSimulations}}
 
@@ -1082,7 +1083,7 @@ public class MonteCarloManager
                 power * 100,
                 binom.test(sum(p_values < alpha), B)$conf.int[1] * 100,
                 binom.test(sum(p_values < alpha), B)$conf.int[2] * 100))
-            """;
+            """);
     }
 
     private string GeneratePythonCode(MonteCarloParameter param)
@@ -1107,14 +1108,14 @@ public class MonteCarloManager
             _ => "pass  # test p-value"
         };
 
-        return $$"""
+        return string.Create(System.Globalization.CultureInfo.InvariantCulture, $$"""
             # Monte Carlo Power Simulation in Python
             import numpy as np
             from scipy import stats
 
             np.random.seed({{(param.PowerSeed > 0 ? param.PowerSeed : 42)}})
             n = {{param.NPerGroup}}
-            d = {{param.EffectSize:F2}}
+            d = {{param.EffectSize}}
             alpha = {{param.SimAlpha}}
             B = {{param.NSimulations}}
 
@@ -1124,7 +1125,7 @@ public class MonteCarloManager
 
             power = np.mean(p_values < alpha)
             print(f"Simulated Power: {power*100:.1f}%")
-            """;
+            """);
     }
 
     private string GenerateInterpretation(MonteCarloParameter param, MonteCarloResult result)

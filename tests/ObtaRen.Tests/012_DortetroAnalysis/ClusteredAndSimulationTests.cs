@@ -1,3 +1,4 @@
+using System.Globalization;
 using Dortetro.Analysis.MonteCarlo;
 using Dortetro.Analysis.MultipleTTests;
 using Dortetro.Analysis.NestedTTest;
@@ -127,20 +128,27 @@ public class ClusteredAndSimulationTests
     [Fact]
     public void MonteCarlo_ReproductionCodeDrawsAndRunsTheSimulatedTest()
     {
-        // A paired run: both scripts draw the differences and test them against 0.
+        // A paired run under a decimal-comma culture: both scripts draw the differences, test them
+        // against 0 and write their numbers with a decimal point.
         var p = new MonteCarloParameter
         {
             Mode = MonteCarloMode.PowerSimulation,
             TestType = SimTestType.PairedT,
+            EffectSize = 0.125,
             NSimulations = 100,
             SimulateTypeIError = false,
             ShowReproductionCode = true,
         };
-
-        var r = new MonteCarloManager().Perform(p);
+        var culture = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = CultureInfo.GetCultureInfo("de-DE");
+        MonteCarloResult r;
+        try { r = new MonteCarloManager().Perform(p); }
+        finally { CultureInfo.CurrentCulture = culture; }
 
         Assert.Contains("diffs <- rnorm(n, mean = d)\n  t.test(diffs, mu = 0)$p.value", r.RCode);
         Assert.Contains("diffs = np.random.normal(d, 1, n)\n    _, p_values[i] = stats.ttest_1samp(diffs, 0)", r.PythonCode);
+        Assert.Contains("d <- 0.125\nalpha <- 0.05\n", r.RCode);
+        Assert.Contains("d = 0.125\nalpha = 0.05\n", r.PythonCode);
     }
 
     [Fact]
