@@ -90,9 +90,9 @@ public class MonteCarloManager
             result.Maxs[col] = samples.Max();
 
             var sorted = samples.OrderBy(v => v).ToArray();
-            // The upper middle element is taken. For even n this is not the average of the two
-            // middle values.
-            result.Medians[col] = sorted.ElementAt(n / 2);
+            // For odd n both indices name the middle element; for even n the two middle values
+            // are averaged.
+            result.Medians[col] = (sorted[(n - 1) / 2] + sorted[n / 2]) / 2;
 
             result.Skewness[col] = ComputeSkewness(samples);
             result.Kurtosis[col] = ComputeKurtosis(samples);

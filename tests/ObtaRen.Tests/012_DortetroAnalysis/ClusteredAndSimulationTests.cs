@@ -172,4 +172,15 @@ public class ClusteredAndSimulationTests
 
         Assert.All(data, v => Assert.True(v == Math.Floor(v) && v >= 0 && v <= 20));
     }
+
+    [Fact]
+    public void MonteCarlo_MedianOfEvenSampleAveragesTheMiddlePair()
+    {
+        var p = new MonteCarloParameter { Mode = MonteCarloMode.DataGeneration, SampleSize = 4, Seed = 3 };
+
+        var r = new MonteCarloManager().Perform(p);
+
+        var sorted = r.GeneratedData[0].OrderBy(v => v).ToArray();
+        Assert.Equal((sorted[1] + sorted[2]) / 2, r.Medians[0], 12);
+    }
 }
