@@ -856,10 +856,12 @@ public class MonteCarloManager
             for (int sim = 0; sim < nSim; sim++)
             {
                 var rng = new Random(seed + sim);
-                // Every distribution gets parameters (0, 1). For the ones that clamp, such as
-                // Exponential and ChiSquared, p1 = 0 is raised to 0.001 or 1.
-                double[] g1 = GenerateFromDistribution(dist, n, 0, 1, rng);
-                double[] g2 = GenerateFromDistribution(dist, n, 0, 1, rng);
+                // Every distribution gets parameters (0, 1), except the exponential, whose p1 is
+                // its rate: rate 1 gives unit scale, where 0 would be raised to 0.001 and give a
+                // scale of 1000 that swamps the effect. ChiSquared raises p1 = 0 to 1.
+                double p1 = dist == SimDistribution.Exponential ? 1 : 0;
+                double[] g1 = GenerateFromDistribution(dist, n, p1, 1, rng);
+                double[] g2 = GenerateFromDistribution(dist, n, p1, 1, rng);
                 // With effect
                 for (int i = 0; i < n; i++) g2[i] += param.EffectSize;
 
@@ -867,7 +869,7 @@ public class MonteCarloManager
                 if (p < alpha) sig++;
 
                 // Type I: both from same distribution
-                double[] g3 = GenerateFromDistribution(dist, n, 0, 1, rng);
+                double[] g3 = GenerateFromDistribution(dist, n, p1, 1, rng);
                 p = TwoSampleTTestPValue(g1, g3, out _, out _);
                 if (p < alpha) typeI++;
             }

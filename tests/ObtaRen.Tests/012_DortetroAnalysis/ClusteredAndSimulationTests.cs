@@ -107,6 +107,24 @@ public class ClusteredAndSimulationTests
     }
 
     [Fact]
+    public void MonteCarlo_RobustnessDetectsAUnitShiftUnderExponentialData()
+    {
+        // Exponential(1) data have SD 1, so a shift of d = 1 with 30 per group is found almost always.
+        var p = new MonteCarloParameter
+        {
+            Mode = MonteCarloMode.PowerSimulation,
+            EffectSize = 1,
+            NSimulations = 300,
+            SimulateTypeIError = false,
+            RunRobustnessCheck = true,
+        };
+
+        var r = new MonteCarloManager().Perform(p);
+
+        Assert.True(r.RobustnessResults.Single(e => e.Distribution == "Exponential").SimulatedPower > 0.8);
+    }
+
+    [Fact]
     public void MonteCarlo_PairedTestReportsNoTwoSampleAlternatives()
     {
         // Welch and Mann-Whitney need two samples; a paired run has none to compare.
