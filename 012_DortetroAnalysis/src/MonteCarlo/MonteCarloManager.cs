@@ -90,9 +90,9 @@ public class MonteCarloManager
             result.Maxs[col] = samples.Max();
 
             var sorted = samples.OrderBy(v => v).ToArray();
-            // The upper middle element is taken. For even n this is not the average of the two
-            // middle values.
-            result.Medians[col] = sorted.ElementAt(n / 2);
+            // For odd n both indices name the middle element; for even n the two middle values
+            // are averaged.
+            result.Medians[col] = (sorted[(n - 1) / 2] + sorted[n / 2]) / 2;
 
             result.Skewness[col] = ComputeSkewness(samples);
             result.Kurtosis[col] = ComputeKurtosis(samples);
@@ -204,6 +204,7 @@ public class MonteCarloManager
         SimDistribution.Uniform => ContinuousUniform.Sample(rng, p1, Math.Max(p1 + 0.001, p2)),
         SimDistribution.Exponential => Exponential.Sample(rng, Math.Max(0.001, p1)),
         SimDistribution.Poisson => Poisson.Sample(rng, Math.Max(0.001, p1)),
+        SimDistribution.Binomial => Binomial.Sample(rng, Math.Clamp(p2, 0.001, 0.999), Math.Max(1, (int)p1)),
         SimDistribution.Gamma => Gamma.Sample(rng, Math.Max(0.001, p1), Math.Max(0.001, p2)),
         SimDistribution.Beta => MathNet.Numerics.Distributions.Beta.Sample(rng, Math.Max(0.001, p1), Math.Max(0.001, p2)),
         SimDistribution.Lognormal => LogNormal.Sample(rng, p1, Math.Max(0.001, p2)),
@@ -301,13 +302,12 @@ public class MonteCarloManager
         double[] ciWidths = new double[nSim];
 
         var parallelOptions = new ParallelOptions { CancellationToken = cancellationToken };
-        // Each worker thread gets its own Random seeded from an incrementing counter, because
-        // System.Random is not safe to share across threads. The counter is baseSeed itself, so
-        // the later sub-simulations see the value left after these increments.
-        Parallel.For(0, nSim, parallelOptions,
-            () => new Random(Interlocked.Increment(ref baseSeed)),
-            (sim, state, localRng) =>
+        // Each replicate gets its own Random seeded with baseSeed + sim, because System.Random is
+        // not safe to share across threads. The draws of a replicate then do not depend on thread
+        // scheduling, and baseSeed is left unchanged for the later sub-simulations.
+        Parallel.For(0, nSim, parallelOptions, sim =>
             {
+                var localRng = new Random(baseSeed + sim);
                 double p = SimulateTest(param.TestType, nPerGroup, d, param.NGroups, alpha, localRng,
                     out double pWelch, out double pMW, out double ciW);
                 pValues[sim] = p;
@@ -315,9 +315,7 @@ public class MonteCarloManager
                 if (p < alpha) Interlocked.Increment(ref significant);
                 if (pValuesWelch != null) pValuesWelch[sim] = pWelch;
                 if (pValuesMW != null) pValuesMW[sim] = pMW;
-                return localRng;
-            },
-            _ => { });
+            });
 
         // Power is the share of replicates with p strictly below alpha. For example, 812 out of
         // 1000 gives 0.812.
@@ -340,8 +338,9 @@ public class MonteCarloManager
             MedianCIWidth = ciWidths.OrderBy(v => v).ElementAt(nSim / 2),
         };
 
-        // Alternative tests comparison
-        if (param.CompareAlternativeTests && pValuesWelch != null)
+        // Alternative tests comparison. SimulateTest yields Welch and Mann-Whitney p-values only for
+        // the two-sample test; for the other tests they stay NaN.
+        if (param.CompareAlternativeTests && pValuesWelch != null && param.TestType == SimTestType.TwoSampleT)
         {
             result.Power_Parametric = power; // Already Welch/parametric
             result.Power_Welch = (double)pValuesWelch.Count(p => p < alpha) / nSim;
@@ -635,21 +634,18 @@ public class MonteCarloManager
         int nPerGroup = param.NPerGroup;
         double alpha = param.SimAlpha;
         int sig = 0;
-        // The 100_000 offset keeps this stream's seeds away from the main power loop's. The other
-        // sub-simulations use 200_000, 300_000 and so on for the same reason.
+        // The 100_000 offset keeps this stream's seeds away from the main power loop's, which uses
+        // baseSeed + sim. The other sub-simulations use 200_000, 300_000 and so on for the same reason.
         int seed = baseSeed + 100_000;
 
         var parallelOptions = new ParallelOptions { CancellationToken = cancellationToken };
-        Parallel.For(0, nSim, parallelOptions,
-            () => new Random(Interlocked.Increment(ref seed)),
-            (sim, state, localRng) =>
+        Parallel.For(0, nSim, parallelOptions, sim =>
             {
+                var localRng = new Random(seed + sim);
                 double p = SimulateTest(param.TestType, nPerGroup, 0, param.NGroups, alpha, localRng,
                     out _, out _, out _);
                 if (p < alpha) Interlocked.Increment(ref sig);
-                return localRng;
-            },
-            _ => { });
+            });
 
         result.TypeIErrorRate = (double)sig / nSim;
         WilsonCI(result.TypeIErrorRate, nSim, out double cILo, out double cIHi);
@@ -746,10 +742,9 @@ public class MonteCarloManager
         int seed = baseSeed + 400_000;
 
         var opts = new ParallelOptions { CancellationToken = cancellationToken };
-        Parallel.For(0, nSim, opts,
-            () => new Random(Interlocked.Increment(ref seed)),
-            (sim, state, localRng) =>
+        Parallel.For(0, nSim, opts, sim =>
             {
+                var localRng = new Random(seed + sim);
                 var normal = new Normal(0, 1, localRng);
                 double[] g1 = Enumerable.Range(0, n).Select(_ => normal.Sample()).ToArray();
                 double[] g2 = Enumerable.Range(0, n).Select(_ => normal.Sample() + param.EffectSize).ToArray();
@@ -776,9 +771,7 @@ public class MonteCarloManager
                 // about 0.002 for 500 permutations.
                 double pPerm = (double)(moreExtreme + 1) / (nPerm + 1);
                 if (pPerm < alpha) Interlocked.Increment(ref sig);
-                return localRng;
-            },
-            _ => { });
+            });
 
         return (double)sig / nSim;
     }
@@ -796,10 +789,9 @@ public class MonteCarloManager
         int seed = baseSeed + 500_000;
 
         var opts = new ParallelOptions { CancellationToken = cancellationToken };
-        Parallel.For(0, nSim, opts,
-            () => new Random(Interlocked.Increment(ref seed)),
-            (sim, state, localRng) =>
+        Parallel.For(0, nSim, opts, sim =>
             {
+                var localRng = new Random(seed + sim);
                 var normal = new Normal(0, 1, localRng);
                 double[] data = Enumerable.Range(0, n).Select(_ => normal.Sample()).ToArray();
 
@@ -833,10 +825,7 @@ public class MonteCarloManager
                 int iLo = Math.Clamp((int)(pBCaLo * nBoot), 0, nBoot - 1);
                 int iHi = Math.Clamp((int)(pBCaHi * nBoot), 0, nBoot - 1);
                 if (trueMean >= bootMeans[iLo] && trueMean <= bootMeans[iHi]) Interlocked.Increment(ref covBCa);
-
-                return localRng;
-            },
-            _ => { });
+            });
 
         result.BootstrapCoverage_Percentile = (double)covPercentile / nSim;
         result.BootstrapCoverage_BCa = (double)covBCa / nSim;
@@ -867,10 +856,12 @@ public class MonteCarloManager
             for (int sim = 0; sim < nSim; sim++)
             {
                 var rng = new Random(seed + sim);
-                // Every distribution gets parameters (0, 1). For the ones that clamp, such as
-                // Exponential and ChiSquared, p1 = 0 is raised to 0.001 or 1.
-                double[] g1 = GenerateFromDistribution(dist, n, 0, 1, rng);
-                double[] g2 = GenerateFromDistribution(dist, n, 0, 1, rng);
+                // Every distribution gets parameters (0, 1), except the exponential, whose p1 is
+                // its rate: rate 1 gives unit scale, where 0 would be raised to 0.001 and give a
+                // scale of 1000 that swamps the effect. ChiSquared raises p1 = 0 to 1.
+                double p1 = dist == SimDistribution.Exponential ? 1 : 0;
+                double[] g1 = GenerateFromDistribution(dist, n, p1, 1, rng);
+                double[] g2 = GenerateFromDistribution(dist, n, p1, 1, rng);
                 // With effect
                 for (int i = 0; i < n; i++) g2[i] += param.EffectSize;
 
@@ -878,7 +869,7 @@ public class MonteCarloManager
                 if (p < alpha) sig++;
 
                 // Type I: both from same distribution
-                double[] g3 = GenerateFromDistribution(dist, n, 0, 1, rng);
+                double[] g3 = GenerateFromDistribution(dist, n, p1, 1, rng);
                 p = TwoSampleTTestPValue(g1, g3, out _, out _);
                 if (p < alpha) typeI++;
             }
@@ -1059,29 +1050,33 @@ public class MonteCarloManager
 
     private string GenerateRCode(MonteCarloParameter param)
     {
+        // Each test draws its data the way SimulateTest does, then computes the p-value.
         string analysisR = param.TestType switch
         {
-            SimTestType.TwoSampleT => "t.test(g1, g2)$p.value",
-            SimTestType.PairedT => "t.test(diffs, mu = 0)$p.value",
-            SimTestType.OneWayANOVA => "summary(aov(y ~ group))[[1]]$`Pr(>F)`[1]",
-            SimTestType.Correlation => "cor.test(x, y)$p.value",
-            SimTestType.ChiSquared => "chisq.test(table(g, outcome))$p.value",
+            SimTestType.TwoSampleT => "g1 <- rnorm(n)\n  g2 <- rnorm(n, mean = d)\n  t.test(g1, g2)$p.value",
+            SimTestType.PairedT => "diffs <- rnorm(n, mean = d)\n  t.test(diffs, mu = 0)$p.value",
+            SimTestType.OneWayANOVA => $"k <- {Math.Max(2, param.NGroups)}\n  group <- factor(rep(1:k, each = n))\n" +
+                "  y <- rnorm(k * n, mean = rep(d * (2 * (0:(k - 1)) / (k - 1) - 1), each = n))\n" +
+                "  summary(aov(y ~ group))[[1]]$`Pr(>F)`[1]",
+            SimTestType.Correlation => "x <- rnorm(n)\n  y <- d * x + sqrt(max(1 - d^2, 0)) * rnorm(n)\n  cor.test(x, y)$p.value",
+            SimTestType.ChiSquared => "g <- rbinom(n, 1, 0.5)\n" +
+                "  outcome <- rbinom(n, 1, ifelse(g == 1, 0.5, min(max(0.5 + d / 2, 0.05), 0.95)))\n" +
+                "  chisq.test(table(factor(g, 0:1), factor(outcome, 0:1)), correct = FALSE)$p.value",
             _ => "# test p-value"
         };
 
         // The seed falls back to 42 here only so the script runs. The C# run itself used a
-        // tick-count seed in that case.
-        return $$"""
+        // tick-count seed in that case. Numbers are written in invariant culture, with the full
+        // effect size, so the script reads them as the simulation used them.
+        return string.Create(System.Globalization.CultureInfo.InvariantCulture, $$"""
             # Monte Carlo Power Simulation in R
             set.seed({{(param.PowerSeed > 0 ? param.PowerSeed : 42)}})
             n <- {{param.NPerGroup}}
-            d <- {{param.EffectSize:F2}}
+            d <- {{param.EffectSize}}
             alpha <- {{param.SimAlpha}}
             B <- {{param.NSimulations}}
 
             p_values <- replicate(B, {
-              g1 <- rnorm(n)
-              g2 <- rnorm(n, mean = d)
               {{analysisR}}
             })
 
@@ -1090,31 +1085,49 @@ public class MonteCarloManager
                 power * 100,
                 binom.test(sum(p_values < alpha), B)$conf.int[1] * 100,
                 binom.test(sum(p_values < alpha), B)$conf.int[2] * 100))
-            """;
+            """);
     }
 
     private string GeneratePythonCode(MonteCarloParameter param)
     {
-        return $$"""
+        // As in the R code, each test draws its data the way SimulateTest does. The two-sample
+        // test is Welch's, as in TwoSampleTTestPValue.
+        string analysisPy = param.TestType switch
+        {
+            SimTestType.TwoSampleT => "g1 = np.random.normal(0, 1, n)\n    g2 = np.random.normal(d, 1, n)\n" +
+                "    _, p_values[i] = stats.ttest_ind(g1, g2, equal_var=False)",
+            SimTestType.PairedT => "diffs = np.random.normal(d, 1, n)\n    _, p_values[i] = stats.ttest_1samp(diffs, 0)",
+            SimTestType.OneWayANOVA => $"k = {Math.Max(2, param.NGroups)}\n" +
+                "    groups = [np.random.normal(d * (2 * g / (k - 1) - 1), 1, n) for g in range(k)]\n" +
+                "    _, p_values[i] = stats.f_oneway(*groups)",
+            SimTestType.Correlation => "x = np.random.normal(0, 1, n)\n" +
+                "    y = d * x + np.sqrt(max(1 - d**2, 0)) * np.random.normal(0, 1, n)\n" +
+                "    _, p_values[i] = stats.pearsonr(x, y)",
+            SimTestType.ChiSquared => "g = np.random.rand(n) < 0.5\n" +
+                "    outcome = np.random.rand(n) < np.where(g, 0.5, min(max(0.5 + d / 2, 0.05), 0.95))\n" +
+                "    table = [[np.sum(g & outcome), np.sum(g & ~outcome)], [np.sum(~g & outcome), np.sum(~g & ~outcome)]]\n" +
+                "    p_values[i] = stats.chi2_contingency(table, correction=False)[1]",
+            _ => "pass  # test p-value"
+        };
+
+        return string.Create(System.Globalization.CultureInfo.InvariantCulture, $$"""
             # Monte Carlo Power Simulation in Python
             import numpy as np
             from scipy import stats
 
             np.random.seed({{(param.PowerSeed > 0 ? param.PowerSeed : 42)}})
             n = {{param.NPerGroup}}
-            d = {{param.EffectSize:F2}}
+            d = {{param.EffectSize}}
             alpha = {{param.SimAlpha}}
             B = {{param.NSimulations}}
 
             p_values = np.zeros(B)
             for i in range(B):
-                g1 = np.random.normal(0, 1, n)
-                g2 = np.random.normal(d, 1, n)
-                _, p_values[i] = stats.ttest_ind(g1, g2)
+                {{analysisPy}}
 
             power = np.mean(p_values < alpha)
             print(f"Simulated Power: {power*100:.1f}%")
-            """;
+            """);
     }
 
     private string GenerateInterpretation(MonteCarloParameter param, MonteCarloResult result)

@@ -1,3 +1,4 @@
+using System.Globalization;
 using Dortetro.Analysis.MonteCarlo;
 using Dortetro.Analysis.MultipleTTests;
 using Dortetro.Analysis.NestedTTest;
@@ -115,7 +116,107 @@ public class ClusteredAndSimulationTests
         };
 
         var r = new MonteCarloManager().Perform(p);
+        var again = new MonteCarloManager().Perform(p);
 
         Assert.InRange(r.SimulatedPower, 0.035, 0.065);
+        // The default PowerSeed (42) makes a second run repeat every replicate.
+        Assert.Equal(r.PValues, again.PValues);
+        Assert.Equal(r.TypeIErrorRate, again.TypeIErrorRate);
+    }
+
+    [Fact]
+    public void MonteCarlo_RobustnessDetectsAUnitShiftUnderExponentialData()
+    {
+        // Exponential(1) data have SD 1, so a shift of d = 1 with 30 per group is found almost always.
+        var p = new MonteCarloParameter
+        {
+            Mode = MonteCarloMode.PowerSimulation,
+            EffectSize = 1,
+            NSimulations = 300,
+            SimulateTypeIError = false,
+            RunRobustnessCheck = true,
+        };
+
+        var r = new MonteCarloManager().Perform(p);
+
+        Assert.True(r.RobustnessResults.Single(e => e.Distribution == "Exponential").SimulatedPower > 0.8);
+    }
+
+    [Fact]
+    public void MonteCarlo_PairedTestReportsNoTwoSampleAlternatives()
+    {
+        // Welch and Mann-Whitney need two samples; a paired run has none to compare.
+        var p = new MonteCarloParameter
+        {
+            Mode = MonteCarloMode.PowerSimulation,
+            TestType = SimTestType.PairedT,
+            NSimulations = 200,
+            CompareAlternativeTests = true,
+            SimulateTypeIError = false,
+        };
+
+        var r = new MonteCarloManager().Perform(p);
+
+        Assert.True(double.IsNaN(r.Power_MannWhitney));
+        Assert.DoesNotContain("Mann-Whitney", r.InterpretationText);
+    }
+
+    [Fact]
+    public void MonteCarlo_ReproductionCodeDrawsAndRunsTheSimulatedTest()
+    {
+        // A paired run under a decimal-comma culture: both scripts draw the differences, test them
+        // against 0 and write their numbers with a decimal point.
+        var p = new MonteCarloParameter
+        {
+            Mode = MonteCarloMode.PowerSimulation,
+            TestType = SimTestType.PairedT,
+            EffectSize = 0.125,
+            NSimulations = 100,
+            SimulateTypeIError = false,
+            ShowReproductionCode = true,
+        };
+        var culture = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = CultureInfo.GetCultureInfo("de-DE");
+        MonteCarloResult r;
+        try { r = new MonteCarloManager().Perform(p); }
+        finally { CultureInfo.CurrentCulture = culture; }
+
+        Assert.Contains("diffs <- rnorm(n, mean = d)\n  t.test(diffs, mu = 0)$p.value", r.RCode);
+        Assert.Contains("diffs = np.random.normal(d, 1, n)\n    _, p_values[i] = stats.ttest_1samp(diffs, 0)", r.PythonCode);
+        Assert.Contains("d <- 0.125\nalpha <- 0.05\n", r.RCode);
+        Assert.Contains("d = 0.125\nalpha = 0.05\n", r.PythonCode);
+    }
+
+    [Fact]
+    public void MonteCarlo_BinomialMixtureDrawsWholeCounts()
+    {
+        // Binomial(10, .5) mixed with Binomial(20, .3): every draw is a count in 0..20.
+        var p = new MonteCarloParameter
+        {
+            Mode = MonteCarloMode.DataGeneration,
+            Distribution = SimDistribution.Binomial,
+            UseMixture = true,
+            Param1 = 10,
+            Param2 = 0.5,
+            MixParam1 = 20,
+            MixParam2 = 0.3,
+            SampleSize = 200,
+            Seed = 7,
+        };
+
+        var data = new MonteCarloManager().Perform(p).GeneratedData[0];
+
+        Assert.All(data, v => Assert.True(v == Math.Floor(v) && v >= 0 && v <= 20));
+    }
+
+    [Fact]
+    public void MonteCarlo_MedianOfEvenSampleAveragesTheMiddlePair()
+    {
+        var p = new MonteCarloParameter { Mode = MonteCarloMode.DataGeneration, SampleSize = 4, Seed = 3 };
+
+        var r = new MonteCarloManager().Perform(p);
+
+        var sorted = r.GeneratedData[0].OrderBy(v => v).ToArray();
+        Assert.Equal((sorted[1] + sorted[2]) / 2, r.Medians[0], 12);
     }
 }
