@@ -106,15 +106,19 @@ public static class NestedAnalysisUtils
     /// <param name="groupNames">Ordered group names.</param>
     /// <param name="ssW">Within-cluster sum of squares.</param>
     /// <param name="totalN">Total number of observations.</param>
+    /// <param name="ml">Fits by plain maximum likelihood instead, as model comparisons need.</param>
     /// <returns>A <see cref="RemlResult"/> containing variance components and GLS estimates.</returns>
     public static RemlResult FitREML(Dictionary<string, List<ClusterStats>> statsByGroup, List<string> groupNames,
-        double ssW, int totalN)
+        double ssW, int totalN, bool ml = false)
     {
         int k = groupNames.Count;
         var allStats = statsByGroup.Values.SelectMany(s => s).ToList();
+        // totalN − k is the REML residual df, with one mean per group removed; a plain ML fit
+        // keeps all totalN and has no fixed-effect determinant.
+        int residualDf = ml ? totalN : totalN - k;
 
-        // REML profile log-likelihood in γ, with σ²_W profiled out. It returns −∞ for impossible
-        // values so the maximiser moves away from them.
+        // REML (with ml, ML) profile log-likelihood in γ, with σ²_W profiled out. It returns −∞
+        // for impossible values so the maximiser moves away from them.
         Func<double, double> profileL = gamma =>
         {
             var Si = new double[k];
@@ -157,8 +161,7 @@ public static class NestedAnalysisUtils
                 ldS += Math.Log(Si[g]);
             }
 
-            // totalN − k is the REML residual df, with one mean per group removed.
-            return -0.5 * ((totalN - k) * Math.Log(ssB) + ldV + ldS);
+            return -0.5 * (residualDf * Math.Log(ssB) + ldV + (ml ? 0 : ldS));
         };
 
         // The search is confined to γ in [0, 1000]; an estimate at the upper bound means the
@@ -195,7 +198,7 @@ public static class NestedAnalysisUtils
 
         // Recomputed at the chosen γ, with the same formulas as the profile function, so σ²_E
         // matches that γ.
-        double sigE2 = finalSSB / (totalN - k);
+        double sigE2 = finalSSB / residualDf;
         double sigB2 = bestGamma * sigE2;
 
         double nestingChi2 = 0;

@@ -758,7 +758,7 @@ public static class NestedTTestComputation
         return result;
     }
 
-    /// <summary>Computes REML model comparison (LR test + information criteria).</summary>
+    /// <summary>Computes the model comparison: REML criteria, ML LR test and information criteria.</summary>
     public static (double FullREML, double FullAIC, double FullBIC, double NullREML, double NullAIC, double NullBIC, double LRT_Chi2, double LRT_P)
         ComputeModelComparison(
         Dictionary<string, List<ClusterStats>> statsByGroup, List<string> groupNames,
@@ -784,13 +784,21 @@ public static class NestedTTestComputation
         double devianceNull = (N - 1) * (1 + Math.Log(2 * Math.PI * sigmaE2NullP))
             + logDetNull + logDetWNull;
         int nParamNull = 3; // sigmaE2, sigmaB2, mean
+        // REML criteria of models with different fixed effects are not comparable, so the LR test
+        // and the information criteria use ML fits of both models.
+        var mlFull = NestedAnalysisUtils.FitREML(statsByGroup, groupNames, ssW, N, ml: true);
+        var mlNull = NestedAnalysisUtils.FitREML(nullByGroup, nullGroups, ssW, N, ml: true);
+        double mlDevianceFull = N * (1 + Math.Log(2 * Math.PI * Math.Max(1e-15, mlFull.SigmaE2)))
+            + allStats.Sum(c => Math.Log(1 + c.N * mlFull.Gamma));
+        double mlDevianceNull = N * (1 + Math.Log(2 * Math.PI * Math.Max(1e-15, mlNull.SigmaE2)))
+            + allStats.Sum(c => Math.Log(1 + c.N * mlNull.Gamma));
         // Floored at zero so numerical noise cannot produce a negative statistic.
-        double lrtStat = Math.Max(0, devianceNull - devianceFull);
+        double lrtStat = Math.Max(0, mlDevianceNull - mlDevianceFull);
         // Compared with chi-square on G - 1 df, the number of means dropped when the groups
         // collapse to one.
         double lrtP = 1.0 - MathNet.Numerics.Distributions.ChiSquared.CDF(G - 1, lrtStat);
-        return (-devianceFull / 2, devianceFull + 2 * nParamFull, devianceFull + nParamFull * Math.Log(N),
-                -devianceNull / 2, devianceNull + 2 * nParamNull, devianceNull + nParamNull * Math.Log(N), lrtStat, lrtP);
+        return (-devianceFull / 2, mlDevianceFull + 2 * nParamFull, mlDevianceFull + nParamFull * Math.Log(N),
+                -devianceNull / 2, mlDevianceNull + 2 * nParamNull, mlDevianceNull + nParamNull * Math.Log(N), lrtStat, lrtP);
     }
 
     /// <summary>Computes cluster-robust SE (Liang-Zeger sandwich estimator).</summary>

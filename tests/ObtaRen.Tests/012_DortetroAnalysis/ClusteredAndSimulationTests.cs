@@ -62,6 +62,25 @@ public class ClusteredAndSimulationTests
     }
 
     [Fact]
+    public void NestedTTest_ModelComparisonUsesMaximumLikelihood()
+    {
+        // Clusters 0,2,4 in A and 1,3,5 in B: no between-cluster variance in either model, so the
+        // ML fits give RSS 48 (full) and 52.5 (null) over N = 18 and LR = 18·ln(52.5/48).
+        var p = new NestedTTestParameter
+        {
+            DataColumns = new() { Enumerable.Range(0, 6).SelectMany(c => new double[] { 0, 2, 4 }.Select(v => v + (c < 3 ? 0 : 1))).ToList() },
+            GroupColumn = Enumerable.Range(0, 18).Select(i => i < 9 ? "A" : "B").ToList(),
+            ClusterColumn = Enumerable.Range(0, 18).Select(i => "c" + i / 3).ToList(),
+            ShowModelComparison = true,
+        };
+
+        var r = new NestedTTestManager().Perform(p);
+
+        Assert.Equal(18 * Math.Log(52.5 / 48), r.ModelCompLRT_Chi2, 6);
+        Assert.Equal(18 * (1 + Math.Log(2 * Math.PI * 48 / 18)) + 2 * 4, r.FullAIC, 6);
+    }
+
+    [Fact]
     public void MultipleTTests_OneTestPerColumn()
     {
         // Column 1: (1,2,3) vs (3,4,5) → t = −2/√(2/3); column 2: (5,6,7) vs (5,6,7) → t = 0.
